@@ -1,0 +1,9 @@
+using System;
+
+namespace g {
+	public class ApiAttribute : Attribute {
+		public ApiAttribute() {
+
+		}
+	}
+}

@@ -1,0 +1,6 @@
+namespace g {
+	public class svcapi {
+		public svcapi() {
+		}
+	}
+}

@@ -1,0 +1,7 @@
+using Veldavio;
+
+internal class Meta : VeldavioHandler {
+    public void Hello() {
+        Response.Write(Request.Body);
+    }
+}

@@ -1,0 +1,8 @@
+using System.Collections.Specialized;
+
+namespace Veldavio {
+	public class VeldavioHeaders : NameValueCollection{
+		public VeldavioHeaders() {
+		}
+	}
+}
