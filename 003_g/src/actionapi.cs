@@ -65,7 +65,7 @@ namespace g {
 					Result["errcode"] = cex.Code;
 				Result["errmsg"] = message;
 			} else {
-				xerr.save(ex, true);
+				xerr.save_exception(ex, true);
 				Result["errcode"] = -1;
 				Result["errmsg"] = ex.Message;
 			}

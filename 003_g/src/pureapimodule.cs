@@ -59,7 +59,7 @@ namespace g {
 						try {
 							at.invoke(context, data);
 						} catch (Exception ex) {
-							xerr.save(ex, true);
+							xerr.save_exception(ex, true);
 							at.Result.Clear();
 							at.Result["errmsg"] = ex.Message;
 						}

@@ -25,13 +25,13 @@ namespace g {
 		#region Save
 		private static readonly object __savereq_lock = new object();
 		static readonly string[] __ignore_path = new string[] { "/favicon.ico", "/robots.txt" };
-		public static void save(Exception ex) => xerr.save(ex, true);
+		public static void save(Exception ex) => xerr.save_exception(ex, true);
 
 		public static void save(string type, HttpContext ctx, Exception ex) {
 			try {
-				ctx.Request.save(type, xerr.text(ex));
+				ctx.Request.save(type, xerr.get_ex_text(ex));
 			} catch (Exception e) {
-				xerr.save(e, true);
+				xerr.save_exception(e, true);
 			}
 		}
 

@@ -44,7 +44,7 @@ namespace g {
 				fname = req.MapPath("~/App_Data/" + type + "-" + xapi.timestamp() + "-" + (req.UserHostAddress.IndexOf(':') == -1 ? req.UserHostAddress : req.UserHostAddress.Replace(':', '_')) + ".log");
 				ret = xapi.writeUntil(fname, (file) => _save_as(req, file, contents, encoding ?? Encoding.UTF8));
 			} catch (Exception e) {
-				xerr.save(e, true);
+				xerr.save_exception(e, true);
 				ret = null;
 			}
 			return ret;

@@ -17,7 +17,7 @@ using System.Windows.Forms;
 
 namespace g
 {
-	public static class AppUtils
+	public static partial class xapi
 	{
 		[DllImport("Iphlpapi.dll")]
 		static extern int SendARP(Int32 dest, Int32 host, byte[] mac, ref Int32 length);
@@ -373,8 +373,10 @@ namespace g
 			{
 				if (_executable_path == null)
 				{
+					// The application's base folder, not the CodeBase URI, which Mono gives as
+					// "file:/...".
 					_executable_path = Path.Combine(
-						Path.GetDirectoryName(Assembly.GetCallingAssembly().GetName().CodeBase),
+						AppDomain.CurrentDomain.BaseDirectory,
 						AppDomain.CurrentDomain.FriendlyName
 						);
 				}
@@ -387,7 +389,7 @@ namespace g
 		{
 			get
 			{
-				return Path.GetDirectoryName(AppUtils.executable_path);
+				return Path.GetDirectoryName(xapi.executable_path);
 			}
 		}
 
@@ -841,12 +843,12 @@ namespace g
 
 		public static StringBuilder AppendLine(this StringBuilder sb)
 		{
-			return sb.Append(AppUtils.NewLine);
+			return sb.Append(xapi.NewLine);
 		}
 
 		public static StringBuilder AppendLine(this StringBuilder sb, string value)
 		{
-			return sb.Append(value).Append(AppUtils.NewLine);
+			return sb.Append(value).Append(xapi.NewLine);
 		}
 
 		public static StringBuilder AppendFormat(this StringBuilder sb, string format, params object[] args)
@@ -899,9 +901,9 @@ namespace g
 				return parse_int32(result.ToString());
 		}
 
-		public static string md5(string text)
+		public static string md5(this string text)
 		{
-			return AppUtils.md5(text, Encoding.UTF8);
+			return xapi.md5(text, Encoding.UTF8);
 		}
 
 		public static string md5(string text, Encoding encoding)

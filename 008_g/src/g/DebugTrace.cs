@@ -52,15 +52,15 @@ namespace g
 			// restart the clock. A later call with null logs the total and pops the block.
 			if(info.ticks == 0){
 				info.title = text;
-				Log.write(_go_level,">> {0,-6}",info.title);
+				xlog.write(_go_level,">> {0,-6}",info.title);
 				info.ticks = DateTime.Now.Ticks;
 			}else if(text != null){
 				// Ticks are 100 ns units, so dividing by 10000 gives milliseconds: 25,000,000
 				// ticks logs 2500.
-				Log.write(_go_level,"-- {0,-8}{1,6} {2}",info.title,(DateTime.Now.Ticks - info.ticks)/10000L,text);
+				xlog.write(_go_level,"-- {0,-8}{1,6} {2}",info.title,(DateTime.Now.Ticks - info.ticks)/10000L,text);
 				info.ticks = DateTime.Now.Ticks;
 			}else{
-				Log.write(_go_level,"<< {0,-8}{1,6}",info.title,(DateTime.Now.Ticks - info.ticks)/10000L);
+				xlog.write(_go_level,"<< {0,-8}{1,6}",info.title,(DateTime.Now.Ticks - info.ticks)/10000L);
 				_go_infos.Pop();
 			}
 		}
@@ -115,7 +115,7 @@ namespace g
 		[Conditional("XDEBUG")]
 		public static void print(object obj)
 		{
-			p(AppUtils.get_object_text(obj));
+			p(xapi.get_object_text(obj));
 		}
 
 		///-----------------------------------------------------------------------

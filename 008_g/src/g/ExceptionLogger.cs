@@ -9,7 +9,7 @@ namespace g
 	/// <summary>
 	/// XAPI error toolkit
 	/// </summary>
-	public static class ExceptionLogger
+	public static partial class xerr
 	{
 		#region 公共
 
@@ -44,16 +44,16 @@ namespace g
 				get_ex_text(ex.InnerException, sb);
 			}
 
-			AppUtils.AppendFormat(sb, "Message: {0}", new object[] { AppUtils.encode_single_line_string(ex.Message) });
+			xapi.AppendFormat(sb, "Message: {0}", new object[] { xapi.encode_single_line_string(ex.Message) });
 			if (ex is SocketException)
 			{
 				SocketException se = ex as SocketException;
-				AppUtils.AppendFormat(sb, " ({0})", new object[] { se.NativeErrorCode });
+				xapi.AppendFormat(sb, " ({0})", new object[] { se.NativeErrorCode });
 			}
-			AppUtils.AppendLine(sb);
-			AppUtils.AppendFormat(sb, "Type: {0}", new object[] { ex.GetType() });
-			AppUtils.AppendLine(sb);
-			AppUtils.AppendLine(sb, ex.StackTrace);
+			xapi.AppendLine(sb);
+			xapi.AppendFormat(sb, "Type: {0}", new object[] { ex.GetType() });
+			xapi.AppendLine(sb);
+			xapi.AppendLine(sb, ex.StackTrace);
 		}
 
 		public static string get_ex_json(Exception ex)
@@ -76,6 +76,10 @@ namespace g
 		{
 			ThreadPool.QueueUserWorkItem(save_ex_worker, new object[] { ex, canbeignored });
 		}
+		public static void save_exception(string message)
+		{
+			save_exception(new Exception(message));
+		}
 		#endregion
 
 		private static object _save_write_locker = new object();
@@ -85,7 +89,7 @@ namespace g
 			try
 			{
 				string text = get_ex_text(ex);
-				MessageBoxHelper.show_error(text);
+				xmsgbox.show_error(text);
 			}
 			catch (Exception ex1)
 			{
@@ -97,10 +101,10 @@ namespace g
 			object[] @params = state as object[];
 			Exception ex = @params[0] as Exception;
 			bool canbeignored = (bool)@params[1];
-			string logspath = Path.Combine(AppUtils.application_path, "logs");
+			string logspath = Path.Combine(xapi.application_path, "logs");
 
 			string msg = get_ex_json(ex);
-			string md5 = AppUtils.md5(msg);
+			string md5 = xapi.md5(msg);
 			string name = (canbeignored ? "2" : "1") + "-" + md5 + ".xerr";
 			string path = Path.Combine(logspath, name);
 			if (!File.Exists(path)) // 简单排重，不追求完全精确。
@@ -129,15 +133,15 @@ namespace g
 			}
 
 			sb.Append("{");
-			sb.Append("\"msg\":\"").Append(AppUtils.json_encode_string(ex.Message));
+			sb.Append("\"msg\":\"").Append(xapi.json_encode_string(ex.Message));
 			if (ex is SocketException)
 			{
 				SocketException se = ex as SocketException;
-				AppUtils.AppendFormat(sb, " ({0})", new object[] { se.NativeErrorCode });
+				xapi.AppendFormat(sb, " ({0})", new object[] { se.NativeErrorCode });
 			}
 			sb.Append("\",");
-			sb.Append("\"type\":\"").Append(AppUtils.json_encode_string(ex.GetType().ToString())).Append("\",");
-			sb.Append("\"stack\":\"").Append(AppUtils.json_encode_string(ex.StackTrace)).Append("\"");
+			sb.Append("\"type\":\"").Append(xapi.json_encode_string(ex.GetType().ToString())).Append("\",");
+			sb.Append("\"stack\":\"").Append(xapi.json_encode_string(ex.StackTrace)).Append("\"");
 			if (deepest == 0)
 			{
 				++depth;
@@ -162,14 +166,14 @@ namespace g
 		}
 		private static void write_ex_stat(string logspath, string hash)
 		{
-			string path = Path.Combine(logspath, "0-" + DateTime.Now.ToString("yyyyMMdd") + "-" + AppUtils.app_proc_id + ".xerr");
+			string path = Path.Combine(logspath, "0-" + DateTime.Now.ToString("yyyyMMdd") + "-" + xapi.app_proc_id + ".xerr");
 			StringBuilder sb = new StringBuilder();
 			sb.Append('E');
 			sb.Append('\t').Append(hash);
-			sb.Append('\t').Append(Path.GetFileNameWithoutExtension(AppUtils.executable_path));
+			sb.Append('\t').Append(Path.GetFileNameWithoutExtension(xapi.executable_path));
 			sb.Append('\t').Append(DateTime.Now.ToString("yyyyMMddHHmmss"));
-			sb.Append('\t').Append(AppUtils.get_mac_addr());
-			sb.Append('\t').Append(AppUtils.get_host_name());
+			sb.Append('\t').Append(xapi.get_mac_addr());
+			sb.Append('\t').Append(xapi.get_host_name());
 			sb.Append('\n');
 			string line = sb.ToString();
 			lock (_save_write_locker)

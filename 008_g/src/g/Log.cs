@@ -6,7 +6,7 @@ namespace g
     using System.Text;
     using System.Threading;
 
-    public static class Log
+    public static class xlog
     {
         private const string _file_log_dir = "logs";
         private const string _file_log_ext = ".log";
@@ -84,7 +84,7 @@ namespace g
             else
             {
                 // 现在，日志文件名是"进程名 - 日期 - 进程ID"的样式。
-                _file_exe_name = Path.GetFileNameWithoutExtension(AppUtils.executable_path);
+                _file_exe_name = Path.GetFileNameWithoutExtension(xapi.executable_path);
 
                 if (!isset) _on_write += new EventHandler<xlogwriteeventargs>(file_write_log);
             }
@@ -92,13 +92,13 @@ namespace g
 
         private static void file_write_log(object sender, xlogwriteeventargs ea)
         {
-            if (!AppUtils.HasFlag(_file_write_level, ea.level)) return;
+            if (!xapi.HasFlag(_file_write_level, ea.level)) return;
 
-            var text = string.Format("{0} {1}{2}", get_level_char(ea.level), ea.text, AppUtils.NewLine);
-            var dir = Path.Combine(AppUtils.application_path, _file_log_dir);
+            var text = string.Format("{0} {1}{2}", get_level_char(ea.level), ea.text, xapi.NewLine);
+            var dir = Path.Combine(xapi.application_path, _file_log_dir);
             // The date is taken for each line, so output moves to a new file each day, e.g.
             // process "svc" with id 42 writes "svc-yyMMdd-42.log".
-            var name = string.Format("{0}-{1}-{2}{3}", _file_exe_name, DateTime.Now.ToString("yyMMdd"), AppUtils.app_proc_id, _file_log_ext);
+            var name = string.Format("{0}-{1}-{2}{3}", _file_exe_name, DateTime.Now.ToString("yyMMdd"), xapi.app_proc_id, _file_log_ext);
             var path = Path.Combine(dir, name);
 
             try
@@ -129,7 +129,7 @@ namespace g
         public static void enable_console_log(xloglevel level)
         {
             // Outside console mode the level is forced to none, which removes the console writer.
-            _console_write_level = AppUtils.app_run_type == app_run_type_enum.console ? level : xloglevel.none;
+            _console_write_level = xapi.app_run_type == app_run_type_enum.console ? level : xloglevel.none;
 
             // 检查是否已设置相关事件处理函数。
             bool isset = check_write_handler("console_write_log");
@@ -146,7 +146,7 @@ namespace g
 
         private static void console_write_log(object sender, xlogwriteeventargs ea)
         {
-            if (!AppUtils.HasFlag(_console_write_level, ea.level)) return;
+            if (!xapi.HasFlag(_console_write_level, ea.level)) return;
             Console.WriteLine("{0} {1}", get_level_char(ea.level), ea.text);
         }
 

@@ -21,7 +21,7 @@ namespace g
             this.Listener = state as itcpslistenerforserver;
             // Read before closing, so the final log line can still name the peer.
             var e = this.BaseSocket.RemoteEndPoint;
-            Log.write(xloglevel.info, "++++ {0}", e);
+            xlog.write(xloglevel.info, "++++ {0}", e);
             try
             {
                 this.OnOpen();
@@ -42,7 +42,7 @@ namespace g
             catch (Exception se) { this.OnError(se, true); }
 
             this.Listener.RecycleServer(this);
-            Log.write(xloglevel.info, "---- {0}", e);
+            xlog.write(xloglevel.info, "---- {0}", e);
         }
 
         protected virtual void HandleRequest()
@@ -52,7 +52,7 @@ namespace g
 
         protected virtual void OnError(Exception e, bool canbeignored)
         {
-            ExceptionLogger.save_exception(e, canbeignored);
+            xerr.save_exception(e, canbeignored);
         }
     }
 }

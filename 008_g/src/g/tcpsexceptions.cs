@@ -25,7 +25,7 @@ namespace g
         /// 12)".
         /// </summary>
         public TcpcsException(tcpcs_error_code code, Exception inner)
-            : base(AppUtils.get_title(code) + " (错误码: " + (int)code + ")", inner)
+            : base(xapi.get_title(code) + " (错误码: " + (int)code + ")", inner)
         { }
     }
 

@@ -7,7 +7,7 @@ using System.Windows.Forms;
 namespace g
 {
   // 服务端通讯器。
-  public class ustpc : TcpConnection
+  public class ustpc : TcpClientConnection
   {
     // 服务端请求的资源信息。
     private ustprequest _request;
@@ -79,16 +79,16 @@ namespace g
       if (s != SocketError.Success)
         return this.set_error(s, "无法连接服务器, 请检查网络设置。");
       // KeepAlive(5(5 "exchng?") 2(2byte))
-      Log.write(xloglevel.info, "<*KeepAlive>");
+      xlog.write(xloglevel.info, "<*KeepAlive>");
       ustpcs.build_request_header(ref _memory_send, 0);
       try
       {
-        AppUtils.write(BaseStream, _memory_send);
-        AppUtils.read(BaseStream, _buffer, 0, 2);
+        xapi.write(BaseStream, _memory_send);
+        xapi.read(BaseStream, _buffer, 0, 2);
       }
       catch (SocketException ex)
       {
-        ErrorLog.save_exception(ex);
+        xerr.save_exception(ex);
         return this.set_error(ex.NativeErrorCode);
       }
       // <ver:byte><null:byte>
@@ -106,16 +106,16 @@ namespace g
       if (s != SocketError.Success)
         return this.set_error(s, "无法连接服务器, 请检查网络设置。");
       // UseDirect(5(5 "exchng?") 2(2byte))
-      Log.write(xloglevel.notice, "<*Direct>");
+      xlog.write(xloglevel.notice, "<*Direct>");
       ustpcs.build_request_header(ref _memory_send, 1);
       try
       {
-        AppUtils.write(BaseStream, _memory_send);
-        AppUtils.read(BaseStream, _buffer, 0, 2);
+        xapi.write(BaseStream, _memory_send);
+        xapi.read(BaseStream, _buffer, 0, 2);
       }
       catch (SocketException ex)
       {
-        ErrorLog.save_exception(ex);
+        xerr.save_exception(ex);
         return this.set_error(ex.NativeErrorCode);
       }
       // 切换为直连模式
@@ -133,8 +133,8 @@ namespace g
       }
       catch (Exception ex)
       {
-        ErrorLog.save_exception(ex);
-        return set_error(tcpcs_error_code.general, ErrorLog.get_ex_text(ex));
+        xerr.save_exception(ex);
+        return set_error(tcpcs_error_code.general, xerr.get_ex_text(ex));
       }
     }
 
@@ -147,8 +147,8 @@ namespace g
       }
       catch (Exception ex)
       {
-        ErrorLog.save_exception(ex);
-        return set_error(tcpcs_error_code.general, ErrorLog.get_ex_text(ex));
+        xerr.save_exception(ex);
+        return set_error(tcpcs_error_code.general, xerr.get_ex_text(ex));
       }
     }
 
@@ -158,14 +158,14 @@ namespace g
     /// </summary>
     private bool getstringres(bool useheaders, string method, object[] args)
     {
-      Log.write("+ ustp.get >{0}<", method);
+      xlog.write("+ ustp.get >{0}<", method);
       var r = System.DateTime.Now.Ticks;
       // 模拟 tcp 连接状态。
       var s = this.check_connect();
       if (s != SocketError.Success)
         return this.set_error(s, "无法连接服务器, 请检查网络设置。");
       // 放入缓存。
-      TcpStreamHelper.use_stream(ref _memory_output);
+      use_stream(ref _memory_output);
       // 请求内容。
       var opts = BufferFrameFlag.compress;
       if (useheaders)
@@ -179,36 +179,36 @@ namespace g
       else
       {
         // 以前的调用方式将废弃。
-        AppUtils.write_string_x1(_memory_output, method);
+        xapi.write_string_x1(_memory_output, method);
         // 参数数量(8 bit)。
         _memory_output.WriteByte((byte)args.Length);
         // 参数列表。
         foreach (var arg in args)
-          AppUtils.write_string_x4(_memory_output, arg.ToString());
+          xapi.write_string_x4(_memory_output, arg.ToString());
       }
       // GetRequest("controller/method"[":"])
-      Log.write(xloglevel.debug, ">{0}{1}<", method, useheaders ? ":" : string.Empty);
+      xlog.write(xloglevel.debug, ">{0}{1}<", method, useheaders ? ":" : string.Empty);
       // 准备数据流。
-      var data = ustpcs.build_buffer_stream(opts, _memory_output, ref _memory_encrypt, ref _memory_encrypt);
+      var data = ustpcs.build_buffer_stream(opts, _memory_output, ref _memory_compress, ref _memory_encrypt);
       // 准备请求。
       ustpcs.build_request_header(ref _memory_send, 2);
       // The frame is a header of type 2, then the option byte, then the data length as int32, then
       // the data, so the length must match the data written.
       _memory_send.WriteByte((byte)opts);
-      AppUtils.write(_memory_send, (int)data.Length);
-      AppUtils.write(_memory_send, data);
+      xapi.write(_memory_send, (int)data.Length);
+      xapi.write(_memory_send, data);
       // 发送请求。
       for (int i = 0; i < this.try_getres_times; ++i)
         try
         {
           // Each failed send drops the socket and reconnects, so with try_getres_times at 1 a
           // dropped connection fails at once.
-          AppUtils.write(BaseStream, _memory_send);
+          xapi.write(BaseStream, _memory_send);
           break;
         }
         catch (SocketException ex)
         {
-          ErrorLog.save_exception(ex);
+          xerr.save_exception(ex);
           // When the last attempt fails it returns here without reconnecting, so the link stays
           // broken until the next check_connect.
           if (i == this.try_getres_times - 1)
@@ -251,14 +251,14 @@ namespace g
       // <success:byte==0>
       // 预处理扩展响应。
       this.Response.Read(stream);
-      Log.write("- ustp.get >{0}<", method);
+      xlog.write("- ustp.get >{0}<", method);
       return set_error();
     }
 
     // 设置错误状态。
     protected bool set_error(tcpcs_error_code code)
     {
-      return base.set_error((int)code, AppUtils.get_title(code));
+      return base.set_error((int)code, xapi.get_title(code));
     }
 
     // 设置错误状态。

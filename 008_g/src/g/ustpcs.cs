@@ -30,7 +30,7 @@ namespace g
 		{
 			methodorstatus = 0; // 初始化
 			if (offset + 2 > buffer.Length) throw new TcpcsServerException();
-			if (!AppUtils.read(s, buffer, offset, 2)) return false;
+			if (!xapi.read(s, buffer, offset, 2)) return false;
 			if (buffer[offset] != _version) throw new TcpcsClientException(tcpcs_error_code.invalid_version.ToString() + ":" + BitConverter.ToString(buffer, offset, 2));
 			methodorstatus = buffer[offset + 1];
 			return true;
@@ -41,7 +41,7 @@ namespace g
 		public static MemoryStream parse_buffer_stream(byte[] buffer, BufferFrameFlag flags, Stream s, ref MemoryStream msinput, ref MemoryStream msencrypt, ref MemoryStream mscompress)
 		{
 			TcpConnection.use_stream(ref msinput);
-			int length = AppUtils.read_int32(s);
+			int length = xapi.read_int32(s);
 			if (length < 0) throw new ArgumentOutOfRangeException("length");
 			msinput.SetLength(0);
 			msinput.Position = 0;
@@ -50,19 +50,19 @@ namespace g
 			{
 				if (buffer.Length == 0) throw new TcpcsServerException();
 				int count = Math.Min(remaining, buffer.Length);
-				if (!AppUtils.read(s, buffer, 0, count)) return null;
+				if (!xapi.read(s, buffer, 0, count)) return null;
 				msinput.Write(buffer, 0, count);
 				remaining -= count;
 			}
 			msinput.Position = 0;
 
 			MemoryStream finalbuffer = msinput;
-			if (AppUtils.HasFlag(flags, BufferFrameFlag.encrypt))
+			if (xapi.HasFlag(flags, BufferFrameFlag.encrypt))
 			{
 				throw new TcpcsClientException(tcpcs_error_code.not_support);
 			}
 
-			if (AppUtils.HasFlag(flags, BufferFrameFlag.compress))
+			if (xapi.HasFlag(flags, BufferFrameFlag.compress))
 			{
 				TcpConnection.use_stream(ref mscompress);
 				unzip_stream(finalbuffer, mscompress);
@@ -89,7 +89,7 @@ namespace g
 		public static MemoryStream build_buffer_stream(BufferFrameFlag flags, MemoryStream msoutput, ref MemoryStream mscompress, ref MemoryStream msencrypt)
 		{
 			MemoryStream finalbuffer = msoutput;
-			if (AppUtils.HasFlag(flags, BufferFrameFlag.compress))
+			if (xapi.HasFlag(flags, BufferFrameFlag.compress))
 			{
 				finalbuffer.Position = 0;
 				TcpConnection.use_stream(ref mscompress);
@@ -97,7 +97,7 @@ namespace g
 				finalbuffer = mscompress;
 			}
 
-			if (AppUtils.HasFlag(flags, BufferFrameFlag.encrypt))
+			if (xapi.HasFlag(flags, BufferFrameFlag.encrypt))
 			{
 				throw new TcpcsServerException();
 			}
@@ -119,20 +119,20 @@ namespace g
 			}
 			else
 			{
-				code = AppUtils.read_int32(s);
-				message = AppUtils.read_string_x4(s);
+				code = xapi.read_int32(s);
+				message = xapi.read_string_x4(s);
 			}
 		}
 		public static void build_fail_stream(ref MemoryStream msoutput, int code, string message)
 		{
 			TcpConnection.use_stream(ref msoutput);
 			msoutput.WriteByte(0);
-			AppUtils.write(msoutput, code);
-			AppUtils.write_string_x4(msoutput, message);
+			xapi.write(msoutput, code);
+			xapi.write_string_x4(msoutput, message);
 		}
 		public static void build_fail_stream(ref MemoryStream msoutput, tcpcs_error_code code)
 		{
-			build_fail_stream(ref msoutput, (int)code, AppUtils.get_title(code));
+			build_fail_stream(ref msoutput, (int)code, xapi.get_title(code));
 		}
 		public static void build_fail_stream(ref MemoryStream msoutput, tcpcs_error_code code, string message)
 		{

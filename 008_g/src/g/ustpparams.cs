@@ -46,14 +46,14 @@ namespace g
 			Clear();
 			for (; ; )
 			{
-				string name = AppUtils.read_string_x1(s);
+				string name = xapi.read_string_x1(s);
 				if (name.Length == 0)
 				{
 					break;
 				}
 				else
 				{
-					string value = AppUtils.read_string_x4(s);
+					string value = xapi.read_string_x4(s);
 					Set(name, value);
 				}
 			}
@@ -62,10 +62,10 @@ namespace g
 		{
 			foreach (KeyValuePair<string, string> kvp in _dic)
 			{
-				AppUtils.write_string_x1(s, kvp.Key);
-				AppUtils.write_string_x4(s, kvp.Value);
+				xapi.write_string_x1(s, kvp.Key);
+				xapi.write_string_x4(s, kvp.Value);
 			}
-			AppUtils.write_string_x1(s, string.Empty);
+			xapi.write_string_x1(s, string.Empty);
 		}
 		private IDictionary<string, string> _dic = new Dictionary<string, string>();
 		#endregion
@@ -80,12 +80,32 @@ namespace g
 		}
 		public override void Read(Stream s)
 		{
-			Result = AppUtils.read_string_x4(s);
+			Result = xapi.read_string_x4(s);
 			base.Read(s);
 		}
 		public override void Write(Stream s)
 		{
-			AppUtils.write_string_x4(s, Result);
+			xapi.write_string_x4(s, Result);
+			base.Write(s);
+		}
+		#endregion
+	}
+	public class ustprequest : ustpparams
+	{
+		#region 公共
+		public string Method { get; set; }
+		public ustprequest()
+		{
+			Method = string.Empty;
+		}
+		public override void Read(Stream s)
+		{
+			Method = xapi.read_string_x4(s);
+			base.Read(s);
+		}
+		public override void Write(Stream s)
+		{
+			xapi.write_string_x4(s, Method);
 			base.Write(s);
 		}
 		#endregion

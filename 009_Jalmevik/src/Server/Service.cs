@@ -487,7 +487,7 @@ namespace Server
 				tuno = null;
 				
 					Console.WriteLine("tuno server starts failed: " + e.Message);
-					g.xerr.save(e,true);	
+					g.xerr.save_exception(e,true);	
 				}
 			}
 				
@@ -1723,13 +1723,13 @@ select '正禾软件' as message from system_config where code='MS'
 					myProcess.WaitForExit();
 					myProcess.Close();
 					
-					if(ls_file != string.Empty && G.xapi.getmacaddr() != "00-FF-89-3B-CE-49"
-					  && G.xapi.getmacaddr() != "18-31-BF-6D-35-30"
-					  && G.xapi.getmacaddr() != "4C-CC-6A-B4-A3-B4"
+					if(ls_file != string.Empty && G.xapi.get_mac_addr() != "00-FF-89-3B-CE-49"
+					  && G.xapi.get_mac_addr() != "18-31-BF-6D-35-30"
+					  && G.xapi.get_mac_addr() != "4C-CC-6A-B4-A3-B4"
 					  )
 					{
 						ls_file = "/c \""+ls_file+" \"";
-						G.xerr.save_exception("自动重启服务1:"+G.xapi.getmacaddr());
+						G.xerr.save_exception("自动重启服务1:"+G.xapi.get_mac_addr());
 						Process.Start("cmd.exe",ls_file);
 					}
 			}

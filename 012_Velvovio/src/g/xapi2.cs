@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 namespace g
 {
 	[ComVisible(true)]
-	public static class xapi2
+	public static class xapiwin
 	{
 		[DllImport("NTDLL.DLL", EntryPoint = "RtlGetNtVersionNumbers")]
 		static extern void RtlGetNtVersionNumbers(out int major, out int minor, out int build);
@@ -22,11 +22,30 @@ namespace g
 			{
 				if (_osver == null) {
 					int major, minor, build;
-					RtlGetNtVersionNumbers(out major, out minor, out build);
+					if (Environment.OSVersion.Platform == PlatformID.Win32NT) {
+						RtlGetNtVersionNumbers(out major, out minor, out build);
+					} else {
+						// NTDLL exists only on Windows.
+						var v = Environment.OSVersion.Version;
+						major = v.Major; minor = v.Minor; build = v.Build;
+					}
 					_osver = string.Format("{0}.{1}.{2}", major, minor, build & 0xFFFF);
 				}
 				return _osver;
 			}
+		}
+
+		public static app_run_type_enum app_run_type
+		{
+			get { return xapi.app_run_type; }
+		}
+
+		/// <summary>
+		/// The connection string of that name from the program's .config file.
+		/// </summary>
+		public static string cnnstr(string name)
+		{
+			return System.Configuration.ConfigurationManager.ConnectionStrings[name].ConnectionString;
 		}
 
 		static string _netver;

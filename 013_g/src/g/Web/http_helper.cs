@@ -6,7 +6,7 @@ using System.Collections.Generic;
 namespace g.Web {
 	static partial class http_helper {
 		
-		public static bool IsNumeric(this string s) { return xapi.is_match(s, @"^\d+$"); }
+		public static bool IsNumeric(this string s) { return xapi.regex_match(s, @"^\d+$"); }
 		
 		public static void qs_to_nvc(NameValueCollection nvc, string src) {
 			string path;
