@@ -1,0 +1,198 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using g;
+
+namespace Jalmevik.Forest
+{
+	/// <summary>
+	/// The suite's everyday helpers: value checks, files, the local machine and SQL text.
+	/// IsNumber, IsDateTime and IsDate are also extensions of string.
+	/// </summary>
+	public static class base_function
+	{
+		public static bool IsNumber(this string s)
+		{
+			return xapi.IsNumber(s);
+		}
+
+		public static bool IsDateTime(this string s)
+		{
+			return xapi.IsDateTime(s);
+		}
+
+		public static bool IsDate(this string s)
+		{
+			return xapi.IsDateTime(s);
+		}
+
+		public static bool IsIpAddress(string s)
+		{
+			IPAddress ip;
+			return s != null && s.Split('.').Length == 4 && IPAddress.TryParse(s, out ip);
+		}
+
+		public static string GenerateGUID()
+		{
+			return Guid.NewGuid().ToString("N").ToUpper();
+		}
+
+		public static zgFile GetFileInfo(string path)
+		{
+			var fi = new FileInfo(path);
+			return new zgFile { Name = fi.Name, path = fi.DirectoryName, moditime = fi.Exists ? fi.LastWriteTime : DateTime.MinValue };
+		}
+
+		public static long GetFileLength(string path)
+		{
+			return File.Exists(path) ? new FileInfo(path).Length : 0;
+		}
+
+		/// <summary>
+		/// Deletes the files of dir that match pattern; a missing dir is no error.
+		/// </summary>
+		public static void DeleteFile(string dir, string pattern)
+		{
+			if (!Directory.Exists(dir)) return;
+			foreach (string file in Directory.GetFiles(dir, pattern)) File.Delete(file);
+		}
+
+		public static void DeleteDirectory(string dir)
+		{
+			if (Directory.Exists(dir)) Directory.Delete(dir, true);
+		}
+
+		/// <summary>
+		/// A text file whatever its encoding: a BOM names it, else valid UTF-8, else GBK.
+		/// </summary>
+		public static string ReadAllFormatText(string file)
+		{
+			byte[] data = File.ReadAllBytes(file);
+			if (data.Length >= 2 && (data[0] == 0xFF && data[1] == 0xFE || data[0] == 0xFE && data[1] == 0xFF)) return File.ReadAllText(file);
+			try
+			{
+				string text = new UTF8Encoding(false, true).GetString(data);
+				return text.Length > 0 && text[0] == '\uFEFF' ? text.Substring(1) : text;
+			}
+			catch (DecoderFallbackException)
+			{
+				return Encoding.GetEncoding(936).GetString(data);
+			}
+		}
+
+		public static string ReadAllFormatText(FileInfo file)
+		{
+			return ReadAllFormatText(file.FullName);
+		}
+
+		public static string readFile(string file)
+		{
+			return File.Exists(file) ? ReadAllFormatText(file) : string.Empty;
+		}
+
+		public static void ue_WriteFile(string file, string text)
+		{
+			File.WriteAllText(file, text, Encoding.UTF8);
+		}
+
+		public static void ue_writeFile(string file, string text)
+		{
+			ue_WriteFile(file, text);
+		}
+
+		public static void AppendFile(string file, string text)
+		{
+			File.AppendAllText(file, text + "\r\n", Encoding.UTF8);
+		}
+
+		/// <summary>
+		/// The section names of an ini file, in file order.
+		/// </summary>
+		public static List<string> ProFileSection(string file)
+		{
+			if (!File.Exists(file)) return new List<string>();
+			return ReadAllFormatText(file).Split('\n').Select(l => l.Trim())
+				.Where(l => l.StartsWith("[") && l.IndexOf(']') > 0)
+				.Select(l => l.Substring(1, l.IndexOf(']') - 1)).ToList();
+		}
+
+		public static string GetLocalComputerName()
+		{
+			return Environment.MachineName;
+		}
+
+		public static string GetLocalIPAddress()
+		{
+			foreach (IPAddress ip in Dns.GetHostAddresses(Dns.GetHostName()))
+				if (ip.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(ip)) return ip.ToString();
+			return "127.0.0.1";
+		}
+
+		public static List<string> GetLocalMacList()
+		{
+			return NetworkInterface.GetAllNetworkInterfaces()
+				.Where(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+				.Select(n => FormatMac(n.GetPhysicalAddress()))
+				.Where(m => m.Length > 0).ToList();
+		}
+
+		public static string GetMac()
+		{
+			return GetLocalMacList().FirstOrDefault() ?? string.Empty;
+		}
+
+		/// <summary>
+		/// The MAC of the interface holding ip, else the first one.
+		/// </summary>
+		public static string GetMac(string ip)
+		{
+			foreach (NetworkInterface n in NetworkInterface.GetAllNetworkInterfaces())
+				if (n.GetIPProperties().UnicastAddresses.Any(a => a.Address.ToString() == ip)) return FormatMac(n.GetPhysicalAddress());
+			return GetMac();
+		}
+
+		private static string FormatMac(PhysicalAddress mac)
+		{
+			return string.Join("-", mac.GetAddressBytes().Select(b => b.ToString("X2")));
+		}
+
+		/// <summary>
+		/// "b=2&amp;a=1" sorted by key ("a=1&amp;b=2"); with "WithOutNullItem" items without a
+		/// value are left out.
+		/// </summary>
+		public static string QueryStringSort(string query, string option = "")
+		{
+			IEnumerable<string> items = query.Split('&').Where(i => i.Length > 0);
+			if (option == "WithOutNullItem") items = items.Where(i => i.IndexOf('=') >= 0 && i.Substring(i.IndexOf('=') + 1).Length > 0);
+			return string.Join("&", items.OrderBy(i => i.IndexOf('=') < 0 ? i : i.Substring(0, i.IndexOf('=')), StringComparer.Ordinal));
+		}
+
+		/// <summary>
+		/// The first table a statement reads or writes (after from, into, update or table).
+		/// </summary>
+		public static string gf_get_sqltable(string sql)
+		{
+			Match m = Regex.Match(sql, @"\b(?:from|into|update|table)\s+([`\w.]+)", RegexOptions.IgnoreCase);
+			return m.Success ? m.Groups[1].Value.Trim('`') : string.Empty;
+		}
+
+		/// <summary>
+		/// Adds a condition (" and ...") to the where clause of a select, ahead of its group by
+		/// or order by; a select without where gets "where 1=1" first.
+		/// </summary>
+		public static string gf_add_where(string sql, string where)
+		{
+			Match tail = Regex.Match(sql, @"\s(group\s+by|order\s+by|having|limit)\s", RegexOptions.IgnoreCase | RegexOptions.RightToLeft);
+			int at = tail.Success && tail.Index > sql.LastIndexOf(")", StringComparison.Ordinal) ? tail.Index : sql.Length;
+			string head = sql.Substring(0, at);
+			bool hasWhere = Regex.IsMatch(head.Substring(Math.Max(head.LastIndexOf(")", StringComparison.Ordinal), 0)), @"\swhere\s", RegexOptions.IgnoreCase);
+			return head + (hasWhere ? "" : " where 1=1 ") + where + sql.Substring(at);
+		}
+	}
+}
