@@ -67,7 +67,7 @@ namespace g
 		/// <summary>
 		/// The last n characters, or the whole string when it is shorter.
 		/// </summary>
-		public static string right(string s, int n)
+		public static string right(this string s, int n)
 		{
 			return s.Length <= n ? s : s.Substring(s.Length - n);
 		}
