@@ -78,11 +78,12 @@ namespace g {
 					try {
 						ah.OnLoad();
 						meta.Method.Invoke(ah, null);
-						ah.OnUnload();
 					} catch (TargetInvocationException tiex) {
 						set_error(tiex.InnerException, ref dicresult);
 					} catch (Exception ex) {
 						set_error(ex, ref dicresult);
+					} finally {
+						ah.OnUnload();
 					}
 				} else
 					dicresult[__errmsg_field] = "not found";

@@ -13,7 +13,7 @@ namespace g {
 			var files = Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Bin"), "*.dll");
 			foreach (var fname in files) {
 				if (fname.EndsWith(".api.dll")) {
-					int i = fname.LastIndexOf('\\');
+					int i = fname.LastIndexOf(Path.DirectorySeparatorChar);
 					__type_dll = "," + fname.Substring(i + 1, fname.Length - i - 1 - 4);
 					break;
 				}

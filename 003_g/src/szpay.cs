@@ -8,6 +8,7 @@ namespace g {
 	public class szpay {
 		static string __app_id = "*";
 		static string __app_secret = "*";
+		public static string gateway { get; set; } = xcfg.Default.GetString("fubei.gateway", "https://shq-api.51fubei.com/gateway");
 
 		public static void init(string a1, string a2) {
 			__app_id = a1;
@@ -67,7 +68,7 @@ namespace g {
 			var big_string = sb.ToString();
 			dic_push.Add("sign", xapi.md5(big_string).ToUpper());
 
-			string jstring = xhttp.postText(@"https://shq-api.51fubei.com/gateway", xjson.to_string(dic_push));
+			string jstring = xhttp.postText(gateway, xjson.to_string(dic_push));
 
 			var dic = xjson.to_dic(jstring);
 			var errcode = dic.int32("result_code");

@@ -10,7 +10,7 @@ namespace g {
 	/// </summary>
 	public class xpage :x3page {
 		public string HostThis {
-			get => "http" + (Request.ServerVariables["HTTPS"] == "off" ? string.Empty : "s") + "://" + Request.ServerVariables["HTTP_HOST"];
+			get => "http" + (Request.ServerVariables["HTTPS"] == "on" ? "s" : string.Empty) + "://" + Request.ServerVariables["HTTP_HOST"];
 		}
 
 		/// <summary>

@@ -17,6 +17,14 @@ namespace g
         {
         }
 
+        /// <summary>
+        /// The default connection: connection string "default" of the program's .config file.
+        /// </summary>
+        public static mysql cnn()
+        {
+            return new mysql(xapiwin.cnnstr("default"));
+        }
+
         public mysql(string cnnstr)
             : this()
         {

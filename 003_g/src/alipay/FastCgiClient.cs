@@ -21,6 +21,7 @@ namespace g.alipay
         /// </summary>
         public static string private_key { get; set; }
         public static string public_key { get; set; }
+        public static string gateway { get; set; } = xcfg.Default.GetString("alipay.gateway", "https://openapi.alipay.com/gateway.do");
 
 
         private IDictionary<string, object> createparams()
@@ -51,7 +52,7 @@ namespace g.alipay
             dic.Add("sign", sign);
 
             WebUtils webUtils = new WebUtils();
-            String url = "https://openapi.alipay.com/gateway.do";
+            String url = gateway;
             string charset = "utf-8";
             string result = webUtils.DoPost(url, dic, charset);
             Console.WriteLine(result);

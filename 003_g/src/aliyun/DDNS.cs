@@ -168,8 +168,9 @@ namespace g.aliyun
         /// </summary>
         public string SignatureNonce { get; set; }
 
-        private string AccessKeySecret;
-        private readonly string Host = "https://alidns.aliyuncs.com";
+        // Fields, not properties: obj2dic sends every public property as a request field.
+        public string AccessKeySecret;
+        public string Host = xcfg.Default.GetString("aliyun.dns", "https://alidns.aliyuncs.com");
 
         /// <summary>
         /// Request classes must be named exactly after the API action, e.g. AddDomainRecord.
