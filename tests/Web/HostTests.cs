@@ -163,24 +163,36 @@ namespace Jalmevik.Tests.Web
 		public void PureApiServesAValidAccessTokenOnly()
 		{
 			string token = Guid.NewGuid().ToString("N");
+			Session("CREATE DATABASE IF NOT EXISTS zgmain", null);
+			Session("CREATE TABLE IF NOT EXISTS zgmain.zgt_session (id VARCHAR(64) PRIMARY KEY, userid INT NOT NULL)", null);
+			Session("INSERT INTO zgmain.zgt_session (id, userid) VALUES (@id, 42)", token);
+			try
+			{
+				var ok = _site.Get("/api/me?access_token=" + token);
+				Assert.Equal(HttpStatusCode.OK, ok.Status);
+				Assert.Equal("{\"userid\":42}", ok.Body);
+				var refused = _site.Get("/api/me?access_token=" + Guid.NewGuid().ToString("N"));
+				Assert.Equal(HttpStatusCode.Forbidden, refused.Status);
+				Assert.Equal("{\"errmsg\":\"Forbid\"}", refused.Body);
+				Assert.Equal(HttpStatusCode.Forbidden, _site.Get("/api/me").Status);
+				Assert.Equal(HttpStatusCode.NotFound, _site.Get("/api/nobody?access_token=" + token).Status);
+			}
+			finally
+			{
+				Session("DELETE FROM zgmain.zgt_session WHERE id = @id", token);
+			}
+		}
+
+		static void Session(string sql, string id)
+		{
 			using (var c = new MySqlConnection(Database.ConnectionString))
 			{
 				try { c.Open(); }
 				catch (MySqlException ex) { throw new Exception("no MariaDB at " + c.DataSource + ": start it with .ci/mariadb.sh start", ex); }
-				new MySqlCommand("CREATE DATABASE IF NOT EXISTS zgmain", c).ExecuteNonQuery();
-				new MySqlCommand("CREATE TABLE IF NOT EXISTS zgmain.zgt_session (id VARCHAR(64) PRIMARY KEY, userid INT NOT NULL)", c).ExecuteNonQuery();
-				var insert = new MySqlCommand("INSERT INTO zgmain.zgt_session (id, userid) VALUES (@id, 42)", c);
-				insert.Parameters.AddWithValue("@id", token);
-				insert.ExecuteNonQuery();
+				var cmd = new MySqlCommand(sql, c);
+				cmd.Parameters.AddWithValue("@id", id);
+				cmd.ExecuteNonQuery();
 			}
-			var ok = _site.Get("/api/me?access_token=" + token);
-			Assert.Equal(HttpStatusCode.OK, ok.Status);
-			Assert.Equal("{\"userid\":42}", ok.Body);
-			var refused = _site.Get("/api/me?access_token=" + Guid.NewGuid().ToString("N"));
-			Assert.Equal(HttpStatusCode.Forbidden, refused.Status);
-			Assert.Equal("{\"errmsg\":\"Forbid\"}", refused.Body);
-			Assert.Equal(HttpStatusCode.Forbidden, _site.Get("/api/me").Status);
-			Assert.Equal(HttpStatusCode.NotFound, _site.Get("/api/nobody?access_token=" + token).Status);
 		}
 	}
 }
