@@ -137,7 +137,7 @@ namespace Jalmevik.Tests.Data
 		public void GMysqlQueriesAndReadsTheLastInsertId()
 		{
 			using (var db = new TestDatabase())
-			using (var cnn = new mysql(db.ConnectionString(db.Name)))
+			using (var cnn = new mysql(TestDatabase.ConnectionString(db.Name)))
 			{
 				cnn.int32("create table t(id int auto_increment primary key, v int)");
 				cnn.int32("insert into t(v) values(?)", 10);

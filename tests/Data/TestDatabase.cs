@@ -32,7 +32,7 @@ namespace Jalmevik.Tests.Data
 			}
 		}
 
-		public string ConnectionString(string database)
+		public static string ConnectionString(string database)
 		{
 			string[] hp = Address.Split(':');
 			return "server=" + hp[0] + ";port=" + hp[1] + ";user id=" + User + ";password=" + Password
