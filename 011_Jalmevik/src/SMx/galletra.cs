@@ -30,7 +30,7 @@ namespace SMx
             }
             dataList.Length -= 1;
             dataList.Append(c["sm3Key"]);
-            var strMessage = dataList.ToString().Sm3DigestHex();
+            var strMessage = SM.Sm3DigestHex(dataList.ToString());
             return strMessage;
         }
 

@@ -75,7 +75,7 @@ namespace SMx
             ECDomainParameters ecDomainParameters = new ECDomainParameters(x9ECParameters.Curve, x9ECParameters.G, x9ECParameters.N);
             // The public key must be a hex-encoded curve point, for example uncompressed with a 04
             // prefix, which is 130 hex characters.
-            ECPoint q = x9ECParameters.Curve.DecodePoint(Org.BouncyCastle.Utilities.Encoders.Hex.Decode(pubkey));
+            Org.BouncyCastle.Math.EC.ECPoint q = x9ECParameters.Curve.DecodePoint(Org.BouncyCastle.Utilities.Encoders.Hex.Decode(pubkey));
             ECPublicKeyParameters ecPublicKeyParameters = new ECPublicKeyParameters(q, ecDomainParameters);
             ParametersWithID pid = new ParametersWithID(ecPublicKeyParameters, Encoding.UTF8.GetBytes("1234567812345678"));
             var datas = Encoding.UTF8.GetBytes(_sourceData);

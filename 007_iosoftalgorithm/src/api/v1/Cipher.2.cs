@@ -154,7 +154,7 @@ namespace io.soft.algorithm.api.v1
 
 		public RSACipher(RSAPadding padding)
 		{
-			switch (RsaPaddingMap.OrdinalMap[padding.ordinal()])
+			switch (RsaPaddingMap.PaddingOrdinals[padding.ordinal()])
 			{
 			case 1:
 				eng = new RSAEngine();

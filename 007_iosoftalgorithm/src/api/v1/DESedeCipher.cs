@@ -34,19 +34,19 @@ namespace io.soft.algorithm.api.v1
 			{
 				this.blockCipherPadding = new PKCS7Padding();
 			}
-			else if (this.padding == Padding.ZeroBytePadding || this.padding == Padding.OptionalZeroPadding)
+			else if (this.padding == Padding.ZeroPadding || this.padding == Padding.OptionalZeroPadding)
 			{
 				this.blockCipherPadding = new ZeroBytePadding();
 			}
-			else if (this.padding == Padding.ISO7816d4Padding)
+			else if (this.padding == Padding.ISO_ICE_7816d4Padding)
 			{
 				this.blockCipherPadding = new ISO7816d4Padding();
 			}
-			else if (this.padding == Padding.X923Padding)
+			else if (this.padding == Padding.Ansix923Padding)
 			{
 				this.blockCipherPadding = new X923Padding();
 			}
-			else if (this.padding == Padding.ISO10126d2Padding)
+			else if (this.padding == Padding.ISO10126Padding)
 			{
 				this.blockCipherPadding = new ISO10126d2Padding();
 			}

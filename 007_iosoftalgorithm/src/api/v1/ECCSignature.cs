@@ -29,7 +29,7 @@ namespace io.soft.algorithm.api.v1
 
 		private Algorithm alg;
 
-		private Digest digest;
+		private io.soft.algorithm.crypto.Digest digest;
 
 		[LineNumberTable(new byte[]
 		{

@@ -74,9 +74,9 @@ namespace io.soft.algorithm.api.v1
 
 		private MessageDigest(Algorithm algorithm)
 		{
-			// DigestAlgorithmMap numbers differ from the case numbers used in Digest: SM3 is 1
+			// MessageDigestAlgorithmMap numbers differ from the case numbers used in Digest: SM3 is 1
 			// here and 3 there.
-			switch (DigestAlgorithmMap.abl[algorithm.ordinal()])
+			switch (MessageDigestAlgorithmMap.AlgorithmOrdinals[algorithm.ordinal()])
 			{
 			case 1:
 			{

@@ -21,7 +21,7 @@ namespace io.soft.algorithm.api.v1
 	{
 		private Algorithm alg;
 
-		private Digest digest;
+		private io.soft.algorithm.crypto.Digest digest;
 
 		public RSASignature(Algorithm a)
 		{
@@ -135,7 +135,7 @@ namespace io.soft.algorithm.api.v1
 			// With NONE the recovered bytes must equal the data exactly for the signature to count
 			// as valid.
 			byte[] array3 = new RSACipher(RSAPadding.PKCS1Padding).decryptWithPK(publicKey, sign, rsakeyParameters);
-			return Arrays.areEqual(array3, data);
+			return Org.BouncyCastle.Utilities.Arrays.AreEqual(array3, data);
 		}
 
 		public override byte[] sign(byte[] privateKey, InputStream data)

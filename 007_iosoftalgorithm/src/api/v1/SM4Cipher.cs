@@ -37,15 +37,15 @@ namespace io.soft.algorithm.api.v1
             {
                 blockCipherPadding = new ZeroBytePadding();
             }
-            else if (padding == Padding.X923Padding)
+            else if (padding == Padding.Ansix923Padding)
             {
                 blockCipherPadding = new X923Padding();
             }
-            else if (padding == Padding.ISO7816d4Padding)
+            else if (padding == Padding.ISO_ICE_7816d4Padding)
             {
                 blockCipherPadding = new ISO7816d4Padding();
             }
-            else if (padding == Padding.ISO10126d2Padding)
+            else if (padding == Padding.ISO10126Padding)
             {
                 blockCipherPadding = new ISO10126d2Padding();
             }

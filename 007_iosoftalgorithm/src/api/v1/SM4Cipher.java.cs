@@ -1,9 +1,7 @@
 namespace io.soft.algorithm.api.v1
 {
-    using global::io.soft.algorithm.@base;
     using global::io.soft.algorithm.crypto.paddings;
     using global::io.soft.algorithm.exception;
-    using global::io.soft.algorithm.v2.crypto.symmetric;
     using global::IKVM.Attributes;
     using global::java.lang;
     using global::System.Runtime.CompilerServices;

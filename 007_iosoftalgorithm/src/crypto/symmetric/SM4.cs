@@ -105,7 +105,7 @@ namespace io.soft.algorithm.crypto.symmetric
             byte[] output = new byte[cipher.getOutputSize(input.Length)];
             int len = cipher.processBytes(input, 0, input.Length, output, 0);
             // The returned length is not used, because output was already sized by getOutputSize.
-            cipher.doFinal(len, output);
+            cipher.doFinal(output, len);
             return output;
         }
         
