@@ -383,7 +383,7 @@ namespace io.soft.algorithm.custom.calviro
                         }
                         byte[] array2 = cipher.decrypt(Hex.decode(keyValue), Hex.decode(array[i]));
                         string input2 = Encoding.Default.GetString(array2);
-                        byte[] bytes = Encoding.Default.GetBytes(Encoding.Default.GetString(Hex.decode(input2)));
+                        byte[] bytes = Hex.decode(input2);
                         text2 = array[i].Substring(array[i].Length - 32);
                         bufferedOutputStream.write(bytes);
                     }
