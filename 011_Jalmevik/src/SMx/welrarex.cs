@@ -133,7 +133,7 @@ namespace SMx
             SM2 encoper = SM2.newInstance(pubKey, priKey);
             byte[] symMetricKeyEncoded = encoper.decryptWithC1C2C3(Hex.decode(envelopeSm4key));
             SymmetricKey symetricKey = SymmetricKey.newInstance(SymmetricAlg.SM4, symMetricKeyEncoded);
-            byte[] dePrivateContent = symetricKey.decryptECB(Hex.decode(body), Padding.NoPadding);
+            byte[] dePrivateContent = symetricKey.decryptECB(Hex.decode(body), Padding.ZeroPadding);
             string content = WelrarexUtil.getJavaString(dePrivateContent);
             return content;
         }
