@@ -80,7 +80,7 @@ namespace com.alibaba.fastjson
     /// <summary>Java beans by their get/set methods; a [JSONField(jsonDirect)] field is written as it stands.</summary>
     internal sealed class BeanResolver : DefaultContractResolver
     {
-        public static readonly BeanResolver Instance = new BeanResolver();
+        public static readonly BeanResolver Instance = new BeanResolver { NamingStrategy = new CamelCaseNamingStrategy() };
 
         protected override IList<JsonProperty> CreateProperties(Type type, MemberSerialization memberSerialization)
         {

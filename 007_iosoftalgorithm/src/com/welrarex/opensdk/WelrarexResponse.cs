@@ -41,7 +41,7 @@ namespace com.welrarex.opensdk
     public override string toString()
     {
       string bodyString = this.getBodyString();
-      string str = bodyString.Substring(1, bodyString.LastIndexOf('"') - 1);
+      string str = this.body is string ? (string) this.body : bodyString;
       return new StringBuilder(String.valueOf((object) this.header)).append(", \"body\":").append(str).append("}").toString();
     }
 
