@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading;
 using System.Net.Sockets;
 using System.IO;
+using WebSocketException = System.Net.WebSockets.WebSocketException;
 namespace Tuno
 {
     public class TunoClient : ILogger, IDisposable
@@ -23,11 +24,11 @@ namespace Tuno
             _logger = new LoggerWrapper();
             if (hubhost == null)
             {
-                hubhost = "hub.example";
+                hubhost = TunoSocket.default_tuno_host;
             }
             if (hubport == 0)
             {
-                hubport = 3011;
+                hubport = TunoSocket.default_tuno_port;
             }
             _uri = TunoHelper.BuildWsUri(hubhost, hubport);
             _corpid = corpid;

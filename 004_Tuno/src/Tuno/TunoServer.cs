@@ -9,7 +9,7 @@ namespace Tuno
     public class TunoServer
     {
         public TunoServer(int corpid, int branchid, string servid, string secret)
-            : this(corpid, branchid, servid, secret, TunoHelper.BuildWsUri("hub.example", 3011))
+            : this(corpid, branchid, servid, secret, TunoHelper.BuildWsUri(TunoSocket.default_tuno_host, TunoSocket.default_tuno_port))
         {
 
         }

@@ -6,8 +6,9 @@ namespace Tuno
 {
     public class TunoSocket : IDisposable
     {
-        public const string default_tuno_host = "hub.example";
-        public const int default_tuno_port = 3011;
+        // The hub's address: settings tuno.host and tuno.port in xcfg.json.
+        public static readonly string default_tuno_host = g.xcfg.Default.GetString("tuno.host", "hub.example");
+        public static readonly int default_tuno_port = int.Parse(g.xcfg.Default.GetString("tuno.port", "3011"));
         public TunoSocket(string hubhost, int hubport)
         {
             if(current_tuno_host == null)

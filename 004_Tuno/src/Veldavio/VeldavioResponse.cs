@@ -124,14 +124,14 @@ namespace Veldavio {
 			if (_sb != null) throw new InvalidOperationException("124510819");
 
 			FileInfo file = new FileInfo(filename);
-			string filepath = file.FullName.ToLower();
+			string filepath = file.FullName;
 
 			// check existance
 			if(!File.Exists(filepath)) throw new Exception("文件不存在(" + filename + ")");
 
 			// prevent message from file out of basepath
-			if (!filepath.StartsWith(__base_path)) throw new FileNotFoundException();
-			if (__no_ext_list.Contains(Path.GetExtension(filepath))) throw new FileNotFoundException();
+			if (!filepath.ToLower().StartsWith(__base_path)) throw new FileNotFoundException();
+			if (__no_ext_list.Contains(Path.GetExtension(filepath).ToLower())) throw new FileNotFoundException();
 
 			BodyZip = usezip;
 

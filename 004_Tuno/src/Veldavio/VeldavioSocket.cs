@@ -158,6 +158,7 @@ namespace Veldavio {
 					BaseSocket = req.BaseSocket,
 				};
 
+				req.readbody();
 				res.sendhead(false);
 			}
 			return true;

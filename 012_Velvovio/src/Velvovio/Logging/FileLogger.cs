@@ -43,8 +43,8 @@ namespace Velvovio.Logging
 			}
 			// The name is the local start time plus eight lowercase hex digits from a new GUID;
 			// ".logging" marks a file still being written.
-			_filename = string.Format (@"logs\{0:yyyyMMdd_HHmmss}_{1}.logging",
-				DateTime.Now, BitConverter.ToString (Guid.NewGuid ().ToByteArray (), 0, 4).Replace ("-", "").ToLower ());
+			_filename = Path.Combine ("logs", string.Format ("{0:yyyyMMdd_HHmmss}_{1}.logging",
+				DateTime.Now, BitConverter.ToString (Guid.NewGuid ().ToByteArray (), 0, 4).Replace ("-", "").ToLower ()));
 			try {
 				// Synchronized because the timer flushes on a thread-pool thread while Log writes.
 				_writer = TextWriter.Synchronized (new StreamWriter (_filename));

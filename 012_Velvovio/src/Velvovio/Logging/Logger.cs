@@ -131,7 +131,7 @@ namespace Velvovio.Logging
             text.Length -= 1;
             // Continuation lines are indented with a tab so multi-line entries such as dumps stay
             // grouped under their header.
-            text.Replace("\r\n", "\r\n\t");
+            text.Replace(Environment.NewLine, Environment.NewLine + "\t");
             return text.ToString();
         }
 
@@ -206,9 +206,8 @@ namespace Velvovio.Logging
             }
             else
             {
-                // A full last line ends with a line break, and 2 characters are removed for the
-                // "\r\n" of Environment.NewLine on Windows.
-                sb.Length -= 2; // Remove last line-feed
+                // A full last line ends with a line break, which is removed.
+                sb.Length -= Environment.NewLine.Length; // Remove last line-feed
             }
         }
 

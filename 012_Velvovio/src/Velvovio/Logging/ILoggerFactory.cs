@@ -1,0 +1,11 @@
+using System;
+
+namespace Velvovio.Logging
+{
+    public interface ILoggerFactory : IDisposable
+    {
+        void AddProvider(ILoggerProvider provider);
+
+        ILogger CreateLogger(string category);
+    }
+}
