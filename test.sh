@@ -7,11 +7,18 @@ for project in Jalmevik.csproj 003_g/example/example.csproj stubs/Stubs.csproj S
 	dotnet build "$project" -nologo -v q -clp:ErrorsOnly
 done
 packages="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: *//')"
-set +e
-mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Jalmevik.Tests.dll | tee tests/bin/last-run.txt
-status=${PIPESTATUS[0]}
-set -e
-summary="$(grep -o 'Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*, Skipped: [0-9]*' tests/bin/last-run.txt | tail -1)"
+# Mono 6.8 now and then dies at the runner's start (SIGSEGV) or hangs unloading the test domain
+# after the summary: a run that ends without a summary is run again, and one that hangs after it
+# is cut off by the timeout and judged by its summary.
+for attempt in 1 2 3; do
+	set +e
+	timeout -k 10 1200 mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Jalmevik.Tests.dll | tee tests/bin/last-run.txt
+	status=${PIPESTATUS[0]}
+	set -e
+	summary="$(grep -o 'Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*, Skipped: [0-9]*' tests/bin/last-run.txt | tail -1)"
+	[ -n "$summary" ] && break
+	echo "the test runner ended without a summary (exit $status)"
+done
 read -r total errors failed skipped <<<"$(echo "$summary" | tr -dc '0-9 ' | tr -s ' ')"
 echo "$((total - errors - failed - skipped)) passed, $((failed + errors)) failed, $skipped skipped"
-exit "$status"
+[ -n "$summary" ] && [ "$((failed + errors))" -eq 0 ] && [ "$total" -gt 0 ]
