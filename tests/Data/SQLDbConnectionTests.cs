@@ -129,7 +129,9 @@ namespace Jalmevik.Tests.Data
 					local.Open();
 					Assert.True(File.Exists(Path.Combine(db.Dir, "local.sdb")));
 				}
-				Assert.Throws<NotSupportedException>(() => BaseConnection.GetConnection(ini, "Http"));
+				using (BaseConnection http = BaseConnection.GetConnection(ini, "Http"))
+					Assert.Equal("127.0.0.1", Assert.IsType<HttpConnection>(http).ServerName);
+				Assert.Throws<NotSupportedException>(() => BaseConnection.GetConnection(ini, "Missing"));
 			}
 		}
 

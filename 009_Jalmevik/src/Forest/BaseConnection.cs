@@ -24,14 +24,22 @@ namespace Jalmevik.Forest
 
 		/// <summary>
 		/// A connection, not yet open, of the kind the section of ini names by its DBMS key
-		/// ("MariaDB"/"MySQL", "SQLite"). ini "" is the program's own ini; the section may be
-		/// written with its brackets.
+		/// ("MariaDB"/"MySQL", "SQLite"); a section without DBMS that names a Server (or
+		/// ServerHost) is a server reached over HTTP. ini "" is the program's own ini; the
+		/// section may be written with its brackets.
 		/// </summary>
 		public static BaseConnection GetConnection(string ini, string section)
 		{
 			if (string.IsNullOrEmpty(ini)) ini = DefaultIniFile;
 			section = (section ?? string.Empty).Trim().TrimStart('[').TrimEnd(']');
-			string dbms = new OptionCarry(ini).GetString(section, "DBMS");
+			var opt = new OptionCarry(ini);
+			string dbms = opt.GetString(section, "DBMS");
+			if (dbms.Length == 0 && opt.GetString(section, "Server", opt.GetString(section, "ServerHost")).Length > 0)
+			{
+				var http = new HttpConnection();
+				http.Load(ini, section);
+				return http;
+			}
 			SQLDbConnection cnn;
 			switch (dbms.ToUpper())
 			{
