@@ -36,16 +36,31 @@ namespace g
 			}
 			set
 			{
-				if (!_dic.ContainsKey(key)) _keys.Add(key);
+				if (!_dic.ContainsKey(key)) order.Add(key);
 				_dic[key] = value;
 			}
 		}
 
-		public ICollection<string> Keys => _keys.ToArray();
+		public ICollection<string> Keys => order.ToArray();
 
-		public ICollection<object> Values => _keys.ConvertAll(k => _dic[k]);
+		public ICollection<object> Values => order.ConvertAll(k => _dic[k]);
 
-		public int Count => _keys.Count;
+		public int Count => order.Count;
+
+		/// <summary>
+		/// The items themselves, for code that reads and removes them as a Dictionary (OnlinePay
+		/// casts an xdic so); keys removed there drop out of the order too.
+		/// </summary>
+		public static explicit operator Dictionary<string, object>(xdic x) => x._dic;
+
+		List<string> order
+		{
+			get
+			{
+				if (_keys.Count != _dic.Count) _keys.RemoveAll(k => !_dic.ContainsKey(k));
+				return _keys;
+			}
+		}
 
 		public bool IsReadOnly => false;
 
@@ -76,7 +91,7 @@ namespace g
 
 		public IEnumerator<KeyValuePair<string, object>> GetEnumerator()
 		{
-			foreach (var k in _keys.ToArray())
+			foreach (var k in order.ToArray())
 				yield return new KeyValuePair<string, object>(k, _dic[k]);
 		}
 
@@ -192,6 +207,9 @@ namespace g
 		/// Walks nested objects by a dotted path: d.query("data.payStatus"); null where a step is
 		/// missing or not an object.
 		/// </summary>
+		/// <summary>The same for calls through "using static", which do not reach extensions.</summary>
+		public static object query(object d, string path) => query(d as xdic, path);
+
 		public static object query(this xdic d, string path)
 		{
 			object v = d;

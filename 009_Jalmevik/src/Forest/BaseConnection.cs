@@ -97,6 +97,21 @@ namespace Jalmevik.Forest
 		public abstract bool ExecuteSQLTransaction(string sql);
 		public abstract int ExecuteProc(string sql);
 		public abstract bool GetFile(string remoteFile, string localFile);
+		/// <summary>
+		/// A new bill number of a bill type (the card server's numbering); its tables are not in
+		/// the build yet, so it refuses until Puma's commands bring them.
+		/// </summary>
+		public virtual string GetServerBillid(string corpid, string type, string prefix = "", int length = 0, string database = "")
+		{
+			throw new NotSupportedException("GetServerBillid: bill numbering is not in the build yet");
+		}
+
+		/// <summary>A server function by name; only server connections have one.</summary>
+		public virtual object ServiceInvoke(string func, string parm)
+		{
+			throw new NotSupportedException(GetType().Name + " has no server functions");
+		}
+
 		public abstract List<string> SQLBuildMariaDBInsertFile(string sql, string table, string filePrefix, string option, int rows, string dropColumns = "", string autoCreate = "");
 	}
 }

@@ -235,7 +235,7 @@ namespace Jalmevik.Forest
 			return Invoke("ServerProFileString", new xdic("file", file, "section", section, "key", key, "default", def));
 		}
 
-		public object ServiceInvoke(string func, string parm)
+		public override object ServiceInvoke(string func, string parm)
 		{
 			return Invoke("ServiceInvoke", new xdic("Func", func, "parm", parm));
 		}

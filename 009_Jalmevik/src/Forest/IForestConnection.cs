@@ -36,6 +36,8 @@ namespace Jalmevik.Forest
 		bool ExecuteSQLTransaction(string sql);
 		int ExecuteProc(string sql);
 		bool GetFile(string remoteFile, string localFile);
+		string GetServerBillid(string corpid, string type, string prefix = "", int length = 0, string database = "");
+		object ServiceInvoke(string func, string parm);
 		List<string> SQLBuildMariaDBInsertFile(string sql, string table, string filePrefix, string option, int rows, string dropColumns = "", string autoCreate = "");
 	}
 }

@@ -17,6 +17,48 @@ namespace Jalmevik.Forest
 	/// </summary>
 	public static class base_function
 	{
+		/// <summary>For calls through "using static", which do not reach the extensions.</summary>
+		public static bool IsNumber(object s) { return IsNumber(Convert.ToString(s)); }
+		public static bool IsDateTime(object s) { return IsDateTime(Convert.ToString(s)); }
+
+		/// <summary>Names of the vendor's development machines (none here): the server's self-restart skips them.</summary>
+		public static string DevelopmentComputer = string.Empty;
+
+		/// <summary>
+		/// The ID of a remote-desktop tool (teamviewer, xt800, xrk, todesk) of this machine, read
+		/// from the registry on Windows; "" elsewhere or when the tool is not installed.
+		/// </summary>
+		public static string GetRemoteDestopID(string tool)
+		{
+			if (Environment.OSVersion.Platform != PlatformID.Win32NT) return string.Empty;
+			string[] keys = { @"SOFTWARE\WOW6432Node\TeamViewer|ClientID", @"SOFTWARE\TeamViewer|ClientID" };
+			if (!tool.Equals("teamviewer", StringComparison.OrdinalIgnoreCase)) return string.Empty;
+			foreach (string k in keys)
+				using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(k.Split('|')[0]))
+				{
+					object v = key?.GetValue(k.Split('|')[1]);
+					if (v != null) return Convert.ToString(v);
+				}
+			return string.Empty;
+		}
+
+		/// <summary>
+		/// The card number a keyboard-wedge reader typed; its key scheme is not in the code, so
+		/// it refuses (callers fall back to the card as typed).
+		/// </summary>
+		public static string get_keyPress(string keys)
+		{
+			throw new NotSupportedException("get_keyPress: the reader's key scheme is not available");
+		}
+
+		/// <summary>
+		/// The vendor's password cipher (mode -1 decrypts); not in the code, so it refuses.
+		/// </summary>
+		public static string SetCryption(string code, string text, int mode)
+		{
+			throw new NotSupportedException("SetCryption: the password cipher is not available");
+		}
+
 		public static bool IsNumber(this string s)
 		{
 			return xapi.IsNumber(s);

@@ -83,6 +83,22 @@ namespace Jalmevik.Forest
 			}
 		}
 
+		/// <summary>
+		/// The request's fields as a query string (k=v, values URL-encoded), leaving out the
+		/// field named skip (it travels in the body).
+		/// </summary>
+		public static string BuildRequest(xdic fields, string skip)
+		{
+			var text = new StringBuilder();
+			foreach (var kv in fields)
+			{
+				if (string.Equals(kv.Key, skip, StringComparison.OrdinalIgnoreCase)) continue;
+				if (text.Length > 0) text.Append('&');
+				text.Append(kv.Key).Append('=').Append(fields.GetString(kv.Key).urlencode());
+			}
+			return text.ToString();
+		}
+
 		public static bool DownloadFile(string url, string file)
 		{
 			using (var client = new WebClient())

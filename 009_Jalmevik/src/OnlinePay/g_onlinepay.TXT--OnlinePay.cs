@@ -380,7 +380,7 @@ namespace Jalmevik.OnlinePay
             ls_log_path = string.Empty;
             try
             {
-                ls_log_path = ApplicationPath + "\\ResultFiles\\";
+                ls_log_path = NoName.ApplicationPath + "\\ResultFiles\\";
                 ls_log_path = ls_log_path + DateTime.Now.ToString("yyyy-MM-dd") + "\\";
                 if (!Directory.Exists(ls_log_path)) Directory.CreateDirectory(ls_log_path);
                 // Each exchange gets its own file under a per-day folder, named by order number

@@ -1020,7 +1020,7 @@ namespace Jalmevik.OnlinePay
 
                 if(string.IsNullOrEmpty(ls_appkey))
                 {
-                    MsgBox.ShowError("系统未正确配置签名密钥!");
+                    xerr.save_exception("系统未正确配置签名密钥!");
                     return false;
                 }
 

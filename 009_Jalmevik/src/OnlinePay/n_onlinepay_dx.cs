@@ -288,7 +288,7 @@ namespace Jalmevik.OnlinePay
             {
                 // Logs are grouped by day, one file per request. The tick suffix keeps repeated
                 // queries for one order apart.
-                ls_head2 = Jalmevik.OnlinePay.NoName.ApplicationPath + "\\ResultFiles\\" + System.DateTime.Now.ToString("yyyy-MM-dd") + "\\";
+                ls_head2 = Jalmevik.NoName.ApplicationPath + "\\ResultFiles\\" + System.DateTime.Now.ToString("yyyy-MM-dd") + "\\";
                 if (!System.IO.Directory.Exists(ls_head2)) System.IO.Directory.CreateDirectory(ls_head2);
                 ls_head2 += ls_out_trade_no + "_" + System.DateTime.Now.Ticks.ToString() + ".txt";
                 ls_busdate = DateTime.Now;

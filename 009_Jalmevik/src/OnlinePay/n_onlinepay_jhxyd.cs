@@ -267,7 +267,7 @@ namespace Jalmevik.OnlinePay
 			try
 			{
 				//记录结果
-				ls_request_file = ApplicationPath + "\\ResultFiles\\" + DateTime.Now.ToString("yyyy-MM-dd") + "\\";
+				ls_request_file = NoName.ApplicationPath + "\\ResultFiles\\" + DateTime.Now.ToString("yyyy-MM-dd") + "\\";
 				if (!Directory.Exists(ls_request_file)) Directory.CreateDirectory(ls_request_file);
 				ls_request_file += ls_request_format + "_" + DateTime.Now.Ticks.ToString() + ".txt";
 				{

@@ -12,11 +12,6 @@ namespace Jalmevik.OnlinePay
     /// </summary>
     public partial class n_onlinepay_prinelix : n_onlinepay_mispay
     {
-        private static string SqlText(object value)
-        {
-            return Convert.ToString(value).Replace("'", "''");
-        }
-
         /// <summary>
         /// 积分抵扣
         /// </summary>
@@ -41,7 +36,7 @@ namespace Jalmevik.OnlinePay
             ls_billid = ForestJson.GetItem(js, "billid");   //订单编号
 
             if (style == string.Empty) li_style = 1; else li_style = int.Parse(style);
-            if (Kernel32.ModuleFileName.ToLower() == "puma")
+            if (NoName.ModuleFileName.ToLower() == "puma")
             {
 
                 cnn = hc ?? new Jalmevik.Forest.VeldavioConnection();
@@ -174,7 +169,7 @@ namespace Jalmevik.OnlinePay
             xdic rulejs = null;
             IList<xdic> iv = null;
 
-            if (Kernel32.ModuleFileName.ToLower() == "puma")
+            if (NoName.ModuleFileName.ToLower() == "puma")
             {
                 cnn = hc ?? new Jalmevik.Forest.VeldavioConnection();
                 cnn = new Jalmevik.Forest.VeldavioConnection();
@@ -440,7 +435,7 @@ namespace Jalmevik.OnlinePay
             cnn = hc;
             if (hc == null)
             {
-                if (Kernel32.ModuleFileName.ToLower() == "puma")
+                if (NoName.ModuleFileName.ToLower() == "puma")
                 {
                     cnn = new Jalmevik.Forest.VeldavioConnection();
                     cnn.Certificate = AppSecrect;
@@ -520,7 +515,7 @@ namespace Jalmevik.OnlinePay
 
             if (hc == null)
             {
-                if (Kernel32.ModuleFileName.ToLower() == "puma")
+                if (NoName.ModuleFileName.ToLower() == "puma")
                 {
                     hc = new Jalmevik.Forest.VeldavioConnection();
                     hc.Certificate = AppSecrect;

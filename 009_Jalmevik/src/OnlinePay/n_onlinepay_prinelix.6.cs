@@ -31,7 +31,7 @@ namespace Jalmevik.OnlinePay
 			object[] lao_account_wkq1 = null;
 			object[] lao_account_coup1 = null;
 			StringBuilder sb = new StringBuilder();
-			string apppath = ApplicationPath + "\\" + ModuleFileName + ".ini";
+			string apppath = NoName.ApplicationPath + "\\" + NoName.ModuleFileName + ".ini";
 			List<string> lkss = new List<string>();
 			List<string> lass = new List<string>();
 			List<object> ldata_vip = null;
@@ -132,16 +132,16 @@ namespace Jalmevik.OnlinePay
 			}
 			if (sqlca == null)
 			{
-				if (ModuleFileName.ToLower() == "puma")
+				if (NoName.ModuleFileName.ToLower() == "puma")
 				{
-					sqlca = ocn ?? new Forest.VeldavioConnection(); ;
+					sqlca = hc ?? new Forest.VeldavioConnection(); ;
 					sqlca = new Forest.VeldavioConnection();
 					sqlca.Certificate = AppSecrect;
 					sqlca.Open(apppath, "CardServerInfo");
 				}
 				else
 				{
-					sqlca = ocn ?? new Forest.SQLDbConnection(); ;
+					sqlca = hc ?? new Forest.SQLDbConnection(); ;
 					sqlca.Certificate = AppSecrect;
 					sqlca.Open();
 				}
@@ -481,7 +481,7 @@ namespace Jalmevik.OnlinePay
 								ls_temp = "数据保存成功!";
 							else
 								ls_temp = lex.Message + "\r\n\r\n" + lex.StackTrace;
-							logdir = ApplicationPath + "\\Logs\\PayResult\\";
+							logdir = NoName.ApplicationPath + "\\Logs\\PayResult\\";
 							if (!Directory.Exists(logdir))
 							{
 								try

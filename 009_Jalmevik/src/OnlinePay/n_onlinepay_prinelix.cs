@@ -13,14 +13,8 @@ namespace Jalmevik.OnlinePay
     /// <summary>
     /// 在线支付统一方法类
     /// </summary>
-    public class n_onlinepay_prinelix : n_onlinepay_mispay
+    public partial class n_onlinepay_prinelix : n_onlinepay_mispay
     {
-        internal static List<xdic> __vip_orders = null;
-
-        internal static List<xdic> __account_integral = null;
-
-        internal static string AppSecrect = null;
-
         public override void Init(List<xdic> __system_config)
         {
             xdic page_row = null;
@@ -423,14 +417,6 @@ select
                 _socket.ExecuteSQL(sql);
             }
             return js;
-        }
-
-        /// <summary>
-        /// 转义SQL字符串中的引号和反斜杠
-        /// </summary>
-        private static string sql_text(string value)
-        {
-            return value == null ? value : value.Replace("\\", "\\\\").Replace("'", "''");
         }
     }
 

@@ -223,7 +223,7 @@ namespace Jalmevik.OnlinePay
 			}
 			ls_data = ls_data.Substring(0, ls_data.Length - 1);
 
-			ls_file = Jalmevik.OnlinePay.n_system.ApplicationPath + "\\ResultFiles\\" + DateTime.Now.ToString("yyyy-MM-dd") + "\\";
+			ls_file = Jalmevik.NoName.ApplicationPath + "\\ResultFiles\\" + DateTime.Now.ToString("yyyy-MM-dd") + "\\";
 			if(!System.IO.Directory.Exists(ls_file)) System.IO.Directory.CreateDirectory(ls_file);
 			xdic rs_return = null;
 			try

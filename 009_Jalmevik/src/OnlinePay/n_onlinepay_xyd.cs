@@ -229,7 +229,7 @@ namespace Jalmevik.OnlinePay
 			{
                 // The request and response are logged under a per-day folder. ls_path is reused
                 // here, after the field list is no longer needed.
-                ls_path = n_config.ApplicationPath + "\\ResultFiles\\" + System.DateTime.Now.ToString("yyyy-MM-dd") + "\\";
+                ls_path = NoName.ApplicationPath + "\\ResultFiles\\" + System.DateTime.Now.ToString("yyyy-MM-dd") + "\\";
                 if (!Directory.Exists(ls_path)) Directory.CreateDirectory(ls_path);
             rq_starttime = DateTime.Now;
             text = global::g.xjson.to_string(dic);
@@ -390,7 +390,7 @@ namespace Jalmevik.OnlinePay
         {
             string ls_dll;
 
-            ls_dll = n_config.ApplicationPath + "\\SMx.dll";
+            ls_dll = NoName.ApplicationPath + "\\SMx.dll";
             if (!System.IO.File.Exists(ls_dll))
                 throw new Exception("系统运行库文件不存在!");
             // The library is loaded and the method looked up once per process and kept in static

@@ -137,7 +137,7 @@ namespace Server
 		[MassTimer(TraverseCorp=false)]
 		static void MemoryClean(g.xdic cfg)
 		{
-			SetThreadExecutionState(ExecutionFlag.System | ExecutionFlag.Display  | ExecutionFlag.Continus);
+			if(Environment.OSVersion.Platform == PlatformID.Win32NT) SetThreadExecutionState(ExecutionFlag.System | ExecutionFlag.Display  | ExecutionFlag.Continus);
 			GC.Collect();
 		}
 		protected override void ExitService()
@@ -459,6 +459,9 @@ namespace Server
 				try
 				{
 					bool bo_isstart = false;
+					if(Environment.OSVersion.Platform != PlatformID.Win32NT)
+						bo_isstart = System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Any(x=>x.RemoteEndPoint.Port==3011);
+					else
 					using(Process myProcess = new Process())
 					{
 						myProcess.StartInfo.FileName = "netstat.exe";
@@ -1522,7 +1525,7 @@ select '正禾软件' as message from system_config where code='MS'
 				}
 				try
 				{
-					String ls_url2 = F.apiHost+"/v1/?Action=DDNSUpdateIP&corpid="+CorpID+"&organ="+organ
+					String ls_url2 = ServerInfo.ApiHost+"/v1/?Action=DDNSUpdateIP&corpid="+CorpID+"&organ="+organ
 					          +"&hash="+Jalmevik.Helper.hash(CorpID+organ);
 					ls_result = n_httpobject.GetWebMethodResult(ls_url2,"GET");
 					Console.WriteLine("UpdateDynamicDNS:"+ls_result);
@@ -1550,6 +1553,7 @@ select '正禾软件' as message from system_config where code='MS'
 			String ls_file = string.Empty;
 			List<String> lst_service = new List<string>();
 			bool lb_kill = false;
+			if(Environment.OSVersion.Platform != PlatformID.Win32NT) return;
 			try{GC.Collect();}catch{}
 			try
 			{
@@ -2177,7 +2181,7 @@ select '正禾软件' as message from system_config where code='MS'
 			{
 				case "puma":
 					ls_message = string.Format("select 1 from sys_token where corpid='{0}' and organ='{1}'",sys_config["corpid"],sys_config["organ"]);
-					if(sqlcnn.exists(ls_message)) IsAuthorizated = true;
+					if(sqlcnn.Exists(ls_message)) IsAuthorizated = true;
 					ls_ms = sys_config["organ"];
 					ls_appsecrect = cfg.GetString("AppSecrect");
 					break;
