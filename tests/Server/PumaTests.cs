@@ -78,8 +78,10 @@ namespace Jalmevik.Tests.Server
 				Run("mariadb-install-db", "--no-defaults --user=root --datadir=" + data + "/data --auth-root-authentication-method=normal");
 				mariadb = Run("mariadbd", "--no-defaults --user=root --datadir=" + data + "/data --socket=" + sock + " --bind-address=127.0.0.1 --port=" + db
 					+ " --lower-case-table-names=1 --character-set-server=utf8mb4 --collation-server=utf8mb4_general_ci --pid-file=" + data + "/p.pid", false);
-				for (int i = 0; i < 60 && Run("mariadb", "--no-defaults --socket=" + sock + " -e \"drop user if exists ''@'localhost'; create user puma identified by 'puma'; grant all on *.* to puma; create database puma\"").ExitCode != 0; i++) Thread.Sleep(500);
+				// Puma's user comes last, so that Puma finds the schema complete when it gets in.
+				for (int i = 0; i < 60 && Run("mariadb", "--no-defaults --socket=" + sock + " -e \"drop user if exists ''@'localhost'; create database puma\"").ExitCode != 0; i++) Thread.Sleep(500);
 				Assert.Equal(0, Run("sh", "-c \"'" + Schema + "' | mariadb --no-defaults --socket=" + sock + " puma\"").ExitCode);
+				Assert.Equal(0, Run("mariadb", "--no-defaults --socket=" + sock + " -e \"create user puma identified by 'puma'; grant all on *.* to puma\"").ExitCode);
 
 				string reply = Poll(cnn, () => cnn.IsCompleted == 1);
 				Assert.True(cnn.IsCompleted == 1, cnn.ErrorMessage);
