@@ -1,0 +1,114 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Jalmevik.Forest;
+using Xunit;
+
+namespace Jalmevik.Tests.Server
+{
+	/// <summary>
+	/// Puma.exe run as a process (the code branches on its module name) from a copy of bin/ in a
+	/// temp folder, with a Puma.ini naming a MariaDB of its own on a free port (Puma insists on the
+	/// database name puma, so it does not share the test MariaDB). Puma starts first and refuses
+	/// commands until StartDatabase has made the database, loaded the schema, run the seed SQL and
+	/// only then let Puma's user in.
+	/// </summary>
+	public sealed class PumaHost : IDisposable
+	{
+		public static readonly string Bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "bin"));
+		static readonly string Schema = Path.GetFullPath(Path.Combine(Bin, "..", "009_Jalmevik", "puma-schema.sh"));
+
+		public readonly string Dir = Path.Combine(Path.GetTempPath(), "puma-" + Guid.NewGuid().ToString("N"));
+		public readonly int HttpPort = FreePort(), DbPort = FreePort();
+		readonly string _data, _sock;
+		readonly Process _puma;
+		Process _mariadb;
+
+		public static int FreePort()
+		{
+			var l = new TcpListener(IPAddress.Loopback, 0);
+			l.Start();
+			int port = ((IPEndPoint)l.LocalEndpoint).Port;
+			l.Stop();
+			return port;
+		}
+
+		static Process Run(string file, string args, bool wait = true)
+		{
+			var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+			p.OutputDataReceived += (s, e) => { };
+			p.ErrorDataReceived += (s, e) => { };
+			p.BeginOutputReadLine();
+			p.BeginErrorReadLine();
+			if (wait) p.WaitForExit();
+			return p;
+		}
+
+		/// <param name="ini">More of Puma.ini, after [Main] (which names the database and ports).</param>
+		public PumaHost(string ini = "")
+		{
+			_data = Path.Combine(Dir, "mariadb");
+			_sock = Path.Combine(_data, "s.sock");
+			Directory.CreateDirectory(_data);
+			foreach (string file in Directory.GetFiles(Bin))
+				if (!file.EndsWith(".ini")) File.Copy(file, Path.Combine(Dir, Path.GetFileName(file)));
+			File.WriteAllText(Path.Combine(Dir, "Puma.ini"), "[Main]\r\nDBMS=MariaDB\r\nServerIP=127.0.0.1:" + DbPort
+				+ "\r\nDatabase=puma\r\nLogid=puma\r\nLogPass=puma\r\nListenPort=" + HttpPort + "\r\nCorpID=500001\r\nOrgan=0001\r\n"
+				+ (ini.Length > 0 ? ini : "[ServerConfig]\r\nServer=127.0.0.1\r\nPort=" + FreePort() + "\r\n"));
+			var psi = new ProcessStartInfo("mono", "Puma.exe") { WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+			psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+			_puma = Process.Start(psi);
+			_puma.OutputDataReceived += (s, e) => { };
+			_puma.ErrorDataReceived += (s, e) => { };
+			_puma.BeginOutputReadLine();
+			_puma.BeginErrorReadLine();
+		}
+
+		public HttpConnection Connection() => new HttpConnection { ServerName = "127.0.0.1", ServerPort = HttpPort.ToString() };
+
+		/// <summary>
+		/// Runs SQL as MariaDB's root on Puma's server; false when the client fails.
+		/// </summary>
+		public bool Sql(string sql, string database = "puma")
+		{
+			string file = Path.Combine(Dir, "seed-" + Guid.NewGuid().ToString("N") + ".sql");
+			File.WriteAllText(file, sql);
+			return Run("sh", "-c \"mariadb --no-defaults --default-character-set=utf8mb4 --socket=" + _sock + " " + database + " < '" + file + "'\"").ExitCode == 0;
+		}
+
+		public void StartDatabase(string seed = "")
+		{
+			Run("mariadb-install-db", "--no-defaults --user=root --datadir=" + _data + "/data --auth-root-authentication-method=normal");
+			_mariadb = Run("mariadbd", "--no-defaults --user=root --datadir=" + _data + "/data --socket=" + _sock + " --bind-address=127.0.0.1 --port=" + DbPort
+				+ " --lower-case-table-names=1 --character-set-server=utf8mb4 --collation-server=utf8mb4_general_ci --pid-file=" + _data + "/p.pid", false);
+			for (int i = 0; i < 60 && !Sql("drop user if exists ''@'localhost'; create database puma", ""); i++) Thread.Sleep(500);
+			Assert.Equal(0, Run("sh", "-c \"'" + Schema + "' | mariadb --no-defaults --socket=" + _sock + " puma\"").ExitCode);
+			if (seed.Length > 0) Assert.True(Sql(seed), "the seed SQL failed");
+			Assert.True(Sql("create user puma identified by 'puma'; grant all on *.* to puma", ""));
+		}
+
+		/// <summary>
+		/// Calls GetServiceStatus until done() holds, at most 30 s; the last reply.
+		/// </summary>
+		public string Poll(HttpConnection cnn, Func<bool> done)
+		{
+			string reply = null;
+			for (int i = 0; i < 120 && (reply == null || !done()); i++)
+			{
+				Thread.Sleep(250);
+				reply = cnn.GetServiceStatus(string.Empty);
+			}
+			return reply;
+		}
+
+		public void Dispose()
+		{
+			try { _puma.Kill(); } catch { }
+			try { _mariadb?.Kill(); _mariadb?.WaitForExit(10000); } catch { }
+			try { Directory.Delete(Dir, true); } catch { }
+		}
+	}
+}
