@@ -3,7 +3,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
-for project in Jalmevik.csproj 003_g/example/example.csproj stubs/Stubs.csproj SMx.csproj Puma.csproj tests/Jalmevik.Tests.csproj; do
+for project in Jalmevik.csproj 003_g/example/example.csproj stubs/Stubs.csproj SMx.csproj Puma.csproj Maxpos.csproj tests/Jalmevik.Tests.csproj; do
 	dotnet build "$project" -nologo -v q -clp:ErrorsOnly
 done
 packages="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: *//')"

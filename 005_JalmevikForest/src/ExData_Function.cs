@@ -125,18 +125,6 @@ namespace Jalmevik.Forest
             return ls_tbname;
         }
 
-        /// <summary>
-        /// 数据库更新结构
-        /// </summary>
-        public List<DbTable> DBUpgradeSQL()
-        {
-            DbTable db = new DbTable();
-            List<DbTable> list_db = new List<DbTable>();
-            db.name = "select 1 from information_schema.columns where table_schema=database() and table_name='vip_type' and column_name='birth_config'";
-            db.CreateSQL = "alter table vip_type add BIRTH_CONFIG VARCHAR(30) NULL";
-            list_db.Add(db);
-            return list_db;
-        }
 
         /// <summary>
         /// Returns the create script for one table or view, looked up case-insensitively, or an

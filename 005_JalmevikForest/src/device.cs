@@ -81,7 +81,7 @@ namespace Jalmevik.Forest
                     n_device_make_mw mw = new n_device_make_mw();
                     return mw;
                 case "RF-EYE-U010":
-                    n_device_make_rf_eye_u010 rfu010 = new n_device_make_rf_eye_u010();
+                    n_device_make_u010_mem rfu010 = new n_device_make_u010_mem();
                     return rfu010;
                 case "BAR":
                     n_device_make_bar bar = new n_device_make_bar();

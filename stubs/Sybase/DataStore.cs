@@ -1,6 +1,7 @@
 // Stand-in for the PowerBuilder DataWindow runtime (Sybase.DataWindow), which Puma's label
-// printing (Action.PrintLabel) drives and which exists only on Windows. It keeps the rows it
-// is given and prints nothing: Print() writes a line to the log instead.
+// printing (Action.PrintLabel) and Maxpos drive and which exists only on Windows. It keeps the
+// rows it is given, describes the SELECT of the object it is given (see DataWindowControl.cs)
+// and prints nothing: Print() writes a line to the log instead.
 using System;
 using System.Collections.Generic;
 using g;
@@ -13,6 +14,18 @@ namespace Sybase.DataWindow
 
 		public string LibraryList { get; set; } = string.Empty;
 		public string DataObject { get; private set; } = string.Empty;
+		private DataWindowObjectDefinition _def;
+		private string _object = string.Empty;
+
+		public string DataWindowObject
+		{
+			get { return _object; }
+			set
+			{
+				_object = value ?? string.Empty;
+				_def = DataWindowObjectDefinition.Load(LibraryList, _object);
+			}
+		}
 
 		public int Create(string syntax)
 		{
@@ -20,9 +33,10 @@ namespace Sybase.DataWindow
 			return 1;
 		}
 
-		/// <summary>The stand-in has no columns to describe.</summary>
+		/// <summary>The SELECT of the object; nothing else is described.</summary>
 		public string Describe(string what)
 		{
+			if (_def != null && string.Equals((what ?? string.Empty).Trim(), "DataWindow.Table.Select", StringComparison.OrdinalIgnoreCase)) return _def.Select;
 			return string.Empty;
 		}
 

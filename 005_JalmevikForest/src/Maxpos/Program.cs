@@ -23,7 +23,8 @@ namespace Jalmevik.Forest.Maxpos
 		[DllImport("user32.dll",EntryPoint="SetWindowPos")]
 		internal static extern int SetWindowPos(int hwnd,int hwndinsertafter,int x, int y, int cx, int cy, int flags);
 		[DllImport("user32.dll")]
-		internal static extern void mouse_event(int flags, int dx, int dy, int data, int extra);
+		internal static extern void mouse_event(uint flags, int dx, int dy, int data, int extra);
+		internal enum MouseEventFlag : uint { LeftDown = 2, LeftUp = 4 }
 
 		public static string DbFile = "DataBase\\TmData.db";
 		public static string BakFile = "DataBase\\TmBack.db";
@@ -99,7 +100,7 @@ namespace Jalmevik.Forest.Maxpos
 			sqlca.DBMS = "MariaDB";
 			sqlca.ConnectionType = "OLEDB";
 			sqlca.ServerIP = global::g.xcfg.Default.GetString("mysql.host", "localhost");
-			sqlca.Database = "maxpos";
+			sqlca.Database = global::g.xcfg.Default.GetString("mysql.database", "maxpos");
 			sqlca.ServerName = "127.0.0.1";
 			sqlca.Logid = global::g.xcfg.Default.GetString("mysql.uid", "root");
 			sqlca.LogPass = global::g.xcfg.Default.GetString("mysql.pwd", "<DB_PASSWORD>");
@@ -108,10 +109,14 @@ namespace Jalmevik.Forest.Maxpos
 			if (Options.GetString("Main", "fullscreen", "1") == "1")
 			{
 				Service = true;
-				handle = FindWindow("Shell_TrayWnd", "");//去除任务栏
-				// Sends the taskbar to the bottom of the z-order while in full screen; it is
-				// raised again at exit.
-				SetWindowPos(handle, -2, 0, 0, 0, 0, 3);
+				// The taskbar is a Windows window (user32): elsewhere there is none to hide.
+				if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+				{
+					handle = FindWindow("Shell_TrayWnd", "");//去除任务栏
+					// Sends the taskbar to the bottom of the z-order while in full screen; it is
+					// raised again at exit.
+					SetWindowPos(handle, -2, 0, 0, 0, 0, 3);
+				}
 			}
 			System.Windows.Forms.DialogResult result = System.Windows.Forms.DialogResult.OK;
 			//6.客显
@@ -265,7 +270,7 @@ namespace Jalmevik.Forest.Maxpos
 				}
 			}
 			// The taskbar is restored on full screen or on touch terminals.
-			if (Options.GetString("Main", "fullscreen", "1") == "1" || ss_assname == "w_maxpos_touch")//还原任务栏
+			if ((Options.GetString("Main", "fullscreen", "1") == "1" || ss_assname == "w_maxpos_touch") && Environment.OSVersion.Platform == PlatformID.Win32NT)//还原任务栏
 			{
 				//如果是全屏，则应用程序结束后重启窗口任务条
 				SetWindowPos(handle, -1, 0, 0, 0, 0, 3);

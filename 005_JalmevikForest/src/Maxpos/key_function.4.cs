@@ -13,12 +13,6 @@ namespace Jalmevik.Forest.Maxpos
 {
 	//	商务按钮功能（共用）
 	public partial class key_function {
-		public String iCommand;
-		public decimal amount;
-		public string Errmsg;
-		public w_winpos_main iw_parent;
-		public bill_status Bill;
-		public HttpConnection zgcard;
 
 		//	功能键：整单退货
 		public int ue_key_returngoods() {

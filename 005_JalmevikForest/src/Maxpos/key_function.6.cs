@@ -42,7 +42,7 @@ namespace Jalmevik.Forest.Maxpos
 			// entry.
 			try
 			{
-				iw_parent.SYS.posetup["MAC"] = base_function.GetLocalMacList();
+				iw_parent.SYS.posetup["MAC"] = string.Join(",", base_function.GetLocalMacList());
 			}
 			catch { }
 			// An empty MAXPOS_PRNCHK falls back to the check_print value.

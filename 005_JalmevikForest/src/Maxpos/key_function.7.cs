@@ -233,7 +233,7 @@ and not exists(select 1 from salestender where salestender.id=sales.id);";
                             iw_parent.SYS.corpid, iw_parent.SYS.Organ, iw_parent.SYS.posid);
                         li_lastdate = rn.GetSQLResult(ls_sql);
                         li_lastdate = li_lastdate.Replace("\n", "");
-                        if (!Jalmevik.Forest.Shared.base_function.IsDateTime(li_lastdate)) li_lastdate = "2000-01-01";
+                        if (!Jalmevik.Forest.base_function.IsDateTime(li_lastdate)) li_lastdate = "2000-01-01";
 
                         IsDownload = true;
 
@@ -244,7 +244,7 @@ and not exists(select 1 from salestender where salestender.id=sales.id);";
 
                         ls_sql = String.Format("update poslist set lastdate='{2}' where corpid='{0}' and serverid='{1}' and posid='{3}';",
                             iw_parent.SYS.corpid, iw_parent.SYS.Organ, ldt_cur, iw_parent.SYS.posid);
-                        if (!rn.ExecuteSQL(ls_sql))
+                        if (rn.ExecuteSQL(ls_sql) < 0)
                             throw new Exception(rn.ErrorMessage);
                     }
                     catch (Exception ex)

@@ -7,11 +7,6 @@ namespace Jalmevik.Forest.Maxpos
 	
 	public partial class key_function
 	{
-		private static string uf_sqlquote(string as_value)
-		{
-			return as_value == null ? string.Empty : as_value.Replace("\\", "\\\\").Replace("'", "''");
-		}
-		
 		public double uf_getprice(string ls_code, ref double as_price, ref double as_memprice, double ad_sum_amou, ref int ai_agio, ref int ai_selltype)
 		{
 			string sqlstr=string.Empty;

@@ -693,13 +693,6 @@ namespace Jalmevik.Forest.Maxpos
 			return(1) ;	
 		}
 
-		private static String uf_sqlquote(String value)
-		{
-			if (value == null)
-				return string.Empty;
-			return value.Replace("\\", "\\\\").Replace("'", "''");
-		}
-
         // mt:*.PB.Func:x_key_clear
         public int ue_key_clear()
         {

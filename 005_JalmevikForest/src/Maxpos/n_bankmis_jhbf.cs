@@ -1,6 +1,6 @@
 using Maxshop;
 using System.Runtime.InteropServices;
-using g=Com.Quarevia;
+
 namespace Jalmevik.Forest.Maxpos
 {
 	public class n_bankmis_jhbf: n_bankmis_str

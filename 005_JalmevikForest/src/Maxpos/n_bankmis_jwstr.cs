@@ -1,6 +1,6 @@
 using Maxshop;
 using System.Runtime.InteropServices;
-using g=Com.Quarevia;
+
 using Jalmevik.Forest.Shared;
 
 namespace Jalmevik.Forest.Maxpos

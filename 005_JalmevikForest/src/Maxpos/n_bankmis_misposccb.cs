@@ -1,7 +1,7 @@
 using System;
 using Maxshop;
 using System.Runtime.InteropServices;
-using g=Com.Quarevia;
+
 
 namespace Jalmevik.Forest.Maxpos
 {
@@ -62,7 +62,7 @@ namespace Jalmevik.Forest.Maxpos
 			{
 				// Throws if the declared width is not an integer.
 				li_len=Int32.Parse(q.Value.ToString());
-				item=g.ForestJson.GetItem(jin,q.Key);
+				item=ForestJson.GetItem(jin,q.Key);
 				if(item.Length>li_len)
 				{
 					item=item.Substring(0,li_len);

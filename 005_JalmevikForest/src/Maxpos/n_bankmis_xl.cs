@@ -3,7 +3,7 @@ using System.IO;
 using System.Text;
 using Maxshop;
 using System.Runtime.InteropServices;
-using g=Com.Quarevia;
+
 
 using Jalmevik.Forest.Shared;
 
@@ -32,7 +32,7 @@ namespace Jalmevik.Forest.Maxpos
 		{
 			// The key carries a trailing space, so it does not match the '卡片类型' field declared in
 			// Parmin.
-			g.ForestJson.SetItem(jin,"卡片类型 ","H");
+			ForestJson.SetItem(jin,"卡片类型 ","H");
 			return true;
 		}
 		
@@ -44,7 +44,7 @@ namespace Jalmevik.Forest.Maxpos
 			{
 				// A 14-digit timestamp (yyyyMMddHHmmss) goes into a 76-wide field. It changes
 				// every second, so two calls within one second get the same index.
-				g.ForestJson.SetItem(jin,"交易索引号",System.DateTime.Now.ToString("yyyyMMddHHmmss"));
+				ForestJson.SetItem(jin,"交易索引号",System.DateTime.Now.ToString("yyyyMMddHHmmss"));
 			}
 			return true;
 		}
@@ -115,12 +115,12 @@ namespace Jalmevik.Forest.Maxpos
 		{
             string error = string.Empty;
 			//以返回码的值为准，000000即为正常
-			error=g.ForestJson.GetItem(jout,"返回码");
+			error=ForestJson.GetItem(jout,"返回码");
 			// Only "000000" counts as success. Any other code, including an empty one, fails and
 			// copies its meaning into Errmsg.
 			if (error!="000000")
 			{
-				Errmsg=g.ForestJson.GetItem(jout,"返回码含义");
+				Errmsg=ForestJson.GetItem(jout,"返回码含义");
 				return false;
 			}
 			else

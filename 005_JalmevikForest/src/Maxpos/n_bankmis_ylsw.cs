@@ -2,7 +2,7 @@ using System.Text;
 using Maxshop;
 using System.Runtime.InteropServices;
 using Jalmevik.Forest.Shared;
-using g=Com.Quarevia;
+
 
 namespace Jalmevik.Forest.Maxpos
 {
@@ -74,7 +74,7 @@ namespace Jalmevik.Forest.Maxpos
 			{
 				case "银联商务":
 				case "银联商务(新)":					
-					ls_lrc=g.ForestJson.GetItem(jout,"LRC");
+					ls_lrc=ForestJson.GetItem(jout,"LRC");
 					if(ls_lrc!=LRC)
 					{
 						Errmsg="LRC校验失败！";

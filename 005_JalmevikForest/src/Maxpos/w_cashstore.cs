@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using System.Threading;
 using System.Data.OleDb;
 using Jalmevik.Forest.Shared;
-using n_dwobject;
 
 namespace Jalmevik.Forest.Maxpos
 {

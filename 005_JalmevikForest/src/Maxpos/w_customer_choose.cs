@@ -144,7 +144,7 @@ order by sort asc",is_condition.Replace("\\", "\\\\").Replace("'", "''"));
 		void InitializeComponent()
 		{
 			System.ComponentModel.ComponentResourceManager resources = new global::System.ComponentModel.ComponentResourceManager(typeof(w_customer_choose));
-			this.dw_1 = new Jalmevik.n_local_datawindow();
+			this.dw_1 = new Jalmevik.Forest.n_local_datawindow();
 			this.SuspendLayout();
 			// 
 			// dw_1

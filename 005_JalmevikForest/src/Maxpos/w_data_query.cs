@@ -236,8 +236,8 @@ namespace Jalmevik.Forest.Maxpos
 		this.splitContainer2=new System.Windows.Forms.SplitContainer();
 		this.label1=new System.Windows.Forms.Label();
 		this.txtInput=new System.Windows.Forms.TextBox();
-		this.dw_1=new Jalmevik.Forest.Maxpos.n_local_datawindow();
-		this.dw_2=new Jalmevik.Forest.Maxpos.n_local_datawindow();
+		this.dw_1=new Jalmevik.Forest.n_local_datawindow();
+		this.dw_2=new Jalmevik.Forest.n_local_datawindow();
 		this.splitContainer1.Panel1.SuspendLayout();
 		this.splitContainer1.Panel2.SuspendLayout();
 		this.splitContainer1.SuspendLayout();

@@ -135,7 +135,7 @@ namespace Jalmevik.Forest.Maxpos
 			this.panel1 = new global::System.Windows.Forms.Panel();
 			this.cmbExit = new global::System.Windows.Forms.Button();
 			this.cmbSave = new global::System.Windows.Forms.Button();
-			this.dw_1 = new Jalmevik.n_local_datawindow();
+			this.dw_1 = new Jalmevik.Forest.n_local_datawindow();
 			this.panel1.SuspendLayout();
 			this.SuspendLayout();
 			// 

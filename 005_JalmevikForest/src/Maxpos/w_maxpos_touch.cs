@@ -8,7 +8,7 @@ using System.Runtime.InteropServices;
 
 using Jalmevik;
 using Jalmevik.Forest;
-using Jalmevik.NoName;
+using static Jalmevik.NoName;
 using g;
 
 using Jalmevik.Forest.Maxshop;

@@ -275,11 +275,11 @@ namespace Jalmevik.Forest.Maxpos
                     SQLDbConnection backupsqlca = new SQLDbConnection();
                     backupsqlca.DBMS = "MariaDB";
                     backupsqlca.ConnectionType = "OLEDB";
-                    backupsqlca.ServerIP = "127.0.0.1";
-                    backupsqlca.Database = "maxpos";
-                    backupsqlca.ServerName = "127.0.0.1";
-                    backupsqlca.Logid = "root";
-                    backupsqlca.LogPass = "<db-password>";
+                    backupsqlca.ServerIP = Program.sqlca.ServerIP;
+                    backupsqlca.Database = Program.sqlca.Database;
+                    backupsqlca.ServerName = Program.sqlca.ServerName;
+                    backupsqlca.Logid = Program.sqlca.Logid;
+                    backupsqlca.LogPass = Program.sqlca.LogPass;
                     try
                     {
                         backupsqlca.Open();

@@ -293,7 +293,7 @@ namespace Jalmevik.Forest.Maxpos
 		{
 			System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(w_supply));
 			this.splitContainer1 = new System.Windows.Forms.SplitContainer();
-			this.dw_1 = new Jalmevik.n_local_datawindow();
+			this.dw_1 = new Jalmevik.Forest.n_local_datawindow();
 			this.label1 = new System.Windows.Forms.Label();
 			this.txtInput = new System.Windows.Forms.TextBox();
 			((System.ComponentModel.ISupportInitialize)(this.splitContainer1)).BeginInit();

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Text;
 using System.Collections.Generic;
 using Open.Usual;
@@ -29,7 +30,16 @@ namespace Jalmevik.Forest
                 {
                     continue;
                 }
-                SQLBuilder.Append(SQL); 
+                // The SELECT reads the server's tables: the server writes its rows as replace
+                // statements into files, which are fetched and make up the local script.
+                foreach (string file in cnntor.SQLBuildMariaDBInsertFile(SQL, tb, "", "replace", 10000))
+                {
+                    string local = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".sql");
+                    bool fetched = cnntor is HttpConnection ? ((HttpConnection)cnntor).GetFile("Result", Path.GetFileName(file), local) : cnntor.GetFile(file, local);
+                    if (!fetched) throw new Exception(cnntor.ErrorMessage);
+                    SQLBuilder.Append(File.ReadAllText(local, Encoding.UTF8));
+                    File.Delete(local);
+                }
                 
             }
             return SQLBuilder.ToString();

@@ -24,6 +24,8 @@ namespace Jalmevik.Forest
 
 		public string ServerName { get; set; } = string.Empty;
 		public string ServerPort { get; set; } = "7296";
+		/// <summary>The transport the caller names ("HTTP"); this client speaks HTTP only.</summary>
+		public string ConnectionType { get; set; } = "HTTP";
 		public bool IsBackground { get; set; }
 		public bool IsConnected { get; protected set; }
 		/// <summary>1 when the last command succeeded, 0 when it failed.</summary>

@@ -74,6 +74,45 @@ namespace Jalmevik.Forest
 			return xapi.IsDateTime(s);
 		}
 
+		/// <summary>The EAN/UPC code with its check digit worked out again from the digits before it.</summary>
+		public static string GetBarcode(string code)
+		{
+			if (string.IsNullOrEmpty(code) || code.Length < 2 || !code.All(char.IsDigit)) return string.Empty;
+			string body = code.Substring(0, code.Length - 1);
+			int sum = 0;
+			for (int i = 0; i < body.Length; i++)
+				sum += (body[body.Length - 1 - i] - '0') * (i % 2 == 0 ? 3 : 1);
+			return body + ((10 - sum % 10) % 10).ToString();
+		}
+
+		[System.Runtime.InteropServices.DllImport("kernel32.dll")]
+		private static extern bool SetLocalTime(ref SystemTime time);
+
+		[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
+		private struct SystemTime { public short Year, Month, DayOfWeek, Day, Hour, Minute, Second, Milliseconds; }
+
+		/// <summary>
+		/// Sets the machine's clock (Windows only, with the right to do so); false when it is not
+		/// set. Elsewhere the clock is the system's business (NTP) and is left alone.
+		/// </summary>
+		public static bool SetDateTime(string value)
+		{
+			DateTime t;
+			if (Environment.OSVersion.Platform != PlatformID.Win32NT || !DateTime.TryParse(value, out t)) return false;
+			var st = new SystemTime { Year = (short)t.Year, Month = (short)t.Month, Day = (short)t.Day, Hour = (short)t.Hour, Minute = (short)t.Minute, Second = (short)t.Second, Milliseconds = (short)t.Millisecond };
+			return SetLocalTime(ref st);
+		}
+
+		/// <summary>
+		/// Applies a downloaded update before the program starts; false would stop the start. The
+		/// update package is unpacked in place when it is fetched (HttpConnection.GetUpdatePackage),
+		/// so nothing is left to apply here.
+		/// </summary>
+		public static bool AutoUpdate()
+		{
+			return true;
+		}
+
 		public static bool IsIpAddress(string s)
 		{
 			IPAddress ip;

@@ -276,6 +276,38 @@ namespace Jalmevik.Data
 				yield return head + string.Join(",", columns.Select(i => ForestJson.Literal(reader.GetValue(i), sqlite))) + ");";
 		}
 
+		/// <summary>
+		/// The reader's rows as text, one a line, values separated by tabs (the DataWindow's
+		/// import format); a null value is written as nullText.
+		/// </summary>
+		public string ConvertToText(IDataReader reader, string nullText)
+		{
+			var sb = new StringBuilder();
+			while (reader.Read())
+			{
+				for (int i = 0; i < reader.FieldCount; i++)
+				{
+					if (i > 0) sb.Append('\t');
+					object v = reader.GetValue(i);
+					sb.Append(v == null || v is DBNull ? nullText : v is DateTime ? ((DateTime)v).ToString("yyyy-MM-dd HH:mm:ss") : Convert.ToString(v, CultureInfo.InvariantCulture).Replace('\t', ' ').Replace("\r", " ").Replace('\n', ' '));
+				}
+				sb.Append("\r\n");
+			}
+			return sb.ToString();
+		}
+
+		/// <summary>SQL the program's own dialect (MySQL) already is: given back unchanged.</summary>
+		public string FormatSQLSyntax(string sql)
+		{
+			return sql;
+		}
+
+		/// <summary>The statement that reads the identity the last insert into the table made.</summary>
+		public string GenerateIdentityString(string table)
+		{
+			return DBMS == "SQLite" ? "select last_insert_rowid();" : "select last_insert_id();";
+		}
+
 		public string DataReaderToInsertSQL(IDataReader reader, string table)
 		{
 			return string.Join("\r\n", RowStatements(reader, table, "insert into", "", DBMS == "SQLite")) + "\r\n";
