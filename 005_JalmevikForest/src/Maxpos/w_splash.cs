@@ -232,6 +232,7 @@ namespace Jalmevik.Forest.Maxpos
 					if (!zg1.Connect())
 					{
 						MessageBox.Show(this, zg1.ErrorMessage, "提示", MessageBoxButtons.OK, MessageBoxIcon.Error);
+						this.DialogResult = DialogResult.Cancel;
 						return;
 					}
 
@@ -264,6 +265,7 @@ namespace Jalmevik.Forest.Maxpos
 				if (ls_Corpid==string.Empty||ls_organ==string.Empty) 
 				{
 					MessageBox.Show(this, "系统配置有误!", "提示", MessageBoxButtons.OK, MessageBoxIcon.Error);
+					this.DialogResult = DialogResult.Cancel;
 					return;
 				}
 
