@@ -272,6 +272,7 @@ select 1 from {0}.sell_waste_all where receipt='{3}' and selldate>='{1}' and sel
 		using(forest=new HttpConnection())
 		{
 			forest.Open(iniFile,"ServerConfig");
+			forest_db="db"+corpid;
 	strSql=string.Format(@"select 
 				sell_waste_day.code,
 				sum(sell_waste_day.amount)

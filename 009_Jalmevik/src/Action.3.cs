@@ -1,27 +1,180 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using g;
 using Jalmevik;
+using Jalmevik.Forest;
+using Jalmevik.OnlinePay;
 
 /// <summary>
-/// The handlers ServiceInvoke and AuthenDevice hand on to, which no file holds. Their work
-/// belongs to Puma's commands (issue 8): until it is written each refuses with a warning, so a
-/// caller learns the function is missing instead of getting an empty answer.
+/// The handlers ServiceInvoke and AuthenDevice hand on to. Each reads the request's "parm" (a
+/// JSON object) and writes its reply: the member functions go to the stored-value card provider
+/// (储值卡), the pushes to the card server ([CardServerInfo]), the web orders and POS states to
+/// the store's database, the devices to the head office ([ServerConfig]).
 /// </summary>
 internal partial class Action
 {
-	private static ServerWarningException NotWritten(string name)
+	private static string ServerIni
 	{
-		return new ServerWarningException(name + ": 功能尚未实现");
+		get { return UnimassService<ForestServer<Server.Token>>.sys_config["iniFile"]; }
 	}
 
-	private void VipInfoTraffic(xdic parm) { throw NotWritten("VipInfoTraffic"); }
-	private void PushReceiptInfo() { throw NotWritten("PushReceiptInfo"); }
-	private void GetWebOrderInfo() { throw NotWritten("GetWebOrderInfo"); }
-	private void PushIntegralInfo() { throw NotWritten("PushIntegralInfo"); }
-	private void PushAccountCardInfo() { throw NotWritten("PushAccountCardInfo"); }
-	private void UpPosProcess() { throw NotWritten("UpPosProcess"); }
-	private void UpdataToCardServer() { throw NotWritten("UpdataToCardServer"); }
-	private void WkqProcess() { throw NotWritten("WkqProcess"); }
-	private void UpdateOrAddCustomerInfo() { throw NotWritten("UpdateOrAddCustomerInfo"); }
-	private void UpdateCustomerInfo() { throw NotWritten("UpdateCustomerInfo"); }
-	private void RegisterDeviceInfo() { throw NotWritten("RegisterDeviceInfo"); }
+	/// <summary>The request's parm as an object; an empty or invalid one is refused.</summary>
+	private xdic Parm()
+	{
+		var js = xjson.to_object(Request.Json.GetString("parm")) as xdic;
+		if (js == null) throw new ServerWarningException("无效的传入参数");
+		return js;
+	}
+
+	private void WriteResult(object result)
+	{
+		Write(result == null ? string.Empty : result as string ?? xjson.to_string(result));
+	}
+
+	/// <summary>The payment provider of js's PayType (储值卡 when none) and debittype, set up for this corp.</summary>
+	private n_onlinepay CardInterFace(xdic js)
+	{
+		string payType = js.GetString("PayType") == string.Empty ? "储值卡" : js.GetString("PayType");
+		string provider = js.GetString("debittype") == string.Empty ? n_onlinepay.GetInterProvider(sys_config, payType) : js.GetString("debittype");
+		n_onlinepay payment = n_onlinepay.GetInterFace(payType, provider, sys_token, system_config);
+		if (payment == null) throw new ServerWarningException("无效的支付方式:" + payType);
+		payment.iniFile = ServerIni;
+		payment.corpid = corpid;
+		payment.sys_config = sys_token?.FirstOrDefault(row => (row as xdic)?.GetString("type") == (payment.sProvider == string.Empty ? provider : payment.sProvider)) as xdic ?? new xdic();
+		payment.Init(system_config);
+		return payment;
+	}
+
+	/// <summary>Runs call on the request's parm and its provider, and writes what it gives.</summary>
+	private void CardCall(Func<n_onlinepay, xdic, object> call)
+	{
+		xdic js = Parm();
+		WriteResult(call(CardInterFace(js), js));
+	}
+
+	/// <summary>A server of Puma's ini by section, with its database.</summary>
+	private static HttpConnection ServerOf(string section)
+	{
+		var hc = new HttpConnection();
+		hc.Open(ServerIni, section);
+		return hc;
+	}
+
+	private void VipInfoTraffic(xdic parm)
+	{
+		using (HttpConnection remote = ServerOf("CardServerInfo"))
+			WriteResult(CardInterFace(parm ?? new xdic()).VipInfoTraffic(cnn, remote, (parm ?? new xdic()).GetString("lastdate")));
+	}
+
+	private void PushReceiptInfo()
+	{
+		CardCall((payment, js) => payment.PushReceiptInfo(js));
+	}
+
+	private void WkqProcess()
+	{
+		CardCall((payment, js) => payment.WkqProcess(cnn, js));
+	}
+
+	private void UpdateOrAddCustomerInfo()
+	{
+		CardCall((payment, js) => payment.UpdateOrAddCustomerInfo(cnn, js));
+	}
+
+	private void UpdateCustomerInfo()
+	{
+		CardCall((payment, js) => payment.UpdateCustomerInfo(cnn, js));
+	}
+
+	/// <summary>A web order (parm billid/orderid) or the orders of a day (busdate) with their lines.</summary>
+	private void GetWebOrderInfo()
+	{
+		xdic js = Parm();
+		string where = js.GetString("orderid") != string.Empty ? string.Format("orderid='{0}'", EscapeSql(js["orderid"]))
+			: js.GetString("id") != string.Empty ? string.Format("id='{0}'", EscapeSql(js["id"]))
+			: string.Format("busdate>='{0}' and busdate<date_add('{0}',interval 1 day)", js.GetDateTime("busdate").ToString("yyyy-MM-dd"));
+		List<xdic> orders = cnn.GetSQLJSon("select * from weborder_fath where " + where + " order by id");
+		foreach (xdic order in orders)
+			order["detail"] = cnn.GetSQLJSon(string.Format("select * from weborder_chi where id='{0}'", EscapeSql(order["id"])));
+		WriteResult(orders);
+	}
+
+	/// <summary>Rows (parm data, or parm itself) replaced into a card-server table.</summary>
+	private void PushToCardServer(string table)
+	{
+		xdic js = Parm();
+		object[] rows = js["data"] as object[] ?? new object[] { js };
+		using (HttpConnection card = ServerOf("CardServerInfo"))
+		{
+			if (!card.ExecuteSQLTransaction(ForestJson.to_sql(rows, table, "replace", "", "data"))) throw new ServerWarningException(card.ErrorMessage);
+		}
+		Write(rows.Length.ToString());
+	}
+
+	private void PushIntegralInfo()
+	{
+		PushToCardServer("account_integral");
+	}
+
+	private void PushAccountCardInfo()
+	{
+		PushToCardServer("account_card");
+	}
+
+	/// <summary>Runs parm's sql, or replaces parm's data rows into its Item table, on the card server.</summary>
+	private void UpdataToCardServer()
+	{
+		xdic js = Parm();
+		if (js.GetString("sql") == string.Empty && js.GetString("Item") == string.Empty) throw new ServerWarningException("无效的传入参数");
+		var sh = new Jalmevik.Forest.Tools.ShopExchange.ShopExchange();
+		using (HttpConnection card = ServerOf("CardServerInfo"))
+		{
+			bool ok = js.GetString("sql") != string.Empty ? sh.UpdataToServer(card, js.GetString("sql"))
+				: sh.UpdataToServer(card, js.GetString("Item"), js["data"] as object[] ?? new object[0]);
+			if (!ok) throw new ServerWarningException(sh.Errmsg);
+		}
+		Write("True");
+	}
+
+	/// <summary>A POS's state (its poslist row: posid, ipaddress, mac, ...) into u_poslist.</summary>
+	private void UpPosProcess()
+	{
+		xdic js = Parm();
+		if (js.GetString("posid") == string.Empty) throw new ServerWarningException("无效的传入参数");
+		js["corpid"] = corpid;
+		js["nowdate"] = DateTime.Now;
+		cnn.ExecuteTransaction(ForestJson.to_sql(js, "u_poslist", "replace", "corpid,posid,ipaddress,mac,guid,code,area,serverid,type,dbname,lastdate,nowdate,remark"));
+		Write("True");
+	}
+
+	/// <summary>
+	/// A device (devid, appname, ... from the body or headers) signs in at the head office's
+	/// sys_device: a new one is registered as 待审核, a known one has its last login set. A
+	/// device in use (正常) gets an access_token signed with the corp's AppSecrect.
+	/// </summary>
+	private void RegisterDeviceInfo()
+	{
+		xdic js = Request.Json;
+		string devid = js.GetString("devid") == string.Empty ? Request.Headers["devid"] ?? string.Empty : js.GetString("devid");
+		string appname = js.GetString("appname") == string.Empty ? Request.Headers["appname"] ?? string.Empty : js.GetString("appname");
+		if (devid == string.Empty) throw new ServerWarningException("设备编号不能为空!");
+		var reply = new xdic("devid", devid, "appname", appname);
+		using (HttpConnection hq = ServerOf("ServerConfig"))
+		{
+			hq.Database = "db" + corpid;
+			string where = string.Format(" where corpid='{0}' and devid='{1}' and appname='{2}'", EscapeSql(corpid), EscapeSql(devid), EscapeSql(appname));
+			string sql = hq.GetString("select 1 from sys_device" + where) == string.Empty
+				? ForestJson.to_sql(new xdic("corpid", corpid, "appname", appname, "devid", devid, "devface", js["devface"], "model", js["model"], "imei", js["imei"],
+					"phone", js["phone"], "mac", js["mac"], "ipaddress", Request.RemoteUserAddress, "state", "待审核", "firstregist_time", DateTime.Now, "lastlogin_time", DateTime.Now), "sys_device", "insert", "")
+				: "update sys_device set lastlogin_time=now(),ipaddress='" + EscapeSql(Request.RemoteUserAddress) + "'" + where;
+			if (!hq.ExecuteSQLTransaction(sql)) throw new ServerWarningException(hq.ErrorMessage);
+			reply["state"] = hq.GetString("select state from sys_device" + where);
+		}
+		string secret = cfg?.GetString("AppSecrect") ?? string.Empty;
+		if (reply.GetString("state") == "正常" && secret != string.Empty)
+			reply["access_token"] = xjwt.encode(new xdic("corpid", corpid, "devid", devid, "appname", appname), secret);
+		reply["ReturnCode"] = "OK";
+		WriteResult(reply);
+	}
 }

@@ -129,14 +129,13 @@ internal partial class Action : Velvovio.Net.Broker
 		}
 		if (ls_Service == "commodity_req_chi") {
 			ls_sql = "xxxx";
-			throw new Exception("aaaaa");
 		}
 
 
 		if (ls_type == "json" || (ls_application_code == "smart" || ls_application_code == "pecker" || ls_application_code == "elephant" || ls_application_code == "smartpc" || ls_application_code == "maxpos" || detalls != null) &&
 			string.IsNullOrEmpty(ls_sql)) {
 			ls_sql = string.Empty;
-			foreach (var dic2 in detalls) {
+			foreach (var dic2 in detalls ?? new List<xdic>()) {
 				lsb = new StringBuilder();
 				ls_sql = string.Empty;
 				lastex = null;
@@ -438,7 +437,7 @@ select id as billid from datachange_proclog where id='{0}' group by id
 				break;
 			case "ORGANLIST":
 				ls_sql = @"select * from sys_organ where state='正常'";
-				var values = cnn.GetSQLJSon(ls_sql);
+				var values = this.cnn.GetSQLJSon(ls_sql);
 				ls_result = g.xjson.to_string(values);
 				break;
 			case "SYS_CONFIG":
@@ -464,6 +463,10 @@ select id as billid from datachange_proclog where id='{0}' group by id
 				}
 				break;
 			case "HEARTBEAT":    //心跳检测
+				break;
+			default:    // the one-argument form, GetServiceProperty("Corpid"): the item is a key of the configuration
+				ls_result = sys_config.FirstOrDefault(kv => kv.Key.Equals(ls_item, StringComparison.OrdinalIgnoreCase)).Value
+					?? Jalmevik.Forest.UnimassService<Jalmevik.Forest.ForestServer<Server.Token>>.sys_config.FirstOrDefault(kv => kv.Key.Equals(ls_item, StringComparison.OrdinalIgnoreCase)).Value;
 				break;
 		}
 		Write(ls_result);
@@ -563,6 +566,8 @@ select id as billid from datachange_proclog where id='{0}' group by id
 		var hc = new Jalmevik.Forest.HttpConnection();
 		hc.Open(iniurl, ls_ServerInfo);
 		hc.Database = Jalmevik.Forest.ForestJson.GetItem(js, "Database");
+		ls_result = hc.ServiceInvoke(Jalmevik.Forest.ForestJson.GetItem(js, "Func"), ldw_parm) as string;
+		if (hc.IsCompleted != 1) throw new Jalmevik.ServerWarningException(hc.ErrorMessage);
 		Write(ls_result);
 	}
 	public void SQLBuildMariaDBInsertFile()

@@ -194,7 +194,25 @@ partial class Action : Broker
 
     [PublicCommand]
     public void DataExchangeProcess()
-    { }
+    {
+        string billid = Request.Json.GetString("billid");
+        if (billid == string.Empty) throw new ServerWarningException("单据编号不能为空!");
+        IForestConnection cnn = this.cnn;
+        if (NoName.ModuleFileName.ToLower() == "puma")
+        {
+            cnn = BaseConnection.GetConnection("", "ServerConfig");
+            cnn.Database = "db" + corpid;
+            cnn.Open(NoName.ApplicationPath + "\\" + NoName.ModuleFileName + ".ini", "ServerConfig");
+        }
+        var sh = ShopExchange.GetShopExchange(UnimassService<ForestServer<Server.Token>>.sys_config["MisType"]) as ShopExchange;
+        sh.corpid = corpid;
+        sh.organ = organ;
+        lock (__Locker__)
+        {
+            if (!sh.DataExchangeProcess(cnn, billid)) throw new ServerWarningException(sh.Errmsg);
+        }
+        Write("True");
+    }
 
     public void DeleteTempFile()
     {

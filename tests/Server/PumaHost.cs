@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -20,6 +21,7 @@ namespace Jalmevik.Tests.Server
 	{
 		public static readonly string Bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "bin"));
 		static readonly string Schema = Path.GetFullPath(Path.Combine(Bin, "..", "009_Jalmevik", "puma-schema.sh"));
+		static readonly string HqSchema = Path.GetFullPath(Path.Combine(Bin, "..", "009_Jalmevik", "hq-schema.sql"));
 
 		public readonly string Dir = Path.Combine(Path.GetTempPath(), "puma-" + Guid.NewGuid().ToString("N"));
 		public readonly int HttpPort = FreePort(), DbPort = FreePort();
@@ -48,17 +50,18 @@ namespace Jalmevik.Tests.Server
 		}
 
 		/// <param name="ini">More of Puma.ini, after [Main] (which names the database and ports).</param>
-		public PumaHost(string ini = "")
+		/// <param name="name">The program's name: Puma, or Tiger for a head office (the code branches on it).</param>
+		public PumaHost(string ini = "", string name = "Puma")
 		{
 			_data = Path.Combine(Dir, "mariadb");
 			_sock = Path.Combine(_data, "s.sock");
 			Directory.CreateDirectory(_data);
 			foreach (string file in Directory.GetFiles(Bin))
-				if (!file.EndsWith(".ini")) File.Copy(file, Path.Combine(Dir, Path.GetFileName(file)));
-			File.WriteAllText(Path.Combine(Dir, "Puma.ini"), "[Main]\r\nDBMS=MariaDB\r\nServerIP=127.0.0.1:" + DbPort
+				if (!file.EndsWith(".ini")) File.Copy(file, Path.Combine(Dir, Path.GetFileName(file).StartsWith("Puma.exe") ? name + Path.GetFileName(file).Substring(4) : Path.GetFileName(file)));
+			File.WriteAllText(Path.Combine(Dir, name + ".ini"), "[Main]\r\nDBMS=MariaDB\r\nServerIP=127.0.0.1:" + DbPort
 				+ "\r\nDatabase=puma\r\nLogid=puma\r\nLogPass=puma\r\nListenPort=" + HttpPort + "\r\nCorpID=500001\r\nOrgan=0001\r\n"
 				+ (ini.Length > 0 ? ini : "[ServerConfig]\r\nServer=127.0.0.1\r\nPort=" + FreePort() + "\r\n"));
-			var psi = new ProcessStartInfo("mono", "Puma.exe") { WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+			var psi = new ProcessStartInfo("mono", name + ".exe") { WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
 			psi.EnvironmentVariables["MONO_IOMAP"] = "all";
 			_puma = Process.Start(psi);
 			_puma.OutputDataReceived += (s, e) => { };
@@ -79,13 +82,19 @@ namespace Jalmevik.Tests.Server
 			return Run("sh", "-c \"mariadb --no-defaults --default-character-set=utf8mb4 --socket=" + _sock + " " + database + " < '" + file + "'\"").ExitCode == 0;
 		}
 
-		public void StartDatabase(string seed = "")
+		/// <param name="hq">Head-office databases (db&lt;corpid&gt;) to make beside puma: the puma schema and hq-schema.sql.</param>
+		public void StartDatabase(string seed = "", params string[] hq)
 		{
 			Run("mariadb-install-db", "--no-defaults --user=root --datadir=" + _data + "/data --auth-root-authentication-method=normal");
 			_mariadb = Run("mariadbd", "--no-defaults --user=root --datadir=" + _data + "/data --socket=" + _sock + " --bind-address=127.0.0.1 --port=" + DbPort
 				+ " --lower-case-table-names=1 --character-set-server=utf8mb4 --collation-server=utf8mb4_general_ci --pid-file=" + _data + "/p.pid", false);
 			for (int i = 0; i < 60 && !Sql("drop user if exists ''@'localhost'; create database puma", ""); i++) Thread.Sleep(500);
-			Assert.Equal(0, Run("sh", "-c \"'" + Schema + "' | mariadb --no-defaults --socket=" + _sock + " puma\"").ExitCode);
+			foreach (string db in new[] { "puma" }.Concat(hq))
+			{
+				Assert.True(db == "puma" || Sql("create database " + db, ""));
+				Assert.Equal(0, Run("sh", "-c \"'" + Schema + "' | mariadb --no-defaults --socket=" + _sock + " " + db + "\"").ExitCode);
+				Assert.True(db == "puma" || Sql(File.ReadAllText(HqSchema), db), "hq-schema.sql failed");
+			}
 			if (seed.Length > 0) Assert.True(Sql(seed), "the seed SQL failed");
 			Assert.True(Sql("create user puma identified by 'puma'; grant all on *.* to puma", ""));
 		}

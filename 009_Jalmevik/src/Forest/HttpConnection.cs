@@ -304,15 +304,19 @@ namespace Jalmevik.Forest
 			return true;
 		}
 
+		/// <summary>A file of the server's Temp folder (the "File" reply of GetSQLJSon), which the server drops once sent.</summary>
 		public override bool GetFile(string remoteFile, string localFile)
 		{
-			return GetFile(string.Empty, remoteFile, localFile);
+			return GetFile("Temp", remoteFile, localFile);
 		}
 
+		/// <summary>The server's package folder (PrnStyle...) as the zip &lt;folder&gt;.dll beside the program.</summary>
 		public bool GetPackageFolder(string folder)
 		{
-			Invoke("GetPackageFolder", new xdic("folder", folder));
-			return IsCompleted == 1;
+			byte[] reply = Call("GetPackageFolder", new xdic("folder", folder), null);
+			if (reply == null) return false;
+			File.WriteAllBytes(Path.Combine(NoName.ApplicationPath, folder + ".dll"), reply);
+			return true;
 		}
 
 		/// <summary>The client's update package item saved as resultFile.</summary>

@@ -3,3 +3,6 @@
 namespace Velvovio.Reflection { }
 namespace Jalmevik.Net { }
 namespace Welteza.Jalmevik.Function { }
+// ... and that the n_eShop adapters name so.
+namespace Sybase.PowerBuilder { }
+namespace Velvovio.Forest { }

@@ -30,6 +30,9 @@ namespace Jalmevik.Mass
 			AppDomain.CurrentDomain.ProcessExit += (s, e) => stopped.Set();
 
 			type.GetMethod("OnStart", flags).Invoke(service, new object[] { new string[0] });
+			// VeldavioConnection calls the server's HTTP port + 100 (7296: 7396).
+			var listen = service.GetType().GetProperty("ListenPort", flags);
+			if (listen != null) brokerPort = (int)listen.GetValue(service) + 100;
 			TcpListener broker = ListenVeldavio(brokerPort);
 			Console.WriteLine(service.ServiceName + " started; Ctrl+C stops it.");
 			stopped.WaitOne();

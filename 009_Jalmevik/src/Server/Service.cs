@@ -152,8 +152,8 @@ namespace Server
 			if(_sqlcnn == null) _sqlcnn = new SQLDbConnection();
 			sys_config["Mac"] = base_function.GetMac();
 			sys_config["corpid"] = Options.GetString("Main","CorpID");
-			sys_config["Organ"] = Options.GetString("Main","Organ");
-			sys_config["MisType"] = Options.GetString("Main","MisType");
+			sys_config["organ"] = Options.GetString("Main","Organ");
+			MisType = sys_config["MisType"] = Options.GetString("Main","MisType");
 			sys_config["iniFile"] = NoName.ApplicationPath + "\\" + NoName.ModuleFileName + ".ini";
 			using(SQLDbConnection conn = sqlcnn.Clone() as SQLDbConnection)
 			{
@@ -431,6 +431,8 @@ namespace Server
 			}catch{}
 			
 			cfg["sys_config"] = cfg_config;
+			foreach(String key in new String[]{"eShopType","DebitType","MoreServer","RemoveItem"})
+				if(cfg_config.ContainsKey(key)) sys_config[key] = cfg_config[key];
 			}
 			
 			
@@ -1482,10 +1484,10 @@ select '正禾软件' as message from system_config where code='MS'
 				{
 					case "jalmevik.v6":
 					case "v6":
-						if(!(dic.GetItem("CorpID") == sys_config["CorpID"]
+						if(!(dic.GetItem("CorpID") == sys_config["corpid"]
 						   && dic.GetItem("Organ") == sys_config["Organ"]
 						  )) continue;
-						CorpID = sys_config["CorpID"];
+						CorpID = sys_config["corpid"];
 						organ = sys_config["Organ"];
 						try
 						{

@@ -71,7 +71,7 @@ namespace Server
                 {
                     cnn_Readonly = new VeldavioConnection();
                     cnn_Readonly.Database = "db" + UnimassService<ForestServer<Token>>.sys_config["corpid"];
-                    cnn_Readonly.Open("Puma.ini", "ServerConfig");
+                    cnn_Readonly.Open(UnimassService<ForestServer<Token>>.sys_config["iniFile"], "ServerConfig");
 
                     asql = "select * from vip_orders where busdate>=date_format(now(),'%Y-%m-%d') and paytype='paytype' and status<>9";
                     List<xdic> rows_api = cnn_Readonly.GetSQLJSon(asql);
