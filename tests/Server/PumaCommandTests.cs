@@ -28,8 +28,12 @@ insert into db500001.sell_waste_day(selldate,posid,receipt,code,barcode,amount,s
 	values(now(),'P01','00000001','10000001','690001',2,10,5,'单品销售','01','B1');
 insert into db500001.vip_orders(busdate,paytype,status,billid,organ,posid,receipt,card_id,sum_pay,resume,parm)
 	values(now(),'储值卡',0,'B1','0001','P01','00000001','C001',10,'消费','');
+insert into db500001.vip_cards(book_id,card_id,card_face,customer_id,card_type,agent_type,organ,card_money,password,state) values('K1','C001','C0001','U1','储值卡','会员卡','0001',100,'1','正常');
 insert into db500001.vip_hmcx(kd,code) values('K1','10000001');
-insert into db500001.poslist(corpid,posid,ipaddress,mac,guid,type,statu) values('500001','S01','127.0.0.1','m','g','Puma','正常');
+insert into db500001.poslist(corpid,posid,ipaddress,mac,guid,type,statu,serverid) values('500001','S01','127.0.0.1','m','g','Puma','正常',''),('500001','P01','127.0.0.2','m','g','LINPOS','正常','S01');
+-- what the head office answers to a request that names no database (the store's configuration, its servers) is in its own puma
+insert into puma.system_config(corpid,code,message,status) values('500001','MS','0001',1);
+insert into puma.poslist(corpid,posid,ipaddress,mac,guid,type,statu) values('500001','S01','127.0.0.1','m','g','Puma','正常');
 ", "db500001");
 			Store = new PumaHost("[ServerConfig]\r\nServer=127.0.0.1\r\nPort=" + Hq.HttpPort + "\r\n[CardServerInfo]\r\nServer=127.0.0.1\r\nPort=" + Hq.HttpPort + "\r\nDatabase=db500001\r\n");
 			Store.StartDatabase(@"set sql_mode='';
@@ -205,6 +209,23 @@ insert into weborder_chi(id,code,amount) values(1,'10000001',3);
 			Assert.Equal("222", _cnn.GetString("select password from receiver where code='R01'"));
 			Assert.False(_cnn.ChangePassword("receiver", "R01", "111", "333"));
 			Assert.Contains("旧密码校验失败", _cnn.ErrorMessage);
+		}
+
+		[Fact]
+		public void CardServerAndRelayedCommands()
+		{
+			Assert.Equal("OK", (xjson.to_object(Call("ChangePassword", "table", "vip_cards", "id", "C0001", "old", "1", "new", "2")) as xdic).GetString("status"));
+			using (var hq = _f.Hq.Connection())
+			{
+				hq.Database = "db500001";
+				Assert.Equal(Maxvip.VipCard.EncodePassword("2"), hq.GetString("select password from vip_cards where card_face='C0001'"));
+				Assert.Equal("True", Call("GetServiceResult", "parm", xjson.to_string(new xdic("ServerInfo", "ServerConfig", "Database", "db500001", "Func", "UpPosProcess", "posid", "P09", "mac", "m", "guid", "g"))));
+				Assert.Equal("500001", hq.GetString("select corpid from u_poslist where posid='P09'"));
+			}
+			Refused("GetCardMoney", "无效的卡号输入", "parm", "{\"nature\":\"1\"}");
+			Refused("GetServiceResult", "ServerInfo参数无效", "parm", "{}");
+			Refused("PlatformAPI", "无效的接口", "card_id", "C001");
+			Assert.Equal("访问令牌无效。", Call("Authen", "ApplicationKey", "x"));
 		}
 	}
 }

@@ -82,7 +82,7 @@ namespace Jalmevik.Tests.Server
 			return Run("sh", "-c \"mariadb --no-defaults --default-character-set=utf8mb4 --socket=" + _sock + " " + database + " < '" + file + "'\"").ExitCode == 0;
 		}
 
-		/// <param name="hq">Head-office databases (db&lt;corpid&gt;) to make beside puma: the puma schema and hq-schema.sql.</param>
+		/// <param name="hq">Head-office databases (db&lt;corpid&gt;) to make beside puma; each, and puma, gets the puma schema and hq-schema.sql.</param>
 		public void StartDatabase(string seed = "", params string[] hq)
 		{
 			Run("mariadb-install-db", "--no-defaults --user=root --datadir=" + _data + "/data --auth-root-authentication-method=normal");
@@ -93,7 +93,7 @@ namespace Jalmevik.Tests.Server
 			{
 				Assert.True(db == "puma" || Sql("create database " + db, ""));
 				Assert.Equal(0, Run("sh", "-c \"'" + Schema + "' | mariadb --no-defaults --socket=" + _sock + " " + db + "\"").ExitCode);
-				Assert.True(db == "puma" || Sql(File.ReadAllText(HqSchema), db), "hq-schema.sql failed");
+				Assert.True(Sql(File.ReadAllText(HqSchema), db), "hq-schema.sql failed");
 			}
 			if (seed.Length > 0) Assert.True(Sql(seed), "the seed SQL failed");
 			Assert.True(Sql("create user puma identified by 'puma'; grant all on *.* to puma", ""));

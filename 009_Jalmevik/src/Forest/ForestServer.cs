@@ -163,7 +163,7 @@ namespace Jalmevik.Forest
 				if (status == 200 && response.File != null)
 				{
 					http.ContentType = "application/octet-stream";
-					body = File.ReadAllBytes(response.File);
+					body = response.File;
 				}
 				else
 				{

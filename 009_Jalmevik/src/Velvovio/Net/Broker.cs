@@ -100,7 +100,8 @@ namespace Velvovio.Net
 	{
 		private readonly VeldavioResponse _veldavio;
 		internal readonly StringBuilder Text = new StringBuilder();
-		internal string File;
+		/// <summary>The file a command sent, read when it was sent (commands may delete it right after).</summary>
+		internal byte[] File;
 		public string ContentType { get; set; } = "text/plain; charset=utf-8";
 
 		public BrokerResponse()
@@ -121,7 +122,7 @@ namespace Velvovio.Net
 		public void WriteFile(string file)
 		{
 			if (_veldavio != null) _veldavio.WriteFile(file);
-			else File = file;
+			else File = System.IO.File.ReadAllBytes(file);
 		}
 	}
 
