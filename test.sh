@@ -3,7 +3,13 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
-for project in Jalmevik.csproj 003_g/example/example.csproj stubs/Stubs.csproj SMx.csproj Puma.csproj tests/Jalmevik.Tests.csproj; do
+# Tests with windows (Smart) need an X display: a private Xvfb when none is set.
+if [ -z "${DISPLAY:-}" ]; then
+	Xvfb :99 -screen 0 800x600x24 >/dev/null 2>&1 &
+	trap 'kill $! 2>/dev/null' EXIT
+	export DISPLAY=:99
+fi
+for project in Jalmevik.csproj 003_g/example/example.csproj stubs/Stubs.csproj SMx.csproj Puma.csproj Smart.csproj tests/Jalmevik.Tests.csproj; do
 	dotnet build "$project" -nologo -v q -clp:ErrorsOnly
 done
 packages="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: *//')"

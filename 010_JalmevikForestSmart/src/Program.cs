@@ -71,7 +71,7 @@ internal static class Program
     static void Main()
     {
         // Installed first so that a failure anywhere in startup is still saved through
-        // Kid.SaveException.
+        // g.xerr.save_exception.
         AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(CurrentDomain_UnhandledException);
         XLocker locker = new XLocker();
         // Returns at once when the lock is not obtained, before any setting or folder is touched.
@@ -110,8 +110,6 @@ internal static class Program
                         
             zg.ServerName = Options.GetString("Main", "Server");
             zg.ServerPort = Options.GetString("Main", "Port", "7296");
-            // The port read from the ini file is always replaced by 7296.
-            zg.ServerPort = "7296";
 
             if (!InitConfig()) goto END;
             
@@ -214,7 +212,7 @@ internal static class Program
     }
     static void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
     {
-        Kid.SaveException(e.ExceptionObject as Exception);
+        g.xerr.save_exception(e.ExceptionObject as Exception);
     }
 
     //检查是否有新的程序包
@@ -225,7 +223,6 @@ internal static class Program
         int port = 7296;
         server_name = Options.GetString("Main", "Server");
         server_port = Options.GetString("Main", "Port", "7296");
-        server_port = "7296";
         // With no server saved, the background check returns and never runs.
         if (server_name == string.Empty) return;
         if (base_function.IsNumber(server_port)) port = int.Parse(server_port);
@@ -310,10 +307,8 @@ internal static class Program
         if (reader.Read())
         {
             server_name = reader.IsDBNull(0) ? string.Empty : reader.GetString(0);
-            // A NULL port falls back to 7296 and the value read is then overwritten with 7296
-            // anyway, so the stored port never takes effect here.
+            // A NULL port falls back to 7296.
             server_port = reader.IsDBNull(1) ? 7296 : reader.GetInt32(1);
-            server_port = 7296;
         }
         reader.Close();
         // A missing host or a port below 1000 counts as unset and sends the user to the server
@@ -324,6 +319,8 @@ internal static class Program
             FindServerForm frm = new FindServerForm();
             dr = frm.ShowDialog();
             if (dr != DialogResult.OK) return false;
+            server_name = zg.Host;
+            server_port = zg.Port;
             // This delete-and-insert statement is replaced two lines below before it runs; only
             // the insert-if-missing plus update is executed.
             sql = @"delete from SNAKESERVER where corpid='{0}' and code='{1}';
@@ -384,9 +381,8 @@ update SNAKESERVER set serverhost='{2}',serverport={3} where corpid='{0}' and co
                 if (ru != DialogResult.OK) goto END;
                 server = frm.Tag.ToString();
                 p = server.IndexOf(",");
-                // The port is split off only when the comma comes after index 9, so "host,port"
-                // with a host of nine characters or fewer is taken whole as the host.
-                if (p > 9)
+                // "host,port"; text without a comma is the host alone.
+                if (p > 0)
                 {
                     Host = server.Substring(0, p);
                     Port = server.Substring(p + 1);
@@ -400,8 +396,6 @@ update SNAKESERVER set serverhost='{2}',serverport={3} where corpid='{0}' and co
                     MessageBox.Show("未能正确配置服务器信息！");
                     return false;
                 }
-                // Whatever port was typed, only its format is checked; 7296 is always stored.
-                Port = "7296";
                 Options.SetString("Main", "Server", Host);
                 Options.SetString("Main", "Port", Port);
                 Options.Save();
@@ -421,7 +415,6 @@ update SNAKESERVER set serverhost='{2}',serverport={3} where corpid='{0}' and co
             {
                 Host = Options.GetString("Main", "Server");
                 Port = Options.GetString("Main", "Port", "7296");
-                Port = "7296";
                 if (Host == string.Empty)
                 {
                     bAskServer = true;

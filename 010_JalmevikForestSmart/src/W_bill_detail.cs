@@ -123,7 +123,7 @@ namespace Jalmevik.Forest.Smart
                     {
                         iR_Temp.Close();
 
-                        iR_Temp = sqldata.GetReader("select 1 from dataxxxchange_chi where id='{0}'", BillID);
+                        iR_Temp = sqldata.GetReader("select 1 from datachange_chi where id='{0}'", BillID);
                         found = iR_Temp.Read();
                         iR_Temp.Close();
                         if (found)
@@ -153,6 +153,9 @@ namespace Jalmevik.Forest.Smart
             
             RemoveItems = Options.GetString("RemoveItem", BillType, "");
             FontConfig  = Options.GetString("FontConfig", BillType, "");
+            // ChooseType ALL (or unset): a barcode must match whole; another type offers the
+            // barcodes a scan matches in w_commodity_choose.
+            ab_choose = Options.GetString("Main", "ChooseType", "ALL") != "ALL" && Options.GetString("Main", "ChooseType") != string.Empty;
 
             //是否有订单?
             this.OrderID = as_id;
@@ -452,6 +455,12 @@ namespace Jalmevik.Forest.Smart
                 dw = new DataWindowColumn();
                 dw.ColumnName = "expiredate";
                 dw.ColTitle = "有效期";
+                if (RemoveItems.IndexOf(dw.ColTitle) < 0)
+                {
+                    dwcolumn.Add(dw);
+                }
+
+                dw = new DataWindowColumn();
                 dw.ColumnName = "makedate";
                 dw.ColTitle = "生产日期";
                 if (RemoveItems.IndexOf(dw.ColTitle) < 0)

@@ -211,8 +211,8 @@ namespace Jalmevik.Forest.Smart
                 this.tabPage1.Controls.Add(this.buttons[li_box]);
 		
 				// Highlights and preselects the shop saved in the main options; the section name
-				// is compared with "DepartCode->ShopCode".
-				if (Options.GetString("Main","DepartCode") + "->" + Options.GetString("Main","ShopCode")== ls_str)
+				// is compared with "CorpDepart->ShopCode".
+				if (Options.GetString("Main","CorpDepart") + "->" + Options.GetString("Main","ShopCode")== ls_str)
 				{
 					this.ShopCode = ls_str;
 					this.buttons[li_box].BackColor = SystemColors.ActiveCaptionText;

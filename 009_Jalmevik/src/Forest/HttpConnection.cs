@@ -36,11 +36,16 @@ namespace Jalmevik.Forest
 			DBMS = "HTTP";
 		}
 
-		public string Host { get { return ServerName; } }
+		public string Host
+		{
+			get { return ServerName; }
+			set { ServerName = value; }
+		}
 
 		public int Port
 		{
 			get { int port; return int.TryParse(ServerPort, out port) ? port : 0; }
+			set { ServerPort = value.ToString(CultureInfo.InvariantCulture); }
 		}
 
 		public override string Database

@@ -236,5 +236,50 @@ namespace Jalmevik.Forest
 			bool hasWhere = Regex.IsMatch(head.Substring(Math.Max(head.LastIndexOf(")", StringComparison.Ordinal), 0)), @"\swhere\s", RegexOptions.IgnoreCase);
 			return head + (hasWhere ? "" : " where 1=1 ") + where + sql.Substring(at);
 		}
+
+		/// <summary>
+		/// Applies an update the program downloaded before it starts; false tells the caller to end
+		/// (a restarted copy takes over). HttpConnection.GetUpdatePackage unpacks a package in
+		/// place, so nothing is left pending here.
+		/// </summary>
+		public static bool AutoUpdate()
+		{
+			return true;
+		}
+
+		/// <summary>
+		/// Fetches the program's update package once from the server in [Main] Server/Port of
+		/// its ini; no server or no package leaves the program as it is.
+		/// </summary>
+		public static void GetUpdatePackage()
+		{
+			var options = new OptionCarry(Path.Combine(NoName.ApplicationPath, NoName.ModuleFileName + ".ini"));
+			var hc = new HttpConnection { ServerName = options.GetString("Main", "Server"), ServerPort = options.GetString("Main", "Port", "7296") };
+			if (hc.ServerName.Length > 0 && hc.Connect()) hc.GetUpdatePackage();
+		}
+
+		[System.Runtime.InteropServices.DllImport("kernel32.dll")]
+		private static extern bool SetLocalTime(ref SYSTEMTIME time);
+
+		private struct SYSTEMTIME
+		{
+			public ushort Year, Month, DayOfWeek, Day, Hour, Minute, Second, Milliseconds;
+		}
+
+		/// <summary>
+		/// Sets the machine's clock to the server's time. On Windows through SetLocalTime; elsewhere
+		/// (setting the clock needs root) a stand-in that only logs the time it was given.
+		/// </summary>
+		public static void SetDateTime(string datetime)
+		{
+			DateTime t = DateTime.Parse(datetime);
+			if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+			{
+				xlog.write("SetDateTime: the clock is not set off Windows (server time " + t.ToString("yyyy-MM-dd HH:mm:ss") + ")");
+				return;
+			}
+			var st = new SYSTEMTIME { Year = (ushort)t.Year, Month = (ushort)t.Month, Day = (ushort)t.Day, Hour = (ushort)t.Hour, Minute = (ushort)t.Minute, Second = (ushort)t.Second };
+			SetLocalTime(ref st);
+		}
 	}
 }
