@@ -6,7 +6,8 @@ export MONO_IOMAP=all
 # Tests with windows (Smart) need an X display: a private Xvfb when none is set.
 if [ -z "${DISPLAY:-}" ]; then
 	Xvfb :99 -screen 0 800x600x24 >/dev/null 2>&1 &
-	trap 'kill $! 2>/dev/null' EXIT
+	xvfb=$!
+	trap 'kill $xvfb 2>/dev/null' EXIT
 	export DISPLAY=:99
 fi
 for project in Jalmevik.csproj 003_g/example/example.csproj stubs/Stubs.csproj SMx.csproj Puma.csproj Smart.csproj tests/Jalmevik.Tests.csproj; do

@@ -19,7 +19,9 @@ namespace Jalmevik.Forest {
             get { return sqlitedbfile; }
             set {
                 sqlitedbfile = value;
-                this.ConnectionString = "data source=" + sqlitedbfile;
+                // SQLite's native library opens the file itself, out of reach of Mono's
+                // MONO_IOMAP: the callers' backslash paths get the platform's separator.
+                this.ConnectionString = "data source=" + (sqlitedbfile == null ? null : sqlitedbfile.Replace('\\', Path.DirectorySeparatorChar));
             }
         }
 
