@@ -35,7 +35,7 @@ insert into RECEIVER values('1001','张三','secret','正常');");
 		}
 
 		[Fact]
-		public void OnFirstRunSmartFindsTheServerPicksTheStoreDownloadsItsDatabaseAndLetsAnOperatorIn()
+		public void OnFirstRunSmartFindsTheServerPicksTheStoreDownloadsItsDatabaseAndLetsAnOperatorInOnce()
 		{
 			using (var puma = new PumaHost())
 			{
@@ -88,6 +88,9 @@ insert into RECEIVER values('1001','张三','secret','正常');");
 					Assert.False(XDisplay.IsShown(login, false), "the operator was refused");
 					Assert.NotNull(XDisplay.Find("盘点", 5));
 					Assert.NotNull(XDisplay.Find("更新", 5));
+					Process second = Process.Start(psi);
+					Assert.True(second.WaitForExit(20000), "a second copy runs beside the first");
+					Assert.False(smart.HasExited);
 					var ini = new OptionCarry(Path.Combine(dir, "Smart.ini"));
 					Assert.Equal("127.0.0.1", ini.GetString("Main", "Server"));
 					Assert.Equal(puma.HttpPort.ToString(), ini.GetString("Main", "Port"));
