@@ -3,14 +3,14 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
-# Windows Forms (Maxpos) needs an X display: without one, a private Xvfb is started for the run.
-if [ -z "${DISPLAY:-}" ] && command -v Xvfb >/dev/null; then
+# Tests with windows (Maxpos, Smart) need an X display: a private Xvfb when none is set.
+if [ -z "${DISPLAY:-}" ]; then
 	Xvfb :99 -screen 0 1024x768x24 >/dev/null 2>&1 &
-	xvfb_pid=$!
-	trap 'kill $xvfb_pid 2>/dev/null || true' EXIT
+	xvfb=$!
+	trap 'kill $xvfb 2>/dev/null' EXIT
 	export DISPLAY=:99
 fi
-for project in Jalmevik.csproj 003_g/example/example.csproj stubs/Stubs.csproj SMx.csproj Puma.csproj Maxpos.csproj tests/Jalmevik.Tests.csproj; do
+for project in Jalmevik.csproj 003_g/example/example.csproj stubs/Stubs.csproj SMx.csproj Puma.csproj Maxpos.csproj Smart.csproj tests/Jalmevik.Tests.csproj; do
 	dotnet build "$project" -nologo -v q -clp:ErrorsOnly
 done
 packages="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: *//')"

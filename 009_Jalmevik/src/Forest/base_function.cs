@@ -85,24 +85,6 @@ namespace Jalmevik.Forest
 			return body + ((10 - sum % 10) % 10).ToString();
 		}
 
-		[System.Runtime.InteropServices.DllImport("kernel32.dll")]
-		private static extern bool SetLocalTime(ref SystemTime time);
-
-		[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
-		private struct SystemTime { public short Year, Month, DayOfWeek, Day, Hour, Minute, Second, Milliseconds; }
-
-		/// <summary>
-		/// Sets the machine's clock (Windows only, with the right to do so); false when it is not
-		/// set. Elsewhere the clock is the system's business (NTP) and is left alone.
-		/// </summary>
-		public static bool SetDateTime(string value)
-		{
-			DateTime t;
-			if (Environment.OSVersion.Platform != PlatformID.Win32NT || !DateTime.TryParse(value, out t)) return false;
-			var st = new SystemTime { Year = (short)t.Year, Month = (short)t.Month, Day = (short)t.Day, Hour = (short)t.Hour, Minute = (short)t.Minute, Second = (short)t.Second, Milliseconds = (short)t.Millisecond };
-			return SetLocalTime(ref st);
-		}
-
 		/// <summary>
 		/// Applies a downloaded update before the program starts; false would stop the start. The
 		/// update package is unpacked in place when it is fetched (HttpConnection.GetUpdatePackage),
@@ -274,6 +256,41 @@ namespace Jalmevik.Forest
 			string head = sql.Substring(0, at);
 			bool hasWhere = Regex.IsMatch(head.Substring(Math.Max(head.LastIndexOf(")", StringComparison.Ordinal), 0)), @"\swhere\s", RegexOptions.IgnoreCase);
 			return head + (hasWhere ? "" : " where 1=1 ") + where + sql.Substring(at);
+		}
+
+		/// <summary>
+		/// Fetches the program's update package once from the server in [Main] Server/Port of
+		/// its ini; no server or no package leaves the program as it is.
+		/// </summary>
+		public static void GetUpdatePackage()
+		{
+			var options = new OptionCarry(Path.Combine(NoName.ApplicationPath, NoName.ModuleFileName + ".ini"));
+			var hc = new HttpConnection { ServerName = options.GetString("Main", "Server"), ServerPort = options.GetString("Main", "Port", "7296") };
+			if (hc.ServerName.Length > 0 && hc.Connect()) hc.GetUpdatePackage();
+		}
+
+		[System.Runtime.InteropServices.DllImport("kernel32.dll")]
+		private static extern bool SetLocalTime(ref SYSTEMTIME time);
+
+		private struct SYSTEMTIME
+		{
+			public ushort Year, Month, DayOfWeek, Day, Hour, Minute, Second, Milliseconds;
+		}
+
+		/// <summary>
+		/// Sets the machine's clock to the server's time. On Windows through SetLocalTime; elsewhere
+		/// (setting the clock needs root) a stand-in that only logs the time it was given.
+		/// </summary>
+		public static void SetDateTime(string datetime)
+		{
+			DateTime t = DateTime.Parse(datetime);
+			if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+			{
+				xlog.write("SetDateTime: the clock is not set off Windows (server time " + t.ToString("yyyy-MM-dd HH:mm:ss") + ")");
+				return;
+			}
+			var st = new SYSTEMTIME { Year = (ushort)t.Year, Month = (ushort)t.Month, Day = (ushort)t.Day, Hour = (ushort)t.Hour, Minute = (ushort)t.Minute, Second = (ushort)t.Second };
+			SetLocalTime(ref st);
 		}
 	}
 }
