@@ -280,7 +280,8 @@ namespace Jalmevik.Forest.Maxpos
 		private static void GetUpdatePackage(object state)
 		{
 			string serverIP = Options.GetString("ServerConfig", "Server");
-			string serverPort = Options.GetString("ServerConfig", "ServerPort", "7296");
+			// The port is kept under Port (the splash writes it there), ServerPort in older files.
+			string serverPort = Options.GetString("ServerConfig", "Port", Options.GetString("ServerConfig", "ServerPort", "7296"));
 			//相关设备初始化
 			HttpConnection zg = new HttpConnection();
 			zg.ServerName = serverIP;

@@ -409,11 +409,10 @@ namespace Jalmevik.Forest
 
 		public override List<string> SQLBuildMariaDBInsertFile(string sql, string table, string filePrefix, string option, int rows, string dropColumns = "", string autoCreate = "")
 		{
-			var files = xjson.to_object(Checked("SQLBuildMariaDBInsertFile", new xdic("sql", sql, "table", table, "option", option,
-				"rows", rows, "dropcolumn", dropColumns, "autocreate", autoCreate, "db", Database))) as object[];
-			var list = new List<string>();
-			if (files != null) foreach (object file in files) list.Add(Convert.ToString(file));
-			return list;
+			// The server answers the file names, each followed by a comma.
+			string files = Checked("SQLBuildMariaDBInsertFile", new xdic("sql", sql, "table", table, "option", option,
+				"rows", rows, "dropcolumn", dropColumns, "autocreate", autoCreate, "db", Database));
+			return new List<string>(files.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
 		}
 
 		public override int int32(string sql, params object[] args)
