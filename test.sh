@@ -3,13 +3,6 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
-# Windows Forms (Maxpos) needs an X display: without one, a private Xvfb is started for the run.
-if [ -z "${DISPLAY:-}" ] && command -v Xvfb >/dev/null; then
-	Xvfb :99 -screen 0 1024x768x24 >/dev/null 2>&1 &
-	xvfb_pid=$!
-	trap 'kill $xvfb_pid 2>/dev/null || true' EXIT
-	export DISPLAY=:99
-fi
 for project in Jalmevik.csproj 003_g/example/example.csproj stubs/Stubs.csproj SMx.csproj Puma.csproj Maxpos.csproj tests/Jalmevik.Tests.csproj; do
 	dotnet build "$project" -nologo -v q -clp:ErrorsOnly
 done
