@@ -25,6 +25,19 @@ namespace Jalmevik.Tests.Maxpos
 		{
 			_xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 1024x768x24 -nolisten tcp") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
 			Display = ":" + _xvfb.StandardOutput.ReadLine();
+			try
+			{
+				Start();
+			}
+			catch
+			{
+				Dispose();
+				throw;
+			}
+		}
+
+		void Start()
+		{
 			Puma.StartDatabase(@"set sql_mode='';
 insert into poslist(corpid,posid,mac,guid,serverid,type) values('500001','" + PosId + @"','','','0001','LINPOS');
 insert into sys_organ(corpid,code,name) values('500001','0001','一号店');
