@@ -3,12 +3,14 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
-# Tests with windows (Maxpos, Smart) need an X display: a private Xvfb when none is set.
+# Smart's test needs an X display: a private Xvfb on a free display when none is set (the
+# Maxpos tests start their own).
 if [ -z "${DISPLAY:-}" ]; then
-	Xvfb :99 -screen 0 1024x768x24 >/dev/null 2>&1 &
+	n=99; while [ -e /tmp/.X$n-lock ]; do n=$((n + 1)); done
+	Xvfb :$n -screen 0 1024x768x24 >/dev/null 2>&1 &
 	xvfb=$!
 	trap 'kill $xvfb 2>/dev/null' EXIT
-	export DISPLAY=:99
+	export DISPLAY=:$n
 fi
 for project in Jalmevik.csproj 003_g/example/example.csproj stubs/Stubs.csproj SMx.csproj Puma.csproj Maxpos.csproj Smart.csproj tests/Jalmevik.Tests.csproj; do
 	dotnet build "$project" -nologo -v q -clp:ErrorsOnly
