@@ -35,9 +35,15 @@ namespace Stubs.Gateways
 				try { c = _listener.GetContext(); } catch { return; }
 				string body = new StreamReader(c.Request.InputStream, Encoding.UTF8).ReadToEnd();
 				int status = 200;
-				string reply, type = "application/json";
-				lock (this) reply = Answer(c.Request, body, ref status, ref type);
-				byte[] bytes = Encoding.UTF8.GetBytes(reply);
+				string reply = null, type = "application/json";
+				byte[] bytes;
+				lock (this)
+				{
+					bytes = AnswerFile(c.Request, body);
+					if (bytes == null) reply = Answer(c.Request, body, ref status, ref type);
+					else type = "application/octet-stream";
+				}
+				bytes = bytes ?? Encoding.UTF8.GetBytes(reply);
 				c.Response.StatusCode = status;
 				c.Response.ContentType = type + "; charset=utf-8";
 				c.Response.ContentLength64 = bytes.Length;
@@ -48,6 +54,9 @@ namespace Stubs.Gateways
 
 		/// <summary>The reply text to a request whose body is body (read as UTF-8).</summary>
 		protected abstract string Answer(HttpListenerRequest request, string body, ref int status, ref string contentType);
+
+		/// <summary>The bytes of a file the request asks for, or null to have Answer reply.</summary>
+		protected virtual byte[] AnswerFile(HttpListenerRequest request, string body) => null;
 
 		public void Dispose() => _listener.Close();
 	}

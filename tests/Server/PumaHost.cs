@@ -51,7 +51,8 @@ namespace Jalmevik.Tests.Server
 
 		/// <param name="ini">More of Puma.ini, after [Main] (which names the database and ports).</param>
 		/// <param name="name">The program's name: Puma, or Tiger for a head office (the code branches on it).</param>
-		public PumaHost(string ini = "", string name = "Puma")
+		/// <param name="xcfg">The program's xcfg.json (the addresses of the servers it calls), if any.</param>
+		public PumaHost(string ini = "", string name = "Puma", string xcfg = null)
 		{
 			_data = Path.Combine(Dir, "mariadb");
 			_sock = Path.Combine(_data, "s.sock");
@@ -61,6 +62,7 @@ namespace Jalmevik.Tests.Server
 			File.WriteAllText(Path.Combine(Dir, name + ".ini"), "[Main]\r\nDBMS=MariaDB\r\nServerIP=127.0.0.1:" + DbPort
 				+ "\r\nDatabase=puma\r\nLogid=puma\r\nLogPass=puma\r\nListenPort=" + HttpPort + "\r\nCorpID=500001\r\nOrgan=0001\r\n"
 				+ (ini.Length > 0 ? ini : "[ServerConfig]\r\nServer=127.0.0.1\r\nPort=" + FreePort() + "\r\n"));
+			if (xcfg != null) File.WriteAllText(Path.Combine(Dir, "xcfg.json"), xcfg);
 			var psi = new ProcessStartInfo("mono", name + ".exe") { WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
 			psi.EnvironmentVariables["MONO_IOMAP"] = "all";
 			_puma = Process.Start(psi);

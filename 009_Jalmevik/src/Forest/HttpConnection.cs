@@ -302,6 +302,7 @@ namespace Jalmevik.Forest
 		{
 			byte[] reply = Call("GetFile", new xdic("type", dir, "name", name), new xdic("FileType", dir, "FileName", name));
 			if (reply == null) return false;
+			new FileInfo(localFile).Directory.Create();
 			File.WriteAllBytes(localFile, reply);
 			return true;
 		}

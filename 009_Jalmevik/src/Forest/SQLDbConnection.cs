@@ -282,17 +282,18 @@ namespace Jalmevik.Forest
 
 		/// <summary>
 		/// Stores JSON rows in table and returns how many were stored. mode "update" inserts
-		/// each row and updates the columns of a row whose key already exists; other modes are
-		/// those of ForestJson.to_sql.
+		/// each row and updates the columns of a row whose key already exists (SQLite: insert or
+		/// replace); other modes are those of ForestJson.to_sql.
 		/// </summary>
 		public int JsonInsertToTable(object[] rows, string table, string mode, string columns, string dropColumns)
 		{
 			int count = 0;
+			bool sqlite = string.Equals(DBMS, "SQLite", StringComparison.OrdinalIgnoreCase);
 			foreach (xdic row in ForestJson.to_xdiclist(rows))
 			{
-				string sql = ForestJson.to_sql(row, table, mode == "update" ? "insert" : mode, columns, dropColumns, "");
+				string sql = ForestJson.to_sql(row, table, mode == "update" ? (sqlite ? "insert or replace" : "insert") : mode, columns, dropColumns, "");
 				if (sql.Trim().Length == 0) continue;
-				if (mode == "update")
+				if (mode == "update" && !sqlite)
 				{
 					string[] cols = sql.Substring(sql.IndexOf('(') + 1, sql.IndexOf(')') - sql.IndexOf('(') - 1).Split(',');
 					sql = sql.TrimEnd() + " on duplicate key update " + string.Join(",", cols.Select(c => c + "=values(" + c + ")"));

@@ -365,6 +365,7 @@ namespace Server
 						                               ,";"
 						                               ,0);
 										sqlcnn.ExecuteTransaction(ls_sql);
+										LastReadTime = DateTime.Now;
 									}
 									
 								}
@@ -462,7 +463,7 @@ namespace Server
 				{
 					bool bo_isstart = false;
 					if(Environment.OSVersion.Platform != PlatformID.Win32NT)
-						bo_isstart = System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Any(x=>x.RemoteEndPoint.Port==3011);
+						bo_isstart = System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Any(x=>x.RemoteEndPoint.Port==Tuno.TunoSocket.default_tuno_port);
 					else
 					using(Process myProcess = new Process())
 					{
@@ -475,7 +476,7 @@ namespace Server
 						myProcess.Start();
 						String[] lines = myProcess.StandardOutput.ReadToEnd().Split('\n');
 						int pid = Process.GetCurrentProcess().Id;
-						bo_isstart = lines.FirstOrDefault(x=>x.Contains(":3011") && x.Contains(pid.ToString())) !=null;
+						bo_isstart = lines.FirstOrDefault(x=>x.Contains(":"+Tuno.TunoSocket.default_tuno_port) && x.Contains(pid.ToString())) !=null;
 					}
 
 					if((tuno == null || !bo_isstart) && cfg.GetString("organ").IsNumber())
@@ -582,7 +583,7 @@ namespace Server
 
 				ls_lastdate = "2000-01-01 00:00:00";
 				
-				ls_url = "http://api.vendor.example/v4_1/lion/GetDBUpdateScript";
+				ls_url = ServerInfo.VendorApi + "/v4_1/lion/GetDBUpdateScript";
 				
 				g.xdic dic = new g.xdic();
 				dic["version"] = ls_version;
@@ -603,7 +604,7 @@ namespace Server
 					ls_data_path = NoName.ApplicationPath+"\\temp\\"+ls_file;
 					if(File.Exists(ls_data_path)) File.Delete(ls_data_path);
 					
-					ls_url = "http://api.vendor.example/sqlupdate/"+item3+".suf";
+					ls_url = ServerInfo.VendorApi + "/sqlupdate/"+item3+".suf";
 					Console.WriteLine(ls_url);
 					
 					
@@ -645,7 +646,6 @@ namespace Server
 					base_function.DeleteFile(ls_sourcefile,"*.*");
 					base_function.DeleteDirectory(ls_sourcefile);
 				}
-				if(ls_update != string.Empty) sqlcnn.ExecuteTransaction(ls_update);
 #region 上报更新
 				try
 				{
@@ -656,7 +656,7 @@ namespace Server
 						map["corpid"] = CorpID;
 						map["version"] = ls_version2;
 						map["organ"] = ls_organ;
-						ls_url = "http://api.vendor.example/v4_1/Service/UpdateScriptVersion";
+						ls_url = ServerInfo.VendorApi + "/v4_1/Service/UpdateScriptVersion";
 						ls_result = n_httpobject.GetWebMethodResult(ls_url,"POST",null,G.xjson.to_string(map));
 					}
 
@@ -1421,7 +1421,7 @@ select '正禾软件' as message from system_config where code='MS'
 							if(lb_return)
 							{
 								ls_sql = string.Format(@"delete from ms_updown where type='SendPriceTag' and depart='{0}' and tbname='{1}';insert into ms_updown(type,depart,tbname,moditime) values('SendPriceTag','{0}','{1}','{2}');",
-								                       sys_config["organ"],
+								                       dic["organ"],
 								                       ls_type,ls_nowdate);
 								if(!conn1.ExecuteSQLTransaction(ls_sql)) throw conn1.ex;
 							}
@@ -1947,7 +1947,7 @@ select '正禾软件' as message from system_config where code='MS'
 			{
 				ls_lastdata = string.Format(@"corpid={0}&organ={1}&program={2}&version=4.0"
 				                            ,sys_config["corpid"],sys_config["organ"],NoName.ModuleFileName);
-				ls_result = @"node1.vendor.example:7295;node2.vendor.example:5296;";
+				ls_result = g.xcfg.Default.GetString("vendor.update", @"node1.vendor.example:7295;node2.vendor.example:5296;");
 			}catch{lb_list = false;}
 			
 			if(lb_list)
@@ -2067,7 +2067,7 @@ select '正禾软件' as message from system_config where code='MS'
 			dic["todesk"] = base_function.GetRemoteDestopID("todesk");
 			dic["lastdate"] = DateTime.Now;
 			
-			ls_url = "http://api.vendor.example/v4_1/Service/RegisterServiceInfo";
+			ls_url = ServerInfo.VendorApi + "/v4_1/Service/RegisterServiceInfo";
 			try
 			{
 				result = n_httpobject.GetWebMethodResult(ls_url,"POST",null,G.xjson.to_string(dic));
@@ -2211,7 +2211,7 @@ select '正禾软件' as message from system_config where code='MS'
 
 			if(ls_appsecrect == string.Empty && !(new string[] { "puma"}).Contains(application_name.ToLower()))
 			{
-				ls_url = "http://api.vendor.example/v4_1/Service/CreateAppSecrect";
+				ls_url = ServerInfo.VendorApi + "/v4_1/Service/CreateAppSecrect";
 				G.xdic map = null;
 				try
 				{
