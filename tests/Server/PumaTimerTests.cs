@@ -45,12 +45,13 @@ insert into db500001.sys_organ(code,name,centerid,branch_id,state,nature) values
 insert into db500001.commodity(corpid,code,name,depart,sort,state,spell,price) values('500001','10000001','苹果','01','01','正常','PG',6);
 insert into db500001.comm_barcode(corpid,barcode,code) values('500001','690001','10000001');
 insert into db500001.sell_data(id,corpid,depart,code,organ,price,memprice,state) values('1','500001','01','10000001','0001',5.5,5,'正常');
-insert into puma.system_config(corpid,code,message,status) values('500001','MS','0001',1),('500001','AppSecrect','" + Secret + "',1);", "db500001");
+insert into puma.system_config(corpid,code,message,status) values('500001','MS','0001',1),('500001','AppSecrect','" + Secret + "',1),('500001','MoreServer','NO',1);", "db500001");
 			var hq = Hq.Connection();
 			Hq.Poll(hq, () => hq.IsCompleted == 1);
 			Store = new PumaHost("[ServerConfig]\r\nServer=127.0.0.1\r\nPort=" + Hq.HttpPort + "\r\n", "Puma", xcfg);
 			File.WriteAllText(Path.Combine(Store.Dir, "PriceTag.ini"), "[正禾软件]\r\nurl=" + Tags.Url + "/pricetag\r\n");
-			Store.StartDatabase();
+			// The store has run before: its AppSecrect is there for the jobs that start before the configuration is read.
+			Store.StartDatabase("insert into system_config(corpid,code,message,status) values('500001','AppSecrect','" + Secret + "',1);");
 		}
 
 		/// <summary>Waits (at most 60 s) until the condition holds.</summary>
@@ -94,7 +95,7 @@ insert into puma.system_config(corpid,code,message,status) values('500001','MS',
 		[Fact]
 		public void ReadServiceConfigCopiesTheHeadOfficeConfigAndRegistersTheTunoAgent()
 		{
-			TimedJobs.WaitFor(() => Store("select message from system_config where code='AppSecrect'") == TimedJobs.Secret, "system_config copied");
+			TimedJobs.WaitFor(() => Store("select message from system_config where code='MoreServer'") == "NO", "system_config copied");
 			TimedJobs.WaitFor(() => _f.Hub.Agents.ContainsKey("500001-0001-PUMA"), "the Tuno agent registered");
 			using (var client = new TunoClient(500001, 1, "puma", "127.0.0.1", _f.Hub.Port))
 				Assert.Equal("OK", client.GetString("action/testhome", "{}"));
