@@ -129,3 +129,49 @@ create table if not exists sys_device (
 	firstregist_time datetime null, lastlogin_time datetime null, losedate datetime null,
 	primary key (corpid, devid, appname)
 );
+
+-- The card server's tables the stored-value card provider (储值卡, n_onlinepay_prinelix) reads and
+-- writes beside the PUMA ones (account_wkq, supply_fath and supply_chi come from ExData_Function:
+-- puma-schema.sh account_wkq supply_fath supply_chi). The card account journal has the columns of
+-- account_card; coupons issued (wkq_list) and the columns of wkq_type its rules read.
+create table if not exists vip_card_jns like account_card;
+alter table vip_card_jns add column if not exists remark varchar(240) null;
+alter table wkq_type add column if not exists sum_sell numeric(12,2) not null default 0, add column if not exists amount numeric(12,2) not null default 0,
+	add column if not exists rule varchar(100) null, add column if not exists ver_date datetime null, add column if not exists state varchar(10) not null default '正常';
+create table if not exists wkq_list (
+	card_num varchar(30) not null primary key,
+	organ varchar(16) null,
+	book_id varchar(32) not null default '',
+	card_id varchar(30) not null default '',
+	card_face varchar(30) not null default '',
+	card_type varchar(30) not null,
+	card_money numeric(12,2) not null default 0,
+	recdate datetime null, startdate datetime null, enddate datetime null, xfdate datetime null,
+	state varchar(10) not null default '正常',
+	reqid varchar(40) null,
+	remark varchar(240) null,
+	moditime timestamp not null default current_timestamp on update current_timestamp,
+	key wkq_list_card_id (card_id)
+);
+-- Recharge rules (赠送/返利/积分/卡券 per amount, store and day) and member books.
+create table if not exists supply_info (
+	code varchar(20) not null primary key,
+	name varchar(60) null,
+	organ varchar(16) not null default '',
+	type varchar(10) not null,
+	sum_sell numeric(12,2) not null default 0,
+	rate numeric(12,4) not null default 0,
+	nature varchar(60) null,
+	card_type varchar(30) null,
+	sort int not null default 0,
+	startdate datetime not null, enddate datetime not null,
+	moditime timestamp not null default current_timestamp on update current_timestamp
+);
+create table if not exists vip_books (
+	id varchar(32) not null primary key,
+	main_card varchar(32) null,
+	card_type varchar(10) null, card_stat varchar(10) null, vip_type varchar(10) null,
+	state varchar(10) not null default '正常',
+	integral_state varchar(2) null,
+	moditime timestamp not null default current_timestamp on update current_timestamp
+);

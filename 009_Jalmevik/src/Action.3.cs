@@ -9,7 +9,7 @@ using Jalmevik.OnlinePay;
 /// <summary>
 /// The handlers ServiceInvoke and AuthenDevice hand on to. Each reads the request's "parm" (a
 /// JSON object) and writes its reply: the member functions go to the stored-value card provider
-/// (储值卡), the pushes to the card server ([CardServerInfo]), the web orders and POS states to
+/// (储值卡), which opens the card server itself when handed no connection, the pushes to the card server ([CardServerInfo]), the web orders and POS states to
 /// the store's database, the devices to the head office ([ServerConfig]).
 /// </summary>
 internal partial class Action
@@ -74,17 +74,17 @@ internal partial class Action
 
 	private void WkqProcess()
 	{
-		CardCall((payment, js) => payment.WkqProcess(cnn, js));
+		CardCall((payment, js) => payment.WkqProcess(null, js));
 	}
 
 	private void UpdateOrAddCustomerInfo()
 	{
-		CardCall((payment, js) => payment.UpdateOrAddCustomerInfo(cnn, js));
+		CardCall((payment, js) => payment.UpdateOrAddCustomerInfo(null, js));
 	}
 
 	private void UpdateCustomerInfo()
 	{
-		CardCall((payment, js) => payment.UpdateCustomerInfo(cnn, js));
+		CardCall((payment, js) => payment.UpdateCustomerInfo(null, js));
 	}
 
 	/// <summary>A web order (parm billid/orderid) or the orders of a day (busdate) with their lines.</summary>

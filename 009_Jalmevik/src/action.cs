@@ -567,7 +567,7 @@ partial class Action : Broker
             throw new ServerWarningException("传入参数有误!");
 
         interFace = Jalmevik.OnlinePay.n_onlinepay.GetInterFace("储值卡", appid, null, null);
-        interFace.iniFile = sys_config["iniFile"];
+        interFace.iniFile = ServerIni;
         interFace.corpid = this.corpid;
 
         result = interFace.ExecuteFQ(dataJson);

@@ -19,7 +19,7 @@ namespace Jalmevik.Tests.Server
 		{
 			Hq = new PumaHost("[Other]\r\n", "Tiger");
 			Hq.StartDatabase(@"set sql_mode='';
-insert into unpointx.system_config(corpid,code,message) values('500001','CORPID','500001');
+insert into unpointx.system_config(corpid,code,message) values('SYSTEM','CORPID','500001');
 insert into db500001.system_config(corpid,code,message,status) values('500001','MS','0001',1),('500001','RemoveItem',',none,',1);
 insert into db500001.sys_organ(code,name,centerid,branch_id,state,nature) values('0001','一号店','','0001','正常','1');
 insert into db500001.sys_depart(corpid,organ,code,name,grade) values('500001','0001','01','食品','是');
@@ -30,6 +30,10 @@ insert into db500001.vip_orders(busdate,paytype,status,billid,organ,posid,receip
 	values(now(),'储值卡',0,'B1','0001','P01','00000001','C001',10,'消费','');
 insert into db500001.vip_cards(book_id,card_id,card_face,customer_id,card_type,agent_type,organ,card_money,password,state) values('K1','C001','C0001','U1','储值卡','会员卡','0001',100,'1','正常');
 insert into db500001.vip_hmcx(kd,code) values('K1','10000001');
+insert into db500001.vip_customers(id,name,mobile,state) values('U1','张三','13900000001','正常');
+insert into db500001.vip_bags(book_id,nature,nature_name,unit,state,card_money,acceptid) values('K1','00','现金','元','正常',100,'');
+insert into db500001.wkq_type(id,name,nature,card_money,sum_sell,startdate,enddate,type,state) values('Q1','十元券','代金券',10,50,now(),'2099-12-31','系统卡券','正常');
+insert into db500001.supply_info(code,name,organ,type,sum_sell,rate,startdate,enddate) values('S1','充百送十','0001','赠送',100,10,now() - interval 1 day,'2099-12-31');
 insert into db500001.poslist(corpid,posid,ipaddress,mac,guid,type,statu,serverid) values('500001','S01','127.0.0.1','m','g','Puma','正常',''),('500001','P01','127.0.0.2','m','g','LINPOS','正常','S01');
 -- what the head office answers to a request that names no database (the store's configuration, its servers) is in its own puma
 insert into puma.system_config(corpid,code,message,status) values('500001','MS','0001',1);
@@ -38,6 +42,7 @@ insert into puma.poslist(corpid,posid,ipaddress,mac,guid,type,statu) values('500
 			Store = new PumaHost("[ServerConfig]\r\nServer=127.0.0.1\r\nPort=" + Hq.HttpPort + "\r\n[CardServerInfo]\r\nServer=127.0.0.1\r\nPort=" + Hq.HttpPort + "\r\nDatabase=db500001\r\n");
 			Store.StartDatabase(@"set sql_mode='';
 insert into receiver(corpid,code,name,password) values('500001','R01','收银员','111');
+insert into system_config(corpid,code,message,status) values('500001','MS','0001',1);
 insert into commodity(corpid,code,name,depart,state) values('500001','10000001','苹果','01','正常');
 insert into sys_organ(code,name,state) values('0001','一号店','正常');
 insert into weborder_fath(webid,orderid,busdate) values(1,'W1',now());
@@ -58,7 +63,7 @@ insert into weborder_chi(id,code,amount) values(1,'10000001',3);
 		}
 	}
 
-	public class PumaCommandTests : IClassFixture<HeadOfficeAndStore>
+	public partial class PumaCommandTests : IClassFixture<HeadOfficeAndStore>
 	{
 		readonly HeadOfficeAndStore _f;
 		readonly HttpConnection _cnn;

@@ -56,6 +56,7 @@ namespace Jalmevik.Tests.Server
 			_data = Path.Combine(Dir, "mariadb");
 			_sock = Path.Combine(_data, "s.sock");
 			Directory.CreateDirectory(_data);
+			Directory.CreateDirectory(Path.Combine(Dir, "logs", "err"));      // shipped with the program: failed SQL is kept there
 			foreach (string file in Directory.GetFiles(Bin))
 				if (!file.EndsWith(".ini")) File.Copy(file, Path.Combine(Dir, Path.GetFileName(file).StartsWith("Puma.exe") ? name + Path.GetFileName(file).Substring(4) : Path.GetFileName(file)));
 			File.WriteAllText(Path.Combine(Dir, name + ".ini"), "[Main]\r\nDBMS=MariaDB\r\nServerIP=127.0.0.1:" + DbPort
@@ -82,7 +83,7 @@ namespace Jalmevik.Tests.Server
 			return Run("sh", "-c \"mariadb --no-defaults --default-character-set=utf8mb4 --socket=" + _sock + " " + database + " < '" + file + "'\"").ExitCode == 0;
 		}
 
-		/// <param name="hq">Head-office databases (db&lt;corpid&gt;) to make beside puma; each, and puma, gets the puma schema and hq-schema.sql.</param>
+		/// <param name="hq">Head-office databases (db&lt;corpid&gt;) to make beside puma; each, and puma, gets the puma schema and hq-schema.sql; each also the card server's tables of ExData_Function.</param>
 		public void StartDatabase(string seed = "", params string[] hq)
 		{
 			Run("mariadb-install-db", "--no-defaults --user=root --datadir=" + _data + "/data --auth-root-authentication-method=normal");
@@ -92,7 +93,7 @@ namespace Jalmevik.Tests.Server
 			foreach (string db in new[] { "puma" }.Concat(hq))
 			{
 				Assert.True(db == "puma" || Sql("create database " + db, ""));
-				Assert.Equal(0, Run("sh", "-c \"'" + Schema + "' | mariadb --no-defaults --socket=" + _sock + " " + db + "\"").ExitCode);
+				Assert.Equal(0, Run("sh", "-c \"'" + Schema + "'" + (db == "puma" ? "" : " account_wkq supply_fath supply_chi") + " | mariadb --no-defaults --socket=" + _sock + " " + db + "\"").ExitCode);
 				Assert.True(Sql(File.ReadAllText(HqSchema), db), "hq-schema.sql failed");
 			}
 			if (seed.Length > 0) Assert.True(Sql(seed), "the seed SQL failed");

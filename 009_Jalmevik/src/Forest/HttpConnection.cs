@@ -407,12 +407,22 @@ namespace Jalmevik.Forest
 			return ExecuteSQL(sql);
 		}
 
+		/// <summary>
+		/// The server writes the files into its Result folder and answers their names ("a,b,");
+		/// each is fetched beside filePrefix (Result\ of this side when "") and its local path given.
+		/// </summary>
 		public override List<string> SQLBuildMariaDBInsertFile(string sql, string table, string filePrefix, string option, int rows, string dropColumns = "", string autoCreate = "")
 		{
-			var files = xjson.to_object(Checked("SQLBuildMariaDBInsertFile", new xdic("sql", sql, "table", table, "option", option,
-				"rows", rows, "dropcolumn", dropColumns, "autocreate", autoCreate, "db", Database))) as object[];
+			string names = Checked("SQLBuildMariaDBInsertFile", new xdic("sql", sql, "table", table, "option", option,
+				"rows", rows, "dropcolumn", dropColumns, "autocreate", autoCreate, "db", Database));
+			string dir = string.IsNullOrEmpty(filePrefix) ? Path.Combine(NoName.ApplicationPath, "Result") : Path.GetDirectoryName(filePrefix);
+			Directory.CreateDirectory(dir);
 			var list = new List<string>();
-			if (files != null) foreach (object file in files) list.Add(Convert.ToString(file));
+			foreach (string name in names.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+			{
+				if (!GetFile("Result", name, Path.Combine(dir, name))) throw new Exception(ErrorMessage);
+				list.Add(Path.Combine(dir, name));
+			}
 			return list;
 		}
 

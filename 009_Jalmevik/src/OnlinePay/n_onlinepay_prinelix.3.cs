@@ -189,7 +189,7 @@ namespace Jalmevik.OnlinePay
                 corpid = ls_corpid;
                 ls_authoid = corpid;
                 cnn.Database = "db" + corpid;
-                jns = js["parm"] as object[];
+                jns = js["parm"] as object[] ?? js["SupplyInfo"] as object[];     // the POS sends the lines as SupplyInfo
                 if (jns == null || jns.Length == 0) throw new ServerWarningException("未能获取有效的卡数据!");
 
                 sql = string.Format("select message from {0}.system_config where code='MS'", cnn.Database);
