@@ -9,8 +9,9 @@ using Jalmevik.OnlinePay;
 /// <summary>
 /// The handlers ServiceInvoke and AuthenDevice hand on to. Each reads the request's "parm" (a
 /// JSON object) and writes its reply: the member functions go to the stored-value card provider
-/// (储值卡), which opens the card server itself when handed no connection, the pushes to the card server ([CardServerInfo]), the web orders and POS states to
-/// the store's database, the devices to the head office ([ServerConfig]).
+/// (储值卡, which opens the card server itself when handed no connection), the pushes to the card
+/// server ([CardServerInfo]), the web orders and POS states to the store's database, the devices
+/// to the head office ([ServerConfig]).
 /// </summary>
 internal partial class Action
 {

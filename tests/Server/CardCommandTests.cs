@@ -87,6 +87,8 @@ namespace Jalmevik.Tests.Server
 				"acceptid", "", "money", 10, "state", 1, "organ", "0001", "posid", "P01", "receipt", "00000005", "kd", "k-w0001");
 			Assert.Equal("OK", Reply("ServiceInvoke", "Func", "WkqProcess", "parm", Parm("data", new object[] { wkq })).GetString("ReturnCode"));
 			Assert.Equal("正常", Card("select state from wkq_list where card_num='W0001'"));
+			var listed = Reply("GetCouponList", "jsstr", Parm("WkqNum", new object[] { "W0001" }))["Result"] as object[];
+			Assert.Equal("W0001", (listed.Single() as xdic).GetString("card_num"));
 
 			Assert.Equal("", Call("ServiceInvoke", "Func", "PushReceiptInfo", "parm", Parm("billid", "B1")));
 			Assert.Equal("1", Call("ServiceInvoke", "Func", "PushIntegralInfo", "parm", Parm("data", new object[] {

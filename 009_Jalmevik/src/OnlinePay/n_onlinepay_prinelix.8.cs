@@ -69,7 +69,7 @@ namespace Jalmevik.OnlinePay
             {
                 if (a_par.ContainsKey("WkqNum") && a_par["WkqNum"] is object[])
                 {
-                    ls_card_num = "'" + string.Join("','", (a_par["WkqNum"] as string[]).Select(s => SqlLiteral(s))) + "'";
+                    ls_card_num = "'" + string.Join("','", (a_par["WkqNum"] as object[]).Select(s => SqlLiteral(Convert.ToString(s)))) + "'";
                     ls_where = string.Format(" wkq_list.card_num in ({0}) ", ls_card_num);
                 }
                 else
