@@ -175,3 +175,22 @@ create table if not exists vip_books (
 	integral_state varchar(2) null,
 	moditime timestamp not null default current_timestamp on update current_timestamp
 );
+-- Cards issued at the till (UpdateOrAddCustomerInfo: the bill, its cards).
+create table if not exists vip_issue_ifo (
+	id varchar(20) not null primary key,
+	busdate datetime not null,
+	customer_id varchar(20) null, card_type varchar(10) null, agent_type varchar(20) null, vip_type varchar(10) null,
+	integral_state varchar(2) null, organ varchar(16) null, type varchar(30) null, bill_type varchar(20) null,
+	organ_code varchar(20) null, billid varchar(30) null, face_start varchar(30) null, face_end varchar(30) null,
+	operator varchar(20) null, recdate datetime null,
+	moditime timestamp not null default current_timestamp on update current_timestamp
+);
+create table if not exists vip_issue_dts (
+	id varchar(20) not null,
+	book_id varchar(32) not null, card_id varchar(32) not null, card_face varchar(30) not null,
+	name varchar(30) null, sex varchar(2) null, mobile varchar(30) null, id_card varchar(30) null,
+	card_type varchar(10) null, type varchar(20) null,
+	kd varchar(40) not null primary key,
+	moditime timestamp not null default current_timestamp on update current_timestamp,
+	key vip_issue_dts_id (id)
+);
