@@ -31,14 +31,11 @@ namespace Jalmevik.Forest
                     continue;
                 }
                 // The SELECT reads the server's tables: the server writes its rows as replace
-                // statements into files, which are fetched and make up the local script.
+                // statements into files, which come here and make up the local script.
                 foreach (string file in cnntor.SQLBuildMariaDBInsertFile(SQL, tb, "", "replace", 10000))
                 {
-                    string local = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".sql");
-                    bool fetched = cnntor is HttpConnection ? ((HttpConnection)cnntor).GetFile("Result", Path.GetFileName(file), local) : cnntor.GetFile(file, local);
-                    if (!fetched) throw new Exception(cnntor.ErrorMessage);
-                    SQLBuilder.Append(File.ReadAllText(local, Encoding.UTF8));
-                    File.Delete(local);
+                    SQLBuilder.Append(File.ReadAllText(file, Encoding.UTF8));
+                    File.Delete(file);
                 }
                 
             }

@@ -413,12 +413,23 @@ namespace Jalmevik.Forest
 			return ExecuteSQL(sql);
 		}
 
+		/// <summary>
+		/// The server writes the files into its Result folder and answers their names ("a,b,");
+		/// each is fetched beside filePrefix (Result\ of this side when "") and its local path given.
+		/// </summary>
 		public override List<string> SQLBuildMariaDBInsertFile(string sql, string table, string filePrefix, string option, int rows, string dropColumns = "", string autoCreate = "")
 		{
-			// The server answers the file names, each followed by a comma.
-			string files = Checked("SQLBuildMariaDBInsertFile", new xdic("sql", sql, "table", table, "option", option,
+			string names = Checked("SQLBuildMariaDBInsertFile", new xdic("sql", sql, "table", table, "option", option,
 				"rows", rows, "dropcolumn", dropColumns, "autocreate", autoCreate, "db", Database));
-			return new List<string>(files.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
+			string dir = string.IsNullOrEmpty(filePrefix) ? Path.Combine(NoName.ApplicationPath, "Result") : Path.GetDirectoryName(filePrefix);
+			Directory.CreateDirectory(dir);
+			var list = new List<string>();
+			foreach (string name in names.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+			{
+				if (!GetFile("Result", name, Path.Combine(dir, name))) throw new Exception(ErrorMessage);
+				list.Add(Path.Combine(dir, name));
+			}
+			return list;
 		}
 
 		public override int int32(string sql, params object[] args)
