@@ -17,13 +17,15 @@ for project in Jalmevik.csproj 003_g/example/example.csproj stubs/Stubs.csproj S
 done
 packages="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: *//')"
 # The runner runs from tests/bin without app domains (-noappdomain): Mono 6.8 may hang aborting
-# the timer thread when it unloads a test domain. It also dies now and then at the runner's start
+# the timer thread when it unloads a test domain. The test classes run one after another
+# (-parallel none): side by side, the ones that start Puma, MariaDB and Xvfb processes starve
+# Mono's thread pool and time out. It also dies now and then at the runner's start
 # (SIGSEGV): a run that ends without a summary is run again, and one that hangs after it is cut
 # off by the timeout and judged by its summary.
 cp -n "$packages/xunit.runner.console/2.9.3/tools/net48/"* tests/bin/
 for attempt in 1 2 3; do
 	set +e
-	timeout -k 10 900 mono tests/bin/xunit.console.exe tests/bin/Jalmevik.Tests.dll -noappdomain | tee tests/bin/last-run.txt
+	timeout -k 10 900 mono tests/bin/xunit.console.exe tests/bin/Jalmevik.Tests.dll -noappdomain -parallel none | tee tests/bin/last-run.txt
 	status=${PIPESTATUS[0]}
 	set -e
 	summary="$(grep -o 'Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*, Skipped: [0-9]*' tests/bin/last-run.txt | tail -1)"
