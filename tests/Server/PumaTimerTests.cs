@@ -97,8 +97,12 @@ insert into puma.system_config(corpid,code,message,status) values('500001','MS',
 		{
 			TimedJobs.WaitFor(() => Store("select message from system_config where code='MoreServer'") == "NO", "system_config copied");
 			TimedJobs.WaitFor(() => _f.Hub.Agents.ContainsKey("500001-0001-PUMA"), "the Tuno agent registered");
-			using (var client = new TunoClient(500001, 1, "puma", "127.0.0.1", _f.Hub.Port))
-				Assert.Equal("OK", client.GetString("action/testhome", "{}"));
+			// The agent's first worker may still be on its way when the agent shows at the hub.
+			TimedJobs.WaitFor(() =>
+			{
+				using (var client = new TunoClient(500001, 1, "puma", "127.0.0.1", _f.Hub.Port))
+					return client.GetString("action/testhome", "{}") == "OK";
+			}, "action/testhome answered OK through the hub");
 		}
 
 		[Fact]
