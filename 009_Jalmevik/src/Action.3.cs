@@ -42,8 +42,14 @@ internal partial class Action
 		if (payment == null) throw new ServerWarningException("无效的支付方式:" + payType);
 		payment.iniFile = ServerIni;
 		payment.corpid = corpid;
+		payment.Options = UnimassService<ForestServer<Server.Token>>.Options;
 		payment.sys_config = sys_token?.FirstOrDefault(row => (row as xdic)?.GetString("type") == (payment.sProvider == string.Empty ? provider : payment.sProvider)) as xdic ?? new xdic();
 		payment.Init(system_config);
+		// The store's row of the provider (type "<provider>门店" of this organ, as Service.InitToken reads it).
+		xdic store = sys_token?.FirstOrDefault(row => (row as xdic)?.GetString("type") == payment.sys_config.GetString("type") + "门店" && (row as xdic).GetString("organ") == organ) as xdic;
+		if (store != null) payment.store_config = store;
+		// The POS sends no business date: the providers that need one get the server's.
+		if (js.GetString("busdate") == string.Empty) js["busdate"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 		return payment;
 	}
 

@@ -1,13 +1,15 @@
 using System;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 using g;
 
 namespace Jalmevik
 {
 	/// <summary>
 	/// The server's stores of vendor data (data\&lt;store&gt;.json, one value per key, kept as
-	/// given) and the vendor's token cipher. The cipher (v3) is not in the code: v3decrypt
-	/// refuses, so tokens only it could open stay closed.
+	/// given) and the v3 cipher that protects the sys_token rows (parm) between the vendor's
+	/// cloud and the server.
 	/// </summary>
 	public static class xsec
 	{
@@ -40,9 +42,21 @@ namespace Jalmevik
 			}
 		}
 
+		/// <summary>
+		/// Opens a v3 text: base64 of a 16-byte IV and the AES-256-CBC (PKCS#7) cipher text of
+		/// the UTF-8 text, under the SHA-256 of key (the corp's AppSecrect).
+		/// </summary>
 		public static string v3decrypt(string data, string key)
 		{
-			throw new NotSupportedException("v3 token cipher not available");
+			byte[] bytes = Convert.FromBase64String(data);
+			using (var aes = Aes.Create())
+			using (var sha = SHA256.Create())
+			{
+				var iv = new byte[16];
+				Array.Copy(bytes, iv, 16);
+				using (ICryptoTransform decryptor = aes.CreateDecryptor(sha.ComputeHash(Encoding.UTF8.GetBytes(key)), iv))
+					return Encoding.UTF8.GetString(decryptor.TransformFinalBlock(bytes, 16, bytes.Length - 16));
+			}
 		}
 	}
 }

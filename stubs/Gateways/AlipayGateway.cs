@@ -1,6 +1,7 @@
 // Stand-in for the Alipay open API gateway that g.alipay.AlipayApi posts to: checks the RSA
 // (SHA-1) signature of the app's form against the app's public key, keeps the trades in memory,
 // answers alipay.trade.pay, .query, .cancel and .refund, and signs each reply with its own key.
+// A trade waits for the buyer (pay: code 10003; query: WAIT_BUYER_PAY) until the test's MarkPaid.
 // CreateKeys makes key pairs in the text form the Aop.Api stand-in reads.
 using System;
 using System.Collections.Generic;
@@ -17,7 +18,6 @@ namespace Stubs.Gateways
 	public class AlipayGateway : LoopbackGateway
 	{
 		readonly string _appId, _appPublicKey, _privateKey;
-		readonly List<xdic> _trades = new List<xdic>();
 
 		/// <summary>The gateway's public key, which checks its replies.</summary>
 		public string PublicKey { get; }
@@ -40,41 +40,32 @@ namespace Stubs.Gateways
 
 			xdic biz = xjson.to_dic(form["biz_content"]);
 			string key = method.Replace('.', '_') + "_response";
-			xdic trade = _trades.FirstOrDefault(t => biz.str("trade_no") != "" ? t.str("trade_no") == biz.str("trade_no") : t.str("out_trade_no") == biz.str("out_trade_no"));
 			if (method == "alipay.trade.pay")
-			{
-				trade = new xdic("trade_no", DateTime.Now.ToString("yyyyMMdd") + (_trades.Count + 1).ToString("D8"), "out_trade_no", biz.str("out_trade_no"),
-					"total_amount", biz.str("total_amount"), "trade_status", "TRADE_SUCCESS", "refund_fee", "0.00");
-				_trades.Add(trade);
-				return reply(key, ok(trade, "trade_no", "out_trade_no", "total_amount"));
-			}
+				return reply(key, ok(Keep(biz.str("out_trade_no"), biz.GetDecimal("total_amount")), "10003", "Waiting for the buyer to pay"));
+			Order trade = Find(biz.str("trade_no") != "" ? biz.str("trade_no") : biz.str("out_trade_no"));
 			if (trade == null)
 				return reply(key, new xdic("code", "40004", "msg", "Business Failed", "sub_code", "ACQ.TRADE_NOT_EXIST"));
 			switch (method)
 			{
 			case "alipay.trade.query":
-				return reply(key, ok(trade, "trade_no", "out_trade_no", "total_amount", "trade_status"));
+				return reply(key, ok(trade).add("trade_status", trade.State == OrderState.Paid ? "TRADE_SUCCESS" : trade.State == OrderState.Closed ? "TRADE_CLOSED" : "WAIT_BUYER_PAY", true));
 			case "alipay.trade.cancel":
-				bool paid = trade.str("trade_status") == "TRADE_SUCCESS";
-				trade["trade_status"] = "TRADE_CLOSED";
-				return reply(key, ok(trade, "trade_no", "out_trade_no").add("retry_flag", "N", true).add("action", paid ? "refund" : "close", true));
+				bool paid = trade.State == OrderState.Paid;
+				trade.State = OrderState.Closed;
+				return reply(key, ok(trade).add("retry_flag", "N", true).add("action", paid ? "refund" : "close", true));
 			case "alipay.trade.refund":
-				decimal refunded = trade.GetDecimal("refund_fee") + biz.GetDecimal("refund_amount");
-				if (trade.str("trade_status") != "TRADE_SUCCESS" || refunded > trade.GetDecimal("total_amount"))
+				decimal refunded = trade.Refunded + biz.GetDecimal("refund_amount");
+				if (trade.State != OrderState.Paid || refunded > trade.Amount)
 					return reply(key, new xdic("code", "40004", "msg", "Business Failed", "sub_code", "ACQ.REFUND_AMT_NOT_EQUAL_TOTAL"));
-				trade["refund_fee"] = refunded.ToString("0.00");
-				return reply(key, ok(trade, "trade_no", "out_trade_no", "refund_fee").add("fund_change", "Y", true));
+				trade.Refunded = refunded;
+				return reply(key, ok(trade).add("refund_fee", refunded.ToString("0.00"), true).add("fund_change", "Y", true));
 			default:
 				return reply("error_response", new xdic("code", "40004", "msg", "Business Failed", "sub_code", "isv.invalid-method"));
 			}
 		}
 
-		static xdic ok(xdic trade, params string[] keys)
-		{
-			var d = new xdic("code", "10000", "msg", "Success");
-			foreach (string k in keys) d[k] = trade[k];
-			return d;
-		}
+		static xdic ok(Order trade, string code = "10000", string msg = "Success") =>
+			new xdic("code", code, "msg", msg, "trade_no", trade.TradeNo, "out_trade_no", trade.Id, "total_amount", trade.Amount.ToString("0.00"));
 
 		string reply(string key, xdic response)
 		{

@@ -1,6 +1,7 @@
 // Stand-in for the Fubei payment gateway that g.szpay posts to: checks the MD5 signature of the
 // app it was given, keeps the orders in memory and answers openapi.payment.order.scan, .query
-// and .close in the gateway's reply form {result_code, result_message, data}.
+// and .close in the gateway's reply form {result_code, result_message, data}. An order is
+// USERPAYING until the test's MarkPaid (then SUCCESS); close makes a waiting one CLOSED.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,7 +13,6 @@ namespace Stubs.Gateways
 	public class FubeiGateway : LoopbackGateway
 	{
 		readonly string _appId, _appSecret;
-		readonly Dictionary<string, xdic> _orders = new Dictionary<string, xdic>();
 
 		public FubeiGateway(string appId, string appSecret)
 		{
@@ -28,29 +28,32 @@ namespace Stubs.Gateways
 				return reply(400, "签名错误", null);
 
 			xdic biz = xjson.to_dic(req.str("biz_content"));
-			xdic order;
+			Order order;
 			switch (req.str("method"))
 			{
 			case "openapi.payment.order.scan":
-				order = new xdic("order_sn", "FB" + (_orders.Count + 1).ToString("D8"), "merchant_order_sn", biz.str("merchant_order_sn"),
-					"type", biz.int32("type"), "total_fee", biz.GetDecimal("total_fee"), "body", biz.str("body"), "trade_state", "USERPAYING");
-				_orders[order.str("order_sn")] = order;
-				return reply(200, "success", order);
+				order = Keep(biz.str("merchant_order_sn"), biz.GetDecimal("total_fee"));
+				order.Data = new xdic("type", biz.int32("type"), "body", biz.str("body"));
+				return reply(200, "success", data(order));
 			case "openapi.payment.order.query":
 			case "openapi.payment.order.close":
-				if (!_orders.TryGetValue(biz.str("order_sn"), out order))
+				if ((order = Find(biz.str("order_sn"))) == null)
 					return reply(400, "订单不存在", null);
 				if (req.str("method").EndsWith("close"))
 				{
-					if (order.str("trade_state") == "SUCCESS")
+					if (order.State == OrderState.Paid)
 						return reply(400, "订单已支付", null);
-					order["trade_state"] = "CLOSED";
+					order.State = OrderState.Closed;
 				}
-				return reply(200, "success", order);
+				return reply(200, "success", data(order));
 			default:
 				return reply(400, "method not supported", null);
 			}
 		}
+
+		static xdic data(Order order) => new xdic("order_sn", order.TradeNo, "merchant_order_sn", order.Id, "type", order.Data["type"],
+			"total_fee", order.Amount, "body", order.Data["body"],
+			"trade_state", order.State == OrderState.Paid ? "SUCCESS" : order.State == OrderState.Closed ? "CLOSED" : "USERPAYING");
 
 		static string reply(int code, string message, xdic data) =>
 			xjson.to_string(new xdic("result_code", code, "result_message", message).add("data", data, data != null));

@@ -3,6 +3,7 @@
 //   POST /v4_1/Service/CreateAppSecrect {corpid}         the corp's AppSecrect (made on first ask)
 //   POST /lion/?Action=GetCustomerToken {corpid, .., sign}  the corp's sys_token rows and the
 //        application list, when sign is the request's MD5 signature under the corp's AppSecrect
+//        (AddProviders: a store's payment provider rows, enciphered as Puma's xsec.v3decrypt opens them)
 //   POST /v4_1/Service/RegisterServiceInfo {guid, ..}    keeps the server's registration
 //   POST /v4_1/lion/GetDBUpdateScript {version}          the update scripts newer than version
 //   GET  /sqlupdate/<name>.suf                           a script package (AddScript)
@@ -13,6 +14,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Cryptography;
+using System.Text;
 using g;
 using Ionic.Zip;
 using Jalmevik.Forest;
@@ -44,6 +47,29 @@ namespace Stubs.Vendor
 				zip.Password = password;
 				zip.AddEntry("sqlupdate/" + version + ".sql", sql);
 				zip.Save(Path.Combine(_scripts, "update" + version + ".suf"));
+			}
+		}
+
+		/// <summary>
+		/// Hands the store organ of the corp its payment providers' rows (type, AppID, SecretKey, ..):
+		/// one sys_token row of type SYSTEM whose parm is their JSON array enciphered under the corp's
+		/// secret (first, as Puma takes the first row of its organ).
+		/// </summary>
+		public void AddProviders(string corpid, string organ, params xdic[] rows)
+		{
+			Tokens.GetOrAdd(corpid, c => new List<xdic>()).Insert(0, new xdic("corpid", corpid, "organ", organ, "type", "SYSTEM",
+				"parm", Encipher(xjson.to_string(rows), Secrets.GetOrAdd(corpid, c => Guid.NewGuid().ToString("N")))));
+		}
+
+		/// <summary>The v3 text: base64 of a random IV and the AES-256-CBC cipher text, under the SHA-256 of the secret.</summary>
+		static string Encipher(string text, string secret)
+		{
+			using (var aes = Aes.Create())
+			using (var sha = SHA256.Create())
+			using (ICryptoTransform encryptor = aes.CreateEncryptor(sha.ComputeHash(Encoding.UTF8.GetBytes(secret)), aes.IV))
+			{
+				byte[] data = Encoding.UTF8.GetBytes(text);
+				return Convert.ToBase64String(aes.IV.Concat(encryptor.TransformFinalBlock(data, 0, data.Length)).ToArray());
 			}
 		}
 

@@ -24,7 +24,10 @@ namespace Jalmevik.Tests.Web
 				xdic order = szpay.create("M001", 1, 12.5m, "water");
 				Assert.Equal(12.5m, order.GetDecimal("total_fee"));
 				Assert.Equal("USERPAYING", szpay.query(order.str("order_sn")).str("trade_state"));
-				Assert.Equal("CLOSED", szpay.close(order.str("order_sn")).str("trade_state"));
+				gw.MarkPaid("M001");
+				Assert.Equal("SUCCESS", szpay.query(order.str("order_sn")).str("trade_state"));
+				Assert.Contains("订单已支付", szpay.close(order.str("order_sn")).str("errmsg"));
+				Assert.Equal("CLOSED", szpay.close(szpay.create("M002", 1, 3m, "tea").str("order_sn")).str("trade_state"));
 				// An order the gateway does not know yet is still being scanned.
 				Assert.Equal("SCANNING", szpay.query("FB404").str("trade_state"));
 
@@ -49,12 +52,17 @@ namespace Jalmevik.Tests.Web
 				var api = new AlipayApi("2021001");
 
 				var paid = api.pay("280000000001", "T001", "9.90", "water", p => p.Add("store_id", "S1"));
-				Assert.Equal("10000", paid["code"]);
+				Assert.Equal("10003", paid["code"]);
+				Assert.Equal("WAIT_BUYER_PAY", api.query("T001")["trade_status"]);
+				Assert.Equal("ACQ.REFUND_AMT_NOT_EQUAL_TOTAL", api.refund((string)paid["trade_no"], "5.00")["sub_code"]);
+				gw.MarkPaid("T001");
 				Assert.Equal("TRADE_SUCCESS", api.query("T001")["trade_status"]);
 				Assert.Equal("5.00", api.refund((string)paid["trade_no"], "5.00")["refund_fee"]);
 				Assert.Equal("ACQ.REFUND_AMT_NOT_EQUAL_TOTAL", api.refund((string)paid["trade_no"], "5.00")["sub_code"]);
 				Assert.Equal("refund", api.cancel("T001")["action"]);
 				Assert.Equal("TRADE_CLOSED", api.query(null, (string)paid["trade_no"])["trade_status"]);
+				api.pay("280000000002", "T002", "1.00", "tea", p => { });
+				Assert.Equal("close", api.cancel("T002")["action"]);
 
 				// A reply signed by another key, or a request the gateway refuses, is code -1.
 				AlipayApi.public_key = appPublic;

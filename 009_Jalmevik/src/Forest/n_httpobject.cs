@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -12,6 +13,23 @@ namespace Jalmevik.Forest
 	/// </summary>
 	public static class n_httpobject
 	{
+		static readonly string[][] Gateways = xcfg.Default.GetString("gateways", "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)
+			.Select(item => item.Split(new[] { '=' }, 2)).Where(pair => pair.Length == 2).OrderBy(pair => pair[0] == "*").ToArray();
+
+		/// <summary>
+		/// The address a request to url goes to. The setting "gateways" of xcfg.json
+		/// ("host=base;host=base;*=base") sends a request to a host it names, or with * to any
+		/// host but this machine, to base followed by the request's path and query: it points the
+		/// gateways the code names at other hosts. Unset, every url stays as given.
+		/// </summary>
+		public static string GatewayUrl(string url)
+		{
+			Uri uri;
+			if (Gateways.Length == 0 || !Uri.TryCreate(url, UriKind.Absolute, out uri) || uri.IsLoopback) return url;
+			string[] to = Gateways.FirstOrDefault(pair => pair[0] == "*" || pair[0].Equals(uri.Host, StringComparison.OrdinalIgnoreCase));
+			return to == null ? url : to[1].TrimEnd('/') + uri.PathAndQuery;
+		}
+
 		public static string urlencode(this string s)
 		{
 			return s == null ? string.Empty : Uri.EscapeDataString(s);
@@ -36,6 +54,7 @@ namespace Jalmevik.Forest
 			string contentType, int protocol, Encoding encoding, X509Certificate certificate, string responseHeader, out string responseHeaderValue)
 		{
 			responseHeaderValue = null;
+			url = GatewayUrl(url);
 			encoding = encoding ?? Encoding.UTF8;
 			if (!string.IsNullOrEmpty(query)) url += (url.IndexOf('?') < 0 ? "?" : "&") + query;
 			if (protocol == 1) ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;

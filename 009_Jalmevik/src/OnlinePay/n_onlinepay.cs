@@ -29,7 +29,7 @@ namespace Jalmevik.OnlinePay {
 		public string organ = string.Empty;//门店
         public string wxid = string.Empty;//会员ID
         public string wkq_list = string.Empty;//微卡券列表
-		protected static RSACryptoServiceProvider _rsaCryptoServiceProvider;//签名结构
+		protected static ConcurrentDictionary<string, RSACryptoServiceProvider> _rsaCryptoServiceProvider = new ConcurrentDictionary<string, RSACryptoServiceProvider>();//签名结构, one per key
         public IForestConnection hc = null;//交易数据库
         public string sProvider = string.Empty;//支付类型
         #endregion
@@ -137,6 +137,11 @@ namespace Jalmevik.OnlinePay {
                 lnv_OnlinePay.sProvider = ( ls_provider == string.Empty ? lnv_OnlinePay.sProvider : ls_provider );
             }
             catch { }
+            if( lnv_OnlinePay != null && sys_token != null ) {
+                // The provider's row (and the corp's configuration) arrive before Authen, which may need them.
+                lnv_OnlinePay.sys_config = sys_token.FirstOrDefault( row => ( row as g.xdic )?.GetString( "type" ) == ( lnv_OnlinePay.sProvider == string.Empty ? as_provider : lnv_OnlinePay.sProvider ) ) as g.xdic ?? new g.xdic();
+                if( system_config != null ) lnv_OnlinePay.Init( system_config );
+            }
             if( lnv_OnlinePay != null && ! lnv_OnlinePay.Authen() ) {
                 Console.WriteLine(lnv_OnlinePay.ErrorMessage);
                 throw new ServerWarningException( "服务器登录失败：" + lnv_OnlinePay.ErrorMessage );
@@ -270,7 +275,7 @@ namespace Jalmevik.OnlinePay {
                     ls_class = "n_onlinepay_shqdg";
                     break;
                 case "生活圈(对私)":
-                    ls_class = "n_onlinepay_shqzds";
+                    ls_class = "n_onlinepay_shqds";
                     break;
                 case "生活圈(微信)":
                     ls_class = "n_onlinepay_shqwx";
@@ -1835,7 +1840,7 @@ namespace Jalmevik.OnlinePay {
             string ls_class = string.Empty;
             switch (as_provider.ToUpper()) {
                 case "优友宝聚合支付":
-                    ls_class ="n_onlinepay_yyb";
+                    ls_class ="n_onlinepay_yybjh";
                     break;
                 case "莱米支付":
                     ls_class = "n_onlinepay_lamic";
@@ -2757,21 +2762,21 @@ namespace Jalmevik.OnlinePay {
         public virtual void Init(g.xdic ji) {
             if (ji == null) return;
             switch (ji.GetString("type")) {
-                case "农行支付":
+                case "农行支付": case "农行金网":
                     (this as n_onlinepay_abc).MerchantID = ji.GetString("PartnerID");
 					(this as n_onlinepay_abc).AppSecret = ji.GetString("PRIVATE_KEY");
 					(this as n_onlinepay_abc).pfxFile = ji.GetString("LogID");
 					(this as n_onlinepay_abc).TerminalNo = ji.GetString("OpenID");
 					(this as n_onlinepay_abc).MerchantCertPassword = ji.GetString("LogPass");
                     break;
-                case "建行支付":
+                case "建行支付": case "建行支付1": case "建行支付2": case "建行支付3": case "建行支付4":
                     (this as n_onlinepay_ccb).MERCHANTID = ji.GetString("PartnerID");
                     (this as n_onlinepay_ccb).BRANCHID = ji.GetString("AppID");
                     (this as n_onlinepay_ccb).POSID = ji.GetString("AgentID");
                     (this as n_onlinepay_ccb).AppSecret = ji.GetString("PUBLIC_KEY");
                     (this as n_onlinepay_ccb).MD5Key = ji.GetString("SecretKey");
                     break;
-                case "建行支付V2":
+                case "建行支付V2": case "建行支付V21": case "建行支付V22": case "建行支付V23": case "建行支付V24": case "建行支付V25":
                     (this as n_onlinepay_ccbv2).mchtNo = ji.GetString("PartnerID");
                     (this as n_onlinepay_ccbv2).termNo = ji.GetString("OpenID");
                     (this as n_onlinepay_ccbv2).BRANCHID = ji.GetString("appid");
@@ -2782,7 +2787,7 @@ namespace Jalmevik.OnlinePay {
                     (this as n_onlinepay_ccbv2).ExpireDate = (ji.GetString("LogPass")).IsDateTime() ? ji.GetDateTime("LogPass") : new DateTime(2000, 1, 1);
                     (this as n_onlinepay_ccbv2).AddressInfo = ji.GetString("parm");
                     break;
-                case "重庆农信":
+                case "重庆农信": case "重庆农商":
                     (this as n_onlinepay_cqns).appId = ji.GetString("AppID");
                     (this as n_onlinepay_cqns).loctnNo = ji.GetString("PartnerID");
                     (this as n_onlinepay_cqns).private_Key = ji.GetString("PRIVATE_KEY");
@@ -2881,7 +2886,7 @@ namespace Jalmevik.OnlinePay {
                     (this as n_onlinepay_jxnx).open_id = ji.GetString("AppID");
                     (this as n_onlinepay_jxnx).open_key = ji.GetString("SecretKey");
                     break;
-                case "莱米支付":
+                case "莱米支付": case "莱米":
                     (this as n_onlinepay_lamic).AppSecret = (ji.GetItem("PRIVATE_KEY"));
                     (this as n_onlinepay_lamic).LogID = (ji.GetItem("LogID"));
                     break;
@@ -2908,7 +2913,7 @@ namespace Jalmevik.OnlinePay {
                     (this as n_onlinepay_lxwzf).LogPass = (ji.GetItem("LogPass"));
                     (this as n_onlinepay_lxwzf).PosCode = (ji.GetItem("AgentID"));
                     break;
-                case "立讯支付宝":
+                case "立讯支付宝": case "河南立讯":
                     (this as n_onlinepay_lxzfb).LogID = (ji.GetItem("LogID"));
                     (this as n_onlinepay_lxzfb).LogPass = (ji.GetItem("LogPass"));
                     (this as n_onlinepay_lxzfb).PosCode = (ji.GetItem("AgentID"));
@@ -2981,12 +2986,12 @@ namespace Jalmevik.OnlinePay {
                     (this as n_onlinepay_sxyz).LogPass = ji.GetString("LogPass");
                     break;
 				case "通联支付":
-				case "通联支付1": case "通联支付2":
+				case "通联支付1": case "通联支付2": case "通联支付3": case "通联支付4":
 					(this as n_onlinepay_tlzf).AppID = ji.GetItem("AppID");
 					(this as n_onlinepay_tlzf).AppSecret = ji.GetItem("SecretKey");
 					(this as n_onlinepay_tlzf).cusid = ji.GetItem("PartnerID");
                     break;
-                case "微信":
+                case "微信": case "微支付":
                     (this as n_onlinepay_weixin).AppID = (ji.GetItem("AppID"));
                     (this as n_onlinepay_weixin).mch_id = (ji.GetItem("OpenID"));
                     (this as n_onlinepay_weixin).AgentID = (ji.GetItem("AgentID"));
@@ -2995,7 +3000,7 @@ namespace Jalmevik.OnlinePay {
                     break;
 				case "威富通":
 				case "微付通":
-                case "微付通微信":
+                case "微付通微信": case "微付通微支付":
                 case "微付通支付宝":
                     (this as n_onlinepay_wft).mch_id = (ji.GetItem("AppID"));
 					(this as n_onlinepay_wft).AppSecret = (ji.GetItem("PRIVATE_KEY"));
@@ -3013,7 +3018,7 @@ namespace Jalmevik.OnlinePay {
                     (this as n_onlinepay_xyd).private_key = ji.GetString("PRIVATE_KEY");
                     (this as n_onlinepay_xyd).url = ji.GetString("AgentID");
                     break;
-                case "邮储银行":
+                case "邮储银行": case "邮储银行1": case "邮储银行2": case "邮储银行3": case "邮储银行4":
                     (this as n_onlinepay_ycyh).mchtNo = ji.GetString("PartnerID");
                     (this as n_onlinepay_ycyh).platformID = ji.GetString("AppID");
                     (this as n_onlinepay_ycyh).certNum = ji.GetString("LogID");
@@ -3092,7 +3097,7 @@ namespace Jalmevik.OnlinePay {
                     (this as n_onlinepay_zgyl).mch_id = (ji.GetItem("AppID"));
 					(this as n_onlinepay_zgyl).SecretKey = (ji.GetItem("SecretKey"));
                     break;
-                case "上海富友":
+                case "上海富友": case "富友支付":
                     (this as n_onlinepay_shfy).ins_cd = ji.GetString("appid");
                     (this as n_onlinepay_shfy).mchnt_cd = ji.GetString("PartnerID");
                     (this as n_onlinepay_shfy).AppSecret = ji.GetString("SecretKey");
@@ -4088,13 +4093,7 @@ namespace Jalmevik.OnlinePay {
         /// <param name="privateKeyPem"></param>
         /// <returns></returns>
         protected virtual RSACryptoServiceProvider DecodePemPrivateKey(string privateKeyPem) {
-			if(_rsaCryptoServiceProvider == null) {
-				byte[] b = Convert.FromBase64String(privateKeyPem);
-				_rsaCryptoServiceProvider = DecodePrivateKeyInfo(b);
-				return _rsaCryptoServiceProvider;
-			}
-			else
-				return _rsaCryptoServiceProvider;
+			return _rsaCryptoServiceProvider.GetOrAdd(privateKeyPem, pem => DecodePrivateKeyInfo(Convert.FromBase64String(pem)));
 		}
         /// <summary>
         /// 解析PKCS8私钥

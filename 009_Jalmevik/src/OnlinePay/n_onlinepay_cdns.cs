@@ -13,4 +13,10 @@ namespace Jalmevik.OnlinePay
 		public string client_cert = string.Empty;
 		public string AddressInfo = string.Empty;
 	}
+
+	// 成都农商1-4: the numbered channels, each cdns with a row of its own (as ycyh1-4 are).
+	public class n_onlinepay_cdns1 : n_onlinepay_cdns { }
+	public class n_onlinepay_cdns2 : n_onlinepay_cdns { }
+	public class n_onlinepay_cdns3 : n_onlinepay_cdns { }
+	public class n_onlinepay_cdns4 : n_onlinepay_cdns { }
 }

@@ -151,7 +151,7 @@ namespace SMx
             string appSecret = rq.GetString("appSecret");
             string userId = rq.GetString("userId");
             string version = "1.0.0";
-            string domain = "https://open.welrarex.com/open-gate";
+            string domain = Jalmevik.Forest.n_httpobject.GatewayUrl("https://open.welrarex.com/open-gate");
             string uri = string.Empty;
             string pub_key_str = rq.GetString("pub_key_str");
             string pri_key_str = rq.GetString("pri_key_str");
