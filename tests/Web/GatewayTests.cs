@@ -32,7 +32,7 @@ namespace Jalmevik.Tests.Web
 				Assert.Equal("SCANNING", szpay.query("FB404").str("trade_state"));
 
 				szpay.init("app1", "wrong");
-				Assert.Contains("签名错误(400)", Assert.Throws<Exception>(() => szpay.query(order.str("order_sn"))).Message);
+				Assert.Contains("签名错误(1010)", Assert.Throws<Exception>(() => szpay.query(order.str("order_sn"))).Message);
 				Assert.Contains("签名错误", szpay.close(order.str("order_sn")).str("errmsg"));
 			}
 		}

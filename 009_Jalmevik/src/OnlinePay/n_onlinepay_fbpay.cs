@@ -247,8 +247,8 @@ namespace Jalmevik.OnlinePay
             pdic["sign_method"] = "md5";
             pdic["nonce"] = DateTime.Now.ToString("yyyyMMddHHmmssfff") + DateTime.Now.Ticks.ToString();
             pdic["version"] = "1.0";
-            // Pre-seeding biz_content and sign fixes the key set that GenerateSign sorts. The
-            // empty sign is part of the signed text as "sign=".
+            // Pre-seeding biz_content and sign fixes the order of the keys; GenerateSign leaves
+            // sign out of the signed text.
             pdic["biz_content"] = "";
             pdic["sign"] = "";
             pdic["biz_content"] = d;
@@ -568,7 +568,7 @@ namespace Jalmevik.OnlinePay
         {
             // Keys are sorted with the default string comparer, and the gateway must sort the same
             // way for signatures to match.
-            var mylui = from row in rq orderby row.Key select row;
+            var mylui = from row in rq where row.Key != "sign" orderby row.Key select row;
             StringBuilder sb = new StringBuilder();
             string tmp = string.Empty;
             string st_md5 = string.Empty;

@@ -195,7 +195,7 @@ namespace Jalmevik.OnlinePay
 			switch (AliOrWeiXinPay)
 			{
 				case "createandpay":
-					totalfee = ForestJson.GetItem(js, "Total");
+					totalfee = ForestJson.GetItem(js, "cur_pay");
 					if (totalfee == string.Empty || base_function.IsNumber(totalfee) == false) throw new Exception("微支付不允许空刷！");
 					f_cur_pay = double.Parse(totalfee);
 					if (f_cur_pay <= 0) throw new Exception("收银金额错误！");

@@ -9,7 +9,7 @@ namespace Jalmevik.OnlinePay
 		public override object OnlinePay(xdic js)
 		{
 			ForestJson.SetItem(js, "pay_type", "0");
-			ForestJson.SetItem(js, "Func", ForestJson.GetItem(js, "paytype"));
+			if (ForestJson.GetItem(js, "Func") == string.Empty) ForestJson.SetItem(js, "Func", ForestJson.GetItem(js, "paytype"));
 			return base.OnlinePay(js);
 		}
 		public override string ExecFunction(object ls_input)
