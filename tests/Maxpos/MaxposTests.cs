@@ -17,17 +17,30 @@ namespace Jalmevik.Tests.Maxpos
 	{
 		/// <summary>The terminal id is the computer name, at most 10 characters (longer ones run Maxpos under another name).</summary>
 		public static readonly string PosId = Environment.MachineName.Length <= 10 ? Environment.MachineName : "pos1";
-		public readonly PumaHost Puma = new PumaHost();
+		public readonly PumaHost Puma;
 		public readonly string Display;
 		readonly Process _xvfb;
 
-		public MaxposStore()
+		public MaxposStore() : this(seed =>
+		{
+			var puma = new PumaHost();
+			puma.StartDatabase(seed);
+			return puma;
+		})
+		{
+		}
+
+		/// <param name="start">Starts the store's Puma with its database holding the seed SQL given.</param>
+		internal MaxposStore(Func<string, PumaHost> start)
 		{
 			_xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 1024x768x24 -nolisten tcp") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
 			Display = ":" + _xvfb.StandardOutput.ReadLine();
 			try
 			{
-				Start();
+				Puma = start(Seed);
+				var cnn = Puma.Connection();
+				Puma.Poll(cnn, () => cnn.IsCompleted == 1);
+				Assert.True(cnn.IsCompleted == 1, cnn.ErrorMessage);
 			}
 			catch
 			{
@@ -36,9 +49,8 @@ namespace Jalmevik.Tests.Maxpos
 			}
 		}
 
-		void Start()
-		{
-			Puma.StartDatabase(@"set sql_mode='';
+		/// <summary>The store: this terminal, one item, one cashier and the terminal's keys.</summary>
+		static readonly string Seed = @"set sql_mode='';
 insert into poslist(corpid,posid,mac,guid,serverid,type) values('500001','" + PosId + @"','','','0001','LINPOS');
 insert into sys_organ(corpid,code,name) values('500001','0001','一号店');
 insert into sys_depart(corpid,organ,code,name,grade,nature) values('500001','0001','000101','食品','1','M1');
@@ -49,15 +61,11 @@ insert into keymap(id,corpid,posid,code,program,notes,keycode,type,state) values
  ('k01','500001','" + PosId + @"','01','ue_key_enter','销售',13,'功能',0),
  ('k02','500001','" + PosId + @"','02','ue_key_cash','现金',116,'付款',0),
  ('k03','500001','" + PosId + @"','03','ue_key_total','结帐',117,'功能',0);
-");
-			var cnn = Puma.Connection();
-			Puma.Poll(cnn, () => cnn.IsCompleted == 1);
-			Assert.True(cnn.IsCompleted == 1, cnn.ErrorMessage);
-		}
+";
 
 		public void Dispose()
 		{
-			Puma.Dispose();
+			Puma?.Dispose();
 			try { _xvfb.Kill(); _xvfb.WaitForExit(5000); } catch { }
 		}
 	}

@@ -25,14 +25,19 @@ namespace Jalmevik.Tests.Server
 		/// <summary>The Fubei labels, with 生活圈9 holding a wrong secret.</summary>
 		public static readonly string[] FubeiLabels = { "付呗支付", "生活圈", "生活圈(对公)", "生活圈(对私)", "生活圈(微信)", "生活圈(支付宝)", "n_onlinepay_sz" };
 
-		public OnlinePayStore()
+		public OnlinePayStore() : this("")
+		{
+		}
+
+		/// <param name="seed">More SQL for the store's database.</param>
+		internal OnlinePayStore(string seed)
 		{
 			var rows = new List<xdic> { Row("正禾支付", "zh-app", "zh-secret"), Row("立讯嗨付", HaipayApp, "wrong"), Row("生活圈9", FubeiApp, "wrong"), Row("生活圈9门店", "", "") };
 			rows.AddRange(HaipayLabels.Select(label => Row(label, HaipayApp, HaipaySecret)));
 			// Each Fubei provider has its store's row (<label>门店), whose AgentID is the store_id.
 			rows.AddRange(FubeiLabels.SelectMany(label => new[] { Row(label, FubeiApp, FubeiSecret), Row(label + "门店", "", "") }));
 			Host = new OnlinePayHost("pay.sc.189.cn=" + Haipay.Url + ";openapi.isenruan.com=" + Haipay.Url + ";shq-api.51fubei.com=" + Fubei.Url + ";shq-fast.51fubei.com=" + Fubei.Url,
-				new xdic("Weixin", "立讯嗨微付", "Alipay", "付呗支付"), rows);
+				new xdic("Weixin", "立讯嗨微付", "Alipay", "付呗支付"), rows, seed);
 		}
 
 		static xdic Row(string type, string appId, string secret) =>
