@@ -12,7 +12,7 @@ if [ -z "${DISPLAY:-}" ]; then
 	trap 'kill $xvfb 2>/dev/null' EXIT
 	export DISPLAY=:$n
 fi
-for project in Jalmevik.csproj 003_g/example/example.csproj stubs/Stubs.csproj SMx.csproj Puma.csproj Maxpos.csproj Smart.csproj tests/Jalmevik.Tests.csproj; do
+for project in Jalmevik.csproj 003_g/example/example.csproj stubs/Stubs.csproj stubs/TZBClient/TZBClient.csproj SMx.csproj Puma.csproj Maxpos.csproj Smart.csproj tests/Jalmevik.Tests.csproj; do
 	dotnet build "$project" -nologo -v q -clp:ErrorsOnly
 done
 packages="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: *//')"

@@ -45,6 +45,7 @@ namespace Stubs.Gateways
 					bytes = AnswerFile(c.Request, body);
 					if (bytes == null) reply = Answer(c.Request, body, ref status, ref type);
 					else type = "application/octet-stream";
+					foreach (var header in (reply == null ? null : ReplyHeaders(reply)) ?? new g.xdic()) c.Response.Headers[header.Key] = Convert.ToString(header.Value);
 				}
 				bytes = bytes ?? Encoding.UTF8.GetBytes(reply);
 				c.Response.StatusCode = status;
@@ -57,6 +58,9 @@ namespace Stubs.Gateways
 
 		/// <summary>The reply text to a request whose body is body (read as UTF-8).</summary>
 		protected abstract string Answer(HttpListenerRequest request, string body, ref int status, ref string contentType);
+
+		/// <summary>Headers the reply text goes out with (its signature, say); none by default.</summary>
+		protected virtual g.xdic ReplyHeaders(string reply) => null;
 
 		/// <summary>The bytes of a file the request asks for, or null to have Answer reply.</summary>
 		protected virtual byte[] AnswerFile(HttpListenerRequest request, string body) => null;

@@ -33,26 +33,29 @@ namespace Stubs.Platforms
         public static ECPublicKeyParameters Public(byte[] xy) => new ECPublicKeyParameters(Domain.Curve.DecodePoint(Org.BouncyCastle.Utilities.Arrays.Prepend(xy, 0x04)), Domain);
         public static ECPrivateKeyParameters Private(byte[] d) => new ECPrivateKeyParameters(new BigInteger(1, d), Domain);
 
-        public static byte[] Sign(byte[] priv, byte[] data)
+        /// <summary>An r||s signature; id is the signer's ID (the default 1234567812345678 when null), digest SM3 when null.</summary>
+        public static byte[] Sign(byte[] priv, byte[] data, byte[] id = null, IDigest digest = null)
         {
-            var s = new SM2Signer(PlainDsaEncoding.Instance);
-            s.Init(true, new ParametersWithRandom(Private(priv), new SecureRandom()));
+            var s = new SM2Signer(PlainDsaEncoding.Instance, digest ?? new SM3Digest());
+            ICipherParameters p = new ParametersWithRandom(Private(priv), new SecureRandom());
+            s.Init(true, id == null ? p : new ParametersWithID(p, id));
             s.BlockUpdate(data, 0, data.Length);
             return s.GenerateSignature();
         }
 
-        public static bool Verify(byte[] pub, byte[] data, byte[] sig)
+        public static bool Verify(byte[] pub, byte[] data, byte[] sig, byte[] id = null, IDigest digest = null)
         {
-            var s = new SM2Signer(PlainDsaEncoding.Instance);
-            s.Init(false, Public(pub));
+            var s = new SM2Signer(PlainDsaEncoding.Instance, digest ?? new SM3Digest());
+            s.Init(false, id == null ? (ICipherParameters)Public(pub) : new ParametersWithID(Public(pub), id));
             s.BlockUpdate(data, 0, data.Length);
-            return s.VerifySignature(sig);
+            try { return s.VerifySignature(sig); }
+            catch (System.Exception) { return false; } // not a signature at all
         }
 
-        /// <summary>SM2 in the C1C2C3 layout; withPrefix keeps the 04 before C1.</summary>
-        public static byte[] Encrypt(ECPublicKeyParameters pub, byte[] data, bool withPrefix)
+        /// <summary>SM2 in the C1C2C3 layout (C1C3C2 with c1c3c2); withPrefix keeps the 04 before C1.</summary>
+        public static byte[] Encrypt(ECPublicKeyParameters pub, byte[] data, bool withPrefix, bool c1c3c2 = false)
         {
-            var e = new SM2Engine(new SM3Digest(), SM2Engine.Mode.C1C2C3);
+            var e = new SM2Engine(new SM3Digest(), c1c3c2 ? SM2Engine.Mode.C1C3C2 : SM2Engine.Mode.C1C2C3);
             e.Init(true, new ParametersWithRandom(pub, new SecureRandom()));
             var c = e.ProcessBlock(data, 0, data.Length);
             return withPrefix ? c : Org.BouncyCastle.Utilities.Arrays.CopyOfRange(c, 1, c.Length);
@@ -66,9 +69,10 @@ namespace Stubs.Platforms
             return e.ProcessBlock(c, 0, c.Length);
         }
 
-        /// <summary>SM4-ECB with no padding (the data is zero-padded to whole blocks first).</summary>
-        public static byte[] Sm4Ecb(bool forEncryption, byte[] key, byte[] data)
+        /// <summary>SM4-ECB with no padding (the data is zero-padded to whole blocks first), or with PKCS#7.</summary>
+        public static byte[] Sm4Ecb(bool forEncryption, byte[] key, byte[] data, bool pkcs7 = false)
         {
+            if (pkcs7) return Run(new PaddedBufferedBlockCipher(new SM4Engine(), new Pkcs7Padding()), forEncryption, new KeyParameter(key), data);
             if (data.Length % 16 != 0) data = Org.BouncyCastle.Utilities.Arrays.CopyOf(data, data.Length + 16 - data.Length % 16);
             return Run(new BufferedBlockCipher(new SM4Engine()), forEncryption, new KeyParameter(key), data);
         }

@@ -14,9 +14,12 @@ namespace Stubs.Platforms
         // the platform's public halves and the app's private halves).
         public readonly (byte[] pub, byte[] priv) PlatformEnc = Sm.NewKeyPair(), PlatformSign = Sm.NewKeyPair(), AppDec = Sm.NewKeyPair(), AppSign = Sm.NewKeyPair();
         private readonly string appSecret;
-        private readonly Func<xdic, xdic> handler;
+        private readonly Func<string, xdic, xdic> handler;
 
-        public WelrarexPlatform(string appSecret, Func<xdic, xdic> handler)
+        public WelrarexPlatform(string appSecret, Func<xdic, xdic> handler) : this(appSecret, (path, body) => handler(body)) { }
+
+        /// <param name="handler">(API path, request body) → answer.</param>
+        public WelrarexPlatform(string appSecret, Func<string, xdic, xdic> handler)
         {
             this.appSecret = appSecret;
             this.handler = handler;
@@ -32,7 +35,7 @@ namespace Stubs.Platforms
                 return Reply(header, "OP00010098", "验签失败", "");
             byte[] key = Sm.Decrypt(PlatformEnc.priv, Hex.Decode(header.GetString("fmKey")));
             string plain = Encoding.UTF8.GetString(Sm.Sm4Ecb(false, key, Hex.Decode(body))).TrimEnd('\0');
-            var answer = handler((xdic)xjson.to_object(plain));
+            var answer = handler(path, (xdic)xjson.to_object(plain));
             byte[] replyKey = new byte[16];
             new Random().NextBytes(replyKey);
             string replyBody = Hex.ToHexString(Sm.Sm4Ecb(true, replyKey, Encoding.UTF8.GetBytes(xjson.to_string(answer))));

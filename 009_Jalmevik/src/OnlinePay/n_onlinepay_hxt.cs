@@ -383,6 +383,7 @@ namespace Jalmevik.OnlinePay
             {
                 case "905120":
                 case "900892":
+                case "2051": // 签名验证失败: the platform refused the request
                     trade_status = "ORDER_FAIL";
                     break;
                 // Code "0" on a refund is taken as a refund success without reading

@@ -20,7 +20,8 @@ namespace Jalmevik.OnlinePay
         internal string url { set; get; } = "";
         public n_onlinepay_tzyh()
         {
-            this.url = "https://ebanktest.tzcb.com:8111";
+            // The client library makes the requests itself: the gateways setting is applied here.
+            this.url = Jalmevik.Forest.n_httpobject.GatewayUrl("https://ebanktest.tzcb.com:8111").TrimEnd('/');
         }
 
         public override object OnlinePay(xdic js)
@@ -213,6 +214,8 @@ namespace Jalmevik.OnlinePay
             {
                 lsaccesstokenconditions[key] = "";
             }
+            // The order the query and the close name (their only order fields).
+            lsaccesstokenconditions["orderFlowNo"] = lsaccesstokenconditions["mer_order_id"] = js["order_sn"];
 
             //必须要有的参数
             lsaccesstokenconditions["orderNo"] = js["order_sn"];

@@ -491,6 +491,10 @@ namespace Jalmevik.OnlinePay
 						//交易确认中
 						ls_output["orderState"] = "09";
 						break;
+					case "OP00010098":
+						//验签失败: the SDK hands the platform's refusal on as respCode
+						ls_output["orderState"] = "09";
+						break;
 					default:
 						break;
 				}
