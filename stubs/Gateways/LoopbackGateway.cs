@@ -46,9 +46,11 @@ namespace Stubs.Gateways
 					if (bytes == null) reply = Answer(c.Request, body, ref status, ref type);
 					else type = "application/octet-stream";
 				}
-				bytes = bytes ?? Encoding.UTF8.GetBytes(reply);
+				// A reply whose content type names its charset (GBK, ..) is sent in it, else in UTF-8.
+				bool charset = type.Contains("charset=");
+				bytes = bytes ?? (charset ? Encoding.GetEncoding(type.Substring(type.IndexOf("charset=") + 8)) : Encoding.UTF8).GetBytes(reply);
 				c.Response.StatusCode = status;
-				c.Response.ContentType = type + "; charset=utf-8";
+				c.Response.ContentType = charset ? type : type + "; charset=utf-8";
 				c.Response.ContentLength64 = bytes.Length;
 				c.Response.OutputStream.Write(bytes, 0, bytes.Length);
 				c.Response.Close();

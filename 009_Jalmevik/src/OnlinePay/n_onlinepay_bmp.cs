@@ -437,7 +437,7 @@ namespace Jalmevik.OnlinePay
             hr["Message"] = return_msg;
             hr["sub_msg"] = return_msg;
             hr["PayMent"] = PayType;
-            hr["SaleMoney"] = sum_pay;
+            hr["SaleMoney"] = hr["total_amount"] = sum_pay;
 
             // A successful reverse is reported as "09", cancelled, instead of paid.
             if (Func == "cancel" || Func =="close")

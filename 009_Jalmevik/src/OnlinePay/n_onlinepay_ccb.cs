@@ -440,7 +440,7 @@ namespace Jalmevik.OnlinePay
             string returnstring = string.Empty;
             StringBuilder stringBuilder = new StringBuilder();
             string tosigns = string.Empty;
-            returnstring = string.IsNullOrEmpty(this.MD5Key) ? "YOUR_MD5_KEY" : returnstring;
+            returnstring = string.IsNullOrEmpty(this.MD5Key) ? "YOUR_MD5_KEY" : this.MD5Key;
 
             foreach (KeyValuePair<string, object> prt in rs)
             {

@@ -451,7 +451,7 @@ namespace Jalmevik.OnlinePay
 			ldc_r["PayMent"] = ls_return;
 			// SaleMoney in the result is sum_pay with two decimals, not the cent value that was
 			// sent.
-			ldc_r["SaleMoney"] = ls_total;
+			ldc_r["SaleMoney"] = ldc_r["total_amount"] = ls_total;
 			if(ls_sign=="cancel")
 			{
 				if(ls_resultCode=="OK")

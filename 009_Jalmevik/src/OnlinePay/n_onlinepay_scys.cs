@@ -164,7 +164,7 @@ namespace Jalmevik.OnlinePay
 			as_dic["open_id"] = "";
 			as_dic["mer_order_id"] = corpid + "_" + js.GetString("organ") + "_" + loc_billid;
 			as_dic["order_title"] = order_title;
-			as_dic["order_amt"] = js.GetDecimal("SaleMoney").ToString("0.00");
+			as_dic["order_amt"] = global::g.xapi.sdec(ls_sale_money, 0).ToString("0.00");
 			as_dic["longlatitude"] = "0";
 			as_dic["operater_no"] = js["receid"];
 			as_dic["organiz_no"] = organiz_no;
@@ -309,7 +309,7 @@ namespace Jalmevik.OnlinePay
 			}
 			else
 			{
-				if (ls_status == "OK") output["SaleMoney"] = ls_sale_money;
+				if (ls_status == "OK") output["SaleMoney"] = output["total_amount"] = ls_sale_money;
 			}
 			return output;
 		}

@@ -167,6 +167,7 @@ namespace Jalmevik.OnlinePay
                         ls = "service,clientId,secret,signAlgorithm,signature,reqSsn,reqTime,mchtNo,isDevice";
                         url = "https://open.welrarex.com/openapi/info";
                         break;
+                    case "cancel":
                     case "return":
                         sm["service"] = "ebapOrdRefund0001";
                         ls = "service,clientId,secret,signAlgorithm,signature,reqSsn,reqTime,mchtNo,orderAmt,orderDesc,isDevice";

@@ -299,7 +299,7 @@ namespace Jalmevik.OnlinePay
 			}
 			else
 			{
-				if (ls_requeststatu == "OK") result["SaleMoney"] = ls_sale_money;
+				if (ls_requeststatu == "OK") result["SaleMoney"] = result["total_amount"] = ls_sale_money;
 			}
 
 			return result;

@@ -335,7 +335,7 @@ namespace Jalmevik.OnlinePay
 					}else{
 						ls_signeds =GenerateSign(ls_format_data,private_key);
 					}
-					sb.Append("sign="+ls_signeds);
+					sb.Append("sign="+n_httpobject.urlencode(ls_signeds));
 					ls_req = sb.ToString();
 				}
 				#endregion
@@ -536,7 +536,7 @@ namespace Jalmevik.OnlinePay
 			}else{
 					// On success, SaleMoney carries the original amount text instead of the
 					// reply's total_fee.
-					if (ls_data_result == "OK") result["SaleMoney"] = amount;
+					if (ls_data_result == "OK") result["SaleMoney"] = result["total_amount"] = amount;
 			}
 
             return result;

@@ -14,9 +14,8 @@ namespace Jalmevik.OnlinePay
             // Marks the request as payment type "1" before the base handler runs, so the base sees
             // it already set.
             ForestJson.SetItem(js, "pay_type", "1");
-            // Copies the chosen "paytype" value into "Func"; must follow nothing else but precede
-            // the base call.
-            ForestJson.SetItem(js, "Func", ForestJson.GetItem(js, "paytype"));
+            // An order without a Func names it in its PayType; must precede the base call.
+            if (ForestJson.GetItem(js, "Func") == string.Empty) ForestJson.SetItem(js, "Func", ForestJson.GetItem(js, "paytype"));
             return base.OnlinePay(js);
         }
         public override string ExecFunction(object ls_input)

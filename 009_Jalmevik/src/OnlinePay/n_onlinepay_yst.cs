@@ -140,7 +140,7 @@ namespace Jalmevik.OnlinePay
                 case "createandpay":
                     lls_parameters = "request_type,pos_no,employeeNo,req_seq,total_fee,auth_code,discountable,prod_details,business_type";
                     lstr_jsonAPI = "unitive_pay_request";
-                    lstr_func = Jalmevik.Forest.ForestJson.GetItem(js, "Total");
+                    lstr_func = lstr_Total;
                     if (lstr_func == string.Empty || !base_function.IsNumber(lstr_func)) throw new Exception("微支付不允许空刷！");
                     else lstr_Moneyp = double.Parse(lstr_func);
 
@@ -392,7 +392,7 @@ namespace Jalmevik.OnlinePay
             }
             else
             {
-                if (lstr_status == "OK") ldic_Result["SaleMoney"] = lstr_Total;
+                if (lstr_status == "OK") ldic_Result["SaleMoney"] = ldic_Result["total_amount"] = lstr_Total;
             }
 
 

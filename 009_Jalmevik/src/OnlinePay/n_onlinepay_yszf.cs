@@ -277,7 +277,7 @@ namespace Jalmevik.OnlinePay
                 pay["business_code"] = sys_config["agentid"];
                 pay["public_key"] = sys_config["public_key"];
                 pay["private_key"] = sys_config["private_key"];
-                pay["pfxFile"] = sys_config["pfxFile"];
+                pay["pfxFile"] = sys_config["LogID"];
                 pay["LogPass"] = sys_config["LogPass"];
             }
 

@@ -446,7 +446,7 @@ namespace Jalmevik.OnlinePay
             string ls_re = string.Empty;
             string ls_data = string.Empty;
 
-            mchntNo = "MERCHANT_NO";
+            mchntNo = sys_config?.GetString("PartnerID") is string no && no != string.Empty ? no : "MERCHANT_NO";
             //使用商户和密钥获得当前商户的apikey密钥等信息
             ls_url = Url + "/zpayapsp/api/apikey/get";
             xdic prm = new xdic(new object[] { "mchntNo", mchntNo });
