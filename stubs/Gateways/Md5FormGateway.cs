@@ -5,7 +5,7 @@
 // checks the request's signature as its provider signs it, keeps the orders in memory and answers
 // pay, query, cancel and (where the provider sends one) refund with the status words the provider
 // reads: an order waits for the buyer until the test's MarkPaid; a cancel closes a waiting order
-// and answers the provider's word for a done cancel; a refund that names no amount is refused.
+// and answers the provider's word for a done cancel; a refund that names no order or amount is refused.
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
@@ -48,9 +48,8 @@ namespace Stubs.Gateways
 		{
 			if (Md5(Text(f, false, "sign") + "&key=" + Keys["ltfu"]) != f.GetString("sign")) return Json("code", "FAIL", "subMsg", "签名错误");
 			Order o = op == "pay" ? Keep(f.GetString("outTradeNo"), f.GetDecimal("totalAmount")) : Find(f.GetString("outTradeNo"));
-			if (o == null || op == "cancel" && !Close(o)) return Json("code", "FAIL", "subMsg", o == null ? "订单不存在" : "订单已支付");
-			if (op == "refund") return Json("code", "FAIL", "subMsg", "退款金额无效");
-			return Json("code", "SUCCESS", "outTradeNo", o.Id, "totalAmount", o.Amount, "orderStatus", op == "cancel" ? "SUCCESS" : State(o, "USERPAYING", "SUCCESS", "CLOSED"));
+			if (o == null || op == "cancel" && !Close(o) || op == "refund" && !Refund(o, f.GetDecimal("refundAmount"))) return Json("code", "FAIL", "subMsg", "订单或退款金额无效");
+			return Json("code", "SUCCESS", "outTradeNo", o.Id, "totalAmount", o.Amount, "orderStatus", op == "cancel" || op == "refund" ? "SUCCESS" : State(o, "USERPAYING", "SUCCESS", "CLOSED"));
 		}
 
 		// 掌优: sorted k=v + secret, MD5; orderState 1 waiting, 7 paid, 4 closed, 10 done (cancel, refund).
@@ -132,10 +131,10 @@ namespace Stubs.Gateways
 				return Json("errcode", "200", "msg", "签名错误");
 			xdic data = xjson.to_dic(Aes(f.GetString("data"), key, false));
 			Order o = op == "payorder" ? Keep(data.GetString("out_no"), data.GetDecimal("trade_amount") / 100) : Find(data.GetString("out_no"));
-			if (o == null || op == "paycancel" && !Close(o)) return Json("errcode", "8002", "msg", "订单不可操作");
-			if (op == "payrefund") return Json("errcode", "300", "msg", "退款金额无效");
+			if (o == null || op == "paycancel" && !Close(o) || op == "payrefund" && !Refund(o, data.GetDecimal("refund_amount") / 100))
+				return Json("errcode", o == null ? "8002" : "300", "msg", "订单或退款金额无效");
 			return Json("errcode", "0", "msg", "", "data", Aes(Json("out_no", o.Id, "ord_no", o.TradeNo, "trade_amount", (int)(o.Amount * 100),
-				"status", op == "paycancel" ? "1" : State(o, "2", "1", "4")), key, true));
+				"status", op == "paycancel" || op == "payrefund" ? "1" : State(o, "2", "1", "4")), key, true));
 		}
 
 		/// <summary>AES-ECB (PKCS#7) under the key's UTF-8 bytes, as upper-case hex.</summary>
@@ -238,8 +237,7 @@ namespace Stubs.Gateways
 		string Tlzf(string op, xdic f)
 		{
 			string sign = f.GetString("sign");
-			xdic signed = new xdic();
-			foreach (var kv in f) signed[kv.Key] = kv.Value;
+			xdic signed = f.Clone();
 			signed["key"] = Keys["tlzf"];
 			if (sign.Length == 32 ? Md5(Text(signed, false, "sign")).ToUpper() != sign : !RsaVerify("tlzf.rsa", Text(f, false, "sign"), sign, "SHA1"))
 				return Json("retcode", "FAIL", "retmsg", "签名错误");
