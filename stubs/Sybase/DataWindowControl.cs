@@ -3,8 +3,9 @@
 // the cashier may edit) and its text objects as labels above it. A DataWindow object is the
 // plainest working form of the real one: its columns, its SELECT and its text objects, read from
 // "<library>.json" beside the program for the library named in LibraryList (tomlibrary.dll ->
-// tomlibrary.json), e.g. {"dw_x": {"columns": "id,name", "select": "select id,name from t",
-// "texts": {"t_message": ""}}}. It prints nothing: Print() writes a line to the log.
+// tomlibrary.json), e.g. {"dw_x": {"columns": "id number,name", "select": "select id,name from t",
+// "texts": {"t_message": ""}}}; a column may name its type after a space (else it is taken from
+// its values). It prints nothing: Print() writes a line to the log.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -26,6 +27,7 @@ namespace Sybase.DataWindow
 	public class DataWindowObjectDefinition
 	{
 		public List<string> Columns = new List<string>();
+		public Dictionary<string, string> Types = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 		public string Select = string.Empty;
 		public xdic Texts = new xdic();
 
@@ -39,7 +41,11 @@ namespace Sybase.DataWindow
 				var objects = xjson.to_object(File.ReadAllText(file)) as xdic;
 				if (!(objects?[name] is xdic o)) continue;
 				var def = new DataWindowObjectDefinition { Select = o.GetString("select") };
-				def.Columns.AddRange(o.GetString("columns").Split(',').Select(c => c.Trim()).Where(c => c.Length > 0));
+				foreach (string[] c in o.GetString("columns").Split(',').Select(c => c.Trim().Split(new[] { ' ' }, 2)).Where(c => c[0].Length > 0))
+				{
+					def.Columns.Add(c[0]);
+					if (c.Length > 1) def.Types[c[0]] = c[1].Trim();
+				}
 				if (o["texts"] is xdic texts) def.Texts = texts;
 				return def;
 			}
@@ -71,7 +77,18 @@ namespace Sybase.DataWindow
 			Controls.Add(_texts);
 		}
 
-		public string LibraryList { get; set; } = string.Empty;
+		string _library = string.Empty;
+
+		/// <summary>Setting the library list after the object loads the object from it (as the control does whichever is set last).</summary>
+		public string LibraryList
+		{
+			get { return _library; }
+			set
+			{
+				_library = value ?? string.Empty;
+				if (_object.Length > 0) DataWindowObject = _object;
+			}
+		}
 		public Icon Icon { get; set; }
 		public DataWindowScrollBars ScrollBars { get; set; } = DataWindowScrollBars.Both;
 		public new DataWindowBorderStyle BorderStyle { get; set; }
@@ -132,6 +149,7 @@ namespace Sybase.DataWindow
 
 		string ColumnType(string name)
 		{
+			if (_def.Types.TryGetValue(name, out string declared)) return declared;
 			foreach (DataRow r in _rows.Rows)
 			{
 				object v = r[name];

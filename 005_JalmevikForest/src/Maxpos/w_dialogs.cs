@@ -60,7 +60,9 @@ namespace Jalmevik.Forest.Maxpos
 		protected override void OnLoad(EventArgs e)
 		{
 			base.OnLoad(e);
-			w_vip_card_info.ShowRows(dw_1, InfoData);
+			// the points query hands its rows as text (GetSQLResult: tab-separated, one a line)
+			if (InfoData.TrimStart().StartsWith("[") || InfoData.TrimStart().StartsWith("{")) w_vip_card_info.ShowRows(dw_1, InfoData);
+			else dw_1.ImportString(InfoData, Sybase.DataWindow.FileSaveAsType.Text);
 		}
 	}
 

@@ -51,11 +51,7 @@ namespace Jalmevik.Forest.Maxpos
 			switch (e.KeyCode)
 			 {
 				case Keys.Enter:
-					int ll_row=((Sybase.DataWindow.DataWindowControl)dw_1).CurrentRow;
-					if (ll_row<1) return ;
-					long ll_id=(long)((Sybase.DataWindow.DataWindowControl)dw_1).GetItemDouble(ll_row,"id");
-					this.Tag=ll_id;
-					this.DialogResult=DialogResult.OK;
+					ue_Enter(null);
 				break;
 				case Keys.Escape:
 					this.DialogResult=DialogResult.Cancel;

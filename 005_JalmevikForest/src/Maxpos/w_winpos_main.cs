@@ -113,6 +113,7 @@ namespace Jalmevik.Forest.Maxpos
 			n_printer = new n_device_print { iw_parent = this };
 			n_linedisplay = n_device_linedisplay.GetDevice(SYS.LineDisplayType, SYS.LineDisplayPort);
 			n_linedisplay.iw_parent = this;
+			n_linedisplay.Open();
 			n_cashdrawer = n_device_cashdrawer.GetDevice(SYS.DrawerName);
 			n_cashdrawer.iw_parent = this;
 			n_scale = Program.n_scale;
@@ -147,6 +148,7 @@ namespace Jalmevik.Forest.Maxpos
 			{
 				xerr.save_exception(ex.InnerException);
 				Fun.uf_errorwait(ex.InnerException.Message);
+				txtCommand.Focus();
 				return;
 			}
 			finally
