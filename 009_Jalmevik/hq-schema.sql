@@ -194,3 +194,104 @@ create table if not exists vip_issue_dts (
 	moditime timestamp not null default current_timestamp on update current_timestamp,
 	key vip_issue_dts_id (id)
 );
+-- Card replacements (the provider's ReplaceCard, ServiceInvoke ReplaceVipCard): the bill and, per
+-- card, the old card with its balance and points and the new card.
+create table if not exists replacecard_fath (
+	id varchar(20) not null primary key,
+	busdate datetime not null,
+	organ varchar(16) null, acc_replace varchar(3) not null default 'YES', integral_replace varchar(3) not null default 'YES',
+	operator varchar(20) null, recdate datetime null, organ_code varchar(20) null, bill_type varchar(20) null,
+	moditime timestamp not null default current_timestamp on update current_timestamp
+);
+create table if not exists replacecard_chi (
+	id varchar(20) not null,
+	book_id varchar(32) not null, card_id varchar(30) not null, card_face varchar(30) not null,
+	money numeric(12,2) not null default 0, integral_all numeric(12,2) null,
+	face_new varchar(30) not null, book_new varchar(32) null, card_new varchar(30) null,
+	moditime timestamp not null default current_timestamp on update current_timestamp,
+	primary key (id, card_id)
+);
+
+-- The card server's postings (the provider calls them in T-SQL form, "execute db.proc 'a','b'",
+-- which the data layer's ExecuteProc calls as "call db.proc('a','b')").
+drop procedure if exists up_supply_verify;
+drop procedure if exists up_replacecard_verify;
+delimiter ;;
+-- A recharge bill (supply_fath/supply_chi, written by OnlineSupply) posted onto its cards: each
+-- line's money into the purse 00 (现金), money_pre into 01 (预收), tick_pre into 05 (返利), one
+-- vip_card_jns row per card and purse (billid = the bill), the cards' balance (00 and 01) and
+-- points raised, the bill marked verified. A bill is posted once.
+create procedure up_supply_verify(in as_corpid varchar(16), in as_id varchar(16), in as_operator varchar(30))
+begin
+	declare exit handler for sqlexception begin rollback; drop temporary table if exists supply_post; resignal; end;
+	if not exists(select 1 from supply_fath where id=as_id and ver_date is null) then
+		signal sqlstate '45000' set message_text='续款单不存在或已审核!';
+	end if;
+	start transaction;
+	create temporary table supply_post as
+		select vip_cards.book_id, vip_cards.card_id, vip_cards.card_face, purse.nature, purse.nature_name,
+			sum(case purse.nature when '00' then supply_chi.money when '01' then supply_chi.money_pre else supply_chi.tick_pre end) as money
+		from supply_chi join vip_cards on vip_cards.card_id=supply_chi.card_id
+			join (select '00' as nature, '现金' as nature_name union all select '01', '预收' union all select '05', '返利') purse
+		where supply_chi.id=as_id
+		group by vip_cards.book_id, vip_cards.card_id, vip_cards.card_face, purse.nature, purse.nature_name
+		having money<>0;
+	insert into vip_bags(book_id,nature,nature_name,unit,state,card_money,acceptid)
+		select distinct p.book_id, p.nature, p.nature_name, '元', '正常', 0, '' from supply_post p
+		where not exists(select 1 from vip_bags where vip_bags.book_id=p.book_id and vip_bags.nature=p.nature and vip_bags.acceptid='');
+	update vip_bags join (select book_id, nature, sum(money) as money from supply_post group by book_id, nature) p
+			on p.book_id=vip_bags.book_id and p.nature=vip_bags.nature and vip_bags.acceptid=''
+		set vip_bags.card_money=vip_bags.card_money+p.money;
+	insert into vip_card_jns(busdate,book_id,card_id,card_face,billid,resume,nature,acceptid,sum_sell,money,state,organ,orderid,balance,kd)
+		select now(), p.book_id, p.card_id, p.card_face, as_id, '续款', p.nature, '', p.money, p.money, 1, supply_fath.organ, supply_fath.orderid, vip_bags.card_money, uuid()
+		from supply_post p join supply_fath on supply_fath.id=as_id
+			join vip_bags on vip_bags.book_id=p.book_id and vip_bags.nature=p.nature and vip_bags.acceptid='';
+	update vip_cards join (select card_id, sum(money) as money from supply_post where nature in ('00','01') group by card_id) p on p.card_id=vip_cards.card_id
+		set vip_cards.card_money=vip_cards.card_money+p.money;
+	update vip_cards join (select card_id, sum(integral) as integral from supply_chi where id=as_id group by card_id) c on c.card_id=vip_cards.card_id
+		set vip_cards.integral_all=ifnull(vip_cards.integral_all,0)+c.integral;
+	update supply_fath set money=(select ifnull(sum(money),0) from supply_chi where id=as_id), money_pre=(select ifnull(sum(money_pre),0) from supply_chi where id=as_id),
+		verifier=as_operator, ver_date=now() where id=as_id;
+	drop temporary table supply_post;
+	commit;
+end;;
+-- A card replacement bill posted: with acc_replace the old card's purses move into the new card's
+-- book (a vip_card_jns row on each card per purse), with integral_replace its points; the new
+-- card takes the old one's member and is in use, the old one is 禁用.
+create procedure up_replacecard_verify(in as_corpid varchar(16), in as_id varchar(20), in as_operator varchar(30))
+begin
+	declare exit handler for sqlexception begin rollback; resignal; end;
+	start transaction;
+	insert into vip_bags(book_id,nature,nature_name,unit,state,card_money,acceptid,startdate,losedate)
+		select c.book_new, b.nature, b.nature_name, b.unit, '正常', 0, b.acceptid, b.startdate, b.losedate
+		from replacecard_fath f join replacecard_chi c on c.id=f.id join vip_bags b on b.book_id=c.book_id
+		where f.id=as_id and f.acc_replace='YES' and c.book_new<>c.book_id
+			and not exists(select 1 from vip_bags n where n.book_id=c.book_new and n.nature=b.nature and n.acceptid=b.acceptid);
+	insert into vip_card_jns(busdate,book_id,card_id,card_face,billid,resume,nature,acceptid,sum_sell,money,state,organ,orderid,balance,kd)
+		select now(), c.book_id, c.card_id, c.card_face, as_id, '换卡', b.nature, b.acceptid, 0, b.card_money, -1, f.organ, as_id, 0, uuid()
+		from replacecard_fath f join replacecard_chi c on c.id=f.id join vip_bags b on b.book_id=c.book_id
+		where f.id=as_id and f.acc_replace='YES' and c.book_new<>c.book_id and b.card_money<>0
+		union all
+		select now(), c.book_new, c.card_new, c.face_new, as_id, '换卡', b.nature, b.acceptid, 0, b.card_money, 1, f.organ, as_id, n.card_money+b.card_money, uuid()
+		from replacecard_fath f join replacecard_chi c on c.id=f.id join vip_bags b on b.book_id=c.book_id
+			join vip_bags n on n.book_id=c.book_new and n.nature=b.nature and n.acceptid=b.acceptid
+		where f.id=as_id and f.acc_replace='YES' and c.book_new<>c.book_id and b.card_money<>0;
+	update vip_bags n join replacecard_chi c on c.book_new=n.book_id join replacecard_fath f on f.id=c.id
+			join vip_bags b on b.book_id=c.book_id and b.nature=n.nature and b.acceptid=n.acceptid
+		set n.card_money=n.card_money+b.card_money
+		where f.id=as_id and f.acc_replace='YES' and c.book_new<>c.book_id;
+	update vip_bags b join replacecard_chi c on c.book_id=b.book_id join replacecard_fath f on f.id=c.id
+		set b.card_money=0
+		where f.id=as_id and f.acc_replace='YES' and c.book_new<>c.book_id;
+	update vip_cards n join replacecard_chi c on c.card_new=n.card_id join replacecard_fath f on f.id=c.id join vip_cards o on o.card_id=c.card_id
+		set n.card_money=n.card_money+(case when f.acc_replace='YES' then o.card_money else 0 end),
+			n.integral_all=ifnull(n.integral_all,0)+(case when f.integral_replace='YES' then ifnull(o.integral_all,0) else 0 end),
+			n.customer_id=o.customer_id, n.state='正常'
+		where f.id=as_id;
+	update vip_cards o join replacecard_chi c on c.card_id=o.card_id join replacecard_fath f on f.id=c.id
+		set o.card_money=(case when f.acc_replace='YES' then 0 else o.card_money end),
+			o.integral_all=(case when f.integral_replace='YES' then 0 else o.integral_all end), o.state='禁用', o.stopdate=now()
+		where f.id=as_id;
+	commit;
+end;;
+delimiter ;

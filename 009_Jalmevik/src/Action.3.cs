@@ -88,6 +88,23 @@ internal partial class Action
 		CardCall((payment, js) => payment.UpdateCustomerInfo(null, js));
 	}
 
+	/// <summary>
+	/// A member card replaced on the card server itself (a store Puma hands the POS's request on
+	/// to its [CardServerInfo]): the POS's card_old and card_new (card faces) are the provider's
+	/// sourceid and targetid; code 0 tells the POS to print its voucher.
+	/// </summary>
+	private void ReplaceVipCard()
+	{
+		CardCall((payment, js) =>
+		{
+			js["sourceid"] = js["card_old"];
+			js["targetid"] = js["card_new"];
+			var reply = payment.ReplaceCard(js) as xdic;
+			reply["code"] = "0";
+			return reply;
+		});
+	}
+
 	/// <summary>A web order (parm billid/orderid) or the orders of a day (busdate) with their lines.</summary>
 	private void GetWebOrderInfo()
 	{

@@ -5,6 +5,7 @@ using System.Linq;
 using g;
 using Jalmevik;
 using Jalmevik.Forest;
+using Jalmevik.OnlinePay;
 using Velvovio.Net;
 
 /// <summary>
@@ -16,7 +17,42 @@ internal partial class Action
 {
 	public void OnlinePay()
 	{
-		CardCall((payment, js) => payment.OnlinePay(js));
+		CardCall((payment, js) => payment.OnlinePay(WithPurses(payment, js)));
+	}
+
+	/// <summary>
+	/// The POS's card payment as the provider reads it: ReturnGoods (1, a sale, when the POS sends
+	/// none) and, for each card tender without its purse (one card paid at once, or the card
+	/// tenders settled at the total), the card's purses of the nature asked (00 and 01 when none)
+	/// that cover its sum_pay, as GetCardMoney's vip_bags give them (region = nature, acceptid).
+	/// </summary>
+	private static xdic WithPurses(n_onlinepay payment, xdic js)
+	{
+		if (js.GetString("ReturnGoods") == string.Empty) js["ReturnGoods"] = 1;
+		object[] tenders = js["parm"] as object[] ?? (js.GetString("parm").StartsWith("[") ? xjson.to_object(js.GetString("parm")) as object[] : null);
+		if (tenders == null || tenders.Length == 0) tenders = js.GetString("card_id") == string.Empty ? new object[0] : new object[] { js };
+		string[] natures = (js.GetString("nature") == string.Empty ? "00,01" : js.GetString("nature")).Split(',');
+		var purses = new List<object>();
+		foreach (xdic tender in tenders.OfType<xdic>())
+		{
+			if (tender.GetString("region") != string.Empty)
+			{
+				purses.Add(tender);
+				continue;
+			}
+			var card = xjson.to_object(payment.GetCardMoney(new xdic("card_id", tender["card_id"], "card_face", tender["card_face"], "nature", string.Join(",", natures))) as string) as xdic;
+			List<xdic> bags = ((card?["vip_bags"] as object[]) ?? new object[0]).OfType<xdic>().Where(bag => natures.Contains(bag.GetString("nature"))).ToList();
+			decimal left = tender.GetDecimal("sum_pay");
+			foreach (xdic bag in bags)
+			{
+				decimal pay = bag == bags.Last() ? left : Math.Min(left, bag.GetDecimal("card_money"));
+				if (pay <= 0) continue;
+				purses.Add(new xdic("card_id", bag["card_id"], "card_face", bag["card_face"], "nature", bag["nature"], "region", bag["region"], "acceptid", bag["acceptid"], "sum_pay", pay));
+				left -= pay;
+			}
+		}
+		js["parm"] = purses.ToArray();
+		return js;
 	}
 
 	public void OnlinePayCancel()
@@ -34,9 +70,26 @@ internal partial class Action
 		CardCall((payment, js) => payment.OnlineSupply(js));
 	}
 
+	/// <summary>
+	/// The card the POS reads (nature "" asks for its purses 00 and 01), with the rows of the
+	/// POS's own select (sql: its card DataWindow's) on the card server as Result, tab-separated
+	/// text the POS's card window imports.
+	/// </summary>
 	public void GetCardMoney()
 	{
-		CardCall((payment, js) => payment.GetCardMoney(js));
+		CardCall((payment, js) =>
+		{
+			if (js.GetString("nature") == string.Empty) js["nature"] = "00,01";
+			object reply = payment.GetCardMoney(js);
+			var card = reply is string ? xjson.to_object((string)reply) as xdic : null;
+			if (card == null || js.GetString("sql") == string.Empty) return reply;
+			using (HttpConnection server = ServerOf("CardServerInfo"))
+			{
+				card["Result"] = server.GetSQLResult(js.GetString("sql"));
+				if (server.IsCompleted != 1) throw new ServerWarningException(server.ErrorMessage);
+			}
+			return card;
+		});
 	}
 
 	public void CardinfoSure()
@@ -53,7 +106,10 @@ internal partial class Action
 		switch (table)
 		{
 			case "vip_cards":
-				WriteResult(CardInterFace(new xdic()).VipCardChangePwd(new xdic("card_face", id, "old_pwd", oldPassword, "new_pwd", newPassword)));
+				// the POS sends the card as swiped (";track?"): the provider finds its face as it does for the balance
+				n_onlinepay card = CardInterFace(new xdic());
+				string face = (xjson.to_object(card.GetCardMoney(new xdic("sourceid", id, "nature", "00")) as string) as xdic)?.GetString("card_face") ?? id;
+				WriteResult(card.VipCardChangePwd(new xdic("card_face", face, "old_pwd", oldPassword, "new_pwd", newPassword)));
 				break;
 			case "receiver":
 				if (cnn.GetString(string.Format("select 1 from receiver where code='{0}' and ifnull(password,'')='{1}'", EscapeSql(id), EscapeSql(oldPassword))) == string.Empty)

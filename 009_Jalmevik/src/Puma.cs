@@ -535,6 +535,9 @@ select id as billid from datachange_proclog where id='{0}' group by id
 			case "UpdateCustomerInfo":
 				UpdateCustomerInfo();
 				break;
+			case "ReplaceVipCard" when Jalmevik.NoName.ModuleFileName.ToLower() != "puma":    // on the card server; a store Puma hands it on (default)
+				ReplaceVipCard();
+				break;
 			case "GetSellWasteDay":
 				GetSellWasteDay();
 				break;

@@ -30,23 +30,30 @@ namespace Jalmevik.Tests.Server
 		[Fact]
 		public void CardBalancePaymentAndItsResult()
 		{
-			var card = Reply("GetCardMoney", "parm", Parm("card_id", "C001", "nature", "00"));
+			// as the POS asks: no nature (its purses 00 and 01), its card DataWindow's select, whose rows come back as Result
+			var card = Reply("GetCardMoney", "parm", Parm("card_id", "C001", "nature", "",
+				"sql", "select vip_cards.card_face,sum(vip_bags.card_money) from vip_cards,vip_bags where vip_bags.book_id=vip_cards.book_id and vip_cards.card_id='C001' group by vip_cards.card_face"));
 			Assert.Equal("C0001", card.GetString("card_face"));
-			Assert.Equal(100m, card.GetDecimal("card_money"));
+			decimal money = card.GetDecimal("card_money");
+			Assert.Equal("C0001\t" + money.ToString("0.00"), card.GetString("Result").Trim());
 
-			// what the POS sends: the bill's card tenders (key_function.4) or one card (key_function.3)
+			// what the POS sends: the bill's card tenders settled at the total (key_function.4) or one card paid at once
+			// (key_function.3), neither with the purses; the purses that cover the amount are taken from the card
 			string today = DateTime.Now.ToString("yyyyMMddHHmmss");
-			Refused("OnlinePay", "无效的操作类方式!", "parm", Parm("paytype", "储值卡", "billid", today + "A", "debittype", "储值卡", "payment", "提货卡", "state", -1,
-				"parm", xjson.to_string(new object[] { new xdic("payment", "储值卡", "card_id", "C001", "card_face", "C0001", "sum_pay", 10) })));
+			var settled = Reply("OnlinePay", "parm", Parm("paytype", "储值卡", "billid", today + "A", "debittype", "储值卡", "payment", "提货卡", "state", -1,
+				"card_id", "C001", "card_face", "C0001", "sum_pay", 10, "parm", xjson.to_string(new object[] { new xdic("payment", "储值卡", "card_id", "C001", "card_face", "C0001", "sum_pay", 10) })));
+			Assert.Equal(1m, settled.GetDecimal("status"));
 			var order = new xdic("PayType", "储值卡", "billid", today + "B", "organ", "0001", "posid", "P01", "receid", "R01", "receipt", "00000002",
-				"card_id", "C001", "card_face", "C0001", "returngoods", "1", "sum_pay", "10.00", "resume", "消费", "state", "-1");
-			Refused("OnlinePay", "未能获取有效的卡数据!", "parm", xjson.to_string(order));
-			// with the card's purse (GetCardMoney's vip_bags: region and acceptid) as the provider reads it
-			order["parm"] = new object[] { new xdic("card_id", "C001", "region", "00", "acceptid", "", "sum_pay", 10) };
-			Assert.Equal(1m, (xjson.to_object(Call("OnlinePay", "parm", xjson.to_string(order))) as xdic).GetDecimal("status"));
-			Assert.Equal("90.00", Card("select card_money from vip_bags where book_id='K1' and nature='00'"));
+				"card_id", "C001", "card_face", "C0001", "returngoods", "1", "sum_pay", "10.00", "resume", "消费", "state", "-1", "nature", "");
+			var paid = xjson.to_object(Call("OnlinePay", "parm", xjson.to_string(order))) as xdic;
+			Assert.Equal("00", ((xjson.to_object(paid.GetString("proresult")) as object[])[0] as xdic).GetString("nature"));
+			Assert.Equal((money - 20).ToString("0.00"), Card("select card_money from vip_bags where book_id='K1' and nature='00'"));
 			Assert.Equal("-10.00", Card("select money*state from vip_card_jns where orderid='" + today + "B'"));
+			order["billid"] = today + "C";
+			order["sum_pay"] = money;
+			Refused("OnlinePay", "不足完成本次交易", "parm", xjson.to_string(order));
 
+			order["billid"] = today + "B";
 			var result = Reply("GetOnlinePayResult", "parm", xjson.to_string(order));
 			Assert.Equal("TRADE_SUCCESS", result.GetString("trade_status"));
 			Assert.Single(result["account_card"] as object[]);
@@ -61,12 +68,16 @@ namespace Jalmevik.Tests.Server
 			Assert.Equal("充百送十", (rules[0] as xdic).GetString("name"));
 			Refused("GetSupplyRule", "门店无效!", "jsstr", Parm("organ", ""));
 
-			// what the POS sends for a recharge (key_function.4): the order and its lines as SupplyInfo
+			// what the POS sends for a recharge (key_function.4): the order and its lines as SupplyInfo; up_supply_verify posts it
+			decimal before = decimal.Parse(Card("select card_money from vip_bags where book_id='K1' and nature='00'"));
 			var so = new xdic("paytype", "储值卡", "billid", "S" + DateTime.Now.Ticks, "organ", "0001", "posid", "P01", "receid", "R01", "receipt", "00000003",
 				"debittype", "储值卡", "payment", "储值卡", "card_id", "C001", "card_face", "C0001", "sum_pay", 100, "state", 1, "resume", "续款",
 				"SupplyInfo", new object[] { new xdic("code", "28888888", "card_id", "C001", "card_face", "C0001", "amount", 1, "sum_sell", 100, "sum_price", 100) });
-			Refused("OnlineSupply", "up_supply_verify", "parm", xjson.to_string(so));
-			Assert.Equal("100.00", Card("select money from supply_chi where card_id='C001'"));
+			Assert.Equal("1", Reply("OnlineSupply", "parm", xjson.to_string(so)).GetString("status"));
+			string id = Card("select id from supply_chi where card_id='C001' order by nd desc limit 1");
+			Assert.Equal((before + 100).ToString("0.00"), Card("select card_money from vip_bags where book_id='K1' and nature='00'"));
+			Assert.Equal("100.00", Card("select money from vip_card_jns where billid='" + id + "' and nature='00'"));
+			Assert.NotEqual("", Card("select ver_date from supply_fath where id='" + id + "'"));
 		}
 
 		[Fact]

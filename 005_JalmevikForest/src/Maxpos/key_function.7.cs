@@ -765,6 +765,15 @@ from vip_cards left join vip_customers on vip_cards.customer_id = vip_customers.
             w_change_cardpwd dlg = new w_change_cardpwd();
             Dresult = dlg.ShowDialog(iw_parent);
             if (Dresult != DialogResult.OK) return 0;
+            try
+            {
+                zgcard = uf_server_connect("ServerConfig");
+            }
+            catch (Exception ex)
+            {
+                uf_errorwait(ex.Message);
+                return 0;
+            }
             if (!zgcard.ChangePassword("vip_cards", ls_card, dlg.pwdOld.Text, dlg.pwdNew.Text))
             {
                 uf_errorwait(zgcard.ErrorMessage);

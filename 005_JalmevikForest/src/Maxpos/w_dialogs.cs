@@ -68,7 +68,8 @@ namespace Jalmevik.Forest.Maxpos
 
 	/// <summary>
 	/// A member card before payment: its details (InfoData) and the amount to pay, which the
-	/// cashier may lower; on OK ad_pay is the amount.
+	/// cashier may lower; on OK ad_pay is the amount and as_card_id, as_cardface, as_vip_type and
+	/// ad_card_money are the card shown (its current row).
 	/// </summary>
 	public class w_vip_card_info : w_dialog
 	{
@@ -89,6 +90,12 @@ namespace Jalmevik.Forest.Maxpos
 
 		internal static void ShowRows(n_local_datawindow dw, string json)
 		{
+			// rows as a server's GetSQLResult gives them (tab-separated, one a line) are imported
+			if (!string.IsNullOrEmpty(json) && !json.TrimStart().StartsWith("[") && !json.TrimStart().StartsWith("{"))
+			{
+				dw.ImportString(json, Sybase.DataWindow.FileSaveAsType.Text);
+				return;
+			}
 			object data = string.IsNullOrEmpty(json) ? null : xjson.to_object(json);
 			var rows = data is object[] ? (object[])data : new[] { data };
 			foreach (object o in rows)
@@ -114,6 +121,14 @@ namespace Jalmevik.Forest.Maxpos
 			double pay;
 			if (!double.TryParse(txtPay.Text, out pay) || pay < 0) return;
 			ad_pay = pay;
+			int row = dw_1.CurrentRow;
+			if (row > 0)
+			{
+				as_card_id = dw_1.GetItemString(row, "card_id");
+				as_cardface = dw_1.GetItemString(row, "card_face");
+				as_vip_type = dw_1.GetItemString(row, "vip_type");
+				ad_card_money = dw_1.GetItemDouble(row, "card_money");
+			}
 			base.OnOK();
 		}
 	}

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.IO;
+using System.Text.RegularExpressions;
 using g;
 
 namespace Jalmevik.Forest
@@ -98,12 +99,42 @@ namespace Jalmevik.Forest
 		public abstract int ExecuteProc(string sql);
 		public abstract bool GetFile(string remoteFile, string localFile);
 		/// <summary>
-		/// A new bill number of a bill type (the card server's numbering); its tables are not in
-		/// the build yet, so it refuses until Puma's commands bring them.
+		/// A new number of a bill type: type is its system_config code (e.g. bill_339) of corpid (of
+		/// any corp when ""); the row's message is the counter, automatism_len the width (length
+		/// when given), table_name/table_column the bills it numbers, whose numbers in use are
+		/// skipped. The number is prefix and the counter padded with zeros to the width. A type
+		/// without a row gets one (width length, else 10). The counter moves on and is read in one
+		/// batch of statements, so two callers never get the same number.
 		/// </summary>
 		public virtual string GetServerBillid(string corpid, string type, string prefix = "", int length = 0, string database = "")
 		{
-			throw new NotSupportedException("GetServerBillid: bill numbering is not in the build yet");
+			string db = string.IsNullOrEmpty(database) ? string.Empty : database + ".";
+			string where = " where code=" + ForestJson.Literal(type, false) + (string.IsNullOrEmpty(corpid) ? "" : " and corpid=" + ForestJson.Literal(corpid, false));
+			string counter = "insert ignore into " + db + "system_config(corpid,code,status,message,automatism_len) select " + ForestJson.Literal(corpid ?? "", false) + ","
+				+ ForestJson.Literal(type, false) + ",1,'0'," + (length > 0 ? length : 10) + " from dual where not exists(select 1 from " + db + "system_config" + where + ");"
+				+ "set @billid=null; update " + db + "system_config set message=@billid:=cast(ifnull(nullif(message,''),'0') as unsigned)+1" + where + " limit 1;"
+				+ "select concat_ws(char(9),ifnull(@billid,''),ifnull(automatism_len,0),ifnull(table_name,''),ifnull(table_column,'')) from " + db + "system_config" + where + " limit 1";
+			prefix = prefix ?? string.Empty;
+			for (int i = 0; i < 1000; i++)
+			{
+				string[] row = GetString(counter).Split('\t');
+				if (row.Length < 4 || row[0] == string.Empty) return string.Empty;
+				int width = length > 0 ? length : int.Parse(row[1]) > 0 ? int.Parse(row[1]) : 10;
+				string billid = prefix + row[0].PadLeft(Math.Max(0, width - prefix.Length), '0');
+				if (row[2] == string.Empty || row[3] == string.Empty || !Exists("select 1 from " + db + row[2] + " where " + row[3] + "=" + ForestJson.Literal(billid, false)))
+					return billid;
+			}
+			return string.Empty;
+		}
+
+		/// <summary>
+		/// A stored procedure's call in MariaDB's form: the T-SQL "execute [db.]proc 'a','b'" the
+		/// callers write becomes "call [db.]proc('a','b')"; other SQL is given back unchanged.
+		/// </summary>
+		public static string CallSyntax(string sql)
+		{
+			Match call = Regex.Match(sql ?? string.Empty, @"^\s*exec(?:ute)?\s+([\w.]+)\s*(.*?)[\s;]*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+			return call.Success ? "call " + call.Groups[1].Value + "(" + call.Groups[2].Value + ")" : sql;
 		}
 
 		/// <summary>A server function by name; only server connections have one.</summary>

@@ -77,7 +77,25 @@ namespace Jalmevik.Forest
 				{
 					break;
 				}
-				ThreadPool.QueueUserWorkItem(_ => Handle(context));
+				ThreadPool.QueueUserWorkItem(_ => HandleOrDrop(context));
+			}
+		}
+
+		/// <summary>
+		/// Handle, but a context that cannot be read (Mono answers a POST without a body, 411,
+		/// itself and hands on a context whose connection is gone) is dropped instead of taking
+		/// the server down.
+		/// </summary>
+		private static void HandleOrDrop(HttpListenerContext context)
+		{
+			try
+			{
+				Handle(context);
+			}
+			catch (Exception e)
+			{
+				xerr.save_exception(e);
+				try { context.Response.Abort(); } catch { }
 			}
 		}
 

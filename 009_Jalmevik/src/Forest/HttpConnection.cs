@@ -410,7 +410,7 @@ namespace Jalmevik.Forest
 
 		public override int ExecuteProc(string sql)
 		{
-			return ExecuteSQL(sql);
+			return ExecuteSQL(CallSyntax(sql));
 		}
 
 		/// <summary>

@@ -81,12 +81,17 @@ namespace Jalmevik.Forest
 
 		/// <summary>
 		/// Opens with the connection string if one is set, else with the properties, else with
-		/// the section of the ini (the program's own ini, [Main], unless named otherwise).
+		/// the section of the ini (the program's own ini, [Main], unless named otherwise); a
+		/// Database set before stays the one opened.
 		/// </summary>
 		public override void Open()
 		{
 			if (string.IsNullOrEmpty(ConnectionString) && string.IsNullOrEmpty(ServerIP) && string.IsNullOrEmpty(ServerName))
+			{
+				string database = Database;
 				Load(string.IsNullOrEmpty(iniFile) ? DefaultIniFile : iniFile, _section);
+				if (database.Length > 0) Database = database;
+			}
 			((xda)this).Open(string.IsNullOrEmpty(ConnectionString) ? BuildConnectionString() : ConnectionString);
 		}
 

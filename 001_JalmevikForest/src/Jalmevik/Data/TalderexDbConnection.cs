@@ -139,7 +139,7 @@ namespace Jalmevik.Data
 
 		public override int ExecuteProc(string sql)
 		{
-			return ExecuteSQL(sql);
+			return ExecuteSQL(CallSyntax(sql));
 		}
 
 		public int ExecuteTransaction(string sql, params object[] args)
@@ -296,10 +296,10 @@ namespace Jalmevik.Data
 			return sb.ToString();
 		}
 
-		/// <summary>SQL the program's own dialect (MySQL) already is: given back unchanged.</summary>
+		/// <summary>SQL in the program's own dialect (MySQL): a T-SQL procedure call becomes a call, the rest is given back unchanged.</summary>
 		public string FormatSQLSyntax(string sql)
 		{
-			return sql;
+			return CallSyntax(sql);
 		}
 
 		/// <summary>The statement that reads the identity the last insert into the table made.</summary>
