@@ -4,8 +4,8 @@
 // plainest working form of the real one: its columns, its SELECT and its text objects, read from
 // "<library>.json" beside the program for the library named in LibraryList (tomlibrary.dll ->
 // tomlibrary.json), e.g. {"dw_x": {"columns": "id number,name", "select": "select id,name from t",
-// "texts": {"t_message": ""}}}; a column may name its type after a space (else it is taken from
-// its values). It prints nothing: Print() writes a line to the log.
+// "texts": {"t_message": ""}, "edit": "name"}}; a column may name its type after a space (else it
+// is taken from its values); the cashier edits only the columns "edit" names. It prints nothing: Print() writes a line to the log.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -28,6 +28,7 @@ namespace Sybase.DataWindow
 	{
 		public List<string> Columns = new List<string>();
 		public Dictionary<string, string> Types = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+		public HashSet<string> Edit = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 		public string Select = string.Empty;
 		public xdic Texts = new xdic();
 
@@ -47,6 +48,7 @@ namespace Sybase.DataWindow
 					if (c.Length > 1) def.Types[c[0]] = c[1].Trim();
 				}
 				if (o["texts"] is xdic texts) def.Texts = texts;
+				def.Edit.UnionWith(o.GetString("edit").Split(',').Select(c => c.Trim()));
 				return def;
 			}
 			return null;
@@ -71,6 +73,7 @@ namespace Sybase.DataWindow
 			_grid.DataSource = _rows;
 			_grid.KeyDown += (s, e) => OnKeyDown(e);
 			_grid.DoubleClick += (s, e) => OnDoubleClick(e);
+			_grid.CellBeginEdit += (s, e) => e.Cancel = !_def.Edit.Contains(_grid.Columns[e.ColumnIndex].DataPropertyName);
 			_texts.Dock = DockStyle.Top;
 			_texts.AutoSize = true;
 			Controls.Add(_grid);

@@ -17,17 +17,24 @@ namespace Jalmevik.Tests.Maxpos
 	{
 		/// <summary>The terminal id is the computer name, at most 10 characters (longer ones run Maxpos under another name).</summary>
 		public static readonly string PosId = Environment.MachineName.Length <= 10 ? Environment.MachineName : "pos1";
-		public readonly PumaHost Puma = new PumaHost();
+		public readonly PumaHost Puma;
 		public readonly string Display;
 		readonly Process _xvfb;
 
-		public MaxposStore()
+		public MaxposStore() : this(new PumaHost(), "")
 		{
+		}
+
+		/// <param name="puma">The store's Puma (its ini may name a head office).</param>
+		/// <param name="seed">More of the store's data, after the item, the cashier and the keys.</param>
+		public MaxposStore(PumaHost puma, string seed)
+		{
+			Puma = puma;
 			_xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 1024x768x24 -nolisten tcp") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
 			Display = ":" + _xvfb.StandardOutput.ReadLine();
 			try
 			{
-				Start();
+				Start(seed);
 			}
 			catch
 			{
@@ -36,7 +43,7 @@ namespace Jalmevik.Tests.Maxpos
 			}
 		}
 
-		void Start()
+		void Start(string seed)
 		{
 			Puma.StartDatabase(@"set sql_mode='';
 insert into poslist(corpid,posid,mac,guid,serverid,type) values('500001','" + PosId + @"','','','0001','LINPOS');
@@ -49,7 +56,7 @@ insert into keymap(id,corpid,posid,code,program,notes,keycode,type,state) values
  ('k01','500001','" + PosId + @"','01','ue_key_enter','销售',13,'功能',0),
  ('k02','500001','" + PosId + @"','02','ue_key_cash','现金',116,'付款',0),
  ('k03','500001','" + PosId + @"','03','ue_key_total','结帐',117,'功能',0);
-");
+" + seed);
 			var cnn = Puma.Connection();
 			Puma.Poll(cnn, () => cnn.IsCompleted == 1);
 			Assert.True(cnn.IsCompleted == 1, cnn.ErrorMessage);
@@ -72,12 +79,13 @@ insert into keymap(id,corpid,posid,code,program,notes,keycode,type,state) values
 		public readonly TestDatabase Db = new TestDatabase();
 		readonly Process _pos;
 
-		public MaxposRun(MaxposStore store)
+		/// <param name="devices">More of Maxpos.ini (its [DevConfig]).</param>
+		public MaxposRun(MaxposStore store, string devices = "")
 		{
 			_store = store;
 			foreach (string file in Directory.GetFiles(PumaHost.Bin))
 				if (!file.EndsWith(".ini")) File.Copy(file, Path.Combine(Db.Dir, Path.GetFileName(file)));
-			File.WriteAllText(Path.Combine(Db.Dir, "Maxpos.ini"), "[ServerConfig]\r\nServer=127.0.0.1\r\nPort=" + store.Puma.HttpPort + "\r\n");
+			File.WriteAllText(Path.Combine(Db.Dir, "Maxpos.ini"), "[ServerConfig]\r\nServer=127.0.0.1\r\nPort=" + store.Puma.HttpPort + "\r\n" + devices);
 			File.WriteAllText(Path.Combine(Db.Dir, "xcfg.json"), "{\"mysql\":{\"host\":\"" + TestDatabase.Address + "\",\"uid\":\"" + TestDatabase.User
 				+ "\",\"pwd\":\"" + TestDatabase.Password + "\",\"database\":\"" + Db.Name + "\"}}");
 			var psi = MaxposStore.PosId == Environment.MachineName ? new ProcessStartInfo("mono", "Maxpos.exe")
@@ -94,7 +102,7 @@ insert into keymap(id,corpid,posid,code,program,notes,keycode,type,state) values
 			_pos.BeginErrorReadLine();
 		}
 
-		string Xdotool(string args)
+		public string Xdotool(string args)
 		{
 			var psi = new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
 			psi.EnvironmentVariables["DISPLAY"] = _store.Display;

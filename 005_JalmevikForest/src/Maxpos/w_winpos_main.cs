@@ -113,7 +113,8 @@ namespace Jalmevik.Forest.Maxpos
 			n_printer = new n_device_print { iw_parent = this };
 			n_linedisplay = n_device_linedisplay.GetDevice(SYS.LineDisplayType, SYS.LineDisplayPort);
 			n_linedisplay.iw_parent = this;
-			n_linedisplay.Open();
+			// a display that is absent (its port does not open) leaves the sale to go on without it
+			try { n_linedisplay.Open(); } catch (Exception ex) { xerr.save_exception(ex); }
 			n_cashdrawer = n_device_cashdrawer.GetDevice(SYS.DrawerName);
 			n_cashdrawer.iw_parent = this;
 			n_scale = Program.n_scale;

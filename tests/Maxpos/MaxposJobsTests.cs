@@ -1,0 +1,180 @@
+using System;
+using System.IO;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Jalmevik.Forest;
+using Jalmevik.Tests.Server;
+using Xunit;
+
+namespace Jalmevik.Tests.Maxpos
+{
+	/// <summary>
+	/// A head office (Puma.exe run as Tiger, database db500001) and a store Puma whose
+	/// [ServerConfig] names it, holding a second item, a member card and the keys of the jobs
+	/// below; one Maxpos run on that store, logged in, serves every test of the class.
+	/// </summary>
+	public sealed class MaxposHeadOffice : IDisposable
+	{
+		public readonly PumaHost Hq = new PumaHost("[Other]\r\n", "Tiger");
+		public MaxposStore Store;
+		internal MaxposRun Pos;
+
+		static string Keys(params object[] keys)
+		{
+			var sb = new StringBuilder("insert into keymap(id,corpid,posid,code,program,notes,keycode,type,state) values");
+			for (int i = 0; i < keys.Length; i += 2)
+				sb.AppendFormat("{0}('j{1}','500001','{2}','j{1}','{3}','',{4},'功能',0)", i > 0 ? "," : "", i, MaxposStore.PosId, keys[i], keys[i + 1]);
+			return sb.Append(";").ToString();
+		}
+
+		public MaxposHeadOffice()
+		{
+			try
+			{
+				Hq.StartDatabase("set sql_mode='';\ninsert into unpointx.system_config(corpid,code,message) values('SYSTEM','CORPID','500001');", "db500001");
+				var cnn = Hq.Connection();
+				Hq.Poll(cnn, () => cnn.IsCompleted == 1);
+				Store = new MaxposStore(new PumaHost("[ServerConfig]\r\nServer=127.0.0.1\r\nPort=" + Hq.HttpPort + "\r\n"), @"
+update commodity set nature='单品';
+insert into commodity(corpid,code,depart,name,spec,sort,unit,costprice,price,memprice,state,nature) values('500001','690002','000101','雪碧','500ml','01','瓶',2,4.00,4.00,'正常','单品');
+insert into sell_data(id,corpid,depart,code,price,memprice) values('sd2','500001','000101','690002',4.00,4.00);
+insert into vip_customers(id,name,mobile,state) values('U1','李四','13900000001','正常');
+insert into vip_cards(book_id,card_id,card_face,customer_id,card_type,agent_type,vip_type,organ,card_money,password,state) values('K1','C001','C0001','U1','储值卡','会员卡','01','0001',100,'1','正常');
+" + Keys("ue_key_suspend", 112, "ue_key_dataquery", 113, "ue_key_billrecur", 114, "ue_key_returngoods", 115, "ue_key_vipcard", 118,
+					"ue_key_integral_query", 119, "ue_key_randcheck", 120, "ue_key_upload", 122, "ue_key_logout", 131184, "ue_key_printrepo", 131185,
+					"ue_key_reprint_debit", 131186, "ue_key_check_save", 131189, "ue_key_maxposcheck", 131191));
+				Pos = new MaxposRun(Store);
+				Pos.LogIn();
+			}
+			catch
+			{
+				Dispose();
+				throw;
+			}
+		}
+
+		/// <summary>The head office's answer to sql (in db500001) once it is the one expected, else the last after 30 s.</summary>
+		public string PollHq(string sql, string expected)
+		{
+			var cnn = Hq.Connection();
+			cnn.Database = "db500001";
+			string value = null;
+			for (int i = 0; i < 120 && value != expected; i++)
+			{
+				if (i > 0) Thread.Sleep(250);
+				value = cnn.GetString(sql);
+			}
+			return value;
+		}
+
+		public void Dispose()
+		{
+			Pos?.Dispose();
+			Store?.Dispose();
+			Hq.Dispose();
+		}
+	}
+
+	/// <summary>
+	/// The jobs of Maxpos.exe that open its dialogs, reprint, count stock and reach the head
+	/// office, each run from its key as the cashier does.
+	/// </summary>
+	public class MaxposJobsTests : IClassFixture<MaxposHeadOffice>
+	{
+		readonly MaxposHeadOffice _f;
+		readonly MaxposRun _pos;
+
+		public MaxposJobsTests(MaxposHeadOffice f)
+		{
+			_f = f;
+			_pos = f.Pos;
+		}
+
+		string Printed => File.Exists(Path.Combine(_pos.Db.Dir, "LPT1")) ? File.ReadAllText(Path.Combine(_pos.Db.Dir, "LPT1"), Encoding.GetEncoding(936)) : "";
+
+		/// <summary>What the printer got after the length given, once it holds the text, else after 15 s.</summary>
+		string PrintedAfter(int length, string text)
+		{
+			string printed = "";
+			for (int i = 0; i < 60 && !printed.Contains(text); i++)
+			{
+				if (i > 0) Thread.Sleep(250);
+				printed = Printed.Substring(length);
+			}
+			return printed;
+		}
+
+		string Value(string sql)
+		{
+			using (SQLDbConnection cnn = _pos.Db.Open()) return cnn.GetString(sql);
+		}
+
+		/// <summary>Sells the item for the cash given and closes the sale; its receipt number.</summary>
+		string Sell(string code, string cash, string key = null)
+		{
+			string closed = Value("select count(*) from sales where suspend=9");
+			_pos.Enter(code);
+			Assert.Equal("1", _pos.Poll("select count(*) from salesitems where code='" + code + "'", "1"));
+			if (key != null) _pos.Enter("", key);
+			_pos.Enter(cash, "F5");
+			_pos.Enter("", "F6");
+			Assert.Equal((int.Parse(closed) + 1).ToString(), _pos.Poll("select count(*) from sales where suspend=9", (int.Parse(closed) + 1).ToString()));
+			return Value("select receipt from sales where suspend=9 order by id desc limit 1");
+		}
+
+		/// <summary>Whether a window (or a control: Mono names each by its text) of that title shows.</summary>
+		bool Shown(string title) => _pos.Shows(title, 15);
+
+		void Shot(string n)
+		{
+			var psi = new System.Diagnostics.ProcessStartInfo("xwd", "-root -silent -out /tmp/shot-" + n + ".xwd") { UseShellExecute = false };
+			psi.EnvironmentVariables["DISPLAY"] = _f.Store.Display;
+			System.Diagnostics.Process.Start(psi).WaitForExit();
+		}
+
+		[Fact]
+		public void RecallChoosesOneOfTwoHeldBills()
+		{
+			_pos.Enter("690001");
+			_pos.Enter("", "F1");
+			Assert.Equal("1", _pos.Poll("select count(*) from sales where suspend=1", "1"));
+			_pos.Enter("690002");
+			_pos.Enter("", "F1");
+			Assert.Equal("2", _pos.Poll("select count(*) from sales where suspend=1", "2"));
+
+			_pos.Enter("", "F1");
+			Assert.True(Shown("项目选择"), "no list of the held bills");
+			Shot("a");
+			_pos.Enter("", "8");
+			Shot("b");
+			_pos.Enter("");
+			// the list runs newest first: 8 moves to the second row, the first bill held
+			Assert.Equal("690002", _pos.Poll("select code from salesitems,sales where salesitems.id=sales.id and sales.suspend=1", "690002"));
+			Assert.Equal("690001", _pos.Poll("select code from salesitems,sales where salesitems.id=sales.id and sales.suspend=0", "690001"));
+			_pos.Enter("10", "F5");
+			_pos.Enter("", "F6");
+			Assert.Equal("0", _pos.Poll("select count(*) from sales where suspend=0", "0"));
+			_pos.Enter("", "F1");
+			Assert.Equal("0", _pos.Poll("select count(*) from sales where suspend=1", "0"));
+			_pos.Enter("10", "F5");
+			_pos.Enter("", "F6");
+			Assert.Equal("0", _pos.Poll("select count(*) from salesitems", "0"));
+		}
+
+		[Fact]
+		public void ItemLookupShowsTheItemsRows()
+		{
+			_pos.Enter("", "F2");
+			Assert.True(Shown("w_data_query"), "no item lookup");
+			_pos.Enter("690001");
+			// the first row's name, opened for editing, is a control named by its text
+			string window = _pos.Xdotool("search --name '^w_data_query$'").Trim();
+			_pos.Xdotool("mousemove --window " + window + " 100 35 click 1");
+			_pos.Enter("", "F2");
+			Assert.True(Shown("可乐"), "the item's row is not shown");
+			_pos.Enter("", "Escape");
+			_pos.Enter("", "Escape");
+		}
+	}
+}
