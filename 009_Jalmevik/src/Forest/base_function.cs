@@ -247,15 +247,21 @@ namespace Jalmevik.Forest
 
 		/// <summary>
 		/// Adds a condition (" and ...") to the where clause of a select, ahead of its group by
-		/// or order by; a select without where gets "where 1=1" first.
+		/// or order by; a select without where gets "where 1=1" first. Only the select's own
+		/// clauses count, not those inside parentheses (sub-selects, functions, lists).
 		/// </summary>
 		public static string gf_add_where(string sql, string where)
 		{
-			Match tail = Regex.Match(sql, @"\s(group\s+by|order\s+by|having|limit)\s", RegexOptions.IgnoreCase | RegexOptions.RightToLeft);
-			int at = tail.Success && tail.Index > sql.LastIndexOf(")", StringComparison.Ordinal) ? tail.Index : sql.Length;
-			string head = sql.Substring(0, at);
-			bool hasWhere = Regex.IsMatch(head.Substring(Math.Max(head.LastIndexOf(")", StringComparison.Ordinal), 0)), @"\swhere\s", RegexOptions.IgnoreCase);
-			return head + (hasWhere ? "" : " where 1=1 ") + where + sql.Substring(at);
+			string top = sql, inner = null;
+			while (inner != top)
+			{
+				inner = top;
+				top = Regex.Replace(top, @"\([^()]*\)", m => new string(' ', m.Length));
+			}
+			Match tail = Regex.Match(top, @"\s(group\s+by|order\s+by|having|limit)\s", RegexOptions.IgnoreCase);
+			int at = tail.Success ? tail.Index : sql.Length;
+			bool hasWhere = Regex.IsMatch(top.Substring(0, at), @"\swhere\s", RegexOptions.IgnoreCase);
+			return sql.Substring(0, at) + (hasWhere ? "" : " where 1=1 ") + where + sql.Substring(at);
 		}
 
 		/// <summary>

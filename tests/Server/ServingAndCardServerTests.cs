@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Jalmevik.Tests.Server
 {
-	/// <summary>A request Puma's listener cannot hand on, and the card server's bill numbers.</summary>
+	/// <summary>A request Puma's listener cannot hand on; the card server's bill numbers and card passwords.</summary>
 	public partial class PumaCommandTests
 	{
 		[Fact]
@@ -36,6 +36,14 @@ namespace Jalmevik.Tests.Server
 				Assert.Equal("000000000004", hq.GetServerBillid("500001", "bill_901"));
 				Assert.Equal("QF00000001", hq.GetServerBillid("500001", "bill_902", "QF", 10));
 			}
+		}
+
+		[Fact]
+		public void ASwipedCardsPasswordIsCheckedOnTheCardServer()
+		{
+			// as the POS's card password key sends it: the card as swiped (";track?")
+			Refused("ChangePassword", "旧密码校验失败!", "table", "vip_cards", "id", ";C001?", "old", "wrong", "new", "5");
+			Refused("ChangePassword", "信息读取失败", "table", "vip_cards", "id", ";C999?", "old", "1", "new", "5");
 		}
 	}
 }
