@@ -17,11 +17,11 @@ internal partial class Action
 {
 	public void OnlinePay()
 	{
-		CardCall((payment, js) => payment.OnlinePay(WithPurses(payment, js)));
+		CardCall((payment, js) => payment.OnlinePay(payment is n_onlinepay_prinelix ? WithPurses(payment, js) : js));
 	}
 
 	/// <summary>
-	/// The POS's card payment as the provider reads it: ReturnGoods (1, a sale, when the POS sends
+	/// The POS's card payment as the stored-value provider (储值卡) reads it: ReturnGoods (1, a sale, when the POS sends
 	/// none) and, for each card tender without its purse (one card paid at once, or the card
 	/// tenders settled at the total), the card's purses of the nature asked (00 and 01 when none)
 	/// that cover its sum_pay, as GetCardMoney's vip_bags give them (region = nature, acceptid).
@@ -71,14 +71,15 @@ internal partial class Action
 	}
 
 	/// <summary>
-	/// The card the POS reads (nature "" asks for its purses 00 and 01), with the rows of the
-	/// POS's own select (sql: its card DataWindow's) on the card server as Result, tab-separated
-	/// text the POS's card window imports.
+	/// The card the POS reads; from the stored-value provider (储值卡) with the POS's purses 00
+	/// and 01 when it asks for no nature, and the rows of the POS's own select (sql: its card
+	/// DataWindow's) on the card server as Result, tab-separated text its card window imports.
 	/// </summary>
 	public void GetCardMoney()
 	{
 		CardCall((payment, js) =>
 		{
+			if (!(payment is n_onlinepay_prinelix)) return payment.GetCardMoney(js);
 			if (js.GetString("nature") == string.Empty) js["nature"] = "00,01";
 			object reply = payment.GetCardMoney(js);
 			var card = reply is string ? xjson.to_object((string)reply) as xdic : null;
