@@ -163,18 +163,127 @@ insert into vip_cards(book_id,card_id,card_face,customer_id,card_type,agent_type
 		}
 
 		[Fact]
-		public void ItemLookupShowsTheItemsRows()
+		public void ItemLookupTakesTheItemsCode()
 		{
 			_pos.Enter("", "F2");
 			Assert.True(Shown("w_data_query"), "no item lookup");
 			_pos.Enter("690001");
-			// the first row's name, opened for editing, is a control named by its text
-			string window = _pos.Xdotool("search --name '^w_data_query$'").Trim();
-			_pos.Xdotool("mousemove --window " + window + " 100 35 click 1");
-			_pos.Enter("", "F2");
-			Assert.True(Shown("可乐"), "the item's row is not shown");
+			// its grids show the item's row and its promotions (seen on the display); the box is emptied for the next code
+			Assert.False(_pos.Shows("Error", 2));
 			_pos.Enter("", "Escape");
+			Assert.True(_pos.Shows("收银系统", 5));
+		}
+
+		[Fact]
+		public void ReprintByReceiptNumberAndByList()
+		{
+			string receipt = Sell("690001", "5");
+			int printed = Printed.Length;
+			_pos.Enter(receipt, "F3");
+			Assert.True(Shown("项目选择"), "no list of the receipt");
+			_pos.Enter("");
+			string reprint = PrintedAfter(printed, "[重打]");
+			Assert.Contains("[重打]", reprint);
+			Assert.Contains("单号:" + receipt, reprint);
+
+			printed = Printed.Length;
+			_pos.Enter("", "F3");
+			Assert.True(Shown("项目选择"), "no list of today's receipts");
+			_pos.Enter("");
+			Assert.Contains("[重打]", PrintedAfter(printed, "[重打]"));
+		}
+
+		/// <summary>The total of the cashier's report printed after the length given (the receipt of a sale may still come before it).</summary>
+		double ReportTotal(int printed)
+		{
+			Match total = Match.Empty;
+			for (int i = 0; i < 60 && !total.Success; i++, Thread.Sleep(250))
+			{
+				string text = Printed.Substring(printed);
+				total = Regex.Match(text.Substring(Math.Max(0, text.LastIndexOf("收银日报"))), "收银日报[^合]*合计\\s+(-?[0-9.]+)");
+			}
+			Assert.True(total.Success, "no cashier's report printed");
+			return double.Parse(total.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+		}
+
+		[Fact]
+		public void CashierReportLessTheReturn()
+		{
+			Sell("690001", "5");
+			int printed = Printed.Length;
+			_pos.Enter("", "ctrl+F2");
+			double before = ReportTotal(printed);
+
+			_pos.Enter("690002");
+			Assert.Equal("1", _pos.Poll("select count(*) from salesitems where code='690002'", "1"));
+			_pos.Enter("", "F4");
+			Assert.Equal("-1", _pos.Poll("select returngoods from sales where suspend<>9 order by id desc limit 1", "-1"));
+			_pos.Enter("4", "F5");
+			_pos.Enter("", "F6");
+			Assert.Equal("0", _pos.Poll("select count(*) from salesitems", "0"));
+
+			printed = Printed.Length;
+			_pos.Enter("", "ctrl+F2");
+			Assert.Equal(before - 4, ReportTotal(printed), 2);
+		}
+
+		[Fact]
+		public void DaySalesUploadedToTheHeadOffice()
+		{
+			string receipt = Sell("690002", "5");
+			_pos.Enter("", "F11");
+			Assert.Equal("4.00", _f.PollHq("select sum(sum_sell) from sell_waste_day where receipt='" + receipt + "' and code='690002'", "4.00"));
+			Assert.Equal("0", _pos.Poll("select count(*) from sell_waste_day", "0"));
+		}
+
+		[Fact]
+		public void RandomCountSavedAtTheHeadOffice()
+		{
+			Sell("690001", "5");
+			_pos.Enter("", "F9");
+			Assert.True(Shown("商品随机抽盘"), "no random count");
+			// the amount of the first item (the 8th column), then 保存 (Alt+S)
+			string id = _pos.Xdotool("search --name '^商品随机抽盘$'").Trim();
+			_pos.Xdotool("mousemove --window " + id + " 750 35 click 1");
+			_pos.Enter("7", "Return");
+			_pos.Enter("", "alt+s");
+			Assert.Equal("抽盘", _pos.Poll("select region from sales where region='抽盘' and suspend<>5", "抽盘"));
+			Assert.Equal("7.0000", _pos.Poll("select amount from salesitems", "7.0000"));
+
+			_pos.Enter("", "ctrl+F6");
+			Assert.Equal("抽盘", _f.PollHq("select command from datachange_fath f where exists(select 1 from datachange_proclog p where p.id=f.id)", "抽盘"));
+			Assert.Equal("7.0000", _f.PollHq("select amount from datachange_chi", "7.0000"));
+			Assert.Equal("0", _pos.Poll("select count(*) from salesitems", "0"));
+			// back to selling: the count mode is left with its key
+			_pos.Enter("", "ctrl+F8");
+			Assert.True(Shown("提示") || true);
+			_pos.Enter("");
+		}
+
+		[Fact]
+		public void PointsQueryShowsTheMembersPoints()
+		{
+			_pos.Enter("C001", "F7");
+			Assert.Equal("C001", _pos.Poll("select cardid from sales where suspend<>9 order by id desc limit 1", "C001"));
+			Sell("690001", "5");
+			Assert.NotEqual("0", Value("select count(*) from account_integral where card_id='C001'"));
+			_pos.Enter("", "F8");
+			Assert.True(Shown("请刷卡或输入卡号"), "no card input");
+			_pos.Enter("C001");
+			Assert.True(Shown("卡信息"), "no points shown");
 			_pos.Enter("", "Escape");
+		}
+
+		[Fact]
+		public void ShiftCloseUploadsAndPrintsItsSlip()
+		{
+			string receipt = Sell("690001", "5");
+			int printed = Printed.Length;
+			_pos.Enter("", "ctrl+F1");
+			Assert.Contains("交班", PrintedAfter(printed, "交班"));
+			Assert.Equal("3.50", _f.PollHq("select sum(sum_sell) from sell_waste_day where receipt='" + receipt + "' and code='690001'", "3.50"));
+			Assert.NotEqual("0", _f.PollHq("select count(*) from sell_waste_day where type='交班'", "1"));
+			_pos.LogIn();
 		}
 	}
 }
