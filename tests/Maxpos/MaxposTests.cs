@@ -27,7 +27,7 @@ namespace Jalmevik.Tests.Maxpos
 
 		/// <param name="puma">The store's Puma (its ini may name a head office).</param>
 		/// <param name="seed">More of the store's data, after the item, the cashier and the keys.</param>
-		public MaxposStore(PumaHost puma, string seed)
+		internal MaxposStore(PumaHost puma, string seed)
 		{
 			Puma = puma;
 			_xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 1024x768x24 -nolisten tcp") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
