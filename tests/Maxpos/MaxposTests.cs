@@ -30,6 +30,16 @@ namespace Jalmevik.Tests.Maxpos
 		{
 		}
 
+		/// <param name="puma">The store's Puma (its ini may name a head office).</param>
+		/// <param name="seed">More of the store's data, after the item, the cashier and the keys.</param>
+		internal MaxposStore(PumaHost puma, string seed) : this(store =>
+		{
+			puma.StartDatabase(store + seed);
+			return puma;
+		})
+		{
+		}
+
 		/// <param name="start">Starts the store's Puma with its database holding the seed SQL given.</param>
 		internal MaxposStore(Func<string, PumaHost> start)
 		{
@@ -80,12 +90,13 @@ insert into keymap(id,corpid,posid,code,program,notes,keycode,type,state) values
 		public readonly TestDatabase Db = new TestDatabase();
 		readonly Process _pos;
 
-		public MaxposRun(MaxposStore store)
+		/// <param name="devices">More of Maxpos.ini (its [DevConfig]).</param>
+		public MaxposRun(MaxposStore store, string devices = "")
 		{
 			_store = store;
 			foreach (string file in Directory.GetFiles(PumaHost.Bin))
 				if (!file.EndsWith(".ini")) File.Copy(file, Path.Combine(Db.Dir, Path.GetFileName(file)));
-			File.WriteAllText(Path.Combine(Db.Dir, "Maxpos.ini"), "[ServerConfig]\r\nServer=127.0.0.1\r\nPort=" + store.Puma.HttpPort + "\r\n");
+			File.WriteAllText(Path.Combine(Db.Dir, "Maxpos.ini"), "[ServerConfig]\r\nServer=127.0.0.1\r\nPort=" + store.Puma.HttpPort + "\r\n" + devices);
 			File.WriteAllText(Path.Combine(Db.Dir, "xcfg.json"), "{\"mysql\":{\"host\":\"" + TestDatabase.Address + "\",\"uid\":\"" + TestDatabase.User
 				+ "\",\"pwd\":\"" + TestDatabase.Password + "\",\"database\":\"" + Db.Name + "\"}}");
 			var psi = MaxposStore.PosId == Environment.MachineName ? new ProcessStartInfo("mono", "Maxpos.exe")
@@ -102,7 +113,7 @@ insert into keymap(id,corpid,posid,code,program,notes,keycode,type,state) values
 			_pos.BeginErrorReadLine();
 		}
 
-		string Xdotool(string args)
+		public string Xdotool(string args)
 		{
 			var psi = new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
 			psi.EnvironmentVariables["DISPLAY"] = _store.Display;
