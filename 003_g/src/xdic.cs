@@ -122,7 +122,8 @@ namespace g
 			return Convert.ToString(v, CultureInfo.InvariantCulture);
 		}
 
-		public string str(string key) => GetString(key);
+		/// <summary>GetString; a dotted key that is not one walks the nested objects, as query does ("data.expires_in").</summary>
+		public string str(string key) => key.IndexOf('.') < 0 || ContainsKey(key) ? GetString(key) : new xdic("v", this.query(key)).GetString("v");
 
 		/// <summary>
 		/// The value as a number; missing or not a number gives 0.

@@ -66,7 +66,9 @@ namespace Jalmevik.Forest
 			if (certificate != null) request.ClientCertificates.Add(certificate);
 			if (headers is xdic)
 			{
-				foreach (var kv in (xdic)headers) request.Headers[kv.Key] = Convert.ToString(kv.Value);
+				foreach (var kv in (xdic)headers)
+					if (kv.Key.Equals("Accept", StringComparison.OrdinalIgnoreCase)) request.Accept = Convert.ToString(kv.Value);
+					else request.Headers[kv.Key] = Convert.ToString(kv.Value);
 			}
 			else if (headers is string && ((string)headers).Length > 0)
 			{

@@ -850,7 +850,7 @@ namespace Jalmevik.OnlinePay
             js_account["PayMent"] = ls_payment;
             // SaleMoney is reported as the cur_pay text that was sent, not the fee read at the
             // start.
-            js_account["SaleMoney"] = plUrl;
+            js_account["SaleMoney"] = js_account["total_amount"] = plUrl;
             if (ls_Func == "cancel" || ls_Func == "close")
             {
                 if (ReponseDate == "OK")

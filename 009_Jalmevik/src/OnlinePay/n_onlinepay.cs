@@ -3345,6 +3345,9 @@ namespace Jalmevik.OnlinePay {
 				case "n_onlinepay_yzf":
 					ls_ret = g.xapi.md5(ls_str).ToUpper();
                     break;
+                case "n_onlinepay_weixin":
+                    ls_ret = g.xapi.md5(ls_str + "&key=" + as_apb_nonce).ToUpper();
+                    break;
                 case "n_onlinepay_hmq":
                 case "n_onlinepay_dx":
                 case "n_onlinepay_ysh":

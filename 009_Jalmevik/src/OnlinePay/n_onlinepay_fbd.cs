@@ -579,7 +579,7 @@ namespace Jalmevik.OnlinePay
             else
             {
                 if (ls_status == "OK")
-                    ret["SaleMoney"] = ls_sum_pay;
+                    ret["SaleMoney"] = ret["total_amount"] = ls_sum_pay;
             }
 
             return ret;

@@ -505,8 +505,10 @@ namespace Jalmevik.OnlinePay
             // A successful reversal is reported as Status "09" rather than "00".
             if (ls_func == "cancel")
             {
-                if (ls_tmp == "OK")
+                // A reverse the gateway took (result_code 0) names no trade state.
+                if (ls_tmp == "OK" || ls_tmp == "WAIT" && resObj.GetString("result_code") == "0")
                 {
+                    resObj["code"] = "SUCCESS";
                     resObj["Status"] = "09";
                     resObj["Message"] = "订单已取消!";
                 }

@@ -482,8 +482,10 @@ namespace Jalmevik.OnlinePay
             // A successful cancel reports Status "09" rather than "00".
             if (pay_type == "cancel")
             {
-                if (status == "OK")
+                // A reverse the gateway took (result_code 0) names no trade state.
+                if (status == "OK" || status == "WAIT" && reused.GetString("result_code") == "0")
                 {
+                    reused["code"] = "SUCCESS";
                     reused["Status"] = "09";
                     reused["Message"] = "订单已取消!";
                 }

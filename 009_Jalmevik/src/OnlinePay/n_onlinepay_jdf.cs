@@ -66,8 +66,8 @@ namespace Jalmevik.OnlinePay
             if (ls_subject == string.Empty) ls_subject = "微信支付付款";
             if (this.sys_config != null) {
                 store_id = sys_config.GetItem("AppID");
-                merchant_id = sys_config.GetItem("SecretKey");
-                key = sys_config.GetItem("key");
+                merchant_id = sys_config.GetItem("openid");
+                key = sys_config.GetItem("SecretKey");
             }
             if (ls_pay == string.Empty || !ls_pay.IsNumber()) ls_pay = js.GetItem("sum_pay");
             out_trade_no = js.GetItem("order_sn");
@@ -321,6 +321,7 @@ namespace Jalmevik.OnlinePay
                     json["Status"] = "00";
                     json["order_status"] = "SUCCESS";
                     json["trade_status"] = "TRADE_SUCCESS";
+                    json["SaleMoney"] = json["total_amount"] = ls_pay;
                     break;
                 case "FALL":
                 case "CLOSED":

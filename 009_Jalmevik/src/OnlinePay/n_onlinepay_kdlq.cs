@@ -438,7 +438,7 @@ namespace Jalmevik.OnlinePay
             else
             {
                 if (pay_result == "OK")
-                    result["SaleMoney"] = ls_SaleMoney;
+                    result["SaleMoney"] = result["total_amount"] = ls_SaleMoney;
             }
             return result;
         }

@@ -382,6 +382,7 @@ namespace Jalmevik.OnlinePay
                     case "REFUNDED":
                     case "CANCELED":
                     case "CLOSED":
+                        if (func == "cancel") break;    // the order this cancel closed
                         back_code = "FAIL";
                         xs_json["code"] = "FAIL";
 

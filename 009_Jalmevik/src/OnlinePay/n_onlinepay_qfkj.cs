@@ -356,7 +356,7 @@ namespace Jalmevik.OnlinePay
             else
             {
                 if (result == "OK")
-                    js_result["SaleMoney"] = sum_pay;
+                    js_result["SaleMoney"] = js_result["total_amount"] = sum_pay;
             }
 
             return js_result;

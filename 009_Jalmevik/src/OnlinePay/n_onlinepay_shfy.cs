@@ -363,7 +363,7 @@ namespace Jalmevik.OnlinePay
 			t["Message"] = ss;
 			t["sub_msg"] = ss;
 			t["PayMent"] = PayMent;
-			t["SaleMoney"] = paytime;
+			t["SaleMoney"] = t["total_amount"] = paytime;
 			if (Func == "cancel")
 			{
 				if (Result == "OK")

@@ -309,7 +309,7 @@ namespace Jalmevik.OnlinePay
             {
                 dic_data["originChannelWaterId"] = js["ScanPayNo"];
             }
-            else if (token == "query")
+            else if (token == "query" || token == "cancel")
             {
                 dic_data["originOrderId"] = out_trade_no;
             }
@@ -481,7 +481,7 @@ namespace Jalmevik.OnlinePay
             result_data["Message"] = errMsg;
             result_data["sub_msg"] = errMsg;
             result_data["PayMent"] = payment;
-            result_data["SaleMoney"] = SaleMoney;
+            result_data["SaleMoney"] = result_data["total_amount"] = SaleMoney;
 
             // A successful cancel is reported with status "09" so the checkout can tell it apart
             // from a successful payment ("00").

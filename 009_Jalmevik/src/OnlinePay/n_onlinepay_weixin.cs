@@ -150,7 +150,8 @@ namespace Jalmevik.OnlinePay
                     if (ln_amount <= 0) throw new Exception("收银金额错误！");
                     ls_money = ForestJson.GetItem(js, "cur_pay");
                     if (base_function.IsNumber(ls_money)) js["Total"] = ls_money;
-                    s_keys = "appid,mch_id,device_info,nonce_str,sign,sign_type,body,detail,attach,out_trade_no,total_fee,fee_type,spbill_create_ip,goods_tag,limit_pay,time_start,time_expire,receipt,auth_code,scene_info";
+                    s_servicetype = "unified.trade.micropay";
+                    s_keys = "service,version,charset,mch_create_ip,appid,mch_id,device_info,nonce_str,sign,sign_type,body,detail,attach,out_trade_no,total_fee,fee_type,spbill_create_ip,goods_tag,limit_pay,time_start,time_expire,receipt,auth_code,scene_info";
                     s_url = "https://api.mch.weixin.qq.com/pay/micropay";
                     break;
                 case "query":

@@ -13,7 +13,7 @@ namespace Jalmevik.OnlinePay
 
     public class n_onlinepay_wft : n_onlinepay
     {
-        private static RSACryptoServiceProvider privateKey1;
+        private RSACryptoServiceProvider privateKey1;
 
         internal string AppSecret { get; set; }
 
@@ -495,8 +495,10 @@ namespace Jalmevik.OnlinePay
             // A successful cancel reports Status 09 instead of 00.
             if (func == "cancel")
             {
-                if (str18 == "OK")
+                // A reverse the gateway took (result_code 0) names no trade state.
+                if (str18 == "OK" || str18 == "WAIT" && dic.GetString("result_code") == "0")
                 {
+                    dic["code"] = "SUCCESS";
                     dic["Status"] = "09";
                     dic["Message"] = "订单已取消!";
                 }

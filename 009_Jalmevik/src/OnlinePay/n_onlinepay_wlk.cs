@@ -528,7 +528,7 @@ namespace Jalmevik.OnlinePay
             rs["Message"] = ls_return_msg;
             rs["sub_msg"] = ls_return_msg;
             rs["PayMent"] = ls_PayMent;
-            rs["SaleMoney"] = ls_sum_pay;
+            rs["SaleMoney"] = rs["total_amount"] = ls_sum_pay;
 
             if (ls_Func == "cancel" || ls_Func == "close")
             {

@@ -379,8 +379,10 @@ namespace Jalmevik.OnlinePay
             jo["Message"] = ls_message;
             if (as_result == "cancel")
             {
-                if (ls_status == "OK")
+                // A reverse the gateway took (result_code 0) names no trade state.
+                if (ls_status == "OK" || ls_status == "WAIT" && jo.GetString("result_code") == "0")
                 {
+                    jo["code"] = "SUCCESS";
                     jo["Status"] = "09";
                     jo["Message"] = "订单已取消!";
                 }

@@ -185,9 +185,8 @@ namespace Jalmevik.OnlinePay
             jt["out_store_id"] = jack["out_store_id"];
             jt["store_trade_no"] = js["order_sn"];
             jt["store_goods"] = salesitem;
-            // This comparison is case-sensitive, unlike the switch on Func.ToLower() above.
-            if (Func == "return")
-                purl = string.Format("/v1/store/orders/{0}/refund", js["ScanPayNo"]);
+            // A refund names the gateway's order (ScanPayNo), a cancel the store's.
+            purl = purl.Replace("{order_no}", Func == "return" ? js.GetString("ScanPayNo") : order_no);
             // The list is wrapped in commas so that the Contains check below matches whole keys
             // only. The extra commas in the createandpay list do no harm.
             noncestr = "," + noncestr.ToLower() + ",";
@@ -218,7 +217,7 @@ namespace Jalmevik.OnlinePay
                 if (!Directory.Exists(otsFile)) Directory.CreateDirectory(otsFile);
                 otsFile = otsFile + order_no + "_" + DateTime.Now.Ticks.ToString() + ".txt";
                 itemResturn = url + purl;
-                result = n_httpobject.GetWebMethodResult(itemResturn, method, null, xjson.to_string(jt), null, "application/json");
+                result = n_httpobject.GetWebMethodResult(itemResturn, method, null, xjson.to_string(jt), header, "application/json");
                 ReturnResult = xjson.to_object(result) as g.xdic;
             }
             catch (Exception e1)
@@ -269,9 +268,9 @@ namespace Jalmevik.OnlinePay
                 default:
                     break;
             }
-            // From here on, the value mapped and returned is the reply's "dic" entry, not the
+            // From here on, the value mapped and returned is the reply's "data" entry, not the
             // whole reply.
-            ReturnResult = ReturnResult["dic"] as g.xdic;
+            ReturnResult = ReturnResult["data"] as g.xdic ?? new g.xdic();
             switch (ls_status.ToUpper())
             {
                 case "USERPAYING":
@@ -346,7 +345,7 @@ namespace Jalmevik.OnlinePay
 
         public override void Init(g.xdic ji)
         {
-            string purl = string.Empty;
+            string purl = url + "/v1/store/login";
             string result = string.Empty;
             string otsFile = string.Empty;
             string expires_in = string.Empty;
