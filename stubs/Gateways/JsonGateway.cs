@@ -120,7 +120,7 @@ namespace Stubs.Gateways
 			string signed = string.Concat(req.Keys.Where(f => f != "hmac").OrderBy(f => f, StringComparer.Ordinal).Select(f => f + "=" + (f == "reqData" ? "{" + flat + "}" : req.str(f)) + "&"));
 			if (k == null || xapi.md5(signed + "key=" + k).ToUpper() != req.str("hmac")) return json("code", "100001", "msg", "签名错误");
 			string o = op(path, "/scanPay", "/scanQuery", "/scanClose", "/scanRefund");
-			Order order = act(o, data.str(o == "pay" ? "orderId" : "originOrderId"), data.GetDecimal(o == "pay" ? "tradeAmt" : "refundAmt") / 100, out bool done);
+			Order order = act(o, data.str(o == "pay" ? "orderId" : o == "refund" ? "originChannelWaterId" : "originOrderId"), data.GetDecimal(o == "pay" ? "tradeAmt" : "refundAmt") / 100, out bool done);
 			if (order == null || o != "pay" && o != "query" && !done) return json("code", "100004", "msg", order == null ? "订单不存在" : "订单状态不允许");
 			return json("code", "000000", "msg", "", "data", new xdic("orderId", order.Id, "waterId", order.TradeNo, "tradeAmt", (order.Amount * 100).ToString("0"),
 				"tradeStatus", done && o != "pay" && o != "query" ? "2" : state(order, "1", "2", "4")));
@@ -141,7 +141,7 @@ namespace Stubs.Gateways
 			string k = key(req.str("isv_no"));
 			if (k == null || xapi.md5(sorted(req, "sign", xjson.to_string) + "&key=" + k) != req.str("sign")) return json("return_code", "10001", "return_msg", "签名错误");
 			string o = op(path, "/openMicroPay", "/openQuery", "/close", "/openRefund");
-			Order order = act(o, req.str("mer_order_no"), req.GetDecimal("amount") / 100, out bool done);
+			Order order = act(o, req.str(o == "refund" ? "source_order_no" : "mer_order_no"), req.GetDecimal("amount") / 100, out bool done);
 			if (order == null || o != "pay" && o != "query" && !done) return json("return_code", "20002", "return_msg", order == null ? "订单不存在" : "订单状态不允许");
 			return json("return_code", "00000", "return_msg", "", "data", new xdic("mer_order_no", order.Id, "plat_order_no", order.TradeNo,
 				"order_state", o == "close" || o == "refund" ? "SUCCESS" : state(order, "USERPAYING", "SUCCESS", "CLOSED")));

@@ -184,7 +184,7 @@ namespace Jalmevik.Tests.Server
 		{
 			var gw = _f.Json;
 			foreach (var c in new[] { ("哆啦宝", "dlb-access", Wait, "qacusr"), ("京东支付", "jd-access", Wait, "qac"), ("金抖付", "jdf-store", Wait, "qacus"),
-				("上海富友", "fy-mch", Wait, "qacus"), ("上海杉昊", "sh-app", Wait, "qacus"), ("掌银支付", "zy-mch", Wait, "qacus"), ("网联客", "wlk-isv", Wait, "qacus"),
+				("上海富友", "fy-mch", Wait, "qacus"), ("上海杉昊", "sh-app", Wait, "qacusr"), ("掌银支付", "zy-mch", Wait, "qacus"), ("网联客", "wlk-isv", Wait, "qacusr"),
 				("联科快付", "lk-store", Wait, "qacur"), ("古彝公司", "gy-user", Wait, "qacusr"), ("n_onlinepay_zsy", "zs-user", Wait, "qac"),
 				// card payments with no waiting state (no cancel written): unpaid they fail, the query finds them paid
 				("千帆科技", "qf-app", Fail, "qaus"), ("富必达", "fbd-user", Fail, "qau"),
