@@ -161,10 +161,13 @@ internal partial class Action
 	public void PlatformAPI()
 	{
 		xdic js = Request.Json;
+		// The caller's pay type (正禾刷卡) names its own provider: the platform pays from its cards.
+		js["PayType"] = "储值卡";
 		switch (Request.Form["action"])
 		{
 			case "VipCardPay":
-				WriteResult(CardInterFace(js).VipCardPay(js));
+				// The order locked on the cards, answered as the caller reads it (it throws when refused).
+				WriteResult((CardInterFace(js).VipCardPay(js) as xdic).add("ReturnCode", "OK", true));
 				break;
 			case "GetOrderStatus":
 				WriteResult(CardInterFace(js).GetOnlinePayResult(js));

@@ -435,7 +435,7 @@ namespace Jalmevik.OnlinePay
                 jsret["sum_pay"] = listvipbags.Sum(row => row.GetDecimal("sum_pay"));
                 jsret["resume"] = @"消费";
                 jsret["status"] = 0;
-                ls_sql = ForestJson.to_sql(jsret, hc_card.Database + ".vip_orders", "", "", "billid....", ";");
+                ls_sql = ForestJson.to_sql(jsret, hc_card.Database + ".vip_orders", "", "paytype,busdate,billid,organ,depart,posid,receid,receipt,debittype,payment,card_id,card_face,parm,proresult,sum_pay,resume,status", "", ";");
                 lsb_sqls.AppendLine(ls_sql);
 
                 ls_sql = ForestJson.to_updatesql(listvipbags, hc_card.Database + ".vip_bags", "nd", "card_money", "", ";");
