@@ -168,7 +168,7 @@ namespace Jalmevik.Tests.Server
 		}
 
 		[Fact]
-		public void EpayFamilyPaysAndWaitsUntilPaid()
+		public void EpayFamilyPaysWaitsUntilPaidAndRefunds()
 		{
 			var gw = _f.Epay;
 			// kdlq's cancel posts another gateway's fields, all empty; an unknown order's query answers waiting
@@ -176,11 +176,11 @@ namespace Jalmevik.Tests.Server
 			// zgyl21 sends a pay with neither merchant nor payment code: the gateway refuses it
 			xdic order = Order("n_onlinepay_zgyl21");
 			Assert.Equal(Fail, Command("OnlinePay", order).GetString("trade_status"));
-			Assert.Empty(gw.Orders.Keys.Where(k => k == order.GetString("billid")));
+			Assert.False(gw.Orders.ContainsKey(order.GetString("billid")));
 		}
 
 		[Fact]
-		public void SignedJsonFamilyPaysWaitsUntilPaidAndCancels()
+		public void SignedJsonFamilyPaysWaitsUntilPaidCancelsAndRefunds()
 		{
 			var gw = _f.Json;
 			foreach (var c in new[] { ("哆啦宝", "dlb-access", Wait, "qacusr"), ("京东支付", "jd-access", Wait, "qac"), ("金抖付", "jdf-store", Wait, "qacus"),
