@@ -6,11 +6,12 @@ create table depart(corpid text, organ text, code text primary key, name text, g
 create table provider(corpid text, code text primary key, name text, jyfs text, linkman text, fax text, phone text, handset text, address text, state text);
 create table comm_sort(corpid text, code text primary key, name text, sale_tax numeric, remark text, jdl_dk numeric, jdl_sj numeric, jkv_hyj numeric, discount numeric, pivots text, dayout numeric);
 create table commodity(corpid text, code text primary key, depart text, name text, sort text, spec text, unit text, package text, conversion numeric,
-	costprice numeric, price numeric, memprice numeric, keepday numeric, nature text, provider text, style numeric, state text, spell text);
+	costprice numeric, price numeric, memprice numeric, keepday numeric, nature text, provider text, style int, state text, spell text);
 create table comm_barcode(corpid text, barcode text primary key, code text);
 create table sh_tld(corpid text, plu text, code text primary key, zh text, pz text, cfwb text, taxno text, bzq numeric, tjq numeric, gdzl numeric, jjfs numeric, gjbz text, dzbz text, bqh text);
+-- Smart reads the start of a special price as begindate.
 create table pop_info(corpid text, billid text, vip_type text, organ text, depart text, code text, spec_price numeric, agio numeric, startdate text, starttime text,
-	enddate text, endtime text, minamou_buy numeric, maxamou_buy numeric, amount numeric, low_agio numeric, sum_sell numeric, type text, bill_type text, kd text primary key, remark text, moditime text);
+	begindate text as (startdate), enddate text, endtime text, minamou_buy numeric, maxamou_buy numeric, amount numeric, low_agio numeric, sum_sell numeric, type text, bill_type text, kd text primary key, remark text, moditime text);
 create table shop_stock(id text, organ text, depart text, code text, amount numeric, sum_cost numeric, provider text, jyfs text, kd text primary key);
 create table provider_price(corpid text, id text, provider text, code text, costprice numeric, rate numeric, otherrate numeric, state text, kd text primary key, organ text default '');
 create table specicost_info(organ text, billid text, provider text, contractid text, code text, spec_costprice numeric, startdate text, enddate text, kd text primary key);
@@ -29,8 +30,11 @@ create table zglogin(code text primary key, name text, password text);
 create table operator_pur(type text, operator text, subapp_id text, sub_name text, funct text, state text, kd text primary key);
 create table billdata_fath(id text primary key, provider text, contractid text, export text, import text, client text, busdate text, verifier text, ver_date text, bill_type text, organ_code text, appid text);
 create table billdata_chi(id text, code text, amount numeric, costprice numeric);
--- Smart reads the wholesale clients and their prices under these names.
-create view pf_batch_client as select * from batch_client;
+-- Smart reads the wholesale clients and their prices under these names; it adds columns to
+-- pf_batch_client (a table, kept by batch_client's trigger).
+create table pf_batch_client(code text primary key, name text, manager text);
+create trigger batch_client_pf after insert on batch_client begin
+	insert or replace into pf_batch_client(code, name, manager) values(new.code, new.name, new.manager); end;
 create view pf_client_comm as select * from client_comm;
 create table sys_version(version text);
 insert into sys_version(version) values('1.0');

@@ -194,3 +194,6 @@ create table if not exists vip_issue_dts (
 	moditime timestamp not null default current_timestamp on update current_timestamp,
 	key vip_issue_dts_id (id)
 );
+
+-- The server's time, as the handhelds ask a store's Puma for it (select nowdate()).
+create function if not exists nowdate() returns datetime return now();

@@ -5,8 +5,9 @@ using System.Windows.Forms;
 namespace Jalmevik.Forest.Smart
 {
 	/// <summary>
-	/// Operator login: the code and password are checked against the store database's receiver
-	/// table (the operator list the server ships); OK sets Program.op_code and op_name.
+	/// Operator login: the code and password are checked against the store database's zglogin
+	/// table (the operators Puma's GenerateSmartData copies from the head office's personnel); OK
+	/// sets Program.op_code and op_name.
 	/// </summary>
 	public class LoginForm : SmartDialog
 	{
@@ -26,7 +27,7 @@ namespace Jalmevik.Forest.Smart
 		{
 			string ls_name = string.Empty, ls_password = string.Empty;
 			bool lb_found = false;
-			IDataReader rs = sqlca.GetReader("select name,password from receiver where code='{0}'", txtCode.Text.Trim().Replace("'", "''"));
+			IDataReader rs = sqlca.GetReader("select name,password from zglogin where code='{0}'", txtCode.Text.Trim().Replace("'", "''"));
 			if (rs.Read())
 			{
 				lb_found = true;

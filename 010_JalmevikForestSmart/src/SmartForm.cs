@@ -65,6 +65,10 @@ namespace Jalmevik.Forest.Smart
 
 		public SmartForm()
 		{
+			// A form shown with ShowDialog and never disposed must not be disposed by the
+			// finalizer: under Mono that touches the window from the finalizer thread and ends
+			// the program.
+			GC.SuppressFinalize(this);
 		}
 
 		protected override void OnLoad(EventArgs e)
@@ -81,6 +85,16 @@ namespace Jalmevik.Forest.Smart
 			MaximizeBox = false;
 			if(EscCloseEnabled)
 				KeyPreview = true;
+		}
+
+		protected override void OnClosed(EventArgs e)
+		{
+			base.OnClosed(e);
+			// The message boxes shown over the form are its owned forms: disposed with it, not
+			// by their finalizer, which under Mono lays out this form from its own thread once
+			// this form's fonts are gone.
+			foreach (Form owned in OwnedForms)
+				owned.Dispose();
 		}
 
 		protected override void OnKeyPress(KeyPressEventArgs e)
@@ -141,7 +155,8 @@ namespace Jalmevik.Forest.Smart
                 Errmsg = "票据不存在!";
                 return false;
             }
-            ls_sql = string.Format("select id,code,barcode,uncode,amount,costprice,price,acceptid,makedate,expiredate,moditime,remark from datachange_chi where id='{0}'", SqlText(as_billid));
+            // The head office keys each line by kd (unique): the bill, the receipt or 0000, the line.
+            ls_sql = string.Format("select id,code,barcode,uncode,amount,costprice,price,acceptid,makedate,expiredate,moditime,remark,nd as line_no,id||','||ifnull(nullif(acceptid,''),'0000')||','||nd as kd from datachange_chi where id='{0}'", SqlText(as_billid));
             rs = sqldata.GetReader(ls_sql);
             ls_update += sqldata.DataReaderToInsertSQL(rs, "datachange_chi");
             rs.Close();

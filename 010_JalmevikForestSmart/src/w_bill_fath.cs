@@ -249,7 +249,7 @@ namespace Jalmevik.Forest.Smart
                     case "销售":
                         // Sales bills store the token [is_client] in the client column instead of
                         // the chosen supplier.
-                        ls_sql = string.Format(@"INSERT INTO datachange_fath_bak(id,COMMAND,billid,organ,depart,export,import,client,operator,parm) VALUES('billid','{1}','{2}','{3}','{4}','{5}','{6}','{7}','{8}','{9}');\n",
+                        ls_sql = string.Format(@"INSERT INTO datachange_fath_bak(id,COMMAND,billid,organ,depart,export,import,client,operator,parm) VALUES('billid','{1}','{2}','{3}','{4}','{5}','{6}','{7}','{8}','{9}');" + "\n",
                         BillID,
                         BillType,
                         SqlText(this.txtTargetID.Text),
@@ -262,7 +262,7 @@ namespace Jalmevik.Forest.Smart
                         SqlText(ls_parm));
                         break;
                     default:
-                        ls_sql = string.Format(@"INSERT INTO datachange_fath_bak(id,COMMAND,billid,organ,depart,export,import,client,operator,parm) VALUES('billid','{1}','{2}','{3}','{4}','{5}','{6}','{7}','{8}','{9}');\n",
+                        ls_sql = string.Format(@"INSERT INTO datachange_fath_bak(id,COMMAND,billid,organ,depart,export,import,client,operator,parm) VALUES('billid','{1}','{2}','{3}','{4}','{5}','{6}','{7}','{8}','{9}');" + "\n",
                         BillID,
                         BillType,
                         SqlText(this.txtTargetID.Text),

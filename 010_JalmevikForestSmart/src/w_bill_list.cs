@@ -211,8 +211,19 @@ group by datachange_fath.id,datachange_fath.billid",(BillType??string.Empty).Rep
 			}
 		}
 
+		/// <summary>
+		/// Uploads the checked bills as the bill header's 上传数据 does (UpBillToServer); an
+		/// uploaded bill leaves the list. The done message shows when none of them failed.
+		/// </summary>
 		private void button2_Click(object sender, System.EventArgs e)
 		{
+			bool lb_done = true;
+			for(int i=listView1.Items.Count-1;i>=0;i--){
+				if(!listView1.Items[i].Checked) continue;
+				if(UpBillToServer(ref Program.zg,listView1.Items[i].Tag.ToString(),BillType)) listView1.Items.RemoveAt(i);
+				else lb_done = false;
+			}
+			if(lb_done) MsgBox("数据上传完毕!");
 		}
 
 		private void btnQmenu_Click(object sender, System.EventArgs e)

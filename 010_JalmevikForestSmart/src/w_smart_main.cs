@@ -53,8 +53,8 @@ namespace Jalmevik.Forest.Smart
 				this.DialogResult=DialogResult.Cancel;
 				return;
 			}
-			this.Visible=true;
-			this.Show();
+			// ShowDialog shows the window once Load returns: showing it here, while it is being
+			// shown, nests the whole session in Load and blocks the next Hide under Mono.
 			this.Bar1.Text="操作员:["+Program.op_code+"]"+Program.op_name+"  www.shopsoft.example";
 		}
 

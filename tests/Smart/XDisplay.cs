@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.Threading;
 
 namespace Jalmevik.Tests.Smart
@@ -49,12 +50,30 @@ namespace Jalmevik.Tests.Smart
 			Thread.Sleep(300);
 		}
 
-		/// <summary>Types text (no spaces) into the focused box, after emptying it.</summary>
+		/// <summary>Types text (no double quotes) into the focused box, after emptying it.</summary>
 		public static void Type(string text)
 		{
 			Xdotool("key End");
 			Xdotool("key --repeat 20 BackSpace");
-			Xdotool("type --delay 30 " + text);
+			Xdotool("type --delay 30 \"" + text + "\"");
+		}
+
+		/// <summary>The window's place and size on the screen.</summary>
+		public static Rectangle Bounds(string window)
+		{
+			var v = new System.Collections.Generic.Dictionary<string, int>();
+			foreach (string line in Xdotool("getwindowgeometry --shell " + window).Split('\n'))
+				if (line.IndexOf('=') > 0) v[line.Split('=')[0]] = int.Parse(line.Split('=')[1]);
+			return new Rectangle(v["X"], v["Y"], v["WIDTH"], v["HEIGHT"]);
+		}
+
+		/// <summary>What the window shows, as a picture of the screen.</summary>
+		public static Bitmap Capture(string window)
+		{
+			Rectangle r = Bounds(window);
+			var picture = new Bitmap(r.Width, r.Height);
+			using (Graphics g = Graphics.FromImage(picture)) g.CopyFromScreen(r.X, r.Y, 0, 0, r.Size);
+			return picture;
 		}
 
 		public static void Key(string key)

@@ -284,11 +284,33 @@ namespace Jalmevik.Forest
 			return IsCompleted == 1;
 		}
 
+		/// <summary>The columns of the handhelds' tables (EmptyDB, GenerateSmartData) GetSmartDataChange sends rows of.</summary>
+		private static readonly Dictionary<string, string> SmartColumns = new Dictionary<string, string>
+		{
+			{ "commodity", "corpid,code,depart,name,sort,spec,unit,package,conversion,costprice,price,memprice,keepday,nature,provider,style,state,spell" },
+			{ "comm_barcode", "corpid,barcode,code" },
+			{ "provider", "corpid,code,name,jyfs,linkman,fax,phone,handset,address,state" },
+			{ "provider_price", "corpid,id,provider,code,costprice,rate,otherrate,state,kd" },
+		};
+
+		/// <summary>
+		/// The store's items changed since lastdate: the server writes them as JSON lines (the
+		/// table in tbname) into a file of its temp folder and answers the file's name; saved as
+		/// localFile in the form the handheld runs, a SQLite statement a line. "" when it fails.
+		/// </summary>
 		public string GetSmartDataChange(string shop, string lastdate, string localFile)
 		{
-			byte[] reply = Call("GetSmartDataChange", new xdic("ShopCode", shop, "lastdate", lastdate), null);
-			if (reply == null) return string.Empty;
-			File.WriteAllBytes(localFile, reply);
+			string name = Invoke("GetSmartDataChange", new xdic("ShopCode", shop, "lastdate", lastdate));
+			if (IsCompleted != 1 || !GetFile("temp", name, localFile)) return string.Empty;
+			var sql = new StringBuilder();
+			foreach (string line in File.ReadAllLines(localFile))
+			{
+				var row = xjson.to_object(line) as xdic;
+				string columns;
+				if (row != null && SmartColumns.TryGetValue(row.GetString("tbname"), out columns))
+					sql.AppendLine(ForestJson.to_sql(row, row.GetString("tbname"), "insert or replace", columns, "", ";"));
+			}
+			File.WriteAllText(localFile, sql.ToString());
 			return localFile;
 		}
 
