@@ -735,6 +735,8 @@ partial class Action : Broker
                 throw new Exception("未被授权的文件！(" + SrcFile + ")");
 
             file = NoName.ApplicationPath + "\\temp\\" + fileName + "." + DateTime.Now.Ticks;
+            // temp is another folder than the timer's Temp where names are case-sensitive.
+            Directory.CreateDirectory(NoName.ApplicationPath + "\\temp");
 
             File.Copy(SrcFile, file, true);
 

@@ -1255,7 +1255,7 @@ namespace Jalmevik.Forest.Smart
             ls_helper.Close();
 
             ls_sql = "select spec_price,begindate,enddate from pop_info where code='{0}' and enddate>='{1}' order by begindate asc";	 //proc_refer_popinfo
-            ls_helper = sqlca.GetReader(ls_sql, ls_code, DateTime.Now.ToString("yyyy.MM.dd"));
+            ls_helper = sqlca.GetReader(ls_sql, ls_code, DateTime.Now.ToString("yyyy-MM-dd"));
 
             if (ls_helper.Read())
             {

@@ -38,7 +38,7 @@ insert into db500001.provider(corpid,code,name,jyfs) values('500001','P01','一�
 insert into db500001.personnel(corpid,code,name,password,type) values('500001','1001','张三','secret','用户');
 insert into db500001.batch_client(corpid,code,name) values('500001','K01','一号客户');
 insert into db500001.shop_stock(organ,depart,code,amount,sum_cost,kd) values('0001','01','10000001',12,60,'s1');
-insert into db500001.pop_info(corpid,billid,organ,depart,code,spec_price,startdate,enddate,kd) values('500001','T1','0001','01','10000002',3.5,now() - interval 1 day,'2099-12-31','p1');
+insert into db500001.pop_info(corpid,billid,organ,depart,code,spec_price,startdate,enddate,kd) values('500001','T1','0001','01','10000002',3.5,now() - interval 1 day,concat(year(now()),'-12-31'),'p1');
 insert into puma.system_config(corpid,code,message,status) values('500001','MS','0001',1),('500001','DepartCode','500001',1),('500001','SmartShared','NO',1),
 	('500001','SHOPSQL','delete from shop;insert into shop(corpid,code,name) values(''500001'',''0001'',''一号店'')',1);", "db500001");
 			var hq = Hq.Connection();
@@ -48,10 +48,16 @@ insert into puma.system_config(corpid,code,message,status) values('500001','MS',
 			Store.StartDatabase(@"set sql_mode='';
 insert into commodity(corpid,code,name,depart,sort,state,spell,price,nature,provider,style) values
 	('500001','10000001','苹果','01','01','正常','PG',6,'经销','P01',0),('500001','10000002','梨','01','01','正常','L',4,'经销','P01',0);");
-			// Shipped with the program (one folder with Temp on Windows): GetFile copies a data file there to send it.
-			Directory.CreateDirectory(Path.Combine(Store.Dir, "temp"));
 			string sdb = Path.Combine(Store.Dir, "data", "0001.sdb");
-			TimedJobs.WaitFor(() => Local(sdb, "select count(*) from zglogin") == "1" && Local(sdb, "select count(*) from pop_info") == "1", "GenerateSmartData built the store's database");
+			// the timer's first run follows the store's configuration, read from the head office (at most 3 minutes)
+			for (int i = 0; i < 720 && !Built(sdb); i++) System.Threading.Thread.Sleep(250);
+			Assert.True(Built(sdb), "GenerateSmartData built the store's database");
+		}
+
+		static bool Built(string sdb)
+		{
+			try { return Local(sdb, "select count(*) from zglogin") == "1" && Local(sdb, "select count(*) from pop_info") == "1"; }
+			catch { return false; }
 		}
 
 		/// <summary>The first value of sql in a SQLite file (Smart's or the one Puma built).</summary>
@@ -130,8 +136,8 @@ insert into commodity(corpid,code,name,depart,sort,state,spell,price,nature,prov
 			XDisplay.Key("Return");
 		}
 
-		/// <summary>Logs in 1001 and waits for the main window.</summary>
-		public void LogIn(int port)
+		/// <summary>The first run, then 1001 logs in; waits for the main window.</summary>
+		public void SignIn(int port)
 		{
 			string login = FirstRun(port);
 			Login(login, "1001", "secret");
@@ -151,7 +157,7 @@ insert into commodity(corpid,code,name,depart,sort,state,spell,price,nature,prov
 			Assert.False(XDisplay.IsShown(message, false), "the message stays");
 		}
 
-		/// <summary>Presses the window's button and waits until the window is gone.</summary>
+		/// <summary>Presses the button and waits for the window it opens.</summary>
 		public static string Open(string button, string window)
 		{
 			string b = XDisplay.Find(button);
@@ -165,12 +171,13 @@ insert into commodity(corpid,code,name,depart,sort,state,spell,price,nature,prov
 		/// <summary>Esc in the window's box at (x, y) until it closes.</summary>
 		public static void Close(string window, int x, int y)
 		{
-			for (int i = 0; i < 3 && XDisplay.IsShown(window, true, 1); i++)
+			for (int i = 0; i < 3; i++)
 			{
 				XDisplay.Click(window, x, y);
 				XDisplay.Key("Escape");
+				if (!XDisplay.IsShown(window, false, 5)) return;
 			}
-			Assert.False(XDisplay.IsShown(window, false), "the window stays");
+			Assert.True(false, "the window stays");
 		}
 
 		public void Dispose()
@@ -273,7 +280,7 @@ insert into commodity(corpid,code,name,depart,sort,state,spell,price,nature,prov
 		{
 			using (var smart = new SmartRun())
 			{
-				smart.LogIn(_f.Store.HttpPort);
+				smart.SignIn(_f.Store.HttpPort);
 				string check = HeaderBill(smart, "盘点", null, "A-01", code =>
 				{
 					if (code == "690001")
@@ -373,7 +380,7 @@ insert into commodity(corpid,code,name,depart,sort,state,spell,price,nature,prov
 		{
 			using (var smart = new SmartRun())
 			{
-				smart.LogIn(_f.Store.HttpPort);
+				smart.SignIn(_f.Store.HttpPort);
 				string price = "select price from commodity where code='10000001'";
 				// the refresh at the start has run (it sets the time of the store's data)
 				TimedJobs.WaitFor(() => string.CompareOrdinal(SmartStore.Local(Path.Combine(smart.Dir, "DBFile", "DBConfig.sdb"), "select lastdate||'' from snakeserver"), "2001") > 0, "the first refresh");
@@ -394,7 +401,7 @@ insert into commodity(corpid,code,name,depart,sort,state,spell,price,nature,prov
 		{
 			using (var smart = new SmartRun())
 			{
-				smart.LogIn(_f.Store.HttpPort);
+				smart.SignIn(_f.Store.HttpPort);
 				string sale = SmartRun.Open("销售", "销售" + Detail);
 				string lines = "select count(*) from datachange_chi where id=(select max(id) from datachange_fath where command='销售')";
 				foreach (string code in new[] { "690001", "690002" })
