@@ -295,3 +295,6 @@ begin
 	commit;
 end;;
 delimiter ;
+
+-- The server's time, as the handhelds ask a store's Puma for it (select nowdate()).
+create function if not exists nowdate() returns datetime return now();
