@@ -1,6 +1,7 @@
 using System.IO;
 using System.Net.Sockets;
 using System.Text;
+using Jalmevik.Forest;
 using Xunit;
 
 namespace Jalmevik.Tests.Server
@@ -29,12 +30,17 @@ namespace Jalmevik.Tests.Server
 			{
 				hq.Database = "db500001";
 				Assert.True(hq.ExecuteSQLTransaction("insert into system_config(corpid,code,status,message,automatism_len,table_name,table_column) values('500001','bill_901',1,'',12,'replacecard_fath','id');"
-					+ "insert into replacecard_fath(id,busdate) values('000000000003',now())"));
+					+ "insert into replacecard_fath(id,busdate) values('000000000003',now()),('000000000005',now())"));
 				string first = hq.GetServerBillid("500001", "bill_901"), second = hq.GetServerBillid("500001", "bill_901");
 				Assert.Equal("000000000001", first);
 				Assert.Equal("000000000002", second);
 				Assert.Equal("000000000004", hq.GetServerBillid("500001", "bill_901"));
 				Assert.Equal("QF00000001", hq.GetServerBillid("500001", "bill_902", "QF", 10));
+				using (var direct = new SQLDbConnection { ServerIP = "127.0.0.1:" + _f.Hq.DbPort, Logid = "puma", LogPass = "puma", Database = "db500001" })
+				{
+					direct.Open();	// the values as parameters
+					Assert.Equal("000000000006", direct.GetServerBillid("500001", "bill_901"));
+				}
 			}
 		}
 

@@ -109,22 +109,35 @@ namespace Jalmevik.Forest
 		public virtual string GetServerBillid(string corpid, string type, string prefix = "", int length = 0, string database = "")
 		{
 			string db = string.IsNullOrEmpty(database) ? string.Empty : database + ".";
-			string where = " where code=" + ForestJson.Literal(type, false) + (string.IsNullOrEmpty(corpid) ? "" : " and corpid=" + ForestJson.Literal(corpid, false));
-			string counter = "insert ignore into " + db + "system_config(corpid,code,status,message,automatism_len) select " + ForestJson.Literal(corpid ?? "", false) + ","
-				+ ForestJson.Literal(type, false) + ",1,'0'," + (length > 0 ? length : 10) + " from dual where not exists(select 1 from " + db + "system_config" + where + ");"
+			string where = " where code=@type" + (string.IsNullOrEmpty(corpid) ? "" : " and corpid=@corpid");
+			string counter = "insert ignore into " + db + "system_config(corpid,code,status,message,automatism_len) select @corpid,@type,1,'0',@length from dual where not exists(select 1 from " + db + "system_config" + where + ");"
 				+ "set @billid=null; update " + db + "system_config set message=@billid:=cast(ifnull(nullif(message,''),'0') as unsigned)+1" + where + " limit 1;"
 				+ "select concat_ws(char(9),ifnull(@billid,''),ifnull(automatism_len,0),ifnull(table_name,''),ifnull(table_column,'')) from " + db + "system_config" + where + " limit 1";
+			object[] values = { "@corpid", corpid ?? "", "@type", type, "@length", length > 0 ? length : 10 };
 			prefix = prefix ?? string.Empty;
 			for (int i = 0; i < 1000; i++)
 			{
-				string[] row = GetString(counter).Split('\t');
+				string[] row = GetStringWith(counter, values).Split('\t');
 				if (row.Length < 4 || row[0] == string.Empty) return string.Empty;
 				int width = length > 0 ? length : int.Parse(row[1]) > 0 ? int.Parse(row[1]) : 10;
 				string billid = prefix + row[0].PadLeft(Math.Max(0, width - prefix.Length), '0');
-				if (row[2] == string.Empty || row[3] == string.Empty || !Exists("select 1 from " + db + row[2] + " where " + row[3] + "=" + ForestJson.Literal(billid, false)))
+				if (row[2] == string.Empty || row[3] == string.Empty || GetStringWith("select 1 from " + db + row[2] + " where " + row[3] + "=@id", "@id", billid).Length == 0)
 					return billid;
 			}
 			return string.Empty;
+		}
+
+		/// <summary>
+		/// The first column of the first row of sql as text ("" when none); its values stand in it
+		/// as markers (@name), namesAndValues gives names and values in turn. A server's commands
+		/// carry SQL text only, so here the values go in as literals; a direct connection hands
+		/// them to its command as parameters.
+		/// </summary>
+		protected virtual string GetStringWith(string sql, params object[] namesAndValues)
+		{
+			var values = new Dictionary<string, object>();
+			for (int i = 0; i < namesAndValues.Length; i += 2) values[(string)namesAndValues[i]] = namesAndValues[i + 1];
+			return GetString(Regex.Replace(sql, @"@\w+", m => values.ContainsKey(m.Value) ? ForestJson.Literal(values[m.Value], false) : m.Value));
 		}
 
 		/// <summary>

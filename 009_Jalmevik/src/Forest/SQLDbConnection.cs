@@ -212,17 +212,8 @@ namespace Jalmevik.Forest
 
 		private bool ExistsWith(string sql, params string[] namesAndValues)
 		{
-			using (DbCommand cmd = Command(sql))
-			{
-				for (int i = 0; i < namesAndValues.Length; i += 2)
-				{
-					DbParameter p = cmd.CreateParameter();
-					p.ParameterName = namesAndValues[i];
-					p.Value = namesAndValues[i + 1];
-					cmd.Parameters.Add(p);
-				}
-				using (IDataReader reader = cmd.ExecuteReader()) return reader.Read();
-			}
+			using (DbCommand cmd = Command(sql, namesAndValues))
+			using (IDataReader reader = cmd.ExecuteReader()) return reader.Read();
 		}
 
 		/// <summary>

@@ -36,6 +36,25 @@ namespace Jalmevik.Data
 			return cmd;
 		}
 
+		/// <summary>A command whose values are its parameters: names and values in turn.</summary>
+		protected DbCommand Command(string sql, object[] namesAndValues)
+		{
+			DbCommand cmd = Command(sql);
+			for (int i = 0; i < namesAndValues.Length; i += 2)
+			{
+				DbParameter p = cmd.CreateParameter();
+				p.ParameterName = (string)namesAndValues[i];
+				p.Value = namesAndValues[i + 1];
+				cmd.Parameters.Add(p);
+			}
+			return cmd;
+		}
+
+		protected override string GetStringWith(string sql, params object[] namesAndValues)
+		{
+			using (DbCommand cmd = Command(sql, namesAndValues)) return ForestJson.ToText(cmd.ExecuteScalar());
+		}
+
 		/// <summary>
 		/// A reader on the connection; with several statements it is on the first result set.
 		/// </summary>
