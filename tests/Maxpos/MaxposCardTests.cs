@@ -1,4 +1,7 @@
 using System;
+using System.IO;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Jalmevik.Tests.Server;
 using Xunit;
@@ -9,7 +12,7 @@ namespace Jalmevik.Tests.Maxpos
 	/// A head office whose card server holds the cards (a Tiger: db500001, its vip_cards and
 	/// vip_bags) and a store (MaxposStore) whose Puma names it [ServerConfig] and
 	/// [CardServerInfo], with the card keys on this terminal: F7 card pay, F8 recharge, F9 card
-	/// replacement, F11 card password.
+	/// replacement, F11 card password, F12 reprint of a card slip.
 	/// </summary>
 	public sealed class MaxposCardStore : IDisposable
 	{
@@ -38,7 +41,7 @@ insert into db500001.vip_bags(book_id,nature,nature_name,unit,state,card_money,a
 				Store = new MaxposStore(new PumaHost("[ServerConfig]\r\nServer=127.0.0.1\r\nPort=" + Hq.HttpPort + "\r\n[CardServerInfo]\r\nServer=127.0.0.1\r\nPort=" + Hq.HttpPort + "\r\nDatabase=db500001\r\n"),
 					"insert into keymap(id,corpid,posid,code,program,notes,keycode,type,state) values ('k04" + pos + "04','ue_key_debitcard','储值卡',118,'付款',0),"
 					+ "('k05" + pos + "05','ue_key_debitcard_supply','续款',119,'功能',0),('k06" + pos + "06','ue_key_replacecard','换卡',120,'功能',0),"
-					+ "('k07" + pos + "07','ue_key_debitcard_password','卡密码',122,'功能',0);");
+					+ "('k07" + pos + "07','ue_key_debitcard_password','卡密码',122,'功能',0),('k08" + pos + "08','ue_key_reprint_debit','补打',123,'功能',0);");
 			}
 			catch
 			{
@@ -117,7 +120,8 @@ insert into db500001.vip_bags(book_id,nature,nature_name,unit,state,card_money,a
 		{
 			string purse = "select card_money from vip_bags where book_id='K1' and nature='00'";
 			decimal before = decimal.Parse(_f.Card(purse));
-			using (var pos = new MaxposRun(_f.Store))
+			// the slip is reprinted from the card server's order
+			using (var pos = new MaxposRun(_f.Store, "[CardServerInfo]\r\nServer=127.0.0.1\r\nPort=" + _f.Hq.HttpPort + "\r\nDatabase=db500001\r\n"))
 			{
 				pos.LogIn();
 				pos.Enter("690001");
@@ -132,6 +136,16 @@ insert into db500001.vip_bags(book_id,nature,nature_name,unit,state,card_money,a
 				Assert.Equal("1.50", pos.Poll("select sum_sell from salestender where payment='现金'", "1.50"));
 				pos.Enter("", "F6");
 				Assert.Equal("9", pos.Poll("select suspend from sales where receid='1001' order by id desc limit 1", "9"));
+				// the card slip printed again from the list of today's card sales
+				string lpt1 = Path.Combine(pos.Db.Dir, "LPT1");
+				Func<int> slips = () => Regex.Matches(File.ReadAllText(lpt1, Encoding.GetEncoding(936)), "^储值卡\r?$", RegexOptions.Multiline).Count;
+				int printed = slips();
+				pos.Enter("", "F12");
+				Assert.True(pos.Shows("项目选择", 30), "no list of the card sales");
+				Thread.Sleep(300);
+				pos.Enter("");
+				for (int i = 0; i < 60 && slips() == printed; i++) Thread.Sleep(250);
+				Assert.Equal(printed + 1, slips());
 			}
 		}
 

@@ -452,7 +452,7 @@ namespace Jalmevik.Forest.Maxpos
 			else
 			{
 				tag = (long)w_item_choose.Tag;
-				this.zgcard = this.uf_server_connect("ServerConfig");
+				this.zgcard = this.uf_server_connect("CardServerInfo");
 				code = string.Format("select billid from salestender where id={0} and payment in ({1})", tag, as_payment);
 				text2 = Regex.Replace(code, "from salestender", "from salestender_bak salestender");
 				code += "\r\nunion all\r\n";

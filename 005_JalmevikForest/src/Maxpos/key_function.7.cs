@@ -147,8 +147,9 @@ and not exists(select 1 from salestender where salestender.id=sales.id);";
                 ServerHost = iniFile.GetString("ServerConfig", "Server", iniFile.GetString("ServerConfig", "ServerHost"));
                 ServerPort = iniFile.GetString("ServerConfig", "Port", iniFile.GetString("ServerConfig", "ServerPort"));
             }
-            return uf_server_connect(ServerHost, ServerPort);
-
+            HttpConnection zg = uf_server_connect(ServerHost, ServerPort);
+            if (zg != null) zg.Database = iniFile.GetString(iniSec, "Database");
+            return zg;
         }
 
         public HttpConnection uf_server_connect(string ServerHost, string ServerPort)
