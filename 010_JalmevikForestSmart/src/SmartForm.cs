@@ -97,6 +97,22 @@ namespace Jalmevik.Forest.Smart
 				owned.Dispose();
 		}
 
+		/// <summary>
+		/// Esc is taken from its key, not its character: Mono's X11 keyboard makes no character
+		/// for Esc when it runs without an input method (at some starts its check of
+		/// XSetLocaleModifiers fails), so the key itself goes through OnKeyPress and its
+		/// character, when one follows, is dropped.
+		/// </summary>
+		protected override void OnKeyDown(KeyEventArgs e)
+		{
+			base.OnKeyDown(e);
+			if (EscCloseEnabled && e.KeyCode == Keys.Escape && !e.Handled)
+			{
+				e.SuppressKeyPress = true;
+				OnKeyPress(new KeyPressEventArgs((char)27));
+			}
+		}
+
 		protected override void OnKeyPress(KeyPressEventArgs e)
 		{
 			base.OnKeyPress(e);

@@ -130,7 +130,7 @@ insert into db500001.vip_bags(book_id,nature,nature_name,unit,state,card_money,a
 				Swipe(pos, "C001");
 				TakeCard(pos);
 				Assert.Equal((before - 2).ToString("0.00"), _f.Card(purse, (before - 2).ToString("0.00")));
-				Assert.Equal("-2.00", _f.Card("select money*state from vip_card_jns where card_id='C001' and resume='消费' order by nd desc limit 1"));
+				Assert.Equal("-2.00", _f.Card("select money*state from vip_card_jns where card_id='C001' and resume='消费' order by nd desc limit 1", "-2.00"));
 				Assert.Equal("2.00", pos.Poll("select sum(sum_sell) from salestender where cardid='C001'", "2.00"));
 				pos.Enter("1.5", "F5");
 				Assert.Equal("1.50", pos.Poll("select sum_sell from salestender where payment='现金'", "1.50"));
@@ -163,7 +163,7 @@ insert into db500001.vip_bags(book_id,nature,nature_name,unit,state,card_money,a
 				Assert.Equal("50.00", pos.Poll("select sum_sell from salesitems where code='28888888'", "50.00"));
 				pos.Enter("", "F6");
 				Assert.Equal((before + 50).ToString("0.00"), _f.Card(purse, (before + 50).ToString("0.00")));
-				Assert.Equal("50.00", _f.Card("select money from vip_card_jns where card_id='C001' and resume='续款' order by nd desc limit 1"));
+				Assert.Equal("50.00", _f.Card("select money from vip_card_jns where card_id='C001' and resume='续款' order by nd desc limit 1", "50.00"));
 				Assert.Equal("9", pos.Poll("select suspend from sales where receid='1001' order by id desc limit 1", "9"));
 			}
 		}
@@ -182,9 +182,9 @@ insert into db500001.vip_bags(book_id,nature,nature_name,unit,state,card_money,a
 				Thread.Sleep(300);
 				pos.Enter("");
 				Assert.Equal("30.00", _f.Card("select card_money from vip_cards where card_id='C004'", "30.00"));
-				Assert.Equal("30.00", _f.Card("select card_money from vip_bags where book_id='K4' and nature='00'"));
-				Assert.Equal("U3", _f.Card("select customer_id from vip_cards where card_id='C004'"));
-				Assert.Equal("禁用", _f.Card("select state from vip_cards where card_id='C003'"));
+				Assert.Equal("30.00", _f.Card("select card_money from vip_bags where book_id='K4' and nature='00'", "30.00"));
+				Assert.Equal("U3", _f.Card("select customer_id from vip_cards where card_id='C004'", "U3"));
+				Assert.Equal("禁用", _f.Card("select state from vip_cards where card_id='C003'", "禁用"));
 				Assert.True(pos.Shows("提示", 30), "no message after the replacement");
 			}
 		}

@@ -106,6 +106,7 @@ insert into commodity(corpid,code,name,depart,sort,state,spell,price,nature,prov
 			Start = new ProcessStartInfo("mono", "Smart.exe") { WorkingDirectory = Dir, UseShellExecute = false };
 			Start.EnvironmentVariables["MONO_IOMAP"] = "all";
 			Smart = Process.Start(Start);
+			XDisplay.Program = Smart;
 		}
 
 		/// <summary>服务器设置 and 选择门店 answered; the login window.</summary>
@@ -168,14 +169,14 @@ insert into commodity(corpid,code,name,depart,sort,state,spell,price,nature,prov
 			return w;
 		}
 
-		/// <summary>Esc in the window's box at (x, y) until it closes.</summary>
+		/// <summary>Esc in the window's box at (x, y), pressed again while the window stays.</summary>
 		public static void Close(string window, int x, int y)
 		{
 			for (int i = 0; i < 3; i++)
 			{
 				XDisplay.Click(window, x, y);
 				XDisplay.Key("Escape");
-				if (!XDisplay.IsShown(window, false, 5)) return;
+				if (!XDisplay.IsShown(window, false)) return;
 			}
 			Assert.True(false, "the window stays");
 		}
@@ -365,12 +366,10 @@ insert into commodity(corpid,code,name,depart,sort,state,spell,price,nature,prov
 			string query = SmartRun.Open("查询", "查询" + Detail);
 			XDisplay.Type(code);
 			XDisplay.Key("Return");
-			Bitmap shown = null;
-			for (int i = 0; i < 40 && (shown == null || SameValue(shown, 0, 3)); i++)   // until the item shows (商品编号 no longer as empty as 规格单位)
-			{
-				System.Threading.Thread.Sleep(250);
+			// until the whole item shows: its 存货数量 (8), filled after the rest, no longer as empty as 规格单位 (3)
+			Bitmap shown = XDisplay.Capture(query);
+			for (DateTime end = DateTime.Now.AddSeconds(30); SameValue(shown, 8, 3) && DateTime.Now < end; System.Threading.Thread.Sleep(250))
 				shown = XDisplay.Capture(query);
-			}
 			SmartRun.Close(query, 100, 15);
 			return shown;
 		}
