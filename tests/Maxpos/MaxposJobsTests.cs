@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -41,6 +42,7 @@ insert into commodity(corpid,code,depart,name,spec,sort,unit,costprice,price,mem
 insert into sell_data(id,corpid,depart,code,price,memprice) values('sd2','500001','000101','690002',4.00,4.00);
 insert into vip_customers(id,name,mobile,state) values('U1','李四','13900000001','正常');
 insert into vip_cards(book_id,card_id,card_face,customer_id,card_type,agent_type,vip_type,organ,card_money,password,state) values('K1','C001','C0001','U1','储值卡','会员卡','01','0001',100,'1','正常');
+insert into pos_config(corpid,organ,code,message) values('500001','ALL','VIP_STORE','YES');
 " + Keys("ue_key_suspend", 112, "ue_key_dataquery", 113, "ue_key_billrecur", 114, "ue_key_returngoods", 115, "ue_key_vipcard", 118,
 					"ue_key_integral_query", 119, "ue_key_randcheck", 120, "ue_key_upload", 122, "ue_key_logout", 131184, "ue_key_printrepo", 131185,
 					"ue_key_reprint_debit", 131186, "ue_key_check_save", 131189, "ue_key_maxposcheck", 131191));
@@ -158,8 +160,21 @@ insert into vip_cards(book_id,card_id,card_face,customer_id,card_type,agent_type
 		{
 			_pos.Enter("", "F2");
 			Assert.True(Shown("w_data_query"), "no item lookup");
+			// the item grid (the window's upper half) as drawn before a code, once it no longer changes
+			byte[] empty = null, shown = _pos.Picture("w_data_query", 150);
+			for (int i = 0; i < 60 && (empty == null || !shown.SequenceEqual(empty)); i++)
+			{
+				Thread.Sleep(250);
+				empty = shown;
+				shown = _pos.Picture("w_data_query", 150);
+			}
 			_pos.Enter("690001");
-			// its grids show the item's row and its promotions (seen on the display); the box is emptied for the next code
+			for (int i = 0; i < 60 && shown.SequenceEqual(empty); i++)
+			{
+				Thread.Sleep(250);
+				shown = _pos.Picture("w_data_query", 150);
+			}
+			Assert.False(shown.SequenceEqual(empty), "the item's row does not show");
 			Assert.False(_pos.Shows("Error", 2));
 			_pos.Enter("", "Escape");
 			Assert.True(_pos.Shows("收银系统", 5));
@@ -257,7 +272,7 @@ insert into vip_cards(book_id,card_id,card_face,customer_id,card_type,agent_type
 			Assert.True(Shown("请刷卡或输入卡号"), "no card input");
 			_pos.Enter("C001");
 			Assert.Equal("C001", _pos.Poll("select cardid from sales where suspend<>9 order by id desc limit 1", "C001"));
-			_pos.Enter("5", "F5");
+			_pos.Enter("3.5", "F5");
 			_pos.Enter("", "F6");
 			Assert.Equal("1", _pos.Poll("select count(*) from account_integral where card_id='C001'", "1"));
 			_pos.Enter("", "F8");
@@ -265,6 +280,26 @@ insert into vip_cards(book_id,card_id,card_face,customer_id,card_type,agent_type
 			_pos.Enter("C001");
 			Assert.True(Shown("卡信息"), "no points shown");
 			_pos.Enter("", "Escape");
+		}
+
+		[Fact]
+		public void ChangeStoredOnTheMembersCardReachesTheHeadOffice()
+		{
+			_pos.Enter("690001");
+			Assert.Equal("1", _pos.Poll("select count(*) from salesitems", "1"));
+			_pos.Enter("", "F7");
+			Assert.True(Shown("请刷卡或输入卡号"), "no card input");
+			_pos.Enter("C001");
+			Assert.Equal("C001", _pos.Poll("select cardid from sales where suspend<>9 order by id desc limit 1", "C001"));
+			_pos.Enter("5", "F5");
+			_pos.Enter("", "F6");
+			// change 1.50: the 0.50 it suggests goes onto the card, 1.00 back in cash
+			Assert.True(Shown("修改存零金额(按Q或两次ESC放弃存零),并确认.(按会员卡键修改存入卡号)"), "no question about the change");
+			_pos.Enter("");
+			Assert.Equal("-0.50", _pos.Poll("select sum_sell from salestender where payment='收银存零'", "-0.50"));
+			Assert.Equal("100.50", _pos.Poll("select card_money from vip_cards where card_id='C001'", "100.50"));
+			Assert.Equal("0.50", _f.PollHq("select money from account_card where card_id='C001' and resume='收银存零'", "0.50"));
+			Assert.Equal("1", _pos.Poll("select statu from account_card where resume='收银存零'", "1"));
 		}
 
 		[Fact]

@@ -137,6 +137,31 @@ insert into keymap(id,corpid,posid,code,program,notes,keycode,type,state) values
 			return false;
 		}
 
+		/// <summary>
+		/// The pixels of the first rows of the window of that title as it shows (xwd's picture, whose
+		/// header gives the length of a row and where the pixels begin); null when it does not show.
+		/// </summary>
+		public byte[] Picture(string title, int rows)
+		{
+			string id = Xdotool("search --name \"^" + title + "$\"").Split('\n')[0].Trim();
+			if (id.Length == 0) return null;
+			var psi = new ProcessStartInfo("xwd", "-silent -id " + id) { UseShellExecute = false, RedirectStandardOutput = true };
+			psi.EnvironmentVariables["DISPLAY"] = _store.Display;
+			var xwd = new MemoryStream();
+			using (var p = Process.Start(psi))
+			{
+				p.StandardOutput.BaseStream.CopyTo(xwd);
+				p.WaitForExit();
+			}
+			byte[] b = xwd.ToArray();
+			if (b.Length < 100) return null;
+			Func<int, int> field = i => b[i * 4] << 24 | b[i * 4 + 1] << 16 | b[i * 4 + 2] << 8 | b[i * 4 + 3];
+			int start = field(0) + field(19) * 12, length = Math.Min(rows * field(12), b.Length - start);
+			var picture = new byte[length];
+			Array.Copy(b, start, picture, 0, length);
+			return picture;
+		}
+
 		/// <summary>Types the text into the focused control, then presses the key.</summary>
 		public void Enter(string text, string key = "Return")
 		{
