@@ -125,6 +125,19 @@ insert into pos_config(corpid,organ,code,message) values('500001','ALL','VIP_STO
 			return Value("select receipt from sales where suspend=9 order by id desc limit 1");
 		}
 
+		/// <summary>Sells 690001 (3.50) to the member C001, taken from the card key, for the cash given.</summary>
+		void SellToMember(string cash)
+		{
+			_pos.Enter("690001");
+			Assert.Equal("1", _pos.Poll("select count(*) from salesitems", "1"));
+			_pos.Enter("", "F7");
+			Assert.True(Shown("请刷卡或输入卡号"), "no card input");
+			_pos.Enter("C001");
+			Assert.Equal("C001", _pos.Poll("select cardid from sales where suspend<>9 order by id desc limit 1", "C001"));
+			_pos.Enter(cash, "F5");
+			_pos.Enter("", "F6");
+		}
+
 		/// <summary>Whether a window (or a control: Mono names each by its text) of that title shows.</summary>
 		bool Shown(string title) => _pos.Shows(title, 15);
 
@@ -266,14 +279,7 @@ insert into pos_config(corpid,organ,code,message) values('500001','ALL','VIP_STO
 		[Fact]
 		public void PointsQueryShowsTheMembersPoints()
 		{
-			_pos.Enter("690001");
-			Assert.Equal("1", _pos.Poll("select count(*) from salesitems", "1"));
-			_pos.Enter("", "F7");
-			Assert.True(Shown("请刷卡或输入卡号"), "no card input");
-			_pos.Enter("C001");
-			Assert.Equal("C001", _pos.Poll("select cardid from sales where suspend<>9 order by id desc limit 1", "C001"));
-			_pos.Enter("3.5", "F5");
-			_pos.Enter("", "F6");
+			SellToMember("3.5");
 			Assert.Equal("1", _pos.Poll("select count(*) from account_integral where card_id='C001'", "1"));
 			_pos.Enter("", "F8");
 			Assert.True(Shown("请刷卡或输入卡号"), "no card input");
@@ -285,14 +291,7 @@ insert into pos_config(corpid,organ,code,message) values('500001','ALL','VIP_STO
 		[Fact]
 		public void ChangeStoredOnTheMembersCardReachesTheHeadOffice()
 		{
-			_pos.Enter("690001");
-			Assert.Equal("1", _pos.Poll("select count(*) from salesitems", "1"));
-			_pos.Enter("", "F7");
-			Assert.True(Shown("请刷卡或输入卡号"), "no card input");
-			_pos.Enter("C001");
-			Assert.Equal("C001", _pos.Poll("select cardid from sales where suspend<>9 order by id desc limit 1", "C001"));
-			_pos.Enter("5", "F5");
-			_pos.Enter("", "F6");
+			SellToMember("5");
 			// change 1.50: the 0.50 it suggests goes onto the card, 1.00 back in cash
 			Assert.True(Shown("修改存零金额(按Q或两次ESC放弃存零),并确认.(按会员卡键修改存入卡号)"), "no question about the change");
 			_pos.Enter("");
