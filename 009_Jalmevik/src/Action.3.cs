@@ -43,8 +43,8 @@ internal partial class Action
 		payment.iniFile = ServerIni;
 		payment.corpid = corpid;
 		payment.Options = UnimassService<ForestServer<Server.Token>>.Options;
-		payment.sys_config = sys_token?.FirstOrDefault(row => (row as xdic)?.GetString("type") == (payment.sProvider == string.Empty ? provider : payment.sProvider)) as xdic ?? new xdic();
-		payment.Init(system_config);
+		// GetInterFace gave it its row and the corp's configuration; with no token rows, an empty row.
+		if (payment.sys_config == null) payment.sys_config = new xdic();
 		// The store's row of the provider (type "<provider>门店" of this organ, as Service.InitToken reads it).
 		xdic store = sys_token?.FirstOrDefault(row => (row as xdic)?.GetString("type") == payment.sys_config.GetString("type") + "门店" && (row as xdic).GetString("organ") == organ) as xdic;
 		if (store != null) payment.store_config = store;

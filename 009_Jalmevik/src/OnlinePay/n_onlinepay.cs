@@ -137,9 +137,9 @@ namespace Jalmevik.OnlinePay {
                 lnv_OnlinePay.sProvider = ( ls_provider == string.Empty ? lnv_OnlinePay.sProvider : ls_provider );
             }
             catch { }
-            if( lnv_OnlinePay != null && sys_token != null ) {
+            if( lnv_OnlinePay != null ) {
                 // The provider's row (and the corp's configuration) arrive before Authen, which may need them.
-                lnv_OnlinePay.sys_config = sys_token.FirstOrDefault( row => ( row as g.xdic )?.GetString( "type" ) == ( lnv_OnlinePay.sProvider == string.Empty ? as_provider : lnv_OnlinePay.sProvider ) ) as g.xdic ?? new g.xdic();
+                if( sys_token != null ) lnv_OnlinePay.sys_config = sys_token.FirstOrDefault( row => ( row as g.xdic )?.GetString( "type" ) == ( lnv_OnlinePay.sProvider == string.Empty ? as_provider : lnv_OnlinePay.sProvider ) ) as g.xdic ?? new g.xdic();
                 if( system_config != null ) lnv_OnlinePay.Init( system_config );
             }
             if( lnv_OnlinePay != null && ! lnv_OnlinePay.Authen() ) {
