@@ -60,9 +60,8 @@ namespace Jalmevik.Forest.Maxpos
 		protected override void OnLoad(EventArgs e)
 		{
 			base.OnLoad(e);
-			// the points query hands its rows as text (GetSQLResult: tab-separated, one a line)
-			if (InfoData.TrimStart().StartsWith("[") || InfoData.TrimStart().StartsWith("{")) w_vip_card_info.ShowRows(dw_1, InfoData);
-			else dw_1.ImportString(InfoData, Sybase.DataWindow.FileSaveAsType.Text);
+			// the points query hands its rows as text (GetSQLResult: tab-separated, one a line), which ShowRows imports
+			w_vip_card_info.ShowRows(dw_1, InfoData);
 		}
 	}
 
