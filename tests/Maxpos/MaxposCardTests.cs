@@ -51,20 +51,7 @@ insert into db500001.vip_bags(book_id,nature,nature_name,unit,state,card_money,a
 		}
 
 		/// <summary>The card server's answer to sql once it is the one expected, else the last after 30 s.</summary>
-		public string Card(string sql, string expected = null)
-		{
-			string value = null;
-			using (var hq = Hq.Connection())
-			{
-				hq.Database = "db500001";
-				for (int i = 0; i < 120 && (value == null || expected != null && value != expected); i++)
-				{
-					if (i > 0) Thread.Sleep(250);
-					value = hq.GetString(sql);
-				}
-			}
-			return value;
-		}
+		public string Card(string sql, string expected = null) => Hq.Poll("db500001", sql, expected);
 
 		public void Dispose()
 		{

@@ -55,18 +55,7 @@ insert into pos_config(corpid,organ,code,message) values('500001','ALL','VIP_STO
 		}
 
 		/// <summary>The head office's answer to sql (in db500001) once it is the one expected, else the last after 30 s.</summary>
-		public string PollHq(string sql, string expected)
-		{
-			var cnn = Hq.Connection();
-			cnn.Database = "db500001";
-			string value = null;
-			for (int i = 0; i < 120 && value != expected; i++)
-			{
-				if (i > 0) Thread.Sleep(250);
-				value = cnn.GetString(sql);
-			}
-			return value;
-		}
+		public string PollHq(string sql, string expected) => Hq.Poll("db500001", sql, expected);
 
 		public void Dispose()
 		{

@@ -21,12 +21,7 @@ namespace Jalmevik.Tests.Maxpos
 		public readonly string Display;
 		readonly Process _xvfb;
 
-		public MaxposStore() : this(seed =>
-		{
-			var puma = new PumaHost();
-			puma.StartDatabase(seed);
-			return puma;
-		})
+		public MaxposStore() : this(new PumaHost(), "")
 		{
 		}
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using g;
 using Stubs.Gateways;
 using Xunit;
@@ -83,7 +82,6 @@ namespace Jalmevik.Tests.Server
 	/// </summary>
 	public class OnlinePayFamilyTests : IClassFixture<OnlinePayFamilyStore>
 	{
-		static int _bills;
 		readonly OnlinePayFamilyStore _f;
 
 		public OnlinePayFamilyTests(OnlinePayFamilyStore f)
@@ -95,7 +93,7 @@ namespace Jalmevik.Tests.Server
 
 		static xdic Order(string label)
 		{
-			var order = OnlinePayHost.PosOrder("微支付", DateTime.Now.ToString("yyMMddHHmmss") + Interlocked.Increment(ref _bills).ToString("D8"), 12.5m);
+			var order = OnlinePayHost.PosOrder("微支付", OnlinePayHost.NewBill(), 12.5m);
 			order["debittype"] = label;
 			if (label == "n_onlinepay_dy") order["parm"] = "DY" + order.GetString("billid");   // the coupon's code
 			return order;

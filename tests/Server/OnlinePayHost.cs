@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using g;
 using Jalmevik.Forest;
 using Stubs.Vendor;
@@ -54,6 +55,11 @@ namespace Jalmevik.Tests.Server
 				return cnn.IsCompleted != 1 ? new xdic("error", cnn.ErrorMessage) : xjson.to_object(reply) as xdic ?? new xdic("reply", reply);
 			}
 		}
+
+		static int _bills;
+
+		/// <summary>A bill number no other order of the run has: the time and a counter.</summary>
+		public static string NewBill() => DateTime.Now.ToString("yyMMddHHmmss") + Interlocked.Increment(ref _bills).ToString("D8");
 
 		/// <summary>The order the POS's 微支付 or 支付宝 key sends (key_function.2): a scanned code and the amount.</summary>
 		public static xdic PosOrder(string payType, string billid, decimal amount, string scanned = "134567890123456789")

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using g;
 using Stubs.Gateways;
 using Xunit;
@@ -108,7 +107,6 @@ namespace Jalmevik.Tests.Server
 	/// </summary>
 	public class OnlinePayMd5BankTests : IClassFixture<Md5BankPayStore>
 	{
-		static int _bills;
 		readonly Md5BankPayStore _f;
 
 		public OnlinePayMd5BankTests(Md5BankPayStore f)
@@ -161,7 +159,7 @@ namespace Jalmevik.Tests.Server
 		/// <summary>The POS's order of 12.50 by the provider of label; 支付宝 scans a code of 28, the others of 13.</summary>
 		static xdic Order(string label, string payType)
 		{
-			string bill = DateTime.Now.ToString("yyMMddHHmmss") + Interlocked.Increment(ref _bills).ToString("D8");
+			string bill = OnlinePayHost.NewBill();
 			xdic order = OnlinePayHost.PosOrder(payType, bill, 12.5m, payType == "支付宝" ? "281234567890123456" : "134567890123456789");
 			order["debittype"] = label;
 			return order;

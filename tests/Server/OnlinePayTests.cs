@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using g;
 using Stubs.Gateways;
 using Xunit;
@@ -57,7 +56,6 @@ namespace Jalmevik.Tests.Server
 	/// </summary>
 	public class OnlinePayTests : IClassFixture<OnlinePayStore>
 	{
-		static int _bills;
 		readonly OnlinePayStore _f;
 
 		public OnlinePayTests(OnlinePayStore f)
@@ -65,14 +63,12 @@ namespace Jalmevik.Tests.Server
 			_f = f;
 		}
 
-		static string NewBill() => DateTime.Now.ToString("yyMMddHHmmss") + Interlocked.Increment(ref _bills).ToString("D8");
-
 		xdic Command(string command, xdic order) => _f.Host.Command(command, order);
 
 		/// <summary>An order of 12.50 by the provider of that label; 支付宝 scans a code of 28, the others of 13.</summary>
 		static xdic Order(string label, string payType, string bill = null)
 		{
-			var order = OnlinePayHost.PosOrder(payType, bill ?? NewBill(), 12.5m, payType == "支付宝" ? "281234567890123456" : "134567890123456789");
+			var order = OnlinePayHost.PosOrder(payType, bill ?? OnlinePayHost.NewBill(), 12.5m, payType == "支付宝" ? "281234567890123456" : "134567890123456789");
 			if (label != null) order["debittype"] = label;
 			return order;
 		}

@@ -116,6 +116,22 @@ namespace Jalmevik.Tests.Server
 			return reply;
 		}
 
+		/// <summary>The answer to sql in the database given once it is the one expected (the first, when none is), else the last after 30 s.</summary>
+		public string Poll(string database, string sql, string expected = null)
+		{
+			string value = null;
+			using (HttpConnection cnn = Connection())
+			{
+				cnn.Database = database;
+				for (int i = 0; i < 120 && (value == null || expected != null && value != expected); i++)
+				{
+					if (i > 0) Thread.Sleep(250);
+					value = cnn.GetString(sql);
+				}
+			}
+			return value;
+		}
+
 		public void Dispose()
 		{
 			try { _puma.Kill(); } catch { }

@@ -72,14 +72,7 @@ insert into commodity(corpid,code,name,depart,sort,state,spell,price,nature,prov
 			}
 		}
 
-		public string HeadOffice(string sql)
-		{
-			using (var cnn = Hq.Connection())
-			{
-				cnn.Database = "db500001";
-				return cnn.GetString(sql);
-			}
-		}
+		public string HeadOffice(string sql) => Hq.Poll("db500001", sql);
 
 		public void Dispose()
 		{
