@@ -12,7 +12,8 @@ namespace Jalmevik.Tests.Maxpos
 	/// A head office whose card server holds the cards (a Tiger: db500001, its vip_cards and
 	/// vip_bags) and a store (MaxposStore) whose Puma names it [ServerConfig] and
 	/// [CardServerInfo], with the card keys on this terminal: F7 card pay, F8 recharge, F9 card
-	/// replacement, F11 card password, F12 reprint of a card slip.
+	/// replacement, F11 card password, F12 reprint of a card slip, Ctrl+F3 凭条补打. C001's vip
+	/// type 55 is one the POS pays as 储值卡.
 	/// </summary>
 	public sealed class MaxposCardStore : IDisposable
 	{
@@ -32,6 +33,7 @@ insert into db500001.vip_cards(book_id,card_id,card_face,customer_id,card_type,a
  ('K1','C001','C0001','U1','储值卡','会员卡','0001',100,0,'1','正常',now()),
  ('K3','C003','C0003','U3','储值卡','会员卡','0001',30,8,'1','正常',now()),
  ('K4','C004','C0004','','储值卡','会员卡','0001',0,0,'','正常',null);
+update db500001.vip_cards set vip_type='55' where card_id='C001';
 insert into db500001.vip_bags(book_id,nature,nature_name,unit,state,card_money,acceptid) values('K1','00','现金','元','正常',100,''),('K3','00','现金','元','正常',30,'');
 ", "db500001");
 				var hq = Hq.Connection();
@@ -41,7 +43,8 @@ insert into db500001.vip_bags(book_id,nature,nature_name,unit,state,card_money,a
 				Store = new MaxposStore(new PumaHost("[ServerConfig]\r\nServer=127.0.0.1\r\nPort=" + Hq.HttpPort + "\r\n[CardServerInfo]\r\nServer=127.0.0.1\r\nPort=" + Hq.HttpPort + "\r\nDatabase=db500001\r\n"),
 					"insert into keymap(id,corpid,posid,code,program,notes,keycode,type,state) values ('k04" + pos + "04','ue_key_debitcard','储值卡',118,'付款',0),"
 					+ "('k05" + pos + "05','ue_key_debitcard_supply','续款',119,'功能',0),('k06" + pos + "06','ue_key_replacecard','换卡',120,'功能',0),"
-					+ "('k07" + pos + "07','ue_key_debitcard_password','卡密码',122,'功能',0),('k08" + pos + "08','ue_key_reprint_debit','补打',123,'功能',0);");
+					+ "('k07" + pos + "07','ue_key_debitcard_password','卡密码',122,'功能',0),('k08" + pos + "08','ue_key_reprint_debit','补打',123,'功能',0),"
+					+ "('k09" + pos + "09','ue_key_voucher_reprint','凭条补打',131186,'功能',0);");
 			}
 			catch
 			{
@@ -118,21 +121,26 @@ insert into db500001.vip_bags(book_id,nature,nature_name,unit,state,card_money,a
 				TakeCard(pos);
 				Assert.Equal((before - 2).ToString("0.00"), _f.Card(purse, (before - 2).ToString("0.00")));
 				Assert.Equal("-2.00", _f.Card("select money*state from vip_card_jns where card_id='C001' and resume='消费' order by nd desc limit 1", "-2.00"));
-				Assert.Equal("2.00", pos.Poll("select sum(sum_sell) from salestender where cardid='C001'", "2.00"));
+				Assert.Equal("2.00", pos.Poll("select sum(sum_sell) from salestender where cardid='C001' and payment='储值卡'", "2.00"));
+				string lpt1 = Path.Combine(pos.Db.Dir, "LPT1");
+				Func<int> slips = () => File.Exists(lpt1) ? Regex.Matches(File.ReadAllText(lpt1, Encoding.GetEncoding(936)), "^储值卡\r?$", RegexOptions.Multiline).Count : 0;
+				for (int i = 0; i < 60 && slips() == 0; i++) Thread.Sleep(250);
+				Assert.Equal(1, slips());
 				pos.Enter("1.5", "F5");
 				Assert.Equal("1.50", pos.Poll("select sum_sell from salestender where payment='现金'", "1.50"));
 				pos.Enter("", "F6");
 				Assert.Equal("9", pos.Poll("select suspend from sales where receid='1001' order by id desc limit 1", "9"));
-				// the card slip printed again from the list of today's card sales
-				string lpt1 = Path.Combine(pos.Db.Dir, "LPT1");
-				Func<int> slips = () => Regex.Matches(File.ReadAllText(lpt1, Encoding.GetEncoding(936)), "^储值卡\r?$", RegexOptions.Multiline).Count;
-				int printed = slips();
-				pos.Enter("", "F12");
-				Assert.True(pos.Shows("项目选择", 30), "no list of the card sales");
-				Thread.Sleep(300);
-				pos.Enter("");
-				for (int i = 0; i < 60 && slips() == printed; i++) Thread.Sleep(250);
-				Assert.Equal(printed + 1, slips());
+				// the card slip printed again from the list of today's payments (凭条补打) and of today's card sales
+				foreach (string key in new[] { "ctrl+F3", "F12" })
+				{
+					int printed = slips();
+					pos.Enter("", key);
+					Assert.True(pos.Shows("项目选择", 30), "no list of the card sales");
+					Thread.Sleep(300);
+					pos.Enter("");
+					for (int i = 0; i < 60 && slips() == printed; i++) Thread.Sleep(250);
+					Assert.Equal(printed + 1, slips());
+				}
 			}
 		}
 

@@ -142,11 +142,12 @@ insert into pos_config(corpid,organ,code,message) values('500001','ALL','VIP_STO
 
 			_pos.Enter("", "F1");
 			Assert.True(Shown("项目选择"), "no list of the held bills");
+			_pos.Enter("", "2");
 			_pos.Enter("", "8");
 			_pos.Enter("");
-			// the list runs newest first: 8 moves to the second row, the first bill held
-			Assert.Equal("690002", _pos.Poll("select code from salesitems,sales where salesitems.id=sales.id and sales.suspend=1", "690002"));
-			Assert.Equal("690001", _pos.Poll("select code from salesitems,sales where salesitems.id=sales.id and sales.suspend=0", "690001"));
+			// the list runs newest first: 2 moves down to the first bill held, 8 back up to the second
+			Assert.Equal("690001", _pos.Poll("select code from salesitems,sales where salesitems.id=sales.id and sales.suspend=1", "690002"));
+			Assert.Equal("690002", _pos.Poll("select code from salesitems,sales where salesitems.id=sales.id and sales.suspend=0", "690002"));
 			_pos.Enter("10", "F5");
 			_pos.Enter("", "F6");
 			Assert.Equal("0", _pos.Poll("select count(*) from sales where suspend=0", "0"));
@@ -186,6 +187,9 @@ insert into pos_config(corpid,organ,code,message) values('500001','ALL','VIP_STO
 		public void ReprintByReceiptNumberAndByList()
 		{
 			string receipt = Sell("690001", "5");
+			// the list's total is the sale's (3.50), not the cash handed over (5)
+			string list = Regex.Match(File.ReadAllText(Path.Combine(PumaHost.Bin, "tomlibrary.json")), "\"dw_sales_list\"[^}]*\"select\": \"([^\"]*)\"").Groups[1].Value;
+			Assert.Equal("3.50", Value("select total from (" + list + ") l limit 1"));
 			int printed = Printed.Length;
 			_pos.Enter(receipt, "F3");
 			Assert.True(Shown("项目选择"), "no list of the receipt");
@@ -220,7 +224,7 @@ insert into pos_config(corpid,organ,code,message) values('500001','ALL','VIP_STO
 			Sell("690001", "5");
 			int printed = Printed.Length;
 			_pos.Enter("", "ctrl+F2");
-			double before = ReportTotal(printed);
+			Assert.Equal(3.5, ReportTotal(printed), 2);      // 5 handed over, 1.50 back
 
 			_pos.Enter("690002");
 			Assert.Equal("1", _pos.Poll("select count(*) from salesitems where code='690002'", "1"));
@@ -232,7 +236,7 @@ insert into pos_config(corpid,organ,code,message) values('500001','ALL','VIP_STO
 
 			printed = Printed.Length;
 			_pos.Enter("", "ctrl+F2");
-			Assert.Equal(before - 4, ReportTotal(printed), 2);
+			Assert.Equal(-0.5, ReportTotal(printed), 2);
 		}
 
 		[Fact]
@@ -299,6 +303,7 @@ insert into pos_config(corpid,organ,code,message) values('500001','ALL','VIP_STO
 			Assert.True(Shown("询问"), "no question before the shift closes");
 			_pos.Enter("");
 			Assert.Contains("交班", PrintedAfter(printed, "交班"));
+			Assert.Equal(3.5, ReportTotal(printed), 2);
 			Assert.Equal("3.50", _f.PollHq("select sum(sum_sell) from sell_waste_day where receipt='" + receipt + "' and code='690001'", "3.50"));
 			Assert.NotEqual("0", _f.PollHq("select count(*) from sell_waste_day where type='交班'", "1"));
 			_pos.LogIn();

@@ -76,7 +76,7 @@ insert into keymap(id,corpid,posid,code,program,notes,keycode,type,state) values
 	}
 
 	/// <summary>
-	/// bin/Maxpos.exe run from a copy of bin/ with its own local database on the test MariaDB
+	/// bin/Maxpos.exe run from a copy of bin/ (its PrnStyle too) with its own local database on the test MariaDB
 	/// (the mysql.database setting), driven with xdotool.
 	/// </summary>
 	sealed class MaxposRun : IDisposable
@@ -89,8 +89,13 @@ insert into keymap(id,corpid,posid,code,program,notes,keycode,type,state) values
 		public MaxposRun(MaxposStore store, string devices = "")
 		{
 			_store = store;
-			foreach (string file in Directory.GetFiles(PumaHost.Bin))
-				if (!file.EndsWith(".ini")) File.Copy(file, Path.Combine(Db.Dir, Path.GetFileName(file)));
+			foreach (string file in Directory.GetFiles(PumaHost.Bin, "*", SearchOption.AllDirectories))
+				if (!file.EndsWith(".ini"))
+				{
+					string copy = Path.Combine(Db.Dir, file.Substring(PumaHost.Bin.Length + 1));
+					Directory.CreateDirectory(Path.GetDirectoryName(copy));
+					File.Copy(file, copy);
+				}
 			File.WriteAllText(Path.Combine(Db.Dir, "Maxpos.ini"), "[ServerConfig]\r\nServer=127.0.0.1\r\nPort=" + store.Puma.HttpPort + "\r\n" + devices);
 			File.WriteAllText(Path.Combine(Db.Dir, "xcfg.json"), "{\"mysql\":{\"host\":\"" + TestDatabase.Address + "\",\"uid\":\"" + TestDatabase.User
 				+ "\",\"pwd\":\"" + TestDatabase.Password + "\",\"database\":\"" + Db.Name + "\"}}");

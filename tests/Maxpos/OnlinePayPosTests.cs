@@ -1,5 +1,9 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
 using Jalmevik.Tests.Server;
 using Stubs.Gateways;
 using Xunit;
@@ -9,7 +13,7 @@ namespace Jalmevik.Tests.Maxpos
 	/// <summary>
 	/// A store (MaxposStore) whose Puma is the online-payment store of OnlinePayStore: 微支付 by
 	/// 立讯嗨微付 (haipay stand-in), 支付宝 by 付呗支付 (Fubei stand-in); the terminal has the
-	/// 微支付 (F7) and 支付宝 (F8) keys.
+	/// 微支付 (F7), 支付宝 (F8) and 凭条补打 (Ctrl+F3) keys.
 	/// </summary>
 	public sealed class OnlinePayPos : IDisposable
 	{
@@ -22,7 +26,8 @@ namespace Jalmevik.Tests.Maxpos
 			{
 				Store = new MaxposStore(seed => (Pay = new OnlinePayStore(seed + @"insert into keymap(id,corpid,posid,code,program,notes,keycode,type,state) values
  ('k07','500001','" + MaxposStore.PosId + @"','07','ue_key_weixin','微支付',118,'付款',0),
- ('k08','500001','" + MaxposStore.PosId + @"','08','ue_key_alipay','支付宝',119,'付款',0);")).Host.Puma);
+ ('k08','500001','" + MaxposStore.PosId + @"','08','ue_key_alipay','支付宝',119,'付款',0),
+ ('k09','500001','" + MaxposStore.PosId + @"','09','ue_key_voucher_reprint','凭条补打',131186,'功能',0);")).Host.Puma);
 			}
 			catch
 			{
@@ -65,6 +70,19 @@ namespace Jalmevik.Tests.Maxpos
 			return order;
 		}
 
+		/// <summary>The slips of that payment printed so far (their heading lines on LPT1), once there are as many as expected, else after 15 s.</summary>
+		static int Slips(MaxposRun pos, string payment, int expected)
+		{
+			string lpt1 = Path.Combine(pos.Db.Dir, "LPT1");
+			int slips = -1;
+			for (int i = 0; i < 60 && slips != expected; i++)
+			{
+				if (i > 0) Thread.Sleep(250);
+				slips = File.Exists(lpt1) ? Regex.Matches(File.ReadAllText(lpt1, Encoding.GetEncoding(936)), "^" + payment + "凭条\r?$", RegexOptions.Multiline).Count : 0;
+			}
+			return slips;
+		}
+
 		[Fact]
 		public void WeixinAndAlipaySalesWaitUntilTheBuyerPaysAndClose()
 		{
@@ -81,6 +99,13 @@ namespace Jalmevik.Tests.Maxpos
 					pos.Enter("", "F6");
 					Assert.Equal("3.50", pos.Poll("select sum_sell from salestender_bak where payment='" + payment + "'", "3.50"));
 					Assert.Equal("0", pos.Poll("select count(*) from salestender", "0"));
+					// its slip at the sale, and again from 凭条补打 (today's payments, newest first)
+					Assert.Equal(1, Slips(pos, payment, 1));
+					pos.Enter("", "ctrl+F3");
+					Assert.True(pos.Shows("项目选择", 30), "no list of the payments");
+					Thread.Sleep(300);
+					pos.Enter("");
+					Assert.Equal(2, Slips(pos, payment, 2));
 				}
 			}
 		}

@@ -230,6 +230,7 @@ namespace Jalmevik.Forest.Maxpos
 				}
 				cardid = ForestJson.GetItem(orderInfo, "card_id");
 				cardface = ForestJson.GetItem(orderInfo, "card_face");
+				cardtype = ForestJson.GetItem(orderInfo, "vip_type");
 				qrcode = ForestJson.GetItem(orderInfo, "LRC");
 				ll_money = double.Parse(ForestJson.GetItem(orderInfo, "card_money"));
 				ad_pay = double.Parse(ForestJson.GetItem(orderInfo, "ad_pay"));
@@ -351,7 +352,7 @@ namespace Jalmevik.Forest.Maxpos
 						return 0;
 					}
 				}
-				sql = string.Format("update vip_orders set status={1},PRORESULT='{2}' where billid='{0}'", ls_zgbill, ods_status, (ls_result ?? string.Empty).Replace("'", "''"));
+				sql = string.Format("update vip_orders set status={1},PRORESULT='{2}' where billid='{0}'", ls_zgbill, ods_status, (ForestJson.GetItem(xd, "PRORESULT") ?? string.Empty).Replace("'", "''"));
 				this.iw_parent.iSQLConn.ExecuteTransaction(sql);
 
 				if (this.Bill.vip == null || this.Bill.vip == string.Empty)

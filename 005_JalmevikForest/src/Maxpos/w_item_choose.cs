@@ -56,12 +56,12 @@ namespace Jalmevik.Forest.Maxpos
 				case Keys.Escape:
 					this.DialogResult=DialogResult.Cancel;
 				break;
-				case Keys.D2:
-				case Keys.NumPad2:
+				case Keys.D8:
+				case Keys.NumPad8:
           if (dw_1.il_CurrentRow>1) ((Sybase.DataWindow.DataWindowControl)dw_1).ScrollToRow(dw_1.il_CurrentRow-1);
             break;
-        case Keys.D8:
-        case Keys.NumPad8:
+        case Keys.D2:
+        case Keys.NumPad2:
           if (dw_1.il_CurrentRow<((Sybase.DataWindow.DataWindowControl)dw_1).RowCount) ((Sybase.DataWindow.DataWindowControl)dw_1).ScrollToRow(dw_1.il_CurrentRow+1);
 					break;
 			 } 

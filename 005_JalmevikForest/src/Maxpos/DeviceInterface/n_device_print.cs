@@ -160,7 +160,7 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
 			uf_print_text(sb.ToString());
 		}
 
-		/// <summary>The cashier's report of the day: the takings by tender.</summary>
+		/// <summary>The cashier's report of the day: the takings by tender (each sale's tenders less its change).</summary>
 		public string uf_printrepo(DateTime date)
 		{
 			var sb = new StringBuilder();
@@ -168,7 +168,7 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
 			sb.AppendLine("机号:" + iw_parent.SYS.posid + " 收银员:" + iw_parent.SYS.receid + " " + iw_parent.SYS.name);
 			sb.AppendLine(new string('-', Width));
 			double total = 0;
-			foreach (xdic r in Rows("select t.payment,count(distinct t.id) as bills,sum(t.sum_sell*s.returngoods) as sum_sell from salestender_bak t,sales_bak s where s.id=t.id and s.receid='{0}' and s.selldate>='{1}' and s.selldate<'{2}' group by t.payment",
+			foreach (xdic r in Rows("select payment,count(distinct receipt) as bills,sum(sum_sell) as sum_sell from sell_waste_bak where type in ('付款','找钱') and receid='{0}' and selldate>='{1}' and selldate<'{2}' group by payment",
 				iw_parent.SYS.receid.Replace("'", "''"), date.ToString("yyyy-MM-dd"), date.AddDays(1).ToString("yyyy-MM-dd")))
 			{
 				sb.AppendLine(Pad(r.GetString("payment"), 12, false) + Pad(r.GetString("bills"), 6, true) + Pad(r.GetDouble("sum_sell").ToString("0.00"), Width - 18, true));
