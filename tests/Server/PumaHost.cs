@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Jalmevik.Forest;
 using Xunit;
@@ -28,6 +29,7 @@ namespace Jalmevik.Tests.Server
 		readonly string _data, _sock;
 		readonly Process _puma;
 		Process _mariadb;
+		readonly StringBuilder _mariadbLog = new StringBuilder();
 
 		public static int FreePort()
 		{
@@ -38,11 +40,13 @@ namespace Jalmevik.Tests.Server
 			return port;
 		}
 
-		static Process Run(string file, string args, bool wait = true)
+		/// <param name="output">What the program prints (both streams), if it is to be kept.</param>
+		static Process Run(string file, string args, bool wait = true, StringBuilder output = null)
 		{
 			var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-			p.OutputDataReceived += (s, e) => { };
-			p.ErrorDataReceived += (s, e) => { };
+			DataReceivedEventHandler keep = (s, e) => { if (output != null && e.Data != null) lock (output) output.AppendLine(e.Data); };
+			p.OutputDataReceived += keep;
+			p.ErrorDataReceived += keep;
 			p.BeginOutputReadLine();
 			p.BeginErrorReadLine();
 			if (wait) p.WaitForExit();
@@ -86,16 +90,24 @@ namespace Jalmevik.Tests.Server
 		}
 
 		/// <param name="hq">Head-office databases (db&lt;corpid&gt;) to make beside puma; each, and puma, gets the puma schema and hq-schema.sql; each also the card server's tables of ExData_Function.</param>
+		/// <remarks>
+		/// The server's temporary files go into its own folder (--tmpdir): a MariaDB server that
+		/// starts deletes every #sql* file in its tmpdir, which in a shared /tmp are the temporary
+		/// tables of the queries other servers are running (the schema's views over
+		/// information_schema need one), and such a query fails or the server crashes.
+		/// </remarks>
 		public void StartDatabase(string seed = "", params string[] hq)
 		{
-			Run("mariadb-install-db", "--no-defaults --user=root --datadir=" + _data + "/data --auth-root-authentication-method=normal");
-			_mariadb = Run("mariadbd", "--no-defaults --user=root --datadir=" + _data + "/data --socket=" + _sock + " --bind-address=127.0.0.1 --port=" + DbPort
-				+ " --lower-case-table-names=1 --character-set-server=utf8mb4 --collation-server=utf8mb4_general_ci --pid-file=" + _data + "/p.pid", false);
+			Run("mariadb-install-db", "--no-defaults --user=root --datadir=" + _data + "/data --tmpdir=" + _data + " --auth-root-authentication-method=normal");
+			_mariadb = Run("mariadbd", "--no-defaults --user=root --datadir=" + _data + "/data --tmpdir=" + _data + " --socket=" + _sock + " --bind-address=127.0.0.1 --port=" + DbPort
+				+ " --lower-case-table-names=1 --character-set-server=utf8mb4 --collation-server=utf8mb4_general_ci --pid-file=" + _data + "/p.pid", false, _mariadbLog);
 			for (int i = 0; i < 60 && !Sql("drop user if exists ''@'localhost'; create database puma", ""); i++) Thread.Sleep(500);
 			foreach (string db in new[] { "puma" }.Concat(hq))
 			{
 				Assert.True(db == "puma" || Sql("create database " + db, ""));
-				Assert.Equal(0, Run("sh", "-c \"'" + Schema + "'" + (db == "puma" ? "" : " account_wkq supply_fath supply_chi") + " | mariadb --no-defaults --socket=" + _sock + " " + db + "\"").ExitCode);
+				var output = new StringBuilder();
+				int exit = Run("sh", "-c \"'" + Schema + "'" + (db == "puma" ? "" : " account_wkq supply_fath supply_chi") + " | mariadb --no-defaults --socket=" + _sock + " " + db + "\"", true, output).ExitCode;
+				Assert.True(exit == 0, "the schema of " + db + " ended with " + exit + ":\n" + output + "\nthe server:\n" + _mariadbLog);
 				Assert.True(Sql(File.ReadAllText(HqSchema), db), "hq-schema.sql failed");
 			}
 			if (seed.Length > 0) Assert.True(Sql(seed), "the seed SQL failed");
