@@ -12,7 +12,9 @@ namespace Jalmevik.Tests.Server
 			using (var puma = new PumaHost())
 			{
 				var cnn = puma.Connection();
-				puma.Poll(cnn, () => cnn.ErrorMessage.Length > 0 && !(cnn.ex is WebException));
+				// refused with its reason once the service has read its settings (until then the
+				// token's check refuses with an empty message: a bare 500)
+				puma.Poll(cnn, () => cnn.ErrorMessage.Length > 0 && !(cnn.ex is WebException) && !cnn.ErrorMessage.StartsWith("500 "));
 				Assert.Equal(0, cnn.IsCompleted);
 				Assert.Equal("数据库服务器未连接！", cnn.ErrorMessage);
 
