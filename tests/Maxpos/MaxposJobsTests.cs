@@ -287,9 +287,9 @@ insert into pos_config(corpid,organ,code,message) values('500001','ALL','VIP_STO
 			SellToMember("5");
 			// change 1.50: the 0.50 it suggests goes onto the card, 1.00 back in cash
 			Assert.True(Shown("修改存零金额(按Q或两次ESC放弃存零),并确认.(按会员卡键修改存入卡号)"), "no question about the change");
-			_pos.Settle();
 			_pos.Enter("");
-			Assert.Equal("-0.50", _pos.Poll("select sum_sell from salestender where payment='收银存零'", "-0.50"));
+			// the sale closes at once: its tenders are in salestender_bak
+			Assert.Equal("-0.50", _pos.Poll("select sum_sell from salestender_bak where payment='收银存零'", "-0.50"));
 			Assert.Equal("100.50", _pos.Poll("select card_money from vip_cards where card_id='C001'", "100.50"));
 			Assert.Equal("0.50", _f.PollHq("select money from account_card where card_id='C001' and resume='收银存零'", "0.50"));
 			Assert.Equal("1", _pos.Poll("select statu from account_card where resume='收银存零'", "1"));

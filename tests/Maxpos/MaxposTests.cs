@@ -162,13 +162,6 @@ insert into keymap(id,corpid,posid,code,program,notes,keycode,type,state) values
 			return picture;
 		}
 
-		/// <summary>Waits until Maxpos waits for input in its message loop (as Smart's tests wait for Smart).</summary>
-		public void Settle()
-		{
-			Jalmevik.Tests.Smart.XDisplay.Program = _pos;
-			Jalmevik.Tests.Smart.XDisplay.Settle();
-		}
-
 		/// <summary>Types the text into the focused control, then presses the key.</summary>
 		public void Enter(string text, string key = "Return")
 		{

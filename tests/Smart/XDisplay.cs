@@ -29,7 +29,7 @@ namespace Jalmevik.Tests.Smart
 		/// that took the last input, or of an outer one (its window closed), for a moment; deeper
 		/// (a window opened), it must stay untouched for longer than such a handler runs.
 		/// </summary>
-		internal static void Settle()
+		static void Settle()
 		{
 			if (Program == null || Program.HasExited) return;
 			if (Program.Id != _pid)
