@@ -260,8 +260,15 @@ insert into pos_config(corpid,organ,code,message) values('500001','ALL','VIP_STO
 			Assert.Equal("抽盘", _pos.Poll("select region from sales where region='抽盘' and suspend<>5", "抽盘"));
 			Assert.Equal("690001", _pos.Poll("select code from salesitems", "690001"));
 
-			_pos.Enter("", "ctrl+F6");
-			Assert.Equal("抽盘", _f.PollHq("select command from datachange_fath f where exists(select 1 from datachange_proclog p where p.id=f.id)", "抽盘"));
+			// pressed again when the count has not arrived: a key typed while the count window's
+			// focus has not yet gone back to the main window is lost (the upload replaces its rows)
+			string command = null;
+			for (int i = 0; i < 3 && command != "抽盘"; i++)
+			{
+				_pos.Enter("", "ctrl+F6");
+				command = _f.PollHq("select command from datachange_fath f where exists(select 1 from datachange_proclog p where p.id=f.id)", "抽盘");
+			}
+			Assert.Equal("抽盘", command);
 			Assert.Equal("690001", _f.PollHq("select code from datachange_chi", "690001"));
 			Assert.Equal("0", _pos.Poll("select count(*) from salesitems", "0"));
 			// back to selling: the count mode is left with its key
