@@ -107,7 +107,8 @@ namespace Jalmevik.Tests.Server
 				Assert.True(db == "puma" || Sql("create database " + db, ""));
 				var output = new StringBuilder();
 				int exit = Run("sh", "-c \"'" + Schema + "'" + (db == "puma" ? "" : " account_wkq supply_fath supply_chi") + " | mariadb --no-defaults --socket=" + _sock + " " + db + "\"", true, output).ExitCode;
-				Assert.True(exit == 0, "the schema of " + db + " ended with " + exit + ":\n" + output + "\nthe server:\n" + _mariadbLog);
+				if (exit != 0)
+					lock (_mariadbLog) Assert.True(false, "the schema of " + db + " ended with " + exit + ":\n" + output + "\nthe server:\n" + _mariadbLog);
 				Assert.True(Sql(File.ReadAllText(HqSchema), db), "hq-schema.sql failed");
 			}
 			if (seed.Length > 0) Assert.True(Sql(seed), "the seed SQL failed");
