@@ -1,7 +1,4 @@
 using System;
-using System.IO;
-using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading;
 using Jalmevik.Tests.Server;
 using Xunit;
@@ -122,24 +119,20 @@ insert into db500001.vip_bags(book_id,nature,nature_name,unit,state,card_money,a
 				Assert.Equal((before - 2).ToString("0.00"), _f.Card(purse, (before - 2).ToString("0.00")));
 				Assert.Equal("-2.00", _f.Card("select money*state from vip_card_jns where card_id='C001' and resume='消费' order by nd desc limit 1", "-2.00"));
 				Assert.Equal("2.00", pos.Poll("select sum(sum_sell) from salestender where cardid='C001' and payment='储值卡'", "2.00"));
-				string lpt1 = Path.Combine(pos.Db.Dir, "LPT1");
-				Func<int> slips = () => File.Exists(lpt1) ? Regex.Matches(File.ReadAllText(lpt1, Encoding.GetEncoding(936)), "^储值卡\r?$", RegexOptions.Multiline).Count : 0;
-				for (int i = 0; i < 60 && slips() == 0; i++) Thread.Sleep(250);
-				Assert.Equal(1, slips());
+				Assert.Equal(1, pos.Slips("储值卡", 1));
 				pos.Enter("1.5", "F5");
 				Assert.Equal("1.50", pos.Poll("select sum_sell from salestender where payment='现金'", "1.50"));
 				pos.Enter("", "F6");
 				Assert.Equal("9", pos.Poll("select suspend from sales where receid='1001' order by id desc limit 1", "9"));
 				// the card slip printed again from the list of today's payments (凭条补打) and of today's card sales
+				int printed = 1;
 				foreach (string key in new[] { "ctrl+F3", "F12" })
 				{
-					int printed = slips();
 					pos.Enter("", key);
 					Assert.True(pos.Shows("项目选择", 30), "no list of the card sales");
 					Thread.Sleep(300);
 					pos.Enter("");
-					for (int i = 0; i < 60 && slips() == printed; i++) Thread.Sleep(250);
-					Assert.Equal(printed + 1, slips());
+					Assert.Equal(++printed, pos.Slips("储值卡", printed));
 				}
 			}
 		}

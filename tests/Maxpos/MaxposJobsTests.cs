@@ -146,7 +146,7 @@ insert into pos_config(corpid,organ,code,message) values('500001','ALL','VIP_STO
 			_pos.Enter("", "8");
 			_pos.Enter("");
 			// the list runs newest first: 2 moves down to the first bill held, 8 back up to the second
-			Assert.Equal("690001", _pos.Poll("select code from salesitems,sales where salesitems.id=sales.id and sales.suspend=1", "690002"));
+			Assert.Equal("690001", _pos.Poll("select code from salesitems,sales where salesitems.id=sales.id and sales.suspend=1", "690001"));
 			Assert.Equal("690002", _pos.Poll("select code from salesitems,sales where salesitems.id=sales.id and sales.suspend=0", "690002"));
 			_pos.Enter("10", "F5");
 			_pos.Enter("", "F6");

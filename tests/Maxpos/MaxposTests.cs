@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Jalmevik.Forest;
 using Jalmevik.Tests.Data;
@@ -180,6 +182,19 @@ insert into keymap(id,corpid,posid,code,program,notes,keycode,type,state) values
 					value = cnn.GetString(sql);
 				}
 			return value;
+		}
+
+		/// <summary>The slips on LPT1 headed by that line, once there are as many as expected, else after 15 s.</summary>
+		public int Slips(string heading, int expected)
+		{
+			string lpt1 = Path.Combine(Db.Dir, "LPT1");
+			int slips = -1;
+			for (int i = 0; i < 60 && slips != expected; i++)
+			{
+				if (i > 0) Thread.Sleep(250);
+				slips = File.Exists(lpt1) ? Regex.Matches(File.ReadAllText(lpt1, Encoding.GetEncoding(936)), "^" + heading + "\r?$", RegexOptions.Multiline).Count : 0;
+			}
+			return slips;
 		}
 
 		/// <summary>Waits for the login after the splash, logs the cashier in and waits for the main window.</summary>

@@ -1,8 +1,5 @@
 using System;
-using System.IO;
 using System.Linq;
-using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading;
 using Jalmevik.Tests.Server;
 using Stubs.Gateways;
@@ -70,19 +67,6 @@ namespace Jalmevik.Tests.Maxpos
 			return order;
 		}
 
-		/// <summary>The slips of that payment printed so far (their heading lines on LPT1), once there are as many as expected, else after 15 s.</summary>
-		static int Slips(MaxposRun pos, string payment, int expected)
-		{
-			string lpt1 = Path.Combine(pos.Db.Dir, "LPT1");
-			int slips = -1;
-			for (int i = 0; i < 60 && slips != expected; i++)
-			{
-				if (i > 0) Thread.Sleep(250);
-				slips = File.Exists(lpt1) ? Regex.Matches(File.ReadAllText(lpt1, Encoding.GetEncoding(936)), "^" + payment + "凭条\r?$", RegexOptions.Multiline).Count : 0;
-			}
-			return slips;
-		}
-
 		[Fact]
 		public void WeixinAndAlipaySalesWaitUntilTheBuyerPaysAndClose()
 		{
@@ -100,12 +84,12 @@ namespace Jalmevik.Tests.Maxpos
 					Assert.Equal("3.50", pos.Poll("select sum_sell from salestender_bak where payment='" + payment + "'", "3.50"));
 					Assert.Equal("0", pos.Poll("select count(*) from salestender", "0"));
 					// its slip at the sale, and again from 凭条补打 (today's payments, newest first)
-					Assert.Equal(1, Slips(pos, payment, 1));
+					Assert.Equal(1, pos.Slips(payment + "凭条", 1));
 					pos.Enter("", "ctrl+F3");
 					Assert.True(pos.Shows("项目选择", 30), "no list of the payments");
 					Thread.Sleep(300);
 					pos.Enter("");
-					Assert.Equal(2, Slips(pos, payment, 2));
+					Assert.Equal(2, pos.Slips(payment + "凭条", 2));
 				}
 			}
 		}
