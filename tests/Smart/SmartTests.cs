@@ -49,8 +49,11 @@ insert into puma.system_config(corpid,code,message,status) values('500001','MS',
 insert into commodity(corpid,code,name,depart,sort,state,spell,price,nature,provider,style) values
 	('500001','10000001','苹果','01','01','正常','PG',6,'经销','P01',0),('500001','10000002','梨','01','01','正常','L',4,'经销','P01',0);");
 			string sdb = Path.Combine(Store.Dir, "data", "0001.sdb");
-			// the timer's first run follows the store's configuration, read from the head office (at most 3 minutes)
-			for (int i = 0; i < 720 && !Built(sdb); i++) System.Threading.Thread.Sleep(250);
+			// the timer's first run follows the store's configuration, read from the head office (at most 3 minutes);
+			// the database is read once the run has put its date in Smart.ini: a reader of the file while Puma
+			// writes it makes Puma's write fail ("database is locked"), and the timer tries again 5 minutes later
+			var ini = Path.Combine(Store.Dir, "config", "500001", "Smart.ini");
+			for (int i = 0; i < 720 && !(DateTime.TryParse(new OptionCarry(ini).GetString("0001", "Lastdate", ""), out DateTime run) && run.Year > 2000); i++) System.Threading.Thread.Sleep(250);
 			Assert.True(Built(sdb), "GenerateSmartData built the store's database");
 		}
 
