@@ -208,6 +208,9 @@ insert into keymap(id,corpid,posid,code,program,notes,keycode,type,state) values
 			Thread.Sleep(1000);
 		}
 
+		/// <summary>Whether Maxpos ends within the seconds given.</summary>
+		public bool Exits(int seconds) => _pos.WaitForExit(seconds * 1000);
+
 		public void Dispose()
 		{
 			try { _pos.Kill(); _pos.WaitForExit(10000); } catch { }
@@ -258,6 +261,27 @@ insert into keymap(id,corpid,posid,code,program,notes,keycode,type,state) values
 				Assert.Equal("10.00", pos.Poll("select sum_sell from salestender_bak where payment='现金'", "10.00"));
 				Assert.Equal("-6.50", pos.Poll("select sum_sell from sell_waste_day where type='找钱'", "-6.50"));
 				Assert.Equal("0", pos.Poll("select count(*) from salestender", "0"));
+			}
+		}
+
+		[Fact]
+		public void TheTouchTerminalOpensItsTouchWindow()
+		{
+			var puma = _store.Puma.Connection();
+			Assert.True(puma.ExecuteSQLTransaction("insert into posetup(posid,item,value) values('" + MaxposStore.PosId + "','computer_type','触屏收银机')"));
+			try
+			{
+				using (var pos = new MaxposRun(_store))
+				{
+					pos.LogIn();
+					// The touch window's browser (the stand-in is named by its page's address).
+					Assert.True(pos.Shows(pos.Db.Dir + @"\html\Maxpos.Touch\index.htm", 15), "no touch window");
+					Assert.False(pos.Exits(5), "Maxpos ended after its touch window opened");
+				}
+			}
+			finally
+			{
+				puma.ExecuteSQLTransaction("delete from posetup where item='computer_type'");
 			}
 		}
 	}

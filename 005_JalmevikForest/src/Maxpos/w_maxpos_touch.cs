@@ -330,7 +330,7 @@ where salestender.id={0}", Fun.Bill.id);
 	   SALES.Suspend,   
          SALES.SELLDATE,   
          SALES.RECEIPT,
-	    round((SELECT SUM(SUM_SELL) FROM SALESITEMS WHERE SALESITEMS.ID = SALES.ID) * (case when isnull(sales.discount, 100)<= 0 or isnull(sales.discount, 100)> 100 then 100.00 else sales.discount * 0.01 end)  -sales.rebate,2) AS total
+	    round((SELECT SUM(SUM_SELL) FROM SALESITEMS WHERE SALESITEMS.ID = SALES.ID) * (case when ifnull(sales.discount, 100)<= 0 or ifnull(sales.discount, 100)> 100 then 100.00 else sales.discount * 0.01 end)  -sales.rebate,2) AS total
 
 	FROM SALES
 	WHERE SALES.Suspend = 1
