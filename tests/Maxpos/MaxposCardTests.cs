@@ -132,7 +132,8 @@ insert into db500001.vip_bags(book_id,nature,nature_name,unit,state,card_money,a
 					Assert.True(pos.Shows("项目选择", 30), "no list of the card sales");
 					Thread.Sleep(300);
 					pos.Enter("");
-					Assert.Equal(++printed, pos.Slips("储值卡", printed));
+					printed++;
+					Assert.Equal(printed, pos.Slips("储值卡", printed));
 				}
 			}
 		}
