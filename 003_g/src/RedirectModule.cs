@@ -42,13 +42,18 @@ namespace g {
 			response.Headers["Access-Control-Allow-Origin"] = "*";
 
 			string action = path.Substring(__handle_length);
-			if (__redirect_list.ContainsKey(action)) {
+			string target;
+			bool found;
+			lock (__redirect_list) {
+				found = __redirect_list.TryGetValue(action, out target);
+			}
+			if (found) {
 				string qs = request.QueryString.ToString();
 				if (qs.Length > 0) {
 					qs = "?" + qs; // Pass query string
 				}
 
-				string realurl = __redirect_list[action] + qs; // This is the real URL
+				string realurl = target + qs; // This is the real URL
 				if (request.Headers["Origin"] == null) {
 					response.StatusCode = 302;
 					response.Headers["Location"] = realurl;
