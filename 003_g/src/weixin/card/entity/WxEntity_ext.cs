@@ -185,7 +185,7 @@ namespace g.weixin.card.entity
             }
         }
         /// <summary>
-        /// Builds a new array of the property's element type, one entry per source item, then
+        /// Builds a new array or list of the property's element type, one entry per source item, then
         /// replaces the whole property.
         /// </summary>
         private static void xxx(object obj, PropertyInfo prop, object value)
@@ -195,7 +195,7 @@ namespace g.weixin.card.entity
             MethodInfo method = prop.PropertyType.GetMethod("SetValue", new Type[] { typeof(object), typeof(int) });
             // Type.GetType by name without an assembly only resolves element types from this
             // assembly or mscorlib.
-            Type subtype = Type.GetType(prop.PropertyType.FullName.Replace("[]", ""));
+            Type subtype = prop.PropertyType.IsArray ? Type.GetType(prop.PropertyType.FullName.Replace("[]", "")) : prop.PropertyType.GetGenericArguments()[0];
             int n = 0;
             foreach (object o in sour)
             {
@@ -209,7 +209,8 @@ namespace g.weixin.card.entity
                 {
                     val = Convert.ChangeType(o, subtype);
                 }
-                method.Invoke(dest, new object[] { val, n++ });
+                if (method != null) method.Invoke(dest, new object[] { val, n++ });
+                else ((IList)dest).Add(val);
             }
             prop.SetValue(obj, dest, null);
         }
