@@ -38,7 +38,7 @@ namespace Tuno
         protected int _corpid, _branchid;
         protected string _servid;
         protected internal static string _secret;
-        private static Uri _uri;
+        private Uri _uri;
         private string _host;
         private int _port;
         private const int __reconnect_first_interval = 5;   //secs
