@@ -131,7 +131,7 @@ namespace Veldavio {
 					res.StatusCode = VeldavioStatusCode.ServerError;
 					res.Headers.Clear();
 					Exception ex = ex1.GetBaseException();
-					string msg = "[" + ex.GetType() + "] " + ex.Message + "\r\n" + ex.StackTrace;
+					string msg = ex.Message;
 					byte[] bts = Encoding.UTF8.GetBytes(msg);
 					res.BodyLength = bts.Length;
 					res.sendhead(false);
