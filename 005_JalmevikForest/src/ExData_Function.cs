@@ -1456,7 +1456,7 @@ CREATE INDEX TBNAME ON XXYWL(TBNAME);
 CREATE INDEX DEPART ON XXYWL(DEPART);
 CREATE INDEX CODE ON XXYWL(CODE);";
                     break;
-                case "OPERATOR_LOG":
+                case "operator_log":
                     ls_sql = @"create table OPERATOR_LOG 
 (
 	ND INT AUTO_INCREMENT PRIMARY KEY
@@ -1558,7 +1558,7 @@ CREATE INDEX OPRNAME ON OPERATOR_LOG(OPRNAME);";
 	COMMODITY.SPEC,
 	COMMODITY.SORT,
 	COMMODITY.UNIT,
-	(case when sell_data.costprice<=0 or sell_data.price is null then COMMODITY.COSTPRICE else sell_data.costprice end) AS COSTPRICE,
+	(case when sell_data.costprice<=0 or sell_data.costprice is null then COMMODITY.COSTPRICE else sell_data.costprice end) AS COSTPRICE,
 	(case when sell_data.price<=0 or sell_data.price is null then COMMODITY.PRICE else sell_data.price end) as PRICE,
 	(case when sell_data.memprice<=0 or sell_data.memprice is null then COMMODITY.MEMPRICE else sell_data.memprice end) as MEMPRICE,
 	(CASE WHEN SELL_DATA.BATCHPRICE<=0 or sell_data.batchprice is null THEN COMMODITY.BATCHPRICE ELSE SELL_DATA.BATCHPRICE END) AS BATCHPRICE,
@@ -1592,7 +1592,7 @@ where commodity.corpid='{0}'
 where comm_barcode.corpid='{0}' and comm_barcode.moditime>'{2}'",corpid, organ,lastdate,nowdate);
                     break;
                 case "comm_uncode":
-                    ls_sql = string.Format(@"select rtrim(CORPID) AS CORPID,RTRIM(UNCODE) AS UNCODE,RTRIM(CODE) AS COEDE,BAR_SPEC,SIZE,COLOR,REMARK from COMM_UNCODE
+                    ls_sql = string.Format(@"select rtrim(CORPID) AS CORPID,RTRIM(UNCODE) AS UNCODE,RTRIM(CODE) AS CODE,BAR_SPEC,SIZE,COLOR,REMARK from COMM_UNCODE
 where comm_uncode.corpid='{0}' and comm_uncode.moditime>'{2}'",corpid, organ,lastdate,nowdate);
                     break;
                 case "pop_info":
