@@ -146,6 +146,10 @@ namespace Jalmevik.Forest.Maxpos
 				return 0;
 			}
 			
+			// The tendered group-buy amount is cut down to 1 decimal place, for example 12.36
+			// becomes 12.3, before the limit check.
+			amount = (double)(decimal.Truncate((decimal)amount * 10) / 10);
+			
 			// The limit is compared at 2 decimal places so double rounding of the decimal totals
 			// does not reject an exact full payment.
 			if (amount > Math.Round((double)Bill.pay_total - (double)Bill.paid, 2))
@@ -153,10 +157,6 @@ namespace Jalmevik.Forest.Maxpos
 				uf_errornowait("团购不允许大于可付款金额!");
 				return 0;
 			}
-			
-			// The tendered group-buy amount is rounded to 1 decimal place, for example 12.34
-			// becomes 12.3, after the limit check.
-			amount = Math.Round(amount, 1);
 			
 			//	在code_list中查找团购类型,
 			//	如指定了region,则查找是否有指定的团购类型编码
@@ -548,8 +548,8 @@ namespace Jalmevik.Forest.Maxpos
 				}
 			}
 
-			// Clearing ls_rtn forces at least one GetOnlinePayResult call; any reply of 20
-			// characters or more skips the query and is parsed as it stands on the next pass.
+			// Clearing ls_rtn forces at least one GetOnlinePayResult call; a pending reply is
+			// cleared again so the next pass queries the result anew.
 			ls_rtn = string.Empty;
 			while (true)
 			{
@@ -579,6 +579,7 @@ namespace Jalmevik.Forest.Maxpos
 				if (RespCode == "M1008" || RespCode == "L1003")
 				{
 					System.Threading.Thread.Sleep(2000);
+					ls_rtn = string.Empty;
 					++li_count;
 					if(li_count > 5)
 					{
