@@ -92,7 +92,7 @@ namespace Jalmevik.Forest.Maxpos
 				this.uf_errorwait(e.Message);
 				return 0;
 			}
-			sql = "select max(line_no),sum(sum_sell) from salesitems where id=" + Bill.receipt;
+			sql = "select max(line_no),sum(sum_sell) from salesitems where id=" + Bill.id.ToString();
 			IDataReader row = iw_parent.iSQLConn.GetReader(sql);
 			if(row.Read()) {	
 				Bill.lastrow = row.IsDBNull(0) ? 0 : (int)row.GetInt64(0);
@@ -370,7 +370,7 @@ order by sort,sales.receid",d1,d2);
 				sommit=sql;
 				if(rows.Count == 1) {
 					sql += string.Format("update vip_orders set card_id='{1}',card_face='{2}',sum_pay={3} where billid='{0}';",c2
-					,rows[0].GetString("card_id"),rows[0].GetString("card_face"),rows[0].GetDouble("sum_sell"));
+					,rows[0].GetString("card_id"),rows[0].GetString("card_face"),rows[0].GetDouble("sum_pay"));
 				}
 				if(!iw_parent.iSQLConn.ExecuteSQLTransaction(sql)) {
 					uf_errorwait(iw_parent.iSQLConn.ex.Message);
