@@ -492,6 +492,7 @@ namespace Jalmevik.Forest.Maxpos
 			{
 				uf_errorwait(e.Message);
 			}
+			uf_onlinepay_close();
 			return value;
 		}
 
