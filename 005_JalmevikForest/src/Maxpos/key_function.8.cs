@@ -349,6 +349,7 @@ namespace Jalmevik.Forest.Maxpos
 				num3 = ad_total_supply;
 				cmd = cmd + string.Format("insert into salesitems(id,line_no,selldate,code,amount,sum_sell,sum_price,depart,price,type,selltype,barcode,uncode)\r\n\tvalues({0},{1},now(),'{2}',{3},{4},{5},'{6}',round({5}/{3},2),'单品销售',0,'{7}','{8}');", new object[] { this.Bill.id, num6, str14, li_amount, ad_total_supply, num3, str11, str9, str });
 				supply_idpre = string.Empty;
+				num7 = 0.0;
 				if (((dic4 != null) && (ForestJson.GetItem(dic4, "SupplyPre") == "分级百分比")) && (ForestJson.GetItem(dic4, "AutoPre") == "YES"))
 				{
 					object[] objArray = dic4["Express"] as object[];
