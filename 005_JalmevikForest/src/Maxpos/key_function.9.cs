@@ -255,7 +255,7 @@ namespace Jalmevik.Forest.Maxpos
 			if(sqlstr != string.Empty) {
 				try {
 					iw_parent.iSQLConn.ExecuteTransaction(sqlstr) ;
-					Bill.pay_total = Math.Round(Bill.pay_total,1);
+					Bill.pay_total = Math.Round(Bill.pay_total + 0.001M,1);
 				} catch(Exception e) {
 					Errmsg = e.Message;
 					return 0;
