@@ -164,12 +164,17 @@ namespace Jalmevik.Forest.Maxpos
 				return 0;
 			}
 			
-			// The paper voucher prints only when the server answers code "0", but the success
-			// message is shown for any completed call.
+			// The paper voucher prints and the success message is shown only when the server
+			// answers code "0".
 			if(lst_ret.GetItem("code")=="0")
 			{
 				//打印会员换卡凭证;
 				iw_parent.n_printer.uf_print_text(ls_printdata);
+			}
+			else
+			{
+				uf_errorwait("换卡失败!");
+				return 0;
 			}
 			System.Windows.Forms.MessageBox.Show(iw_parent,"换卡成功,旧卡已禁用!","提示",System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
 			return 1;
@@ -436,6 +441,10 @@ namespace Jalmevik.Forest.Maxpos
 				ld_pay = Bill.pay_total - Bill.paid;
 			}
 			
+			// The amount is cut down to one decimal before the range checks, so it never exceeds
+			// the remaining amount and a value such as 0.04 is refused as zero.
+			ld_pay = decimal.Truncate(ld_pay * 10) / 10;
+			
 			if(ld_pay > Bill.pay_total - Bill.paid)
 			{
 				uf_errornowait("付款金额大于可支付金额");				
@@ -447,10 +456,6 @@ namespace Jalmevik.Forest.Maxpos
 				uf_errorwait("支付金额必须大于零!");
 				return 0;		
 			}
-			// Rounding happens after the range checks, so a value such as 0.04 passes the "greater
-			// than zero" check and then rounds to 0.0, and 12.35 becomes 12.4 (midpoint rounds to
-			// even), which can exceed the remaining amount by up to 0.05.
-			ld_pay = Math.Round(ld_pay, 1);
 			
 			//指派服务器;
 			try
