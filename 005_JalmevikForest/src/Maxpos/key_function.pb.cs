@@ -81,7 +81,7 @@ namespace Jalmevik.Forest.Maxpos
 			{
 				if (iw_parent.SYS.hjtm_fs == "商品编号")
 				{
-					if (barcode.Substring(0,7) == code.Substring(0,7))
+					if (code.Length >= 7 && barcode.Substring(0,7) == code.Substring(0,7))
 					{
 						uf_errorwait("含价条码不允许修改数量!") ;
 						return(0) ;
@@ -560,9 +560,9 @@ namespace Jalmevik.Forest.Maxpos
 				uf_errorwait(e.Message) ;
 				return 0;
 			}
-			uf_refresh() ;
 			Bill.rebate = (Decimal) rebate ;
 			Bill.pay_total = Math.Round(Bill.total * Bill.discount * 0.01M - Bill.rebate,2) ;
+			uf_refresh() ;
 			return (1);
 		}
 
