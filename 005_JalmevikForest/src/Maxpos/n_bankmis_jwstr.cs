@@ -16,9 +16,9 @@ namespace Jalmevik.Forest.Maxpos
 			{
 				case "捷文STR":
 						Parmin="{'收银机号':10,'收银员号':10,'交易代码':1,'交易金额':12}";						
-						// Widths 1 and 12 follow unquoted names, unlike every other entry in this
+						// Widths 1 and 12 follow quoted names, like every other entry in this
 						// layout.
-						Parmout="{'返回码':2,'卡号':19,'交易代码':1,'交易金额':12,'交易流水号':6,预留,1,银行卡名称:12}";
+						Parmout="{'返回码':2,'卡号':19,'交易代码':1,'交易金额':12,'交易流水号':6,'预留':1,'银行卡名称':12}";
 						opList = "C:消费,D:撤销,R:隔日退货,O:功能调用";
 					break;
 			}
