@@ -15,9 +15,9 @@ namespace Jalmevik.Forest.Maxpos
 			switch(BankType)
 			{
 				case "Mispos建行":
-						// In this layout the quote after 分期数 comes before the colon, unlike the
+						// In this layout the quote after 分期数 comes before the colon, as in the
 						// layout used for Mispos.
-						Parmin="{'收银机号':8,'操作员号':8,'交易代码':2,'交易金额':12,'原交易日期':8,'原交易参考号':12,'交易流水号':6,'原批次号':6,'授权码':6,'原交易终端号':8,'分期数:'2,'享受服务人数':2,'商品项目编码':12,'二磁道数据':37,'三磁道数据':104,'交易校验数据':3,'收银流水':20,'保留字段':300}";						
+						Parmin="{'收银机号':8,'操作员号':8,'交易代码':2,'交易金额':12,'原交易日期':8,'原交易参考号':12,'交易流水号':6,'原批次号':6,'授权码':6,'原交易终端号':8,'分期数':2,'享受服务人数':2,'商品项目编码':12,'二磁道数据':37,'三磁道数据':104,'交易校验数据':3,'收银流水':20,'保留字段':300}";						
 						Parmout="{'返回码':2,'发卡行代码':4,'卡号':30,'有效期':4,'交易金额':12,'流水号':6,'交易参考号':12,'授权号':6,'批次号':6,'交易日期':14,'商户号':15,'终端号':8,'原终端号':8,'返回码含义':50,'LRC':3}";
 						opList = "00:消费,01:撤销,02:退货,03:查余额,04:重打,05:签到,06:当班结算";
 					break;
@@ -32,10 +32,11 @@ namespace Jalmevik.Forest.Maxpos
 			str_mispos_out Retstr=new str_mispos_out();
 			int iret;
 			
-			// The reply is never put into sout, so the caller only sees the return code.
+			// The reply is put into sout, and the return code is returned.
 			Outstr=(str_mispos_in)sin; 
 			
 			iret=BankTrans(ref Outstr,ref Retstr);
+			sout=Retstr;
 			return iret;
 		}
 		
@@ -104,8 +105,8 @@ namespace Jalmevik.Forest.Maxpos
 					case "原交易终端号":
 						outstr.old_terno=item;
 						break;
-					// This label holds tab characters, so a plain 分期数 key does not reach it.
-					case "分期数\t\t\t\t\t\t\t\t\t":			
+					// This label matches a plain 分期数 key.
+					case "分期数":
 						outstr.szFenqiNum=item;
 						break;
 					case "享受服务人数":
