@@ -221,7 +221,7 @@ namespace Jalmevik.Forest.Maxpos
             String as_store = txtStore.Text;
             Double af_store = 0;//存零金额
             
-            // Only an empty box or the exact text "0" skips the card requirement.
+            // Only an empty box or a zero amount skips the card requirement.
             if (as_store == String.Empty)
                 as_store = "0";
 
@@ -230,7 +230,7 @@ namespace Jalmevik.Forest.Maxpos
                 return;
             }
 
-            if (as_store != "0")
+            if (Double.Parse(as_store) != 0)
             {
                 if (card_id == String.Empty)
                 {
