@@ -66,7 +66,6 @@ namespace Jalmevik.Forest.Maxpos
 		{
 			if (this.ParentForm != null)
 			{
-				MsgBox.Show("aaaa");
 			}
 		}
 
