@@ -407,7 +407,7 @@ where salestender.id={0}", Fun.Bill.id);
                     }
                     if (signal != null)
                     {
-                        ld_weight = ld_weight2;
+                        if (ll_idx < 10) ld_weight = ld_weight2;
                         signal.Set();
                     }
                 }).Start();
