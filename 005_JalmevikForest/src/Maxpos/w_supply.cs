@@ -63,6 +63,7 @@ namespace Jalmevik.Forest.Maxpos
 			// The reader thread returns after its first result, so the reader adds at most one
 			// card per opening.
 			tRead = new Thread(new ThreadStart(this.readwrapper));
+			tRead.IsBackground = true;
 			tRead.Start();
 			
 		}
@@ -282,6 +283,10 @@ namespace Jalmevik.Forest.Maxpos
 		protected override void Dispose(bool disposing)
 		{
 			
+			if (disposing && tRead != null && tRead.IsAlive)
+			{
+				tRead.Abort();
+			}
 			if (disposing && (components != null))
 			{
 				components.Dispose();
