@@ -38,6 +38,7 @@ namespace Jalmevik.Forest.Tiger.base_component {
 				this.st_info.Text = this.txtInfo.Replace("{second}",this.li_step.ToString().Replace("30秒",this.li_step.ToString() + "秒"));
 				this.li_step -- ;
 			}else{
+				this.timer.Stop();
 				// Setting DialogResult closes the form when shown modally.
 				this.DialogResult = DialogResult.Cancel;
 			}
@@ -46,6 +47,10 @@ namespace Jalmevik.Forest.Tiger.base_component {
 		protected override void Dispose(bool disposing) {
 			if(disposing && (components != null)) {
 				components.Dispose();
+			}
+			if(disposing) {
+				this.timer.Stop();
+				this.timer.Dispose();
 			}
 			base.Dispose(disposing);
 		}
