@@ -328,7 +328,7 @@ namespace io.soft.algorithm.api.v1
 
 		public override void decrypt(byte[] key, java.io.File inputFile, java.io.File outputFile)
 		{
-			this.doFinalWithFile(false, key, outputFile, inputFile);
+			this.doFinalWithFile(false, key, inputFile, outputFile);
 		}
 
 		private byte[] IV;
