@@ -66,8 +66,8 @@ namespace io.soft.algorithm.api.v1
       KeyParameter keyParameter = new KeyParameter(key);
       cmac.init(keyParameter);
       cmac.update(data, 0, data.Length);
-      // Always 16 bytes, so a triple DES tag fills only the first 8.
-      byte[] numArray = new byte[16];
+      // Sized to the tag: 16 bytes, or 8 for triple DES.
+      byte[] numArray = new byte[macSize / 8];
       cmac.doFinal(numArray, 0);
       return numArray;
     }
