@@ -61,6 +61,7 @@ namespace io.soft.algorithm.api.v1
 		private byte[] doFinal(bool isEncrypt, byte[] key, byte[] data)
 		{
 			int enc = isEncrypt?1:0;
+			initPadding();
 			if (this.mode == Mode.ECB)
 			{
 				if (this.padding == Padding.OptionalZeroPadding)
