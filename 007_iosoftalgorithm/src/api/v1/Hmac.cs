@@ -77,14 +77,14 @@ namespace io.soft.algorithm.api.v1
       {
         int num;
         // Each pass recomputes the HMAC over all bytes read so far, so the last pass covers the
-        // whole stream; an empty stream returns null.
+        // whole stream; an empty stream gives the HMAC of empty data.
         while ((num = inputStream.read(b)) >= 0)
         {
           arrayOutputStream.write(b, 0, num);
           byte[] data = arrayOutputStream.toByteArray();
           result = this.hmac(key, data);
         }
-        return result;
+        return result ?? this.hmac(key, arrayOutputStream.toByteArray());
       }
       catch (IOException ex)
       {
