@@ -47,8 +47,9 @@ namespace io.soft.algorithm.api.v1
 
 			// Each factory call overwrites the shared static field, so concurrent callers replace
 			// one another's last generator; only the returned instance should be used.
-			keyPairGenerator = new KeyPairGenerator.RSAGenerator(bits, publicExponent);
-			return keyPairGenerator;
+			KeyPairGenerator generator = new KeyPairGenerator.RSAGenerator(bits, publicExponent);
+			keyPairGenerator = generator;
+			return generator;
 		}
 
 		/// <summary>
@@ -61,8 +62,9 @@ namespace io.soft.algorithm.api.v1
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static KeyPairGenerator getSM2()
 		{
-			keyPairGenerator = new KeyPairGenerator.SM2Generator();
-			return keyPairGenerator;
+			KeyPairGenerator generator = new KeyPairGenerator.SM2Generator();
+			keyPairGenerator = generator;
+			return generator;
 		}
 
 		/// <summary>
@@ -93,8 +95,9 @@ namespace io.soft.algorithm.api.v1
 			// Matching is exact and case-sensitive, so "P-256" is accepted but "p-256" is not.
 			Checker.check(supportedCurves.contains(curve), "Failed to generate ECC key pair.Caused by:The curve named " + curve + " is not supported to generate ECC key pair!");
 
-			keyPairGenerator = new KeyPairGenerator.ECCGenerator(curve);
-			return keyPairGenerator;
+			KeyPairGenerator generator = new KeyPairGenerator.ECCGenerator(curve);
+			keyPairGenerator = generator;
+			return generator;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
