@@ -38,13 +38,13 @@ namespace io.soft.algorithm.api.v1
 		{
 			java.io.ByteArrayOutputStream output = new java.io.ByteArrayOutputStream();
 			byte[] buffer = new byte[4096];
-			byte[] result = new byte[DIGEST_LENGTH];
+			byte[] result = this.digest(new byte[0]);
 			try
 			{
 				int num;
 				// Each pass hashes everything read so far, so the result after the last read
-				// covers the whole stream. An empty stream never enters the loop and returns an
-				// all-zero array of DIGEST_LENGTH bytes, not the hash of empty input.
+				// covers the whole stream. An empty stream never enters the loop and returns the
+				// hash of empty input.
 				while ((num = stream.read(buffer)) >= 0)
 				{
 					output.write(buffer, 0, num);
