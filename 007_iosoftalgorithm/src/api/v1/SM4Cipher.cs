@@ -62,6 +62,7 @@ namespace io.soft.algorithm.api.v1
             {
                 if (this.padding == Padding.OptionalZeroPadding)
                 {
+                    initPadding();
                     if (data.Length % 16 == 0 && encrypt)
                     {
                         blockCipherPadding = null;
@@ -76,6 +77,7 @@ namespace io.soft.algorithm.api.v1
                 Checker.check(IV.Length == 16, "the length of iv for SM4 CBC must be 16 byte.");
                 if (this.padding == Padding.OptionalZeroPadding)
                 {
+                    initPadding();
                     if (data.Length % 16 == 0 && encrypt)
                     {
                         blockCipherPadding = null;
@@ -90,6 +92,7 @@ namespace io.soft.algorithm.api.v1
                 Checker.check(IV.Length == 16, "the length of iv for SM4 CFB must be 16 byte.");
                 if (this.padding == Padding.OptionalZeroPadding)
                 {
+                    initPadding();
                     if (data.Length % 16 == 0 && encrypt)
                     {
                         blockCipherPadding = null;
@@ -104,6 +107,7 @@ namespace io.soft.algorithm.api.v1
                 Checker.check(IV.Length == 16, "the length of iv for SM4 OFB must be 16 byte.");
                 if (this.padding == Padding.OptionalZeroPadding)
                 {
+                    initPadding();
                     if (data.Length % 16 == 0 && encrypt)
                     {
                         blockCipherPadding = null;
@@ -116,6 +120,7 @@ namespace io.soft.algorithm.api.v1
             {
                 if (this.padding == Padding.OptionalZeroPadding)
                 {
+                    initPadding();
                     if (data.Length % 16 == 0 && encrypt)
                     {
                         blockCipherPadding = null;
