@@ -68,9 +68,9 @@ namespace io.soft.algorithm.crypto.asymmetric
             BigInteger c3 = null;
             BigInteger x2 = new BigInteger(pbkX, 16);
             BigInteger y2 = new BigInteger(pbkY, 16);
-            // Retries with a fresh k while the KDF output is all zero (or was never computed). An
-            // all-zero mask would leave C2 equal to the plaintext.
-            while (isEmpty(kdfRs))
+            // Retries with a fresh k while the KDF output is all zero for non-empty data (or was
+            // never computed). An all-zero mask would leave C2 equal to the plaintext.
+            while (kdfRs == null || (data.Length > 0 && isEmpty(kdfRs)))
             {
                 // Ephemeral scalar in [1, CurveOrder - 1]. It is drawn anew on every retry.
                 BigInteger k = generateRand(32);
