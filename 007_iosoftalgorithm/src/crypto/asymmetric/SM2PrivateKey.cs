@@ -116,12 +116,12 @@ namespace io.soft.algorithm.crypto.asymmetric
 			return "SM2";
 		}
 
-		// Returns the key's hex text, not a format name.
+		// Returns the name of the encoding used by getEncoded.
 		[LineNumberTable(36)]
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public virtual string getFormat()
 		{
-			return this.getPvkHex();
+			return "RAW";
 		}
 
 		[LineNumberTable(32)]
