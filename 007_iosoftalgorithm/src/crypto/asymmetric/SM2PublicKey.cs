@@ -59,8 +59,8 @@ namespace io.soft.algorithm.crypto.asymmetric
 			return UnionUtils.bcdhex_to_aschex(this.padding(this.y.toByteArray(), 32));
 		}
 
-		// x and y are read from p only here. Later calls to setP do not refresh them, so the
-		// encoded and hex forms keep the coordinates of this p.
+		// x and y are read from p here. Later calls to setP refresh them, so the encoded and
+		// hex forms follow the current p.
 		[LineNumberTable(new byte[]
 		{
 			159,
@@ -121,8 +121,7 @@ namespace io.soft.algorithm.crypto.asymmetric
 			return padded;
 		}
 
-		// p, x and y all stay null here. Calling setP afterwards sets only p, so getEncoded and
-		// the hex getters still fail.
+		// p, x and y all stay null here. Calling setP afterwards sets p, x and y together.
 		[LineNumberTable(new byte[]
 		{
 			159,
@@ -166,11 +165,12 @@ namespace io.soft.algorithm.crypto.asymmetric
 			return this.p;
 		}
 
-		// Replaces only the point. getX, getY and every encoding still use the earlier
-		// coordinates.
+		// Replaces the point and its coordinates, so getX, getY and every encoding follow it.
 		public virtual void setP(ECPoint p)
 		{
 			this.p = p;
+			this.x = p == null ? null : p.getX().toBigInteger();
+			this.y = p == null ? null : p.getY().toBigInteger();
 		}
 
 		public static implicit operator Serializable(SM2PublicKey o)
