@@ -280,7 +280,7 @@ namespace io.soft.algorithm.custom.calviro
                         }
                     }
                 }
-                return -1;
+                return 0;
             }
 
         public virtual int unionDecryptFile(string cipherFile, string plainFile, string keyValue, string keyType, int paddingFlag, int algorithmID, string iv)
@@ -415,7 +415,7 @@ namespace io.soft.algorithm.custom.calviro
                         }
                     }
                 }
-                return -1;
+                return 0;
             }
 
         private ECPublicKeyParameters encodePublicKey(byte[] bArr)
@@ -674,7 +674,7 @@ namespace io.soft.algorithm.custom.calviro
                         }
                     }
                 }
-                return -1;
+                return 0;
             }
 
         public virtual byte[] CMBSM2Decrypt(byte[] privkey, byte[] msg)
@@ -846,6 +846,8 @@ namespace io.soft.algorithm.custom.calviro
                         if (num6 != 1)
                         {
                             global::java.lang.System.@out.println("验签失败");
+                            bufferedInputStream2.close();
+                            global::System.IO.File.Delete(plainFile);
                             return -1;
                         }
                     }
@@ -887,7 +889,7 @@ namespace io.soft.algorithm.custom.calviro
                         }
                     }
                 }
-                return -1;
+                return 0;
             }
 
         private ECPrivateKeyParameters encodePrivateKey(byte[] bArr)
