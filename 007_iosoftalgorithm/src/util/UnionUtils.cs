@@ -267,6 +267,7 @@ namespace io.soft.algorithm.util
 		public static byte[] aschex_to_bcdhex(byte[] aschex, int len)
 		{
 			// The output length is half of len, rounded up.
+			int ascLen = len;
 			if (len % 2 == 0)
 			{
 				len /= 2;
@@ -281,7 +282,7 @@ namespace io.soft.algorithm.util
 			int i;
 			for (i = 0; i < len; ++i)
 			{
-				bcdhex[i] = (byte)ascToHex(aschex[2 * i], aschex[2 * i + 1]);
+				bcdhex[i] = (byte)ascToHex(aschex[2 * i], (2 * i + 1 < ascLen) ? aschex[2 * i + 1] : (byte)'0');
 			}
 
 			return bcdhex;
