@@ -218,6 +218,10 @@ select 1 from {0}.sell_waste_all where receipt='{3}' and selldate>='{1}' and sel
 
 			if(Jalmevik.Forest.base_function.IsNumber(receipt)) 
 			{
+				subSql=@"select 1 from {0}.sell_waste_day where barcode like '%{3}' and selldate>='{1}' and selldate<date_add('{2}',interval 1 day)
+union all
+select 1 from {0}.sell_waste_all where barcode like '%{3}' and selldate>='{1}' and selldate<date_add('{2}',interval 1 day)";
+				subSql=string.Format(subSql,forest.Database,row.GetDateTime("startdate").ToString("yyyy-MM-dd"),row.GetDateTime("enddate").ToString("yyyy-MM-dd"),receipt);
 				refund_sn=forest.GetString(subSql);
 				if(refund_sn!=string.Empty) 
 				{
@@ -267,6 +271,7 @@ select 1 from {0}.sell_waste_all where receipt='{3}' and selldate>='{1}' and sel
 		row = xjson.to_object(parm) as xdic;
 		structid=row.GetString("organ");
 		code=row.GetString("code");
+		code="'"+string.Join("','",code.Split(',').Select(s=>EscapeSql(s.Trim().Trim('\''))))+"'";
 
 		// 1. 读取记录
 		using(forest=new HttpConnection())
@@ -423,7 +428,7 @@ select 1 from {0}.sell_waste_all where receipt='{3}' and selldate>='{1}' and sel
 
 		xdic dic = xjson.to_object(parm) as xdic;
 		corpid=dic.GetString("corpid");
-		organ=dic.GetString("organ");
+		organ=Path.GetFileName(dic.GetString("organ"));
 		fullpath=path+@"\"+organ+@".sdb";
 		dic["ServerFile"]=ServerFile;
 		dic["NowDate"]=Jalmevik.Forest.base_function.GetFileInfo(fullpath).moditime.ToString("yyyy-MM-dd HH:mm:ss");
