@@ -51,7 +51,7 @@ namespace Jalmevik.Forest {
 						and INNODB_SYS_TABLES.name like concat(database(),'/','{0}')
 						and INNODB_SYS_INDEXES.name='pk_{0}_kd'",ls_t);
 					if(!sqlconn.Exists(ls_sql)){
-						ls_sql=string.Format("create unique index PK_{0}_KD ON {0}(KD)",ls_t.ToUpper());
+						ls_sql=string.Format("create unique index PK_{0}_KD ON {1}(KD)",ls_t.ToUpper(),ls_t);
 						// Any failure is swallowed, including one from duplicate KD values, so the
 						// loop always goes on to the next table.
 						try{
