@@ -102,9 +102,8 @@ namespace Jalmevik.Forest
                     reqStream = req.GetRequestStream();
                     reqStream.Write(postData, 0, postData.Length);
                     rsp = (HttpWebResponse)req.GetResponse();
-                    // Throws when the response gives no character set; the catch then returns that
-                    // error text.
-                    Encoding encoding = Encoding.GetEncoding(rsp.CharacterSet);
+                    // Falls back to UTF-8 when the response gives no character set.
+                    Encoding encoding = string.IsNullOrEmpty(rsp.CharacterSet) ? Encoding.UTF8 : Encoding.GetEncoding(rsp.CharacterSet);
                     return GetResponseAsString(rsp, encoding);
                 }
                 catch (Exception ex)
@@ -123,11 +122,13 @@ namespace Jalmevik.Forest
                 req.Method = "GET";
                 req.ReadWriteTimeout = 5000;
                 req.ContentType = "text/html;charset=UTF-8";
-                HttpWebResponse rsp = (HttpWebResponse)req.GetResponse();
-                System.IO.Stream stream = rsp.GetResponseStream();
-                System.IO.StreamReader reader = new System.IO.StreamReader(stream, Encoding.GetEncoding("utf-8"));
-                string result = reader.ReadToEnd();
-                return result;
+                using (HttpWebResponse rsp = (HttpWebResponse)req.GetResponse())
+                using (System.IO.Stream stream = rsp.GetResponseStream())
+                using (System.IO.StreamReader reader = new System.IO.StreamReader(stream, Encoding.GetEncoding("utf-8")))
+                {
+                    string result = reader.ReadToEnd();
+                    return result;
+                }
             }
         }
 
