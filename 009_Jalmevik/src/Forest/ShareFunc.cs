@@ -132,6 +132,8 @@ namespace Jalmevik.Forest
             foreach (var sel in salesitems)
             {
                 remark = "";
+                sel["card_id"] = sel["uncode"] ?? sel["card_id"];
+                sel["card_face"] = sel["barcode"] ?? sel["card_face"];
                 // Stored JSON uses '#' for quotes. The value may hold a single object or an array.
                 disc_info = sel.GetString("disc_info").Replace("#", "\"");
                 discs = null;
