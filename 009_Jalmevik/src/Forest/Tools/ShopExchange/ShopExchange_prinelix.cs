@@ -155,10 +155,10 @@ SqlText(lastdate));
                 var chi1 = ((object[])fath["detail"]).Where(row => ((g.xdic)row).GetDecimal("amount") < 9999999
                     && ((g.xdic)row).GetDecimal("amount") > -9999999
                     && ((g.xdic)row).GetString("code") != string.Empty);
-                // This narrower set is used only for the date clean-up below; because both are
-                // lazy queries over the same rows, removals made here are seen by the insert of
+                // This set is used only for the date clean-up below; because it is a
+                // lazy query over the same rows, removals made here are seen by the insert of
                 // chi1.
-                var chi = chi1.Where(row => Open.Usual.base_function.IsDateTime(((g.xdic)row).GetString("makedate")) && Open.Usual.base_function.IsDateTime(((g.xdic)row).GetString("expiredate")));
+                var chi = chi1;
                 foreach (g.xdic row in chi ?? new object[0])
                 {
                     if (row == null)
