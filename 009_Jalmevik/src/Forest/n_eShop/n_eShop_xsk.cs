@@ -677,6 +677,7 @@ WHERE (VIP_CARDS.MODITIME>='{0}'
                     System.Console.WriteLine(ex.StackTrace);
 
                     ls_res = ex.Message + "\r\n\r\n";
+                    ds_result = null;
                 }
                 finally
                 {
