@@ -375,7 +375,7 @@ namespace Jalmevik.Forest.n_eShop
                         ls_hallcode = "'" + string.Join("','", successItems.Select(row => row.GetString("prodCode").Replace("\\", "\\\\").Replace("'", "''"))) + "'";
                         ls_sql = string.Format(@"replace into client_comm(corpid,organ,client,code,price,last_price,kd)
 							select
-								commodity.code,
+								'{1}' as corpid,
 								(select message from system_config where code='MS') as organ,
 								'网上商城' as client,
 								commodity.code,
@@ -384,7 +384,7 @@ namespace Jalmevik.Forest.n_eShop
 								uuid() as kd
 							from commodity
 							where commodity.code in ({0})
-								and not exists(select 1 from client_comm where client_comm.code=commodity.code and client_comm.client='网上商城');", ls_hallcode);
+								and not exists(select 1 from client_comm where client_comm.code=commodity.code and client_comm.client='网上商城');", ls_hallcode, corpid);
                         using (SQLDbConnection sqlStart = sqlconn.Clone() as SQLDbConnection)
                         {
                             sqlStart.Open();
@@ -465,7 +465,7 @@ namespace Jalmevik.Forest.n_eShop
             xdic row1 = obj1 as xdic;
             var parmList = new List<object>();
             page = 1;
-            while (page < pages)
+            while (page <= pages)
             {
                 row["startDate"] = row1.GetDateTime("startdate").ToString("yyyy-MM-dd HH:mm:ss");
                 row["endDate"] = row1.GetDateTime("enddate").ToString("yyyy-MM-dd HH:mm:ss");
