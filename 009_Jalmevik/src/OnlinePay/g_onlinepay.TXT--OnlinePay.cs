@@ -397,7 +397,7 @@ namespace Jalmevik.OnlinePay
                 else
                 {
                     ls_url = "https://shq-api.51fubei.com/gateway/agent";
-                    if (sys_config != null && "501522,502316,502282,501702,".Contains(sys_config.GetString("corpid")))
+                    if (sys_config != null && ",501522,502316,502282,501702,".Contains("," + sys_config.GetString("corpid") + ","))
                     {
                         ls_url = "https://shq-fast.51fubei.com/gateway/agent";
                     }
