@@ -471,7 +471,7 @@ namespace Jalmevik.OnlinePay
                 if (ls_func == "createandpay" && (ex.Message.StartsWith("未能解析此远程名称") || ex.Message.StartsWith("The remote name could not be resolve")))
                 {
                     js_result = new xdic();
-                    js_result["OldRespCode"] = "DNSERROR";
+                    js_result["RespCode"] = "DNSERROR";
                     js_result["RespMsg"] = @"订单创建失败:" + ex.Message.Replace(@"'", "");
                 }
                 else
