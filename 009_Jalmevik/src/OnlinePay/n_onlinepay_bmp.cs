@@ -274,7 +274,7 @@ namespace Jalmevik.OnlinePay
             req["cert_name"] = "";
             req["nonce_str"] = global::g.xapi.nonce();
             req["sub_appid"] = "";
-            req["pos_ga"] = AddressInfo;
+            req["pos_ga"] = sc["AddressInfo"];
             req["terminal_id"] = sc["terminal_id"];
             req["sign"] = "";
             //退款
@@ -433,7 +433,7 @@ namespace Jalmevik.OnlinePay
             }
 
             hr["retcode"] = retcode;
-            return_msg = req.GetString("message");
+            return_msg = hr.GetString("message");
             hr["Message"] = return_msg;
             hr["sub_msg"] = return_msg;
             hr["PayMent"] = PayType;
