@@ -616,7 +616,7 @@ namespace Jalmevik.OnlinePay
 
             if(exctype == "cancel")
             {
-                if(retCode == "Y")
+                if(res.GetString("retCode") == "00")
                 {
                     res["Status"] = "09";
                     res["Message"] = "订单已取消!";
@@ -857,6 +857,7 @@ namespace Jalmevik.OnlinePay
                         key = System.Text.Encoding.Default.GetBytes(cypKey);
                         rand = System.Text.Encoding.Default.GetBytes(prikey);
 
+                        C0 = new byte[2048];
                         ret = CCBMisSdk_KeyDecrypt(key, rand, C0, 2048);
 
                         if (ret != 0) throw new Exception("密钥更新失败:密钥解密失败!");
@@ -1083,7 +1084,7 @@ namespace Jalmevik.OnlinePay
             string ret = string.Empty;
 
             ret = "FAIL\n";
-            ret += string.Format("Status:01,Message:" + ex.Message);
+            ret += string.Format("Status:01,Message:{0}", ex.Message);
 
             return ret;
         }
