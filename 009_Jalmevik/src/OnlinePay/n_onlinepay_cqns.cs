@@ -114,7 +114,8 @@ namespace Jalmevik.OnlinePay
 			ls_organ = js.GetItem("organ");
 			if(ls_organ==string.Empty && Options!=null)
 			{
-				js.SetItem("organ",Options.GetString("Main","Organ"));
+				ls_organ = Options.GetString("Main","Organ");
+				js.SetItem("organ",ls_organ);
 			}
 			if(ls_organ==string.Empty)js.SetItem("organ","0000");
 			
@@ -190,6 +191,7 @@ namespace Jalmevik.OnlinePay
 					ls_methodName = "PAYI1SM0003";
 					break;
 				case "query":
+				case "return_query":
 				case "refresh":
 					ls_apiall = "txChnl,getTime,loctnNo,traderName,backA,usrNo,devcNo,termNo,docId,feeUnitCd,tmCode,batchno,longitude,latitude,termIp,oldTxSeqNo,origTellerSeq,qryEndTm,rmrk,versionNo";
 					ls_methodName = "PAYI1SM0004";
@@ -466,8 +468,7 @@ namespace Jalmevik.OnlinePay
 		{
 			js.SetItem("PayType","query");
 			// A return_query request keeps its name, and every other request becomes a plain
-			// query. Either way the switch in OnlinePay sees no matching case, so no field list is
-			// set.
+			// query. Either way the switch in OnlinePay uses the query method and field list.
 			js["Func"] = js.GetString("Func")=="return_query"?"return_query":"query";
 			js.SetItem("order_sn",js.GetItem("billid"));
 			
