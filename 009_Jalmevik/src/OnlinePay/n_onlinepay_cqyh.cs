@@ -342,7 +342,7 @@ namespace Jalmevik.OnlinePay
             ldic_jsonnew["MerchantNo"] = "";
             ldic_jsonnew["TradeNo"] = "";
             ldic_jsonnew["OrderId"] = "";
-            ldic_jsonnew["OutRefundNo"] = "";
+            ldic_jsonnew["OutRefundNo"] = js["ScanPayNo"];
             ldic_jsonnew["RefundSourceId"] = "";
             ldic_jsonnew["Str"] = "";
 
@@ -778,14 +778,16 @@ namespace Jalmevik.OnlinePay
         private System.Security.Cryptography.RSACryptoServiceProvider privateKey1 = null;
         /// <summary>
         /// A status query is a normal OnlinePay call with Func forced to query, unless it is
-        /// already return_query. order_sn is replaced by billid, so the original trade number is
-        /// queried.
+        /// already return_query. order_sn is replaced by billid when billid is long enough to have
+        /// been the trade number, so the original trade number is queried.
         /// </summary>
         public override object GetOnlinePayResult(g.xdic js)
         {
             Jalmevik.Forest.ForestJson.SetItem(js, "PayType", "query");
             js["Func"] = js.GetString("Func") == "return_query" ? "return_query" : "query";
-            Jalmevik.Forest.ForestJson.SetItem(js, "order_sn", Jalmevik.Forest.ForestJson.GetItem(js, "billid"));
+            String ls_billid = Jalmevik.Forest.ForestJson.GetItem(js, "billid");
+            if (ls_billid.Length >= 10)
+                Jalmevik.Forest.ForestJson.SetItem(js, "order_sn", ls_billid);
             object aret_js = OnlinePay(js);
             return aret_js;
         }
