@@ -158,10 +158,10 @@ namespace Jalmevik.OnlinePay
                     js["cur_pay"] = js["Total"];
             }
 
-            // Numbers shorter than 10 characters are replaced by a generated 20-character one:
+            // Except for queries and cancels, numbers shorter than 10 characters are replaced by a generated 20-character one:
             // timestamp prefix plus ticks. With 18 tick digits, the prefix is the first 2
             // characters of the timestamp, so the total is always 20.
-            if (ls_order_sn.Length < 10)
+            if (ls_order_sn.Length < 10 && ls_url != "query" && ls_url != "refresh" && ls_url != "close" && ls_url != "cancel")
             {
                 ls_order_sn = DateTime.Now.Ticks.ToString();
                 ls_prefix = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - ls_order_sn.Length);
