@@ -175,6 +175,7 @@ namespace Jalmevik.OnlinePay
                     ls_url = "https://pay.sc.189.cn/haipay/refund";
                     break;
                 case "query":
+                case "return_query":
                     ls_head = "appid,sign,out_trade_no,trade_id,nonce_str,version";
                     ls_url = "https://pay.sc.189.cn/haipay/refresh";
                     break;
