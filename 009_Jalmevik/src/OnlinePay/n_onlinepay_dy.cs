@@ -44,11 +44,13 @@ namespace Jalmevik.OnlinePay
                 System.Net.HttpWebRequest request = WebRequest.Create(shortUrl) as HttpWebRequest;
                 // 禁止自动跳转
                 request.AllowAutoRedirect = false;
-                System.Net.HttpWebResponse response = request.GetResponse() as System.Net.HttpWebResponse;
-                // 目标地址在响应头Location中
-                if (response.StatusCode == System.Net.HttpStatusCode.Found || response.StatusCode == System.Net.HttpStatusCode.MovedPermanently)
+                using (System.Net.HttpWebResponse response = request.GetResponse() as System.Net.HttpWebResponse)
                 {
-                    return response.Headers["Location"];
+                    // 目标地址在响应头Location中
+                    if (response.StatusCode == System.Net.HttpStatusCode.Found || response.StatusCode == System.Net.HttpStatusCode.MovedPermanently)
+                    {
+                        return response.Headers["Location"];
+                    }
                 }
             }
             catch { }
