@@ -239,7 +239,7 @@ namespace Jalmevik.OnlinePay
             // instead.
             k["tradeNo"] = func == "cancel" || func == "close" ? head["seqNo"] : cre_trade_sn;
             // The amount is sent in fen. The cast truncates, so 12.345 becomes 1234.
-            k["totalAmt"] = (int)(js.GetDecimal("sum_pay") * 100);
+            k["totalAmt"] = (int)((js.GetItem("cur_pay") != string.Empty ? js.GetDecimal("cur_pay") : js.GetDecimal("sum_pay")) * 100);
             k["totalNum"] = "1";
             k["orderDesc"] = subject;
             k["onlineFlag"] = "0";
@@ -386,6 +386,7 @@ namespace Jalmevik.OnlinePay
                     xjs_reply["sub_msg"] = xjs_reply["transStatusDesc"];
                     break;
                 case "3": //已经撤销
+                    retcode = "FAIL";
                     xjs_reply["code"] = "FAIL";
                     xjs_reply["order_status"] = "FAIL";
                     xjs_reply["order_status"] = "ORDER_FAIL";
