@@ -145,9 +145,9 @@ namespace Jalmevik.OnlinePay
 				}
 			}
 
-			// An order number shorter than 10 characters, including an empty one, is replaced by
-			// this generated number and written back to order_sn.
-			if( ls_attach.Length < 10 )
+			// Except for queries, an order number shorter than 10 characters, including an empty
+			// one, is replaced by this generated number and written back to order_sn.
+			if( ls_attach.Length < 10 && ls_func != "query" && ls_func != "refresh" && ls_func != "return_query" )
 			{
 				ls_attach = System.DateTime.Now.Ticks.ToString();
 				// This builds a 20-character order number from the current ticks, padded in front
