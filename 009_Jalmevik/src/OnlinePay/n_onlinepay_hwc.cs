@@ -92,7 +92,7 @@ namespace Jalmevik.OnlinePay
                 }
             }
 
-            if (out_trade_no.Length < 10)
+            if (out_trade_no.Length < 10 && pay_type == "createandpay")
             {
                 string strnow = DateTime.Now.Ticks.ToString();
                 // Pads the ticks to a 20-character order number. Ticks are currently 18 digits, so
@@ -414,8 +414,8 @@ namespace Jalmevik.OnlinePay
                         }
                         // Even a SUCCESS trade falls back to WAIT when the reply has no numeric
                         // total_fee.
-                        status = reused.GetString("total_fee");
-                        if (status == string.Empty || !Jalmevik.Forest.base_function.IsNumber(status))
+                        string reply_fee = reused.GetString("total_fee");
+                        if (reply_fee == string.Empty || !Jalmevik.Forest.base_function.IsNumber(reply_fee))
                         {
                             status = "WAIT";
                             reused["order_status"] = "TRADE_SUCCESS";
