@@ -128,10 +128,10 @@ namespace Jalmevik.OnlinePay
                 if (ForestJson.GetItem(js, "cur_pay") == string.Empty) js["cur_pay"] = js["Total"];
             }
 
-            // Order numbers shorter than 10 characters are replaced with a 20-character value made
+            // Order numbers of a new payment shorter than 10 characters are replaced with a 20-character value made
             // of a time prefix and the current ticks. For example, 18 tick digits leave room for 2
             // leading characters of the "yyyyMMddHHmmssfff" timestamp.
-            if (order_sn.Length < 10)
+            if (order_sn.Length < 10 && (pay_way == "createandpay" || pay_way == "cardpay"))
             {
                 order_sn = System.DateTime.Now.Ticks.ToString();
                 appid = System.DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - order_sn.Length);
@@ -279,9 +279,9 @@ namespace Jalmevik.OnlinePay
             ctf["store"] = (sys_config.GetString("store") == string.Empty ? js["organ"] : sys_config["store"]);
             ctf["serial"] = js["order_sn"];
             ctf["qrcode"] = js["ScanPayNo"];
-            // The amount is taken from "sum_pay" in yuan and truncated to whole fen. For example
+            // The amount is taken from "cur_pay", or else "sum_pay", in yuan and truncated to whole fen. For example
             // 12.349 becomes 1234, so any fraction of a fen is dropped rather than rounded.
-            ctf["amount"] = System.Math.Truncate(js.GetDecimal("sum_pay") * 100);
+            ctf["amount"] = System.Math.Truncate((ForestJson.GetItem(js, "cur_pay") == string.Empty ? js.GetDecimal("sum_pay") : js.GetDecimal("cur_pay")) * 100);
             ctf["goodsDetail"] = list_banks;
             ctf["remark"] = "";
             ctf["timestamp"] = xapi.timestamp();
