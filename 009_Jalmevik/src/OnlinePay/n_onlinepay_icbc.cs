@@ -104,10 +104,10 @@ namespace Jalmevik.OnlinePay
                     js["cur_pay"] = js["Total"];
                 }
             }
-            // Short or empty order numbers are replaced by a 20-character number: a 17-to-19-digit
-            // tick count prefixed with the start of the timestamp. For example, 18 tick digits get
-            // the first 2 characters ("20") in front.
-            if (ls_out_trade_no.Length < 10)
+            // When paying, short or empty order numbers are replaced by a 20-character number: a
+            // 17-to-19-digit tick count prefixed with the start of the timestamp. For example, 18
+            // tick digits get the first 2 characters ("20") in front.
+            if (ls_out_trade_no.Length < 10 && ls_func == "createandpay")
             {
                 gpid_time = DateTime.Now;
                 ls_out_trade_no = gpid_time.Ticks.ToString();
@@ -117,7 +117,7 @@ namespace Jalmevik.OnlinePay
                 js.SetItem("order_sn", ls_out_trade_no);
             }
             add_security_encode = js.GetItem("organ");
-            if (add_security_encode == string.Empty)
+            if (add_security_encode == string.Empty && this.Options != null)
             {
                 js.SetItem("organ", this.Options.GetString("Main", "Organ"));
             }
@@ -382,6 +382,9 @@ namespace Jalmevik.OnlinePay
                     data["trade_status"] = "ORDER_FAIL";
                     data["result_message"] = "订单支付失败";
                     break;
+                case "":
+                    if (ls_func == "cancel" || ls_func == "return") break;
+                    goto default;
                 case "0":
                     retcode = "WAIT";
                     data["order_status"] = "TRADE_SUCCESS";
@@ -486,10 +489,9 @@ namespace Jalmevik.OnlinePay
             js.SetItem("PayType", "query");
             // Every value other than return_query becomes a plain query.
             js["Func"] = js.GetString("Func") == "return_query" ? "return_query" : "query";
-            // Lookups always use billid, overwriting any order_sn already set. If billid has fewer
-            // than 10 characters, a new number is generated, which will not match the original
-            // order.
-            js.SetItem("order_sn", js.GetItem("billid"));
+            // Lookups use billid unless an order_sn is already set.
+            if (js.GetItem("order_sn") == string.Empty)
+                js.SetItem("order_sn", js.GetItem("billid"));
             var data = this.OnlinePay(js);
             return data;
         }
@@ -498,7 +500,8 @@ namespace Jalmevik.OnlinePay
         {
             js.SetItem("PayType", "cancel");
             js.SetItem("Func", "cancel");
-            js.SetItem("order_sn", js.GetItem("billid"));
+            if (js.GetItem("order_sn") == string.Empty)
+                js.SetItem("order_sn", js.GetItem("billid"));
             var data = this.OnlinePay(js);
             return data;
         }
