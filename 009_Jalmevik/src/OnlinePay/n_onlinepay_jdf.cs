@@ -193,6 +193,8 @@ namespace Jalmevik.OnlinePay
             json["shop_desc"] = ls_subject;
             json["remark"] = "";
             json["out_trade_no"] = out_trade_no;
+            json["refund_no"] = out_trade_no;
+            json["refund_amount"] = js["cur_pay"];
             // The sign string uses keys in ordinal-sorted order and skips null or empty values.
             // Only keys listed in ls_fields are signed. Unlisted keys are removed from json so the
             // body carries only the fields for this call. Removing inside the loop works because
@@ -393,7 +395,7 @@ namespace Jalmevik.OnlinePay
         public override string GetErrorReturnMessage(Exception ex) {
             string ret = string.Empty;
             ret = "FAIL\n";
-            ret += string.Format("Status:01,Message:" + ex.Message);
+            ret += "Status:01,Message:" + ex.Message;
             return ret;
         }
 
