@@ -97,7 +97,7 @@ namespace Jalmevik.OnlinePay
 				}
 			}
 			//auto
-			if (ls_request_format.Length < 10)
+			if (ls_request_format.Length < 10 && ls_value == "createandpay")
 			{
 				ls_request_format = DateTime.Now.Ticks.ToString();
 				ls_prefix = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - ls_request_format.Length);
@@ -358,8 +358,8 @@ namespace Jalmevik.OnlinePay
 						ldic_return["trade_status"] = "WAIT_BUYER_PAY";
 						break;
 				}
-				// These states override the header result, so a successful header with a CLOSED or
-				// refunded order is reported as a failure.
+				// These states override the header result, so a successful header with a refunded
+				// order, or a CLOSED order outside a cancel, is reported as a failure.
 				if (ls_state != "ORDER_FAIL" && (ls_value=="query" || ls_value == "cancel" || ls_value == "close"))
 				{
 					ldic_key = ldic["rsp_body"] as xdic;
@@ -375,8 +375,8 @@ namespace Jalmevik.OnlinePay
 							ldic_return["result_message"] = ldic_key["response_msg"];
 							break;
 						case "CLOSED":
-							ls_state = "FAIL";
-							ldic_return["code"] = "FAIL";
+							ls_state = ls_value == "cancel" ? "OK" : "FAIL";
+							ldic_return["code"] = ls_state == "OK" ? "SUCCESS" : "FAIL";
 							ldic_return["order_status"] = ls_value == "createandpay" ? "ORDER_FAIL": "FAIL";
 							ldic_return["trade_status"] = "TRADE_CLOSED";
 							ldic_return["result_message"] = "订单已撤销";
