@@ -89,7 +89,7 @@ namespace Jalmevik.OnlinePay
                     js["cur_pay"] = js["Total"];
                 }
             }
-            if (ls_no.Length < 10)
+            if (ls_no.Length < 10 && ls_pay_type != "query" && ls_pay_type != "return_query" && ls_pay_type != "cancel" && ls_pay_type != "close")
             {
                 ls_timestamp = DateTime.Now.Ticks.ToString();
                 ls_no = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - ls_timestamp.Length) + ls_timestamp;
@@ -392,7 +392,7 @@ namespace Jalmevik.OnlinePay
         {
             string ls_string = string.Empty;
             ls_string = "FAIL\n";
-            ls_string += string.Format("Status:01,Message:" + ex.Message, new object[] { });
+            ls_string += "Status:01,Message:" + ex.Message;
             return ls_string;
         }
 
