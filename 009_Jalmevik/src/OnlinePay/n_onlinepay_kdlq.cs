@@ -282,7 +282,7 @@ namespace Jalmevik.OnlinePay
             jso_urlparm["sign"] = "";           //签名（RSA签名）
             jso_urlparm["payment"] = "";            //支付方式
             jso_urlparm["merchantNo"] = "";         //商户号
-            jso_urlparm["refundNo"] = "";           //支付渠道退款单号
+            jso_urlparm["refundNo"] = js["ScanPayNo"];           //支付渠道退款单号
             jso_urlparm["outRefundNo"] = "";        //商户退款单号
 
 
@@ -377,11 +377,10 @@ namespace Jalmevik.OnlinePay
             }
             pay_result = result.query("data.payStatus") as string;
             // A missing payStatus gives null here and falls to the default case, so it is treated
-            // as WAIT rather than as a failure. "R" is counted as OK together with "P".
+            // as WAIT rather than as a failure. "R" is counted as WAIT, since it is still processing.
             switch (pay_result)
             {
                 case "P"://支付成功
-                case "R"://处理中
                     pay_result = "OK";
                     result["Status"] = "00";
                     result["order_status"] = "SUCCESS";
@@ -409,6 +408,7 @@ namespace Jalmevik.OnlinePay
                     result["result_message"] = "订单已撤销";
                     break;
                 case "O"://退款中
+                case "R"://处理中
                 case "I"://支付中
                 default:
                     pay_result = "WAIT";
