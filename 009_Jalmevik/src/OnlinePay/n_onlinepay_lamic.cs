@@ -206,8 +206,8 @@ namespace Jalmevik.OnlinePay
             js["auth_code"] = js["ScanPayNo"];
             js["goods_detail"] = js["salesitems"];
             js["pay_type"] = "17";
-            js["total_amount"] = js.GetDecimal("sum_pay");
-            js["discountable_amount"] = js.GetDecimal("sum_pay");
+            js["total_amount"] = total_amount;
+            js["discountable_amount"] = total_amount;
             js["coupon_code"] = js["coupon"];
             js["out_trade_desc"] = Subject;
             js["notify_url"] = "";
