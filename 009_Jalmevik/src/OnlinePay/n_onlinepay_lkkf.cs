@@ -573,7 +573,7 @@ namespace Jalmevik.OnlinePay
                     xd_data = xs_json["data"] as g.xdic;
                     if(xd_data ==null)
                         xd_data = new xdic("status", "ORDER_FAIL","err_msg", "获取卡券状态失败!");
-                    decimal use_cost = (decimal)xd_data.query("stock_info.mini_amount") * 0.01M;
+                    decimal use_cost = Convert.ToDecimal(xd_data.query("stock_info.mini_amount")) * 0.01M;
                     if (js.GetDecimal("total") < use_cost)
                     {
                         result = "ORDER_FAIL";
