@@ -408,7 +408,7 @@ namespace Jalmevik.OnlinePay
                         ls_postdata += item.Key + "=" + xjson.to_string(child_params_js) + "&";
                         break;
                     default:
-                        ls_postdata += item.Key + "=" + item.Value.ToString() + "&";
+                        ls_postdata += item.Key + "=" + Convert.ToString(item.Value) + "&";
                         break;
                 }
             }
