@@ -268,8 +268,8 @@ namespace Jalmevik.OnlinePay
 			ldcu_sale2["random"]=  DateTime.Now.ToString("fff");
 			ldcu_sale2["merchantCode"]=ldcu_sale["MerchantCode"];
 			ldcu_sale2["outTradeNo"]=ls_order_sn;
-			// totalAmount is taken from sum_pay, not from cur_pay, which is validated above.
-			ldcu_sale2["totalAmount"]=js.GetDecimal("sum_pay");
+			// totalAmount is taken from cur_pay, which is validated above.
+			ldcu_sale2["totalAmount"]=js.GetDecimal("cur_pay");
 			ldcu_sale2["authCode"]=js["ScanPayNo"];
 			ldcu_sale2["unDiscountAmount"]=0;
 			ldcu_sale2["goodsDetail"]=js["salesitems"];
@@ -526,8 +526,8 @@ namespace Jalmevik.OnlinePay
             // PayType is always set to query.
             js["Func"] = (js.GetString("Func") == "return_query") ? "return_query":"query";
 
-            // The query is keyed by billid, which overwrites any order_sn already in js.
-            Jalmevik.Forest.ForestJson.SetItem(js, "order_sn", Jalmevik.Forest.ForestJson.GetItem(js, "billid"));
+            // The query is keyed by the order_sn already in js, or by billid when there is none.
+            Jalmevik.Forest.ForestJson.SetItem(js, "order_sn", Jalmevik.Forest.ForestJson.GetItem(js, "order_sn") == "" ? Jalmevik.Forest.ForestJson.GetItem(js, "billid") : Jalmevik.Forest.ForestJson.GetItem(js, "order_sn"));
             object obj = this.OnlinePay(js);
             return obj;
         }
@@ -538,8 +538,8 @@ namespace Jalmevik.OnlinePay
 			Jalmevik.Forest.ForestJson.SetItem(js,"PayType","cancel");
             Jalmevik.Forest.ForestJson.SetItem(js,"Func", "cancel");
 
-            // The cancel is keyed by billid, which overwrites any order_sn already in js.
-            Jalmevik.Forest.ForestJson.SetItem(js, "order_sn", Jalmevik.Forest.ForestJson.GetItem(js, "billid"));
+            // The cancel is keyed by the order_sn already in js, or by billid when there is none.
+            Jalmevik.Forest.ForestJson.SetItem(js, "order_sn", Jalmevik.Forest.ForestJson.GetItem(js, "order_sn") == "" ? Jalmevik.Forest.ForestJson.GetItem(js, "billid") : Jalmevik.Forest.ForestJson.GetItem(js, "order_sn"));
 			
 			object obj = this.OnlinePay(js);
 		
