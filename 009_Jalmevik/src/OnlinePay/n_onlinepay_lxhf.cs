@@ -120,7 +120,8 @@ namespace Jalmevik.OnlinePay
 			organ = ForestJson.GetItem(js, "organ");
 			if (organ == string.Empty)
 			{
-				ForestJson.SetItem(js, "organ", Options.GetString("Main", "Organ"));
+				organ = Options.GetString("Main", "Organ");
+				ForestJson.SetItem(js, "organ", organ);
 			}
 			if (organ == string.Empty) ForestJson.SetItem(js, "organ", "0000");
 
@@ -207,7 +208,7 @@ namespace Jalmevik.OnlinePay
 					sing_string_url = "http://openapi.isenruan.com/haipay/query";
 					break;
 				case "cancel":
-					sing_string = "appid={appid}&nonce_str={nonce_str}&openid={openid}&out_refund_no=&out_trade_no={order_sn}&refund_fee={SaleMoney}&sign={sign}&{order_sn}&version=V1.0";
+					sing_string = "appid={appid}&nonce_str={nonce_str}&openid={openid}&out_refund_no=&out_trade_no={order_sn}&refund_fee={SaleMoney}&sign={sign}&version=V1.0";
 					sing_string_url = "http://openapi.isenruan.com/haipay/refund";
 					break;
 				case "query":
@@ -513,7 +514,7 @@ namespace Jalmevik.OnlinePay
 			string sql_tmp = string.Empty;
 
 			xdic js1 = obj as xdic;
-			object[] ObjArr = js1["order_lists "] as object[];
+			object[] ObjArr = js1["order_lists"] as object[];
 			DateTime dateStart = TimeZone.CurrentTimeZone.ToLocalTime(new System.DateTime(1970, 1, 1));
 
 			string busdate = string.Empty;
@@ -555,7 +556,7 @@ namespace Jalmevik.OnlinePay
 				paytime = ForestJson.GetItem(Js2, "pay_time");
 				if (base_function.IsDate(paytime))
 				{
-					paytime = "'" + dateStart.AddSeconds(result_query_time).ToString("yyyy-MM-dd HH:mm:ss") + "'";
+					paytime = "'" + DateTime.Parse(paytime).ToString("yyyy-MM-dd HH:mm:ss") + "'";
 				}
 				else
 				{
