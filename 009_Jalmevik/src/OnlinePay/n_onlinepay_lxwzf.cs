@@ -75,7 +75,7 @@ namespace Jalmevik.OnlinePay {
 				throw new System.Exception("订单号长度超长!");
 			
 			ls_pay_type = ForestJson.GetItem(js,"PayType");
-			if(ls_order_sn.Length < 20) 
+			if(ls_pay_type == "createandpay" && ls_order_sn.Length < 20) 
 			{
 				ls_order_sn = DateTime.Now.Ticks.ToString();
 				ls_sales_date = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0,20 - ls_order_sn.Length);
