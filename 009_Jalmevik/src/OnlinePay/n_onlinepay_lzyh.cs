@@ -116,8 +116,8 @@ public class n_onlinepay_lzyh : n_onlinepay
         }
 
         ls_organ = js.GetItem("organ");
-        if (ls_organ == string.Empty) js.SetItem("organ", Options.GetString("Main", "Organ"));
-        if (ls_organ == string.Empty) js.SetItem("organ", "0000");
+        if (ls_organ == string.Empty) js.SetItem("organ", ls_organ = Options.GetString("Main", "Organ"));
+        if (ls_organ == string.Empty) js.SetItem("organ", ls_organ = "0000");
         ls_auth_code = js.GetItem("ScanPayNo");
         if (ls_auth_code != string.Empty)
             switch (ls_auth_code.Substring(0, 2))
