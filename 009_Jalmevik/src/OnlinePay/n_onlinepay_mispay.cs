@@ -16,6 +16,7 @@ public class n_onlinepay_mispay : Jalmevik.OnlinePay.n_onlinepay
         string ls_sql = String.Empty;
         g.xdic js_input = parm as g.xdic;
         g.xdic js_row = null;
+        bool lb_own = sqlca == null;
         if (sqlca == null)
         {
             
@@ -23,6 +24,8 @@ public class n_onlinepay_mispay : Jalmevik.OnlinePay.n_onlinepay
             if(this is n_onlinepay_prinelix) sqlca.Database = "db" + UnimassService<Forest.ForestServer<Server.Token>>.sys_config["corpid"];
             sqlca.Open();
         }
+        try
+        {
         ls_sql = string.Format(@"select 
 				'{0}' as corpid,
 				sys_depart.organ,
@@ -46,5 +49,10 @@ public class n_onlinepay_mispay : Jalmevik.OnlinePay.n_onlinepay
         if (js_input.GetString("money_type") == "%") js_input["nature"] = "'00','01','02'";
         js_input["ReturnCode"]="OK";
         return js_input;
+        }
+        finally
+        {
+            if (lb_own) (sqlca as IDisposable)?.Dispose();
+        }
     }
 }
