@@ -77,7 +77,7 @@ namespace Jalmevik.OnlinePay
                     hc_card.Open();
                 }
             }
-            using (hc_card)
+            using (hc_card == hc ? null : hc_card)
             {
                 lock (IsOnliePayRunning)
                 {
@@ -131,6 +131,7 @@ namespace Jalmevik.OnlinePay
                             ld_sum_pay = (row as xdic).GetDecimal("sum_pay");
                             ls_card_id = ForestJson.GetItem((xdic)row, "card_id");
                             ls_acceptid = ForestJson.GetItem((xdic)row, "acceptid");
+                            ls_card_face = ForestJson.GetItem((xdic)row, "card_face");
                             if (ls_card_id.Length == 18 && ls_card_id.StartsWith("16"))
                             {
                                 uri = Helper.createapiurlv3ex(wxid, "GetCardNum");
@@ -156,7 +157,7 @@ namespace Jalmevik.OnlinePay
                                 throw new ServerWarningException("无效的returngoods");
 
                             var select = arr_parm.Where(row1 => (row1 as xdic).GetString("card_id") == ls_card_id
-                                && (row1 as xdic).GetString("nature") == ls_nature
+                                && (row1 as xdic).GetString("region") == ls_nature
                                 && (row1 as xdic).GetString("acceptid") == ls_acceptid
                                 );
                             if (select.Count() > 1)
@@ -241,7 +242,8 @@ namespace Jalmevik.OnlinePay
                             throw new WarningException("支付失败(Result is null)!");
                         ls_sql = string.Format("update {0}.vip_orders set status=1,PROCTIME=now(),PRORESULT = '{2}' where billid='{1}';",hc_card.Database, sql_text(ls_cp), sql_text(ls_rejson));
                         lsb_sql.AppendLine(ls_sql);
-                        ls_sql = string.Format("delete from {0}.vip_bags where book_id='{1}' and card_money=0 and nature not in ('00','01','02');", hc_card.Database, ls_book_id);
+                        ls_book_id = "'" + string.Join("','",arr_parm.Select(d => sql_text((d as xdic).GetString("book_id")))) + "'";
+                        ls_sql = string.Format("delete from {0}.vip_bags where book_id in ({1}) and card_money=0 and nature not in ('00','01','02');", hc_card.Database, ls_book_id);
                         lsb_sql.AppendLine(ls_sql);
 
                         ls_sql = string.Format("select status from {0}.vip_orders where billid='{1}'", hc_card.Database, sql_text(ls_cp));
@@ -340,6 +342,8 @@ namespace Jalmevik.OnlinePay
                 }
 
 
+                using (hc_card == hc ? null : hc_card)
+                {
                 foreach (xdic item in arr_parm)
                 {
                     if (item == null)
@@ -464,6 +468,7 @@ namespace Jalmevik.OnlinePay
 
                 if (!hc_card.ExecuteSQLTransaction(lsb_sqls.ToString()))
                     throw hc_card.ex;
+                }
             }
             return jsret;
         }
@@ -481,6 +486,7 @@ namespace Jalmevik.OnlinePay
             string ls_wkps = string.Empty;
             Decimal ld_sum_price = 0.0m;
             Decimal ld_type_price = 0.0m;
+            bool lb_own = hc == null;
             if (hc == null)
             {
                 if (NoName.ModuleFileName.ToLower() == "puma")
@@ -496,7 +502,9 @@ namespace Jalmevik.OnlinePay
                     hc.Open(iniFile, "Main");
                 }
             }
-            using (hc)
+            try
+            {
+            using (lb_own ? hc : null)
             {
                 ls_wkqid = (js.GetString("coupon") == string.Empty ? js.GetString("ScanPayNo") : js.GetString("coupon"));
                 ls_sql = string.Format("select * from {0}.wkq_list where card_num='{1}'", hc.Database, sql_text(ls_wkqid));
@@ -556,7 +564,7 @@ namespace Jalmevik.OnlinePay
                                     foreach (var row in lst)
                                     {
                                         xdic_type = lst_type.FirstOrDefault(row2 => (row2.GetString("id") == row.Key.Item1)) as xdic;
-                                        if (xdic_type == null)
+                                        if (xdic_type == null || xdic_type.GetDecimal("card_money") == 0)
                                             continue;
                                         else
                                         {
@@ -651,6 +659,12 @@ namespace Jalmevik.OnlinePay
                 ret["trade_status"] = "ORDER_FAIL";
 
                 return ret;
+            }
+            }
+            finally
+            {
+                if (lb_own)
+                    hc = null;
             }
         }
     }
