@@ -35,7 +35,7 @@ namespace Jalmevik.OnlinePay
             StringBuilder sb = new StringBuilder();
             ls_billid = ForestJson.GetItem(js, "billid");   //订单编号
 
-            if (style == string.Empty) li_style = 1; else li_style = int.Parse(style);
+            if (style == string.Empty) li_style = -1; else li_style = int.Parse(style);
             if (NoName.ModuleFileName.ToLower() == "puma")
             {
 
@@ -292,7 +292,7 @@ namespace Jalmevik.OnlinePay
 
                     //-- 赠送规则调用
                     rulejs = null;
-                    sql = string.Format(@"select * from {0}.supply_info where startdate<=date_format(now(),'%Y-%m-%d') and enddate>=date_format(now(),'%Y-%m-%d') and type='卡券' and sum_sell>={1}
+                    sql = string.Format(@"select * from {0}.supply_info where startdate<=date_format(now(),'%Y-%m-%d') and enddate>=date_format(now(),'%Y-%m-%d') and type='卡券' and sum_sell<={1}
 				union all
 				select * from {0}.supply_info where startdate<=date_format(now(),'%Y-%m-%d') and enddate>=date_format(now(),'%Y-%m-%d') and type<>'卡券'
 						and (ifnull(nature,'')='' or nature like 'W:[%{2}%]' or nature like 'M:[{3},%]' or nature like 'M:[%,{3}]%' or nature like 'M:[%,{3},%]' or nature='M:[{3}]') 
@@ -360,7 +360,7 @@ namespace Jalmevik.OnlinePay
 					supply_chi.money_preold,
 					sum(case when vip_card_jns.nature='{2}' then vip_card_jns.money else 0 end) as sum_supply,
 					sum(case when vip_card_jns.nature='01' then vip_card_jns.money else 0 end) as money_pre,
-					supply_chi.money_old + sum(case when vip_card_jns.nature='{1}' then vip_card_jns.money else 0 end) as money_new,
+					supply_chi.money_old + sum(case when vip_card_jns.nature='{2}' then vip_card_jns.money else 0 end) as money_new,
 					supply_chi.money_preold + sum(case when vip_card_jns.nature='01' then vip_card_jns.money else 0 end) as money_prenew
 				from {0}.vip_card_jns vip_card_jns,{0}.supply_chi supply_chi
 				where vip_card_jns.billid='{1}'
@@ -479,7 +479,7 @@ namespace Jalmevik.OnlinePay
                             cnn.ExecuteSQL(sql);
                             so = rows[0];
                             so["PRORESULT"] = xjson.to_string(rows);
-                            so["total_amount"] = rows.Sum(row => row.GetDecimal("money"));
+                            so["total_amount"] = rows.Sum(row => row.GetDecimal("sum_pay"));
                         }
                     }
                     if (rows == null || !(rows.Count > 0))
@@ -513,6 +513,7 @@ namespace Jalmevik.OnlinePay
             xdic so = new xdic();
             string message = string.Empty;
 
+            bool lb_own = hc == null;
             if (hc == null)
             {
                 if (NoName.ModuleFileName.ToLower() == "puma")
@@ -528,13 +529,15 @@ namespace Jalmevik.OnlinePay
                     hc.Open(iniFile, "Main");
                 }
             }
-            using (hc)
+            IForestConnection wkq = hc;
+            if (lb_own) hc = null;
+            using (lb_own ? wkq : null)
             {
                 billid = js.GetString("billid");
 
                 sql = string.Format(@"select * from {0}.account_wkq where card_num='{1}' and billid='{2}' and state=-1",
-                    hc.Database, SqlText(js.GetString("card_id")), SqlText(js.GetString("billid")));
-                List<xdic> list = hc.GetSQLJSon(sql);
+                    wkq.Database, SqlText(js.GetString("card_id")), SqlText(js.GetString("billid")));
+                List<xdic> list = wkq.GetSQLJSon(sql);
                 if (list != null && list.Count > 0)
                 {
                     so = list[0];
