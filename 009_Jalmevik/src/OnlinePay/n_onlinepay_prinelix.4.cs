@@ -115,6 +115,7 @@ namespace Jalmevik.OnlinePay
 					vip_customers.id_card,
 					vip_customers.sex,
 					vip_customers.mobile,
+					vip_cards.card_id,
 					vip_cards.state
 				from vip_cards,vip_customers
 				where vip_customers.openid='{0}' and vip_cards.customer_id=vip_customers.id 
@@ -126,7 +127,7 @@ namespace Jalmevik.OnlinePay
 				    	dic = list[0];
 				    	ls_card_id = dic.GetString("card_id");
 				    	if(dic.GetString("state") != "正常"){
-				    		ls_sql = string.Format("update vip_cards set state='正常' where card_face='{0}'",ls_card_id);
+				    		ls_sql = string.Format("update vip_cards set state='正常' where card_id='{0}'",ls_card_id);
 				    		if(conn.ExecuteTransaction(ls_sql) < 0) throw new ServerWarningException("用户当前状态为"+dic.GetString("state"));
 				    		goto lb_go;
 				    	}else if(ab_multiple){
@@ -150,7 +151,8 @@ namespace Jalmevik.OnlinePay
 						vip_customers.name,
 						vip_customers.id_card,
 						vip_customers.sex,
-						vip_customers.mobile
+						vip_customers.mobile,
+						vip_cards.card_id
 					from vip_cards,vip_customers
 					where vip_customers.id='{0}' and vip_cards.customer_id=vip_customers.id			
 					           and vip_cards.card_type in ('01','03')
@@ -166,7 +168,7 @@ namespace Jalmevik.OnlinePay
 								goto lb_go;
 					    	}
 					    	if(dic.GetString("state") != "正常"){
-					    		ls_sql = string.Format("update vip_cards set state='正常' where card_face='{0}'",ls_card_id);
+					    		ls_sql = string.Format("update vip_cards set state='正常' where card_id='{0}'",ls_card_id);
 					    		if(conn.ExecuteTransaction(ls_sql) < 0) throw new ServerWarningException("用户已注册有会员卡!");
 					    		goto lb_go;
 					    	}
@@ -444,7 +446,7 @@ namespace Jalmevik.OnlinePay
 				
 				try{
 					ls_sql = string.Format(@"update vip_customers set openid='{1}' where id='{0}' and ifnull(openid,'')='';",SqlText(dic2.GetString("customer_id")),SqlText(dic.GetString("openid")));
-					ls_sql += string.Format(@"call up_auto_integral('{0}','微信绑定送积分',-1);",SqlText(dic.GetString("card_id")));
+					ls_sql += string.Format(@"call up_auto_integral('{0}','微信绑定送积分',-1);",SqlText(dic2.GetString("card_id")));
 					conn.ExecuteSQL(ls_sql);
 				}catch{}
 				return dic2;
