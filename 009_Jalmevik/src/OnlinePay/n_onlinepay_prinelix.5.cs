@@ -254,7 +254,7 @@ select max(card_face) as card_face from {0}.vip_issue_dts where card_face like '
 						{
 							if(card_len<5) throw new ServerWarningException("未正确配置会员卡面长度,暂不能使用此功能!");
 							
-							maxface = (int.Parse(maxface)+1).ToString().PadLeft(card_len,'0');
+							maxface = (long.Parse(maxface)+1).ToString().PadLeft(card_len,'0');
 							row["card_face"] = maxface;
 							ls_card_face = maxface;
 							
