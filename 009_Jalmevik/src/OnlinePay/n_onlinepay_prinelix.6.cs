@@ -204,8 +204,11 @@ namespace Jalmevik.OnlinePay
 					+ "'";
 				if (__vip_orders != null && __vip_orders.Count > 0)
 				{
-					ls_payment = "'" + string.Join("','", __vip_orders.Select(row => sql_text(row.GetString("kd"))))
-						+ "'";
+					lock (__vip_orders)
+					{
+						ls_payment = "'" + string.Join("','", __vip_orders.Select(row => sql_text(row.GetString("kd"))))
+							+ "'";
+					}
 					ls_supply_fath_id = ls_supply_fath_id + "," + ls_payment;
 				}
 				// Grouping by payment gives one pass per kind; la_temp picks the rows for that
@@ -219,7 +222,10 @@ namespace Jalmevik.OnlinePay
 						case "提货卡":
 							ldata_vip = new List<object>();
 							ldata_vip.AddRange(la_temp);
-							ldata_vip.AddRange(__vip_orders);
+							lock (__vip_orders)
+							{
+								ldata_vip.AddRange(__vip_orders);
+							}
 							// Pending __vip_orders are added to this call's card rows. Any row
 							// left from a failed call is therefore staged again in account_card
 							// and posted together with the new ones.
@@ -285,7 +291,7 @@ namespace Jalmevik.OnlinePay
 										rs["card_money"] = 0;
 										ls_sql = string.Format("update {0}.vip_bags set moditime=now() where book_id='{1}' and nature='{2}';", sqlca.Database, sql_text(rs["book_id"]), sql_text(rs["nature"]));
 										sb.AppendLine(ls_sql);
-										ls_sql = ForestJson.to_sql(rs, sqlca.Database + ".vip_bags", "replace", "book_id,nature,nature_name,unit,card_money");
+										ls_sql = ForestJson.to_sql(rs, sqlca.Database + ".vip_bags", "replace", "book_id,nature,nature_name,unit,card_money,acceptid");
 										sb.AppendLine(ls_sql);
 									}
 								}
@@ -340,9 +346,9 @@ namespace Jalmevik.OnlinePay
 									continue;
 								lass.Add(rs.GetString("kd"));
 							}
-							// From here on the kd list holds only points keys, and the voucher and
-							// coupon passes that follow use that list as well.
-							ls_supply_fath_id = "'" + string.Join("','", lass.Select(row => sql_text(row))) + "'";
+							// This kd list holds only points keys and is used by the points
+							// updates below.
+							string ls_integral_kd = "'" + string.Join("','", lass.Select(row => sql_text(row))) + "'";
 							foreach (xdic rs in ldata_vip)
 							{
 								// A points row whose kd is already in account_integral is skipped,
@@ -368,11 +374,11 @@ namespace Jalmevik.OnlinePay
 							ls_sql = ForestJson.to_sql(ldata_vip, sqlca.Database + ".account_integral", "replace", "busdate,book_id,card_id,card_face,organ,depart,orderid,billid,resume,sum_price,integral,state,posid,receid,receipt,organ_code,kd");
 							ls_sql = string.Format(@"update {0}.account_integral inner join {0}.vip_cards vip_cards on vip_cards.card_face={0}.account_integral.card_face
 									set {0}.account_integral.card_id=vip_cards.card_id
-								where {0}.account_integral.kd in ({1}) and {0}.account_integral.card_id='';", sqlca.Database, ls_supply_fath_id);
+								where {0}.account_integral.kd in ({1}) and {0}.account_integral.card_id='';", sqlca.Database, ls_integral_kd);
 							sb.AppendLine(ls_sql);
 							ls_sql = string.Format(@"update {0}.account_integral inner join {0}.vip_cards vip_cards on vip_cards.card_id={0}.account_integral.card_id
 									set {0}.account_integral.book_id=vip_cards.book_id 
-								where {0}.account_integral.kd in ({1}) and {0}.account_integral.book_id='';", sqlca.Database, ls_supply_fath_id);
+								where {0}.account_integral.kd in ({1}) and {0}.account_integral.book_id='';", sqlca.Database, ls_integral_kd);
 							sb.AppendLine(ls_sql);
 							break;
 						case "微卡券":
