@@ -93,7 +93,7 @@ namespace Jalmevik.OnlinePay
 	wkq_rule.remark,
 	wkq_type.sum_sell,
 	concat(date_format(wkq_rule.startdate,'%Y-%m-%d '),ifnull(wkq_rule.starttime,'')) as startdate,
-	concat(date_format(wkq_rule.startdate,'%Y-%m-%d '),(case when ifnull(wkq_rule.endtime,'')='' then '23:59' else wkq_rule.endtime end)) as enddate,
+	concat(date_format(wkq_rule.enddate,'%Y-%m-%d '),(case when ifnull(wkq_rule.endtime,'')='' then '23:59' else wkq_rule.endtime end)) as enddate,
 	0 as num,
 	wkq_rule.amount - ifnull((select count(wkq_list.card_num) from wkq_list where wkq_list.reqid=wkq_rule.billid and wkq_list.card_type=wkq_rule.code),0) as avail_qty,
 	wkq_rule.type,
@@ -190,7 +190,7 @@ where
 	wkq_rule.remark,
 	wkq_type.sum_sell,
 	concat(date_format(wkq_rule.startdate,'%Y-%m-%d '),ifnull(wkq_rule.starttime,'')) as startdate,
-	concat(date_format(wkq_rule.startdate,'%Y-%m-%d '),(case when ifnull(wkq_rule.endtime,'')='' then '23:59' else wkq_rule.endtime end)) as enddate,
+	concat(date_format(wkq_rule.enddate,'%Y-%m-%d '),(case when ifnull(wkq_rule.endtime,'')='' then '23:59' else wkq_rule.endtime end)) as enddate,
 	0 as num,
 	wkq_rule.amount - ifnull((select count(wkq_list.card_num) from wkq_list where wkq_list.reqid=wkq_rule.billid and wkq_list.card_type=wkq_rule.code),0) as avail_qty,
 	wkq_rule.type,
@@ -238,7 +238,7 @@ where wkq_rule.billid='{0}'
                 r["num"] = int.Parse(ls_num);
             }
 
-            prm["data"] = list == null ? null : list.First();
+            prm["data"] = list == null ? null : list.FirstOrDefault();
 
             return prm;
         }
