@@ -373,7 +373,7 @@ select
                         js["card_money"] = page_rows.Sum(row => "00,01,02".Contains(row.GetString("nature")) ? row.GetDecimal("card_money") : 0);
                         js["card_all"] = js["card_money"];
                         js["card_pre"] = page_rows.Sum(row => row.GetString("nature") == "05" ? row.GetDecimal("card_money") : 0);
-                        js["card_fqdz"] = page_rows.Sum(row => row.GetString("nature") == "09" && row.GetDateTime("enddate") >= DateTime.Today ? row.GetDecimal("card_money") : 0);
+                        js["card_fqdz"] = page_rows.Sum(row => row.GetString("nature") == "09" && (row["losedate"] == null || row.GetDateTime("losedate") >= DateTime.Today) ? row.GetDecimal("card_money") : 0);
                         js["cashstore"] = page_rows.Sum(row => row.GetString("nature") == "02" ? row.GetDecimal("card_money") : 0);
                         js["vip_bags"] = page_rows;
                         js["vip_hyfl"] = page_rows.FindAll(row => row.GetString("nature") == "05");
