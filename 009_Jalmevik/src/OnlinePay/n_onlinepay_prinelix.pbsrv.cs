@@ -332,9 +332,13 @@ group by
 				order by account_integral.nd desc limit {2},{3}", EscapeSqlValue(js.GetString("card_face")), lastid, page * pagesize, pagesize);
             if (null == sqlconn)
             {
-                sqlconn = new SQLDbConnection();
-                sqlconn.Database = "db" + corpid;
-                sqlconn.Open();
+                using (var sqlcn = new SQLDbConnection())
+                {
+                    sqlcn.Database = "db" + corpid;
+                    sqlcn.Certificate = AppSecrect;
+                    sqlcn.Open();
+                    return sqlcn.GetSQLJSon(sql);
+                }
             }
             var items = sqlconn.GetSQLJSon(sql);
             return items;
