@@ -120,7 +120,7 @@ namespace Jalmevik.OnlinePay {
 		} 
 
 		//line:35
-		if (ls_order.Length < 10)
+		if (ls_order.Length < 10 && ls_func != "query" && ls_func != "refresh" && ls_func != "close" && ls_func != "cancel")
 		{
 			ls_order = DateTime.Now.Ticks.ToString();
 			//line:36
