@@ -77,7 +77,7 @@ namespace Jalmevik.OnlinePay
 					js["cur_pay"] = js["Total"];
 				}
 			}
-			if (order_sn.Length < 10)
+			if (order_sn.Length < 10 && Func == "createandpay")
 			{
 				order_sn_5 = DateTime.Now.Ticks.ToString();
 				// Pads a short order number up to 20 characters: with a 19-digit tick count only
@@ -271,7 +271,7 @@ namespace Jalmevik.OnlinePay
 			Result = t.GetString("result_code").ToUpper();
 			// For a query, result_code 000000 only means the query succeeded; the trade state
 			// itself comes from trans_stat.
-			if (Func == "query" && Result == "000000")
+			if ((Func == "query" || Func == "refresh") && Result == "000000")
 			{
 				Result = t.GetString("trans_stat");
 			}
