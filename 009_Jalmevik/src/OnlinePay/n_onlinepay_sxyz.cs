@@ -93,7 +93,7 @@ namespace Jalmevik.OnlinePay
 			}
 			js["SaleMoney"] = js.ContainsKey("cur_pay")? js["cur_pay"] : ls_sale_money;
 
-			if (loc_billid.Length < 10)
+			if (loc_billid.Length < 10 && func == "createandpay")
 			{
 				loc_billid = DateTime.Now.Ticks.ToString();
 				string hd = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - loc_billid.Length);
