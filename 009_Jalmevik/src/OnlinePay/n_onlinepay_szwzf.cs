@@ -102,7 +102,7 @@ namespace Jalmevik.OnlinePay
             trans_bllid = ForestJson.GetItem(input_pmt, "order_sn");
             if (trans_bllid.Length > 20) throw new Exception("订单号长度超长!");
             trans_type = ForestJson.GetItem(input_pmt, "PayType");
-            if (trans_bllid.Length < 20)
+            if (trans_bllid.Length < 20 && trans_type == "createandpay")
             {
                 trans_bllid = DateTime.Now.Ticks.ToString();
                 ls = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - trans_bllid.Length);
