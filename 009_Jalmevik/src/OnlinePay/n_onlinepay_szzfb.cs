@@ -59,7 +59,7 @@ namespace Jalmevik.OnlinePay
             if (ls_out_trade_no.Length > 20) throw new Exception("订单号长度超长!");
             if (ls_out_trade_no.Length < 20)
             {
-                ls_random = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - ls_out_trade_no.Length);
+                ls_random = DateTime.Now.ToString("yyyyMMddHHmmssffffff").Substring(0, 20 - ls_out_trade_no.Length);
                 ls_out_trade_no = ls_random + ls_out_trade_no;
                 ForestJson.SetItem(js_session, "out_trade_no", ls_out_trade_no);
             }
