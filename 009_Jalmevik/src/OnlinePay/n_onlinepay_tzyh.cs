@@ -587,7 +587,7 @@ namespace Jalmevik.OnlinePay
 
                 ls_req = g.xjson.to_string(rq);
                 result = __post.Invoke(sobj, new object[] { ls_url, ls_app_key, randomSec, ls_req, ls_public_key, ls_pri_key, ls_value1 }) as string;
-
+                if (c.GetString("func") == "return") return result;
             }
             ls_url = c.GetString("url");
             ls_req = g.xjson.to_string(rq);
