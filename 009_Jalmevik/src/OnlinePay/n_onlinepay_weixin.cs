@@ -102,7 +102,7 @@ namespace Jalmevik.OnlinePay
             }
 
             s_organ = ForestJson.GetItem(js, "organ");
-            if (s_organ == string.Empty && Options != null) { ForestJson.SetItem(js, "organ", Options.GetString("Main", "Organ")); }
+            if (s_organ == string.Empty && Options != null) { s_organ = Options.GetString("Main", "Organ"); ForestJson.SetItem(js, "organ", s_organ); }
             if (s_organ == string.Empty) ForestJson.SetItem(js, "organ", "0000");
 
             ls_scan_pay_no = ForestJson.GetItem(js, "ScanPayNo");
@@ -185,7 +185,7 @@ namespace Jalmevik.OnlinePay
             js_param["sub_appid\u00A0"] = "";
             js_param["attach"] = "";
             js_param["need_receipt"] = "false";
-            js_param["total_fee"] = (int)(ln_amount * 100);
+            js_param["total_fee"] = (int)Math.Round(ln_amount * 100);
             js_param["mch_create_ip"] = "255.255.255.255";
             js_param["auth_code"] = ForestJson.GetItem(js, "ScanPayNo");
             js_param["device_location"] = "";
