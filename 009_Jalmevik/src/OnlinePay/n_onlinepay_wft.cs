@@ -187,6 +187,11 @@ namespace Jalmevik.OnlinePay
                     str5 = "unified.trade.query";
                     break;
 
+                case "return_query":
+                    needslice = "service,version,charset,sign_type,mch_id,out_trade_no,transaction_id,out_refund_no,refund_id,nonce_str,sign";
+                    str5 = "unified.trade.refundquery";
+                    break;
+
                 case "cancel":
                     needslice = "service,version,charset,sign_type,mch_id,out_trade_no,nonce_str,sign";
                     str5 = "unified.micropay.reverse";
@@ -399,6 +404,7 @@ namespace Jalmevik.OnlinePay
             }
             if (checkResult)
             {
+                dic["Status"] = "01";
                 // need_query Y forces result_code 1, so the outcome falls to WAIT below rather
                 // than failure.
                 if (dic.GetString("need_query") == "Y")
@@ -512,7 +518,7 @@ namespace Jalmevik.OnlinePay
 
         /// <summary>
         /// A query reuses OnlinePay with the bill id as the order number. return_query is kept as
-        /// Func, but it matches no case in the function switch.
+        /// Func and runs a refund query.
         /// </summary>
         public override object GetOnlinePayResult(xdic js)
         {
