@@ -524,7 +524,8 @@ namespace Jalmevik.OnlinePay
             }
 
             rs["retcode"] = ls_order_status;
-            ls_return_msg = rqSign.GetString("message");
+            ls_return_msg = rs.GetString("return_msg");
+            if (ls_return_msg == string.Empty) ls_return_msg = rs.GetString("err_msg");
             rs["Message"] = ls_return_msg;
             rs["sub_msg"] = ls_return_msg;
             rs["PayMent"] = ls_PayMent;
