@@ -67,8 +67,8 @@ namespace Jalmevik.OnlinePay
             Func = Jalmevik.Forest.ForestJson.GetItem(js, (string)"Func");
             if (Func == string.Empty)
                 Func = Jalmevik.Forest.ForestJson.GetItem(js, (string)"PayType");
-            // Falls back through total_fee, SaleMoney, pay_total and Total, stopping at the first
-            // that is not empty.
+            // Falls back through total_fee, SaleMoney, pay_total, Total and the amount read above,
+            // stopping at the first that is not empty.
             if (js.GetDecimal("cur_pay") <= 0)
             {
                 js["cur_pay"] = js["total_fee"];
@@ -78,6 +78,8 @@ namespace Jalmevik.OnlinePay
                     js["cur_pay"] = js["pay_total"];
                 if (Jalmevik.Forest.ForestJson.GetItem(js, "cur_pay") == string.Empty)
                     js["cur_pay"] = js["Total"];
+                if (Jalmevik.Forest.ForestJson.GetItem(js, "cur_pay") == string.Empty)
+                    js["cur_pay"] = SaleMoney;
             }
             // If cur_pay is absent, the amount read earlier from SaleMoney or sum_pay is kept.
             js["SaleMoney"] = js.ContainsKey("cur_pay") ? js["cur_pay"] : SaleMoney;
