@@ -621,9 +621,9 @@ namespace Jalmevik.OnlinePay
                         dw_1["order_status"] = "SUCCESS";
                         dw_1["trade_status"] = "TRADE_SUCCESS";
                         dw_1["total_amount"] = ls_total;
-                        // A successful payment forces txnSta 03, so the second mapping below also
-                        // reports OK.
-                        dw_1["txnSta"] = Func == "createandpay" ? "03" : dw_1.GetString("txnSta");
+                        // A successful payment forces the paid txnSta (01 for digital currency, 03
+                        // otherwise), so the second mapping below also reports OK.
+                        dw_1["txnSta"] = Func == "createandpay" ? (PayMent == "数币" ? "01" : "03") : dw_1.GetString("txnSta");
                         dw_1["SaleMoney"] = ls_total;
                         break;
                     case "9997":
