@@ -307,7 +307,7 @@ namespace Jalmevik.OnlinePay
             xstr = g.xjson.to_string(j);
             // The body is signed as the exact string that is sent, so j must not change after this
             // point.
-            signstr = GenerateSign(xstr, par.GetString("AppSecret"), AppID, nonce);
+            signstr = GenerateSign(xstr, AppSecret, AppID, nonce);
             xdic head = new xdic();
             head.Add("Authorization", signstr);
 
@@ -378,7 +378,7 @@ namespace Jalmevik.OnlinePay
             {
                 ls_state = "USERPAYING";
             }
-            else if (desc == "query" && ls_state == "00")
+            else if ((desc == "query" || desc == "refresh") && ls_state == "00")
             {
                 ls_state = head.GetString("orderStatus") == string.Empty ? head.GetString("queryResCode") : head.GetString("orderStatus");
             }
