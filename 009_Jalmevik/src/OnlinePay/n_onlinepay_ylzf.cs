@@ -156,6 +156,7 @@ namespace Jalmevik.OnlinePay
                     ls_parameters= "version,service,total_fee,external_num,dynamic_type,merchant_num,terminal_unique_no,cashier_num,check_code,client_type";
                     as_msg = "unipay.acquire.refund";
                     break;
+                case "return_query":
                 case "query":
                     ls_parameters = "version,service,merchant_num,trace_num,external_num";
                     as_msg = "unipay.acquire.query";
@@ -164,8 +165,8 @@ namespace Jalmevik.OnlinePay
             }
             js["version"] = "2.0";
             js["service"] = as_msg;
-            // total_fee is taken from sum_pay when present, else from SaleMoney.
-            js["total_fee"] = js.ContainsKey("sum_pay") ? js.GetDecimal("sum_pay") : js.GetDecimal("SaleMoney");
+            // total_fee is taken from SaleMoney when it is numeric, else from sum_pay.
+            js["total_fee"] = js.GetItem("SaleMoney").IsNumber() ? js.GetDecimal("SaleMoney") : js.GetDecimal("sum_pay");
             js["dynamic_id"] = js["ScanPayNo"];
             js["external_num"] = _billid;
             js["merchant_num"] = merchant_num;
@@ -191,10 +192,10 @@ namespace Jalmevik.OnlinePay
                 if (js.GetString(key) == string.Empty) continue;
                 if (key == "goods_detail" && js[key] != null)
                 {
-                    // goods_detail is sent as JSON with & and = removed from the posted copy only,
-                    // while the signature uses the full JSON.
+                    // goods_detail is sent as JSON with & and = removed, in both the posted copy
+                    // and the signed text.
                     ls_posturl += key + "=" + global::g.xjson.to_string(js[key]).Replace("&","").Replace("=","").urlencode();
-                    ls_parameters += key + "=" + global::g.xjson.to_string(js[key]);
+                    ls_parameters += key + "=" + global::g.xjson.to_string(js[key]).Replace("&","").Replace("=","");
                 }
                 else
                 {
@@ -377,7 +378,7 @@ namespace Jalmevik.OnlinePay
         public override object OnlinePay(xdic js)
         {
             js.SetItem("pay_type", "2");
-            js.SetItem("Total", js.GetItem("total_fee"));
+            if (js.GetItem("SaleMoney") == string.Empty) js.SetItem("SaleMoney", js.GetItem("total_fee"));
             js.SetItem("ScanPayNo", js.GetItem("dynamic_id"));
             js.SetItem("order_sn", js.GetItem("billid"));
             xdic ds = base.OnlinePay(js) as xdic;
