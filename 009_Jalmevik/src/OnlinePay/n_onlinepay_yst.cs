@@ -152,7 +152,7 @@ namespace Jalmevik.OnlinePay
                     lstr_jsonAPI = "unitive_revoke_request";
                     break;
                 case "return":
-                    lls_parameters = "request_type,pos_no,req_seq,trans_seq,refund_fee,channol,ori_seg,reason";
+                    lls_parameters = "request_type,pos_no,req_seq,trans_seq,refund_fee,channel,ori_seq,reason";
                     lstr_jsonAPI = "unitive_refund_request";
                     break;
                 case "return_query":
@@ -198,6 +198,7 @@ namespace Jalmevik.OnlinePay
             ldic_parms["business_type"] = "";
             ldic_parms["ori_seq"] = js["order_sn"];
             ldic_parms["account"] = cusid;
+            ldic_parms["channel"] = js["channel"];
 
 
             lls_parameters = "," + lls_parameters.ToLower() + ",";
