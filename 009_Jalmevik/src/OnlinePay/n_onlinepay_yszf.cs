@@ -620,7 +620,9 @@ namespace Jalmevik.OnlinePay
                 catch
                 {
                     privateKey1 = null;
+                    throw;
                 }
+                if (privateKey1 == null) throw new ServerWarningException("私钥加载失败!");
             }
 
 
