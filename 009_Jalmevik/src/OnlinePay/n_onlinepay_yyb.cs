@@ -110,11 +110,12 @@ namespace Jalmevik.OnlinePay
 
             // 取组织号
             lsorgan = ForestJson.GetItem(js, "organ");
-            // The organ fallback is written to js, but lsorgan stays empty. The "0000" check below
-            // therefore always fires when organ was empty and overwrites the configured value.
+            // The organ fallback is written to js and lsorgan. The "0000" check below only fires
+            // when no organ is configured either.
             if (lsorgan == string.Empty)
             {
-                ForestJson.SetItem(js, "organ", Options.GetString("Main", "Organ"));
+                lsorgan = Options.GetString("Main", "Organ");
+                ForestJson.SetItem(js, "organ", lsorgan);
             }
 
             //"0000"无效代码
@@ -146,8 +147,8 @@ namespace Jalmevik.OnlinePay
                     if (lsSumPay == string.Empty || !base_function.IsNumber(lsSumPay))
                         throw new Exception("微支付不允许空刷！");
 
-                    // Only createandpay checks the amount. Query and cancel still reach
-                    // decimal.Parse(lsSumPay) below, so they need a numeric amount too.
+                    // Only createandpay checks the amount. Query and cancel may run without a
+                    // numeric amount; txamt is then 0.
                     lfModifyMoney = double.Parse(lsSumPay);
                     if (lfModifyMoney <= 0)
                         throw new Exception("收银金额错误！");
@@ -174,7 +175,7 @@ namespace Jalmevik.OnlinePay
             js["auth_code"] = js["ScanPayNo"];
             js["trandt"] = DateTime.Now.ToString("yyyyMMdd");
             // Amount in cents, e.g. 12.34 becomes 1234.00.
-            js["txamt"] = decimal.Parse(lsSumPay) * 100;
+            js["txamt"] = base_function.IsNumber(lsSumPay) ? decimal.Parse(lsSumPay) * 100 : 0m;
             js["third_type"] = "09";
             js["remark"] = lsSubject;
             js["callback"] = "";
