@@ -153,7 +153,9 @@ namespace Jalmevik.OnlinePay
                     lls_parameters = "merno={merno}&orderNo={orderNo}";
                     lstr_jsonAPI = "https://www.uutianfu.com/proxy/third/cancel";
                     break;
+                case "return_query":
                 case "query":
+                    lstr_busType = "query";
                     lls_parameters = "merno={merno}&orderNo={orderno}";
                     lstr_jsonAPI = "https://www.uutianfu.com/proxy/third/query";
                     break;
