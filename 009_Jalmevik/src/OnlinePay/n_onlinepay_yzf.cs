@@ -229,6 +229,7 @@ namespace Jalmevik.OnlinePay
                                             returndata["order_status"] = "FAIL";
                                             returndata["order_status"] = "ORDER_FAIL";
                                             returndata["trade_status"] = "TRADE_CLOSED";
+                                            returndata["pay_status"] = "FAIL";
                                             ldata["result_message"] = "订单已撤销";
                                         }
                                     }
@@ -249,6 +250,7 @@ namespace Jalmevik.OnlinePay
                                 returndata["order_status"] = "FAIL";
                                 returndata["order_status"] = _func == "createandpay" ? "ORDER_FAIL" : "FAIL";
                                 returndata["trade_status"] = "TRADE_CLOSED";
+                                returndata["pay_status"] = "FAIL";
                                 ldata["result_message"] = "订单已撤销";
                                 break;
                             //其他状态
@@ -257,6 +259,7 @@ namespace Jalmevik.OnlinePay
                                 returndata["code"] = "FAIL";
                                 returndata["order_status"] = _func == "createandpay" ? "ORDER_FAIL" : "FAIL";
                                 returndata["trade_status"] = "ORDER_FAIL";
+                                returndata["pay_status"] = "FAIL";
                                 break;
                         }
                         break;
@@ -264,6 +267,7 @@ namespace Jalmevik.OnlinePay
                     // so the caller keeps polling rather than treating it as final.
                     case "0":
                     case "false":
+                        returndata["pay_status"] = "FAIL";
                         if (_func == "query")
                         {
                             returndata["code"] = "FAIL";
@@ -277,6 +281,7 @@ namespace Jalmevik.OnlinePay
                         }
                         break;
                     default:
+                        returndata["pay_status"] = "FAIL";
                         returndata["order_status"] = _func == "createandpay" ? "ORDER_FAIL" : "FAIL";
                         returndata["trade_status"] = "WAIT_BUYER_PAY";
                         break;
