@@ -71,7 +71,8 @@ namespace Jalmevik.OnlinePay {
 			}
 			busdate = ForestJson.GetItem(js, "organ");
 			if (busdate == string.Empty && Options != null) {
-				ForestJson.SetItem(js, "organ", Options.GetString("Main", "Organ"));
+				busdate = Options.GetString("Main", "Organ");
+				ForestJson.SetItem(js, "organ", busdate);
 			}
 			if (busdate == string.Empty) ForestJson.SetItem(js, "organ", "0000");
 
@@ -114,6 +115,7 @@ namespace Jalmevik.OnlinePay {
 				case "reconciliation":
 					rq = ForestJson.GetItem(js, "busdate");
 					if (!base_function.IsDateTime(rq)) throw (new ServerWarningException("查询日期无效"));
+					keys = "corpcode,method,date,bcode";
 					jn["method"] = "bill.list";
 					jn["date"] = rq;
 					jn["bcode"] = js.GetString("appid");
@@ -130,6 +132,7 @@ namespace Jalmevik.OnlinePay {
 				// suffix removed.
 				pay["ScanPayNo"] = js.GetString("ScanPayNo").Substring(js.GetString("ScanPayNo").Length - 2) + "1234567890123456";
 				pay["billid"] = js.GetString("ScanPayNo").Substring(0, js.GetString("ScanPayNo").Length - 2);
+				pay["order_sn"] = pay["billid"];
 				pay["Func"] = "return_view";
 				// This recursive call runs the "return_view" branch, which never reaches this
 				// refund path again. The refund only goes ahead if the query reports SUCCESS.
@@ -400,8 +403,8 @@ namespace Jalmevik.OnlinePay {
 				// order_sn has those two characters removed.
 				switch (xapi.right(order_sn, 2)) {
 					case "28": payment = "支付宝"; break;
-					case "10": case "12": case "13": case "14": payment = "微支付"; break;
-					default: break;
+					case "10": case "11": case "12": case "13": case "14": case "15": payment = "微支付"; break;
+					default: payment = string.Empty; break;
 				}
 				xdic dic1 = new xdic();
 				dic1["busdate"] = xdicoj["busdate"];
