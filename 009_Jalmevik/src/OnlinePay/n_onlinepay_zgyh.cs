@@ -191,6 +191,7 @@ namespace Jalmevik.OnlinePay
                     break;
 
                 case "query":
+                case "return_query":
                     //orderNo	系统流水号	String(20)	O
                     //outOrderNo	商户订单号	String(20)	M
                     ls_fields = "mchntNo,orderNo,outOrderNo,keyIdx,sign";
@@ -198,11 +199,15 @@ namespace Jalmevik.OnlinePay
                     break;
 
                 case "cancel"://取消
+                    if (base_function.IsNumber(ForestJson.GetItem(js, "cur_pay")))
+                        ldbl_total = double.Parse(ForestJson.GetItem(js, "cur_pay"));
                     ls_fields = "mchntNo,orderNo,refundAmt,keyIdx,sign";
                     ls_pubfunc_method = "/zpayapsp/api/trans/refund";
                     break;
 
                 case "return":
+                    if (base_function.IsNumber(ForestJson.GetItem(js, "cur_pay")))
+                        ldbl_total = double.Parse(ForestJson.GetItem(js, "cur_pay"));
                     ls_fields = "mchntNo,orderNo,refundAmt,keyIdx,sign";
                     ls_pubfunc_method = "/zpayapsp/api/trans/refund";
                     break;
@@ -215,13 +220,13 @@ namespace Jalmevik.OnlinePay
             xdic js_new = new xdic();
             js_new["mchntNo"] = mchntNo;
             js_new["authCode"] = RSAEncrypt(js.GetString("ScanPayNo"), publicKey, false);
-            js_new["transAmt"] = (int)(ldbl_total * 100);
+            js_new["transAmt"] = (int)Math.Round(ldbl_total * 100);
             js_new["orderSrc"] = 7;
             js_new["outOrderNo"] = ls_orderno;
             js_new["businessNo"] = "";
             js_new["terminalId"] = js["posid"];
             js_new["keyIdx"] = keyIdx;
-            js_new["refundAmt"] = (int)(ldbl_total * 100);
+            js_new["refundAmt"] = (int)Math.Round(ldbl_total * 100);
 
             var keys = new List<string>(((Dictionary<string, object>)js_new).Keys);
             keys.Sort();
@@ -345,6 +350,7 @@ namespace Jalmevik.OnlinePay
                         break;
                     case "1":
                     case "6":
+                        code = "WAIT";
                         js_new["code"] = "WAIT_BUYER_PAY";
                         js_new["order_status"] = "TRADE_SUCCESS";
                         js_new["trade_status"] = "WAIT_BUYER_PAY";
