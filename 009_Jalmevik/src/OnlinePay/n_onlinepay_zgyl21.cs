@@ -112,6 +112,7 @@ namespace Jalmevik.OnlinePay
             if (ls_organiz_no == string.Empty && Options != null)
             {
                 ForestJson.SetItem(js, "organ", Options.GetString("Main", "Organ"));
+                ls_organiz_no = ForestJson.GetItem(js, "organ");
             }
             if (ls_organiz_no == string.Empty)
                 ForestJson.SetItem(js, "organ", "0000");
@@ -227,7 +228,7 @@ namespace Jalmevik.OnlinePay
             ld_data["sign"] = "";
             ld_data["payment"] = "";
             ld_data["merchantNo"] = "";
-            ld_data["outTradeNo"] = "";
+            ld_data["outTradeNo"] = js["order_sn"];
             ld_data["outChannelNo"] = "";
 
             ld_data["systemCode"] = "";
@@ -240,20 +241,20 @@ namespace Jalmevik.OnlinePay
             // loginNo, refundNo and refundAmount survive only for operations whose field list
             // names them. Each also needs a non-empty value.
             ld_data["loginNo"] = inParams["merchantLoginNo"];
-            ld_data["outTradeNo"] = "";
+            ld_data["outTradeNo"] = js["order_sn"];
             ld_data["outChannelNo"] = "";
             ld_data["refundNo"] = js["ScanPayNo"];
             ld_data["refundAmount"] = js["cur_pay"];
             ld_data["outRefundNo"] = "";
 
-            ld_data["systemCode"] = "";
+            ld_data["systemCode"] = inParams["systemCode"];
             ld_data["version"] = "";
             ld_data["reqtime"] = "";
             ld_data["rancode"] = "";
             ld_data["sign"] = "";
-            ld_data["payment"] = "";
-            ld_data["merchantNo"] = "";
-            ld_data["refundNo"] = "";
+            ld_data["payment"] = inParams["payment"];
+            ld_data["merchantNo"] = inParams["merchantNo"];
+            ld_data["refundNo"] = js["ScanPayNo"];
             ld_data["outRefundNo"] = "";
 
 
