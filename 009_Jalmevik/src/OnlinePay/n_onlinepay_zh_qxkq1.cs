@@ -30,6 +30,8 @@ namespace Jalmevik.OnlinePay
                 conn = __sqlca;
                 conn.Certificate = AppSecrect;
             }
+            try
+            {
             if (parm == null) throw new ServerWarningException("参数错误！");
             if (parm.GetString("card_face") == string.Empty && parm.GetString("depart") == string.Empty) throw new ServerWarningException("参数错误！");
             if (parm.ContainsKey("startdate") && parm.GetString("startdate").IsDateTime()) where_string += string.Format(" and vip_card_jns.busdate>='{0}' ", parm.GetString("startdate"));
@@ -86,6 +88,11 @@ from {0}.vip_card_jns vip_card_jns where card_id<>'' {1} order by busdate desc l
             parm["Result"] = ds;
 
             return parm;
+            }
+            finally
+            {
+                if (__sqlca == null) conn.Dispose();
+            }
         }
 
         public override object BrowserVipReceiptList(IForestConnection __sqlca, object as_parm)
@@ -108,6 +115,8 @@ from {0}.vip_card_jns vip_card_jns where card_id<>'' {1} order by busdate desc l
                 conn = __sqlca;
             }
 
+            try
+            {
             if (parm == null) throw new ServerWarningException("参数错误！");
             if (parm.GetString("card_face") == string.Empty && parm.GetString("depart") == string.Empty) throw new ServerWarningException("参数错误！");
             if (parm.GetString("card_face").IndexOf("'") >= 0 || parm.GetString("card_face").IndexOf("\"") >= 0 || parm.GetString("card_face").IndexOf("\\") >= 0) throw new ServerWarningException("参数错误！");
@@ -188,6 +197,11 @@ where {1} and type not in ('作废','删除') order by sell_waste_day.selldate d
             parm["Result"] = ds;
 
             return parm;
+            }
+            finally
+            {
+                if (__sqlca == null) conn.Dispose();
+            }
         }
 
         /// <summary>
