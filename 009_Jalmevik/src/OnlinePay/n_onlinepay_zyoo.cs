@@ -79,7 +79,7 @@ namespace Jalmevik.OnlinePay
                 }
             }
 
-            if (ls_order_sn.Length < 10)
+            if (ls_order_sn.Length < 10 && ls_func != "query" && ls_func != "refresh" && ls_func != "cancel" && ls_func != "close")
             {
                 ls_order_sn = DateTime.Now.Ticks.ToString();
                 ls_temp = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - ls_order_sn.Length);
@@ -374,7 +374,7 @@ namespace Jalmevik.OnlinePay
             }
 
             jo_rsp["retcode"] = ls_info_status;
-            ls_message = dic.GetString("message");
+            ls_message = jo_rsp.GetString("message");
             jo_rsp["Message"] = ls_message;
             jo_rsp["sub_msg"] = ls_message;
             jo_rsp["PayMent"] = ls_PayMent;
