@@ -112,7 +112,7 @@ namespace Jalmevik.OnlinePay
                     js["cur_pay"] = js["Total"];
                 }
             }
-            if (out_trade_no.Length < 10)
+            if (out_trade_no.Length < 10 && Func == "createandpay")
             {
                 out_trade_no = DateTime.Now.Ticks.ToString();
                 lcmp_systemflow = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - out_trade_no.Length);
