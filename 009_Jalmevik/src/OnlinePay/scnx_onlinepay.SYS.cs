@@ -199,7 +199,7 @@ namespace Jalmevik.OnlinePay
 					}
 				}
 				//唯一号码
-				if(ls_order_sn.Length < 10)
+				if(ls_order_sn.Length < 10 && ls_func == "createandpay")
 				{
 					ls_order_sn = DateTime.Now.Ticks.ToString();
 					ls_time = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - ls_order_sn.Length);
