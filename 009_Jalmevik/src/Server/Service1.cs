@@ -104,6 +104,7 @@ namespace Server
                             eshop.UpdateOrderStatus(rows_src);
                             break;
                         default:
+                            if (cnn_Readonly != null) cnn_Readonly.Close();
                             base.Write("");
                             return;
                     }
@@ -129,6 +130,7 @@ namespace Server
                 catch (Exception ex) { xerr.save_exception(ex); }
             }
 
+            if (cnn_Readonly != null) cnn_Readonly.Close();
             base.Write("");
         }
 
