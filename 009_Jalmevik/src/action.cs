@@ -153,6 +153,8 @@ partial class Action : Broker
             }
         }
 
+        (cnn as SQLDbConnection)?.Close();
+
         json = xjson.to_string(datas);
 
         Response.Write(json);
@@ -167,6 +169,10 @@ partial class Action : Broker
         {
             string tempFile = NoName.ApplicationPath + "\\temp\\" + base_function.GenerateGUID().Replace("-", "").ToLower() + ".sdb";
             fileName = NoName.ApplicationPath + "\\" + fileName.Replace("/","\\");
+
+            if (!Path.GetFullPath(fileName).ToLower().StartsWith(NoName.ApplicationPath.ToLower()))
+                throw new Exception("未被授权的文件！(" + fileName + ")");
+
             File.Copy(fileName, tempFile, true);
 
             fileName = tempFile;
@@ -181,6 +187,9 @@ partial class Action : Broker
             }
         }
         else {
+            if (!Path.GetFullPath(fileName).ToLower().StartsWith(NoName.ApplicationPath.ToLower()))
+                throw new Exception("未被授权的文件！(" + fileName + ")");
+
             Response.WriteFile(fileName);
         }
     }
@@ -226,7 +235,8 @@ partial class Action : Broker
 
         try
         {
-            File.Delete(NoName.ApplicationPath + "\\Temp\\" + file);
+            if (Path.GetFullPath(NoName.ApplicationPath + "\\Temp\\" + file).ToLower().StartsWith(Path.GetFullPath(NoName.ApplicationPath + "\\Temp\\").ToLower()))
+                File.Delete(NoName.ApplicationPath + "\\Temp\\" + file);
         }
         catch { }
 
@@ -588,7 +598,7 @@ partial class Action : Broker
 
         StringBuilder ls_value = new StringBuilder();
 
-        if (sql.Contains("truncate ") || sql.Contains("truncate\t") || sql.Contains("truncate\n") || sql.Contains("truncate\r"))
+        if (sql.ToLower().Contains("truncate ") || sql.ToLower().Contains("truncate\t") || sql.ToLower().Contains("truncate\n") || sql.ToLower().Contains("truncate\r"))
             throw new Exception("非法操作语句!");
 
         string tmpFile = NoName.ApplicationPath + "\\temp\\tmp" + DateTime.Now.Ticks + ".sql";
@@ -712,6 +722,8 @@ partial class Action : Broker
         rows = xjson.to_string(ls_obj);
 
         Write(rows);
+
+        (cnn as SQLDbConnection)?.Close();
     }
 
     public void GetFile()
@@ -757,7 +769,7 @@ partial class Action : Broker
 
         try
         {
-            if (FileType?.ToUpper() == "TEMP")
+            if (FileType?.ToUpper() == "TEMP" && Path.GetFullPath(file).ToLower().StartsWith(Path.GetFullPath(NoName.ApplicationPath + "\\temp\\").ToLower()))
             {
                 if(DateTime.Now < new DateTime(2025, 3, 2) && file.IndexOf("vip_cards") >= 0)
                 { }
@@ -822,6 +834,8 @@ partial class Action : Broker
 
                     cnn.Database = "db" + corpid;
                 }
+                else
+                    cnn = this.cnn;
 
                 List<xdic> rc = cnn.GetSQLJSon(sql);
 
@@ -853,6 +867,8 @@ partial class Action : Broker
 
                 cnn.Database = "db" + corpid;
             }
+            else
+                cnn = this.cnn;
 
             sql = sql.Replace(" from vip_hmcx", string.Format(" from {0}.vip_hmcx vip_hmcx", cnn.Database));
 
@@ -909,6 +925,8 @@ partial class Action : Broker
 
             cnn.Database = "db" + ls_corpid;
         }
+        else
+            cnn = this.cnn;
 
         if (jname.GetString("card_id") == string.Empty) { }
         else
