@@ -259,6 +259,7 @@ namespace Jalmevik.Forest.Smart
             {
                 Program.sqlca = new SQLDbCon();
                 sqlca.DBFile = Program.DBFile;
+                ls_flag = "ALL";
             }
             zgFile lfile_info = base_function.GetFileInfo(Program.sqlca.DBFile);
             if (!Directory.Exists(lfile_info.path))
