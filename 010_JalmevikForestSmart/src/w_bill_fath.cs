@@ -517,6 +517,9 @@ namespace Jalmevik.Forest.Smart
                         case "在线补货":
                             command = new w_bill_sendapply_chi();
                             break;
+                        case "药品入库":
+                            command = new w_bill_drug();
+                            break;
                         default:
                             command = new w_bill_detail();
                             break;
