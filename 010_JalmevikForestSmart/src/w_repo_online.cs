@@ -107,7 +107,7 @@ isnull((select sum(order_chi.amount) from order_chi(index id),order_fath(index b
         and order_fath.depart=shop_depart.code
         and shop_depart.branch_id='{1}'
 		and order_fath.verifier is not null
-		and order_fath.verifier<>""
+		and order_fath.verifier<>''
 		and order_chi.id=order_fath.id
 		and order_chi.code='{0}'),0) + 
 isnull((select sum(order_chi.amount) from sendapply_chi order_chi(index id),sendapply_fath order_fath(index busdate),shop_depart
@@ -115,7 +115,7 @@ isnull((select sum(order_chi.amount) from sendapply_chi order_chi(index id),send
         and order_fath.depart=shop_depart.code
         and shop_depart.branch_id='{1}'
 		and order_fath.verifier is not null
-		and order_fath.verifier<>""
+		and order_fath.verifier<>''
 		and order_chi.id=order_fath.id
 		and order_chi.code='{0}'),0)", ls_code, Program.ShopCode);
                     ls_amount = Program.onlineConn.GetSQLResult(sql).Replace("\r", "").Replace("\n", "");
