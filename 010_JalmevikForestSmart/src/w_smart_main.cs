@@ -444,6 +444,8 @@ CREATE INDEX DATACHANGE_FATH_BILLID ON DATACHANGE_FATH(BILLID);";
             bool rt = false;
             if (IsDownloadTimerRunning) { Errmsg = "其它进程正在更新!"; return false; }
             IsDownloadTimerRunning = true;
+            try
+            {
             string filter = string.Empty;
             string organ = Program.Options.GetString("Main", "ShopCode");//当前单位
             string nowdate = zg1.GetSQLResult("select nowdate()").Replace("\r\n", "").Replace("\n", "");//同步服务器时间
@@ -497,7 +499,11 @@ CREATE INDEX DATACHANGE_FATH_BILLID ON DATACHANGE_FATH(BILLID);";
                 Errmsg = ex.Message;
                 rt = false;
             }
-            IsDownloadTimerRunning = false;
+            }
+            finally
+            {
+                IsDownloadTimerRunning = false;
+            }
             // rt is never set to true, so this method always returns false. Errmsg is the only
             // sign of failure.
             return rt;
