@@ -43,7 +43,7 @@ namespace Jalmevik.open.cdrcb.sm.sm2
             byte[] c = engine.ProcessBlock(data, 0, data.Length);
             if (!mode1)
             {
-                c = C132ToC123(c);
+                c = C123ToC132(c);
             }
             return c;
         }
