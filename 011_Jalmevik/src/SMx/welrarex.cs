@@ -127,6 +127,12 @@ namespace SMx
             byte[] pubKey_sign = Hex.decode(pub_key_sign_str);
             byte[] priKey_sign = Hex.decode(pri_key_sign_str);
             SM2 encoperSign = SM2.newInstance(pubKey_sign, priKey_sign);
+            string signData = header.GetString("signData");
+            if (signData == string.Empty)
+                throw new Exception("signData为空,不允许继续");
+            string sign = appId + header.GetString("requestId") + appSecret + header.GetString("requestTime") + header.GetString("accessToken") + body;
+            if (!encoperSign.verify(Hex.decode(signData), WelrarexUtil.getJavaBytes(sign)))
+                throw new Exception("验签失败,不允许继续");
 
             byte[] pubKey = Hex.decode(pub_key_str);
             byte[] priKey = Hex.decode(pri_key_str);
