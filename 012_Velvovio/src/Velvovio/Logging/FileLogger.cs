@@ -27,7 +27,7 @@ namespace Velvovio.Logging
 			if (_writer == null) {
 				open ();
 			}
-			_writer.WriteLine (text);
+			_writer?.WriteLine (text);
 		}
 
 		public void Dispose ()
@@ -38,14 +38,14 @@ namespace Velvovio.Logging
 
 		void open ()
 		{
-			if (!Directory.Exists ("logs")) {
-				Directory.CreateDirectory ("logs");
-			}
-			// The name is the local start time plus eight lowercase hex digits from a new GUID;
-			// ".logging" marks a file still being written.
-			_filename = Path.Combine ("logs", string.Format ("{0:yyyyMMdd_HHmmss}_{1}.logging",
-				DateTime.Now, BitConverter.ToString (Guid.NewGuid ().ToByteArray (), 0, 4).Replace ("-", "").ToLower ()));
 			try {
+				if (!Directory.Exists ("logs")) {
+					Directory.CreateDirectory ("logs");
+				}
+				// The name is the local start time plus eight lowercase hex digits from a new GUID;
+				// ".logging" marks a file still being written.
+				_filename = Path.Combine ("logs", string.Format ("{0:yyyyMMdd_HHmmss}_{1}.logging",
+					DateTime.Now, BitConverter.ToString (Guid.NewGuid ().ToByteArray (), 0, 4).Replace ("-", "").ToLower ()));
 				// Synchronized because the timer flushes on a thread-pool thread while Log writes.
 				_writer = TextWriter.Synchronized (new StreamWriter (_filename));
 			} catch (Exception e) {
