@@ -117,9 +117,8 @@ namespace g.Web {
 			Headers.Add(res.Headers);
 			
 			long lenData = res.ContentLength;
-			// Responses without a Content-Length (reported as -1) give an empty Body even if data
-			// was sent.
-			if (lenData > 0) {
+			// Responses without a Content-Length (reported as -1) are read to the end of the stream.
+			if (lenData != 0) {
 				using (Stream stm = res.GetResponseStream()) {
 					byte[] dat = read_body(stm, lenData);
 					dat = OnDecodeBody(res, dat);
@@ -133,9 +132,9 @@ namespace g.Web {
 		private static byte[] read_body(Stream stm, long lenData) {
 			using (MemoryStream ms = new MemoryStream()) {
 				byte[] buf = new byte[8192];
-				long remaining = lenData;
+				long remaining = lenData < 0 ? long.MaxValue : lenData;
 				int n;
-				// Reads at most lenData bytes and stops early if the stream ends first.
+				// Reads at most lenData bytes (all of it when negative) and stops early if the stream ends first.
 				while (remaining > 0 && (n = stm.Read(buf, 0, (int)System.Math.Min(buf.Length, remaining))) > 0) {
 					ms.Write(buf, 0, n);
 					remaining -= n;
