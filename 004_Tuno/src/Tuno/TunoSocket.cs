@@ -42,8 +42,8 @@ namespace Tuno
             get { return __socket; }
         }
 
-        protected static string current_tuno_host;
-        protected static int current_tuno_port;
+        protected string current_tuno_host;
+        protected int current_tuno_port;
 
         public void Close()
         {
