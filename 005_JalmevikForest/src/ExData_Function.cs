@@ -1797,7 +1797,7 @@ WHERE POSLIST.CORPID='{0}'
                     // Any failure here is ignored, for example duplicate keys or an existing KD
                     // index under another name. The table is then left without this index and no
                     // error is raised.
-                    ls_sql = string.Format("create unique index PK_{0}_KD ON {0}(KD)", i.ToUpper());
+                    ls_sql = string.Format("create unique index PK_{0}_KD ON {1}(KD)", i.ToUpper(), i);
                     try
                     {
                         sqlconn.Execute(ls_sql);

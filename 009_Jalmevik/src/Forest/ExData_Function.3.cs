@@ -174,7 +174,7 @@ where
 where comm_barcode.corpid='{0}' and comm_barcode.moditime>'{2}'", corpid, organ, lastdate, nowdate);
                     break;
                 case "comm_uncode":
-                    SQL = string.Format(@"select rtrim(CORPID) AS CORPID,RTRIM(UNCODE) AS UNCODE,RTRIM(CODE) AS COEDE,BAR_SPEC,SIZE,COLOR,REMARK from COMM_UNCODE
+                    SQL = string.Format(@"select rtrim(CORPID) AS CORPID,RTRIM(UNCODE) AS UNCODE,RTRIM(CODE) AS CODE,BAR_SPEC,SIZE,COLOR,REMARK from COMM_UNCODE
 where comm_uncode.corpid='{0}' and comm_uncode.moditime>'{2}'", corpid, organ, lastdate, nowdate);
                     break;
                 case "shop_stock":
