@@ -159,6 +159,7 @@ namespace Jalmevik.Forest.Maxpos
 				{
 					ad_debit = (decimal) (this.Bill.pay_total - this.Bill.paid);
 				}
+				ad_debit = decimal.Truncate(ad_debit * 10) / 10;
 				if (ad_debit > (this.Bill.pay_total - this.Bill.paid))
 				{
 					this.uf_errornowait("付款金额大于可支付金额");
@@ -169,7 +170,6 @@ namespace Jalmevik.Forest.Maxpos
 					this.uf_errorwait("支付金额必须大于零!");
 					return 0;
 				}
-				ad_debit = Math.Round(ad_debit, 1);
 			}
 
 			try

@@ -217,6 +217,7 @@ namespace Jalmevik.Forest.Maxpos
 			{
 				money = Double.Parse(iCommand);
 			}
+			money = (double)(decimal.Truncate((decimal)money * 10) / 10);
 			if (Bill.id > 0)
 			{
 				if (Bill.paid >= Bill.pay_total)
@@ -230,7 +231,6 @@ namespace Jalmevik.Forest.Maxpos
 					return 0;
 				}
 			}
-			money = Math.Round(money, 1);
 			
 			n_bankmis bankmis = n_bankmis.GetBankmis(iw_parent.SYS.BankType) ;
 			if ((iw_parent.SYS.BankType == string.Empty) || (bankmis == null) || iw_parent.SYS.BankType =="信用卡")
