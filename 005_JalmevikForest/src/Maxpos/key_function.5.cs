@@ -822,7 +822,7 @@ namespace Jalmevik.Forest.Maxpos
 				}
 				else
 				{
-					result = this.Bill.paid - Math.Round(this.Bill.pay_total, 1);
+					result = this.Bill.paid - Math.Round(this.Bill.pay_total + 0.001M, 1);
 				}
 			}
 			ls_tender = str;
