@@ -705,11 +705,13 @@ namespace Jalmevik.Forest.Maxpos
 						uf_reload_billinfo();
 				}
 				
+				if (this.zgcard != null)
+					this.zgcard.Close();
 				return 1;
 			}
 			
-			// Every failure path after the server connect jumps here so the connection is closed;
-			// the success path returns 1 above without closing it.
+			// Every failure path after the server connect jumps here so the connection is closed,
+			// as the success path above closes it too.
 			lbl_end:
 			if (this.zgcard != null)
 				this.zgcard.Close();

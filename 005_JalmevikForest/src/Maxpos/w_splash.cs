@@ -458,7 +458,11 @@ namespace Jalmevik.Forest.Maxpos
         private void TimerHandler(Object sender, System.EventArgs e)
         {
             //退出的条件是界面已初始化及时间已设置
-            if (IsCompleted) this.DialogResult = DialogResult.OK;
+            if (IsCompleted)
+            {
+                this.timer.Stop();
+                this.DialogResult = DialogResult.OK;
+            }
             if (st_info.Text == "系统正在下载数据，请稍候······") st_info.Text = "系统正在下载数据，请稍候";
             else st_info.Text += "·";
         }
@@ -480,6 +484,7 @@ namespace Jalmevik.Forest.Maxpos
 		        {
 		            components.Dispose();
 		        }
+		        this.timer.Dispose();
 		    }
 		    base.Dispose( disposing );
 		}
