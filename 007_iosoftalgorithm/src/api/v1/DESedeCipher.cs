@@ -304,7 +304,7 @@ namespace io.soft.algorithm.api.v1
 			this.doFinalWithFile(true, key, origFile, destFile);
 		}
 		
-		public override void  decrypt(byte[] key, java.io.File destFile, java.io.File encFile)
+		public override void  decrypt(byte[] key, java.io.File encFile, java.io.File destFile)
 		{
 			this.doFinalWithFile(false, key, encFile, destFile);
 		}

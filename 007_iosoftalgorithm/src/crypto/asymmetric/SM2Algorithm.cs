@@ -139,7 +139,7 @@ namespace io.soft.algorithm.crypto.asymmetric
             byte[] withKDF = kdf(x2,y2,c2.Length);//传入需要加密解密的数据长度纬度，因为是异或运算
             // An all-zero mask cannot come from a valid encryption, since encrypt retries on it,
             // so null is returned instead of plaintext.
-            if (isEmpty(withKDF))
+            if (c2.Length > 0 && isEmpty(withKDF))
             {
                 return null;
             } else
