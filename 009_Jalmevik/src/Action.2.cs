@@ -362,7 +362,7 @@ select 1 from {0}.sell_waste_all where barcode like '%{3}' and selldate>='{1}' a
 
 		xdic dic = xjson.to_object(parm) as xdic;
 		corpid=dic.GetString("corpid");
-		organ=dic.GetString("organ");
+		organ=Path.GetFileName(dic.GetString("organ"));
 		lastdate=dic.GetString("lastdate");
 
 		if(corpid==string.Empty) throw new ServerWarningException("关键参数corpid不允许为空!");

@@ -617,6 +617,7 @@ select id as billid from datachange_proclog where id='{0}' group by id
 		var sh = Jalmevik.Forest.Tools.ShopExchange.ShopExchange.GetShopExchange(Jalmevik.Forest.UnimassService<Jalmevik.Forest.ForestServer<Server.Token>>.sys_config["MisType"]) as Jalmevik.Forest.Tools.ShopExchange.ShopExchange;
 		sh.corpid = Jalmevik.Forest.UnimassService<Jalmevik.Forest.ForestServer<Server.Token>>.sys_config["corpid"];
 		refov1 = sh.GetServerList(refov2);
+		refov2.Close();
 		ls_result = xjson.to_string(refov1);
 		Write(ls_result);
 	}

@@ -490,13 +490,14 @@ namespace Jalmevik.Forest.n_eShop
                 {
                     Console.WriteLine(ex.StackTrace);
                     ls_result = ex.Message + "\r\n\r\n";
+                    dd = null;
                 }
                 finally
                 {
                     File.WriteAllText(ls_filename,
                     ls_url + "\r\n\r\n" + li_temp.ToString() + "\r\n\r\nh:\r\n" + xjson.to_string(hdr) + "\r\n\r\nreq:\r\n" + xjson.to_string(row) + "\r\n\r\nsign:\r\n" + ls_sign + "\r\n\r\nresult:\r\n" + ls_result + "\r\n\r\n" + ProtocolType.ToString()); //写入XX.txt
                 }
-                var dr = dd["data"] as xdic;
+                var dr = dd?["data"] as xdic;
                 if (dd?.GetString("code") != "200")
                     throw new Jalmevik.WarningException(dd?.GetString("msg"));
                 //处理并加载数据
