@@ -143,10 +143,11 @@ namespace Jalmevik.OnlinePay
             }
             ls_organ = ForestJson.GetItem(js, "organ");
             if (ls_organ == string.Empty && this.Options != null) {
-                ForestJson.SetItem(js, "organ", this?.Options.GetString("Main", "Organ"));
+                ls_organ = this?.Options.GetString("Main", "Organ");
+                ForestJson.SetItem(js, "organ", ls_organ);
             }
-            // ls_organ still holds the value read before the line above, so an empty organ always
-            // ends as "0000" and overrides the Options value.
+            // ls_organ now holds the Options value too, so "0000" is used only when neither
+            // the request nor Options gives an organ.
             if (ls_organ == string.Empty) ForestJson.SetItem(js, "organ", "0000");
 
 

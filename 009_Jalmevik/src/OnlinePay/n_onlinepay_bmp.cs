@@ -131,10 +131,11 @@ namespace Jalmevik.OnlinePay
 
             organ = ForestJson.GetItem(js, "organ");
             if (organ == string.Empty && this.Options != null) { 
-                ForestJson.SetItem(js, "organ", Options.GetString("Main", "Organ"));
+                organ = Options.GetString("Main", "Organ");
+                ForestJson.SetItem(js, "organ", organ);
             }
-            // This tests the value read before Options was consulted, so an organ set from Options
-            // is still overwritten with "0000".
+            // organ now holds the Options value too, so "0000" is used only when neither the
+            // request nor Options gives an organ.
             if (organ==string.Empty)
                 ForestJson.SetItem(js, "organ", "0000");
 

@@ -167,7 +167,8 @@ namespace Jalmevik.OnlinePay
             ls_branch_id = Jalmevik.Forest.ForestJson.GetItem(js, "organ");
             if (ls_branch_id == string.Empty)
             {
-                Jalmevik.Forest.ForestJson.SetItem(js, "organ", Options.GetString("Main", "Organ"));
+                ls_branch_id = Options.GetString("Main", "Organ");
+                Jalmevik.Forest.ForestJson.SetItem(js, "organ", ls_branch_id);
             }
             if (ls_branch_id == string.Empty)
                 Jalmevik.Forest.ForestJson.SetItem(js, "organ", "0000");

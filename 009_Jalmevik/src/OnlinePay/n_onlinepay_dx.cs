@@ -108,7 +108,7 @@ namespace Jalmevik.OnlinePay
             {
                 Jalmevik.Forest.ForestJson.SetItem(js, "organ", this.Options.GetString("Main","Organ"));
             }
-            if (ls_sign_type == string.Empty)
+            if (Jalmevik.Forest.ForestJson.GetItem(js, "organ") == string.Empty)
                 Jalmevik.Forest.ForestJson.SetItem(js, "organ", "0000");
 
             ls_scanpayno = Jalmevik.Forest.ForestJson.GetItem(js, "ScanPayNo");

@@ -111,7 +111,8 @@ namespace Jalmevik.OnlinePay
             op = ForestJson.GetItem(js, "organ");
             if (op == string.Empty && Options != null)
             {
-                ForestJson.SetItem(js, "organ", Options.GetString("Main", "Organ"));
+                op = Options.GetString("Main", "Organ");
+                ForestJson.SetItem(js, "organ", op);
             }
             if (op == string.Empty) ForestJson.SetItem(js, "organ", "0000");
 

@@ -204,7 +204,8 @@ namespace Jalmevik.OnlinePay
 
             if (is_organ == string.Empty && Options != null)
             {
-                js.SetItem("organ", Options.GetString("Main", "Organ"));
+                is_organ = Options.GetString("Main", "Organ");
+                js.SetItem("organ", is_organ);
             }
 
             if (is_organ == string.Empty)

@@ -118,12 +118,13 @@ namespace Jalmevik.OnlinePay
                 order_sn = tmp + order_sn;
                 ForestJson.SetItem(js, "order_sn", order_sn);
             }
-            // tmp still holds the value read before the Options lookup, so the following line
-            // tests that original value.
+            // tmp takes the Options value too, so "0000" is used only when neither the request
+            // nor Options gives an organ.
             tmp = ForestJson.GetItem(js, "organ");
             if (tmp == string.Empty && Options != null)
             {
-                ForestJson.SetItem(js, "organ", Options.GetString("Main", "Organ"));
+                tmp = Options.GetString("Main", "Organ");
+                ForestJson.SetItem(js, "organ", tmp);
             }
             if (tmp == string.Empty) ForestJson.SetItem(js, "organ", "0000");
             ScanPayNo = ForestJson.GetItem(js, "ScanPayNo");

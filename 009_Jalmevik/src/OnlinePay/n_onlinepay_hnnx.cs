@@ -164,7 +164,7 @@ namespace Jalmevik.OnlinePay
 			{
 				ForestJson.SetItem( js , "organ" , Options.GetString( "Main" , "Organ" ));
 			}
-			if( ls_auth == string.Empty ) ForestJson.SetItem( js , "organ" , "0000" );
+			if( ForestJson.GetItem( js , "organ") == string.Empty ) ForestJson.SetItem( js , "organ" , "0000" );
 
 			ls_scanpayno = ForestJson.GetItem( js , "ScanPayNo" );
 			if( ls_scanpayno != string.Empty )

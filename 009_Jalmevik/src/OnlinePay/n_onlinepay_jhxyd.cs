@@ -108,7 +108,8 @@ namespace Jalmevik.OnlinePay
 			ls_message = Jalmevik.Forest.ForestJson.GetItem(js, "organ");
 			if (ls_message == string.Empty && Options != null)
 			{
-				Jalmevik.Forest.ForestJson.SetItem(js, "organ", Options.GetString("Main", "Organ"));
+				ls_message = Options.GetString("Main", "Organ");
+				Jalmevik.Forest.ForestJson.SetItem(js, "organ", ls_message);
 			}
 			if (ls_message == string.Empty)
 				Jalmevik.Forest.ForestJson.SetItem(js, "organ", "0000");

@@ -99,7 +99,8 @@ namespace Jalmevik.OnlinePay
             ls_organ = ForestJson.GetItem(js, "organ");
             if (ls_organ == string.Empty && Options != null)
             {
-                ForestJson.SetItem(js, "organ", Options.GetString("Main", "Organ"));
+                ls_organ = Options.GetString("Main", "Organ");
+                ForestJson.SetItem(js, "organ", ls_organ);
             }
             if (ls_organ == string.Empty) ForestJson.SetItem(js, "organ", "0000");
             //付款码支付

@@ -93,7 +93,8 @@ namespace Jalmevik.OnlinePay
             system_ref = Forest.ForestJson.GetItem(js, "organ");
             if(system_ref==string.Empty && this.Options != null)
             {
-                Forest.ForestJson.SetItem(js, "organ", this.Options.GetString("Main","Organ"));
+                system_ref = this.Options.GetString("Main","Organ");
+                Forest.ForestJson.SetItem(js, "organ", system_ref);
             }
             if (system_ref == string.Empty)
                 Forest.ForestJson.SetItem(js, "organ", "0000");

@@ -148,7 +148,8 @@ namespace Jalmevik.OnlinePay
             ls_org_orgname = ForestJson.GetItem(js, "organ");
             if (ls_org_orgname == string.Empty && this.Options != null)
             {
-                ForestJson.SetItem(js, "organ", this.Options.GetString("Main", "Organ"));
+                ls_org_orgname = this.Options.GetString("Main", "Organ");
+                ForestJson.SetItem(js, "organ", ls_org_orgname);
             }
             if (ls_org_orgname == string.Empty)
                 ForestJson.SetItem(js, "organ", "0000");

@@ -135,7 +135,8 @@ namespace Jalmevik.OnlinePay {
 		//line:39
 		if (ls_organ == "" && Options != null)
 		{
-			ForestJson.SetItem(js,"organ",Options.GetString("Main","Organ"));
+			ls_organ = Options.GetString("Main","Organ");
+			ForestJson.SetItem(js,"organ",ls_organ);
 		}
 		if (ls_organ == "") ForestJson.SetItem(js, "organ", "0000");
 		//line:40

@@ -90,7 +90,8 @@ namespace Jalmevik.OnlinePay
 			organ = forest.ForestJson.GetItem(js, "organ");
 			if (organ == string.Empty && Options != null)
 			{
-				forest.ForestJson.SetItem(js, "organ", Options.GetString("Main", "Organ"));
+				organ = Options.GetString("Main", "Organ");
+				forest.ForestJson.SetItem(js, "organ", organ);
 			}
 			if (organ == string.Empty) forest.ForestJson.SetItem(js, "organ", "0000");
 			ScanPayCode = forest.ForestJson.GetItem(js, "ScanPayNo");

@@ -117,10 +117,11 @@ namespace Jalmevik.OnlinePay
             agent_id = js.GetItem("organ");
             if (agent_id == string.Empty && Options != null)
             {
-                js.SetItem("organ", Options.GetString("Main", "Organ"));
+                agent_id = Options.GetString("Main", "Organ");
+                js.SetItem("organ", agent_id);
             }
-            // The check uses the organ value read before the options lookup, so "0000" replaces
-            // any organ the options supplied.
+            // agent_id now holds the options value too, so "0000" is used only when neither the
+            // request nor the options give an organ.
             if (agent_id == string.Empty) js.SetItem("organ", "0000");
             sn = js.GetItem("ScanPayNo");
             if (sn != string.Empty)

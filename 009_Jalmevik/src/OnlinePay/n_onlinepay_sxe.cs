@@ -113,7 +113,8 @@ namespace Jalmevik.OnlinePay
             ls_ls = ForestJson.GetItem(js, "organ");
             if (ls_ls == string.Empty)
             {
-                ForestJson.SetItem(js, "organ", Options.GetString("Main", "Organ"));
+                ls_ls = Options.GetString("Main", "Organ");
+                ForestJson.SetItem(js, "organ", ls_ls);
             }
             if (ls_ls == string.Empty) ForestJson.SetItem(js, "organ", "0000");
             ls_sc = ForestJson.GetItem(js, "ScanPayNo");

@@ -106,7 +106,8 @@ namespace Jalmevik.OnlinePay
 			ls_organ = Forest.ForestJson.GetItem(js, "organ");
 			if(ls_organ == string.Empty && this.Options != null)
 			{
-				Forest.ForestJson.SetItem(js, "organ", this.Options.GetString("Main", "Organ"));
+				ls_organ = this.Options.GetString("Main", "Organ");
+				Forest.ForestJson.SetItem(js, "organ", ls_organ);
 			}
 			if(ls_organ == string.Empty) Forest.ForestJson.SetItem(js, "organ", "0000");
 

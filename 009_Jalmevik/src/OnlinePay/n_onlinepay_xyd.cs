@@ -98,7 +98,8 @@ namespace Jalmevik.OnlinePay
             organ = Jalmevik.Forest.ForestJson.GetItem(js, (string)"organ");
             if (organ == string.Empty && Options != null)
             {
-                Jalmevik.Forest.ForestJson.SetItem(js, "organ", Options.GetString("Main", "Organ"));
+                organ = Options.GetString("Main", "Organ");
+                Jalmevik.Forest.ForestJson.SetItem(js, "organ", organ);
             }
             if (organ == string.Empty)
                 Jalmevik.Forest.ForestJson.SetItem(js, "organ", "0000");

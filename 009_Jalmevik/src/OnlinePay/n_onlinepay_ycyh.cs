@@ -150,7 +150,8 @@ namespace Jalmevik.OnlinePay
                 if (ls_orgtp == string.Empty)
                 {
                     // An empty organ falls back to the Main/Organ option.
-                    ForestJson.SetItem(js, "organ", Options.GetString("Main", "Organ"));
+                    ls_orgtp = Options.GetString("Main", "Organ");
+                    ForestJson.SetItem(js, "organ", ls_orgtp);
                 }
                 if (ls_orgtp == string.Empty) ForestJson.SetItem(js , "organ", "0000");
                 // busdate supplies both reqDate and orgReqDate. A query or refund must therefore

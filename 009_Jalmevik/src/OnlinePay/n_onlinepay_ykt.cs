@@ -146,7 +146,8 @@ namespace Jalmevik.OnlinePay
             var sOrgan = ForestJson.GetItem(js, "organ");
             if (sOrgan == string.Empty)
             {
-                ForestJson.SetItem(js, "organ", Options.GetString("Main", "Organ"));
+                sOrgan = Options.GetString("Main", "Organ");
+                ForestJson.SetItem(js, "organ", sOrgan);
             }
             if (sOrgan == string.Empty) ForestJson.SetItem(js, "organ", "0000");
 

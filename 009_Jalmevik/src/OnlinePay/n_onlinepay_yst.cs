@@ -97,7 +97,8 @@ namespace Jalmevik.OnlinePay
             lstr_acc = Jalmevik.Forest.ForestJson.GetItem(js, "organ");
             if (lstr_acc == string.Empty)
             {
-                Jalmevik.Forest.ForestJson.SetItem(js, "organ", Options.GetString("Main", "Organ"));
+                lstr_acc = Options.GetString("Main", "Organ");
+                Jalmevik.Forest.ForestJson.SetItem(js, "organ", lstr_acc);
             }
 
             if (lstr_acc == string.Empty) Jalmevik.Forest.ForestJson.SetItem(js, "organ", "0000");

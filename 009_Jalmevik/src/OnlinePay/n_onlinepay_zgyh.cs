@@ -128,7 +128,8 @@ namespace Jalmevik.OnlinePay
             ls_org = ForestJson.GetItem(js, "organ");
             if (ls_org == string.Empty && Options != null)
             {
-                ForestJson.SetItem(js, "organ", Options.GetString("Main", "Organ"));
+                ls_org = Options.GetString("Main", "Organ");
+                ForestJson.SetItem(js, "organ", ls_org);
             }
             if (ls_org == string.Empty) ForestJson.SetItem(js, "organ", "0000");
 

@@ -66,7 +66,7 @@ namespace Jalmevik.OnlinePay
             }
             if (ls_order_sn.Length < 10) { string ls = DateTime.Now.Ticks.ToString(); string ss = (DateTime.Now).ToString("yyyyMMddHHmmssfff").Substring(0, 20 - ls.Length); ls_order_sn = ss + ls; js.SetItem("order_sn", ls_order_sn); }
             ls_Organ = js.GetItem("organ");
-            if (ls_Organ == string.Empty && Options != null) { js.SetItem("organ", Options.GetString("Main", "Organ")); }
+            if (ls_Organ == string.Empty && Options != null) { ls_Organ = Options.GetString("Main", "Organ"); js.SetItem("organ", ls_Organ); }
             if (ls_Organ == string.Empty) js.SetItem("organ", "0000");
             ls_ScanPayNo = js.GetItem("ScanPayNo");
             if (ls_ScanPayNo != string.Empty)

@@ -122,7 +122,8 @@ namespace Jalmevik.OnlinePay
             string organ = ForestJson.GetItem(js, "organ");
             if (organ == string.Empty && Options != null)
             {
-                ForestJson.SetItem(js, "organ", Options.GetString("Main", "Organ"));
+                organ = Options.GetString("Main", "Organ");
+                ForestJson.SetItem(js, "organ", organ);
             }
             if (organ == string.Empty) ForestJson.SetItem(js, "organ", "0000");
             lcmp_serviceid = string.Empty;
