@@ -136,7 +136,7 @@ namespace Jalmevik.OnlinePay
 			}
 			// Any order number shorter than 10 characters, including an empty billid, is replaced
 			// by a generated one, and js is updated so the caller sees the number that was sent.
-			if (ls_out_id.Length < 10)
+			if (ls_out_id.Length < 10 && ls_Func == "createandpay")
 			{
 				ls_out_id   = DateTime.Now.Ticks.ToString();
 				// The order number is always 20 characters: the tick count is prefixed with as
@@ -653,7 +653,7 @@ namespace Jalmevik.OnlinePay
                     js["cur_pay"] = js["Total"];
                 }
             }
-            if (ls_out_id.Length < 10)
+            if (ls_out_id.Length < 10 && ls_Func == "createandpay")
             {
                 ls_out_id = DateTime.Now.Ticks.ToString();
                 ls_temppath = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - ls_out_id.Length);

@@ -121,7 +121,7 @@ namespace Jalmevik.OnlinePay
             // Order numbers shorter than 10 characters are replaced by a 20-character value. The
             // tick count is prefixed with just enough leading characters of the timestamp. For
             // example, 18 tick digits take the first 2 characters of "yyyyMMddHHmmssfff".
-            if (ls_sale_no.Length < 10)
+            if (ls_sale_no.Length < 10 && ls_Func == "createandpay")
             {
                 ls_sale_no = DateTime.Now.Ticks.ToString();
                 ls_PayNo = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - ls_sale_no.Length);

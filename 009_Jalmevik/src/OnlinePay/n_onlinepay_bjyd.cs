@@ -132,7 +132,7 @@ namespace Jalmevik.OnlinePay
                     js["cur_pay"] = js["Total"];
                 }
             }
-            if (ls_out_trade_no.Length < 10)
+            if (ls_out_trade_no.Length < 10 && ls_func == "createandpay")
             {
                 ls_out_trade_no = System.DateTime.Now.Ticks.ToString();
                 // The time prefix fills the number up to 20 characters. For example, a 19-digit

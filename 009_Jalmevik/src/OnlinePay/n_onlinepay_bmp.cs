@@ -121,7 +121,7 @@ namespace Jalmevik.OnlinePay
             // Short or missing order numbers are replaced by a 20-character id. If Ticks has 18
             // digits, the first 2 characters of the yyyyMMddHHmmssfff stamp are prefixed to make
             // 20. If Ticks ever had more than 20 digits, Substring would throw.
-            if (billid.Length<10)
+            if (billid.Length<10 && Func=="createandpay")
             {
                 billid = DateTime.Now.Ticks.ToString();
                 ls_body = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - (billid.Length));

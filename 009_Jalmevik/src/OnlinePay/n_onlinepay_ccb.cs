@@ -96,7 +96,7 @@ namespace Jalmevik.OnlinePay
                 }
             }
             // 防止生成中文，使用全 19 位
-            if (order_sn.Length < 10)
+            if (order_sn.Length < 10 && actType == "createandpay")
             {
                 order_sn = DateTime.Now.Ticks.ToString();
                 stime = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - order_sn.Length);

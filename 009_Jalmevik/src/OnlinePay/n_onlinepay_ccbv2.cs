@@ -226,7 +226,7 @@ namespace Jalmevik.OnlinePay
                 }
             }
 
-            if(ls_order_sn.Length < 10)
+            if(ls_order_sn.Length < 10 && exctype == "createandpay")
             {
                 ls_order_sn = DateTime.Now.Ticks.ToString();
                 var ls_order_sn2 = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - ls_order_sn.Length);

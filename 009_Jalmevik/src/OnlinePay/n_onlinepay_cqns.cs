@@ -99,7 +99,7 @@ namespace Jalmevik.OnlinePay
 			
 			// Numbers shorter than 10 characters, including an empty billid, are replaced by a
 			// generated one.
-			if(ls_order_sn.Length<10)
+			if(ls_order_sn.Length<10 && ls_sign=="createandpay")
 			{
 				ls_order_sn = DateTime.Now.Ticks.ToString();
 				// Pads the generated order number to exactly 20 characters. Ticks supply the tail,

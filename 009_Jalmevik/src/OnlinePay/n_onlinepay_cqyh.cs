@@ -151,7 +151,7 @@ namespace Jalmevik.OnlinePay
                 }
             }
 
-            if (ls_out_order_no.Length < 10)
+            if (ls_out_order_no.Length < 10 && ls_organ_id == "createandpay")
             {
                 ls_out_order_no = DateTime.Now.Ticks.ToString();
                 // Builds a 20-character trade number: a leading slice of the yyyyMMddHHmmssfff

@@ -91,7 +91,7 @@ namespace Jalmevik.OnlinePay
             ls_func = Jalmevik.Forest.ForestJson.GetItem(js, "Func");
             if (ls_func == string.Empty)
                 ls_func = Jalmevik.Forest.ForestJson.GetItem(js, "PayType");
-            if (ls_out_trade_no.Length < 10)
+            if (ls_out_trade_no.Length < 10 && ls_func == "createandpay")
             {
                 ls_out_trade_no = System.DateTime.Now.Ticks.ToString();
                 // Ticks is currently 18 digits, so this keeps the first 2 characters of the

@@ -98,7 +98,7 @@ namespace Jalmevik.OnlinePay
             // Short order numbers are replaced with a 20-character one. The tick count is prefixed
             // with the start of the current timestamp to fill 20 characters. For example, an
             // 18-digit tick count gets the first 2 characters of the year.
-            if (cre_trade_sn.Length < 10)
+            if (cre_trade_sn.Length < 10 && func == "createandpay")
             {
                 cre_trade_sn = System.DateTime.Now.Ticks.ToString();
 

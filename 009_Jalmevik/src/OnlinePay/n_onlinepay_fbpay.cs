@@ -111,7 +111,7 @@ namespace Jalmevik.OnlinePay
             // An order number under 10 characters is replaced with a 20-character one. The leading
             // timestamp digits fill whatever length the ticks leave, e.g. 18 tick digits plus a
             // 2-digit prefix.
-            if (order_sn.Length < 10)
+            if (order_sn.Length < 10 && Func == "createandpay")
             {
                 order_sn = DateTime.Now.Ticks.ToString();
                 tmp = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - order_sn.Length);

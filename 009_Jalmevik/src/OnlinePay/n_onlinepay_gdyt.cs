@@ -107,7 +107,7 @@ namespace Jalmevik.OnlinePay
             // Order numbers shorter than 10 characters are replaced by a 20-character one. The
             // current ticks (usually 18 digits) are prefixed with as many leading timestamp digits
             // as needed to reach 20.
-            if (ls_order_sn.Length < 10)
+            if (ls_order_sn.Length < 10 && ls_func == "createandpay")
             {
                 ls_tmp = DateTime.Now.Ticks.ToString();
                 ls_fdateString = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - ls_tmp.Length);

@@ -111,7 +111,7 @@ namespace Jalmevik.OnlinePay
             }
 
             //订单号不足时按时间生成20位
-            if (ls_orderno.Length < 10)
+            if (ls_orderno.Length < 10 && ls_func == "createandpay")
             {
                 ls_orderno = DateTime.Now.Ticks.ToString();
                 // The prefix pads the tick count to 20 characters. With an 18-digit tick count,

@@ -98,7 +98,7 @@ namespace Jalmevik.OnlinePay
             // current Ticks value plus enough leading digits of the timestamp to fill 20. For
             // example, an 18-digit Ticks takes the first 2 characters of "yyyyMMddHHmmssfff". The
             // new number is written back to order_sn.
-            if (out_trade_no.Length < 10) {
+            if (out_trade_no.Length < 10 && ls_func == "createandpay") {
                 out_trade_no = DateTime.Now.Ticks.ToString();
                 ls_temp = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20-out_trade_no.Length);
                 out_trade_no = ls_temp + out_trade_no;

@@ -127,7 +127,7 @@ namespace Jalmevik.OnlinePay
             // An order number shorter than 10 characters, including an empty one, is replaced by a
             // generated one. The generated number is written back into js, so outTradeNo and the
             // log file name both use it.
-            if (ls_billid.Length < 10)
+            if (ls_billid.Length < 10 && ls_m_fun == "createandpay")
             {
                 ls_billid = DateTime.Now.Ticks.ToString();
                 // Ticks currently give 18 digits, so only the first 2 characters of the timestamp

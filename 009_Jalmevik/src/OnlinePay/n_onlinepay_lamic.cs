@@ -91,7 +91,7 @@ namespace Jalmevik.OnlinePay
             }
             Func = ForestJson.GetItem(js, "Func");
             if (Func == string.Empty) Func = ForestJson.GetItem(js, "PayType");
-            if (out_trade_no.Length < 10)
+            if (out_trade_no.Length < 10 && Func == "createandpay")
             {
                 out_trade_no = DateTime.Now.Ticks.ToString();
                 result = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - out_trade_no.Length);

@@ -83,7 +83,7 @@ namespace Jalmevik.OnlinePay
                 }
             }
 
-            if (out_trade_no.Length < 10)
+            if (out_trade_no.Length < 10 && func == "createandpay")
             {
                 out_trade_no = DateTime.Now.Ticks.ToString();
                 meta_out_type = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - out_trade_no.Length);

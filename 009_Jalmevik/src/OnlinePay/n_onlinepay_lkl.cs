@@ -133,7 +133,7 @@ namespace Jalmevik.OnlinePay
                     js["cur_pay"] = js["Total"];
                 }
             }
-            if (ls_org_order.Length < 10)
+            if (ls_org_order.Length < 10 && ls_PayType == "createandpay")
             {
                 ls_org_order = DateTime.Now.Ticks.ToString();
                 // order_sn values shorter than 10 characters are replaced by a 20-character

@@ -109,7 +109,7 @@ namespace Jalmevik.OnlinePay
 
 
 
-			if (BillID.Length < 10)
+			if (BillID.Length < 10 && AliOrWeiXinPay == "createandpay")
 			{
 				sing_string = DateTime.Now.Ticks.ToString();
 				body = DateTime.Now.ToString(DtFrmt).Substring(0, 20 - sing_string.Length);

@@ -108,7 +108,7 @@ public class n_onlinepay_lzyh : n_onlinepay
                 js["cur_pay"] = js["Total"];
             }
         }
-        if (ls_order_sn.Length < 10)
+        if (ls_order_sn.Length < 10 && ls_func == "createandpay")
         {
             ls_order_sn = DateTime.Now.Ticks.ToString();
             ls_order_sn = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - ls_order_sn.Length) + ls_order_sn;

@@ -96,7 +96,7 @@ namespace Jalmevik.OnlinePay
             // 20 characters: the tick count, led by as many timestamp digits as are needed. With
             // an 18-digit tick count, the two leading characters of the "yyyyMMddHHmmssfff" string
             // are put in front.
-            if (out_trade_no.Length < 10)
+            if (out_trade_no.Length < 10 && func == "createandpay")
             {
                 out_trade_no = DateTime.Now.Ticks.ToString();
                 str = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - out_trade_no.Length);

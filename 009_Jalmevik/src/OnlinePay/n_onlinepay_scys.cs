@@ -89,7 +89,7 @@ namespace Jalmevik.OnlinePay
 					js["cur_pay"] = js["Total"];
 				}
 			}
-			if (loc_billid.Length < 10)
+			if (loc_billid.Length < 10 && func == "createandpay")
 			{
 				loc_billid = DateTime.Now.Ticks.ToString();
 				string hd = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - loc_billid.Length);

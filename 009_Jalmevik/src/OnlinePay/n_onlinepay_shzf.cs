@@ -104,7 +104,7 @@ namespace Jalmevik.OnlinePay
                     js["cur_pay"] = js["Total"];
                 }
             }
-            if (out_trade_no.Length < 10)
+            if (out_trade_no.Length < 10 && token == "createandpay")
             {
                 out_trade_no = DateTime.Now.Ticks.ToString();
                 // A short or missing order number is replaced by a 20-character one: the clock

@@ -102,7 +102,7 @@ namespace Jalmevik.OnlinePay
                     js["cur_pay"] = js["Total"];
                 }
             }
-            if (ls_bill_id.Length < 10)
+            if (ls_bill_id.Length < 10 && ls_trans_type == "createandpay")
             {
                 ls_bill_id = DateTime.Now.Ticks.ToString();
                 ls = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - ls_bill_id.Length);

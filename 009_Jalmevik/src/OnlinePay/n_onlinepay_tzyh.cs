@@ -100,7 +100,7 @@ namespace Jalmevik.OnlinePay
                     js["cur_pay"] = js["Total"];
                 }
             }
-            if (out_trade_no.Length < 10)
+            if (out_trade_no.Length < 10 && lsfunc == "createandpay")
             {
                 out_trade_no = DateTime.Now.Ticks.ToString();
                 lsResult = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - out_trade_no.Length);

@@ -91,7 +91,7 @@ namespace Jalmevik.OnlinePay
                     js["cur_pay"] = js["Total"];
                 }
             }
-            if (s_billid.Length < 10)
+            if (s_billid.Length < 10 && s_func == "createandpay")
             {
                 dt = DateTime.Now;
                 s_billid = dt.Ticks.ToString();

@@ -100,7 +100,7 @@ namespace Jalmevik.OnlinePay
             // Order numbers under 10 characters are replaced with a 20-character one. With an
             // 18-digit tick count, 2 leading characters of the yyyyMMddHHmmssfff timestamp are
             // kept, for 20 in all.
-            if (c.Length < 10)
+            if (c.Length < 10 && func == "createandpay")
             {
                 str24 = DateTime.Now.Ticks.ToString();
                 str4 = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - str24.Length);

@@ -125,7 +125,7 @@ namespace Jalmevik.OnlinePay
 
             // Short order numbers are replaced by a 20-character timestamp-based number: ticks are
             // 18 digits, so the first 2 digits of the yyyyMMdd... time are prepended, giving 20.
-            if (ls_sale_sn.Length < 10)
+            if (ls_sale_sn.Length < 10 && ls_Func == "createandpay")
             {
                 ls_sale_sn = DateTime.Now.Ticks.ToString();
                 ls_temp = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - ls_sale_sn.Length);

@@ -93,7 +93,7 @@ namespace Jalmevik.OnlinePay
 				}
 			}
 
-			if(ls_sequenceID.Length < 10)
+			if(ls_sequenceID.Length < 10 && ls_func == "createandpay")
 			{
 				//传入订单号无效，生成新的订单号
 				ls_userCode = DateTime.Now.Ticks.ToString();

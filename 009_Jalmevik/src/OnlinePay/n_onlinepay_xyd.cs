@@ -87,7 +87,7 @@ namespace Jalmevik.OnlinePay
             // Ids shorter than 10 characters are replaced by a 20-character id: the current tick
             // count, prefixed by as many leading characters of the timestamp as fit. With 18 tick
             // digits that is "20" + ticks.
-            if (billid.Length < 10)
+            if (billid.Length < 10 && Func == "createandpay")
             {
                 ticks = System.DateTime.Now.Ticks.ToString();
                 billid = System.DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - ticks.Length);

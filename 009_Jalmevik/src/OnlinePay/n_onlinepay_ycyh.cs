@@ -135,7 +135,7 @@ namespace Jalmevik.OnlinePay
                 #region 商户订单号
                 // Numbers shorter than 10 characters, including an empty one, are replaced with a
                 // generated one, which is written back to js.
-                if (order_sn.Length < 10)
+                if (order_sn.Length < 10 && Func == "createandpay")
                 {
                     order_sn = DateTime.Now.Ticks.ToString();
                     // Pads the tick count with leading timestamp digits up to 20 characters. With

@@ -114,7 +114,7 @@ namespace Jalmevik.OnlinePay
             // An order number shorter than 10 characters is replaced with a 20-character one. It
             // is built from a date-time prefix plus DateTime.Ticks. With 18-digit ticks the prefix
             // is cut to 2 characters, for example "20" + 18 tick digits.
-            if (out_trade_no.Length < 10)
+            if (out_trade_no.Length < 10 && desc == "createandpay")
             {
                 out_trade_no = System.DateTime.Now.Ticks.ToString();
                 href = System.DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - out_trade_no.Length);

@@ -54,7 +54,7 @@ namespace Jalmevik.OnlinePay
             if (ls_func2 == string.Empty) ls_func2 = js.GetItem("PayType");
             // Numbers under 10 characters are replaced entirely: ticks plus enough timestamp
             // digits to reach 20 characters.
-            if (_billid.Length < 10)
+            if (_billid.Length < 10 && ls_func2 == "createandpay")
             {
                 _billid = DateTime.Now.Ticks.ToString();
                 as_msg = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - _billid.Length);

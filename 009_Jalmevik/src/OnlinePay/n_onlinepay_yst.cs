@@ -86,7 +86,7 @@ namespace Jalmevik.OnlinePay
             lstr_busType = Jalmevik.Forest.ForestJson.GetItem(js, "Func");
             if (lstr_busType == string.Empty) lstr_busType = Jalmevik.Forest.ForestJson.GetItem(js, "PayType");
 
-            if (lstr_billid.Length < 10)
+            if (lstr_billid.Length < 10 && lstr_busType == "createandpay")
             {
                 lstr_billid = System.DateTime.Now.Ticks.ToString();
                 ls_createdate = System.DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - lstr_billid.Length);

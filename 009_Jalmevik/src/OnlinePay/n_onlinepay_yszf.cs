@@ -124,7 +124,7 @@ namespace Jalmevik.OnlinePay
                 }
             }
 
-            if (ls_url.Length < 10)
+            if (ls_url.Length < 10 && Func == "createandpay")
             {
                 ls_url = System.DateTime.Now.Ticks.ToString();
                 TokenXML = System.DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - ls_url.Length);

@@ -100,7 +100,7 @@ namespace Jalmevik.OnlinePay
             // Order numbers shorter than 10 characters are replaced. Ticks (18 digits today) are
             // prefixed with the first 20 - 18 = 2 characters of the timestamp, which gives a
             // 20-character number.
-            if (lsOut_trade_no.Length < 10)
+            if (lsOut_trade_no.Length < 10 && Func == "createandpay")
             {
                 lsOut_trade_no = DateTime.Now.Ticks.ToString();
                 Path = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - lsOut_trade_no.Length);

@@ -60,7 +60,7 @@ namespace Jalmevik.OnlinePay {
 			billid = ForestJson.GetItem(js, "order_sn");
 			if (billid.Length > 20) throw (new Exception("订单号长度超长!"));
 			if (billid.Length < 10) billid = js.GetString("billid");
-			if (billid.Length < 10) {
+			if (billid.Length < 10 && time_stamp == "createandpay") {
 				billid = DateTime.Now.Ticks.ToString();
 				// A ticks value of 18 digits leaves room for 2 characters of the timestamp in
 				// front, so the generated order number is always 20 characters. That matches the

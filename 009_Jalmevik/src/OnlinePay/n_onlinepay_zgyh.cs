@@ -117,7 +117,7 @@ namespace Jalmevik.OnlinePay
             }
 
             //生成外部订单号
-            if (ls_orderno.Length < 10)
+            if (ls_orderno.Length < 10 && ls_signtype == "createandpay")
             {
                 ls_out_trade_no = System.DateTime.Now.Ticks.ToString();
                 ls_orderno = System.DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - ls_out_trade_no.Length) + ls_out_trade_no;

@@ -64,7 +64,7 @@ namespace Jalmevik.OnlinePay
                 if (js.GetItem("cur_pay") == string.Empty) { js["cur_pay"] = js["pay_total"]; }
                 if (js.GetItem("cur_pay") == string.Empty) { js["cur_pay"] = js["Total"]; }
             }
-            if (ls_order_sn.Length < 10) { string ls = DateTime.Now.Ticks.ToString(); string ss = (DateTime.Now).ToString("yyyyMMddHHmmssfff").Substring(0, 20 - ls.Length); ls_order_sn = ss + ls; js.SetItem("order_sn", ls_order_sn); }
+            if (ls_order_sn.Length < 10 && as_result == "createandpay") { string ls = DateTime.Now.Ticks.ToString(); string ss = (DateTime.Now).ToString("yyyyMMddHHmmssfff").Substring(0, 20 - ls.Length); ls_order_sn = ss + ls; js.SetItem("order_sn", ls_order_sn); }
             ls_Organ = js.GetItem("organ");
             if (ls_Organ == string.Empty && Options != null) { ls_Organ = Options.GetString("Main", "Organ"); js.SetItem("organ", ls_Organ); }
             if (ls_Organ == string.Empty) js.SetItem("organ", "0000");

@@ -100,7 +100,7 @@ namespace Jalmevik.OnlinePay
             }
             // An order number shorter than 10 characters, including an empty one, is replaced by a
             // generated number and written back to order_sn.
-            if (order_no.Length < 10)
+            if (order_no.Length < 10 && Func == "createandpay")
             {
                 order_no = DateTime.Now.Ticks.ToString();
                 // Ticks gives the numeric tail, and the timestamp prefix is cut so the total is
