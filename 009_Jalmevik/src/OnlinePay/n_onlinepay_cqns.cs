@@ -489,7 +489,7 @@ namespace Jalmevik.OnlinePay
 			string ls_result=string.Empty;
 			ls_result = "FAIL\n";
 			// Returns "FAIL", a newline, then "Status:01,Message:" followed by the exception text.
-			ls_result += String.Format("Status:01,Message:"+ex.Message);
+			ls_result += "Status:01,Message:"+ex.Message;
 			return ls_result;}
 		
 		public override string ExecFunction(object ls_input)

@@ -457,7 +457,7 @@ namespace Jalmevik.OnlinePay
             string ls_text = string.Empty;
             ls_text = "FAIL\n";
             // The till parses this as a FAIL line followed by Status and Message fields.
-            ls_text += string.Format("Status:01,Message:" + ex.Message);
+            ls_text += "Status:01,Message:" + ex.Message;
             return ls_text;
         }
 

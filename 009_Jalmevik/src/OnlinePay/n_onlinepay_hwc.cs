@@ -526,7 +526,7 @@ namespace Jalmevik.OnlinePay
             result = "FAIL\n";
             // The till expects "FAIL", a newline, then Status and Message as comma-separated
             // pairs.
-            result += string.Format("Status:01,Message:" + ex.Message);
+            result += "Status:01,Message:" + ex.Message;
 
             return result;
         }

@@ -464,7 +464,7 @@ namespace Jalmevik.OnlinePay
 		{
 			string ls_msg = string.Empty;
 			ls_msg = "FAIL\n";
-			ls_msg += string.Format("Status:01,Message:" + ex.Message);
+			ls_msg += "Status:01,Message:" + ex.Message;
 			return ls_msg;
 		}
 		/// <summary>

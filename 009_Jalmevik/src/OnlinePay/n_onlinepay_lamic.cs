@@ -411,7 +411,7 @@ namespace Jalmevik.OnlinePay
         {
             string ls_str = string.Empty;
             ls_str = "FAIL\n";
-            ls_str += string.Format("Status:01,Message:" + ex.Message);
+            ls_str += "Status:01,Message:" + ex.Message;
             return ls_str;
         }
 

@@ -684,7 +684,7 @@ namespace Jalmevik.OnlinePay
         {
             string back = string.Empty;
             back = "FAIL\n";
-            back += string.Format("Status:01,Message:" + ex.Message);
+            back += "Status:01,Message:" + ex.Message;
             return back;
         }
         public override string ExecFunction(object ls_input)

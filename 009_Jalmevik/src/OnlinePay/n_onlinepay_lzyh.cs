@@ -441,7 +441,7 @@ public class n_onlinepay_lzyh : n_onlinepay
     {
         string ls_return = String.Empty;
         ls_return = @"FAIL" + "\n";
-        ls_return += (string.Format("Status:01,Message:" + ex.Message));
+        ls_return += ("Status:01,Message:" + ex.Message);
         return ls_return;
     }
     public override string ExecFunction(object ls_input)

@@ -384,7 +384,7 @@ namespace Jalmevik.OnlinePay
         {
             string rs = string.Empty;
             rs = "FAIL\n";
-            rs += string.Format("Status:01,Message:" + ex.Message);
+            rs += "Status:01,Message:" + ex.Message;
             return rs;
         }
         public override string ExecFunction(Object ls_input)

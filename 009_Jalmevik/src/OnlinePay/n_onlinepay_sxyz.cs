@@ -325,7 +325,7 @@ namespace Jalmevik.OnlinePay
 		{
 			string msg = string.Empty;
 			msg = "FAIL\n";
-			msg += string.Format("Status:01,Message:" + ex.Message);
+			msg += "Status:01,Message:" + ex.Message;
 			return msg;
 		}
 		public override string ExecFunction(object ls_input)

@@ -544,7 +544,7 @@ namespace Jalmevik.OnlinePay
         {
             string str = string.Empty;
             str = "FAIL\n";
-            return (str + string.Format("Status:01,Message:" + ex.Message, new object[0]));
+            return (str + "Status:01,Message:" + ex.Message);
         }
 
         /// <summary>

@@ -365,7 +365,7 @@ namespace Jalmevik.OnlinePay
         {
             string ret = string.Empty;
             ret = "FAIL\n";
-            ret += string.Format("Status:01,Message:" + ex.Message);
+            ret += "Status:01,Message:" + ex.Message;
             return ret;
         }
     }

@@ -661,7 +661,7 @@ namespace Jalmevik.OnlinePay
         {
             string mReturn = string.Empty;
             mReturn = "FAIL" + "\n";
-            mReturn += string.Format("Status:01,Message:" + ex.Message, new object[0]);
+            mReturn += "Status:01,Message:" + ex.Message;
             return mReturn;
         }
 

@@ -380,7 +380,7 @@ namespace Jalmevik.OnlinePay
         {
             string successMsg = string.Empty;
             successMsg = "FAIL\n";
-            successMsg += string.Format("Status:01,Message:" + ex.Message);
+            successMsg += "Status:01,Message:" + ex.Message;
             return successMsg;
         }
 

@@ -381,7 +381,7 @@ namespace Jalmevik.OnlinePay
 
             //把消息加进去。
             lstr_returnResult = "FAIL\n";
-            lstr_returnResult += string.Format("Status:01,Message:" + ex.Message);
+            lstr_returnResult += "Status:01,Message:" + ex.Message;
             return lstr_returnResult;
 
         }

@@ -428,7 +428,7 @@ namespace Jalmevik.OnlinePay
         {
             string ls_return = string.Empty;
             ls_return = "FAIL\n";
-            ls_return += string.Format("Status:01,Message:" + ex.Message);
+            ls_return += "Status:01,Message:" + ex.Message;
             return ls_return;
         }
 
