@@ -90,6 +90,10 @@ namespace Jalmevik.OnlinePay
 				{
 					js["cur_pay"] = js["Total"];
 				}
+				if (ForestJson.GetItem(js, "cur_pay") == string.Empty)
+				{
+					js["cur_pay"] = ls_sale_money;
+				}
 			}
 			js["SaleMoney"] = js.ContainsKey("cur_pay")? js["cur_pay"] : ls_sale_money;
 
