@@ -251,9 +251,9 @@ namespace Jalmevik.OnlinePay {
 
 			ls_url = "http://pay.example/api/alipay/login";
 			ls_input = "username={username}&password={password}&Code={Code}";
-			ls_input = ls_input.Replace("{username}", this.LogID);
-			ls_input = ls_input.Replace("{password}", this.LogPass);
-			ls_input = ls_input.Replace("{Code}", this.PosCode);
+			ls_input = ls_input.Replace("{username}", n_httpobject.urlencode(this.LogID));
+			ls_input = ls_input.Replace("{password}", n_httpobject.urlencode(this.LogPass));
+			ls_input = ls_input.Replace("{Code}", n_httpobject.urlencode(this.PosCode));
 
 			ls_result = n_httpobject.GetWebMethodResult(ls_url,ls_verb,ls_input,null);
 			xdic js = g.xjson.to_object(ls_result) as g.xdic;
