@@ -64,7 +64,7 @@ namespace Jalmevik.OnlinePay {
 				
 			if(ls_order_sn.Length < 20) 
 			{
-				ls_sales_date = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0,20 - ls_order_sn.Length);
+				ls_sales_date = DateTime.Now.ToString("yyyyMMddHHmmssffffff").Substring(0,20 - ls_order_sn.Length);
 				ls_order_sn = ls_sales_date + ls_order_sn ;
 				ForestJson.SetItem(js, "out_trade_no", ls_order_sn);
 			}
