@@ -193,7 +193,7 @@ namespace Jalmevik.OnlinePay
                     ls_url = "/industrial/cancel/order";
                     break;
                 case "return":
-                    ls_mac = "ystemCode,version,reqtime,rancode,sign,payment,merchantNo,loginNo,outTradeNo,outChannelNo,refundNo,refundAmount,outRefundNo";
+                    ls_mac = "systemCode,version,reqtime,rancode,sign,payment,merchantNo,loginNo,outTradeNo,outChannelNo,refundNo,refundAmount,outRefundNo";
                     ls_httpmethod = "POST";
                     ls_url = "/epay/order/refund";
                     break;
@@ -372,7 +372,6 @@ namespace Jalmevik.OnlinePay
             switch (ls_code)
             {
                 case "P":
-                case "R":
                     ls_code = "OK";
                     response["Status"] = "00";
                     response["order_status"] = "SUCCESS";
@@ -397,6 +396,7 @@ namespace Jalmevik.OnlinePay
                     response["result_message"] = "订单已撤销";
                     break;
                 case "O":
+                case "R":
                 case "I":
                 default:
                     ls_code = "WAIT";
