@@ -60,9 +60,9 @@ namespace Jalmevik.Tests.Crypto
 			File.WriteAllBytes(plain, content);
 			var api = new UnionFileEncAPI();
 			string key = "0123456789abcdeffedcba9876543210";
-			api.unionEncryptFile(plain, cipher, 2, "S", key, 1, 1, null);
+			Assert.Equal(0, api.unionEncryptFile(plain, cipher, 2, "S", key, 1, 1, null));
 			Assert.NotEqual(content, File.ReadAllBytes(cipher));
-			api.unionDecryptFile(cipher, back, key, "S", 1, 1, null);
+			Assert.Equal(0, api.unionDecryptFile(cipher, back, key, "S", 1, 1, null));
 			Assert.Equal(content, File.ReadAllBytes(back));
 			Directory.Delete(dir, true);
 		}

@@ -1,5 +1,7 @@
+using System.IO;
 using System.Text;
 using io.soft.algorithm.api;
+using io.soft.algorithm.api.v1;
 using Org.BouncyCastle.Crypto.Digests;
 using Org.BouncyCastle.Crypto.Macs;
 using Org.BouncyCastle.Crypto.Parameters;
@@ -56,6 +58,22 @@ namespace Jalmevik.Tests.Crypto
 			Assert.Equal("a826fd8ce53b855fcce21c8112256fe668d5c05dd9b6b900", Hex.encode(c));
 			Assert.Equal(fox, des.decryptECB(c, Padding.NoPadding));
 			Assert.Equal(fox, des.decryptCBC(des.encryptCBC(fox, new byte[8], Padding.PKCS5Padding), new byte[8], Padding.PKCS5Padding));
+			// The v1 file API decrypts the cipher file into the plain one and leaves the cipher file as it was.
+			string dir = Path.Combine(Path.GetTempPath(), "symfile-" + System.Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			string plain = Path.Combine(dir, "plain.txt"), sealedFile = Path.Combine(dir, "cipher.bin");
+			File.WriteAllBytes(plain, fox);
+			void FileRoundTrip(Cipher cipher, byte[] key, string back)
+			{
+				cipher.encrypt(key, new java.io.File(plain), new java.io.File(sealedFile));
+				byte[] sealedBytes = File.ReadAllBytes(sealedFile);
+				cipher.decrypt(key, new java.io.File(sealedFile), new java.io.File(back));
+				Assert.Equal(fox, File.ReadAllBytes(back));
+				Assert.Equal(sealedBytes, File.ReadAllBytes(sealedFile));
+			}
+			FileRoundTrip(Cipher.getInstance(Algorithm.AES, Mode.ECB, Padding.PKCS7Padding), Hex.decode("000102030405060708090a0b0c0d0e0f"), Path.Combine(dir, "aes.txt"));
+			FileRoundTrip(Cipher.getInstance(Algorithm.DESede, Mode.ECB, Padding.PKCS5Padding), Hex.decode("0123456789abcdef23456789abcdef01456789abcdef0123"), Path.Combine(dir, "des.txt"));
+			Directory.Delete(dir, true);
 		}
 	}
 }

@@ -34,7 +34,8 @@ namespace Jalmevik.Tests.g
 					string body = new StreamReader(c.Request.InputStream).ReadToEnd();
 					byte[] reply = Encoding.UTF8.GetBytes(c.Request.HttpMethod + " " + c.Request.Url.PathAndQuery + " " + body);
 					c.Response.StatusCode = c.Request.Url.AbsolutePath == "/missing" ? 404 : 200;
-					c.Response.ContentLength64 = reply.Length;
+					if (c.Request.Url.AbsolutePath == "/chunked") c.Response.SendChunked = true;
+					else c.Response.ContentLength64 = reply.Length;
 					c.Response.OutputStream.Write(reply, 0, reply.Length);
 					c.Response.Close();
 				}
@@ -60,6 +61,10 @@ namespace Jalmevik.Tests.g
 				Assert.False(c.PerformGetRequest(prefix + "missing"));
 				Assert.Equal(HttpStatusCode.NotFound, c.StatusCode);
 				Assert.Equal("GET /missing ", c.Body);
+
+				// A chunked reply has no Content-Length; its body is still read.
+				Assert.True(c.PerformGetRequest(prefix + "chunked"));
+				Assert.Equal("GET /chunked ", c.Body);
 			}
 		}
 
