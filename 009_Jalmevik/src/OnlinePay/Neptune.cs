@@ -134,8 +134,9 @@ namespace Jalmevik.OnlinePay
 					js["cur_pay"] = js["Total"];
 				}
 			}
-			// Any order number shorter than 10 characters, including an empty billid, is replaced
-			// by a generated one, and js is updated so the caller sees the number that was sent.
+			// When paying, any order number shorter than 10 characters, including an empty billid,
+			// is replaced by a generated one, and js is updated so the caller sees the number that
+			// was sent.
 			if (ls_out_id.Length < 10 && ls_Func == "createandpay")
 			{
 				ls_out_id   = DateTime.Now.Ticks.ToString();

@@ -118,9 +118,10 @@ namespace Jalmevik.OnlinePay
                     js["cur_pay"] = js["Total"];
                 }
             }
-            // Order numbers shorter than 10 characters are replaced by a 20-character value. The
-            // tick count is prefixed with just enough leading characters of the timestamp. For
-            // example, 18 tick digits take the first 2 characters of "yyyyMMddHHmmssfff".
+            // When paying, order numbers shorter than 10 characters are replaced by a 20-character
+            // value. The tick count is prefixed with just enough leading characters of the
+            // timestamp. For example, 18 tick digits take the first 2 characters of
+            // "yyyyMMddHHmmssfff".
             if (ls_sale_no.Length < 10 && ls_Func == "createandpay")
             {
                 ls_sale_no = DateTime.Now.Ticks.ToString();

@@ -107,8 +107,8 @@ namespace Jalmevik.OnlinePay
             if (ls_amount == string.Empty || ! base_function.IsNumber(ls_amount))
                 ls_amount = ForestJson.GetItem(js, "sum_pay");
             ls_out_trade_no = ForestJson.GetItem(js, "order_sn");
-            // Order numbers over 20 characters are rejected. A number shorter than 10 characters
-            // is replaced below with a generated 20-character one.
+            // Order numbers over 20 characters are rejected. When paying, a number shorter than 10
+            // characters is replaced below with a generated 20-character one.
             if (ls_out_trade_no.Length > 20) throw new Exception("订单号长度超长!");
             if (ls_out_trade_no == string.Empty)
             {

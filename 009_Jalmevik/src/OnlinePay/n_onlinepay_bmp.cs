@@ -118,9 +118,9 @@ namespace Jalmevik.OnlinePay
                 }
             }
             
-            // Short or missing order numbers are replaced by a 20-character id. If Ticks has 18
-            // digits, the first 2 characters of the yyyyMMddHHmmssfff stamp are prefixed to make
-            // 20. If Ticks ever had more than 20 digits, Substring would throw.
+            // When paying, short or missing order numbers are replaced by a 20-character id. If
+            // Ticks has 18 digits, the first 2 characters of the yyyyMMddHHmmssfff stamp are
+            // prefixed to make 20. If Ticks ever had more than 20 digits, Substring would throw.
             if (billid.Length<10 && Func=="createandpay")
             {
                 billid = DateTime.Now.Ticks.ToString();

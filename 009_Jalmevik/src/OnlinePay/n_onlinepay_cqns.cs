@@ -97,8 +97,8 @@ namespace Jalmevik.OnlinePay
 				}
 			}	
 			
-			// Numbers shorter than 10 characters, including an empty billid, are replaced by a
-			// generated one.
+			// When paying, numbers shorter than 10 characters, including an empty billid, are
+			// replaced by a generated one.
 			if(ls_order_sn.Length<10 && ls_sign=="createandpay")
 			{
 				ls_order_sn = DateTime.Now.Ticks.ToString();

@@ -95,9 +95,9 @@ namespace Jalmevik.OnlinePay
                 if (js.GetItem("cur_pay") == string.Empty) { js["cur_pay"] = js["Total"]; }
             }
 
-            // Short order numbers are replaced with a 20-character one. The tick count is prefixed
-            // with the start of the current timestamp to fill 20 characters. For example, an
-            // 18-digit tick count gets the first 2 characters of the year.
+            // When paying, short order numbers are replaced with a 20-character one. The tick count
+            // is prefixed with the start of the current timestamp to fill 20 characters. For
+            // example, an 18-digit tick count gets the first 2 characters of the year.
             if (cre_trade_sn.Length < 10 && func == "createandpay")
             {
                 cre_trade_sn = System.DateTime.Now.Ticks.ToString();

@@ -189,9 +189,9 @@ namespace Jalmevik.OnlinePay
                 }
             }
 
-            // A bill number shorter than 10 characters is replaced by a 20-character one. For
-            // example, an 18-digit tick count keeps the first 2 characters of the timestamp
-            // ("20"), giving 2 + 18 = 20.
+            // When paying (or for recharge or PushReceiptInfo), a bill number shorter than 10
+            // characters is replaced by a 20-character one. For example, an 18-digit tick count
+            // keeps the first 2 characters of the timestamp ("20"), giving 2 + 18 = 20.
             if (ls_billid.Length < 10 && (ls_payway == "createandpay" || ls_payway.ToLower() == "recharge" || ls_payway.ToLower() == "pushreceiptinfo"))
             {
                 ls_tid = DateTime.Now.Ticks.ToString();

@@ -108,9 +108,9 @@ namespace Jalmevik.OnlinePay
                     js["cur_pay"] = js["Total"];
                 }
             }
-            // An order number under 10 characters is replaced with a 20-character one. The leading
-            // timestamp digits fill whatever length the ticks leave, e.g. 18 tick digits plus a
-            // 2-digit prefix.
+            // When paying, an order number under 10 characters is replaced with a 20-character one.
+            // The leading timestamp digits fill whatever length the ticks leave, e.g. 18 tick
+            // digits plus a 2-digit prefix.
             if (order_sn.Length < 10 && Func == "createandpay")
             {
                 order_sn = DateTime.Now.Ticks.ToString();

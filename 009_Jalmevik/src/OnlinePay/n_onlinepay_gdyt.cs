@@ -104,9 +104,9 @@ namespace Jalmevik.OnlinePay
                     js["cur_pay"] = js["Total"];
                 }
             }
-            // Order numbers shorter than 10 characters are replaced by a 20-character one. The
-            // current ticks (usually 18 digits) are prefixed with as many leading timestamp digits
-            // as needed to reach 20.
+            // When paying, order numbers shorter than 10 characters are replaced by a 20-character
+            // one. The current ticks (usually 18 digits) are prefixed with as many leading
+            // timestamp digits as needed to reach 20.
             if (ls_order_sn.Length < 10 && ls_func == "createandpay")
             {
                 ls_tmp = DateTime.Now.Ticks.ToString();

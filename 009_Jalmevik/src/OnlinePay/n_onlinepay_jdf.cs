@@ -94,10 +94,10 @@ namespace Jalmevik.OnlinePay
                     js["cur_pay"] = js["Total"];
                 }
             }
-            // An order number shorter than 10 characters is replaced by a 20-character one: the
-            // current Ticks value plus enough leading digits of the timestamp to fill 20. For
-            // example, an 18-digit Ticks takes the first 2 characters of "yyyyMMddHHmmssfff". The
-            // new number is written back to order_sn.
+            // When paying, an order number shorter than 10 characters is replaced by a 20-character
+            // one: the current Ticks value plus enough leading digits of the timestamp to fill 20.
+            // For example, an 18-digit Ticks takes the first 2 characters of "yyyyMMddHHmmssfff".
+            // The new number is written back to order_sn.
             if (out_trade_no.Length < 10 && ls_func == "createandpay") {
                 out_trade_no = DateTime.Now.Ticks.ToString();
                 ls_temp = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20-out_trade_no.Length);

@@ -124,9 +124,9 @@ namespace Jalmevik.OnlinePay
                     js["cur_pay"] = js["Total"];    //(微支付park_sale)Total
                 }
             }
-            // An order number shorter than 10 characters, including an empty one, is replaced by a
-            // generated one. The generated number is written back into js, so outTradeNo and the
-            // log file name both use it.
+            // When paying, an order number shorter than 10 characters, including an empty one, is
+            // replaced by a generated one. The generated number is written back into js, so
+            // outTradeNo and the log file name both use it.
             if (ls_billid.Length < 10 && ls_m_fun == "createandpay")
             {
                 ls_billid = DateTime.Now.Ticks.ToString();

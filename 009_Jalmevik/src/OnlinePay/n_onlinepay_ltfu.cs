@@ -107,8 +107,8 @@ namespace Jalmevik.OnlinePay
                 }
 			}
 			
-			// An order number shorter than 10 characters is replaced by the generated one, and js
-			// is updated so the caller sees the number that was sent.
+			// When paying, an order number shorter than 10 characters is replaced by the generated
+			// one, and js is updated so the caller sees the number that was sent.
 			if(ls_order_sn.Length<10 && ls_Func=="createandpay")
 			{
 				ls_order_sn=DateTime.Now.Ticks.ToString();

@@ -92,10 +92,10 @@ namespace Jalmevik.OnlinePay
                 }
             }
 
-            // An order number shorter than 10 characters is replaced by a generated one of exactly
-            // 20 characters: the tick count, led by as many timestamp digits as are needed. With
-            // an 18-digit tick count, the two leading characters of the "yyyyMMddHHmmssfff" string
-            // are put in front.
+            // When paying, an order number shorter than 10 characters is replaced by a generated
+            // one of exactly 20 characters: the tick count, led by as many timestamp digits as are
+            // needed. With an 18-digit tick count, the two leading characters of the
+            // "yyyyMMddHHmmssfff" string are put in front.
             if (out_trade_no.Length < 10 && func == "createandpay")
             {
                 out_trade_no = DateTime.Now.Ticks.ToString();

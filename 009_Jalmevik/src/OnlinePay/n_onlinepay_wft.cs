@@ -97,9 +97,9 @@ namespace Jalmevik.OnlinePay
                     js["cur_pay"] = js["Total"];
                 }
             }
-            // Order numbers under 10 characters are replaced with a 20-character one. With an
-            // 18-digit tick count, 2 leading characters of the yyyyMMddHHmmssfff timestamp are
-            // kept, for 20 in all.
+            // When paying, order numbers under 10 characters are replaced with a 20-character one.
+            // With an 18-digit tick count, 2 leading characters of the yyyyMMddHHmmssfff timestamp
+            // are kept, for 20 in all.
             if (c.Length < 10 && func == "createandpay")
             {
                 str24 = DateTime.Now.Ticks.ToString();

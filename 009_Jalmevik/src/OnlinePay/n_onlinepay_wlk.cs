@@ -123,8 +123,9 @@ namespace Jalmevik.OnlinePay
                 }
             }
 
-            // Short order numbers are replaced by a 20-character timestamp-based number: ticks are
-            // 18 digits, so the first 2 digits of the yyyyMMdd... time are prepended, giving 20.
+            // When paying, short order numbers are replaced by a 20-character timestamp-based
+            // number: ticks are 18 digits, so the first 2 digits of the yyyyMMdd... time are
+            // prepended, giving 20.
             if (ls_sale_sn.Length < 10 && ls_Func == "createandpay")
             {
                 ls_sale_sn = DateTime.Now.Ticks.ToString();

@@ -84,9 +84,9 @@ namespace Jalmevik.OnlinePay
             // If cur_pay is absent, the amount read earlier from SaleMoney or sum_pay is kept.
             js["SaleMoney"] = js.ContainsKey("cur_pay") ? js["cur_pay"] : SaleMoney;
 
-            // Ids shorter than 10 characters are replaced by a 20-character id: the current tick
-            // count, prefixed by as many leading characters of the timestamp as fit. With 18 tick
-            // digits that is "20" + ticks.
+            // When paying, ids shorter than 10 characters are replaced by a 20-character id: the
+            // current tick count, prefixed by as many leading characters of the timestamp as fit.
+            // With 18 tick digits that is "20" + ticks.
             if (billid.Length < 10 && Func == "createandpay")
             {
                 ticks = System.DateTime.Now.Ticks.ToString();

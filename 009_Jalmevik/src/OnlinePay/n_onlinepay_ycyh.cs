@@ -133,8 +133,8 @@ namespace Jalmevik.OnlinePay
 { js["cur_pay"] = js["Total"]; }
                 }
                 #region 商户订单号
-                // Numbers shorter than 10 characters, including an empty one, are replaced with a
-                // generated one, which is written back to js.
+                // When paying, numbers shorter than 10 characters, including an empty one, are
+                // replaced with a generated one, which is written back to js.
                 if (order_sn.Length < 10 && Func == "createandpay")
                 {
                     order_sn = DateTime.Now.Ticks.ToString();

@@ -132,9 +132,10 @@ namespace Jalmevik.OnlinePay
                 }
             }
 
-            // Short order numbers are replaced with a 20-character one. Ticks are 18 digits today,
-            // so the first 2 characters of the yyyyMMddHHmmssfff timestamp are put in front (2 +
-            // 18 = 20). If ticks ever grew past 20 digits, Substring would throw.
+            // When paying (or for coupons_pay), short order numbers are replaced with a
+            // 20-character one. Ticks are 18 digits today, so the first 2 characters of the
+            // yyyyMMddHHmmssfff timestamp are put in front (2 + 18 = 20). If ticks ever grew past
+            // 20 digits, Substring would throw.
             if (trade_no.Length < 10 && (func == "createandpay" || func == "coupons_pay"))
             {
                 trade_no = DateTime.Now.Ticks.ToString();

@@ -111,9 +111,9 @@ namespace Jalmevik.OnlinePay
                     js["cur_pay"] = js["Total"];
                 }
             }
-            // An order number shorter than 10 characters is replaced with a 20-character one. It
-            // is built from a date-time prefix plus DateTime.Ticks. With 18-digit ticks the prefix
-            // is cut to 2 characters, for example "20" + 18 tick digits.
+            // When paying, an order number shorter than 10 characters is replaced with a
+            // 20-character one. It is built from a date-time prefix plus DateTime.Ticks. With
+            // 18-digit ticks the prefix is cut to 2 characters, for example "20" + 18 tick digits.
             if (out_trade_no.Length < 10 && desc == "createandpay")
             {
                 out_trade_no = System.DateTime.Now.Ticks.ToString();

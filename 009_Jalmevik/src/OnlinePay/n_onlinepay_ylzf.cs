@@ -52,8 +52,8 @@ namespace Jalmevik.OnlinePay
             }
             string ls_func2 = js.GetItem("Func");
             if (ls_func2 == string.Empty) ls_func2 = js.GetItem("PayType");
-            // Numbers under 10 characters are replaced entirely: ticks plus enough timestamp
-            // digits to reach 20 characters.
+            // When paying, numbers under 10 characters are replaced entirely: ticks plus enough
+            // timestamp digits to reach 20 characters.
             if (_billid.Length < 10 && ls_func2 == "createandpay")
             {
                 _billid = DateTime.Now.Ticks.ToString();

@@ -97,9 +97,9 @@ namespace Jalmevik.OnlinePay
             Func = ForestJson.GetItem(js, "Func");
             if (Func == string.Empty)
                 Func = ForestJson.GetItem(js, "PayType");
-            // Order numbers shorter than 10 characters are replaced. Ticks (18 digits today) are
-            // prefixed with the first 20 - 18 = 2 characters of the timestamp, which gives a
-            // 20-character number.
+            // When paying, order numbers shorter than 10 characters are replaced. Ticks (18 digits
+            // today) are prefixed with the first 20 - 18 = 2 characters of the timestamp, which
+            // gives a 20-character number.
             if (lsOut_trade_no.Length < 10 && Func == "createandpay")
             {
                 lsOut_trade_no = DateTime.Now.Ticks.ToString();

@@ -93,8 +93,8 @@ namespace Jalmevik.OnlinePay
                     js["cur_pay"] = js["Total"];
                 }
             }
-            // Any order number shorter than 10 characters, including an empty one, is replaced by
-            // a generated 20-character number, which is written back to order_sn.
+            // When paying, any order number shorter than 10 characters, including an empty one, is
+            // replaced by a generated 20-character number, which is written back to order_sn.
             if (ls_out_trade_no.Length < 10 && ls_Func == "createandpay")
             {
                 ls_out_trade_no = DateTime.Now.Ticks.ToString();

@@ -98,8 +98,8 @@ namespace Jalmevik.OnlinePay
                     js["cur_pay"] = js["Total"];
                 }
             }
-            // An order number shorter than 10 characters, including an empty one, is replaced by a
-            // generated number and written back to order_sn.
+            // When paying, an order number shorter than 10 characters, including an empty one, is
+            // replaced by a generated number and written back to order_sn.
             if (order_no.Length < 10 && Func == "createandpay")
             {
                 order_no = DateTime.Now.Ticks.ToString();
