@@ -156,6 +156,11 @@ namespace Jalmevik.Tests.Server
 			Runs("威富通", gw, gw.Keys, "wft-md5", Wait, "qacs");
 			// weixin writes no query and no cancel: its pay, sent again, answers the paid order
 			Runs("微信", gw, gw.Keys, "wx-mch", Wait, "as");
+			// 0.29 yuan reaches the gateway as 29 fen, not cut to 28 by the double's error
+			xdic small = OnlinePayHost.PosOrder("微支付", OnlinePayHost.NewBill(), 0.29m);
+			small["debittype"] = "微信";
+			Command("OnlinePay", small);
+			Assert.Equal(0.29m, gw.Orders[small.GetString("billid")].Amount);
 		}
 
 		[Fact]

@@ -160,6 +160,10 @@ insert into weborder_chi(id,code,amount) values(1,'10000001',3);
 			var receipts = xjson.to_object(Call("GetReceiptList", "parm", xjson.to_string(new xdic("organ", "S01", "receipt", "00000001",
 				"startdate", DateTime.Today.ToString("yyyy-MM-dd"), "enddate", DateTime.Today.ToString("yyyy-MM-dd"))))) as xdic;
 			Assert.Equal("苹果", ((receipts["Result"] as object[])[0] as xdic).GetString("name"));
+			// a number that is no receipt number finds the receipts that sold that barcode
+			receipts = xjson.to_object(Call("GetReceiptList", "parm", xjson.to_string(new xdic("organ", "S01", "txtInfo", "690001",
+				"startdate", DateTime.Today.ToString("yyyy-MM-dd"), "enddate", DateTime.Today.ToString("yyyy-MM-dd"))))) as xdic;
+			Assert.Equal("00000001", ((receipts["Result"] as object[])[0] as xdic).GetString("receipt"));
 			var sold = xjson.to_object(Call("ServiceInvoke", "Func", "GetSellWasteDay", "parm", xjson.to_string(new xdic("organ", "0001", "code", "'10000001'")))) as object[];
 			Assert.Equal(2m, (sold[0] as xdic).GetDecimal("sell_amou"));
 			var hmcx = xjson.to_object(Call("GetHmcxInfo", "sql", "select count(*) from vip_hmcx")) as xdic;
