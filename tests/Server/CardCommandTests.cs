@@ -37,8 +37,8 @@ namespace Jalmevik.Tests.Server
 			decimal money = card.GetDecimal("card_money");
 			Assert.Equal("C0001\t" + money.ToString("0.00"), card.GetString("Result").Trim());
 
-			// what the POS sends: the bill's card tenders settled at the total (key_function.4) or one card paid at once
-			// (key_function.3), neither with the purses; the purses that cover the amount are taken from the card
+			// what the POS sends: the bill's card tenders settled at the total (key_function.Checkout) or one card paid at once
+			// (key_function.CardPayment), neither with the purses; the purses that cover the amount are taken from the card
 			string today = DateTime.Now.ToString("yyyyMMddHHmmss");
 			var settled = Reply("OnlinePay", "parm", Parm("paytype", "储值卡", "billid", today + "A", "debittype", "储值卡", "payment", "提货卡", "state", -1,
 				"card_id", "C001", "card_face", "C0001", "sum_pay", 10, "parm", xjson.to_string(new object[] { new xdic("payment", "储值卡", "card_id", "C001", "card_face", "C0001", "sum_pay", 10) })));
@@ -68,7 +68,7 @@ namespace Jalmevik.Tests.Server
 			Assert.Equal("充百送十", (rules[0] as xdic).GetString("name"));
 			Refused("GetSupplyRule", "门店无效!", "jsstr", Parm("organ", ""));
 
-			// what the POS sends for a recharge (key_function.4): the order and its lines as SupplyInfo; up_supply_verify posts it
+			// what the POS sends for a recharge (key_function.Checkout): the order and its lines as SupplyInfo; up_supply_verify posts it
 			decimal before = decimal.Parse(Card("select card_money from vip_bags where book_id='K1' and nature='00'"));
 			var so = new xdic("paytype", "储值卡", "billid", "S" + DateTime.Now.Ticks, "organ", "0001", "posid", "P01", "receid", "R01", "receipt", "00000003",
 				"debittype", "储值卡", "payment", "储值卡", "card_id", "C001", "card_face", "C0001", "sum_pay", 100, "state", 1, "resume", "续款",

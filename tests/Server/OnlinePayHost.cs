@@ -61,7 +61,7 @@ namespace Jalmevik.Tests.Server
 		/// <summary>A bill number no other order of the run has: the time and a counter.</summary>
 		public static string NewBill() => DateTime.Now.ToString("yyMMddHHmmss") + Interlocked.Increment(ref _bills).ToString("D8");
 
-		/// <summary>The order the POS's 微支付 or 支付宝 key sends (key_function.2): a scanned code and the amount.</summary>
+		/// <summary>The order the POS's 微支付 or 支付宝 key sends (key_function.ThirdPartyPayments): a scanned code and the amount.</summary>
 		public static xdic PosOrder(string payType, string billid, decimal amount, string scanned = "134567890123456789")
 		{
 			string fee = amount.ToString("0.00");
