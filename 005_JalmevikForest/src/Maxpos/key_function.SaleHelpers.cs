@@ -29,44 +29,44 @@ namespace Jalmevik.Forest.Maxpos
 
 		public int ue_key_zfbfk()
 		{
-			int num = 0;
-			double num2 = 0.0;
-			bool flag = this.iCommand == string.Empty;
+			int li_ret = 0;
+			double ldb_pay = 0.0;
+			bool lb_no_input = this.iCommand == string.Empty;
 			int result;
-			if (flag)
+			if (lb_no_input)
 			{
 				this.uf_errornowait("未输入支付金额,不允许继续!");
 				result = 0;
 			}
 			else
 			{
-				bool flag2 = this.iCommand == string.Empty || !base_function.IsNumber(this.iCommand);
-				if (flag2)
+				bool lb_no_amount = this.iCommand == string.Empty || !base_function.IsNumber(this.iCommand);
+				if (lb_no_amount)
 				{
-					num2 = (double)(this.Bill.pay_total - this.Bill.paid);
+					ldb_pay = (double)(this.Bill.pay_total - this.Bill.paid);
 				}
 				else
 				{
-					num2 = double.Parse(this.iCommand);
+					ldb_pay = double.Parse(this.iCommand);
 				}
-				bool flag3 = this.Bill.paid >= this.Bill.pay_total;
-				if (flag3)
+				bool lb_paid_up = this.Bill.paid >= this.Bill.pay_total;
+				if (lb_paid_up)
 				{
 					this.uf_errornowait("付款已完成!");
 					result = 0;
 				}
 				else
 				{
-					bool flag4 = num2 > Math.Round((double)this.Bill.pay_total - (double)this.Bill.paid, 2);
-					if (flag4)
+					bool lb_over_pay = ldb_pay > Math.Round((double)this.Bill.pay_total - (double)this.Bill.paid, 2);
+					if (lb_over_pay)
 					{
 						this.uf_errornowait("支付宝不允许大于可付款金额!");
 						result = 0;
 					}
 					else
 					{
-						num = this.uf_payment("支付宝", num2, "", "", "", "");
-						result = num;
+						li_ret = this.uf_payment("支付宝", ldb_pay, "", "", "", "");
+						result = li_ret;
 					}
 				}
 			}
@@ -76,225 +76,225 @@ namespace Jalmevik.Forest.Maxpos
 
 		public string uf_autointegral()
 		{
-			string text = string.Empty;
-			string text2 = "100";
-			string text3 = "100";
-			string text4 = "100";
-			string text5 = "100";
+			string ls_sql = string.Empty;
+			string ls_style_rate = "100";
+			string ls_memday_rate = "100";
+			string ls_pop_rate = "100";
+			string ls_birth_rate = "100";
 			IDataReader dataReader = null;
-			string text6 = string.Empty;
-			string text7 = string.Empty;
-			string text8 = string.Empty;
-			DateTime dateTime = new DateTime(1900, 1, 1);
-			DateTime dateTime2 = new DateTime(1900, 1, 1);
-			DateTime dateTime3 = new DateTime(1900, 1, 1);
-			string text9 = string.Empty;
-			int num = 0;
-			string text10 = string.Empty;
-			string text11 = string.Empty;
-			int num2 = -1;
+			string ls_memday_config = string.Empty;
+			string ls_today = string.Empty;
+			string ls_birth_config = string.Empty;
+			DateTime ldt_start = new DateTime(1900, 1, 1);
+			DateTime ldt_end = new DateTime(1900, 1, 1);
+			DateTime ldt_birthday = new DateTime(1900, 1, 1);
+			string ls_birthdate = string.Empty;
+			int li_weekday = 0;
+			string ls_exclude = string.Empty;
+			string ls_cardtype = string.Empty;
+			int li_pop_agio = -1;
 			decimal integralLine = default(decimal);
             decimal integralRate = 1;
-			bool flag2 = this.Bill.vip_type == string.Empty && this.Bill.vip != string.Empty;
-			if (flag2)
+			bool lb_need_vip_type = this.Bill.vip_type == string.Empty && this.Bill.vip != string.Empty;
+			if (lb_need_vip_type)
 			{
-				text = string.Format("select vip_type,card_type from vip_cards where vip_cards.card_id='{0}'", key_function.uf_sqlstr(this.Bill.vip));
-				dataReader = ((TalderexDbConnection)this.iw_parent.iSQLConn).GetTableReader(text);
-				bool flag3 = dataReader.Read();
-				if (flag3)
+				ls_sql = string.Format("select vip_type,card_type from vip_cards where vip_cards.card_id='{0}'", key_function.uf_sqlstr(this.Bill.vip));
+				dataReader = ((TalderexDbConnection)this.iw_parent.iSQLConn).GetTableReader(ls_sql);
+				bool lb_vip_found = dataReader.Read();
+				if (lb_vip_found)
 				{
 					this.Bill.vip_type = (dataReader.IsDBNull(0) ? "01" : dataReader.GetString(0));
-					text11 = (dataReader.IsDBNull(1) ? string.Empty : dataReader.GetString(1));
+					ls_cardtype = (dataReader.IsDBNull(1) ? string.Empty : dataReader.GetString(1));
 				}
 				dataReader.Close();
-				bool flag4 = text11 == "02" || text11 == "04";
-				if (flag4)
+				bool lb_no_integral = ls_cardtype == "02" || ls_cardtype == "04";
+				if (lb_no_integral)
 				{
 					return string.Empty;
 				}
 			}
-			text = string.Format("select integral_line,integral from vip_integral_set where organ='{0}' and sort='默认规则' limit 1", this.iw_parent.SYS.Organ);
-			dataReader = ((TalderexDbConnection)this.iw_parent.iSQLConn).GetTableReader(text);
-			bool flag5 = dataReader.Read();
-			if (flag5)
+			ls_sql = string.Format("select integral_line,integral from vip_integral_set where organ='{0}' and sort='默认规则' limit 1", this.iw_parent.SYS.Organ);
+			dataReader = ((TalderexDbConnection)this.iw_parent.iSQLConn).GetTableReader(ls_sql);
+			bool lb_set_found = dataReader.Read();
+			if (lb_set_found)
 			{
 				integralLine = (dataReader.IsDBNull(0) ? 0m : dataReader.GetDecimal(0));
 				integralRate = (dataReader.IsDBNull(1) ? 0 : dataReader.GetDecimal(1));
 			}
 			dataReader.Close();
-			text = string.Format("select vip_type.style,vip_type.memday,vip_type.BIRTH_CONFIG from vip_type where type='{0}'", key_function.uf_sqlstr(this.Bill.vip_type));
-			dataReader = ((TalderexDbConnection)this.iw_parent.iSQLConn).GetTableReader(text);
-			bool flag6 = dataReader.Read();
-			if (flag6)
+			ls_sql = string.Format("select vip_type.style,vip_type.memday,vip_type.BIRTH_CONFIG from vip_type where type='{0}'", key_function.uf_sqlstr(this.Bill.vip_type));
+			dataReader = ((TalderexDbConnection)this.iw_parent.iSQLConn).GetTableReader(ls_sql);
+			bool lb_type_found = dataReader.Read();
+			if (lb_type_found)
 			{
-				text2 = (dataReader.IsDBNull(0) ? "100" : dataReader.GetString(0));
-				text6 = (dataReader.IsDBNull(1) ? string.Empty : dataReader.GetString(1));
-				text8 = (dataReader.IsDBNull(2) ? string.Empty : dataReader.GetString(2));
+				ls_style_rate = (dataReader.IsDBNull(0) ? "100" : dataReader.GetString(0));
+				ls_memday_config = (dataReader.IsDBNull(1) ? string.Empty : dataReader.GetString(1));
+				ls_birth_config = (dataReader.IsDBNull(2) ? string.Empty : dataReader.GetString(2));
 			}
 			dataReader.Close();
-			bool flag7 = text2 == string.Empty || !base_function.IsNumber(text2);
-			if (flag7)
+			bool lb_bad_style_rate = ls_style_rate == string.Empty || !base_function.IsNumber(ls_style_rate);
+			if (lb_bad_style_rate)
 			{
-				text2 = "100";
+				ls_style_rate = "100";
 			}
-			string[] array = text6.Split(new char[]
+			string[] la_memday = ls_memday_config.Split(new char[]
 			{
 				':'
 			});
-			bool flag8 = text6 != string.Empty && array.Length == 3;
-			if (flag8)
+			bool lb_memday_set = ls_memday_config != string.Empty && la_memday.Length == 3;
+			if (lb_memday_set)
 			{
-				text6 = "," + array[1].Replace("[", "").Replace("]", "") + ",";
-				string memdayMode = array[0];
-				string text12 = memdayMode;
-				if (!(text12 == "M"))
+				ls_memday_config = "," + la_memday[1].Replace("[", "").Replace("]", "") + ",";
+				string memdayMode = la_memday[0];
+				string ls_mode = memdayMode;
+				if (!(ls_mode == "M"))
 				{
-					if (!(text12 == "W"))
+					if (!(ls_mode == "W"))
 					{
-						text3 = "100";
+						ls_memday_rate = "100";
 					}
 					else
 					{
-						num = (int)DateAndTime.Today.DayOfWeek;
-						bool flag9 = num == 0;
-						if (flag9)
+						li_weekday = (int)DateAndTime.Today.DayOfWeek;
+						bool lb_sunday = li_weekday == 0;
+						if (lb_sunday)
 						{
-							num = 7;
+							li_weekday = 7;
 						}
-						text7 = "," + num.ToString() + ",";
-						bool flag10 = text6.IndexOf(text7) >= 0;
-						if (flag10)
+						ls_today = "," + li_weekday.ToString() + ",";
+						bool lb_is_memday = ls_memday_config.IndexOf(ls_today) >= 0;
+						if (lb_is_memday)
 						{
-							text3 = array[2];
+							ls_memday_rate = la_memday[2];
 						}
 					}
 				}
 				else
 				{
-					text7 = "," + DateAndTime.Today.Day.ToString() + ",";
-					bool flag11 = text6.IndexOf(text7) >= 0;
-					if (flag11)
+					ls_today = "," + DateAndTime.Today.Day.ToString() + ",";
+					bool lb_is_memday = ls_memday_config.IndexOf(ls_today) >= 0;
+					if (lb_is_memday)
 					{
-						text3 = array[2];
+						ls_memday_rate = la_memday[2];
 					}
 				}
 			}
-			bool flag12 = text3 == string.Empty || !base_function.IsNumber(text3);
-			if (flag12)
+			bool lb_bad_memday_rate = ls_memday_rate == string.Empty || !base_function.IsNumber(ls_memday_rate);
+			if (lb_bad_memday_rate)
 			{
-				text3 = "100";
+				ls_memday_rate = "100";
 			}
-			string[] array2 = text8.Split(new char[]
+			string[] la_birth = ls_birth_config.Split(new char[]
 			{
 				':'
 			});
-			bool flag13 = text8 != string.Empty && array2.Length == 2;
-			if (flag13)
+			bool lb_birth_set = ls_birth_config != string.Empty && la_birth.Length == 2;
+			if (lb_birth_set)
 			{
-				text = string.Format("select vip_customers.BIRTHDAY from vip_customers,vip_cards where vip_cards.card_id='{0}' and vip_cards.customer_id=vip_customers.id", key_function.uf_sqlstr(this.Bill.vip));
-				dataReader = ((TalderexDbConnection)this.iw_parent.iSQLConn).GetTableReader(text);
-				bool flag14 = dataReader.Read();
-				if (flag14)
+				ls_sql = string.Format("select vip_customers.BIRTHDAY from vip_customers,vip_cards where vip_cards.card_id='{0}' and vip_cards.customer_id=vip_customers.id", key_function.uf_sqlstr(this.Bill.vip));
+				dataReader = ((TalderexDbConnection)this.iw_parent.iSQLConn).GetTableReader(ls_sql);
+				bool lb_birthday_found = dataReader.Read();
+				if (lb_birthday_found)
 				{
-					bool flag15 = !dataReader.IsDBNull(0);
-					if (flag15)
+					bool lb_birthday_notnull = !dataReader.IsDBNull(0);
+					if (lb_birthday_notnull)
 					{
-						dateTime3 = dataReader.GetDateTime(0);
+						ldt_birthday = dataReader.GetDateTime(0);
 					}
 				}
 				dataReader.Close();
-				bool flag16 = dateTime3 != new DateTime(1900, 1, 1);
-				if (flag16)
+				bool lb_has_birthday = ldt_birthday != new DateTime(1900, 1, 1);
+				if (lb_has_birthday)
 				{
-					string birthMode = array2[0];
-					string text12 = birthMode;
-					if (!(text12 == "M"))
+					string birthMode = la_birth[0];
+					string ls_mode = birthMode;
+					if (!(ls_mode == "M"))
 					{
-						if (!(text12 == "W"))
+						if (!(ls_mode == "W"))
 						{
-							if (text12 == "D")
+							if (ls_mode == "D")
 							{
-								text9 = DateAndTime.Today.Year.ToString("0000") + "-" + dateTime3.Month.ToString("00") + "-" + dateTime3.Day.ToString("00");
-								bool flag17 = !base_function.IsDate(text9);
-								if (flag17)
+								ls_birthdate = DateAndTime.Today.Year.ToString("0000") + "-" + ldt_birthday.Month.ToString("00") + "-" + ldt_birthday.Day.ToString("00");
+								bool lb_bad_birthdate = !base_function.IsDate(ls_birthdate);
+								if (lb_bad_birthdate)
 								{
-									text9 = DateAndTime.Today.Year.ToString("0000") + "-" + dateTime3.Month.ToString("00") + "-" + DateTime.DaysInMonth(DateAndTime.Today.Year, dateTime3.Month).ToString("00");
+									ls_birthdate = DateAndTime.Today.Year.ToString("0000") + "-" + ldt_birthday.Month.ToString("00") + "-" + DateTime.DaysInMonth(DateAndTime.Today.Year, ldt_birthday.Month).ToString("00");
 								}
-								dateTime = DateTime.Parse(text9);
-								dateTime2 = dateTime;
+								ldt_start = DateTime.Parse(ls_birthdate);
+								ldt_end = ldt_start;
 							}
 						}
 						else
 						{
-							text9 = DateAndTime.Today.Year.ToString("0000") + "-" + dateTime3.Month.ToString("00") + "-" + dateTime3.Day.ToString("00");
-							bool flag18 = !base_function.IsDate(text9);
-							if (flag18)
+							ls_birthdate = DateAndTime.Today.Year.ToString("0000") + "-" + ldt_birthday.Month.ToString("00") + "-" + ldt_birthday.Day.ToString("00");
+							bool lb_bad_birthdate = !base_function.IsDate(ls_birthdate);
+							if (lb_bad_birthdate)
 							{
-								text9 = DateAndTime.Today.Year.ToString("0000") + "-" + dateTime3.Month.ToString("00") + "-" + DateTime.DaysInMonth(DateAndTime.Today.Year, dateTime3.Month).ToString("00");
+								ls_birthdate = DateAndTime.Today.Year.ToString("0000") + "-" + ldt_birthday.Month.ToString("00") + "-" + DateTime.DaysInMonth(DateAndTime.Today.Year, ldt_birthday.Month).ToString("00");
 							}
-							dateTime = DateTime.Parse(text9);
-							num = (int)dateTime.DayOfWeek;
-							bool flag19 = num == 0;
-							if (flag19)
+							ldt_start = DateTime.Parse(ls_birthdate);
+							li_weekday = (int)ldt_start.DayOfWeek;
+							bool lb_sunday = li_weekday == 0;
+							if (lb_sunday)
 							{
-								num = 7;
+								li_weekday = 7;
 							}
-							dateTime = dateTime.AddDays((double)(0 - (num - 1)));
-							dateTime2 = dateTime.AddDays(7.0);
+							ldt_start = ldt_start.AddDays((double)(0 - (li_weekday - 1)));
+							ldt_end = ldt_start.AddDays(7.0);
 						}
 					}
 					else
 					{
-						dateTime = new DateTime(DateAndTime.Today.Year, dateTime3.Month, 1);
-						dateTime2 = new DateTime(DateAndTime.Today.Year, dateTime3.Month, DateTime.DaysInMonth(DateAndTime.Today.Year, dateTime3.Month));
+						ldt_start = new DateTime(DateAndTime.Today.Year, ldt_birthday.Month, 1);
+						ldt_end = new DateTime(DateAndTime.Today.Year, ldt_birthday.Month, DateTime.DaysInMonth(DateAndTime.Today.Year, ldt_birthday.Month));
 					}
-					bool flag20 = dateTime <= DateTime.Now && dateTime2 >= DateAndTime.Today;
-					if (flag20)
+					bool lb_in_birth_period = ldt_start <= DateTime.Now && ldt_end >= DateAndTime.Today;
+					if (lb_in_birth_period)
 					{
-						text5 = array2[1];
+						ls_birth_rate = la_birth[1];
 					}
 				}
 			}
-			bool flag21 = text5 == string.Empty || !base_function.IsNumber(text5);
-			if (flag21)
+			bool lb_bad_birth_rate = ls_birth_rate == string.Empty || !base_function.IsNumber(ls_birth_rate);
+			if (lb_bad_birth_rate)
 			{
-				text5 = "100";
+				ls_birth_rate = "100";
 			}
-			text = string.Format("select agio from pop_info where enddate>=date_format(now(),'%Y-%m-%d') and startdate<=date_format(now(),'%Y-%m-%d')\r\n\t\t\t\tand pop_info.bill_type='会员卡加倍积分单' and pop_info.starttime<=date_format(now(),'%H:%m') and pop_info.endtime>=date_format(now(),'%H:%m')\r\n\t\t\t\tand pop_info.code='{0}' limit 1", key_function.uf_sqlstr(this.Bill.vip_type));
-			dataReader = ((TalderexDbConnection)this.iw_parent.iSQLConn).GetTableReader(text);
-			bool flag22 = dataReader.Read();
-			if (flag22)
+			ls_sql = string.Format("select agio from pop_info where enddate>=date_format(now(),'%Y-%m-%d') and startdate<=date_format(now(),'%Y-%m-%d')\r\n\t\t\t\tand pop_info.bill_type='会员卡加倍积分单' and pop_info.starttime<=date_format(now(),'%H:%m') and pop_info.endtime>=date_format(now(),'%H:%m')\r\n\t\t\t\tand pop_info.code='{0}' limit 1", key_function.uf_sqlstr(this.Bill.vip_type));
+			dataReader = ((TalderexDbConnection)this.iw_parent.iSQLConn).GetTableReader(ls_sql);
+			bool lb_pop_found = dataReader.Read();
+			if (lb_pop_found)
 			{
-				num2 = (dataReader.IsDBNull(0) ? -1 : dataReader.GetInt32(0));
+				li_pop_agio = (dataReader.IsDBNull(0) ? -1 : dataReader.GetInt32(0));
 			}
 			dataReader.Close();
-			bool flag23 = num2 >= 0 && num2 <= 10000;
-			if (flag23)
+			bool lb_pop_agio_valid = li_pop_agio >= 0 && li_pop_agio <= 10000;
+			if (lb_pop_agio_valid)
 			{
-				text4 = num2.ToString();
+				ls_pop_rate = li_pop_agio.ToString();
 			}
-			bool flag24 = text4 == string.Empty || !base_function.IsNumber(text4);
-			if (flag24)
+			bool lb_bad_pop_rate = ls_pop_rate == string.Empty || !base_function.IsNumber(ls_pop_rate);
+			if (lb_bad_pop_rate)
 			{
-				text4 = "100";
+				ls_pop_rate = "100";
 			}
-			bool flag25 = this.iw_parent.SYS.VNT_MESSAGE.IndexOf("特价商品") >= 0;
-			if (flag25)
+			bool lb_exclude_special = this.iw_parent.SYS.VNT_MESSAGE.IndexOf("特价商品") >= 0;
+			if (lb_exclude_special)
 			{
-				text10 += " or salesitems.selltype in (2,3,4,5,6,7,8,9) ";
+				ls_exclude += " or salesitems.selltype in (2,3,4,5,6,7,8,9) ";
 			}
-			bool flag26 = this.iw_parent.SYS.VNT_MESSAGE.IndexOf("生鲜商品") >= 0;
-			if (flag26)
+			bool lb_exclude_fresh = this.iw_parent.SYS.VNT_MESSAGE.IndexOf("生鲜商品") >= 0;
+			if (lb_exclude_fresh)
 			{
-				text10 += " or salesitems.code in (select code from sh_tld) ";
+				ls_exclude += " or salesitems.code in (select code from sh_tld) ";
 			}
-			bool flag27 = this.iw_parent.SYS.VNT_MESSAGE.IndexOf("联营商品") >= 0;
-			if (flag27)
+			bool lb_exclude_joint = this.iw_parent.SYS.VNT_MESSAGE.IndexOf("联营商品") >= 0;
+			if (lb_exclude_joint)
 			{
-				text10 += " or commodity.nature like '联营%' ";
+				ls_exclude += " or commodity.nature like '联营%' ";
 			}
-			text10 = " 1<>1 " + text10;
-			text = string.Format(string.Concat(new string[]
+			ls_exclude = " 1<>1 " + ls_exclude;
+			ls_sql = string.Format(string.Concat(new string[]
 			{
 				"insert into account_integral(busdate,book_id,card_id,card_face,organ,resume,sum_price,integral,state,posid,receid,receipt,organ_code,kd)\r\n\t\t\t\tselect now(),\r\n\t\t\t\t\t\tvip_cards.book_id as book_id,\r\n\t\t\t\t\t\tvip_cards.CARD_ID as card_id,\r\n\t\t\t\t\t\tvip_cards.CARD_FACE as card_face,\r\n\t\t\t\t\t\t'{0}' as organ,\r\n\t\t\t\t\t\t'自动积分' as resume,\r\n\t\t\t\t\t\tsum(salesitems.sum_sell) as sum_price,\r\n\t\t\t\t\t\tround(sum(case when vip_integral_set.integral_line>0 and vip_integral_set.integral>0 \r\n\t\t\t\t\t\t\t\t\t\tthen (case when {10} then 0 else salesitems.sum_sell end) * vip_integral_set.integral / vip_integral_set.integral_line * sales.returngoods * {6} * 0.01 * {7} * 0.01 * {8} * 0.01 * {9} * 0.01\r\n\t\t\t\t\t\t\t\t\twhen vip_integral_set.integral_line is null and vip_integral_set.integral is null and {12}<>0\r\n\t\t\t\t\t\t\t\t\t\tthen (case when {10} then 0 else salesitems.sum_sell end) * {11} / {12} * sales.returngoods * {6} * 0.01 * {7} * 0.01 * {8} * 0.01 * {9} * 0.01\r\n\t\t\t\t\t\t\t\t\telse 0 end)\r\n\t\t\t\t\t\t\t* ifnull((select integral_info.agio from integral_info where integral_info.code=salesitems.code \r\n\t\t\t\t\t\t\t\t\t\tand integral_info.bill_type='商品加倍积分单' \r\n\t\t\t\t\t\t\t\t\t\tand integral_info.enddate>=date_format(now(),'%Y-%m-%d')\r\n\t\t\t\t\t\t\t\t\t\tand integral_info.startdate<=now() \r\n\t\t\t\t\t\t\t\t\t\tand integral_info.starttime<=date_format(now(),'%H:%m')\r\n\t\t\t\t\t\t\t\t\t\tand integral_info.endtime>=date_format(now(),'%H:%m')\r\n\t\t\t\t\t\t\t\t\t\tand integral_info.agio>=0 limit 1 ),100) * 0.01,2) as integral,\r\n\t\t\t\t\t\t1 as state,\r\n\t\t\t\t\t\t'{1}' as posid,\r\n\t\t\t\t\t\t'{2}' as receid,\r\n\t\t\t\t\t\t'{3}' as receipt,\r\n\t\t\t\t\t\t'{0}' as organ_code,\r\n\t\t\t\t\t\tuuid()\r\n\t\t\t\tfrom vip_cards,salesitems,sales,commodity left join vip_integral_set on commodity.sort=vip_integral_set.sort\r\n\t\t\t\twhere salesitems.id={4}\r\n\t\t\t\t\t\tand sales.id={4}\r\n\t\t\t\t\t\tand salesitems.id=sales.id\r\n\t\t\t\t\t\tand salesitems.code=commodity.code\r\n\t\t\t\t\t\tand salesitems.code not in ('28888888','27777777')\r\n\t\t\t\t\t\tand vip_cards.card_id='{5}'\r\n\t\t\t\tgroup by vip_cards.book_id,vip_cards.card_id,vip_cards.card_face;\r\n\t\t\t"
 			}), new object[]
@@ -305,17 +305,17 @@ namespace Jalmevik.Forest.Maxpos
 				this.Bill.receipt,
 				this.Bill.id.ToString(),
 				key_function.uf_sqlstr(this.Bill.vip),
-				text2,
-				text3,
-				text5,
-				text4,
-				text10,
+				ls_style_rate,
+				ls_memday_rate,
+				ls_birth_rate,
+				ls_pop_rate,
+				ls_exclude,
 				integralLine,
 				integralRate
 			});
-			text += string.Format("insert account_integral_bak(busdate,book_id,card_id,card_face,organ,resume,sum_price,integral,state,posid,receid,receipt,organ_code,kd)\r\n\t\t\t\tselect busdate,book_id,card_id,card_face,organ,resume,sum_price,integral,state,posid,receid,receipt,organ_code,kd from account_integral where busdate>=date_format(now(),'%Y-%m-%d') and posid='{0}' and receipt='{1}';", this.iw_parent.SYS.posid, this.Bill.receipt);
-			text += string.Format("update vip_cards inner join account_integral \r\n\t\t\t\t\ton account_integral.busdate>=date_format(now(),'%Y-%m-%d') and account_integral.card_id='{0}' and account_integral.posid='{1}' and account_integral.receipt='{2}'\r\n\t\t\t\tset vip_cards.integral=account_integral.integral,vip_cards.integral_all= ifnull(vip_cards.integral_all,0) + account_integral.integral\r\n\t\t\t\twhere vip_cards.card_id='{0}';", key_function.uf_sqlstr(this.Bill.vip), this.iw_parent.SYS.posid, this.Bill.receipt);
-			return text;
+			ls_sql += string.Format("insert account_integral_bak(busdate,book_id,card_id,card_face,organ,resume,sum_price,integral,state,posid,receid,receipt,organ_code,kd)\r\n\t\t\t\tselect busdate,book_id,card_id,card_face,organ,resume,sum_price,integral,state,posid,receid,receipt,organ_code,kd from account_integral where busdate>=date_format(now(),'%Y-%m-%d') and posid='{0}' and receipt='{1}';", this.iw_parent.SYS.posid, this.Bill.receipt);
+			ls_sql += string.Format("update vip_cards inner join account_integral \r\n\t\t\t\t\ton account_integral.busdate>=date_format(now(),'%Y-%m-%d') and account_integral.card_id='{0}' and account_integral.posid='{1}' and account_integral.receipt='{2}'\r\n\t\t\t\tset vip_cards.integral=account_integral.integral,vip_cards.integral_all= ifnull(vip_cards.integral_all,0) + account_integral.integral\r\n\t\t\t\twhere vip_cards.card_id='{0}';", key_function.uf_sqlstr(this.Bill.vip), this.iw_parent.SYS.posid, this.Bill.receipt);
+			return ls_sql;
 		}
 
 
@@ -325,68 +325,68 @@ namespace Jalmevik.Forest.Maxpos
 		{
             string code = string.Empty;
             string purCode = string.Empty;
-            int num = 0;
-			string text = string.Empty;
+            int li_count = 0;
+			string ls_user = string.Empty;
 			IDataReader dataReader = null;
-			bool result = false;
-			string text2 = string.Empty;
+			bool lb_valid_user = false;
+			string ls_notes = string.Empty;
 			code = string.Format("select code,notes from keymap where posid='{0}' or program='{0}' limit 1", as_func);
-			bool flag = as_receid == string.Empty;
-			if (flag)
+			bool lb_no_receid = as_receid == string.Empty;
+			if (lb_no_receid)
 			{
 				as_receid = this.iw_parent.SYS.receid;
 			}
 			dataReader = ((TalderexDbConnection)this.iw_parent.iSQLConn).GetTableReader(code);
-			bool flag2 = dataReader.Read();
-			if (flag2)
+			bool lb_key_found = dataReader.Read();
+			if (lb_key_found)
 			{
 				purCode = (dataReader.IsDBNull(0) ? string.Empty : dataReader.GetString(0));
-				text2 = (dataReader.IsDBNull(1) ? string.Empty : dataReader.GetString(1));
+				ls_notes = (dataReader.IsDBNull(1) ? string.Empty : dataReader.GetString(1));
 			}
 			dataReader.Close();
 			code = string.Format("select count(*) from receiver_pur where code='{0}' and concat(',',trim(pur_grade),',') like '%,{1},%'", as_receid, purCode);
-			num = ((TalderexDbConnectionBase)this.iw_parent.iSQLConn).GetInt32(code);
-			bool flag3 = num > 0;
-			bool result2;
-			if (flag3)
+			li_count = ((TalderexDbConnectionBase)this.iw_parent.iSQLConn).GetInt32(code);
+			bool lb_permitted = li_count > 0;
+			bool lb_ret;
+			if (lb_permitted)
 			{
-				result2 = true;
+				lb_ret = true;
 			}
 			else
 			{
 				w_checkpur w_checkpur = new w_checkpur();
 				DialogResult dialogResult = w_checkpur.ShowDialog(this.iw_parent);
-				bool flag4 = dialogResult != DialogResult.OK;
-				if (!flag4)
+				bool lb_cancelled = dialogResult != DialogResult.OK;
+				if (!lb_cancelled)
 				{
 					code = w_checkpur.Tag.ToString();
-					string[] array = code.Split(new char[]
+					string[] la_login = code.Split(new char[]
 					{
 						'\n'
 					});
-					bool flag5 = array.Length == 2;
-					if (flag5)
+					bool lb_login_entered = la_login.Length == 2;
+					if (lb_login_entered)
 					{
-						text = array[0];
-						string text3 = array[1];
-						code = string.Format("select password from receiver where code='{0}'", key_function.uf_sqlstr(text));
+						ls_user = la_login[0];
+						string ls_passwd = la_login[1];
+						code = string.Format("select password from receiver where code='{0}'", key_function.uf_sqlstr(ls_user));
 						dataReader = ((TalderexDbConnectionBase)this.iw_parent.iSQLConn).GetReader(code);
-						bool flag6 = dataReader.Read();
-						if (flag6)
+						bool lb_user_found = dataReader.Read();
+						if (lb_user_found)
 						{
-							result = true;
-							text3 = (dataReader.IsDBNull(0) ? string.Empty : dataReader.GetString(0));
+							lb_valid_user = true;
+							ls_passwd = (dataReader.IsDBNull(0) ? string.Empty : dataReader.GetString(0));
 						}
 						dataReader.Close();
-						bool flag7 = !result;
-						if (flag7)
+						bool lb_invalid_user = !lb_valid_user;
+						if (lb_invalid_user)
 						{
 							this.uf_errorwait("无效的操作员");
 						}
 						else
 						{
-							bool flag8 = text3 != array[1];
-							if (flag8)
+							bool lb_wrong_passwd = ls_passwd != la_login[1];
+							if (lb_wrong_passwd)
 							{
 								this.uf_errorwait("授权用户密码错误！");
 							}
@@ -397,25 +397,25 @@ namespace Jalmevik.Forest.Maxpos
 									this.iw_parent.SYS.corpid,
 									this.iw_parent.SYS.posid,
 									this.Bill.id > 0L ? this.Bill.receipt : string.Empty,
-									key_function.uf_sqlstr(text),
-									text2
+									key_function.uf_sqlstr(ls_user),
+									ls_notes
 								});
 								code += string.Format("replace INTO sell_waste_bak( Corpid,Selldate, Posid, Receipt, Receid, Depart, Code, Amount, Sum_Sell,\r\n\t Discount, Price, Agio,zg_agio,Type, region,Seller,selltype, Cardid,barcode,uncode,payment,kd)\r\n\t\t\t\tselect Corpid,Selldate, Posid, Receipt, Receid, Depart, Code, Amount, Sum_Sell,\r\n\t Discount, Price, Agio,zg_agio,Type, region,Seller,selltype, Cardid,barcode,uncode,payment,kd from sell_waste_day where selldate>='{0}' order by selldate desc limit 1;", DateTime.Now.ToString("yyyy-MM-dd"));
 								((TalderexDbConnectionBase)this.iw_parent.iSQLConn).ExecuteTransaction(code);
-								result2 = true;
-								return result2;
+								lb_ret = true;
+								return lb_ret;
 							}
 						}
 					}
 				}
-				bool flag9 = dataReader != null && !dataReader.IsClosed;
-				if (flag9)
+				bool lb_reader_open = dataReader != null && !dataReader.IsClosed;
+				if (lb_reader_open)
 				{
 					dataReader.Close();
 				}
-				result2 = false;
+				lb_ret = false;
 			}
-			return result2;
+			return lb_ret;
 		}
 
 		private static string uf_sqlstr(string ls_value)
@@ -427,9 +427,9 @@ namespace Jalmevik.Forest.Maxpos
 		{
 			string code = string.Empty;
 			string receid = string.Empty;
-			string text = string.Empty;
+			string ls_billid = string.Empty;
 			List<g.xdic> list = new List<g.xdic>();
-			string text2 = string.Empty;
+			string ls_sql_bak = string.Empty;
 			long tag = 0L;
 			w_item_choose w_item_choose = new w_item_choose();
 			((DataWindowControl)w_item_choose.dw_1).LibraryList = "tomlibrary.dll";
@@ -438,14 +438,14 @@ namespace Jalmevik.Forest.Maxpos
 			w_item_choose.iAutoRetreive = "YES";
 			w_item_choose.iSQLConn = this.iw_parent.iSQLConn;
 			code = string.Format("SELECT \r\n\t\tsales.id,\r\n\t\tSALES.Suspend,   \r\n\t\tSALES.SELLDATE,   \r\n\t\tSALES.RECEIPT,\r\n\t\tsum(salestender.sum_sell) AS total\r\n    FROM SALES,salestender\r\n\twhere sales.selldate>=date_format(now(),'%Y-%m-%d')\r\n\t\tand sales.id=salestender.id\r\n\t\tand salestender.payment in ({0})\r\n\tgroup by sales.id,\r\n\t   SALES.Suspend,   \r\n         SALES.SELLDATE,   \r\n         SALES.RECEIPT", as_payment);
-			text2 = Regex.Replace(code, "FROM SALES,salestender", "FROM sales_bak SALES,salestender_bak salestender", RegexOptions.IgnoreCase);
+			ls_sql_bak = Regex.Replace(code, "FROM SALES,salestender", "FROM sales_bak SALES,salestender_bak salestender", RegexOptions.IgnoreCase);
 			code += "\r\nunion all\r\n";
-			code += text2;
+			code += ls_sql_bak;
 			w_item_choose.is_sql = code;
 			DialogResult dialogResult = w_item_choose.ShowDialog(this.iw_parent);
-			bool flag = dialogResult != DialogResult.OK;
+			bool lb_cancelled = dialogResult != DialogResult.OK;
 			int result;
-			if (flag)
+			if (lb_cancelled)
 			{
 				result = 0;
 			}
@@ -454,23 +454,23 @@ namespace Jalmevik.Forest.Maxpos
 				tag = (long)w_item_choose.Tag;
 				this.zgcard = this.uf_server_connect("CardServerInfo");
 				code = string.Format("select billid from salestender where id={0} and payment in ({1})", tag, as_payment);
-				text2 = Regex.Replace(code, "from salestender", "from salestender_bak salestender");
+				ls_sql_bak = Regex.Replace(code, "from salestender", "from salestender_bak salestender");
 				code += "\r\nunion all\r\n";
-				code += text2;
+				code += ls_sql_bak;
 				IDataReader dataReader = ((TalderexDbConnection)this.iw_parent.iSQLConn).GetTableReader(code);
 				while (dataReader.Read())
 				{
-					text = (dataReader.IsDBNull(0) ? string.Empty : dataReader.GetString(0));
-					bool flag2 = text == string.Empty;
-					if (!flag2)
+					ls_billid = (dataReader.IsDBNull(0) ? string.Empty : dataReader.GetString(0));
+					bool lb_no_billid = ls_billid == string.Empty;
+					if (!lb_no_billid)
 					{
-						code = string.Format("select proresult from vip_orders where billid='{0}' and status=1", text);
+						code = string.Format("select proresult from vip_orders where billid='{0}' and status=1", ls_billid);
 						receid = this.zgcard.GetSQLResult(code);
-						bool flag3 = receid.Length < 20;
-						if (!flag3)
+						bool lb_short_result = receid.Length < 20;
+						if (!lb_short_result)
 						{
-							bool flag4 = !receid.StartsWith("[");
-							if (flag4)
+							bool lb_not_array = !receid.StartsWith("[");
+							if (lb_not_array)
 							{
 								receid = "[" + receid + "]";
 							}
@@ -493,8 +493,8 @@ namespace Jalmevik.Forest.Maxpos
 
 		public void uf_errornowait(string ls_info)
 		{
-			bool flag = ls_info != string.Empty;
-			if (flag)
+			bool lb_has_info = ls_info != string.Empty;
+			if (lb_has_info)
 			{
 				try
 				{
@@ -514,14 +514,14 @@ namespace Jalmevik.Forest.Maxpos
             w_message w_message = new w_message();
 			w_message.st_message.Text = ls_info;
 			this.uf_errornowait(ls_info);
-			bool flag = this.iw_parent is w_maxpos_touch;
-			if (flag)
+			bool lb_touch = this.iw_parent is w_maxpos_touch;
+			if (lb_touch)
 			{
 				w_message.BEnabled = true;
 			}
 			w_message.ShowDialog(this.iw_parent);
-			bool flag2 = this.iw_parent.IsTouchApplication && this.iw_parent.FullScreen;
-			if (flag2)
+			bool lb_touch_fullscreen = this.iw_parent.IsTouchApplication && this.iw_parent.FullScreen;
+			if (lb_touch_fullscreen)
 			{
                 Point point;
                 key_function.GetCursorPos(out point);
@@ -535,74 +535,74 @@ namespace Jalmevik.Forest.Maxpos
         public string uf_getitem(string ls_info)
 		{
 			string code = string.Empty;
-			string text = string.Empty;
-			string text2 = string.Empty;
+			string ls_code = string.Empty;
+			string ls_state = string.Empty;
 			this.Bill.barcode = this.iCommand;
-			string text3 = string.Empty;
-			int num = 0;
+			string ls_plu_start = string.Empty;
+			int li_count = 0;
 			this.IsHjtm = false;
 			ls_info = ls_info.Trim();
-			bool flag = ls_info.IndexOf(".") >= 0;
+			bool lb_has_dot = ls_info.IndexOf(".") >= 0;
 			IDataReader dataReader = null;
-			if (!flag)
+			if (!lb_has_dot)
 			{
 				code = string.Format("select code from comm_barcode where barcode='{0}'", key_function.uf_sqlstr(ls_info));
 				dataReader = ((TalderexDbConnectionBase)this.iw_parent.iSQLConn).GetReader(code);
-				bool flag2 = dataReader.Read();
-				if (flag2)
+				bool lb_barcode_found = dataReader.Read();
+				if (lb_barcode_found)
 				{
-					text = (dataReader.IsDBNull(0) ? string.Empty : dataReader.GetString(0));
+					ls_code = (dataReader.IsDBNull(0) ? string.Empty : dataReader.GetString(0));
 				}
 				dataReader.Close();
-				bool flag3 = text != string.Empty;
-				if (!flag3)
+				bool lb_by_barcode = ls_code != string.Empty;
+				if (!lb_by_barcode)
 				{
 					code = string.Format("select code from commodity where code='{0}'", key_function.uf_sqlstr(ls_info));
 					dataReader = ((TalderexDbConnectionBase)this.iw_parent.iSQLConn).GetReader(code);
-					bool flag4 = dataReader.Read();
-					if (flag4)
+					bool lb_is_code = dataReader.Read();
+					if (lb_is_code)
 					{
 						dataReader.Close();
-						text = ls_info;
+						ls_code = ls_info;
 					}
 					else
 					{
 						dataReader.Close();
 						code = string.Format("select code from comm_uncode where uncode='{0}'", key_function.uf_sqlstr(ls_info));
 						dataReader = ((TalderexDbConnectionBase)this.iw_parent.iSQLConn).GetReader(code);
-						bool flag5 = dataReader.Read();
-						if (flag5)
+						bool lb_is_uncode = dataReader.Read();
+						if (lb_is_uncode)
 						{
-							text = dataReader.GetString(0);
+							ls_code = dataReader.GetString(0);
 							this.Bill.uncode = ls_info;
 							dataReader.Close();
-							code = string.Format("select max(barcode) as barcode from comm_barcode where code='{0}'", key_function.uf_sqlstr(text));
+							code = string.Format("select max(barcode) as barcode from comm_barcode where code='{0}'", key_function.uf_sqlstr(ls_code));
 							this.Bill.barcode = ((TalderexDbConnectionBase)this.iw_parent.iSQLConn).GetString(code);
 						}
 						else
 						{
 							dataReader.Close();
-							bool flag6 = this.iw_parent.SYS.sys_hjtm == "YES" && ls_info.Length >= 13 && !ls_info.StartsWith("6") && ls_info == base_function.GetBarcode(ls_info);
-							if (flag6)
+							bool lb_scale_barcode = this.iw_parent.SYS.sys_hjtm == "YES" && ls_info.Length >= 13 && !ls_info.StartsWith("6") && ls_info == base_function.GetBarcode(ls_info);
+							if (lb_scale_barcode)
 							{
-								text3 = this.iw_parent.SYS.posetup["Plu_Start"];
-								bool flag7 = !(!(text3 == string.Empty) && text3.Length <= 2 && base_function.IsNumber(text3)) || (text3.Length <= 2 && base_function.IsNumber(text3) && ls_info.StartsWith(text3));
-								if (flag7)
+								ls_plu_start = this.iw_parent.SYS.posetup["Plu_Start"];
+								bool lb_plu_start_ok = !(!(ls_plu_start == string.Empty) && ls_plu_start.Length <= 2 && base_function.IsNumber(ls_plu_start)) || (ls_plu_start.Length <= 2 && base_function.IsNumber(ls_plu_start) && ls_info.StartsWith(ls_plu_start));
+								if (lb_plu_start_ok)
 								{
 									code = string.Format("select max(code),count(*) from sh_tld where (code like '_{0}%' or plu = {1}) and corpid is not null and corpid<>''", (this.iw_parent.SYS.hjtm_fs == "商品编号") ? ls_info.Substring(1, 6) : "aaaaaaaaaaa", (this.iw_parent.SYS.hjtm_fs == "PLU") ? ls_info.Substring(2, 5) : "9999999");
 									dataReader = ((TalderexDbConnectionBase)this.iw_parent.iSQLConn).GetReader(code);
-									bool flag8 = dataReader.Read();
-									if (flag8)
+									bool lb_tld_found = dataReader.Read();
+									if (lb_tld_found)
 									{
-										text = (dataReader.IsDBNull(0) ? string.Empty : dataReader.GetString(0));
-										num = (dataReader.IsDBNull(1) ? 0 : dataReader.GetInt32(1));
+										ls_code = (dataReader.IsDBNull(0) ? string.Empty : dataReader.GetString(0));
+										li_count = (dataReader.IsDBNull(1) ? 0 : dataReader.GetInt32(1));
 									}
 									dataReader.Close();
-									bool flag9 = num > 1;
-									if (flag9)
+									bool lb_ambiguous = li_count > 1;
+									if (lb_ambiguous)
 									{
-										text = string.Empty;
-										this.Errmsg = "电子称条码资料取出异常( " + num.ToString() + ")";
+										ls_code = string.Empty;
+										this.Errmsg = "电子称条码资料取出异常( " + li_count.ToString() + ")";
 									}
 									else
 									{
@@ -610,16 +610,16 @@ namespace Jalmevik.Forest.Maxpos
 									}
 								}
 							}
-							bool flag10 = this.iw_parent.SYS.posetup["PluCode"] == "YES" && base_function.IsNumber(ls_info) && ls_info.Length < 6;
-							if (flag10)
+							bool lb_plu_code = this.iw_parent.SYS.posetup["PluCode"] == "YES" && base_function.IsNumber(ls_info) && ls_info.Length < 6;
+							if (lb_plu_code)
 							{
 								code = string.Format("select code from sh_tld where plu={0}", ls_info);
 								dataReader = ((TalderexDbConnectionBase)this.iw_parent.iSQLConn).GetReader(code);
-								bool flag11 = dataReader.Read();
-								if (flag11)
+								bool lb_plu_found = dataReader.Read();
+								if (lb_plu_found)
 								{
 									dataReader.Close();
-									text = ls_info;
+									ls_code = ls_info;
 								}
 								else
 								{
@@ -630,52 +630,52 @@ namespace Jalmevik.Forest.Maxpos
 					}
 				}
 			}
-			while (text != string.Empty)
+			while (ls_code != string.Empty)
 			{
-				code = string.Format("select code,state,ifsale,nature from commodity where code='{0}'", key_function.uf_sqlstr(text));
+				code = string.Format("select code,state,ifsale,nature from commodity where code='{0}'", key_function.uf_sqlstr(ls_code));
 				dataReader = ((TalderexDbConnectionBase)this.iw_parent.iSQLConn).GetReader(code);
-				bool flag12 = !dataReader.Read();
-				if (!flag12)
+				bool lb_not_found = !dataReader.Read();
+				if (!lb_not_found)
 				{
 					break;
 				}
 				dataReader.Close();
-				text = string.Empty;
+				ls_code = string.Empty;
 			}
-			bool flag13 = text != string.Empty;
-			if (flag13)
+			bool lb_has_code = ls_code != string.Empty;
+			if (lb_has_code)
 			{
-				text = dataReader.GetString(0);
-				text2 = dataReader.GetString(1).Trim();
+				ls_code = dataReader.GetString(0);
+				ls_state = dataReader.GetString(1).Trim();
 				dataReader.Close();
-				bool flag14 = text2 != "正常" && text2 != string.Empty;
-				if (flag14)
+				bool lb_abnormal = ls_state != "正常" && ls_state != string.Empty;
+				if (lb_abnormal)
 				{
-					text = string.Empty;
-					this.Errmsg = "当前商品状态为" + text2;
+					ls_code = string.Empty;
+					this.Errmsg = "当前商品状态为" + ls_state;
 				}
 			}
-			return text.Trim();
+			return ls_code.Trim();
 		}
 
         public int uf_get_selltype(string ls_name)
 		{
 			int result = 0;
 			string name = ls_name;
-			string text = name;
-			if (text != null)
+			string ls_selltype = name;
+			if (ls_selltype != null)
 			{
-				if (!(text == "正常") && !(text == ""))
+				if (!(ls_selltype == "正常") && !(ls_selltype == ""))
 				{
-					if (!(text == "会员价"))
+					if (!(ls_selltype == "会员价"))
 					{
-						if (!(text == "普通特价"))
+						if (!(ls_selltype == "普通特价"))
 						{
-							if (!(text == "会员特价"))
+							if (!(ls_selltype == "会员特价"))
 							{
-								if (!(text == "会员折上折"))
+								if (!(ls_selltype == "会员折上折"))
 								{
-									if (text == "调价销售")
+									if (ls_selltype == "调价销售")
 									{
 										result = 5;
 									}
@@ -735,79 +735,79 @@ namespace Jalmevik.Forest.Maxpos
 		public decimal uf_get_tender(long li_id, ref string ls_tender)
 		{
 			decimal result = default(decimal);
-			decimal num = default(decimal);
+			decimal ld_voucher = default(decimal);
 			string code = string.Empty;
-			decimal num2 = default(decimal);
-			string text = string.Empty;
-			decimal num3 = default(decimal);
+			decimal ld_remain = default(decimal);
+			string ls_payment = string.Empty;
+			decimal ld_sumsell = default(decimal);
 			decimal diff = default(decimal);
 			IDataReader dataReader = null;
-			int num4 = 0;
-			string text2 = string.Empty;
-			string text3 = string.Empty;
-			string text4 = string.Empty;
-			string text5 = string.Empty;
-			string text6 = string.Empty;
-			string str = string.Empty;
-			int num5 = 0;
+			int li_line = 0;
+			string ls_cardtype = string.Empty;
+			string ls_cardid = string.Empty;
+			string ls_card_face = string.Empty;
+			string ls_organ = string.Empty;
+			string ls_billid = string.Empty;
+			string ls_sql = string.Empty;
+			int li_rank = 0;
 			code = string.Format("select sum(sum_sell) from salestender where id={0} and payment in ('不找补','折扣券','现扣','代金券')", li_id.ToString());
-			num = ((TalderexDbConnectionBase)this.iw_parent.iSQLConn).GetDecimal(code);
-			bool flag = num > this.Bill.pay_total && this.Bill.pay_total > 0m;
-			if (flag)
+			ld_voucher = ((TalderexDbConnectionBase)this.iw_parent.iSQLConn).GetDecimal(code);
+			bool lb_overpaid = ld_voucher > this.Bill.pay_total && this.Bill.pay_total > 0m;
+			if (lb_overpaid)
 			{
 				code = string.Format("select max(line_no) from salestender where id={0}", li_id.ToString());
-				num4 = ((TalderexDbConnectionBase)this.iw_parent.iSQLConn).GetInt32(code);
-				bool flag2 = num4 < 1;
-				if (flag2)
+				li_line = ((TalderexDbConnectionBase)this.iw_parent.iSQLConn).GetInt32(code);
+				bool lb_no_line = li_line < 1;
+				if (lb_no_line)
 				{
 					throw new Exception("未能正确读取付款信息!");
 				}
-				num2 = this.Bill.pay_total;
+				ld_remain = this.Bill.pay_total;
 				code = string.Format("select \r\n\t\t\t\t\t\t\tpayment,\r\n\t\t\t\t\t\t\t(case when payment='不找补' then 1 when payment='折扣券' then 2 when payment='现扣' then 3 when payment='代金券' then 4 when '现金' then 9 else 6 end),\r\n\t\t\t\t\t\t\tsum(sum_sell),\r\n\t\t\t\t\t\t\tcardtype,\r\n\t\t\t\t\t\t\tcardid,\r\n\t\t\t\t\t\t\tcard_face,\r\n\t\t\t\t\t\t\torgan,\r\n\t\t\t\t\t\t\tbillid,\r\n\t\t\t\t\t\t\tmin(line_no)\r\n\t\t\t\t\t\tfrom salestender\r\n\t\t\t\t\t\twhere id={0}\r\n\t\t\t\t\t\tgroup by \r\n\t\t\t\t\t\t\tpayment,\r\n\t\t\t\t\t\t\t(case when payment='不找补' then 1 when payment='折扣券' then 2 when payment='现扣' then 3 when payment='代金券' then 4 when '现金' then 9 else 6 end),\r\n\t\t\t\t\t\t\tcardtype,\r\n\t\t\t\t\t\t\tcardid,\r\n\t\t\t\t\t\t\tcard_face,\r\n\t\t\t\t\t\t\torgan,\r\n\t\t\t\t\t\t\tbillid \r\n\t\t\t\t\t\torder by \r\n\t\t\t\t\t\t\t(case when payment='不找补' then 1 when payment='折扣券' then 2 when payment='现扣' then 3 when payment='代金券' then 4 when '现金' then 9 else 6 end),\r\n\t\t\t\t\t\t\tmin(line_no)", li_id.ToString());
 				dataReader = ((TalderexDbConnection)this.iw_parent.iSQLConn).GetTableReader(code);
 				while (dataReader.Read())
 				{
-					text = (dataReader.IsDBNull(0) ? string.Empty : dataReader.GetString(0));
-					num5 = (dataReader.IsDBNull(1) ? 0 : dataReader.GetInt32(1));
-					num3 = (dataReader.IsDBNull(2) ? 0m : dataReader.GetDecimal(2));
-					text2 = (dataReader.IsDBNull(3) ? string.Empty : dataReader.GetString(3));
-					text3 = (dataReader.IsDBNull(4) ? string.Empty : dataReader.GetString(4));
-					text4 = (dataReader.IsDBNull(5) ? string.Empty : dataReader.GetString(5));
-					text5 = (dataReader.IsDBNull(6) ? string.Empty : dataReader.GetString(6));
-					text6 = (dataReader.IsDBNull(7) ? string.Empty : dataReader.GetString(7));
-					bool flag3 = num3 <= num2;
-					if (!flag3)
+					ls_payment = (dataReader.IsDBNull(0) ? string.Empty : dataReader.GetString(0));
+					li_rank = (dataReader.IsDBNull(1) ? 0 : dataReader.GetInt32(1));
+					ld_sumsell = (dataReader.IsDBNull(2) ? 0m : dataReader.GetDecimal(2));
+					ls_cardtype = (dataReader.IsDBNull(3) ? string.Empty : dataReader.GetString(3));
+					ls_cardid = (dataReader.IsDBNull(4) ? string.Empty : dataReader.GetString(4));
+					ls_card_face = (dataReader.IsDBNull(5) ? string.Empty : dataReader.GetString(5));
+					ls_organ = (dataReader.IsDBNull(6) ? string.Empty : dataReader.GetString(6));
+					ls_billid = (dataReader.IsDBNull(7) ? string.Empty : dataReader.GetString(7));
+					bool lb_within = ld_sumsell <= ld_remain;
+					if (!lb_within)
 					{
-						bool flag4 = num5 <= 5;
-						if (flag4)
+						bool lb_nochange_type = li_rank <= 5;
+						if (lb_nochange_type)
 						{
-							bool flag5 = num2 > 0m;
-							if (flag5)
+							bool lb_has_remain = ld_remain > 0m;
+							if (lb_has_remain)
 							{
-								diff = num2 - num3;
+								diff = ld_remain - ld_sumsell;
 							}
 							else
 							{
-								diff = 0m - num3;
+								diff = 0m - ld_sumsell;
 							}
-							num2 -= num3;
-							num4++;
-							str += string.Format("insert into salestender(id,line_no,selldate,payment,sum_sell,cardtype,cardid,card_face,organ,billid,status)\r\n\t\t\t\t\t\t\tvalues({0},{1},now(),'{2}',{3},'{4}','{5}','{6}','{7}','{8}',0);", new object[]
+							ld_remain -= ld_sumsell;
+							li_line++;
+							ls_sql += string.Format("insert into salestender(id,line_no,selldate,payment,sum_sell,cardtype,cardid,card_face,organ,billid,status)\r\n\t\t\t\t\t\t\tvalues({0},{1},now(),'{2}',{3},'{4}','{5}','{6}','{7}','{8}',0);", new object[]
 							{
 								li_id.ToString(),
-								num4.ToString(),
-								text,
+								li_line.ToString(),
+								ls_payment,
 								diff.ToString("0.00"),
-								text2,
-								text3,
-								text4,
-								text5,
-								text6
+								ls_cardtype,
+								ls_cardid,
+								ls_card_face,
+								ls_organ,
+								ls_billid
 							});
 						}
 						else
 						{
-							result += num3;
+							result += ld_sumsell;
 						}
 					}
 				}
@@ -815,8 +815,8 @@ namespace Jalmevik.Forest.Maxpos
 			}
 			else
 			{
-				bool flag6 = this.Bill.paid == this.Bill.pay_total;
-				if (flag6)
+				bool lb_exact = this.Bill.paid == this.Bill.pay_total;
+				if (lb_exact)
 				{
 					result = 0m;
 				}
@@ -825,7 +825,7 @@ namespace Jalmevik.Forest.Maxpos
 					result = this.Bill.paid - Math.Round(this.Bill.pay_total + 0.001M, 1);
 				}
 			}
-			ls_tender = str;
+			ls_tender = ls_sql;
 			return result;
 		}
 
@@ -844,19 +844,19 @@ namespace Jalmevik.Forest.Maxpos
 				"');"
 			});
 			int result;
-			bool flag = this.Bill.id <= 0L;
-			if (flag)
+			bool lb_new_bill = this.Bill.id <= 0L;
+			if (lb_new_bill)
 			{
 				code += this.iw_parent.iSQLConn.GenerateIdentityString("SALES");
 				IDataReader dataReader = ((TalderexDbConnectionBase)this.iw_parent.iSQLConn).GetReader(code);
-				bool flag2 = dataReader.Read();
-				if (flag2)
+				bool lb_id_read = dataReader.Read();
+				if (lb_id_read)
 				{
 					this.Bill.id = (dataReader.IsDBNull(0) ? 0L : dataReader.GetInt64(0));
 				}
 				dataReader.Close();
-				bool flag3 = this.Bill.id <= 0L;
-				if (flag3)
+				bool lb_no_id = this.Bill.id <= 0L;
+				if (lb_no_id)
 				{
 					result = 0;
 				}
@@ -864,8 +864,8 @@ namespace Jalmevik.Forest.Maxpos
 				{
 					code = "select 1 from sales where id=" + this.Bill.id.ToString();
 					dataReader = ((TalderexDbConnectionBase)this.iw_parent.iSQLConn).GetReader(code);
-					bool flag4 = !dataReader.Read();
-					if (flag4)
+					bool lb_not_saved = !dataReader.Read();
+					if (lb_not_saved)
 					{
 						dataReader.Close();
 						result = 0;
@@ -878,8 +878,8 @@ namespace Jalmevik.Forest.Maxpos
 						this.Bill.receipt = ("00000000" + this.Bill.id.ToString()).Trim();
 						this.Bill.receipt = this.Bill.receipt.Substring(this.Bill.receipt.Length - 8);
 						this.Bill.ReturnGoods = 1;
-						bool flag5 = this.iw_parent.SYS.SUPER_VIP == "YES";
-						if (flag5)
+						bool lb_supervip = this.iw_parent.SYS.SUPER_VIP == "YES";
+						if (lb_supervip)
 						{
 							this.Bill.vip = "SUPERVIP";
 						}
