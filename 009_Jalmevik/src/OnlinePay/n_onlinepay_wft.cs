@@ -27,20 +27,20 @@ namespace Jalmevik.OnlinePay
 
         public override object OnlinePay(xdic js)
         {
-            string str4 = string.Empty;
-            string str5 = string.Empty;
+            string ls_time_prefix = string.Empty;
+            string ls_endpoint = string.Empty;
             string needslice = string.Empty;
-            string str7 = string.Empty;
-            string str8 = "POST";
+            string ls_cur_pay = string.Empty;
+            string ls_method = "POST";
             string data = string.Empty;
             string subject = string.Empty;
-            string str11 = string.Empty;
+            string ls_err_msg = string.Empty;
             string intercode = string.Empty;
             string output = string.Empty;
             string item = string.Empty;
             string sSign_type = "MD5";
             string csale = string.Empty;
-            string str18 = string.Empty;
+            string ls_result = string.Empty;
             string func = string.Empty;
             string organ = string.Empty;
             string c = string.Empty;
@@ -48,8 +48,8 @@ namespace Jalmevik.OnlinePay
             string totalFee = string.Empty;
             string LogPath = string.Empty;
             xdic dic = null;
-            List<string> list = null;
-            decimal num = 0M;
+            List<string> lst_keys = null;
+            decimal ld_cur_pay = 0M;
             subject = (Subject == null) ? string.Empty : Subject;
             if (subject == string.Empty)
             {
@@ -103,8 +103,8 @@ namespace Jalmevik.OnlinePay
             if (c.Length < 10 && func == "createandpay")
             {
                 str24 = DateTime.Now.Ticks.ToString();
-                str4 = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - str24.Length);
-                c = str4 + str24;
+                ls_time_prefix = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - str24.Length);
+                c = ls_time_prefix + str24;
                 ForestJson.SetItem(js, "order_sn", c);
             }
             organ = ForestJson.GetItem(js, "organ");
@@ -161,50 +161,50 @@ namespace Jalmevik.OnlinePay
             switch (func)
             {
                 case "createandpay":
-                    str7 = ForestJson.GetItem(js, "cur_pay");
-                    if ((str7 == string.Empty) || !base_function.IsNumber(str7))
+                    ls_cur_pay = ForestJson.GetItem(js, "cur_pay");
+                    if ((ls_cur_pay == string.Empty) || !base_function.IsNumber(ls_cur_pay))
                     {
                         throw new Exception("微支付不允许空刷！");
                     }
-                    num = decimal.Parse(str7);
-                    if (num <= 0M)
+                    ld_cur_pay = decimal.Parse(ls_cur_pay);
+                    if (ld_cur_pay <= 0M)
                     {
                         throw new Exception("收银金额错误！");
                     }
-                    str7 = ForestJson.GetItem(js, "cur_pay");
-                    if (base_function.IsNumber(str7))
+                    ls_cur_pay = ForestJson.GetItem(js, "cur_pay");
+                    if (base_function.IsNumber(ls_cur_pay))
                     {
-                        js["Total"] = str7;
+                        js["Total"] = ls_cur_pay;
                     }
                     // Only keys named in this list survive the filter below, and only they are
                     // signed and sent. notify_url, product_id and limit_credit_pay are set later
                     // but never appear here, so they are always dropped.
                     needslice = "service,version,charset,sign_type,mch_id,out_trade_no,device_info,body,goods_detail,hb_fq_num,hb_fq_seller_percent,profit_sharing,sub_appid\x00a0,attach,need_receipt,total_fee,mch_create_ip,auth_code,device_location,time_start,time_expire,op_user_id,op_shop_id,op_device_id,goods_tag,nonce_str,sign";
-                    str5 = "unified.trade.micropay";
+                    ls_endpoint = "unified.trade.micropay";
                     break;
 
                 case "query":
                     needslice = "service,version,charset,sign_type,mch_id,out_trade_no,transaction_id,nonce_str,sign";
-                    str5 = "unified.trade.query";
+                    ls_endpoint = "unified.trade.query";
                     break;
 
                 case "return_query":
                     needslice = "service,version,charset,sign_type,mch_id,out_trade_no,transaction_id,out_refund_no,refund_id,nonce_str,sign";
-                    str5 = "unified.trade.refundquery";
+                    ls_endpoint = "unified.trade.refundquery";
                     break;
 
                 case "cancel":
                     needslice = "service,version,charset,sign_type,mch_id,out_trade_no,nonce_str,sign";
-                    str5 = "unified.micropay.reverse";
+                    ls_endpoint = "unified.micropay.reverse";
                     break;
 
                 case "return":
                     needslice = "service,version,charset,sign_type,mch_id,out_trade_no,transaction_id,out_refund_no,total_fee,refund_fee,op_user_id,refund_channel,nonce_str,sign";
-                    str5 = "unified.trade.refund";
+                    ls_endpoint = "unified.trade.refund";
                     break;
             }
             dic = new xdic();
-            dic["service"] = str5;
+            dic["service"] = ls_endpoint;
             dic["version"] = "2.0";
             dic["charset"] = "UTF-8";
             dic["sign_type"] = sSign_type;
@@ -219,9 +219,9 @@ namespace Jalmevik.OnlinePay
             dic["sub_appid"] = "";
             dic["attach"] = "";
             dic["need_receipt"] = "false";
-            // The amount is sent in whole cents and truncated, so 12.345 becomes 1234. num is set
+            // The amount is sent in whole cents and truncated, so 12.345 becomes 1234. ld_cur_pay is set
             // only by createandpay and stays 0 for the other functions.
-            dic["total_fee"] = (int)(num * 100M);
+            dic["total_fee"] = (int)(ld_cur_pay * 100M);
             dic["mch_create_ip"] = "255.255.255.255";
             dic["auth_code"] = ForestJson.GetItem(js, "ScanPayNo");
             dic["device_location"] = "";
@@ -247,26 +247,26 @@ namespace Jalmevik.OnlinePay
             dic["limit_credit_pay"] = 0;
             // The signed string needs keys in ascending order. The loop walks a sorted copy of the
             // keys, so removing entries from dic inside it is allowed.
-            list = dic.Keys.ToList<string>();
-            list.Sort();
+            lst_keys = dic.Keys.ToList<string>();
+            lst_keys.Sort();
             data = string.Empty;
-            foreach (string str26 in list)
+            foreach (string ls_key in lst_keys)
             {
                 // A key is dropped when its value is null or empty, or when it is not named in
                 // needslice. Dropped keys are neither signed nor sent.
-                if ((dic[str26] == null) || (dic[str26].ToString() == string.Empty) || (("," + needslice + ",").ToLower().IndexOf("," + str26.ToLower() + ",") < 0))
+                if ((dic[ls_key] == null) || (dic[ls_key].ToString() == string.Empty) || (("," + needslice + ",").ToLower().IndexOf("," + ls_key.ToLower() + ",") < 0))
                 {
-                    dic.Remove(str26);
+                    dic.Remove(ls_key);
                 }
-                else if (str26 != "sign")
+                else if (ls_key != "sign")
                 {
-                    if (str26 == "goods_detail")
+                    if (ls_key == "goods_detail")
                     {
-                        data = data + str26 + "=" + xjson.to_string(dic[str26]) + "&";
+                        data = data + ls_key + "=" + xjson.to_string(dic[ls_key]) + "&";
                     }
                     else
                     {
-                        data = data + str26 + "=" + dic[str26].ToString() + "&";
+                        data = data + ls_key + "=" + dic[ls_key].ToString() + "&";
                     }
                 }
             }
@@ -302,7 +302,7 @@ namespace Jalmevik.OnlinePay
                 }
             }
             data = "<xml>\r\n" + data + "</xml>";
-            str5 = "https://pay.swiftpass.cn/pay/gateway";
+            ls_endpoint = "https://pay.swiftpass.cn/pay/gateway";
             // Each exchange is logged under a folder named for the current day. The file is named
             // from the order number plus ticks, so repeated calls for one order do not overwrite
             // each other.
@@ -315,7 +315,7 @@ namespace Jalmevik.OnlinePay
             try
             {
                 LogPath = LogPath + c + "_" + DateTime.Now.Ticks.ToString() + ".txt";
-                output = n_httpobject.GetWebMethodResult(str5, str8, null, data);
+                output = n_httpobject.GetWebMethodResult(ls_endpoint, ls_method, null, data);
             }
             catch (Exception exception)
             {
@@ -337,7 +337,7 @@ namespace Jalmevik.OnlinePay
                 {
                     // The log is written whether the call succeeded or failed. A logging failure
                     // is ignored so it cannot mask the payment result.
-                    File.WriteAllText(LogPath, str5 + "\r\n\r\n" + xjson.to_string(js) + "\r\n\r\n" + data + "\r\n\r\n" + output, Encoding.Default);
+                    File.WriteAllText(LogPath, ls_endpoint + "\r\n\r\n" + xjson.to_string(js) + "\r\n\r\n" + data + "\r\n\r\n" + output, Encoding.Default);
                 }
                 catch
                 {
@@ -360,31 +360,31 @@ namespace Jalmevik.OnlinePay
                 dic.Remove("promotion_detail");
                 // The helper keys created from closing tags all start with "aaa" and are removed
                 // here.
-                List<string> list2 = (from row in dic.Keys.ToList<string>()
+                List<string> lst_helper_keys = (from row in dic.Keys.ToList<string>()
                                       where row.StartsWith("aaa")
                                       select row).ToList<string>();
-                foreach (string str27 in list2)
+                foreach (string ls_helper_key in lst_helper_keys)
                 {
-                    dic.Remove(str27);
+                    dic.Remove(ls_helper_key);
                 }
             }
-            str18 = dic.GetString("status");
+            ls_result = dic.GetString("status");
             // The till's status defaults to 01, failure, and only success paths set 00.
             dic["Status"] = "01";
             bool checkResult = true;
             // status 0 means the gateway accepted the request. The business outcome is then
             // decided from result_code below.
-            switch (str18)
+            switch (ls_result)
             {
                 case "0":
-                    str18 = "OK";
+                    ls_result = "OK";
                     dic["Status"] = "00";
                     dic["order_status"] = "SUCCESS";
                     dic["trade_status"] = "TRADE_SUCCESS";
                     break;
 
                 case "DNSERROR":
-                    str18 = "FAIL";
+                    ls_result = "FAIL";
                     dic["code"] = "FAIL";
                     dic["order_status"] = "FAIL";
                     dic["order_status"] = "ORDER_FAIL";
@@ -395,7 +395,7 @@ namespace Jalmevik.OnlinePay
                     break;
 
                 default:
-                    str18 = "FAIL";
+                    ls_result = "FAIL";
                     dic["order_status"] = (func != "createandpay") ? "FAIL" : "ORDER_FAIL";
                     dic["trade_status"] = "ORDER_FAIL";
                     // A failed request is only re-examined when the gateway asks for a follow-up
@@ -413,32 +413,32 @@ namespace Jalmevik.OnlinePay
                     dic["result_code"] = "1";
                 }
                 bool failed = false;
-                str18 = dic.GetString("result_code");
-                switch (str18)
+                ls_result = dic.GetString("result_code");
+                switch (ls_result)
                 {
                     case "0":
-                        str18 = dic.GetString("trade_state");
-                        if ((str18 == "NOTPAY") || (str18 == "PAYERROR"))
+                        ls_result = dic.GetString("trade_state");
+                        if ((ls_result == "NOTPAY") || (ls_result == "PAYERROR"))
                         {
-                            str18 = "FAIL";
+                            ls_result = "FAIL";
                             dic["code"] = "FAIL";
                             dic["order_status"] = "FAIL";
                             dic["order_status"] = "ORDER_FAIL";
                             dic["trade_status"] = "ORDER_FAIL";
                             dic["result_message"] = "订单支付失败";
                         }
-                        else if ((str18 == "REVOKED") || (str18 == "CLOSED") || (str18 == "REFUND") || (str18 == "REVERSE"))
+                        else if ((ls_result == "REVOKED") || (ls_result == "CLOSED") || (ls_result == "REFUND") || (ls_result == "REVERSE"))
                         {
-                            str18 = "FAIL";
+                            ls_result = "FAIL";
                             dic["code"] = "FAIL";
                             dic["order_status"] = "FAIL";
                             dic["order_status"] = "ORDER_FAIL";
                             dic["trade_status"] = "TRADE_CLOSED";
                             dic["result_message"] = "订单已撤销";
                         }
-                        else if ((str18 == "SUCCESS") || ((str18 == string.Empty) && (dic.GetString("pay_result") == "0")))
+                        else if ((ls_result == "SUCCESS") || ((ls_result == string.Empty) && (dic.GetString("pay_result") == "0")))
                         {
-                            str18 = "OK";
+                            ls_result = "OK";
                             dic["Status"] = "00";
                             dic["order_status"] = "SUCCESS";
                             dic["trade_status"] = "TRADE_SUCCESS";
@@ -447,33 +447,33 @@ namespace Jalmevik.OnlinePay
                             totalFee = dic.GetString("total_fee");
                             if ((totalFee == string.Empty) || !base_function.IsNumber(totalFee))
                             {
-                                str18 = "WAIT";
+                                ls_result = "WAIT";
                                 dic["order_status"] = "TRADE_SUCCESS";
                                 dic["trade_status"] = "WAIT_BUYER_PAY";
                             }
                         }
                         else
                         {
-                            str18 = "WAIT";
+                            ls_result = "WAIT";
                             dic["order_status"] = "TRADE_SUCCESS";
                             dic["trade_status"] = "WAIT_BUYER_PAY";
                         }
                         break;
 
                     case "1":
-                        str18 = ForestJson.GetItem(dic, "err_code");
-                        if (str18.ToLower().Trim() == "order not exists")
+                        ls_result = ForestJson.GetItem(dic, "err_code");
+                        if (ls_result.ToLower().Trim() == "order not exists")
                         {
-                            str18 = "FAIL";
+                            ls_result = "FAIL";
                             dic["code"] = "FAIL";
                             dic["order_status"] = "FAIL";
                             dic["order_status"] = "ORDER_FAIL";
                             dic["trade_status"] = "TRADE_CLOSED";
                             dic["result_message"] = "订单已撤销";
                         }
-                        else if ((str18.ToUpper() == "USERPAYING") || (dic.GetString("need_query") == "Y") || (dic.GetString("need_query") == "") || (dic.GetString("err_msg").IndexOf("交易状态未明") >= 0))
+                        else if ((ls_result.ToUpper() == "USERPAYING") || (dic.GetString("need_query") == "Y") || (dic.GetString("need_query") == "") || (dic.GetString("err_msg").IndexOf("交易状态未明") >= 0))
                         {
-                            str18 = "WAIT";
+                            ls_result = "WAIT";
                             dic["order_status"] = "TRADE_SUCCESS";
                             dic["trade_status"] = "WAIT_BUYER_PAY";
                         }
@@ -489,28 +489,28 @@ namespace Jalmevik.OnlinePay
                 }
                 if (failed)
                 {
-                    str18 = "FAIL";
+                    ls_result = "FAIL";
                     dic["order_status"] = (func == "createandpay") ? "ORDER_FAIL" : "FAIL";
                     dic["trade_status"] = "ORDER_FAIL";
                     dic["sub_msg"] = dic["err_msg"];
                 }
             }
             // retcode carries the final OK, WAIT or FAIL for the caller.
-            dic["retcode"] = str18;
-            str11 = dic.GetString("err_msg");
-            dic["Message"] = str11;
+            dic["retcode"] = ls_result;
+            ls_err_msg = dic.GetString("err_msg");
+            dic["Message"] = ls_err_msg;
             // A successful cancel reports Status 09 instead of 00.
             if (func == "cancel")
             {
                 // A reverse the gateway took (result_code 0) names no trade state.
-                if (str18 == "OK" || str18 == "WAIT" && dic.GetString("result_code") == "0")
+                if (ls_result == "OK" || ls_result == "WAIT" && dic.GetString("result_code") == "0")
                 {
                     dic["code"] = "SUCCESS";
                     dic["Status"] = "09";
                     dic["Message"] = "订单已取消!";
                 }
             }
-            else if (str18 == "OK")
+            else if (ls_result == "OK")
             {
                 dic["SaleMoney"] = csale;
             }
@@ -542,9 +542,9 @@ namespace Jalmevik.OnlinePay
 
         public override string GetErrorReturnMessage(Exception ex)
         {
-            string str = string.Empty;
-            str = "FAIL\n";
-            return (str + "Status:01,Message:" + ex.Message);
+            string ls_result = string.Empty;
+            ls_result = "FAIL\n";
+            return (ls_result + "Status:01,Message:" + ex.Message);
         }
 
         /// <summary>
