@@ -136,8 +136,8 @@ namespace Jalmevik.OnlinePay {
 				pay["Func"] = "return_view";
 				// This recursive call runs the "return_view" branch, which never reaches this
 				// refund path again. The refund only goes ahead if the query reports SUCCESS.
-				xdic dic1 = this.OnlinePay(pay) as xdic;
-				if (dic1.GetString("result_code") != "SUCCESS") {
+				xdic query_result = this.OnlinePay(pay) as xdic;
+				if (query_result.GetString("result_code") != "SUCCESS") {
 					dic = new xdic();
 					dic["return_code"] = "PAYERROR";
 					dic["err_msg"] = "当前订单状态异常,请联系技术支持!";
@@ -149,7 +149,7 @@ namespace Jalmevik.OnlinePay {
 					goto label_result2;
 				}
 				jn["trade_no"] = js.GetString("ScanPayNo");
-				jn["total_amount"] = (int)dic1.GetDecimal("total_amount");
+				jn["total_amount"] = (int)query_result.GetDecimal("total_amount");
 				// Amounts are sent in whole cents, and any fraction of a cent is truncated. For
 				// example, 12.345 becomes 1234.
 				jn["refund_amount"] = (int)(decimal.Parse(sale_money) * 100);
@@ -406,25 +406,25 @@ namespace Jalmevik.OnlinePay {
 					case "10": case "11": case "12": case "13": case "14": case "15": payment = "微支付"; break;
 					default: payment = string.Empty; break;
 				}
-				xdic dic1 = new xdic();
-				dic1["busdate"] = xdicoj["busdate"];
-				dic1["order_sn"] = order_sn.Substring(0, order_sn.Length - 2);
-				dic1["online_sn"] = split1[0];
-				dic1["organ"] = xdicoj["organ"];
-				dic1["posid"] = "";
-				dic1["receid"] = "";
-				dic1["receipt"] = "";
-				dic1["payment"] = payment;
-				dic1["returngoods"] = -1;
-				dic1["sum_sell"] = split1[1];
-				dic1["sum_paid"] = split1[1];
-				dic1["sum_fee"] = 0;
-				dic1["income"] = 0;
-				dic1["store_id"] = "";
-				dic1["paytime"] = DateTime.Now;
-				dic1["status"] = 1;
-				dic1["pay_type"] = "0";
-				xdics.Add(dic1);
+				xdic row = new xdic();
+				row["busdate"] = xdicoj["busdate"];
+				row["order_sn"] = order_sn.Substring(0, order_sn.Length - 2);
+				row["online_sn"] = split1[0];
+				row["organ"] = xdicoj["organ"];
+				row["posid"] = "";
+				row["receid"] = "";
+				row["receipt"] = "";
+				row["payment"] = payment;
+				row["returngoods"] = -1;
+				row["sum_sell"] = split1[1];
+				row["sum_paid"] = split1[1];
+				row["sum_fee"] = 0;
+				row["income"] = 0;
+				row["store_id"] = "";
+				row["paytime"] = DateTime.Now;
+				row["status"] = 1;
+				row["pay_type"] = "0";
+				xdics.Add(row);
 			}
 			// Rows are written as replace statements keyed on order_sn, so loading the same day
 			// twice overwrites rows instead of duplicating them.
