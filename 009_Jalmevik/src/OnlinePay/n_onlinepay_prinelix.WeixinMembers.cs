@@ -256,7 +256,7 @@ namespace Jalmevik.OnlinePay
 
 				
 				ls_sql = string.Format(@"select * from integral_info where enddate>=date_format(now(),'%Y-%m-%d') and startdate<=date_format(now(),'%Y-%m-%d') and bill_type='会员注册赠送规则设定' and organ='{0}'",SqlText(dic["organ"]));
-				List<xdic> list2 = conn.GetSQLJSon(ls_sql);
+				List<xdic> lst_gift_rules = conn.GetSQLJSon(ls_sql);
 				Console.WriteLine(xjson.to_string(dic));
 				Console.WriteLine(ls_sql);
 
@@ -267,7 +267,7 @@ namespace Jalmevik.OnlinePay
 				}
 				
 				dic["busdate"] = DateTime.Now;
-				foreach (var item in list2) 
+				foreach (var item in lst_gift_rules) 
 				{
 					dic["billid"] = item["billid"];
 					dic["code"] = "";
@@ -432,24 +432,24 @@ namespace Jalmevik.OnlinePay
 				List<xdic> list = conn.GetSQLJSon(ls_sql);
 				if(list == null || list.Count == 0) throw new ServerWarningException("无效的会员卡号!");
 				
-				xdic dic2 = list[0];
+				xdic ldic_card = list[0];
 				
-				if(dic2.GetString("mobile") != dic.GetString("mobile") || dic2.GetString("mobile") == string.Empty)
+				if(ldic_card.GetString("mobile") != dic.GetString("mobile") || ldic_card.GetString("mobile") == string.Empty)
 				{
-					if(dic2.GetString("authcode") == string.Empty || dic2.GetString("authcode") != dic.GetString("authcode"))
+					if(ldic_card.GetString("authcode") == string.Empty || ldic_card.GetString("authcode") != dic.GetString("authcode"))
 					{
-						dic2["authcode"] = "***";
-						File.WriteAllText(NoName.ApplicationPath+@"\temp\"+DateTime.Now.Ticks.ToString()+".txt",xjson.to_string(dic)+"\r\n\r\n"+xjson.to_string(dic2));
+						ldic_card["authcode"] = "***";
+						File.WriteAllText(NoName.ApplicationPath+@"\temp\"+DateTime.Now.Ticks.ToString()+".txt",xjson.to_string(dic)+"\r\n\r\n"+xjson.to_string(ldic_card));
 						throw new ServerWarningException("手机号与会员手机号不匹配!");
 					}
 				}
 				
 				try{
-					ls_sql = string.Format(@"update vip_customers set openid='{1}' where id='{0}' and ifnull(openid,'')='';",SqlText(dic2.GetString("customer_id")),SqlText(dic.GetString("openid")));
-					ls_sql += string.Format(@"call up_auto_integral('{0}','微信绑定送积分',-1);",SqlText(dic2.GetString("card_id")));
+					ls_sql = string.Format(@"update vip_customers set openid='{1}' where id='{0}' and ifnull(openid,'')='';",SqlText(ldic_card.GetString("customer_id")),SqlText(dic.GetString("openid")));
+					ls_sql += string.Format(@"call up_auto_integral('{0}','微信绑定送积分',-1);",SqlText(ldic_card.GetString("card_id")));
 					conn.ExecuteSQL(ls_sql);
 				}catch{}
-				return dic2;
+				return ldic_card;
 			}
 		}
 		
