@@ -398,15 +398,15 @@ namespace Jalmevik.OnlinePay
 		private string GetAppSecrect(g.xdic rq)
 		{
 			string deviceKey = string.Empty;
-			string str1 = rq.GetString("serialNo") + rq.GetString("timestamp");
+			string ls_serial_stamp = rq.GetString("serialNo") + rq.GetString("timestamp");
 
 			StringBuilder sb = new StringBuilder();
-			for (int index = 0; index < str1.Length; index = index + 2)
+			for (int index = 0; index < ls_serial_stamp.Length; index = index + 2)
 			{
-				sb.Append(str1[index]);
+				sb.Append(ls_serial_stamp[index]);
 			}
-			string s1 = sb.ToString();
-			deviceKey = global::g.xapi.md5(s1);
+			string ls_even_chars = sb.ToString();
+			deviceKey = global::g.xapi.md5(ls_even_chars);
 
 			return deviceKey;
 		}
