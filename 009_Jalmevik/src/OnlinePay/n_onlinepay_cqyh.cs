@@ -692,7 +692,7 @@ namespace Jalmevik.OnlinePay
         /// shared with the encrypt and decrypt helpers, and each helper replaces it when it first
         /// loads.
         /// </summary>
-        public string GenerateSign(string str1, g.xdic cfg)
+        public string GenerateSign(string ls_data, g.xdic cfg)
         {
             string dllPath = string.Empty;
             dllPath = NoName.ApplicationPath + "\\SMx.dll";
@@ -714,7 +714,7 @@ namespace Jalmevik.OnlinePay
             if (__make == null)
                 throw new Exception("系统运行库加载失败!");
 
-            return __make.Invoke(sobj, new object[] { str1, cfg }) as string;
+            return __make.Invoke(sobj, new object[] { ls_data, cfg }) as string;
         }
         static System.Reflection.MethodInfo __Encrypt = null;
         /// <summary>
