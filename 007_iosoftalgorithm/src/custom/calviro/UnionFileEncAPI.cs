@@ -176,62 +176,62 @@ namespace io.soft.algorithm.custom.calviro
                     bufferedOutputStream = new global::java.io.BufferedOutputStream(new global::java.io.FileOutputStream(cipherFile, false));
                     byte[] byteArray = Streams.readFully(bufferedInputStream);
                     string strInput = Hex.encode(byteArray);
-                    int num = strInput.Length;
-                    int num2 = 4096;
-                    int num3 = int.Parse(Convert.ToString(num / num2));
-                    int num4 = Convert.ToInt32(Convert.ToString(num % num2));
-                    if (num4 != 0)
+                    int inputLength = strInput.Length;
+                    int blockSize = 4096;
+                    int blockCount = int.Parse(Convert.ToString(inputLength / blockSize));
+                    int lastBlockSize = Convert.ToInt32(Convert.ToString(inputLength % blockSize));
+                    if (lastBlockSize != 0)
                     {
-                        num3++;
+                        blockCount++;
                     }
-                    string[] array = new string[num3];
-                    int num5 = 0;
-                    string text = iv;
-                    for (int i = 0; i < num3; i++)
+                    string[] blocks = new string[blockCount];
+                    int blockPaddingFlag = 0;
+                    string currentIv = iv;
+                    for (int i = 0; i < blockCount; i++)
                     {
-                        if (i == num3 - 1 && num4 != 0)
+                        if (i == blockCount - 1 && lastBlockSize != 0)
                         {
-                            array[i] = strInput.Substring(i * num2, num4);
+                            blocks[i] = strInput.Substring(i * blockSize, lastBlockSize);
                         }
                         else
                         {
-                            array[i] = strInput.Substring(i * num2, num2);
+                            blocks[i] = strInput.Substring(i * blockSize, blockSize);
                         }
                     }
-                    for (int i = 0; i < num3; i++)
+                    for (int i = 0; i < blockCount; i++)
                     {
                         if (paddingFlag != 0)
                         {
-                            if (i == num3 - 1)
+                            if (i == blockCount - 1)
                             {
-                                num5 = paddingFlag;
+                                blockPaddingFlag = paddingFlag;
                             }
                             else
                             {
-                                num5 = 0;
+                                blockPaddingFlag = 0;
                             }
                         }
                         try
                         {
                             Padding padding = null;
-                            padding = ((num5 != 1 || !keyType.Equals("S")) ? Padding.NoPadding : Padding.PKCS7Padding);
+                            padding = ((blockPaddingFlag != 1 || !keyType.Equals("S")) ? Padding.NoPadding : Padding.PKCS7Padding);
                             Mode mode = null;
                             mode = ((algorithmID != 0) ? Mode.CBC : Mode.ECB);
                             io.soft.algorithm.api.v1.Cipher cipher = null;
                             cipher = io.soft.algorithm.api.v1.Cipher.getInstance(Algorithm.SM4, mode, padding);
                             if (mode == Mode.CBC)
                             {
-                                cipher.setIv(Hex.decode(text));
+                                cipher.setIv(Hex.decode(currentIv));
                             }
-                            string text2 = null;
+                            string keyHex = null;
                             if (keyMode == 0)
                             {
-                                byte[] array2 = new byte[16];
+                                byte[] randomKey = new byte[16];
                                 try
                                 {
                                     global::java.security.SecureRandom instance = global::java.security.SecureRandom.getInstance("SHA1PRNG");
-                                    instance.nextBytes(array2);
-                                    text2 = Hex.encode(array2);
+                                    instance.nextBytes(randomKey);
+                                    keyHex = Hex.encode(randomKey);
                                 }
                                 catch (global::java.security.NoSuchAlgorithmException e)
                                 {
@@ -240,12 +240,12 @@ namespace io.soft.algorithm.custom.calviro
                             }
                             else
                             {
-                                text2 = keyValue;
+                                keyHex = keyValue;
                             }
-                            byte[] array3 = cipher.encrypt(Hex.decode(text2), Encoding.Default.GetBytes(array[i]));
-                            string text3 = Hex.encode(array3);
-                            text = text3.Substring(text3.Length - 32);
-                            bufferedOutputStream.write(Encoding.Default.GetBytes(text3));
+                            byte[] encrypted = cipher.encrypt(Hex.decode(keyHex), Encoding.Default.GetBytes(blocks[i]));
+                            string encryptedHex = Hex.encode(encrypted);
+                            currentIv = encryptedHex.Substring(encryptedHex.Length - 32);
+                            bufferedOutputStream.write(Encoding.Default.GetBytes(encryptedHex));
                         }
                         catch (global::java.io.IOException e)
                         {
@@ -326,65 +326,65 @@ namespace io.soft.algorithm.custom.calviro
                     global::java.lang.System.@out.println("keyType只能为S");
                     return -1;
                 }
-                string text = "SM4";
+                string algorithmName = "SM4";
                 try
                 {
                     bufferedInputStream = new global::java.io.BufferedInputStream(new global::java.io.FileInputStream(cipherFile));
                     bufferedOutputStream = new global::java.io.BufferedOutputStream(new global::java.io.FileOutputStream(plainFile, false));
                     byte[] byteArray = Streams.readFully(bufferedInputStream);
                     string input = Encoding.Default.GetString(byteArray);
-                    int num = input.Length;
-                    int num2 = 4096;
-                    int num3 = int.Parse(Convert.ToString(num / num2));
-                    int num4 = Convert.ToInt32(Convert.ToString(num % num2));
-                    int num5 = 0;
-                    string text2 = iv;
-                    if (num4 != 0)
+                    int inputLength = input.Length;
+                    int blockSize = 4096;
+                    int blockCount = int.Parse(Convert.ToString(inputLength / blockSize));
+                    int lastBlockSize = Convert.ToInt32(Convert.ToString(inputLength % blockSize));
+                    int blockPaddingFlag = 0;
+                    string currentIv = iv;
+                    if (lastBlockSize != 0)
                     {
-                        num3++;
+                        blockCount++;
                     }
-                    string[] array = new string[num3];
-                    for (int i = 0; i < num3; i++)
+                    string[] blocks = new string[blockCount];
+                    for (int i = 0; i < blockCount; i++)
                     {
-                        if (i == num3 - 1 && num4 != 0)
+                        if (i == blockCount - 1 && lastBlockSize != 0)
                         {
-                            array[i] = input.Substring(i * num2, num4);
+                            blocks[i] = input.Substring(i * blockSize, lastBlockSize);
                         }
                         else
                         {
-                            array[i] = input.Substring(i * num2, num2);
+                            blocks[i] = input.Substring(i * blockSize, blockSize);
                         }
                     }
-                    for (int i = 0; i < num3; i++)
+                    for (int i = 0; i < blockCount; i++)
                     {
                         if (paddingFlag != 0)
                         {
-                            if (i == num3 - 1)
+                            if (i == blockCount - 1)
                             {
-                                num5 = paddingFlag;
+                                blockPaddingFlag = paddingFlag;
                             }
                             else
                             {
-                                num5 = 0;
+                                blockPaddingFlag = 0;
                             }
                         }
                         Padding padding = null;
-                        padding = ((num5 != 1 || !keyType.Equals("S")) ? Padding.NoPadding : Padding.PKCS7Padding);
+                        padding = ((blockPaddingFlag != 1 || !keyType.Equals("S")) ? Padding.NoPadding : Padding.PKCS7Padding);
                         Mode mode = null;
                         mode = ((algorithmID != 0) ? Mode.CBC : Mode.ECB);
                         io.soft.algorithm.api.v1.Cipher cipher = null;
-                        if ("SM4".Equals(text))
+                        if ("SM4".Equals(algorithmName))
                         {
                             cipher = io.soft.algorithm.api.v1.Cipher.getInstance(Algorithm.SM4, mode, padding);
                         }
                         if (algorithmID != 0)
                         {
-                            cipher.setIv(Hex.decode(text2));
+                            cipher.setIv(Hex.decode(currentIv));
                         }
-                        byte[] array2 = cipher.decrypt(Hex.decode(keyValue), Hex.decode(array[i]));
-                        string input2 = Encoding.Default.GetString(array2);
+                        byte[] decrypted = cipher.decrypt(Hex.decode(keyValue), Hex.decode(blocks[i]));
+                        string input2 = Encoding.Default.GetString(decrypted);
                         byte[] bytes = Hex.decode(input2);
-                        text2 = array[i].Substring(array[i].Length - 32);
+                        currentIv = blocks[i].Substring(blocks[i].Length - 32);
                         bufferedOutputStream.write(bytes);
                     }
                 }
@@ -420,11 +420,11 @@ namespace io.soft.algorithm.custom.calviro
 
         private ECPublicKeyParameters encodePublicKey(byte[] bArr)
             {
-                byte[] array = new byte[32];
-                byte[] array2 = new byte[32];
-                global::System.Array.Copy(bArr, 1, array, 0, 32);
-                global::System.Array.Copy(bArr, 33, array2, 0, 32);
-                return new ECPublicKeyParameters(this.getSM2Curve().createPoint(new BigInteger(1, array), new BigInteger(1, array2)), this.getECDomainParameters());
+                byte[] xBytes = new byte[32];
+                byte[] yBytes = new byte[32];
+                global::System.Array.Copy(bArr, 1, xBytes, 0, 32);
+                global::System.Array.Copy(bArr, 33, yBytes, 0, 32);
+                return new ECPublicKeyParameters(this.getSM2Curve().createPoint(new BigInteger(1, xBytes), new BigInteger(1, yBytes)), this.getECDomainParameters());
             }
 
         private byte[] C1C2C3ToC1C3C2(byte[] bArr)
@@ -449,12 +449,12 @@ namespace io.soft.algorithm.custom.calviro
                     global::java.util.Enumeration objects = aSN1Sequence.getObjects();
                     BigInteger value = ((ASN1Integer)objects.nextElement()).getValue();
                     BigInteger value2 = ((ASN1Integer)objects.nextElement()).getValue();
-                    byte[] array = new byte[64];
-                    byte[] array2 = format(value.toByteArray());
-                    byte[] array3 = format(value2.toByteArray());
-                    global::System.Array.Copy(array2, 0, array, 0, 32);
-                    global::System.Array.Copy(array3, 0, array, 32, 32);
-                    return array;
+                    byte[] rawSignature = new byte[64];
+                    byte[] rBytes = format(value.toByteArray());
+                    byte[] sBytes = format(value2.toByteArray());
+                    global::System.Array.Copy(rBytes, 0, rawSignature, 0, 32);
+                    global::System.Array.Copy(sBytes, 0, rawSignature, 32, 32);
+                    return rawSignature;
                 }
                 catch (global::System.Exception e)
                 {
@@ -540,12 +540,12 @@ namespace io.soft.algorithm.custom.calviro
                     }
                     if (keyMode == 0)
                     {
-                        byte[] array = new byte[16];
+                        byte[] randomKey = new byte[16];
                         try
                         {
                             global::java.security.SecureRandom instance = global::java.security.SecureRandom.getInstance("SHA1PRNG");
-                            instance.nextBytes(array);
-                            keyValue = Hex.encode(array);
+                            instance.nextBytes(randomKey);
+                            keyValue = Hex.encode(randomKey);
                         }
                         catch (global::java.security.NoSuchAlgorithmException e)
                         {
@@ -596,55 +596,55 @@ namespace io.soft.algorithm.custom.calviro
                     string input = Hex.encode(encryptedKey);
                     bufferedOutputStream.write(Encoding.Default.GetBytes(input));
                     bufferedOutputStream.write(Encoding.Default.GetBytes(separator));
-                    int num = 0;
-                    int num2 = input2.Length;
-                    int num3 = 4096;
-                    int num4 = int.Parse(Convert.ToString(num2 / num3));
-                    int num5 = Convert.ToInt32(Convert.ToString(num2 % num3));
-                    string text = iv;
-                    if (num5 != 0)
+                    int blockPaddingFlag = 0;
+                    int inputLength = input2.Length;
+                    int blockSize = 4096;
+                    int blockCount = int.Parse(Convert.ToString(inputLength / blockSize));
+                    int lastBlockSize = Convert.ToInt32(Convert.ToString(inputLength % blockSize));
+                    string currentIv = iv;
+                    if (lastBlockSize != 0)
                     {
-                        num4++;
+                        blockCount++;
                     }
-                    string[] array2 = new string[num4];
-                    for (int i = 0; i < num4; i++)
+                    string[] blocks = new string[blockCount];
+                    for (int i = 0; i < blockCount; i++)
                     {
-                        if (i == num4 - 1 && num5 != 0)
+                        if (i == blockCount - 1 && lastBlockSize != 0)
                         {
-                            array2[i] = input2.Substring(i * num3, num5);
+                            blocks[i] = input2.Substring(i * blockSize, lastBlockSize);
                         }
                         else
                         {
-                            array2[i] = input2.Substring(i * num3, num3);
+                            blocks[i] = input2.Substring(i * blockSize, blockSize);
                         }
                     }
-                    for (int i = 0; i < num4; i++)
+                    for (int i = 0; i < blockCount; i++)
                     {
                         if (paddingFlag != 0)
                         {
-                            if (i == num4 - 1)
+                            if (i == blockCount - 1)
                             {
-                                num = paddingFlag;
+                                blockPaddingFlag = paddingFlag;
                             }
                             else
                             {
-                                num = 0;
+                                blockPaddingFlag = 0;
                             }
                         }
                         Padding padding = null;
-                        padding = ((num != 1 || !keyType.Equals("S")) ? Padding.NoPadding : Padding.PKCS7Padding);
+                        padding = ((blockPaddingFlag != 1 || !keyType.Equals("S")) ? Padding.NoPadding : Padding.PKCS7Padding);
                         Mode mode = null;
                         mode = ((algorithmID != 0) ? Mode.CBC : Mode.ECB);
                         io.soft.algorithm.api.v1.Cipher cipher = null;
                         cipher = io.soft.algorithm.api.v1.Cipher.getInstance(algorithm, mode, padding);
                         if (mode == Mode.CBC)
                         {
-                            cipher.setIv(Hex.decode(text));
+                            cipher.setIv(Hex.decode(currentIv));
                         }
-                        byte[] array3 = cipher.encrypt(Hex.decode(keyValue), Hex.decode(array2[i]));
-                        string text2 = Hex.encode(array3);
-                        text = text2.Substring(text2.Length - 32);
-                        bufferedOutputStream.write(Encoding.Default.GetBytes(text2));
+                        byte[] encrypted = cipher.encrypt(Hex.decode(keyValue), Hex.decode(blocks[i]));
+                        string encryptedHex = Hex.encode(encrypted);
+                        currentIv = encryptedHex.Substring(encryptedHex.Length - 32);
+                        bufferedOutputStream.write(Encoding.Default.GetBytes(encryptedHex));
                     }
                 }
                 catch (global::java.io.IOException ex)
@@ -696,7 +696,7 @@ namespace io.soft.algorithm.custom.calviro
                 global::java.io.BufferedOutputStream bufferedOutputStream = null;
                 global::java.io.BufferedInputStream bufferedInputStream = null;
                 global::java.io.BufferedInputStream bufferedInputStream2 = null;
-                string text = "";
+                string signatureHex = "";
                 if (cipherFile == null || "".Equals(cipherFile))
                 {
                     global::java.lang.System.@out.println("cipherFile为空");
@@ -734,13 +734,13 @@ namespace io.soft.algorithm.custom.calviro
                 {
                     global::java.lang.System.@out.println("algFlag必须是1");
                 }
-                string text2 = "S";
+                string keyType = "S";
                 if (algorithmID != 0 && algorithmID != 1)
                 {
                     global::java.lang.System.@out.println("algorithmID必须为0或者1");
                     return -1;
                 }
-                if (algorithmID == 1 && text2.Equals("S") && (iv == null || "".Equals(iv)))
+                if (algorithmID == 1 && keyType.Equals("S") && (iv == null || "".Equals(iv)))
                 {
                     iv = "00000000000000000000000000000000";
                 }
@@ -752,78 +752,78 @@ namespace io.soft.algorithm.custom.calviro
                     byte[] byteArray = Streams.readFully(bufferedInputStream);
                     string input = Encoding.Default.GetString(byteArray);
                     string regularExpression = "\\" + separator;
-                    string[] array = Regex.Split(input, regularExpression);
-                    string text3;
+                    string[] parts = Regex.Split(input, regularExpression);
+                    string encryptedKeyHex;
                     if (verifySignFlag.Equals("Y"))
                     {
-                        if (array.Length != 3)
+                        if (parts.Length != 3)
                         {
                             global::java.lang.System.@out.println("密文文件数据格式不对");
                             return -1;
                         }
-                        text = array[0];
-                        text3 = array[1];
-                        input = array[2];
+                        signatureHex = parts[0];
+                        encryptedKeyHex = parts[1];
+                        input = parts[2];
                     }
                     else
                     {
-                        if (array.Length != 2)
+                        if (parts.Length != 2)
                         {
                             global::java.lang.System.@out.println("密文文件数据格式不对");
                             return -1;
                         }
-                        text3 = array[0];
-                        input = array[1];
+                        encryptedKeyHex = parts[0];
+                        input = parts[1];
                     }
                     io.soft.algorithm.api.v1.Cipher cipher = io.soft.algorithm.api.v1.Cipher.getInstance(Algorithm.SM2, Mode.NONE, Padding.NoPadding);
-                    byte[] privkey = cipher.decrypt(encryptVkValue, Hex.decode(text3));
-                    int num = input.Length;
-                    int num2 = 4096;
-                    int num3 = int.Parse(Convert.ToString(num / num2));
-                    int num4 = Convert.ToInt32(Convert.ToString(num % num2));
-                    int num5 = 0;
-                    if (num4 != 0)
+                    byte[] privkey = cipher.decrypt(encryptVkValue, Hex.decode(encryptedKeyHex));
+                    int inputLength = input.Length;
+                    int blockSize = 4096;
+                    int blockCount = int.Parse(Convert.ToString(inputLength / blockSize));
+                    int lastBlockSize = Convert.ToInt32(Convert.ToString(inputLength % blockSize));
+                    int blockPaddingFlag = 0;
+                    if (lastBlockSize != 0)
                     {
-                        num3++;
+                        blockCount++;
                     }
-                    string text4 = iv;
-                    string[] array2 = new string[num3];
-                    for (int i = 0; i < num3; i++)
+                    string currentIv = iv;
+                    string[] blocks = new string[blockCount];
+                    for (int i = 0; i < blockCount; i++)
                     {
-                        if (i == num3 - 1 && num4 != 0)
+                        if (i == blockCount - 1 && lastBlockSize != 0)
                         {
-                            array2[i] = input.Substring(i * num2, num4);
+                            blocks[i] = input.Substring(i * blockSize, lastBlockSize);
                         }
                         else
                         {
-                            array2[i] = input.Substring(i * num2, num2);
+                            blocks[i] = input.Substring(i * blockSize, blockSize);
                         }
                     }
-                    for (int i = 0; i < num3; i++)
+                    for (int i = 0; i < blockCount; i++)
                     {
                         if (paddingFlag != 0)
                         {
-                            if (i == num3 - 1)
+                            if (i == blockCount - 1)
                             {
-                                num5 = paddingFlag;
+                                blockPaddingFlag = paddingFlag;
                             }
                             else
                             {
-                                num5 = 0;
+                                blockPaddingFlag = 0;
                             }
                         }
                         Padding padding = null;
-                        padding = ((num5 != 1 || !text2.Equals("S")) ? Padding.NoPadding : Padding.PKCS7Padding);
+                        padding = ((blockPaddingFlag != 1 || !keyType.Equals("S")) ? Padding.NoPadding : Padding.PKCS7Padding);
                         Mode mode = null;
                         mode = ((algorithmID != 0) ? Mode.CBC : Mode.ECB);
                         io.soft.algorithm.api.v1.Cipher cipher2 = null;
                         cipher2 = io.soft.algorithm.api.v1.Cipher.getInstance(algorithm, mode, padding);
                         if (mode == Mode.CBC)
                         {
-                            cipher2.setIv(Hex.decode(text4));
+                            cipher2.setIv(Hex.decode(currentIv));
                         }
-                        byte[] bytes = cipher2.decrypt(privkey, Hex.decode(array2[i]));
-                        text4 = array2[i].Substring(array2[i].Length - 32);
+                        byte[] bytes = cipher2.decrypt(privkey, Hex.decode(blocks[i]));
+                        currentIv = blocks[i].Substring(blocks[i].Length - 32);
                         bufferedOutputStream.write(bytes);
                     }
                     bufferedOutputStream.close();
@@ -836,14 +836,14 @@ namespace io.soft.algorithm.custom.calviro
                             global::java.lang.System.@out.println("hashID必须为03或者为空");
                             return -1;
                         }
-                        int num6 = 0;
+                        int verifyResult = 0;
                         if (algFlag == 1)
                         {
                             io.soft.algorithm.api.v1.Signature instance = io.soft.algorithm.api.v1.Signature.getInstance(Algorithm.SM2, Algorithm.NONE);
                             instance.setUserID(Encoding.Default.GetBytes(userID));
-                            num6 = (instance.verify(signPkValue, msg, Hex.decode(text)) ? 1 : 0);
+                            verifyResult = (instance.verify(signPkValue, msg, Hex.decode(signatureHex)) ? 1 : 0);
                         }
-                        if (num6 != 1)
+                        if (verifyResult != 1)
                         {
                             global::java.lang.System.@out.println("验签失败");
                             bufferedInputStream2.close();
