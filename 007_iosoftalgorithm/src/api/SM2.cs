@@ -391,7 +391,7 @@ namespace io.soft.algorithm.api
           int keySize)
         {
             // The organizer flag tells the two parties' roles apart in the exchange.
-            int num1 = organizer ? 1 : 0;
+            int organizerFlag = organizer ? 1 : 0;
             // The three peer objects are checked before they are dereferenced, so a missing key
             // fails with a named message. The caller's own private key is not checked here.
             Checker.check(tempPrivateKey != null, "the temporary private key for sm2 key agreement can not be null.", new object[0]);
@@ -399,7 +399,7 @@ namespace io.soft.algorithm.api
             Checker.check(otherTempPublicKey != null, "the temporary public key of other user can not be null.", new object[0]);
             // Only the private key of tempPrivateKey and the public keys of the two other objects
             // are read. Each argument only needs the half it supplies.
-            return io.soft.algorithm.api.v1.KeyAgreement.SM2KeyExchange(num1 != 0, this.privateKey, tempPrivateKey.getPrivateKey(), otherPublicKey.getPublicKey(), otherTempPublicKey.getPublicKey(), userId, otherUserId, keySize);
+            return io.soft.algorithm.api.v1.KeyAgreement.SM2KeyExchange(organizerFlag != 0, this.privateKey, tempPrivateKey.getPrivateKey(), otherPublicKey.getPublicKey(), otherTempPublicKey.getPublicKey(), userId, otherUserId, keySize);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -414,13 +414,13 @@ namespace io.soft.algorithm.api
           SM2 otherTempPublicKey,
           int keySize)
         {
-            int num1 = organizer ? 1 : 0;
+            int organizerFlag = organizer ? 1 : 0;
             Checker.check(tempPrivateKey != null, "the temporary private key for sm2 key agreement can not be null.", new object[0]);
             Checker.check(otherPublicKey != null, "the static public key of other user can not be null.", new object[0]);
             Checker.check(otherTempPublicKey != null, "the temporary public key of other user can not be null.", new object[0]);
             // Both parties' IDs are set to the default, so this only agrees with a peer that also
             // uses the default ID on both sides.
-            return io.soft.algorithm.api.v1.KeyAgreement.SM2KeyExchange(num1 != 0, this.privateKey, tempPrivateKey.getPrivateKey(), otherPublicKey.getPublicKey(), otherTempPublicKey.getPublicKey(), SM2.DEFAULT_USER_ID, SM2.DEFAULT_USER_ID, keySize);
+            return io.soft.algorithm.api.v1.KeyAgreement.SM2KeyExchange(organizerFlag != 0, this.privateKey, tempPrivateKey.getPrivateKey(), otherPublicKey.getPublicKey(), otherTempPublicKey.getPublicKey(), SM2.DEFAULT_USER_ID, SM2.DEFAULT_USER_ID, keySize);
         }
 
         [LineNumberTable(15)]
