@@ -854,7 +854,7 @@ namespace Server
 					map["HttpConnection"] = conn2;
 					
 
-					Thread thread = new Thread((dic1)=>{GenerateSmartDataTimerWrapper(dic1);});
+					Thread thread = new Thread((map_obj)=>{GenerateSmartDataTimerWrapper(map_obj);});
 					thread.IsBackground = true;
 					thread.Start(map);
 					thread.Join();
@@ -871,9 +871,9 @@ namespace Server
 			
 		}
 		
-		public static object GenerateSmartDataTimerWrapper(object dic1)
+		public static object GenerateSmartDataTimerWrapper(object cfg_obj)
 		{
-			G.xdic cfg1 = dic1 as G.xdic;
+			G.xdic cfg1 = cfg_obj as G.xdic;
 			String ls_sql = String.Empty;
 			String[] instock_type = "门店信息,部门信息,供应商资料,商品类别,批发客户,商品资料,电子称条码,商品条码,尺码颜色,商品尺码颜色,PLU资料,商品特价,商品特供价,商品库存汇总,产品目录,商品订货单,商品拣货单,商品验收单,操作员列表,操作员权限,库存汇总".Split(',');
 			
@@ -983,8 +983,8 @@ namespace Server
 					ls_tt = shopex.GetShopExchangeSyntax(conn2,cfg1.GetString("corpid"),item,ref ls_Lastdate,ref sql,ref str_type);
 					if(item == "商品资料" && (shopex.GetType().Name == "ShopExchange_prinelix"))
 					{
-						String str1 =String.Format(" and exists(select 1 from sell_data where sell_data.code=commodity.code and sell_data.organ='{0}' and sell_data.state='正常') ",shopex.organ);
-						ls_tt = base_function.gf_add_where(ls_tt,str1);
+						String ls_sell_where =String.Format(" and exists(select 1 from sell_data where sell_data.code=commodity.code and sell_data.organ='{0}' and sell_data.state='正常') ",shopex.organ);
+						ls_tt = base_function.gf_add_where(ls_tt,ls_sell_where);
 						ls_tt = string.Format(@"select commodity.* from commodity inner join sell_data on sell_data.code=commodity.code and sell_data.organ='{1}' and sell_data.state='正常'
 							where commodity.moditime>='{0}' or sell_data.moditime>='{0}'",ls_Lastdate,shopex.organ);
 					}
@@ -1193,16 +1193,16 @@ where (provider_price.moditime>='{0}' or p1.moditime>='{0}')
 									                     || shopex.GetType().Name == "ShopExchange_wugenius"
 									                     )?j1:new Object[]{})
 									{
-										g.xdic dic2 = item3 as g.xdic;
-										if(dic2 == null) continue;
-										String ls_str = dic2.GetString("password");
+										g.xdic personnel_dic = item3 as g.xdic;
+										if(personnel_dic == null) continue;
+										String ls_str = personnel_dic.GetString("password");
 										if(ls_str == string.Empty ) continue;
-										if(dic2.GetString("nature") != "操作员") continue;
-										dic2["pwd"] = ls_str;
+										if(personnel_dic.GetString("nature") != "操作员") continue;
+										personnel_dic["pwd"] = ls_str;
 										try
 										{
-											String ls_str2 = base_function.SetCryption(dic2.GetString("code"),ls_str,-1);
-											dic2["password"] = ls_str2;
+											String ls_str2 = base_function.SetCryption(personnel_dic.GetString("code"),ls_str,-1);
+											personnel_dic["password"] = ls_str2;
 										}catch{}
 									}
 								}
@@ -1210,11 +1210,11 @@ where (provider_price.moditime>='{0}' or p1.moditime>='{0}')
 								{
 									foreach(var item3 in j1)
 									{
-										g.xdic dic2 = item3 as g.xdic;
-										if(dic2 == null) continue;
-										dic2["kd"] = dic2.GetString("type")+","
-												+ dic2.GetString("operator")+","
-												+ dic2.GetString("subapp_id");
+										g.xdic operator_pur_dic = item3 as g.xdic;
+										if(operator_pur_dic == null) continue;
+										operator_pur_dic["kd"] = operator_pur_dic.GetString("type")+","
+												+ operator_pur_dic.GetString("operator")+","
+												+ operator_pur_dic.GetString("subapp_id");
 									}
 								
 								}
@@ -1306,9 +1306,9 @@ where (provider_price.moditime>='{0}' or p1.moditime>='{0}')
 			String corpid = cfg1.GetString("corpid");
 			if(corpid == string.Empty) return;
 			Thread thread = new Thread(
-				 (obj1)=>{
+				 (cfg_obj)=>{
 						IForestConnection conn1 = sqlcnn.Clone() as SQLDbConnection;
-						G.xdic dic = obj1 as G.xdic;
+						G.xdic dic = cfg_obj as G.xdic;
 
 						try{
 							if(dic.GetString("IsSendCommodityPriceTagRunning")=="YES")  return;
@@ -2096,7 +2096,7 @@ select '正禾软件' as message from system_config where code='MS'
 			String ls_result2 = String.Empty;
 			String[] tt;
 			List<g.xdic> model_list = new List<g.xdic>();
-			g.xdic dic1 = null;
+			g.xdic corp_dic = null;
 
 			switch(NoName.ModuleFileName.ToLower())
 			{
@@ -2125,30 +2125,30 @@ select '正禾软件' as message from system_config where code='MS'
 							user_code = sqlcnn.GetString(ls_sql);
 							ls_sql = string.Format("select ifnull(centerid,'') from {0}.sys_organ where code='{1}'",user_name,user_code);
 							vgetter = sqlcnn.GetString(ls_sql);
-							dic1 = new g.xdic(new object[]{"corpid",item,"database",user_name,"organ",user_code,"centerid",vgetter});
-							model_list.Add(dic1);
+							corp_dic = new g.xdic(new object[]{"corpid",item,"database",user_name,"organ",user_code,"centerid",vgetter});
+							model_list.Add(corp_dic);
 							__sys_token[item] = new Object[]{new g.xdic()};
 						}
 					__sys_token["ALL"] = new List<object>();
 					MassTimer.HandleCorps = model_list;
 					
-					dic1 = model_list.FirstOrDefault();
-					if(dic1!=null)
+					corp_dic = model_list.FirstOrDefault();
+					if(corp_dic!=null)
 					{
-						sys_config["corpid"] = dic1?.GetString("corpid");
-						sys_config["organ"] = dic1?.GetString("organ");
+						sys_config["corpid"] = corp_dic?.GetString("corpid");
+						sys_config["organ"] = corp_dic?.GetString("organ");
 					}
 					break;
 				default:
 					__sys_token["ALL"] = new List<object>();
 					__sys_token[sys_config["corpid"]] = new Object[]{new g.xdic()};
-					List<g.xdic>dic2 = new List<g.xdic>();
-					dic2.Add(new g.xdic(new object[]{"corpid",sys_config["corpid"]
+					List<g.xdic>corp_list = new List<g.xdic>();
+					corp_list.Add(new g.xdic(new object[]{"corpid",sys_config["corpid"]
 							                 ,
 							                 "organ",sys_config["organ"]
 							                 ,"sys_config",new g.xdicstring()
 					}));
-					MassTimer.HandleCorps = dic2;
+					MassTimer.HandleCorps = corp_list;
 					break;
 			}
 			return ;
@@ -2258,9 +2258,9 @@ select '正禾软件' as message from system_config where code='MS'
 				ls_message = string.Format("select * from sys_token where corpid='{0}' and type='SYSTEM' and organ='{1}'"
 				                           ,corpid,ls_ms);
 				sys_token = sqlcnn.GetSQLJSon(ls_message) as List<g.xdic>;
-				foreach(g.xdic dic1 in sys_token)
+				foreach(g.xdic token_dic in sys_token)
 				{
-					ls_result = dic1.GetString("parm");
+					ls_result = token_dic.GetString("parm");
 					try
 					{
 					ls_result = xsec.v3decrypt(ls_result,ls_appsecrect);
