@@ -135,22 +135,22 @@ internal partial class Action : Velvovio.Net.Broker
 		if (ls_type == "json" || (ls_application_code == "smart" || ls_application_code == "pecker" || ls_application_code == "elephant" || ls_application_code == "smartpc" || ls_application_code == "maxpos" || detalls != null) &&
 			string.IsNullOrEmpty(ls_sql)) {
 			ls_sql = string.Empty;
-			foreach (var dic2 in detalls ?? new List<xdic>()) {
+			foreach (var bill in detalls ?? new List<xdic>()) {
 				lsb = new StringBuilder();
 				ls_sql = string.Empty;
 				lastex = null;
-				ls_billid = dic2.GetItem("id");
-				object[] details = ((dic2["BillInfo"] ?? dic2["detail"]) as object[]);
+				ls_billid = bill.GetItem("id");
+				object[] details = ((bill["BillInfo"] ?? bill["detail"]) as object[]);
 				try {
 					var fp = Jalmevik.NoName.ApplicationPath + "\\logs\\exchange_process\\";
 					if (!Directory.Exists(fp)) Directory.CreateDirectory(fp);
 					fp = fp + "\\" + DateTime.Now.ToString("yyyyMMddHHmmss") + "_" + (ls_billid == string.Empty ? DateTime.Now.Ticks.ToString() : ls_billid) + ".txt";
-					File.WriteAllText(fp, g.xjson.to_string(dic2));
+					File.WriteAllText(fp, g.xjson.to_string(bill));
 				} catch {; }
 
 				if (ls_billid != string.Empty) {
 					// 数据处理,do 字段缩短
-					if (dic2.GetString("billid").Length > 40) dic2["billid"] = dic2.GetString("billid").Substring(0, 40);
+					if (bill.GetString("billid").Length > 40) bill["billid"] = bill.GetString("billid").Substring(0, 40);
 
 					ls_sql = string.Format("delete from datachange_fath where id='{0}';\r\n", SqlEscape(ls_billid));
 					lsb.AppendLine(ls_sql);
@@ -160,13 +160,13 @@ internal partial class Action : Velvovio.Net.Broker
 					}
 
 					if (sh.GetType().Name == "ShopExchange_prinelix") {
-						dic2["moditime"] = DateTime.Now;
-						ls_sql = Jalmevik.Forest.ForestJson.to_sql(dic2, "datachange_fath", "replace", "", "BillInfo,detail,returncode");
+						bill["moditime"] = DateTime.Now;
+						ls_sql = Jalmevik.Forest.ForestJson.to_sql(bill, "datachange_fath", "replace", "", "BillInfo,detail,returncode");
 						lsb.AppendLine(ls_sql);
 					}
 					else {
-						dic2["moditime"] = DateTime.Now;
-						ls_sql = Jalmevik.Forest.ForestJson.to_sql(dic2, "datachange_fath", "insert", "", "BillInfo,detail,returncode");
+						bill["moditime"] = DateTime.Now;
+						ls_sql = Jalmevik.Forest.ForestJson.to_sql(bill, "datachange_fath", "insert", "", "BillInfo,detail,returncode");
 						lsb.AppendLine(ls_sql);
 					}
 				}
@@ -200,11 +200,11 @@ internal partial class Action : Velvovio.Net.Broker
 
 				ls_organ = dic.GetString("organ");
 				if (ls_organ == string.Empty) {
-					ls_organ = dic2.GetString("organ");
-					ls_JsonData = dic2.GetString("data");
-					ls_application_code = dic2.GetString("App").ToLower();
-					ls_branch_id = dic2.GetString("branch_id");
-					if (ls_branch_id == string.Empty) ls_branch_id = dic2.GetString("organ_code");
+					ls_organ = bill.GetString("organ");
+					ls_JsonData = bill.GetString("data");
+					ls_application_code = bill.GetString("App").ToLower();
+					ls_branch_id = bill.GetString("branch_id");
+					if (ls_branch_id == string.Empty) ls_branch_id = bill.GetString("organ_code");
 				}
 
 				lock (__UpdataLocker) {
@@ -242,10 +242,10 @@ select id as billid from datachange_proclog where id='{0}' group by id
 								var info = cnn.GetSQLJSon(ls_sql);
 								Server.Service.window_config.AddRange(info);
 							}
-							if (dic2.GetString("command").Contains("价签") && window_config.Exists(row => row.GetString("window") == "w_print_main" && row.GetString("code").ToLower() == "AutoPrintLabel".ToLower() && row.GetString("message").ToLower() == "yes")) {
+							if (bill.GetString("command").Contains("价签") && window_config.Exists(row => row.GetString("window") == "w_print_main" && row.GetString("code").ToLower() == "AutoPrintLabel".ToLower() && row.GetString("message").ToLower() == "yes")) {
 								new Thread(() => {
 									try {
-										PrintLabel(dic2);
+										PrintLabel(bill);
 									} catch (Exception ex) {
 										g.xerr.save_exception(ex);
 										Console.WriteLine(ex.Message + "\r\n" + ex.StackTrace);
@@ -253,22 +253,22 @@ select id as billid from datachange_proclog where id='{0}' group by id
 								}).Start();
 							}
 						}
-						dic2["ReturnCode"] = "true";
-						dic2["targetid"] = ls_result;
+						bill["ReturnCode"] = "true";
+						bill["targetid"] = ls_result;
 					} catch (Exception ex) {
 						lastex = ex;
 						Console.WriteLine(ex.Message);
 						Console.WriteLine(ex.StackTrace);
-						dic2["ReturnCode"] = "false";
-						dic2["ErrorMessage"] = ex.Message;
+						bill["ReturnCode"] = "false";
+						bill["ErrorMessage"] = ex.Message;
 					} finally {
 						try {
-							File.WriteAllText(Jalmevik.NoName.ApplicationPath + "\\logs\\" + ls_billid + ".sql", g.xjson.to_string(dic2) + "\r\n\r\n"
+							File.WriteAllText(Jalmevik.NoName.ApplicationPath + "\\logs\\" + ls_billid + ".sql", g.xjson.to_string(bill) + "\r\n\r\n"
 							+ lsb.ToString() + "\r\n\r\n" + (lastex == null ? "" : lastex.Message + "\r\n" + lastex.StackTrace), Encoding.Default);
 						} catch(Exception ex2) {
 							Console.WriteLine(ex2.Message);
 						}
-						dic2["BillInfo"] = null;
+						bill["BillInfo"] = null;
 					}
 				}
 			}
