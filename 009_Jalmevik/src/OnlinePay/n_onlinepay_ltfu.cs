@@ -527,7 +527,8 @@ namespace Jalmevik.OnlinePay
             js["Func"] = (js.GetString("Func") == "return_query") ? "return_query":"query";
 
             // The query is keyed by the order_sn already in js, or by billid when there is none.
-            Jalmevik.Forest.ForestJson.SetItem(js, "order_sn", Jalmevik.Forest.ForestJson.GetItem(js, "order_sn") == "" ? Jalmevik.Forest.ForestJson.GetItem(js, "billid") : Jalmevik.Forest.ForestJson.GetItem(js, "order_sn"));
+            if (Jalmevik.Forest.ForestJson.GetItem(js, "order_sn") == "")
+                Jalmevik.Forest.ForestJson.SetItem(js, "order_sn", Jalmevik.Forest.ForestJson.GetItem(js, "billid"));
             object obj = this.OnlinePay(js);
             return obj;
         }
@@ -539,7 +540,8 @@ namespace Jalmevik.OnlinePay
             Jalmevik.Forest.ForestJson.SetItem(js,"Func", "cancel");
 
             // The cancel is keyed by the order_sn already in js, or by billid when there is none.
-            Jalmevik.Forest.ForestJson.SetItem(js, "order_sn", Jalmevik.Forest.ForestJson.GetItem(js, "order_sn") == "" ? Jalmevik.Forest.ForestJson.GetItem(js, "billid") : Jalmevik.Forest.ForestJson.GetItem(js, "order_sn"));
+            if (Jalmevik.Forest.ForestJson.GetItem(js, "order_sn") == "")
+                Jalmevik.Forest.ForestJson.SetItem(js, "order_sn", Jalmevik.Forest.ForestJson.GetItem(js, "billid"));
 			
 			object obj = this.OnlinePay(js);
 		
