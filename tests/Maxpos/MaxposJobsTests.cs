@@ -179,6 +179,9 @@ insert into pos_config(corpid,organ,code,message) values('500001','ALL','VIP_STO
 			}
 			Assert.False(shown.SequenceEqual(empty), "the item's row does not show");
 			Assert.False(_pos.Shows("Error", 2));
+			// a backslash typed after the code is looked for as typed: no item, and the till stays up
+			_pos.Enter("690001", "backslash");
+			_pos.Enter("");
 			_pos.Enter("", "Escape");
 			Assert.True(_pos.Shows("收银系统", 5));
 		}
@@ -279,8 +282,18 @@ insert into pos_config(corpid,organ,code,message) values('500001','ALL','VIP_STO
 		[Fact]
 		public void PointsQueryShowsTheMembersPoints()
 		{
+			// the store's points rule: a point a yuan
+			using (SQLDbConnection cnn = _pos.Db.Open())
+				Assert.True(cnn.ExecuteSQLTransaction("insert into vip_integral_set(organ,sort,integral_line,integral,state) values('0001','默认规则',1,1,'正常')"));
 			SellToMember("3.5");
 			Assert.Equal("1", _pos.Poll("select count(*) from account_integral where card_id='C001'", "1"));
+			Assert.Equal("3.50", Value("select integral from account_integral where card_id='C001'"));
+			// a double-points promotion for the card's type from a minute ago to the day's end
+			using (SQLDbConnection cnn = _pos.Db.Open())
+				Assert.True(cnn.ExecuteSQLTransaction("insert into pop_info(corpid,billid,code,agio,startdate,starttime,enddate,endtime,bill_type,kd) select '500001','P1','01',200,curdate(),date_format(now() - interval 1 minute,'%H:%i'),curdate(),'23:59','会员卡加倍积分单','P1'"));
+			SellToMember("3.5");
+			Assert.Equal("2", _pos.Poll("select count(*) from account_integral where card_id='C001'", "2"));
+			Assert.Equal("7.00", Value("select max(integral) from account_integral where card_id='C001'"));
 			_pos.Enter("", "F8");
 			Assert.True(Shown("请刷卡或输入卡号"), "no card input");
 			_pos.Enter("C001");

@@ -38,7 +38,7 @@ namespace Jalmevik.Forest.Maxpos
 		}
 		private void txtInput_KeyDown(object sender, System.Windows.Forms.KeyEventArgs e) {
 			if (e.KeyCode!=Keys.Enter) return;
-			string ls_input=txtInput.Text.Replace("'","''");
+			string ls_input=txtInput.Text.Replace("\\","\\\\").Replace("'","''");
 			string ls_where=GetQuickSerach(iSQLConn,"",ls_input);
 			if (ls_where!=string.Empty) {
 				dw_1.RetrieveData(iSQLConn,ls_where);
@@ -216,7 +216,7 @@ namespace Jalmevik.Forest.Maxpos
 								return " and 1=1";
 							// end case batch_client;
 					}
-				return "1<>1";
+				return " and 1<>1";
 			}
 	protected override void Dispose(bool disposing)
 	{
