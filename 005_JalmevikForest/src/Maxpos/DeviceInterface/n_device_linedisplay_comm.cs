@@ -86,6 +86,7 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
 				_COMx.Close();
 			}
             _COMx = null;
+            IsOpen = false;
 		}
 
 		public override void ShowWait()
