@@ -144,7 +144,7 @@ internal partial class Action : Velvovio.Net.Broker
 				try {
 					var fp = Jalmevik.NoName.ApplicationPath + "\\logs\\exchange_process\\";
 					if (!Directory.Exists(fp)) Directory.CreateDirectory(fp);
-					fp = fp + "\\" + DateTime.Now.ToString("yyyyMMddHHmmss") + "_" + (ls_billid == string.Empty ? DateTime.Now.Ticks.ToString() : ls_billid) + ".txt";
+					fp = fp + "\\" + DateTime.Now.ToString("yyyyMMddHHmmss") + "_" + (ls_billid == string.Empty ? DateTime.Now.Ticks.ToString() : Path.GetFileName(ls_billid.Replace('\\', '/'))) + ".txt";
 					File.WriteAllText(fp, g.xjson.to_string(bill));
 				} catch {; }
 
@@ -213,7 +213,7 @@ internal partial class Action : Velvovio.Net.Broker
 							try {
 								lb_result = sh.UpdataToServer(cnn, lsb.ToString());
 								if (!lb_result) {
-									File.WriteAllText(Jalmevik.NoName.ApplicationPath + "\\Temp\\" + ls_billid + ".sql", lsb.ToString(), Encoding.Default);
+									File.WriteAllText(Jalmevik.NoName.ApplicationPath + "\\Temp\\" + Path.GetFileName(ls_billid.Replace('\\', '/')) + ".sql", lsb.ToString(), Encoding.Default);
 									throw new Jalmevik.ForestException(sh.Errmsg);
 								} else
 									break;
@@ -263,7 +263,7 @@ select id as billid from datachange_proclog where id='{0}' group by id
 						bill["ErrorMessage"] = ex.Message;
 					} finally {
 						try {
-							File.WriteAllText(Jalmevik.NoName.ApplicationPath + "\\logs\\" + ls_billid + ".sql", g.xjson.to_string(bill) + "\r\n\r\n"
+							File.WriteAllText(Jalmevik.NoName.ApplicationPath + "\\logs\\" + Path.GetFileName(ls_billid.Replace('\\', '/')) + ".sql", g.xjson.to_string(bill) + "\r\n\r\n"
 							+ lsb.ToString() + "\r\n\r\n" + (lastex == null ? "" : lastex.Message + "\r\n" + lastex.StackTrace), Encoding.Default);
 						} catch(Exception ex2) {
 							Console.WriteLine(ex2.Message);
