@@ -292,6 +292,10 @@ group by
                 if (null == items || items.Count == 0)
                     throw new ServerWarningException("无效的会员卡号!");
                 var item = items[0];
+                if (item.GetString("authcode") == string.Empty)
+                    throw new ServerWarningException("授权码为空,不允许进行本项操作");
+                if (item.GetString("authcode") != js.GetString("authcode"))
+                    throw new ServerWarningException("验证码错误");
 
                 sql = string.Format("update {0}.vip_cards set state='正常' where card_face='{1}'; ", sqlconn.Database, item["card_face"]);
                 sqlconn.ExecuteTransaction(sql);
