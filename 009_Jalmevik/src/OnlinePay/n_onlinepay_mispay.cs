@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Text;
 using System.ComponentModel;
 using Jalmevik.Forest;
@@ -41,7 +42,7 @@ public class n_onlinepay_mispay : Jalmevik.OnlinePay.n_onlinepay
         if (ls_rows == null || !(ls_rows.Count > 0)) throw new WarningException("无效的用户编号!");
         js_row = ls_rows[0];
         if (js_row.GetString("password") != js_input.GetString("LogPass")) throw new WarningException("密码错误!");
-        if (js_row.GetString("MacList") != "%" && js_row.GetString("MacList").IndexOf(js_input.GetString("Mac")) <0) throw new WarningException("未被授权的客户机");
+        if (js_row.GetString("MacList") != "%" && !js_row.GetString("MacList").Split(',').Intersect(js_input.GetString("Mac").Split(',')).Any(mac => mac != string.Empty)) throw new WarningException("未被授权的客户机");
         foreach (var kv in js_row)
         {
             js_input[kv.Key] = kv.Value;
