@@ -102,7 +102,7 @@ namespace g {
 			} else {
 				dicresult[__errmsg_field] = "system error";
 				dicresult["__error_message"] = ex.Message;
-				dicresult["__error_stack"] = ex.StackTrace;
+				xerr.save_exception(ex);
 			}
 		}
 
