@@ -140,11 +140,12 @@ internal partial class Action : Velvovio.Net.Broker
 				ls_sql = string.Empty;
 				lastex = null;
 				ls_billid = bill.GetItem("id");
+				string ls_billfile = Path.GetFileName(ls_billid.Replace('\\', '/')); // the id's file-name part names its log and Temp files
 				object[] details = ((bill["BillInfo"] ?? bill["detail"]) as object[]);
 				try {
 					var fp = Jalmevik.NoName.ApplicationPath + "\\logs\\exchange_process\\";
 					if (!Directory.Exists(fp)) Directory.CreateDirectory(fp);
-					fp = fp + "\\" + DateTime.Now.ToString("yyyyMMddHHmmss") + "_" + (ls_billid == string.Empty ? DateTime.Now.Ticks.ToString() : Path.GetFileName(ls_billid.Replace('\\', '/'))) + ".txt";
+					fp = fp + "\\" + DateTime.Now.ToString("yyyyMMddHHmmss") + "_" + (ls_billid == string.Empty ? DateTime.Now.Ticks.ToString() : ls_billfile) + ".txt";
 					File.WriteAllText(fp, g.xjson.to_string(bill));
 				} catch {; }
 
@@ -213,7 +214,7 @@ internal partial class Action : Velvovio.Net.Broker
 							try {
 								lb_result = sh.UpdataToServer(cnn, lsb.ToString());
 								if (!lb_result) {
-									File.WriteAllText(Jalmevik.NoName.ApplicationPath + "\\Temp\\" + Path.GetFileName(ls_billid.Replace('\\', '/')) + ".sql", lsb.ToString(), Encoding.Default);
+									File.WriteAllText(Jalmevik.NoName.ApplicationPath + "\\Temp\\" + ls_billfile + ".sql", lsb.ToString(), Encoding.Default);
 									throw new Jalmevik.ForestException(sh.Errmsg);
 								} else
 									break;
@@ -263,7 +264,7 @@ select id as billid from datachange_proclog where id='{0}' group by id
 						bill["ErrorMessage"] = ex.Message;
 					} finally {
 						try {
-							File.WriteAllText(Jalmevik.NoName.ApplicationPath + "\\logs\\" + Path.GetFileName(ls_billid.Replace('\\', '/')) + ".sql", g.xjson.to_string(bill) + "\r\n\r\n"
+							File.WriteAllText(Jalmevik.NoName.ApplicationPath + "\\logs\\" + ls_billfile + ".sql", g.xjson.to_string(bill) + "\r\n\r\n"
 							+ lsb.ToString() + "\r\n\r\n" + (lastex == null ? "" : lastex.Message + "\r\n" + lastex.StackTrace), Encoding.Default);
 						} catch(Exception ex2) {
 							Console.WriteLine(ex2.Message);
