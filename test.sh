@@ -21,14 +21,15 @@ packages="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: */
 # (-parallel none): side by side, the ones that start Puma, MariaDB and Xvfb processes starve
 # Mono's thread pool and time out. It also dies now and then at the runner's start
 # (SIGSEGV): a run that ends without a summary is run again, and one that hangs after it is cut
-# off by the timeout and judged by its summary.
+# off by the timeout and judged by its summary. A whole run takes 12 to 15 minutes here, on a
+# slow machine more: the timeout leaves it twice that.
 cp -n "$packages/xunit.runner.console/2.9.3/tools/net48/"* tests/bin/
 for attempt in 1 2 3; do
 	set +e
-	timeout -k 10 900 mono tests/bin/xunit.console.exe tests/bin/Jalmevik.Tests.dll -noappdomain -parallel none | tee tests/bin/last-run.txt
+	timeout -k 10 1800 mono tests/bin/xunit.console.exe tests/bin/Jalmevik.Tests.dll -noappdomain -parallel none | tee tests/bin/last-run.txt
 	status=${PIPESTATUS[0]}
 	set -e
-	summary="$(grep -o 'Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*, Skipped: [0-9]*' tests/bin/last-run.txt | tail -1)"
+	summary="$(grep -o 'Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*, Skipped: [0-9]*' tests/bin/last-run.txt | tail -1 || true)"
 	[ -n "$summary" ] && break
 	echo "the test runner ended without a summary (exit $status)"
 done
