@@ -1510,9 +1510,8 @@ CREATE INDEX OPRNAME ON OPERATOR_LOG(OPRNAME);";
                 // Tables that MakeDataSQL does not know return an empty string and add nothing.
                 // This covers entries listed in DataList but without a case there.
                 if (ls_sql == string.Empty) continue;
-                // Each query is appended as returned with no separator added, so any statement
-                // boundary has to come from the query text itself.
-                data.Append(ls_sql);
+                // Each query is ended with ";" so the queries make one script.
+                data.Append(ls_sql).Append(";\r\n");
             }
             return data.ToString();
         }

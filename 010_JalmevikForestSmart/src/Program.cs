@@ -138,14 +138,16 @@ internal static class Program
 
             StartApplication();
 
-            // The loop body always breaks after one pass; Retry from the main window only runs the
-            // store choice again and then falls through to shutdown.
+            // Retry from the main window runs the store choice and opens that store's database
+            // again, then reopens the main window; any other result ends the loop.
             for (;;)
             {
                 frm_smart = new w_smart_main();
                 if (frm_smart.ShowDialog() == DialogResult.Retry) //RETRY为特殊的标记，表示要重新连接门店
                 {
                     if (!ServerChoose("Choose")) goto END;
+                    if (!InitDatabase()) goto END;
+                    continue;
                 }
 
                 break;

@@ -5,7 +5,8 @@
 // in fen. The reply is flat CDATA XML (the classes parse it by string replaces): status 0 when
 // the request was taken (400 and a message for a refused signature), then result_code 0, or 1
 // with err_code (USERPAYING and need_query Y while the buyer has not paid, "Order not exists").
-// An order waits until the test's MarkPaid; a reverse closes a waiting one.
+// An order waits until the test's MarkPaid; a reverse closes a waiting one, a refund gives back
+// refund_fee of a paid one, a refund query names what was refunded.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -54,6 +55,13 @@ namespace Stubs.Gateways
 				r["trade_state"] = order.State == OrderState.Paid ? "SUCCESS" : order.State == OrderState.Closed ? "REVERSE" : "USERPAYING";
 				if (order.State == OrderState.Paid) r.add("pay_result", "0", true).add("total_fee", (order.Amount * 100).ToString("0"), true);
 				return reply(r);
+			case "unified.trade.refund":
+				if (order.State != OrderState.Paid || !decimal.TryParse(req.TryGetValue("refund_fee", out v) ? v : "", out decimal fee) || fee <= 0 || order.Refunded + fee / 100 > order.Amount)
+					return reply(r.add("result_code", "1", true).add("err_code", "REFUND_REFUSED", true).add("err_msg", "退款金额无效", true));
+				order.Refunded += fee / 100;
+				return reply(r.add("refund_fee", fee.ToString("0"), true));
+			case "unified.trade.refundquery":
+				return reply(r.add("refund_count", order.Refunded > 0 ? "1" : "0", true).add("refund_fee_0", (order.Refunded * 100).ToString("0"), true));
 			default:
 				return reply(new xdic("status", "400", "message", "不支持的接口:" + service));
 			}

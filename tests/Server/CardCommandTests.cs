@@ -120,8 +120,11 @@ namespace Jalmevik.Tests.Server
 
 			// the store's card journal goes up, the head office's cards come down
 			Assert.True(_cnn.ExecuteSQLTransaction("insert into account_card(busdate,book_id,card_id,card_face,billid,nature,acceptid,money,state,kd) values(now(),'K1','C001','C0001','B7','00','',3,-1,'k-up')"));
+			// as at the first upward sync (no mark of one yet): the older journal goes up too
+			Assert.True(_cnn.ExecuteSQLTransaction("delete from ms_updown where type='up';insert into account_card(busdate,book_id,card_id,card_face,billid,nature,acceptid,money,state,kd,moditime) values(now(),'K1','C001','C0001','B6','00','',2,-1,'k-old',now() - interval 2 day)"));
 			Call("ServiceInvoke", "Func", "VipInfoTraffic", "parm", Parm("lastdate", ""));
 			Assert.Equal("3.00", Card("select money from account_card where kd='k-up'"));
+			Assert.Equal("2.00", Card("select money from account_card where kd='k-old'"));
 			Assert.Equal("C0001", _cnn.GetString("select card_face from vip_cards where card_id='C001'"));
 		}
 

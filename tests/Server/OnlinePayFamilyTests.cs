@@ -78,7 +78,8 @@ namespace Jalmevik.Tests.Server
 	/// the test pays the order at the gateway; without q the pay is sent again), a the amount the
 	/// POS reads (SaleMoney, total_amount), c a cancel (code SUCCESS, closed at the gateway), u an
 	/// unknown order's query fails, s a pay the gateway refuses (a wrong key there) fails, r a refund
-	/// of the paid order (Func return, the gateway's order number as ScanPayNo).
+	/// of the paid order (Func return, the gateway's order number as ScanPayNo; with f its reply is
+	/// not read, only the gateway's refund), R then a refund query (Func return_query) is answered.
 	/// </summary>
 	public class OnlinePayFamilyTests : IClassFixture<OnlinePayFamilyStore>
 	{
@@ -117,8 +118,14 @@ namespace Jalmevik.Tests.Server
 			{
 				order["Func"] = "return";
 				order["ScanPayNo"] = gw.Orders[bill].TradeNo;
-				Assert.Equal(label + ":TRADE_SUCCESS", label + ":" + Command("OnlinePay", order).GetString("trade_status"));
+				string refunded = Command("OnlinePay", order).GetString("trade_status");
+				if (!ops.Contains('f')) Assert.Equal(label + ":TRADE_SUCCESS", label + ":" + refunded);
 				Assert.Equal(12.5m, gw.Orders[bill].Refunded);
+				if (ops.Contains('R'))
+				{
+					order["Func"] = "return_query";
+					Assert.False(Failed(Command("GetOnlinePayResult", order)), label + ": a refund query");
+				}
 			}
 			if (ops.Contains('c'))
 			{
@@ -146,11 +153,11 @@ namespace Jalmevik.Tests.Server
 		}
 
 		[Fact]
-		public void SwiftPassXmlFamilyPaysWaitsUntilPaidAndCancels()
+		public void SwiftPassXmlFamilyPaysWaitsUntilPaidCancelsAndRefunds()
 		{
 			var gw = _f.SwiftPass;
 			Runs("汇旺财", gw, gw.Keys, "hwc-mch", Wait, "qacus");
-			Runs("广电运通", gw, null, null, Wait, "qacu");
+			Runs("广电运通", gw, null, null, Wait, "qacurfR");
 			Runs("中国银联", gw, gw.Keys, "zgyl-mch", Wait, "qacs");
 			Runs("微付通", gw, null, null, Wait, "qac");
 			Runs("威富通", gw, gw.Keys, "wft-md5", Wait, "qacs");
@@ -186,7 +193,7 @@ namespace Jalmevik.Tests.Server
 		public void SignedJsonFamilyPaysWaitsUntilPaidCancelsAndRefunds()
 		{
 			var gw = _f.Json;
-			foreach (var c in new[] { ("哆啦宝", "dlb-access", Wait, "qacusr"), ("京东支付", "jd-access", Wait, "qac"), ("金抖付", "jdf-store", Wait, "qacus"),
+			foreach (var c in new[] { ("哆啦宝", "dlb-access", Wait, "qacusrR"), ("京东支付", "jd-access", Wait, "qac"), ("金抖付", "jdf-store", Wait, "qacus"),
 				("上海富友", "fy-mch", Wait, "qacus"), ("上海杉昊", "sh-app", Wait, "qacusr"), ("掌银支付", "zy-mch", Wait, "qacus"), ("网联客", "wlk-isv", Wait, "qacusr"),
 				("联科快付", "lk-store", Wait, "qacur"), ("古彝公司", "gy-user", Wait, "qacusr"), ("n_onlinepay_zsy", "zs-user", Wait, "qac"),
 				// card payments with no waiting state (no cancel written): unpaid they fail, the query finds them paid

@@ -122,7 +122,7 @@ namespace Jalmevik.Tests.Server
 		/// </summary>
 		static readonly string[][] Md5Classes =
 		{
-			new[] { "联拓富", "微支付", "CF" }, new[] { "n_onlinepay_ltfu1", "支付宝", "CF" }, new[] { "掌优支付", "支付宝", "CR" },
+			new[] { "联拓富", "微支付", "CR" }, new[] { "n_onlinepay_ltfu1", "支付宝", "CR" }, new[] { "掌优支付", "支付宝", "CR" },
 			new[] { "移领支付", "微支付", "C-" }, new[] { "移领支付", "电子钱包", "C-" }, new[] { "电信翼支付", "翼支付", "CRgw" },
 			new[] { "优友宝", "邮政支付", "C-w" }, new[] { "优友宝聚合支付", "支付宝", "C-" }, new[] { "正禾支付", "微支付", "CRi" },
 			new[] { "n_onlinepay_xh", "微支付", "CF" }, new[] { "江西农信", "支付宝", "CF" }, new[] { "陕西信合", "微支付", "CF" },
@@ -136,7 +136,7 @@ namespace Jalmevik.Tests.Server
 			new[] { "农行金网", "微支付", "E-" }, new[] { "北京亚大", "支付宝", "CR" }, new[] { "农行BMP", "支付宝", "CR" },
 			new[] { "建行支付", "微支付", "C-" }, new[] { "建行支付1", "支付宝", "C-" }, new[] { "建行支付2", "微支付", "C-" },
 			new[] { "建行支付3", "微支付", "C-" }, new[] { "建行支付4", "支付宝", "C-" }, new[] { "重庆农商", "支付宝", "ER" },
-			new[] { "贵州农信", "微支付", "EF" }, new[] { "河南农信", "微支付", "EF" }, new[] { "工行支付", "支付宝", "XF" },
+			new[] { "贵州农信", "微支付", "ER" }, new[] { "河南农信", "微支付", "EF" }, new[] { "工行支付", "支付宝", "XF" },
 			new[] { "工行支付V2", "微支付", "XF" }, new[] { "工行支付3", "微支付", "XF" }, new[] { "工行支付4", "支付宝", "XF" },
 			new[] { "交行新一代", "微支付", "X-" }, new[] { "蜀信E", "微支付", "CF" }, new[] { "陕西邮政", "支付宝", "CR" },
 			new[] { "银盛支付", "微支付", "XR" }, new[] { "银联商务", "支付宝", "CR" }, new[] { "自贡银行", "微支付", "EF" },
@@ -152,6 +152,16 @@ namespace Jalmevik.Tests.Server
 		public void BankFamilyPaysWaitsUntilPaidCancelsAndRefunds()
 		{
 			foreach (string[] c in BankClasses) Runs(_f.Bank, c[0], c[1], c[2]);
+		}
+
+		/// <summary>建行: a query of an order still waiting three minutes after its busdate ends it as failed.</summary>
+		[Fact]
+		public void BankQueryOfAnOrderStillWaitingAfterThreeMinutesFails()
+		{
+			xdic order = Order("建行支付", "微支付");
+			Assert.Equal("WAIT_BUYER_PAY", Command("OnlinePay", order).GetString("trade_status"));
+			order["busdate"] = DateTime.Now.AddMinutes(-4).ToString("yyyy-MM-dd HH:mm:ss");
+			Assert.Equal("ORDER_FAIL", Command("GetOnlinePayResult", order).GetString("trade_status"));
 		}
 
 		xdic Command(string command, xdic order) => _f.Host.Command(command, order);

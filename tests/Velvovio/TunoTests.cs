@@ -59,6 +59,8 @@ namespace Jalmevik.Tests.Velvovio
 		public void AWrongSecretIsRefusedAndTheServiceStaysOffline()
 		{
 			var server = new TunoServer(1, 2, "bad", "not-the-secret");
+			// Another server's secret is its own.
+			new TunoServer(1, 2, "svc", Secret);
 			server.Start();
 			try
 			{

@@ -44,7 +44,7 @@ namespace Jalmevik.Tests.Velvovio
 			try
 			{
 				Assert.Equal("hi there", client.GetString("meta/hello", "hi there"));
-				Assert.Equal("", client.GetString("meta/nothing", "a body to skip"));
+				Assert.Equal("NotFound", Assert.ThrowsAny<Exception>(() => client.GetString("meta/nothing", "a body to skip")).Message);
 				Assert.Equal("again", client.GetString("Meta/Hello", "again"));
 			}
 			finally

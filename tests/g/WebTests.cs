@@ -90,6 +90,9 @@ namespace Jalmevik.Tests.g
 			Assert.True(ms.Length < text.Length);
 			http_helper.decompress("deflate", ms);
 			Assert.Equal(text, ms.ToArray());
+			// A schema list without deflate leaves the stream as it is.
+			Assert.Null(http_helper.compress("gzip", ms));
+			Assert.Equal(text, ms.ToArray());
 			Assert.Throws<System.NotSupportedException>(() => http_helper.decompress("gzip", ms));
 		}
 	}

@@ -37,7 +37,7 @@ namespace Tuno
         private bool _authened;
         protected int _corpid, _branchid;
         protected string _servid;
-        protected internal static string _secret;
+        protected internal string _secret;
         private Uri _uri;
         private string _host;
         private int _port;
@@ -273,7 +273,7 @@ namespace Tuno
         private void replycall()
         {
             Logger.Warning("来活了");
-            var wsck = new WorkerSocket<Veldavio.VeldavioSocket>(_corpid, _branchid, _servid, _host, _port);
+            var wsck = new WorkerSocket<Veldavio.VeldavioSocket>(_corpid, _branchid, _servid, _host, _port) { _secret = this._secret };
             try
             {
                 wsck.Start();

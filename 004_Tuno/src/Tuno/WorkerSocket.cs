@@ -20,6 +20,8 @@ namespace Tuno
 
         protected int _corpid, _branchid;
         protected string _servid;
+        /// <summary>The secret of the TunoServer that starts this worker.</summary>
+        protected internal string _secret;
 
         public void Start()
         {
@@ -56,7 +58,7 @@ namespace Tuno
             DestServ dest = new DestServ(_corpid, _branchid, _servid);
             var bs = TunoFrame.Create(TunoAction.Report, false);
             bs.WriteByte(0);
-            dest.WriteAuthenTo(bs, TunoServer._secret);
+            dest.WriteAuthenTo(bs, _secret);
             bs.WriteByte(0);
             TunoFrame.Finish(bs);
             BaseSocket.Send(bs.Buffer, 0, bs.Length);
@@ -106,7 +108,7 @@ namespace Tuno
 
             DestServ dest = new DestServ(_corpid, _branchid, _servid);
             var bs = TunoHelper.CreateStream(TunoAction.Report, false, true, 300);
-            dest.WriteAuthenTo(bs, TunoServer._secret);
+            dest.WriteAuthenTo(bs, _secret);
             WebSocket.Send(BaseSocket, true, bs);
 
             byte[] buffer = WebSocket.Receive(BaseSocket);

@@ -48,7 +48,8 @@ namespace Veldavio {
 				BaseSocket = req.BaseSocket,
 			};
 
-			res.readhead(true);
+			if (!res.readhead(true)) throw new Exception("读取数据失败");
+			res.CheckStatus();
 			res.readbody();
 
 			return res.Body;

@@ -296,7 +296,7 @@ namespace Jalmevik.OnlinePay
                 case "Q"://发往建行待完成 
                 case "U":
                     rsasj = "WAIT";
-                    if (actType == "query")
+                    if (actType == "query" || actType == "refresh")
                     {
                         transaction_id = js.GetString("busdate");
                         if (base_function.IsDateTime(transaction_id))

@@ -262,6 +262,7 @@ namespace Jalmevik.OnlinePay
                 //订单查询
                 case "query":
                 case "refresh":
+                case "return_query":
                     ls_str = "agentNum,customerNum,shopNum,orderNum,requestNum,tradeNum,refundRequestNum"; //查询订单需要传的参数
 
                     str_ate = "/v1/agent/order/payresult";

@@ -167,8 +167,7 @@ namespace Jalmevik.OnlinePay
                         || !Jalmevik.Forest.base_function.IsNumber(ls_cur_pay)
                         )
                         throw new Exception("微支付不允许空刷！");
-                    // ld is only set for createandpay. For every other Func it stays 0, so
-                    // total_fee comes out as 0 and is sent as "0".
+                    // ld is set only here and for return; the other Funcs do not send total_fee.
                     ld = decimal.Parse(ls_cur_pay);
                     if (ld <= 0)
                         throw new Exception("收银金额错误！");
@@ -184,11 +183,17 @@ namespace Jalmevik.OnlinePay
                     ls_mod = "service,version,charset,sign_type,mch_id,out_trade_no,transaction_id,nonce_str,sign";
                     ls_service = "unified.trade.query";
                     break;
+                case "return_query":
+                    ls_mod = "service,version,charset,sign_type,mch_id,out_trade_no,transaction_id,out_refund_no,refund_id,nonce_str,sign";
+                    ls_service = "unified.trade.refundquery";
+                    break;
                 case "cancel":
                     ls_mod = "service,version,charset,sign_type,mch_id,out_trade_no,nonce_str,sign";
                     ls_service = "unified.micropay.reverse";
                     break;
                 case "return":
+                    // The whole amount (cur_pay) is refunded, under the order's own number.
+                    ld = decimal.Parse(ForestJson.GetItem(js, "cur_pay"));
                     ls_mod = "service,version,charset,sign_type,mch_id,out_trade_no,transaction_id,out_refund_no,total_fee,refund_fee,op_user_id,refund_channel,nonce_str,sign";
                     ls_service = "unified.trade.refund";
                     break;
@@ -213,6 +218,8 @@ namespace Jalmevik.OnlinePay
             mch["need_receipt"] = "false";
             // Converts yuan to integer fen by truncation: 12.345 becomes 1234.
             mch["total_fee"] = (int)(ld * 100);
+            mch["refund_fee"] = mch["total_fee"];
+            mch["out_refund_no"] = ls_order_sn;
             mch["mch_create_ip"] = "255.255.255.255";
             mch["auth_code"] = ForestJson.GetItem(js, "ScanPayNo");
             mch["device_location"] = "";
@@ -521,8 +528,8 @@ namespace Jalmevik.OnlinePay
             return resObj;
         }
         /// <summary>
-        /// Queries reuse OnlinePay with billid as the order number. The Func value return_query
-        /// matches no service case.
+        /// Queries reuse OnlinePay with billid as the order number; return_query asks for the
+        /// refund's state.
         /// </summary>
         public override Object GetOnlinePayResult(xdic js)
         {

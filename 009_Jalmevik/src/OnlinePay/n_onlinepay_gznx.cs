@@ -227,8 +227,12 @@ namespace Jalmevik.OnlinePay
             l_body["is_credit_card"] = "Y";
             l_body["query_type"] = "ext_order_no";
             l_body["query_no"] = ls_orderno;
-            l_body["main_order_no"] = "";
-            l_body["ext_refund_no"] = "";
+            // A refund names the bank's number of the paid order (ScanPayNo) and refunds cur_pay
+            // under the order's own number.
+            l_body["main_order_no"] = js.GetString("ScanPayNo");
+            l_body["ext_refund_no"] = ls_orderno;
+            l_body["refund_amt"] = (js.GetDecimal("cur_pay") * 100).ToString("0");
+            l_body["refund_reason"] = "退款";
 
             String ls_head = g.xjson.to_string(l_sys_head);
             //传入参数必须按字母顺序排序

@@ -276,6 +276,12 @@ namespace Jalmevik.OnlinePay
 			ldcu_sale2["operatorId"]=base_function.IsNumber(js.GetString("receid")) ? js.GetString("receid") : "1001";
 			ldcu_sale2["subject"]=ls_subject;
 			ldcu_sale2["reason"]="订单关闭";
+			// A refund names the gateway's number of the paid order (ScanPayNo) and refunds
+			// cur_pay under the order's own number.
+			ldcu_sale2["refundNo"]=ls_order_sn;
+			ldcu_sale2["outTransactionId"]=js["ScanPayNo"];
+			ldcu_sale2["refundAmount"]=js.GetDecimal("cur_pay");
+			ldcu_sale2["refundReason"]="订单退款";
 
             ls_str = "";
             ls_timestamp = "";

@@ -364,7 +364,7 @@ namespace Jalmevik.OnlinePay
             {
                 ldc_dic = (obj1 as xdic)["reqData"] as IEnumerable;
             }
-            else if (obj1 is IEnumerable)
+            else if (obj1 is IEnumerable && !(obj1 is xdic))
             {
                 ldc_dic = obj1 as IEnumerable;
             }

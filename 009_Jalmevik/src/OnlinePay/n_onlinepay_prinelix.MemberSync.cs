@@ -64,7 +64,7 @@ namespace Jalmevik.OnlinePay
 					
 					ls_lastdate = ForestJson.GetItem (d_info,"moditime");
 					out_date = ForestJson.GetItem (d_info,"nowdate");
-					if(DateTime.Parse(ls_lastdate) < DateTime.Today) ls_lastdate = DateTime.Today.ToString("yyyy-MM-dd");
+					if(DateTime.Parse(ls_lastdate) < DateTime.Today && DateTime.Parse(ls_lastdate) > new DateTime(2000,1,2) && DateTime.Now.Hour > 3 ) ls_lastdate = DateTime.Today.ToString("yyyy-MM-dd");
 				}
 
 				counter = "account_card,account_integral";

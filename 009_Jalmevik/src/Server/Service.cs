@@ -1185,7 +1185,7 @@ where (provider_price.moditime>='{0}' or p1.moditime>='{0}')
 								Object[] j1 = ls_tt.to_object() as object[];
 								
 								
-								if(ls_result == "personnel")
+								if(ls_result == "zglogin")
 								{
 									foreach(var item3 in (shopex.GetType().Name == "ShopExchange_Wusoft"
 									                     || shopex.GetType().Name == "ShopExchange_wuerp"

@@ -139,12 +139,12 @@ namespace g.Web {
 			if (xapi.Contains(schemas, "deflate")) {
 				deflate(msin, msout);
 				sNext = "deflate";
+				// The input stream is overwritten with the result; with no "deflate" in schemas
+				// it is left as it is and the return is null.
+				msin.SetLength(0);
+				xapi.write(msin, msout);
 			}
 			
-			// The input stream is overwritten with the result; with no "deflate" in schemas the
-			// return is null.
-			msin.SetLength(0);
-			xapi.write(msin, msout);
 			return sNext;
 		}
 		
