@@ -169,9 +169,7 @@ namespace Tuno
             TunoFrame.Finish(bs);
             _socket.Send(bs.Buffer, 0, bs.Length);
 
-            // the reply's frame only (its head, then the length it gives), however the hub's segments split it
-            int actual = _socket.Read(bs.Buffer, 0, 4) ? 4 + (bs.Buffer[2] << 8) + bs.Buffer[3] : 0;
-            if (actual > 4 && !_socket.Read(bs.Buffer, 4, actual - 4)) actual = 0;
+            int actual = TunoFrame.Receive(_socket, bs.Buffer);
             var bsbuf = BufferStream.Attach(bs.Buffer, 0, actual);
             bsbuf.Position = 4;
             int status = bsbuf.ReadInt16();

@@ -25,6 +25,17 @@ namespace Tuno
             return bs;
         }
 
+        /// <summary>
+        /// Reads one frame into buffer: its head, then the payload length that Finish wrote there,
+        /// however the segments split it and whatever follows it. The frame's length, or 0.
+        /// </summary>
+        public static int Receive(System.Net.Sockets.Socket socket, byte[] buffer)
+        {
+            int actual = socket.Read(buffer, 0, 4) ? 4 + (buffer[2] << 8) + buffer[3] : 0;
+            if (actual > 4 && !socket.Read(buffer, 4, actual - 4)) actual = 0;
+            return actual;
+        }
+
         public static void Finish(BufferStream bs)
         {
             bs.Position = 2;

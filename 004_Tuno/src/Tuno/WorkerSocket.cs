@@ -63,9 +63,8 @@ namespace Tuno
             TunoFrame.Finish(bs);
             BaseSocket.Send(bs.Buffer, 0, bs.Length);
 
-            // the reply's frame only (its head, then the length it gives): the caller's request may follow at once
-            int actual = BaseSocket.Read(bs.Buffer, 0, 4) ? 4 + (bs.Buffer[2] << 8) + bs.Buffer[3] : 0;
-            if (actual > 4 && !BaseSocket.Read(bs.Buffer, 4, actual - 4)) actual = 0;
+            // the reply's frame only: the caller's request may follow at once
+            int actual = TunoFrame.Receive(BaseSocket, bs.Buffer);
             if (actual > 0)
             {
                 var brs = BufferStream.Attach(bs.Buffer, 0, actual);
