@@ -42,7 +42,8 @@ insert into commodity(corpid,code,depart,name,spec,sort,unit,costprice,price,mem
 insert into sell_data(id,corpid,depart,code,price,memprice) values('sd2','500001','000101','690002',4.00,4.00);
 insert into vip_customers(id,name,mobile,state) values('U1','李四','13900000001','正常');
 insert into vip_cards(book_id,card_id,card_face,customer_id,card_type,agent_type,vip_type,organ,card_money,password,state) values('K1','C001','C0001','U1','储值卡','会员卡','01','0001',100,'1','正常');
-insert into pos_config(corpid,organ,code,message) values('500001','ALL','VIP_STORE','YES');
+insert into pos_config(corpid,organ,code,message) values('500001','ALL','VIP_STORE','YES'),('500001','ALL','PluCode','YES');
+insert into sh_tld(corpid,plu,code) values('500001',12,'690002');
 " + Keys("ue_key_suspend", 112, "ue_key_dataquery", 113, "ue_key_billrecur", 114, "ue_key_returngoods", 115, "ue_key_vipcard", 118,
 					"ue_key_integral_query", 119, "ue_key_randcheck", 120, "ue_key_upload", 122, "ue_key_logout", 131184, "ue_key_printrepo", 131185,
 					"ue_key_reprint_debit", 131186, "ue_key_check_save", 131189, "ue_key_maxposcheck", 131191));
@@ -156,6 +157,14 @@ insert into pos_config(corpid,organ,code,message) values('500001','ALL','VIP_STO
 			_pos.Enter("10", "F5");
 			_pos.Enter("", "F6");
 			Assert.Equal("0", _pos.Poll("select count(*) from salesitems", "0"));
+		}
+
+		/// <summary>A short PLU typed at the till sells the item of its scale row.</summary>
+		[Fact]
+		public void ATypedPluSellsTheItemOfItsScaleRow()
+		{
+			_pos.Enter("12");
+			Assert.Equal("1", _pos.Poll("select count(*) from salesitems where code='690002'", "1"));
 		}
 
 		[Fact]

@@ -56,14 +56,14 @@ namespace Jalmevik.Tests.Maxpos
 			}
 		}
 
-		/// <summary>The store: this terminal, one item, one cashier and the terminal's keys.</summary>
+		/// <summary>The store: this terminal, one item, one cashier (and one of another company) and the terminal's keys.</summary>
 		static readonly string Seed = @"set sql_mode='';
 insert into poslist(corpid,posid,mac,guid,serverid,type) values('500001','" + PosId + @"','','','0001','LINPOS');
 insert into sys_organ(corpid,code,name) values('500001','0001','一号店');
 insert into sys_depart(corpid,organ,code,name,grade,nature) values('500001','0001','000101','食品','1','M1');
 insert into commodity(corpid,code,depart,name,spec,sort,unit,costprice,price,memprice,state) values('500001','690001','000101','可乐','500ml','01','瓶',2,3.50,3.50,'正常');
 insert into sell_data(id,corpid,depart,code,price,memprice) values('sd1','500001','000101','690001',3.50,3.50);
-insert into receiver(corpid,code,name,password,state) values('500001','1001','张三','123','正常');
+insert into receiver(corpid,code,name,password,state) values('500001','1001','张三','123','正常'),('500002','2001','李四','123','正常');
 insert into keymap(id,corpid,posid,code,program,notes,keycode,type,state) values
  ('k01','500001','" + PosId + @"','01','ue_key_enter','销售',13,'功能',0),
  ('k02','500001','" + PosId + @"','02','ue_key_cash','现金',116,'付款',0),
@@ -236,6 +236,7 @@ insert into keymap(id,corpid,posid,code,program,notes,keycode,type,state) values
 				// The schema is upgraded and the store's data came from Puma.
 				Assert.Equal("可乐", pos.Poll("select name from commodity where code='690001'", "可乐"));
 				Assert.Equal("ue_key_total", pos.Poll("select program from keymap where keycode=117", "ue_key_total"));
+				Assert.Equal("1001", pos.Poll("select group_concat(code) from receiver_pur", "1001"));
 				Assert.Equal("1", _store.Puma.Connection().GetSQLResult("select count(*) from poslist where lastdate is not null").Trim());
 				Thread.Sleep(500);
 				pos.Enter("1001", "Tab");

@@ -83,6 +83,18 @@ namespace Jalmevik.Tests.Server
 				using (var host = new OnlinePayHost(gateways, new xdic(), rows))
 				{
 					File.WriteAllBytes(Path.Combine(host.Puma.Dir, "cqyh.key"), PrivateKeyInfoFactory.CreatePrivateKeyInfo(Sm.Private(gw.Cqyh.priv)).GetDerEncoded());
+					// 三江汇海 (ykt) refunds a paid order named by refund_sn, under a refund number of its own
+					string paidBill = "Y" + DateTime.Now.ToString("HHmmssfff");
+					xdic sale = OnlinePayHost.PosOrder("微支付", paidBill, 12.50m);
+					sale["debittype"] = "三江汇海";
+					sale["PayType"] = "和信通";
+					host.Command("OnlinePay", sale);
+					gw.MarkPaid(paidBill);
+					sale["Func"] = "return";
+					sale["refund_sn"] = paidBill;
+					sale["order_sn"] = "R" + paidBill;
+					host.Command("OnlinePay", sale);
+					Assert.Equal(LoopbackGateway.OrderState.Closed, gw.Orders[paidBill].State);
 					PayQueryCancel(host, gw.ChangeMerchantKeys, new[] { ("重庆银行", "微支付"), ("和信通", "微支付"), ("三江汇海", "和信通"), ("赣州银行", "微支付"), ("云南农信", "微支付"), ("泸州银行", "微支付") }
 						.Concat(new[] { "", "1", "2", "3", "4" }.SelectMany(n => new[] { ("邮储银行" + n, "微支付"), ("四川农信SDK" + n, "微支付") }))
 						.Select(c => (c.Item1, c.Item2, (LoopbackGateway)gw)).ToArray());

@@ -158,7 +158,7 @@ namespace Jalmevik.Tests.Server
 			var gw = _f.SwiftPass;
 			Runs("汇旺财", gw, gw.Keys, "hwc-mch", Wait, "qacus");
 			Runs("广电运通", gw, null, null, Wait, "qacurfR");
-			Runs("中国银联", gw, gw.Keys, "zgyl-mch", Wait, "qacs");
+			Runs("中国银联", gw, gw.Keys, "zgyl-mch", Wait, "qacsrf");
 			Runs("微付通", gw, null, null, Wait, "qac");
 			Runs("威富通", gw, gw.Keys, "wft-md5", Wait, "qacs");
 			// weixin writes no query and no cancel: its pay, sent again, answers the paid order
@@ -203,6 +203,12 @@ namespace Jalmevik.Tests.Server
 				// dy verifies a coupon: the reply is Douyin's own, without a trade state or an amount
 				("n_onlinepay_dy", "dy-client", "", "qs") })
 				Runs(c.Item1, gw, gw.Keys, c.Item2, c.Item3, c.Item4);
+			// shzf charges this payment's amount (cur_pay), not the sale's sum_pay
+			xdic part = Order("上海杉昊");
+			part["cur_pay"] = "12.50";
+			part["sum_pay"] = "20.00";
+			Command("OnlinePay", part);
+			Assert.Equal(12.5m, gw.Orders[part.GetString("billid")].Amount);
 		}
 	}
 }

@@ -34,6 +34,15 @@ namespace Jalmevik.Tests.g
 			Assert.DoesNotContain("below the level", text);
 		}
 
+		/// <summary>Appending to a path in no folder fails at once instead of retrying without end.</summary>
+		[Fact]
+		public void AppendToAFileThatCannotBeOpenedFails()
+		{
+			string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "x.bin");
+			var append = System.Threading.Tasks.Task.Run(() => xapi.append_bytes_to_file(path, new byte[1]));
+			Assert.IsType<DirectoryNotFoundException>(Assert.Throws<AggregateException>(() => append.Wait(TimeSpan.FromMinutes(1))).InnerException);
+		}
+
 		[Fact]
 		public void ExceptionLoggerWritesTheDumpAndTheDayStatistics()
 		{

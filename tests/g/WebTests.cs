@@ -72,8 +72,8 @@ namespace Jalmevik.Tests.g
 		public void QueryStringAndUrlencodeRoundTrip()
 		{
 			var nvc = new NameValueCollection();
-			http_helper.qs_to_nvc(nvc, http_helper.arr_to_pair_qs("k&1", "a=b <c> 100%", "e", ""));
-			Assert.Equal("a=b <c> 100%", nvc["k&1"]);
+			http_helper.qs_to_nvc(nvc, http_helper.arr_to_pair_qs("k&1", "a=b <c> 100% +1", "e", ""));
+			Assert.Equal("a=b <c> 100% +1", nvc["k&1"]);
 			Assert.Equal("", nvc["e"]);
 			Assert.Equal("p0=5&p1=x+y", http_helper.arr_to_qs(5, "x y"));
 			Assert.Throws<http_bad_request_ex>(() => http_helper.qs_to_nvc(nvc, "a=b=c"));

@@ -618,8 +618,8 @@ namespace Jalmevik.Forest.Maxpos
 								bool lb_plu_found = dataReader.Read();
 								if (lb_plu_found)
 								{
+									ls_code = (dataReader.IsDBNull(0) ? string.Empty : dataReader.GetString(0));
 									dataReader.Close();
-									ls_code = ls_info;
 								}
 								else
 								{
@@ -809,6 +809,10 @@ namespace Jalmevik.Forest.Maxpos
 						{
 							result += ld_sumsell;
 						}
+					}
+					else
+					{
+						ld_remain -= ld_sumsell;
 					}
 				}
 				dataReader.Close();

@@ -406,9 +406,13 @@ namespace Jalmevik.Forest.Maxpos
 			}
 			catch(Exception e)
 			{
-				st_info.Text = e.Message;
-				MessageBox.Show(this, e.Message);
-				this.DialogResult = DialogResult.Cancel;
+				// This runs on the download thread: the label, the message and the close go to the form's own thread.
+				this.Invoke((MethodInvoker)delegate
+				{
+					st_info.Text = e.Message;
+					MessageBox.Show(this, e.Message);
+					this.DialogResult = DialogResult.Cancel;
+				});
 				return;
 			}
 			finally 

@@ -817,8 +817,8 @@ namespace g
 		}
 
 		/// <summary>
-		/// Retries forever until the file can be opened exclusively and written, so a path that can
-		/// never be opened makes this loop without end.
+		/// Retries until the file can be opened exclusively and written, while another writer holds
+		/// it (a plain IOException); any other failure, such as a missing folder or no permission, is thrown.
 		/// </summary>
 		public static void append_bytes_to_file(string path, byte[] buffer)
 		{
@@ -833,7 +833,7 @@ namespace g
 						break;
 					}
 				}
-				catch
+				catch (IOException e) when (e.GetType() == typeof(IOException))
 				{
 				}
 			}

@@ -316,8 +316,8 @@ WHERE RECEIVER.CORPID='{0}' AND RECEIVER.MODITIME>='{2}'", corpid, organ, lastda
 	RECEIVER_PUR.CODE,
 	IFNULL((SELECT receiver_group.PUR_GRADE  FROM receiver_pur receiver_group WHERE RECEIVER_PUR.pur_order=receiver_group.code and receiver_group.code<>'' AND receiver_group.PUR_GRADE IS NOT NULL AND LENGTH(receiver_group.PUR_GRADE)>40000 LIMIT 1),receiver_pur1.PUR_GRADE) AS PUR_GRADE,
 	RECEIVER_PUR1.REMARK
-FROM RECEIVER RECEIVER_PUR LEFT JOIN RECEIVER_PUR RECEIVER_PUR1 ON RECEIVER_PUR1.CODE=RECEIVER_PUR.CODE AND RECEIVER_PUR.CORPID='{0}'
-WHERE (RECEIVER_PUR.MODITIME>='{2}' OR RECEIVER_PUR1.MODITIME>='{2}')", corpid, organ, lastdate, nowdate);
+FROM RECEIVER RECEIVER_PUR LEFT JOIN RECEIVER_PUR RECEIVER_PUR1 ON RECEIVER_PUR1.CODE=RECEIVER_PUR.CODE
+WHERE RECEIVER_PUR.CORPID='{0}' AND (RECEIVER_PUR.MODITIME>='{2}' OR RECEIVER_PUR1.MODITIME>='{2}')", corpid, organ, lastdate, nowdate);
                     break;
                 case "poslist":
                     SQL = string.Format(@"select CORPID,PosID,Ipaddress,MAC,GUID,Code,Area,RegCode,ServerID,Type,dbname,LastDate,NowDate,Remark,Statu,Down from poslist where corpid='{0}' and serverid='{1}' and posid like '{3}' and moditime>='{2}'", corpid, organ, lastdate, posid == organ ? "%" : posid);

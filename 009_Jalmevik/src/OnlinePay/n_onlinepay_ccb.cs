@@ -154,6 +154,8 @@ namespace Jalmevik.OnlinePay
                 rqd["AppSecret"] = this.AppSecret;
                 rqd["BRANCHID"] = this.BRANCHID;
                 rqd["POSID"] = this.POSID;
+                rqd["TERMNO1"] = this.TERMNO1;
+                rqd["TERMNO2"] = this.TERMNO2;
             }
             else
             {

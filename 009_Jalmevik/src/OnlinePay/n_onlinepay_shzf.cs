@@ -281,7 +281,7 @@ namespace Jalmevik.OnlinePay
             dic_data["lag"] = "";
             dic_data["baseStationNo"] = "";
             // Amounts are sent in whole cents, truncated, for example 10.999 becomes 1099.
-            dic_data["tradeAmt"] = Math.Truncate(js.GetDecimal("sum_pay") * 100).ToString();
+            dic_data["tradeAmt"] = Math.Truncate(js.GetDecimal("cur_pay") * 100).ToString();
             dic_data["authCode"] = js["ScanPayNo"];
             dic_data["attach"] = "";
             dic_data["settleType"] = "0";
@@ -294,7 +294,7 @@ namespace Jalmevik.OnlinePay
             dic_data["tradeName"] = subject;
             dic_data["terminalInfo"] = "";
             dic_data["originWaterId"] = "";
-            dic_data["refundAmt"] = Math.Truncate(js.GetDecimal("sum_pay") * 100).ToString();
+            dic_data["refundAmt"] = Math.Truncate(js.GetDecimal("cur_pay") * 100).ToString();
             dic_data["originOrderId"] = "";
             dic_data["originTradeDate"] = "";
             dic_data["originChannelWaterId"] =  "";

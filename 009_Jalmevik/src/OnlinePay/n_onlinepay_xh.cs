@@ -208,6 +208,10 @@ namespace Jalmevik.OnlinePay
 			js_data["remark"] = "";
 			js_data["notify_url "] = "";
 			js_data["auth_code"] = Forest.ForestJson.GetItem(js, "ScanPayNo");
+			// A refund gives back the whole amount (cur_pay) under the order's own number.
+			js_data["refund_out_no"] = ls_sequenceID;
+			js_data["refund_ord_name"] = ls_Subject;
+			js_data["refund_amount"] = Math.Truncate(js.GetDecimal("cur_pay") * 100);
 
 			ls_data = this.AesEncrypt(xjson.to_string(js_data), this.__open_key);
 

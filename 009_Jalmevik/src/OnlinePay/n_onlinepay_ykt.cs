@@ -217,7 +217,7 @@ namespace Jalmevik.OnlinePay
                     break;
                 case "getcardmoney":
                     script = "store_id,pos_id,card_no,card_pwd,timestamp,busi_type,sign,";
-                    api = "extapi/pay/queryCardBalance";
+                    api = "/extapi/pay/queryCardBalance";
                     break;
             }
             //至少包含：存货ID,批号,数量,单价
@@ -278,7 +278,8 @@ namespace Jalmevik.OnlinePay
 			request["timestamp"] = ""; //int	时间戳	时间戳，格式：毫秒
 			request["sign"] = ""; //签名	参数字典序排序，参与签名，释义查看前文签名说明
 			request["store_id"] = "";//门店号
-			request["out_order_id"] = trade_no; //收款平台订单ID和外部订单ID 必须不为空	
+			// A refund names its original order (refund_sn); the others name this order.
+			request["out_order_id"] = js.GetString("refund_sn") == string.Empty ? trade_no : js["refund_sn"]; //收款平台订单ID和外部订单ID 必须不为空	
 			request["timestamp"] = ""; //int	时间戳	时间戳，格式：毫秒
 			request["sign"] = ""; //签名	参数字典序排序，参与签名，释义查看前文签名说明
 

@@ -224,6 +224,8 @@ namespace Jalmevik.OnlinePay
             js_new["transAmt"] = (int)Math.Round(ldbl_total * 100);
             js_new["orderSrc"] = 7;
             js_new["outOrderNo"] = ls_orderno;
+            // A refund names the paid order by the bank's number, which the POS passes as ScanPayNo.
+            js_new["orderNo"] = ls_signtype == "return" ? js["ScanPayNo"] : null;
             js_new["businessNo"] = "";
             js_new["terminalId"] = js["posid"];
             js_new["keyIdx"] = keyIdx;

@@ -122,7 +122,9 @@ namespace Jalmevik.OnlinePay
                     as_service = "unified.micropay.reverse";
                     break;
                 case "return":
-                    as_required = "service,version,charset,sign_type,mch_id,out_trade_no,transaction_id,out_refund_no,refund_id,nonce_str,sign,sign_agentno,groupno";
+                    // The whole amount (cur_pay) is refunded, under the order's own number.
+                    ldec_money = decimal.Parse(js.GetItem("cur_pay"));
+                    as_required = "service,version,charset,sign_type,mch_id,out_trade_no,transaction_id,out_refund_no,refund_id,total_fee,refund_fee,op_user_id,nonce_str,sign,sign_agentno,groupno";
                     as_service = "unified.trade.refund";
                     break;
             }
@@ -142,6 +144,8 @@ namespace Jalmevik.OnlinePay
             Hashtable_TranData["attach"] = "";
             Hashtable_TranData["need_receipt"] = "false";
             Hashtable_TranData["total_fee"] = (int)(ldec_money * 100);
+            Hashtable_TranData["refund_fee"] = Hashtable_TranData["total_fee"];
+            Hashtable_TranData["out_refund_no"] = ls_order_sn;
             Hashtable_TranData["mch_create_ip"] = "255.255.255.255";
             Hashtable_TranData["auth_code"] = js.GetItem("ScanPayNo");
             Hashtable_TranData["time_start"] = DateTime.Now.ToString("yyyyMMddHHmmss");

@@ -1310,8 +1310,9 @@ where (provider_price.moditime>='{0}' or p1.moditime>='{0}')
 						IForestConnection conn1 = sqlcnn.Clone() as SQLDbConnection;
 						G.xdic dic = cfg_obj as G.xdic;
 
+						// A send still running keeps its flag: the return comes before the try whose finally clears it.
+						if(dic.GetString("IsSendCommodityPriceTagRunning")=="YES")  return;
 						try{
-							if(dic.GetString("IsSendCommodityPriceTagRunning")=="YES")  return;
 							dic["IsSendCommodityPriceTagRunning"] = "YES";
 							if(NoName.ModuleFileName.ToLower() == "puma")
 							{

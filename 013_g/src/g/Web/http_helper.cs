@@ -101,11 +101,12 @@ namespace g.Web {
 			StringBuilder sb;
 			
 			sb = new StringBuilder(str);
-			// Spaces become '+' before '%' is escaped, which is harmless since '+' is not touched
-			// later; only these few characters are escaped.
+			// '%' is escaped first, then a literal '+' (so urldecode does not read it as a space),
+			// and only then do spaces become '+'; only these few characters are escaped.
+			sb.Replace("%", "%25");
+			sb.Replace("+", "%2B");
 			sb.Replace(" ", "+");
 			
-			sb.Replace("%", "%25");
 			sb.Replace("&", "%26");
 			sb.Replace("=", "%3d");
 			sb.Replace("<", "%3C");
@@ -119,6 +120,7 @@ namespace g.Web {
 			
 			sb = new StringBuilder(str);
 			sb.Replace("+", " ");
+			sb.Replace("%2B", "+");
 			
 			sb.Replace("%26", "&");
 			sb.Replace("%3d", "=");
