@@ -131,7 +131,7 @@ namespace Stubs.Gateways
 			string k = key(req.str("mchtNo"));
 			if (k == null || xapi.md5(sorted(req, "sign") + k).ToUpper() != req.str("sign")) return json("resultCode", "0", "message", "签名错误");
 			string o = op(path, "/microPay", "/query", "/close", "/openRefund");
-			Order order = act(o, req.str("outOrderNo"), req.GetDecimal(o == "pay" ? "tradeAmount" : "refundAmount") / 100, out bool done);
+			Order order = act(o, req.str("outOrderNo") != "" ? req.str("outOrderNo") : req.str("orderNo"), req.GetDecimal(o == "pay" ? "tradeAmount" : "refundAmount") / 100, out bool done);
 			return json("resultCode", order == null || o != "pay" && o != "query" && !done ? "0" : o == "close" || o == "refund" ? "1" : state(order, "2", "1", "0"),
 				"message", order == null ? "订单不存在" : "", "outOrderNo", order?.Id, "orderNo", order?.TradeNo);
 		}

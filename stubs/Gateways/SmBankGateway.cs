@@ -135,6 +135,7 @@ namespace Stubs.Gateways
 			switch (op)
 			{
 				case "scanPay":
+					if (q.GetString("code") == "") return Json("code", "900892", "msg", "“扫码支付”参数中Code码不能为空");
 					return Keep(q.GetString("order_id"), q.GetDecimal("order_price")).State == OrderState.Paid ? Json("code", "200", "msg", "支付成功") : Json("code", "2", "msg", "等待用户支付");
 				case "refundOrder":
 					return Close(q.GetString("out_order_id")) == null ? Json("code", "2003", "msg", "订单号不存在") : Json("code", "200", "msg", "退款成功", "data", new xdic("status", "12"));

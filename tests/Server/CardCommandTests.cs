@@ -84,14 +84,15 @@ namespace Jalmevik.Tests.Server
 		public void CouponsGivenListedAndPushed()
 		{
 			var fq = new xdic("selldate", DateTime.Now, "posid", "P01", "receipt", "00000004", "organ", "0001", "card_id", "C001", "ReturnGoods", 1,
-				"Result", new object[] { new xdic("send_money", 20, "ttype", "Q1") });
+				"Result", new object[] { new xdic("send_money", 20, "ttype", "Q1"), new xdic("send_money", 10, "ttype", "Q1") });
 			Assert.Equal("OK", Reply("ExecuteFQ", "data", xjson.to_string(fq)).GetString("ReturnCode"));
-			Assert.Equal("2", Card("select count(*) from wkq_list where card_id='C001' and card_face='C0001'"));
+			// two rows of one receipt: three coupons, each under its own number
+			Assert.Equal("3", Card("select count(distinct card_num) from wkq_list where card_id='C001' and card_face='C0001'"));
 			fq["selldate"] = DateTime.Now.AddDays(-3);
 			Refused("ExecuteFQ", "收银日期无效!", "data", xjson.to_string(fq));
 
 			var coupons = Reply("GetCouponList", "jsstr", Parm("card_face", "C0001"));
-			Assert.Equal(2, (coupons["Result"] as object[]).Length);
+			Assert.Equal(3, (coupons["Result"] as object[]).Length);
 			Assert.Equal("十元券", ((coupons["Result"] as object[])[0] as xdic).GetString("title"));
 
 			var wkq = new xdic("busdate", DateTime.Now, "card_id", "C001", "card_face", "C0001", "card_num", "W0001", "card_type", "Q1", "nature", "",

@@ -95,6 +95,12 @@ namespace Jalmevik.Tests.Server
 					sale["order_sn"] = "R" + paidBill;
 					host.Command("OnlinePay", sale);
 					Assert.Equal(LoopbackGateway.OrderState.Closed, gw.Orders[paidBill].State);
+					// a pay without a code the gateway refuses (900892): it has failed, it is not waiting
+					sale = OnlinePayHost.PosOrder("微支付", "Z" + paidBill, 12.50m);
+					sale["debittype"] = "三江汇海";
+					sale["PayType"] = "和信通";
+					sale["ScanPayNo"] = "";
+					Assert.Equal("TRADE_CLOSED", host.Command("OnlinePay", sale).GetString("trade_status"));
 					PayQueryCancel(host, gw.ChangeMerchantKeys, new[] { ("重庆银行", "微支付"), ("和信通", "微支付"), ("三江汇海", "和信通"), ("赣州银行", "微支付"), ("云南农信", "微支付"), ("泸州银行", "微支付") }
 						.Concat(new[] { "", "1", "2", "3", "4" }.SelectMany(n => new[] { ("邮储银行" + n, "微支付"), ("四川农信SDK" + n, "微支付") }))
 						.Select(c => (c.Item1, c.Item2, (LoopbackGateway)gw)).ToArray());

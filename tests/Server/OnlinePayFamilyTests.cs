@@ -156,13 +156,13 @@ namespace Jalmevik.Tests.Server
 		public void SwiftPassXmlFamilyPaysWaitsUntilPaidCancelsAndRefunds()
 		{
 			var gw = _f.SwiftPass;
-			Runs("汇旺财", gw, gw.Keys, "hwc-mch", Wait, "qacus");
+			Runs("汇旺财", gw, gw.Keys, "hwc-mch", Wait, "qacusrf");
 			Runs("广电运通", gw, null, null, Wait, "qacurfR");
 			Runs("中国银联", gw, gw.Keys, "zgyl-mch", Wait, "qacsrf");
-			Runs("微付通", gw, null, null, Wait, "qac");
-			Runs("威富通", gw, gw.Keys, "wft-md5", Wait, "qacs");
+			Runs("微付通", gw, null, null, Wait, "qacrf");
+			Runs("威富通", gw, gw.Keys, "wft-md5", Wait, "qacsrf");
 			// weixin writes no query and no cancel: its pay, sent again, answers the paid order
-			Runs("微信", gw, gw.Keys, "wx-mch", Wait, "as");
+			Runs("微信", gw, gw.Keys, "wx-mch", Wait, "asrf");
 			// 0.29 yuan reaches the gateway as 29 fen, not cut to 28 by the double's error
 			xdic small = OnlinePayHost.PosOrder("微支付", OnlinePayHost.NewBill(), 0.29m);
 			small["debittype"] = "微信";
@@ -194,7 +194,7 @@ namespace Jalmevik.Tests.Server
 		{
 			var gw = _f.Json;
 			foreach (var c in new[] { ("哆啦宝", "dlb-access", Wait, "qacusrR"), ("京东支付", "jd-access", Wait, "qac"), ("金抖付", "jdf-store", Wait, "qacus"),
-				("上海富友", "fy-mch", Wait, "qacus"), ("上海杉昊", "sh-app", Wait, "qacusr"), ("掌银支付", "zy-mch", Wait, "qacus"), ("网联客", "wlk-isv", Wait, "qacusr"),
+				("上海富友", "fy-mch", Wait, "qacusr"), ("上海杉昊", "sh-app", Wait, "qacusr"), ("掌银支付", "zy-mch", Wait, "qacusr"), ("网联客", "wlk-isv", Wait, "qacusr"),
 				("联科快付", "lk-store", Wait, "qacur"), ("古彝公司", "gy-user", Wait, "qacusr"), ("n_onlinepay_zsy", "zs-user", Wait, "qac"),
 				// card payments with no waiting state (no cancel written): unpaid they fail, the query finds them paid
 				("千帆科技", "qf-app", Fail, "qaus"), ("富必达", "fbd-user", Fail, "qau"),

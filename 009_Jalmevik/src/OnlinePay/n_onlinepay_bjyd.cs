@@ -242,11 +242,12 @@ namespace Jalmevik.OnlinePay
             xdic options = new xdic();
             if (sys_config == null)
             {
-                options["merchant_no"] = this.merchant_no;
-                options["terminal_id"] = this.terminal_id;
+                options["MerId"] = this.merchant_no;
+                options["TermId"] = this.terminal_id;
                 options["terminal_location"] = this.terminal_location;
                 options["sub_appid"] = this.sub_appid;
                 ls_sign = AppSecret;
+                options["private_key"] = AppSecret;
             }
             else
             {
@@ -445,8 +446,7 @@ namespace Jalmevik.OnlinePay
             }
 
             // The signature covers only MerId, TermId, Payls and TraceNo, joined with "|", and the
-            // key comes from options["private_key"]. When sys_config is null that option is never
-            // set.
+            // key comes from options["private_key"] (AppSecret when sys_config is null).
             ls_sign = GenerateSign(req, options.GetString("private_key"));
 
             // Added after the filtering step, so the lowercase "sign" is not stripped even though

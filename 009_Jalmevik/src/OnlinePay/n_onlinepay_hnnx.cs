@@ -323,6 +323,10 @@ namespace Jalmevik.OnlinePay
 			datas[ "CurrencyCd" ] = "CNY";
 			datas["AreaInfo"] = AreaInfo; 
 			datas["SubMerchantId"] = SubMerchantId;
+			// A refund names the paid order (the POS passes its number as ScanPayNo), its day and the amount given back.
+			datas[ "OrigMerSeqNbr" ] = ls_scanpayno;
+			datas[ "OrigMerDate" ] = js.GetDateTime( "busdate" ).ToString( "yyyyMMdd" );
+			datas[ "OrigTransAmt" ] = js[ "cur_pay" ];
 
 			datas[ "OperatorId" ] = js[ "receid" ]??string.Empty;
 			datas[ "OrderTitle" ] = body;

@@ -174,6 +174,8 @@ namespace Jalmevik.OnlinePay
                     service = "unified.micropay.reverse";
                     break;
                 case "return":
+                    // The whole amount (cur_pay) is refunded, under the order's own number.
+                    amount = decimal.Parse(ForestJson.GetItem(js, "cur_pay"));
                     str = "service,version,charset,sign_type,sign_agentno,mch_id,out_trade_no,transaction_id,out_refund_no,total_fee,refund_fee,op_user_id,refund_channel,nonce_str,device_info,body,refund_profit_share_infos,sign";
                     service = "unified.trade.refund";
                     break;
@@ -199,8 +201,10 @@ namespace Jalmevik.OnlinePay
             d["attach"] = "";
             d["need_receipt"] = "false";
             // The gateway takes the amount in fen. The cast truncates, so 12.345 becomes 1234.
-            // Only the createandpay branch sets amount; every other call sends 0 here.
+            // Only the createandpay and return branches set amount; every other call sends 0 here.
             d["total_fee"] = (int)(amount * 100);
+            d["refund_fee"] = d["total_fee"];
+            d["out_refund_no"] = out_trade_no;
             d["mch_create_ip"] = "255.255.255.255";
             d["auth_code"] = ForestJson.GetItem(js, "ScanPayNo");
             d["time_start"] = DateTime.Now.ToString("yyyyMMddHHmmss");

@@ -222,7 +222,7 @@ public class n_onlinepay_lzyh : n_onlinepay
         sm["merchantNo"] = "";
         sm["outTradeNo"] = "";
         sm["tradeNo"] = "";
-        sm["orderDate"] = js["busdate"] is null ? DateTime.Today.ToString("yyyy-MM-dd") : js.GetDateTime("busdate").ToString("yyyyMMdd");
+        sm["orderDate"] = js["busdate"] is null ? DateTime.Today.ToString("yyyyMMdd") : js.GetDateTime("busdate").ToString("yyyyMMdd");
         sm["merchantNo"] = "";
         sm["merchantNoticeUrl"] = "";
         sm["outRequestNo"] = ls_order_sn;

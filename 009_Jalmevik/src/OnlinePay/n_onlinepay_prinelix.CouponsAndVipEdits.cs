@@ -237,6 +237,8 @@ namespace Jalmevik.OnlinePay
                 if (js.GetInt32("ReturnGoods") == 1)
                 {
                     object[] det_js = js["Result"] as object[];
+                    // Numbers the coupons of the whole receipt, so two rows never give the same card_num.
+                    int li_seq = 0;
                     foreach (xdic det in det_js)
                     {
                         // 发送的卡券类型必须为 {“系统卡券”}
@@ -262,7 +264,7 @@ namespace Jalmevik.OnlinePay
                             wkq_type["organ"] = js["organ"];
                             wkq_type["card_id"] = js["card_id"];
                             wkq_type["card_type"] = det["ttype"];
-                            wkq_type["card_num"] = DateTime.Now.ToString("yyMMddHHmmss") + ldm_cnt.ToString("00000000");
+                            wkq_type["card_num"] = DateTime.Now.ToString("yyMMddHHmmss") + (++li_seq).ToString("00000000");
                             wkq_type["recdate"] = DateTime.Now;
                             wkq_type["state"] = "正常";
                             ls_sql = ForestJson.to_sql(wkq_type, __sqlca1.Database + ".wkq_list", "", "organ,card_id,card_type,card_num,card_money,recdate,startdate,enddate,state");

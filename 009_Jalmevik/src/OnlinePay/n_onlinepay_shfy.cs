@@ -170,6 +170,9 @@ namespace Jalmevik.OnlinePay
 			p["curr_type"] = "CNY";
 			// Amount is sent in fen; the cast truncates, so 12.345 yuan becomes 1234, not 1235.
 			p["order_amt"] = (int)(js.GetDecimal("cur_pay") * 100);
+			// A refund gives back the whole amount, under the order's own number.
+			p["total_amt"] = p["refund_amt"] = p["order_amt"];
+			p["refund_order_no"] = p["mchnt_order_no"];
 			// Sent as a fixed placeholder address.
 			p["term_ip"] = "255.255.255.0";
 			p["txn_begin_ts"] = DateTime.Now.ToString("yyyyMMddHHmmss");

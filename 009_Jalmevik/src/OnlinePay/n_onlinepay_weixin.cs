@@ -163,6 +163,8 @@ namespace Jalmevik.OnlinePay
                     s_servicetype = "unified.micropay.reverse";
                     break;
                 case "return":
+                    // The whole amount (cur_pay) is refunded, under the order's own number.
+                    ln_amount = double.Parse(ForestJson.GetItem(js, "cur_pay"));
                     s_keys = "service,version,charset,sign_type,mch_id,out_trade_no,transaction_id,out_refund_no,total_fee,refund_fee,op_user_id,refund_channel,nonce_str,sign";
                     s_servicetype = "unified.trade.refund";
                     break;
@@ -186,6 +188,8 @@ namespace Jalmevik.OnlinePay
             js_param["attach"] = "";
             js_param["need_receipt"] = "false";
             js_param["total_fee"] = (int)Math.Round(ln_amount * 100);
+            js_param["refund_fee"] = js_param["total_fee"];
+            js_param["out_refund_no"] = s_billid;
             js_param["mch_create_ip"] = "255.255.255.255";
             js_param["auth_code"] = ForestJson.GetItem(js, "ScanPayNo");
             js_param["device_location"] = "";

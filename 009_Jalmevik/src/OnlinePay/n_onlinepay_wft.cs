@@ -199,6 +199,8 @@ namespace Jalmevik.OnlinePay
                     break;
 
                 case "return":
+                    // The whole amount (cur_pay) is refunded, under the order's own number.
+                    ld_cur_pay = decimal.Parse(ForestJson.GetItem(js, "cur_pay"));
                     needslice = "service,version,charset,sign_type,mch_id,out_trade_no,transaction_id,out_refund_no,total_fee,refund_fee,op_user_id,refund_channel,nonce_str,sign";
                     ls_endpoint = "unified.trade.refund";
                     break;
@@ -220,8 +222,10 @@ namespace Jalmevik.OnlinePay
             dic["attach"] = "";
             dic["need_receipt"] = "false";
             // The amount is sent in whole cents and truncated, so 12.345 becomes 1234. ld_cur_pay is set
-            // only by createandpay and stays 0 for the other functions.
+            // only by createandpay and return and stays 0 for the other functions.
             dic["total_fee"] = (int)(ld_cur_pay * 100M);
+            dic["refund_fee"] = dic["total_fee"];
+            dic["out_refund_no"] = c;
             dic["mch_create_ip"] = "255.255.255.255";
             dic["auth_code"] = ForestJson.GetItem(js, "ScanPayNo");
             dic["device_location"] = "";

@@ -455,6 +455,8 @@ namespace Jalmevik.OnlinePay
                 case "7002":
                 case "500013":
                 case "11001":
+                case "905120":
+                case "900892":
                 case "2051": //签名验证失败
                     trade_no = "FAIL"; //和信通使用6
                     map_result["code"] = "FAIL"; //微信或支付宝使用FAIL

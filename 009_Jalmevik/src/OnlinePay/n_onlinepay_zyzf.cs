@@ -281,7 +281,8 @@ namespace Jalmevik.OnlinePay
             mq["timestamp"] = string.Empty;
             mq["outRefundNo"] = out_trade_no;
             mq["outOrderNo"] = string.Empty;
-            mq["orderNo"] = string.Empty;
+            // A refund names the paid order by the gateway's number, which the POS passes as ScanPayNo.
+            mq["orderNo"] = Func == "return" ? js["ScanPayNo"] : string.Empty;
             mq["mchtTradeNo"] = js["ScanPayNo"];
             mq["refundAmount"] = (int)(js.GetDecimal("cur_pay") * 100);
             mq["deviceSn"] = md["deviceSn"];

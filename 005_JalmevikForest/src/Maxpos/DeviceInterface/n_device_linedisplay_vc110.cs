@@ -35,7 +35,8 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
 		public override bool Open()
 		{
 			HSCloseDComm();
-			HSOpenDComm(int.Parse(DevicePort),2);
+			// The port is set as "COMn", as for the other displays; the DLL takes its number.
+			HSOpenDComm(int.Parse(DevicePort.ToUpper().Replace("COM", "")),2);
 			VC110_Init();
 			return true;
 		}
